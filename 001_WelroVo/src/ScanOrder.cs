@@ -1,0 +1,9 @@
+/// <summary>
+/// The values come from declaration order, with First = 0.
+/// </summary>
+enum ScanOrder
+{
+    First,
+    Second,
+    Third
+}

@@ -1,0 +1,177 @@
+namespace ServiceReference {
+    [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Advanced)]
+    [System.ServiceModel.MessageContractAttribute(IsWrapped = false)]
+    [System.CodeDom.Compiler.GeneratedCode("Microsoft.Tools.ServiceModel.Svcutil", "2.0.2")]
+    [System.Diagnostics.DebuggerStepThrough]
+    public class RemoveLicenseRequest {
+        [System.ServiceModel.MessageBodyMemberAttribute(Name = "RemoveLicense", Namespace = "http://licensing.vendor.example/", Order = 0)]
+        public RemoveLicenseRequestBody Body;
+        public RemoveLicenseRequest() {
+        }
+        public RemoveLicenseRequest(RemoveLicenseRequestBody Body) {
+            this.Body = Body;
+        }
+    }
+    [System.Diagnostics.DebuggerStepThrough]
+    [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Advanced)]
+    [System.CodeDom.Compiler.GeneratedCode("Microsoft.Tools.ServiceModel.Svcutil", "2.0.2")]
+    [System.Runtime.Serialization.DataContract(Namespace = "http://licensing.vendor.example/")]
+    public class RemoveLicenseRequestBody {
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 0)]
+        public ArrayOfString Info;
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 1)]
+        public string CustomerInfo1;
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 2)]
+        public string CustomerInfo2;
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 3)]
+        public string Version;
+        public RemoveLicenseRequestBody() {
+        }
+        public RemoveLicenseRequestBody(ArrayOfString Info, string CustomerInfo1, string CustomerInfo2, string Version) {
+            this.Info = Info;
+            this.CustomerInfo1 = CustomerInfo1;
+            this.CustomerInfo2 = CustomerInfo2;
+            this.Version = Version;
+        }
+    }
+    [System.CodeDom.Compiler.GeneratedCode("Microsoft.Tools.ServiceModel.Svcutil", "2.0.2")]
+    [System.Diagnostics.DebuggerStepThrough]
+    [System.ServiceModel.MessageContractAttribute(IsWrapped = false)]
+    [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Advanced)]
+    public class RemoveLicenseResponse {
+        [System.ServiceModel.MessageBodyMemberAttribute(Name = "RemoveLicenseResponse", Namespace = "http://licensing.vendor.example/", Order = 0)]
+        public RemoveLicenseResponseBody Body;
+        public RemoveLicenseResponse() {
+        }
+        public RemoveLicenseResponse(RemoveLicenseResponseBody Body) {
+            this.Body = Body;
+        }
+    }
+    [System.Diagnostics.DebuggerStepThrough]
+    [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Advanced)]
+    [System.CodeDom.Compiler.GeneratedCode("Microsoft.Tools.ServiceModel.Svcutil", "2.0.2")]
+    [System.Runtime.Serialization.DataContract(Namespace = "http://licensing.vendor.example/")]
+    public class RemoveLicenseResponseBody {
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 0)]
+        public string RemoveLicenseResult;
+        public RemoveLicenseResponseBody() {
+        }
+        public RemoveLicenseResponseBody(string RemoveLicenseResult) {
+            this.RemoveLicenseResult = RemoveLicenseResult;
+        }
+    }
+    [System.ServiceModel.MessageContractAttribute(IsWrapped = false)]
+    [System.Diagnostics.DebuggerStepThrough]
+    [System.CodeDom.Compiler.GeneratedCode("Microsoft.Tools.ServiceModel.Svcutil", "2.0.2")]
+    public class RamLicenseRequest {
+        [System.ServiceModel.MessageBodyMemberAttribute(Name = "RamLicense", Namespace = "http://licensing.vendor.example/", Order = 0)]
+        public RamLicenseRequestBody Body;
+        public RamLicenseRequest() {
+        }
+        public RamLicenseRequest(RamLicenseRequestBody Body) {
+            this.Body = Body;
+        }
+    }
+    [System.Diagnostics.DebuggerStepThrough]
+    [System.CodeDom.Compiler.GeneratedCode("Microsoft.Tools.ServiceModel.Svcutil", "2.0.2")]
+    [System.Runtime.Serialization.DataContract(Namespace = "http://licensing.vendor.example/")]
+    public class RamLicenseRequestBody {
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 0)]
+        public string AuthenticationKey;
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 1)]
+        public string UserID;
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 2)]
+        public string MachineID;
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 3)]
+        public byte[] log;
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 4)]
+        public byte[] signature;
+        public RamLicenseRequestBody() {
+        }
+        public RamLicenseRequestBody(string AuthenticationKey, string UserID, string MachineID, byte[] log, byte[] signature) {
+            this.AuthenticationKey = AuthenticationKey;
+            this.UserID = UserID;
+            this.MachineID = MachineID;
+            this.log = log;
+            this.signature = signature;
+        }
+    }
+    [System.ServiceModel.MessageContractAttribute(IsWrapped = false)]
+    [System.CodeDom.Compiler.GeneratedCode("Microsoft.Tools.ServiceModel.Svcutil", "2.0.2")]
+    [System.Diagnostics.DebuggerStepThrough]
+    public class RamLicenseResponse {
+        [System.ServiceModel.MessageBodyMemberAttribute(Name = "RamLicenseResponse", Namespace = "http://licensing.vendor.example/", Order = 0)]
+        public RamLicenseResponseBody Body;
+        public RamLicenseResponse() {
+        }
+        public RamLicenseResponse(RamLicenseResponseBody Body) {
+            this.Body = Body;
+        }
+    }
+    [System.CodeDom.Compiler.GeneratedCode("Microsoft.Tools.ServiceModel.Svcutil", "2.0.2")]
+    [System.Diagnostics.DebuggerStepThrough]
+    [System.Runtime.Serialization.DataContract(Namespace = "http://licensing.vendor.example/")]
+    public class RamLicenseResponseBody {
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 0)]
+        public byte[] RamLicenseResult;
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 1)]
+        public string error;
+        public RamLicenseResponseBody() {
+        }
+        public RamLicenseResponseBody(byte[] RamLicenseResult, string error) {
+            this.RamLicenseResult = RamLicenseResult;
+            this.error = error;
+        }
+    }
+    [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Advanced)]
+    [System.CodeDom.Compiler.GeneratedCode("Microsoft.Tools.ServiceModel.Svcutil", "2.0.2")]
+    [System.ServiceModel.MessageContractAttribute(IsWrapped = false)]
+    [System.Diagnostics.DebuggerStepThrough]
+    public class RemoveRAMLicenseRequest {
+        [System.ServiceModel.MessageBodyMemberAttribute(Name = "RemoveRAMLicense", Namespace = "http://licensing.vendor.example/", Order = 0)]
+        public RemoveRAMLicenseRequestBody Body;
+        public RemoveRAMLicenseRequest() {
+        }
+        public RemoveRAMLicenseRequest(RemoveRAMLicenseRequestBody Body) {
+            this.Body = Body;
+        }
+    }
+    [System.ServiceModel.MessageContractAttribute(IsWrapped = false)]
+    [System.Diagnostics.DebuggerStepThrough]
+    [System.CodeDom.Compiler.GeneratedCode("Microsoft.Tools.ServiceModel.Svcutil", "2.0.2")]
+    [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Advanced)]
+    public class RemoveRAMLicenseResponse {
+        [System.ServiceModel.MessageBodyMemberAttribute(Name = "RemoveRAMLicenseResponse", Namespace = "http://licensing.vendor.example/", Order = 0)]
+        public RemoveRAMLicenseResponseBody Body;
+        public RemoveRAMLicenseResponse() {
+        }
+        public RemoveRAMLicenseResponse(RemoveRAMLicenseResponseBody Body) {
+            this.Body = Body;
+        }
+    }
+    [System.CodeDom.Compiler.GeneratedCode("Microsoft.Tools.ServiceModel.Svcutil", "2.0.2")]
+    [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Advanced)]
+    [System.Runtime.Serialization.DataContract(Namespace = "http://licensing.vendor.example/")]
+    [System.Diagnostics.DebuggerStepThrough]
+    public class RemoveRAMLicenseResponseBody {
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 0)]
+        public string RemoveRAMLicenseResult;
+        public RemoveRAMLicenseResponseBody() {
+        }
+        public RemoveRAMLicenseResponseBody(string RemoveRAMLicenseResult) {
+            this.RemoveRAMLicenseResult = RemoveRAMLicenseResult;
+        }
+    }
+    [System.ServiceModel.MessageContractAttribute(IsWrapped = false)]
+    [System.Diagnostics.DebuggerStepThrough]
+    [System.CodeDom.Compiler.GeneratedCode("Microsoft.Tools.ServiceModel.Svcutil", "2.0.2")]
+    public class RamLicense2Request {
+        [System.ServiceModel.MessageBodyMemberAttribute(Name = "RamLicense2", Namespace = "http://licensing.vendor.example/", Order = 0)]
+        public RamLicense2RequestBody Body;
+        public RamLicense2Request() {
+        }
+        public RamLicense2Request(RamLicense2RequestBody Body) {
+            this.Body = Body;
+        }
+    }
+}

@@ -1,0 +1,93 @@
+using System.Collections.Generic;
+using System.IO;
+using WelroVo;
+using WelroVo.Enums;
+using WelroVo.Internal;
+
+internal class StreamFrameCache : CacheFrameSourceBase
+{
+    internal System.Func<int, Stream> StreamFactory;
+    internal CacheTypes CacheType;
+    internal Dictionary<int, Stream> Streams;
+
+    internal StreamFrameCache(string FilePath, System.Func<int, Stream> Opener, CacheTypes CacheType)
+    {
+        StreamFactory = Opener;
+        this.CacheType = CacheType;
+        // With PixelData caching, frame 1's stream is opened at construction.
+        if (CacheType.HasFlag(CacheTypes.PixelData)) Streams = new Dictionary<int, Stream> { { 1, StreamFactory(1) } };
+    }
+
+    #region Private Methods
+
+    private Stream GetFrameStream(int FrameNumber)
+    {
+        // A cached stream is rewound when seekable; a non-seekable one is returned at its current
+        // position.
+        if (Streams != null && Streams.ContainsKey(FrameNumber))
+        {
+            var cached = Streams[FrameNumber];
+            if (cached.CanSeek) cached.Position = 0;
+            return cached;
+        }
+
+        var s = StreamFactory(FrameNumber);
+        // The stream is stored only when caching; either way its contents are copied into memory,
+        // which moves its position to the end.
+        if (CacheType.HasFlag(CacheTypes.PixelData))
+        {
+            if (Streams == null) Streams = new Dictionary<int, Stream>();
+            Streams.Add(FrameNumber, s);
+        }
+
+        var ms = new MemoryStream();
+        s.CopyTo(ms);
+        ms.Position = 0;
+        return ms;
+    }
+
+    #endregion
+
+    #region Internal Methods
+
+    internal override DecodedFrame RequestFrame(int FrameNumber, DicomDataSet DataSet, PixelRequest options, bool IsCached)
+    {
+        DicomMediaUtilities.EnsureFrameNumberIsValid(FrameNumber, DataSet);
+        var ms = new MemoryStream();
+        // Copies again so the frame gets its own byte array independent of the returned stream.
+        GetFrameStream(FrameNumber).CopyTo(ms);
+        var p = new DecodedFrame(ms.ToArray(), DataSet);
+        CacheFrame(p, FrameNumber, DataSet.FrameCount, DataSet, options, IsCached);
+        return p;
+    }
+
+    internal override long GetStreamCount(DicomDataSet DataSet)
+    {
+        if (Streams == null)
+            return 0;
+        return Streams.Count;
+    }
+
+    internal override void CloseStreams(DicomDataSet CallingDataset)
+    {
+        // Locking on the data set serialises closing against other users of the same data set.
+        lock (CallingDataset)
+        {
+            base.CloseStreams(CallingDataset);
+            if (Streams == null)
+                return;
+
+            foreach (var f in Streams)
+                f.Value.Close();
+            Streams = null;
+        }
+    }
+
+    internal override FrameReader CloneFrame(bool CopyData)
+    {
+        // Shallow copy, so both objects share the same Streams dictionary and open streams.
+        return MemberwiseClone() as StreamFrameCache;
+    }
+
+    #endregion
+}

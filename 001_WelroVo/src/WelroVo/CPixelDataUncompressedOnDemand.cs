@@ -1,0 +1,77 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using WelroVo.Enums;
+using WelroVo.IO;
+using WelroVo.Internal;
+
+namespace WelroVo {
+	/// <summary>
+	/// Fetches each frame from a caller-supplied stream only when it is requested.
+	/// </summary>
+	internal class CPixelDataUncompressedOnDemand: CPixelDataUncompressedMemory {
+		internal Func<int, Stream> getStream;
+		internal CacheTypes cacheTypes;
+		internal Dictionary<int, Stream> streamCache;
+
+		internal CPixelDataUncompressedOnDemand(string TS, Func<int, Stream> getData, CacheTypes cacheMode) {
+			getStream = getData;
+			cacheTypes = cacheMode;
+			// With pixel caching on, frame 1 is fetched straight away and kept open.
+			if(cacheMode.HasFlag(CacheTypes.PixelData))
+				streamCache = new Dictionary<int, Stream> { { 1, getStream(1) } };
+		}
+
+		private Stream GetFrameAndCache(int frame) {
+			Stream rs;
+		    // A cached stream is returned as it is, so its position carries over from the last
+		    // read.
+		    if (streamCache != null && streamCache.ContainsKey(frame))
+			    return streamCache[frame];
+		    rs = getStream(frame);
+		    if (cacheTypes.HasFlag(CacheTypes.PixelData)) {
+			    if (streamCache == null)
+				    streamCache = new Dictionary<int, Stream>();
+			    streamCache.Add(frame, rs);
+		    }
+		    // An uncached frame is copied into memory and returned from position zero.
+		    MemoryStream ms = new MemoryStream();
+		    rs.CopyTo(ms);
+		    ms.Position = 0;
+		    return ms;
+	    }
+
+		internal override PixelContent UncompressedAddressNative(int frame, DicomDataSet parent, PixelRequest request, bool Cache) {
+			Utils.CheckFrame(frame, parent);
+			MemoryStream ms = new MemoryStream();
+			GetFrameAndCache(frame).CopyTo(ms);
+			PixelContent rv = new PixelContent(ms.ToArray(), parent);
+			CacheResult(rv, frame, parent.FrameCount, parent, request, Cache);
+			return rv;
+		}
+
+		/// <summary>
+		/// Counts only frames with cached streams, so it is zero when caching is off.
+		/// </summary>
+		internal override long ActualFrameCount(DicomDataSet Parent) => streamCache?.Count ?? 0;
+
+		internal override void ClearCaches(DicomDataSet parent) {
+			// Locks on the dataset so closing cached streams cannot interleave with other work
+			// locked on it.
+			lock(parent) {
+				base.ClearCaches(parent);
+				if (streamCache != null) {
+					foreach (KeyValuePair<int, Stream> s in streamCache)
+						s.Value.Close();
+					streamCache = null;
+				}
+			}
+		}
+
+		internal override CPixelData Clone(bool deep) {
+			// Both copies share one delegate and one stream cache.
+			return MemberwiseClone() as CPixelDataUncompressedOnDemand;
+		}
+	}
+}

@@ -1,0 +1,7 @@
+namespace WelroVo.Codecs
+{
+    public interface IExporter:ICodecBase
+    {
+        void Export(CompressionArguments args);
+    }
+}

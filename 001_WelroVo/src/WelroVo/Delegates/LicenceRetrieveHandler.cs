@@ -1,0 +1,4 @@
+namespace WelroVo.Delegates
+{
+    public delegate string LicenceRetrieveHandler();
+}

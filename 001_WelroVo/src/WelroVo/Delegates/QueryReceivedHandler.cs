@@ -1,0 +1,9 @@
+using WelroVo.EventArguments;
+
+namespace WelroVo.Delegates
+{
+    public delegate void QueryReceivedHandler(
+            object Sender,
+            QueryReceivedArgs e
+        );
+}

@@ -1,0 +1,9 @@
+using WelroVo.EventArguments;
+
+namespace WelroVo.Delegates
+{
+    public delegate void VerifyReceivedHandler(
+            object Sender,
+            VerifyReceivedArgs e
+          );
+}

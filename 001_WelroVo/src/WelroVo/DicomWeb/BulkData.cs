@@ -1,0 +1,3 @@
+namespace WelroVo.DicomWeb
+{
+}

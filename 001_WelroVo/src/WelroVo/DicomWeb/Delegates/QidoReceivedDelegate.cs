@@ -1,0 +1,4 @@
+namespace WelroVo.DicomWeb.Delegates
+{
+    public delegate void QidoReceivedDelegate(QidoEventArgs args);
+}

@@ -1,0 +1,4 @@
+namespace WelroVo.DicomWeb.Delegates
+{
+    public delegate void StowReceivedDelegate(StowEventArgs args);
+}

@@ -1,0 +1,8 @@
+namespace WelroVo.Enums
+{
+    public enum ChangeUidReason
+    {
+        LossyCompression = 0,
+        SopClassCoersion = 1
+    }
+}

@@ -1,0 +1,10 @@
+namespace WelroVo.Enums
+{
+    public enum CodecOperation
+    {
+      Decompress,
+      Compress,
+      Import,
+      Export
+    }
+}

@@ -1,0 +1,8 @@
+namespace WelroVo.Enums
+{
+    public enum CodecUsage
+    {
+      WelroVo,
+      Windows
+    }
+}
