@@ -96,7 +96,7 @@ internal abstract class Association2 : DicomStreamBase, IDisposable
     internal override WelroVo.ReadBehaviours ReadBehaviours()
     {
         var associationReadBehaviour = AssociationInfo.ReadBehaviour;
-        return (associationReadBehaviour == null) ? WelroVo.ReadBehaviours.a(DicomGlobal.DefaultReadBehaviour) : associationReadBehaviour;
+        return (associationReadBehaviour == null) ? WelroVo.ReadBehaviours.Clone(DicomGlobal.DefaultReadBehaviour) : associationReadBehaviour;
     }
 
     /// <summary>
@@ -105,7 +105,7 @@ internal abstract class Association2 : DicomStreamBase, IDisposable
     internal override WriteBehaviours WriteOptions()
     {
         var associationWriteBehaviour = AssociationInfo.WriteBehaviour;
-        return (associationWriteBehaviour == null) ? WriteBehaviours.a(DicomGlobal.DefaultWriteBehaviour) : associationWriteBehaviour;
+        return (associationWriteBehaviour == null) ? WriteBehaviours.Clone(DicomGlobal.DefaultWriteBehaviour) : associationWriteBehaviour;
     }
 
     internal bool IsReadyToSend()
@@ -191,7 +191,7 @@ internal abstract class Association2 : DicomStreamBase, IDisposable
     private static void AddTokens(List<string> list, DicomUid uids)
     {
         char[] separators = new char[] { ' ', ':', ';' };
-        string[] parts = DicomUid.c(uids).Split(separators);
+        string[] parts = DicomUid.ToUidString(uids).Split(separators);
         for (int index = 0; index < parts.Length; index++)
         {
             string part = parts[index].Trim();
@@ -210,7 +210,7 @@ internal abstract class Association2 : DicomStreamBase, IDisposable
     {
         List<string> list = new List<string>();
         string regString = DicomGlobal.GetRegString("AbstractSyntax", string.Join(" ", DicomGlobal.sopClassList.ToArray()) + " ");
-        AddTokens(list, DicomUid.b(regString));
+        AddTokens(list, DicomUid.FromString(regString));
         return list;
     }
 
@@ -277,13 +277,13 @@ internal abstract class Association2 : DicomStreamBase, IDisposable
     {
         List<string> list = new List<string>();
         string text;
-        if (DicomUid.b(transferSyntax, ""))
+        if (!DicomUid.AreEqual(transferSyntax, ""))
         {
-            text = DicomUid.c(transferSyntax);
+            text = DicomUid.ToUidString(transferSyntax);
         }
         else
         {
-            text = DicomGlobal.GetRegString("TransferSyntax\\" + DicomUid.c(abstractSyntax), "");
+            text = DicomGlobal.GetRegString("TransferSyntax\\" + DicomUid.ToUidString(abstractSyntax), "");
             if (text == "")
             {
                 text = DicomGlobal.GetRegString("TransferSyntax\\", "");
@@ -291,10 +291,10 @@ internal abstract class Association2 : DicomStreamBase, IDisposable
         }
         if (text != null && text != "")
         {
-            AddTokens(list, DicomUid.b(text));
+            AddTokens(list, DicomUid.FromString(text));
             return list;
         }
-        SOPClassGroups sopclassGroups = DicomGlobal.FindGroup(DicomUid.c(abstractSyntax));
+        SOPClassGroups sopclassGroups = DicomGlobal.FindGroup(DicomUid.ToUidString(abstractSyntax));
         if (offered)
         {
             return DicomGlobal.OfferedTransferSyntaxes(sopclassGroups);
@@ -386,7 +386,7 @@ internal abstract class Association2 : DicomStreamBase, IDisposable
                         if (direction == ProcessPhase.Unset)
                         {
                             command.parentDataSet = new DicomDataSet(ValidationOptions.None);
-                            command.characterSet = DicomUid.c(PresentationContexts.Syntaxes.ImplementationClassUid.Value);
+                            command.characterSet = DicomUid.ToUidString(PresentationContexts.Syntaxes.ImplementationClassUid.Value);
                         }
                         else
                         {
@@ -405,7 +405,7 @@ internal abstract class Association2 : DicomStreamBase, IDisposable
                         {
                             throw new DicomException(this, 472);
                         }
-                        SetTransferSyntax(DicomUid.c(PresentationContexts[ActivePresentationContextId].AcceptedSyntaxItem.Value));
+                        SetTransferSyntax(DicomUid.ToUidString(PresentationContexts[ActivePresentationContextId].AcceptedSyntaxItem.Value));
                         command.parentDataSet.WriteAttributes(this, direction);
                         if (command.parentDataSet.sourceDataSet == null && direction == ProcessPhase.Unset)
                         {
@@ -431,7 +431,7 @@ internal abstract class Association2 : DicomStreamBase, IDisposable
             }
             catch (DicomException dicomException)
             {
-                dicomException.b = this;
+                dicomException.Association = this;
                 try
                 {
                     Transport.Close2();
@@ -615,17 +615,17 @@ internal abstract class Association2 : DicomStreamBase, IDisposable
             {
                 return contextId;
             }
-            if (DicomUid.c(abstractSyntax, "REPLY"))
+            if (DicomUid.AreEqual(abstractSyntax, "REPLY"))
             {
                 return contextId;
             }
         }
 
-        if (DicomUid.b(transferSyntax, ""))
+        if (!DicomUid.AreEqual(transferSyntax, ""))
         {
             foreach (DicomContext context in PresentationContexts)
             {
-                if (context.AbstractSyntaxItem.Matches(abstractSyntax) && DicomUid.c(context.AcceptedSyntaxItem.Value, transferSyntax))
+                if (context.AbstractSyntaxItem.Matches(abstractSyntax) && DicomUid.AreEqual(context.AcceptedSyntaxItem.Value, transferSyntax))
                 {
                     return context.ContextIdentifier;
                 }
@@ -638,7 +638,7 @@ internal abstract class Association2 : DicomStreamBase, IDisposable
             {
                 foreach (DicomContext context in PresentationContexts)
                 {
-                    if (context.AbstractSyntaxItem.Matches(abstractSyntax) && DicomUid.c(context.AcceptedSyntaxItem.Value, syntax))
+                    if (context.AbstractSyntaxItem.Matches(abstractSyntax) && DicomUid.AreEqual(context.AcceptedSyntaxItem.Value, syntax))
                     {
                         return context.ContextIdentifier;
                     }
@@ -662,7 +662,7 @@ internal abstract class Association2 : DicomStreamBase, IDisposable
         ActivePresentationContextId = NegotiatePresentationContext(abstractSyntax, contextId, transferSyntax, transferSyntaxes);
         if (ActivePresentationContextId == 0)
         {
-            throw new DicomException(this, 15, DicomUid.c(abstractSyntax));
+            throw new DicomException(this, 15, DicomUid.ToUidString(abstractSyntax));
         }
         DicomLogger.LogFormattedInt(this, ProcessPhase.Pending, LogLevel.DETAILED, "PCID = {0:D}", ActivePresentationContextId);
     }
@@ -977,7 +977,7 @@ internal abstract class Association2 : DicomStreamBase, IDisposable
 
         protected ItemBase(string value)
         {
-            Value = DicomUid.b(value);
+            Value = DicomUid.FromString(value);
         }
 
         protected ItemBase()
@@ -1043,7 +1043,7 @@ internal abstract class Association2 : DicomStreamBase, IDisposable
 
         internal bool Matches(DicomUid uid)
         {
-            return DicomUid.c(Value, DicomMediaUtilities.MapWorklistUid(uid));
+            return DicomUid.ToUidString(Value, DicomMediaUtilities.MapWorklistUid(uid));
         }
     }
 
@@ -1067,7 +1067,7 @@ internal abstract class Association2 : DicomStreamBase, IDisposable
     {
         internal ImplementationClassUidItem(string value)
         {
-            Value = DicomUid.b(DicomMediaUtilities.TrimTrailingChar(value));
+            Value = DicomUid.FromString(DicomMediaUtilities.TrimTrailingChar(value));
         }
 
         internal ImplementationClassUidItem()
@@ -1176,23 +1176,23 @@ internal abstract class Association2 : DicomStreamBase, IDisposable
                             break;
                         case ResponseCode.Code82:
                             num += ImplementationClassUid.Write(association, direction);
-                            DicomLogger.LogEntry(association, direction, LogLevel.DETAILED, "    Imp UID= " + DicomUid.c(ImplementationClassUid.Value));
+                            DicomLogger.LogEntry(association, direction, LogLevel.DETAILED, "    Imp UID= " + DicomUid.ToUidString(ImplementationClassUid.Value));
                             break;
                         case ResponseCode.Code84:
                             RoleSelectionItem role = new RoleSelectionItem();
                             RoleSelections.Add(role);
                             num += role.Write(association, direction);
-                            DicomLogger.LogEntry(association, direction, LogLevel.DETAILED, "    SCU/SCP: " + DicomUid.c(role.SopClassUid) + " SCU=" + (role.ScuRole ? "1" : "0") + " SCP=" + (role.ScpRole ? "1" : "0"));
+                            DicomLogger.LogEntry(association, direction, LogLevel.DETAILED, "    SCU/SCP: " + DicomUid.ToUidString(role.SopClassUid) + " SCU=" + (role.ScuRole ? "1" : "0") + " SCP=" + (role.ScpRole ? "1" : "0"));
                             break;
                         case ResponseCode.Code85:
                             num += ImplementationVersion.Write(association, direction);
-                            DicomLogger.LogEntry(association, direction, LogLevel.DETAILED, "    Imp Name= " + DicomUid.c(ImplementationVersion.Value));
+                            DicomLogger.LogEntry(association, direction, LogLevel.DETAILED, "    Imp Name= " + DicomUid.ToUidString(ImplementationVersion.Value));
                             break;
                         case ResponseCode.Code86:
                             ExtendedNegotiationItem negotiation = new ExtendedNegotiationItem();
                             ExtendedNegotiations.Add(negotiation);
                             num += negotiation.Write(association, direction);
-                            DicomLogger.LogBytes(association, direction, LogLevel.DETAILED, "    Extended Negotiation: " + DicomUid.c(negotiation.Uid) + " : ", negotiation.Data, (uint)negotiation.Data.Length);
+                            DicomLogger.LogBytes(association, direction, LogLevel.DETAILED, "    Extended Negotiation: " + DicomUid.ToUidString(negotiation.Uid) + " : ", negotiation.Data, (uint)negotiation.Data.Length);
                             break;
                         case ResponseCode.Code88:
                         case ResponseCode.Code89:
@@ -1214,32 +1214,32 @@ internal abstract class Association2 : DicomStreamBase, IDisposable
             num += MaxLength.Write(association, direction);
             DicomLogger.LogFormattedInt(association, direction, LogLevel.DETAILED, "    Max length= {0:D}", (int)MaxLength.MaxLength);
 
-            if (DicomUid.b(ImplementationClassUid.Value, ""))
+            if (!DicomUid.AreEqual(ImplementationClassUid.Value, ""))
             {
                 num += ImplementationClassUid.Write(association, direction);
-                DicomLogger.LogEntry(association, direction, LogLevel.DETAILED, "    Imp UID= " + DicomUid.c(ImplementationClassUid.Value));
+                DicomLogger.LogEntry(association, direction, LogLevel.DETAILED, "    Imp UID= " + DicomUid.ToUidString(ImplementationClassUid.Value));
             }
 
             if (DicomGlobal.GetRegWord("DisableRoleSelection", 0) == 0)
             {
                 foreach (RoleSelectionItem current in RoleSelections)
                 {
-                    DicomLogger.LogEntry(association, direction, LogLevel.DETAILED, "    SCU/SCP: " + DicomUid.c(current.SopClassUid) + " SCU=" + (current.ScuRole ? "1" : "0") + " SCP=" + (current.ScpRole ? "1" : "0"));
+                    DicomLogger.LogEntry(association, direction, LogLevel.DETAILED, "    SCU/SCP: " + DicomUid.ToUidString(current.SopClassUid) + " SCU=" + (current.ScuRole ? "1" : "0") + " SCP=" + (current.ScpRole ? "1" : "0"));
                     num += current.Write(association, direction);
                 }
             }
 
-            if (DicomUid.b(ImplementationVersion.Value, ""))
+            if (!DicomUid.AreEqual(ImplementationVersion.Value, ""))
             {
                 num += ImplementationVersion.Write(association, direction);
-                DicomLogger.LogEntry(association, direction, LogLevel.DETAILED, "    Imp Name= " + DicomUid.c(ImplementationVersion.Value));
+                DicomLogger.LogEntry(association, direction, LogLevel.DETAILED, "    Imp Name= " + DicomUid.ToUidString(ImplementationVersion.Value));
             }
 
             if (IsValid)
             {
                 foreach (ExtendedNegotiationItem current2 in ExtendedNegotiations)
                 {
-                    DicomLogger.LogBytes(association, direction, LogLevel.DETAILED, "    Extended Negotiation: " + DicomUid.c(current2.Uid) + " : ", current2.Data, (uint)((current2.Data != null) ? current2.Data.Length : 0));
+                    DicomLogger.LogBytes(association, direction, LogLevel.DETAILED, "    Extended Negotiation: " + DicomUid.ToUidString(current2.Uid) + " : ", current2.Data, (uint)((current2.Data != null) ? current2.Data.Length : 0));
                     num += current2.Write(association, direction);
                 }
             }
@@ -1308,7 +1308,7 @@ internal abstract class Association2 : DicomStreamBase, IDisposable
                     }
 
                     num += association.ApplicationContext.Write(association, direction);
-                    DicomLogger.LogEntry(association, direction, LogLevel.DETAILED, "  Application Context=" + DicomUid.c(association.ApplicationContext.Value));
+                    DicomLogger.LogEntry(association, direction, LogLevel.DETAILED, "  Application Context=" + DicomUid.ToUidString(association.ApplicationContext.Value));
 
                     if (direction == ProcessPhase.Unset)
                     {
@@ -1338,7 +1338,7 @@ internal abstract class Association2 : DicomStreamBase, IDisposable
                                     bool found = false;
                                     foreach (TransferSyntaxItem syntax in offered.OfferedSyntaxItems)
                                     {
-                                        found |= DicomUid.c(syntax.Value, context.AcceptedSyntaxItem.Value);
+                                        found |= DicomUid.AreEqual(syntax.Value, context.AcceptedSyntaxItem.Value);
                                     }
                                     if (!found)
                                     {

@@ -8,7 +8,7 @@ using System.Threading;
 using WelroVo;
 using WelroVo.Enums;
 
-internal abstract class DicomStreamBase : ILogTarget
+internal abstract class DicomStreamBase : ILogTarget, DicomErrorSource
 {
     #region Variables
     protected const int MaxChunks = 4;
@@ -432,11 +432,11 @@ internal abstract class DicomStreamBase : ILogTarget
             case ProcessPhase.Pending:
             case ProcessPhase.Finished:
                 int offset = 0;
-                WriteBytes(encoding.GetBytes(DicomUid.ToText(uid)), ref offset, uid.GetLength(), state, phase, 0u);
+                WriteBytes(encoding.GetBytes(DicomUid.ToUidString(uid)), ref offset, uid.GetLength(), state, phase, 0u);
                 break;
             case ProcessPhase.Unset:
                 byte[] bytes = readBytes(length, state);
-                uid = DicomUid.FromText(encoding.GetString(bytes, 0, bytes.Length));
+                uid = DicomUid.FromString(encoding.GetString(bytes, 0, bytes.Length));
                 if ((int)uid.GetLength() != bytes.Length)
                     DicomLogger.LogEntry(this, phase, LogLevel.WARNING, string.Format("      Data has been truncated {0}", (object)uid));
                 return (uint)bytes.Length;

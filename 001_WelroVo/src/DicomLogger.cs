@@ -268,7 +268,7 @@ class DicomLogger
 						WriteEntry("Architecture", Environment.OSVersion.Version.ToString());
 						WriteEntry("Mode", (IntPtr.Size * 8).ToString() + " Bit");
 						WriteEntry("LogLevel", "0x" + level.ToString("X"));
-						WriteEntry("Language", DicomException.a(0));
+						WriteEntry("Language", DicomException.Str(0));
 
 						WriteEntry("Processors", Environment.ProcessorCount.ToString());
 						WriteEntry("ThreadCount", DicomGlobal.ThreadCount.ToString());
@@ -640,7 +640,7 @@ class DicomLogger
 
 		if (exception is DicomException)
 		{
-			stream = ((DicomException) exception).b;
+			stream = ((DicomException) exception).Association;
 		}
 		else
 			stream = null;

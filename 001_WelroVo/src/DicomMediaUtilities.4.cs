@@ -267,7 +267,7 @@ internal static partial class DicomMediaUtilities
 
         // No class was chosen for this root and operation. Error 8 reports the name of the query
         // root.
-        if (DicomUid.Matches(uid, ""))
+        if (DicomUid.AreEqual(uid, ""))
             throw new DicomException((DicomStreamBase)null, 8, queryRoot.ToString());
 
         return uid;

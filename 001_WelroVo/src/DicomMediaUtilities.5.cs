@@ -25,7 +25,7 @@ internal static partial class DicomMediaUtilities
         // Any exception from validation counts as invalid rather than propagating.
         try
         {
-            ValidateInstance(DicomUid.GetValue(uid));
+            ValidateInstance(DicomUid.ToUidString(uid));
             return true;
         }
         catch
@@ -61,7 +61,7 @@ internal static partial class DicomMediaUtilities
         // is the empty string.
         while (str != "")
         {
-            if (!TryProcess(DicomUid.Parse(str)))
+            if (!TryProcess(DicomUid.FromString(str)))
             {
                 str = str.Substring(0, str.Length - 1);
             }

@@ -57,7 +57,7 @@ internal abstract class DicomReaderBase : DicomStreamBase
         get
         {
             // Behaviours are parsed from the global default on first use and then cached.
-            return this.readBehaviours ?? (this.readBehaviours = ReadBehaviours.FromString(DicomGlobal.DefaultReadBehaviour));
+            return this.readBehaviours ?? (this.readBehaviours = ReadBehaviours.Clone(DicomGlobal.DefaultReadBehaviour));
         }
     }
 
@@ -68,7 +68,7 @@ internal abstract class DicomReaderBase : DicomStreamBase
     {
         get
         {
-            return this.TagConstants ?? (this.TagConstants = WriteBehaviours.FromString(DicomGlobal.DefaultWriteBehaviour));
+            return this.TagConstants ?? (this.TagConstants = WriteBehaviours.Clone(DicomGlobal.DefaultWriteBehaviour));
         }
     }
 

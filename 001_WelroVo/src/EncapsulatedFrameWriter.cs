@@ -16,7 +16,7 @@ using SkiaSharp;
 
 internal class EncapsulatedFrameWriter : FragmentCodec, IDataSetNotifier
 {
-    internal EncapsulatedFrameWriter(string tsuid) : base(DicomUid.Get(tsuid))
+    internal EncapsulatedFrameWriter(string tsuid) : base(DicomUid.FromString(tsuid))
     {
     }
 

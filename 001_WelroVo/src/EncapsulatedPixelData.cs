@@ -16,7 +16,7 @@ internal class EncapsulatedPixelData : FragmentCodec, FrameReader.IFrameContextP
         return context;
     }
 
-    internal EncapsulatedPixelData(FrameReader reader, DicomDataSet dataSet, string transferSyntaxUid, string targetSyntax) : base(DicomUid.b(targetSyntax)) {
+    internal EncapsulatedPixelData(FrameReader reader, DicomDataSet dataSet, string transferSyntaxUid, string targetSyntax) : base(DicomUid.FromString(targetSyntax)) {
         context.Reader = reader;
         context.DataSet = dataSet;
         TransferSyntaxUid = transferSyntaxUid;

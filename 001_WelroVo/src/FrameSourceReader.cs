@@ -4,7 +4,7 @@ using WelroVo.Internal;
 class FrameSourceReader : FragmentCodec
 {
     private readonly WelroVo.Internal.IFrameSource _frameSource;
-    internal FrameSourceReader(WelroVo.Internal.IFrameSource frameSource) : base(DicomUid.Lookup("IMPORT"))
+    internal FrameSourceReader(WelroVo.Internal.IFrameSource frameSource) : base(DicomUid.FromString("IMPORT"))
     {
         _frameSource = frameSource;
     }

@@ -316,7 +316,7 @@ internal sealed class OutgoingAssociation : Association2, System.IDisposable
     internal static DicomContextCollection CreateContexts(DicomUid transferSyntax)
     {
         DicomContextCollection tac = new DicomContextCollection();
-        tac.AddDefaults(DicomUid.ToString(transferSyntax));
+        tac.AddDefaults(DicomUid.ToUidString(transferSyntax));
 
         return tac;
     }

@@ -36,7 +36,7 @@ internal class Jpeg2000Codec : CodecBase, ICompressor, ICodecBase, IDecompressor
             ds.Add(Keyword.PixelRepresentation, 0);
         }
 
-        if (ModificationArgs.OutputTransferSyntax.Equals(UIDs.TransferSyntaxes.JPEG2000Lossy.Value))
+        if (ModificationArgs.OutputTransferSyntax.Equals(UIDs.TransferSyntaxes.JPEG2000Lossy))
         {
             // The rate from the compression options is recorded as the approximate ratio in the
             // lossy description.
@@ -173,7 +173,7 @@ internal class Jpeg2000Codec : CodecBase, ICompressor, ICodecBase, IDecompressor
         args.DataSet.Add(Keyword.LossyImageCompressionRatio, ratio);
         // Imported data is always labelled with the lossy JPEG 2000 transfer syntax, whether or
         // not pixels are encapsulated.
-        DicomUid transferSyntax = DicomUid.FromValue(UIDs.TransferSyntaxes.JPEG2000Lossy.Value);
+        DicomUid transferSyntax = DicomUid.FromString(UIDs.TransferSyntaxes.JPEG2000Lossy);
 
         if (args.InputTransferSyntax == "JPP")
         {
@@ -199,8 +199,8 @@ internal class Jpeg2000Codec : CodecBase, ICompressor, ICodecBase, IDecompressor
         else if (args.ImportPixelData)
         {
             // The whole source stream, including the pad byte, becomes a single fragment.
-            var writer = new EncapsulatedFrameWriter(DicomUid.ToValue(transferSyntax));
-            args.DataSet.SetTransferSyntax(DicomUid.ToValue(transferSyntax));
+            var writer = new EncapsulatedFrameWriter(DicomUid.ToUidString(transferSyntax));
+            args.DataSet.SetTransferSyntax(DicomUid.ToUidString(transferSyntax));
             writer.AddFragmentBytes(buffer);
             var attribute = new DicomAttribute(args.DataSet, writer);
             args.DataSet.Add(attribute);

@@ -9,7 +9,7 @@ internal class ReadStreamElement : FragmentCodec
 	private long lastPosition;
 	private long startPosition;
 
-	internal ReadStreamElement(string name) : base(DicomUid.b(name))
+	internal ReadStreamElement(string name) : base(DicomUid.FromString(name))
 	{
 	}
 

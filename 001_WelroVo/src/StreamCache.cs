@@ -13,7 +13,7 @@ internal class StreamCache : FragmentCodec
     internal Func<int, Stream> StreamFactory;
     internal Dictionary<int, Stream> Streams;
 
-    internal StreamCache(string tsuid, Func<int, Stream> action, CacheTypes cacheType) : base(DicomUid.Get(tsuid))
+    internal StreamCache(string tsuid, Func<int, Stream> action, CacheTypes cacheType) : base(DicomUid.FromString(tsuid))
     {
         this.StreamFactory = action;
         if (cacheType.HasFlag(CacheTypes.CompressedData))

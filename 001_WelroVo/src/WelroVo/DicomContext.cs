@@ -65,7 +65,7 @@ namespace WelroVo
         {
             get
             {
-                return DicomUid.c(AbstractSyntaxItem.Value);
+                return DicomUid.ToUidString(AbstractSyntaxItem.Value);
             }
         }
         /// <summary>
@@ -75,7 +75,7 @@ namespace WelroVo
         {
             get
             {
-                return DicomUid.c(AcceptedSyntaxItem.Value);
+                return DicomUid.ToUidString(AcceptedSyntaxItem.Value);
             }
             set
             {
@@ -83,7 +83,7 @@ namespace WelroVo
                 // Accepting clears any earlier rejection.
                 if (Side == BufferMode.Medium)
                 {
-                    AcceptedSyntaxItem.Value = DicomUid.b(value);
+                    AcceptedSyntaxItem.Value = DicomUid.FromString(value);
                     RejectReason = 0;
                 }
                 else
@@ -103,7 +103,7 @@ namespace WelroVo
                 offered = new String[OfferedSyntaxItems.Count];
                 for (index = 0; index < OfferedSyntaxItems.Count; index++)
                 {
-                    offered[index] = DicomUid.c(OfferedSyntaxItems[index].Value);
+                    offered[index] = DicomUid.ToUidString(OfferedSyntaxItems[index].Value);
                 }
                 return offered;
             }
@@ -125,7 +125,7 @@ namespace WelroVo
                     {
                         syntax = syntaxes[index];
                         if ((syntax != null) && (syntax != ""))
-                            OfferedSyntaxItems.Add(new Association2.TransferSyntaxItem(DicomUid.c(DicomUid.b(syntax))));
+                            OfferedSyntaxItems.Add(new Association2.TransferSyntaxItem(DicomUid.ToUidString(DicomUid.FromString(syntax))));
                     }
                 }
                 else
@@ -213,7 +213,7 @@ namespace WelroVo
             if (Side == BufferMode.Medium)
             {
                 RejectReason = Reason;
-                AcceptedSyntaxItem.Value = DicomUid.b("");
+                AcceptedSyntaxItem.Value = DicomUid.FromString("");
             }
             else
                 throw new DicomException((DicomStreamBase)null, 33);
@@ -229,7 +229,7 @@ namespace WelroVo
 
             selection = null;
             foreach (Association2.RoleSelectionItem candidate in userInformation.RoleSelections)
-                if (DicomUid.c(candidate.SopClassUid, AbstractSyntaxItem.Value))
+                if (DicomUid.AreEqual(candidate.SopClassUid, AbstractSyntaxItem.Value))
                 {
                     selection = candidate;
                     break;
@@ -253,7 +253,7 @@ namespace WelroVo
 
             negotiation = null;
             foreach (Association2.ExtendedNegotiationItem candidate in userInformation.ExtendedNegotiations)
-                if (DicomUid.c(candidate.Uid, AbstractSyntaxItem.Value))
+                if (DicomUid.AreEqual(candidate.Uid, AbstractSyntaxItem.Value))
                 {
                     negotiation = candidate;
                     break;
@@ -316,10 +316,10 @@ namespace WelroVo
                 }
                 // An empty abstract syntax is replaced by Secondary Capture before writing, so a
                 // request item never goes out without one.
-                if (DicomUid.c(AbstractSyntaxItem.Value, ""))
-                    AbstractSyntaxItem.Value = DicomUid.b(UIDs.SOPClasses.SecondaryCapture);
+                if (DicomUid.AreEqual(AbstractSyntaxItem.Value, ""))
+                    AbstractSyntaxItem.Value = DicomUid.FromString(UIDs.SOPClasses.SecondaryCapture);
                 length += AbstractSyntaxItem.Write(stream, phase);
-                DicomLogger.LogEntry(stream, phase, LogLevel.DETAILED, "    Abst Syntax=" + DicomUid.c(AbstractSyntaxItem.Value));
+                DicomLogger.LogEntry(stream, phase, LogLevel.DETAILED, "    Abst Syntax=" + DicomUid.ToUidString(AbstractSyntaxItem.Value));
 
                 if (phase == ProcessPhase.Unset)
                 {
@@ -334,7 +334,7 @@ namespace WelroVo
                             DicomLogger.LogFormattedInt((ILogTarget)null, phase, LogLevel.ERROR, "Unknown type (should be Transfer Context item- {0:X})", (int)subItemType);
                         transferSyntax = new Association2.TransferSyntaxItem();
                         length += transferSyntax.Write(stream, phase);
-                        DicomLogger.LogEntry(stream, phase, LogLevel.DETAILED, "      Transfer Syntax=" + DicomUid.c(transferSyntax.Value));
+                        DicomLogger.LogEntry(stream, phase, LogLevel.DETAILED, "      Transfer Syntax=" + DicomUid.ToUidString(transferSyntax.Value));
                         OfferedSyntaxItems.Add(transferSyntax);
                     }
                 }
@@ -342,7 +342,7 @@ namespace WelroVo
                 {
                     foreach (Association2.TransferSyntaxItem offered in OfferedSyntaxItems)
                     {
-                        DicomLogger.LogEntry(stream, phase, LogLevel.DETAILED, "      Transfer Syntax=" + DicomUid.c(offered.Value));
+                        DicomLogger.LogEntry(stream, phase, LogLevel.DETAILED, "      Transfer Syntax=" + DicomUid.ToUidString(offered.Value));
                         length += offered.Write(stream, phase);
                     }
                 }
@@ -357,7 +357,7 @@ namespace WelroVo
                 if (subItemType == 64) // Transfer Syntax SubItem
                 {
                     length += AcceptedSyntaxItem.Write(stream, phase);
-                    DicomLogger.LogEntry(stream, phase, LogLevel.DETAILED, "      Transfer Syntax=" + DicomUid.c(AcceptedSyntaxItem.Value));
+                    DicomLogger.LogEntry(stream, phase, LogLevel.DETAILED, "      Transfer Syntax=" + DicomUid.ToUidString(AcceptedSyntaxItem.Value));
                 }
                 else
                 {

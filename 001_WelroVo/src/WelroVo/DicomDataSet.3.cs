@@ -31,7 +31,7 @@ public partial class DicomDataSet : IEnumerable<DicomAttribute>, IDisposable
     /// Creates a DicomObject that wraps a bitmap.
     /// </summary>
     public DicomDataSet(System.Drawing.Bitmap bmp)
-        : this(new ImageRenderer(bmp).DataSet(), true)
+        : this(new ImageRenderer(bmp).DataSet, true)
     {
     }
 

@@ -1169,7 +1169,7 @@ namespace WelroVo
                 ImageRenderer renderer = Args[0] as ImageRenderer;
                 if (renderer != null)
                 {
-                    dicomDataSet = renderer.DataSet();
+                    dicomDataSet = renderer.DataSet;
                 }
             }
             if (dicomDataSet == null)

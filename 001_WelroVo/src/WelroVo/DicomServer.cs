@@ -824,7 +824,7 @@ namespace WelroVo
                         LicenceChecks.CheckNormalisedScpLicence();
                         // The SOP class is looked up and stored on the association before the
                         // normalised handler runs, so the handler can read it.
-                        AAssociation.dicomSOPClass = DicomUid.Find(affectedSOPClassUID);
+                        AAssociation.dicomSOPClass = DicomUid.FromString(affectedSOPClassUID);
                         DicomLogger.LogEntry(AAssociation.InternalAssociation, ProcessPhase.Unset, WelroVo.Enums.LogLevel.LOG, "Normalised request received");
                         opArgs = this.M_Create_Normalised(AAssociation, (Enums.DicomOperation)command, APDU, acceptedStatus);
 

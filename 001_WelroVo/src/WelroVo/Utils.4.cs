@@ -27,7 +27,7 @@ namespace WelroVo
         {
             switch (s1)
             {
-                case UIDs.TransferSyntaxes.JPEGLosslessSV1: return true;
+                case UIDs.TransferSyntaxes.JPEGLosslessFirstOrder: return true;
                 case UIDs.TransferSyntaxes.JPEGLossless: return true;
             }
             return false;

@@ -166,7 +166,7 @@ namespace WelroVo.Codecs
 			// sample is 786432 bytes; with a 78644-byte buffer the ratio is about 10.
 			var ratio = (float)((long)(j2k.siz.Csiz * j2k.siz.Ysiz * j2k.siz.Xsiz) * ((j2k.siz.BitDepth(0) + 7) / 8)) / buffer.Length;
 			args.DataSet.Add(Keyword.LossyImageCompressionRatio, ratio);
-			UIDString ts = (UIDString)TransferSyntaxes.JPEG2000Lossy.Value;
+			UIDString ts = (UIDString)TransferSyntaxes.JPEG2000Lossy;
 
 			if (useJpp)
 			{

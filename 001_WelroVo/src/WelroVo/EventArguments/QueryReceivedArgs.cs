@@ -204,9 +204,9 @@ namespace WelroVo.EventArguments
             // The first failure sets the list outright; later ones append with a backslash, the
             // DICOM multi-value separator, e.g. "1.2" then "1.2\1.3".
             if (!Attribute.ExistsWithValue)
-                ResultDataSet.SetString(Keyword.FailedSOPInstanceUIDList, DicomUid.c(uid));
+                ResultDataSet.SetString(Keyword.FailedSOPInstanceUIDList, DicomUid.ToUidString(uid));
             else
-                ResultDataSet.SetString(Keyword.FailedSOPInstanceUIDList, Attribute.String + "\\" + DicomUid.c(uid));
+                ResultDataSet.SetString(Keyword.FailedSOPInstanceUIDList, Attribute.String + "\\" + DicomUid.ToUidString(uid));
             // Restores the caller's validation settings; if SetString throws, this line is skipped
             // and validation stays off.
             ResultDataSet.ValidationOptions = Options;
