@@ -17,7 +17,7 @@ internal class ConcurrentLicence : LicenceBase
 
     internal ConcurrentLicence(Licence licenceInfo)
     {
-        this.LicenceInfo(licenceInfo);
+        this.Session = licenceInfo;
     }
 
     internal ConcurrentLicence(Licence licenceInfo, byte[] licenceToken)
@@ -53,33 +53,33 @@ internal class ConcurrentLicence : LicenceBase
 
         if (this.IsSupportedVersion(version))
         {
-            this.SetLicencedFunctions((LicencedFunctions)BitConverter.ToInt32(data, index));
+            this.Functions = (LicencedFunctions)BitConverter.ToInt32(data, index);
             index += 4;
             var expiryDate = new DateTime(BitConverter.ToInt64(data, index));
             index += 8;
             // Expiry is the base date's ticks plus the offset's ticks, e.g. a base of midnight
             // plus 36000000000 ticks gives 01:00.
-            this.SetExpiryDate(expiryDate + new TimeSpan(BitConverter.ToInt64(data, index)));
+            this.Expiry = expiryDate + new TimeSpan(BitConverter.ToInt64(data, index));
             index += 8;
-            if (DateTime.Now > this.ExpiryDate())
-                throw new DicomException(599, $"Concurrent licence has already expired. {this.ExpiryDate()}");
+            if (DateTime.Now > this.Expiry)
+                throw new DicomException(599, $"Concurrent licence has already expired. {this.Expiry}");
             var licenceName = Utf.GetString(data, index, data.Length - index);
-            this.LicenceInfo(licenceInfo);
+            this.Session = licenceInfo;
             // The hash of the verified data serves as the token identity that ReleaseLicence
             // matches on.
-            this.ConcurrentToken(DicomMediaUtilities.HashBytesToHex(data));
+            base.Token = DicomMediaUtilities.HashBytesToHex(data);
             this._signedToken = licenceToken;
-            DicomLogger.LogLicenceMessage($"{this.Name()} licence available [{this.ExpiryDate()}] ({this.LicenceInfo()}) for", licenceName);
+            DicomLogger.LogLicenceMessage($"{this.Source} licence available [{this.Expiry}] ({this.Functions}) for", licenceName);
         }
     }
 
     internal override DicomLicence LoadLicence(out string failedToken)
     {
-        var retVal = this.WebCallConcurrent(LicenceServerWebCall.RamLicense2, this);
-        failedToken = retVal.FailedToken();
-        if (string.IsNullOrWhiteSpace(retVal.ConcurrentToken()))
+        var retVal = this.CallLicenceServer(LicenceServerWebCall.RamLicense2, this);
+        failedToken = retVal.Error;
+        if (string.IsNullOrWhiteSpace(retVal.Token))
             return null;
-        if (!string.IsNullOrEmpty(retVal.FailedToken()))
+        if (!string.IsNullOrEmpty(retVal.Error))
             return null;
         var concurrent = new DicomLicence(retVal);
         // CurrentLicences is static and shared by every instance, so an equal licence is only
@@ -93,7 +93,7 @@ internal class ConcurrentLicence : LicenceBase
         var licence = CurrentLicences.FirstOrDefault(l => this.LicenceMatches(l));
         if (licence == null) return;
         CurrentLicences.Remove(licence);
-        DicomLogger.LogLicenceMessage("Concurrent licence removed", this.ConcurrentToken());
+        DicomLogger.LogLicenceMessage("Concurrent licence removed", base.Token);
     }
 
     internal static IEnumerable<DicomLicence> GetLicences()
@@ -116,5 +116,5 @@ internal class ConcurrentLicence : LicenceBase
         get { return this._signedToken; }
     }
 
-    bool LicenceMatches(DicomLicence l) => l.LicenceInfo.ConcurrentToken().Equals(this.ConcurrentToken());
+    bool LicenceMatches(DicomLicence l) => l.LicenceInfo.Token.Equals(base.Token);
 }

@@ -314,7 +314,7 @@ internal static partial class DicomMediaUtilities
         => RectangleF.FromLTRB((float) rect.Left / image.Width, (float) rect.Top / image.Height, (float) rect.Right / image.Width, (float) rect.Bottom / image.Height);
 
 
-    internal static string ToDisplayText(ILogTarget a) => (a == null) ? "-" : a.Label();
+    internal static string ToDisplayText(ILogTarget a) => (a == null) ? "-" : a.Label;
 
     internal static IPAddress[] ResolveHostAddresses(string hostNameOrAddress, AddressFamily family)
     {

@@ -122,9 +122,9 @@ internal static class LicenceManager
             });
         }
 
-        if (licenceInfo.ExpiryDate < now)
+        if (licenceInfo.Expiry < now)
         {
-            DicomLogger.LogLicenceMessage("Licence validity invalid", string.Format("Expiry: {0} and current: {1}", (object)licenceInfo.ExpiryDate, (object)now));
+            DicomLogger.LogLicenceMessage("Licence validity invalid", string.Format("Expiry: {0} and current: {1}", (object)licenceInfo.Expiry, (object)now));
             throw new DicomException(599, "Licence validity invalid");
         }
 
@@ -158,12 +158,12 @@ internal static class LicenceManager
 
     private static void ReportLicenceStatus(LicenceBase A_0)
     {
-        LicenceSourceType licenceSourceType = A_0.SourceType;
+        LicenceSourceType licenceSourceType = A_0.Source;
         CreateLicenceForSource(DicomLicence.CurrentLicence.LicenceInfo, new Licence(LicenceActivationMethod.INTERNAL_VALIDATION, licenceSourceType));
         string consoleOutputString = null;
-        LicenceTypes licenceType = A_0.LicenceType;
+        LicenceTypes licenceType = A_0.Type;
         LicencedFunctions licencedFunctions = A_0.Functions;
-        TimeSpan timeSpan = A_0.ExpiryDate - DateTime.Now;
+        TimeSpan timeSpan = A_0.Expiry - DateTime.Now;
         // Whole days remaining, truncated toward zero. For example, 3.9 days gives 3, and an
         // expiry 12 hours ago gives 0.
         int num = (int)timeSpan.TotalDays;
@@ -218,12 +218,12 @@ internal static class LicenceManager
         switch (A_1.SourceType)
         {
             case LicenceSourceType.STANDARD:
-                bt_object = new LicenceRecord(A_1, A_0.LicenceKeyData, (string)null);
+                bt_object = new LicenceRecord(A_1, A_0.Token, (string)null);
                 break;
             case LicenceSourceType.SIGNED:
                 // Carries the file path and token over only when the existing licence is already
                 // of the matching kind; otherwise null is passed.
-                bt_object = new SignedLicence(A_1, A_0 is SignedLicence ? ((SignedLicence)A_0).FilePath : (string)null, A_0.ActivationData);
+                bt_object = new SignedLicence(A_1, A_0 is SignedLicence ? ((SignedLicence)A_0).FilePath : (string)null, A_0.LicenceFilePath);
                 break;
             case LicenceSourceType.CONCURRENT:
                 bt_object = new ConcurrentLicence(A_1, A_0 is ConcurrentLicence ? ((ConcurrentLicence)A_0).Token : (byte[])null);
@@ -253,7 +253,7 @@ internal static class LicenceManager
                     // The stored time is trusted only if the companion checksum file matches a
                     // checksum of the same text plus a fixed suffix. On any mismatch the result is
                     // MinValue, which makes every interval above count as elapsed.
-                    byte[] b = DicomMediaUtilities.GetChecksumBytes(s + "&CHECKSUM_SALT_PLACEHOLDER");
+                    byte[] b = DicomMediaUtilities.ComputeSha256Hash(s + "&CHECKSUM_SALT_PLACEHOLDER");
                     if (((IEnumerable<byte>)_a).SequenceEqual<byte>((IEnumerable<byte>)b))
                         return dateTime2;
                     else
@@ -285,7 +285,7 @@ internal static class LicenceManager
                 {
                     string text = File.ReadAllText(s);
                     s = Path.Combine(GetDataDirectory(), string.Format("{0}_LastCheck.checksum", (object)A_0));
-                    File.WriteAllBytes(s, DicomMediaUtilities.GetChecksumBytes(text + "&CHECKSUM_SALT_PLACEHOLDER"));
+                    File.WriteAllBytes(s, DicomMediaUtilities.ComputeSha256Hash(text + "&CHECKSUM_SALT_PLACEHOLDER"));
                 }
             }
         }

@@ -103,7 +103,7 @@ internal static class MachineIdProvider
     {
         var files = Directory.GetFiles(FolderPath, "*.txt");
         var combinedContents = string.Join("", files.Select(File.ReadAllText));
-        return DicomMediaUtilities.ComputeHash(combinedContents);
+        return DicomMediaUtilities.ComputeSha256Hash(combinedContents);
     }
 
     private static List<string> MachineIds
@@ -184,7 +184,7 @@ internal static class MachineIdProvider
                 networkMacAddress = BashDataHelper("ifconfig", " | grep -o -E '([[:xdigit:]]{2}:){5}[[:xdigit:]]{2}'");
                 break;
             case WorkingPlatform.Mac:
-                DicomMediaUtilities.WriteTrace("Obtaining Mac SystemInfo");
+                Trace.WriteLine("Obtaining Mac SystemInfo");
                 machineId = BashDataHelper("/usr/sbin/ioreg", " ioreg -l | grep IOPlatformSerialNumber");
                 break;
         }

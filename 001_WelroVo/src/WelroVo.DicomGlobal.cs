@@ -134,10 +134,10 @@ internal class ConfigurationLoader
                         break;
 
                     // Ends the whole activation run, skipping every later line, once a current
-                    // licence exists and the value from j() is not in the past. Otherwise it falls
+                    // licence exists and its Expiry is not in the past. Otherwise it falls
                     // through and logs an empty result.
                     case "STOPIFVALIDLICENCE":
-                        if (DicomLicence.CurrentLicence != null && DicomLicence.CurrentLicence.LicenceInfo.j() >= DateTime.Now)
+                        if (DicomLicence.CurrentLicence != null && DicomLicence.CurrentLicence.LicenceInfo.Expiry >= DateTime.Now)
                         {
                             return;
                         }

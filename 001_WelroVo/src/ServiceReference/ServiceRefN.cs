@@ -174,4 +174,105 @@ namespace ServiceReference {
             this.Body = Body;
         }
     }
+    // Messages of the other operations the licensing code sends (GetLicense2, RamLicense2, RemoveRAMLicense, SignHashBytes)
+    [System.CodeDom.Compiler.GeneratedCode("Microsoft.Tools.ServiceModel.Svcutil", "2.0.2")]
+    [System.Runtime.Serialization.DataContract(Namespace = "http://licensing.vendor.example/")]
+    public class RemoveRAMLicenseRequestBody {
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 0)]
+        public string machineID;
+    }
+    [System.CodeDom.Compiler.GeneratedCode("Microsoft.Tools.ServiceModel.Svcutil", "2.0.2")]
+    [System.Runtime.Serialization.DataContract(Namespace = "http://licensing.vendor.example/")]
+    public class RamLicense2RequestBody {
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 0)]
+        public string AuthenticationKey;
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 1)]
+        public string MachineID;
+        [System.Runtime.Serialization.DataMember(Order = 2)]
+        public long StartTime;
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 3)]
+        public string UserInfo;
+    }
+    [System.ServiceModel.MessageContractAttribute(IsWrapped = false)]
+    [System.CodeDom.Compiler.GeneratedCode("Microsoft.Tools.ServiceModel.Svcutil", "2.0.2")]
+    public class RamLicense2Response {
+        [System.ServiceModel.MessageBodyMemberAttribute(Name = "RamLicense2Response", Namespace = "http://licensing.vendor.example/", Order = 0)]
+        public RamLicense2ResponseBody Body;
+    }
+    [System.CodeDom.Compiler.GeneratedCode("Microsoft.Tools.ServiceModel.Svcutil", "2.0.2")]
+    [System.Runtime.Serialization.DataContract(Namespace = "http://licensing.vendor.example/")]
+    public class RamLicense2ResponseBody {
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 0)]
+        public byte[] RamLicense2Result;
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 1)]
+        public string error;
+    }
+    [System.ServiceModel.MessageContractAttribute(IsWrapped = false)]
+    [System.CodeDom.Compiler.GeneratedCode("Microsoft.Tools.ServiceModel.Svcutil", "2.0.2")]
+    public class GetLicense2Request {
+        [System.ServiceModel.MessageBodyMemberAttribute(Name = "GetLicense2", Namespace = "http://licensing.vendor.example/", Order = 0)]
+        public GetLicense2RequestBody Body;
+    }
+    [System.CodeDom.Compiler.GeneratedCode("Microsoft.Tools.ServiceModel.Svcutil", "2.0.2")]
+    [System.Runtime.Serialization.DataContract(Namespace = "http://licensing.vendor.example/")]
+    public class GetLicense2RequestBody {
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 0)]
+        public string MachineID;
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 1)]
+        public string Version;
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 2)]
+        public ArrayOfString Info;
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 3)]
+        public string AuthenticationKey;
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 4)]
+        public string CustomerInfo1;
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 5)]
+        public string CustomerInfo2;
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 6)]
+        public string LicenseType;
+    }
+    [System.ServiceModel.MessageContractAttribute(IsWrapped = false)]
+    [System.CodeDom.Compiler.GeneratedCode("Microsoft.Tools.ServiceModel.Svcutil", "2.0.2")]
+    public class GetLicense2Response {
+        [System.ServiceModel.MessageBodyMemberAttribute(Name = "GetLicense2Response", Namespace = "http://licensing.vendor.example/", Order = 0)]
+        public GetLicense2ResponseBody Body;
+    }
+    [System.CodeDom.Compiler.GeneratedCode("Microsoft.Tools.ServiceModel.Svcutil", "2.0.2")]
+    [System.Runtime.Serialization.DataContract(Namespace = "http://licensing.vendor.example/")]
+    public class GetLicense2ResponseBody {
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 0)]
+        public string GetLicense2Result;
+    }
+    [System.ServiceModel.MessageContractAttribute(IsWrapped = false)]
+    [System.CodeDom.Compiler.GeneratedCode("Microsoft.Tools.ServiceModel.Svcutil", "2.0.2")]
+    public class SignHashBytesRequest {
+        [System.ServiceModel.MessageBodyMemberAttribute(Name = "SignHashBytes", Namespace = "http://licensing.vendor.example/", Order = 0)]
+        public SignHashBytesRequestBody Body;
+    }
+    [System.CodeDom.Compiler.GeneratedCode("Microsoft.Tools.ServiceModel.Svcutil", "2.0.2")]
+    [System.Runtime.Serialization.DataContract(Namespace = "http://licensing.vendor.example/")]
+    public class SignHashBytesRequestBody {
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 0)]
+        public byte[] Hash;
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 1)]
+        public string AuthenticationKey;
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 2)]
+        public string CustomerInfo1;
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 3)]
+        public string CustomerInfo2;
+        [System.Runtime.Serialization.DataMember(Order = 4)]
+        public System.DateTime RequestedExpiryDate;
+    }
+    [System.ServiceModel.MessageContractAttribute(IsWrapped = false)]
+    [System.CodeDom.Compiler.GeneratedCode("Microsoft.Tools.ServiceModel.Svcutil", "2.0.2")]
+    public class SignHashBytesResponse {
+        [System.ServiceModel.MessageBodyMemberAttribute(Name = "SignHashBytesResponse", Namespace = "http://licensing.vendor.example/", Order = 0)]
+        public SignHashBytesResponseBody Body;
+    }
+    [System.CodeDom.Compiler.GeneratedCode("Microsoft.Tools.ServiceModel.Svcutil", "2.0.2")]
+    [System.Runtime.Serialization.DataContract(Namespace = "http://licensing.vendor.example/")]
+    public class SignHashBytesResponseBody {
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 0)]
+        public string SignHashBytesResult;
+    }
 }

@@ -24,8 +24,8 @@ namespace WelroVo {
 		private const ushort VrST = 0x5354;
 		private const ushort VrUT = 0x5554;
 		#endregion
-		internal void ValidateValue(WriteContext context, string value, Stack<ItemLocation> locations) {
-			ValidationOptions options = context.c;
+		internal void ValidateValue(ValidationContext context, string value, Stack<ItemLocation> locations) {
+			ValidationOptions options = context.Options;
 			// In a query a date or time may be a range such as "20200101-20201231"; the whole
 			// range is length-checked, then each side is validated on its own.
 			if (options.ForQuery && (VR2 == VrDA || VR2 == VrTM || VR2 == VrDT) && value.Contains("-")) {
@@ -33,7 +33,7 @@ namespace WelroVo {
 				foreach (Validator validator in GetValidators) {
 					if (validator.Matches(value)) {
 						ValidationException rangeError = new ValidationException(validator.Position, value, this, locations, 0);
-						context.a(rangeError);
+						context.AddException(rangeError);
 						DicomLogger.LogHexChars(null, ProcessPhase.Unset, LogLevel.ERROR, OffendingAttributeMessage, rangeError.Message);
 						return;
 					}
@@ -53,7 +53,7 @@ namespace WelroVo {
 					// separators is an error; the groups are still split and checked one by one.
 					if (value.Count(c => c == '=') > 2) {
 						ValidationException groupError = new ValidationException(810, value, this, locations, 0);
-						context.a(groupError);
+						context.AddException(groupError);
 						DicomLogger.LogHexChars(null, ProcessPhase.Unset, LogLevel.ERROR, OffendingAttributeMessage, groupError.Message);
 					}
 					subStrings = value.Split('=');
@@ -69,7 +69,7 @@ namespace WelroVo {
 						// always runs when data length is checked.
 						if (options.Detailed && validator.Validate(text)) {
 							ValidationException ex = new ValidationException(validator.Position, text, this, locations, index);
-							context.a(ex);
+							context.AddException(ex);
 							DicomLogger.LogHexChars(null, ProcessPhase.Unset, LogLevel.ERROR, OffendingAttributeMessage, ex.Message);
 						}
 					}
@@ -81,20 +81,20 @@ namespace WelroVo {
 				&& string.IsNullOrEmpty(ParentDataSet.ValidationDataSet[WelroVo.Enums.Keyword.SpecificCharacterSet].String)
 				&& NonAsciiPattern.IsMatch(value)) {
 				ValidationException charsetError = new ValidationException(801, value, this, locations, 0);
-				context.a(charsetError);
+				context.AddException(charsetError);
 				DicomLogger.LogHexChars(null, ProcessPhase.Unset, LogLevel.ERROR, OffendingAttributeMessage, charsetError.Message);
 			}
 		}
-		private void ValidateLength(WriteContext context, Stack<ItemLocation> locations, int index, string value, uint maxLength) {
+		private void ValidateLength(ValidationContext context, Stack<ItemLocation> locations, int index, string value, uint maxLength) {
 			if (value.Length <= maxLength) {
 				return;
 			}
 			ValidationException ex = new ValidationException(802, value, VR2.ToString(), maxLength.ToString(), this, locations, index);
-			context.a(ex);
+			context.AddException(ex);
 			DicomLogger.LogHexChars(null, ProcessPhase.Unset, LogLevel.ERROR, OffendingAttributeMessage, ex.Message);
 		}
-		internal void Validate(WriteContext context, string value, Stack<ItemLocation> locations) {
-			ValidationOptions options = context.c;
+		internal void Validate(ValidationContext context, string value, Stack<ItemLocation> locations) {
+			ValidationOptions options = context.Options;
 			if (options.Equals(ValidationOptions.None)) {
 				return;
 			}

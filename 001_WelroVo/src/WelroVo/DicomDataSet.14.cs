@@ -32,13 +32,13 @@ namespace WelroVo
                 {
                     // Private sequences are skipped, with their contents, unless private-sequence
                     // validation is switched on.
-                    if (dicomAttribute.IsPrivate && !handler.ValidationFlags.PrivateSequences)
+                    if (dicomAttribute.IsPrivate && !handler.Options.PrivateSequences)
                         continue;
 
                     var dataSets = (DicomDataSetCollection)dicomAttribute.Value;
                     // A query may carry at most one item per sequence, so two or more items raise
                     // exception 600 once for the whole sequence, reported at index 0.
-                    if (handler.ValidationFlags.ForQuery && dataSets.Count > 1)
+                    if (handler.Options.ForQuery && dataSets.Count > 1)
                     {
                         handler.AddException(new ValidationException(600, dicomAttribute, itemPath, 0));
                     }
@@ -181,7 +181,7 @@ namespace WelroVo
         {
             using var dicom = new ImageRenderer();
             dicom.LoadFile(FileName);
-            CopyAttributes(dicom.DataSet(), this, true, true);
+            CopyAttributes(dicom.DataSet, this, true, true);
         }
 
         /// <summary>

@@ -12,23 +12,64 @@ namespace WelroVo
 {
   public partial class DicomDataSet
   {
-    internal delegate void FrameReader();
-
     #region Private Declarations
 
     private enum ElementHandler
     {
-      Pending,
-      Loading,
-      Complete,
+      Spacing,
+      Ratio,
+      Coordinates,
     }
 
     #endregion
 
     #region Histogram Counting
 
+    private sealed class BitPlaneInfo
+    {
+      // Frame is the bin width (step), Row the first value, Plane the last value and Slice the
+      // number of bins; Offset, Stride and Count2 place the stored bits.
+      public int Frame;
+      public int Row;
+      public int Plane;
+      public int Slice;
+      public int[] Indices;
+      public int Offset;
+      public int Stride;
+      public int Count2;
+
+      internal bool Matches(ChangeListener listener)
+      {
+        return listener.Start == Row && listener.Length == Plane && listener.Step == Frame;
+      }
+    }
+
     private sealed partial class PixelBuffer
     {
+      public BitPlaneInfo Region;
+      public byte[] Bytes2;
+      public ushort[] Words;
+      public int Size2;
+      public int RowLength;
+
+      // Each call counts one row of samples; the last row may be short.
+      private void CountRow(int row, int length, Action<int> count)
+      {
+        int end = Math.Min(length, (row + 1) * RowLength);
+        for (int index = row * RowLength; index < end; index++)
+          count(index);
+      }
+
+      internal void CopyBytes(int row) => CountRow(row, Bytes2.Length, CountBytes);
+
+      internal void CopySignedWordsDirect(int row) => CountRow(row, Words.Length, CountWords);
+
+      internal void CopySignedWords(int row) => CountRow(row, Words.Length, CountShifted);
+
+      internal void CopyWordsDirect(int row) => CountRow(row, Words.Length, CountMasked);
+
+      internal void CopyWords(int row) => CountRow(row, Words.Length, CountUnsigned);
+
       internal void CountBytes(int index)
       {
         ushort value = (ushort)(((Bytes2[index] & Size2) - Region.Row) / Region.Frame);
@@ -83,29 +124,29 @@ namespace WelroVo
 
     private sealed class CineFrameData
     {
-      public DicomAttribute FrameTimeAttribute;
-      public DicomAttribute AlternateFrameTimeAttribute;
+      public DicomAttribute FrameRate;
+      public DicomAttribute CineRate;
 
-      internal float ParseFrameRate(int frame)
+      internal float FromFrameRate(int frame)
       {
         // The frame time is in milliseconds, so 40 gives 25 frames per second. A value of 0 gives
         // infinity.
-        return 1000f / int.Parse(FrameTimeAttribute.String);
+        return 1000f / int.Parse(FrameRate.String);
       }
 
-      internal float ParseAlternateFrameRate(int frame)
+      internal float FromCineRate(int frame)
       {
-        return 1000f / int.Parse(AlternateFrameTimeAttribute.String);
+        return 1000f / int.Parse(CineRate.String);
       }
     }
 
     private sealed class FrameTimeData
     {
-      public DicomAttribute ValueAttribute;
+      public DicomAttribute FrameTime;
 
-      internal float ReadValue(int frame)
+      internal float FromFrameTime(int frame)
       {
-        return DicomMediaUtilities.ParseSingle(ValueAttribute.String);
+        return DicomMediaUtilities.ParseSingle(FrameTime.String);
       }
     }
 
@@ -115,11 +156,11 @@ namespace WelroVo
 
     private sealed class BulkDataMerger
     {
-      public DicomDataSet Owner;
-      public Func<Uri, string, HttpContent> Fetcher;
-      public bool UseSingleFrame;
+      public DicomDataSet DataSet;
+      public Func<Uri, string, HttpContent> GetData;
+      public bool RequireBulkData;
 
-      internal void LoadBulkData(SequencePath path)
+      internal void Merge(SequencePath path)
       {
         DicomAttribute attribute = path.TargetAttribute;
 
@@ -129,13 +170,13 @@ namespace WelroVo
         state.Loader = this;
         state.TransferSyntaxes = new List<string>();
 
-        if (attribute.KeywordCode == Keyword.PixelData && DicomMediaUtilities.IsCustomTransferSyntax(Owner.OriginalTS))
+        if (attribute.KeywordCode == Keyword.PixelData && DicomMediaUtilities.IsCustomTransferSyntax(DataSet.OriginalTS))
         {
-          state.FrameCount = Owner.FrameCount;
+          state.FrameCount = DataSet.FrameCount;
 
           // A non-null reply for the base URI means the whole value arrives as one item, so only
           // one frame is fetched.
-          if (Fetcher(new Uri(attribute.BulkDataUri), null) != null)
+          if (GetData(new Uri(attribute.BulkDataUri), null) != null)
             state.FrameCount = 1;
 
           state.FrameData = new byte[state.FrameCount][];
@@ -146,11 +187,11 @@ namespace WelroVo
             throw new DicomException(999, "Inconsistent transfer syntaxes");
 
           // If no frame names a syntax, the dataset's original one is used.
-          Owner.ImportPixelData(state.FrameData, state.TransferSyntaxes.FirstOrDefault() ?? Owner.OriginalTS);
+          DataSet.ImportPixelData(state.FrameData, state.TransferSyntaxes.FirstOrDefault() ?? DataSet.OriginalTS);
         }
         else
         {
-          Owner.ResolveBulkData(attribute, Fetcher, UseSingleFrame);
+          DataSet.ResolveBulkData(attribute, GetData, RequireBulkData);
         }
 
         // Clearing the URI stops the data being fetched again.
@@ -168,11 +209,11 @@ namespace WelroVo
       internal void LoadFrame(int index)
       {
         // Frame numbers in the URI start at 1.
-        HttpContent content = Loader.Fetcher(Loader.Owner.BuildFrameUri(FrameCount, index + 1), DicomMediaUtilities.GetMimeType(Loader.Owner.OriginalTS));
+        HttpContent content = Loader.GetData(Loader.DataSet.BuildFrameUri(FrameCount, index + 1), DicomMediaUtilities.GetMimeType(Loader.DataSet.OriginalTS));
 
         if (content == null)
         {
-          if (Loader.UseSingleFrame)
+          if (Loader.RequireBulkData)
             throw new DicomException(999, "Missing data");
 
           return;

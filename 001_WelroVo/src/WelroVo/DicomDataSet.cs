@@ -35,7 +35,7 @@ namespace WelroVo
         internal IDecompressor[] decompressors;
         private DecompressingFrameSource pixelDataHandler;
         FileStream fileStream = null;
-        FrameReader frameReader = null;
+        Action frameReader = null;
         public Func<int, Stream> CompressedFrameStream;
         #endregion
 

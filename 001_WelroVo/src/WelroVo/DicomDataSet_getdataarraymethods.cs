@@ -76,15 +76,17 @@ namespace WelroVo
             if (bytes == 1)
             {
                 var frame = pixels.ConvertFrame(PixelRequest.Frame, OverlayDataSet, PixelRequest, true);
-                buffer.Bytes2 = frame.GetByteData();
+                buffer.Bytes2 = frame.GetBytes();
+                buffer.RowLength = (buffer.Bytes2.Length + Size.Height - 1) / Math.Max(Size.Height, 1);
                 // This mask covers values up to the high bit. A high bit of 7 gives 255.
                 buffer.Size2 = (1 << (GetIntOrDefault(Keyword.HighBit, 8) + 1)) - 1;
-                Parallel.For(0, frame.GetRowCount(), buffer.CopyBytes);
+                Parallel.For(0, Size.Height, buffer.CopyBytes);
             }
             else if (bytes == 2)
             {
                 var frame = pixels.ConvertToBytes(PixelRequest.Frame, OverlayDataSet, PixelRequest, true);
-                buffer.Words = frame.GetWordData();
+                buffer.Words = frame.GetUShorts();
+                buffer.RowLength = (buffer.Words.Length + Size.Height - 1) / Math.Max(Size.Height, 1);
 
                 if (signed)
                 {
@@ -92,11 +94,11 @@ namespace WelroVo
                     // needed.
                     if (info.Stride == 0 && info.Offset == 0 && info.Frame == 1)
                     {
-                        Parallel.For(0, frame.GetRowCount(), buffer.CopySignedWordsDirect);
+                        Parallel.For(0, Size.Height, buffer.CopySignedWordsDirect);
                     }
                     else
                     {
-                        Parallel.For(0, frame.GetRowCount(), buffer.CopySignedWords);
+                        Parallel.For(0, Size.Height, buffer.CopySignedWords);
                     }
                 }
                 else
@@ -104,11 +106,11 @@ namespace WelroVo
                     // The unsigned direct copy also requires the range to start at 0.
                     if (info.Stride == 0 && info.Offset == 0 && info.Row == 0 && info.Frame == 1)
                     {
-                        Parallel.For(0, frame.GetRowCount(), buffer.CopyWordsDirect);
+                        Parallel.For(0, Size.Height, buffer.CopyWordsDirect);
                     }
                     else
                     {
-                        Parallel.For(0, frame.GetRowCount(), buffer.CopyWords);
+                        Parallel.For(0, Size.Height, buffer.CopyWords);
                     }
                 }
             }

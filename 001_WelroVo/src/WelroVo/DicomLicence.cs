@@ -424,7 +424,7 @@ namespace WelroVo
             }
             else if ( s.Length < 88 )
             {
-                throw new DicomException( DicomExceptionCause.LICENCE, "User provided licence details should be 88 characters in length" );
+                throw new DicomException( 599, "User provided licence details should be 88 characters in length" );
             }
 
             // The user string is split by position. The first 24 characters become the record

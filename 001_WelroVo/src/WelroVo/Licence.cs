@@ -46,65 +46,29 @@ namespace WelroVo
 
         private readonly string notes;
 
-        internal string Company()
-        {
-            return this.company;
-        }
+        internal string Company => this.company;
 
-        internal string Address()
-        {
-            return this.address;
-        }
+        internal string Address => this.address;
 
-        internal string Phone()
-        {
-            return this.phone;
-        }
+        internal string Phone => this.phone;
 
-        private IEnumerable<string> Details()
-        {
-            return this.details;
-        }
+        internal IEnumerable<string> Details => this.details;
 
-        internal string ProductCode()
-        {
-            return this.productCode;
-        }
+        internal string ProductCode => this.productCode;
 
-        internal string LicenceKey()
-        {
-            return this.licenceKey;
-        }
+        internal string LicenceKey => this.licenceKey;
 
-        internal string FirstName()
-        {
-            return this.firstName;
-        }
+        internal string FirstName => this.firstName;
 
-        internal string LastName()
-        {
-            return this.lastName;
-        }
+        internal string LastName => this.lastName;
 
-        internal LicenceActivationMethod ActivationMethod()
-        {
-            return this.activationMethod;
-        }
+        internal LicenceActivationMethod ActivationMethod => this.activationMethod;
 
-        internal LicenceSourceType SourceType()
-        {
-            return this.sourceType;
-        }
+        internal LicenceSourceType SourceType => this.sourceType;
 
-        internal DateTime IssueDate()
-        {
-            return this.issueDate;
-        }
+        internal DateTime IssueDate => this.issueDate;
 
-        internal string Notes()
-        {
-            return this.notes;
-        }
+        internal string Notes => this.notes;
 
         /// <summary>
         /// Builds one "Name = value" line per item for activation requests. Each line gets its text
@@ -122,7 +86,7 @@ namespace WelroVo
             info.Add(string.Format("OS = {0}", Environment.OSVersion));
             info.Add(string.Format("CurrentPlatform = {0}", DicomGlobal.platform));
             info.Add("FileVersion = " + DicomGlobal.FileVersion);
-            info.Add(string.Format("ActivationMethod = {0}", this.ActivationMethod()));
+            info.Add(string.Format("ActivationMethod = {0}", this.ActivationMethod));
             // The machine ids are joined with ", " into a single line, so two ids "a" and "b" give
             // "MachineIDs = a, b".
             info.Add("MachineIDs = " + string.Join(", ", MachineIdProvider.LoadMachineIds()));
@@ -147,8 +111,8 @@ namespace WelroVo
             this.productCode = A_0.Trim();
             // The key is only derived from a non-empty code. For an empty code it stays null
             // rather than being the hash of an empty string.
-            if (!string.IsNullOrEmpty(this.ProductCode()))
-                this.licenceKey = DicomMediaUtilities.HashStringToHex(this.ProductCode());
+            if (!string.IsNullOrEmpty(this.ProductCode))
+                this.licenceKey = DicomMediaUtilities.HashStringToHex(this.ProductCode);
             this.firstName = A_1;
             this.lastName = A_2;
             this.company = A_3;
@@ -172,8 +136,8 @@ namespace WelroVo
         internal Licence(string A_0, LicenceActivationMethod A_1)
         {
             this.productCode = A_0.Trim();
-            if (!string.IsNullOrEmpty(this.ProductCode()))
-                this.licenceKey = DicomMediaUtilities.HashStringToHex(this.ProductCode());
+            if (!string.IsNullOrEmpty(this.ProductCode))
+                this.licenceKey = DicomMediaUtilities.HashStringToHex(this.ProductCode);
             this.activationMethod = A_1;
         }
 

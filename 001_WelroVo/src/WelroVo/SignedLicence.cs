@@ -19,7 +19,7 @@ namespace WelroVo
 
     internal SignedLicence(Licence licence)
     {
-      this.SetLicence(licence);
+      this.Session = licence;
     }
 
     internal SignedLicence(
@@ -76,31 +76,31 @@ namespace WelroVo
           bytes1[index] ^= (byte) (bytes1[bytes1.Length - 2 + index % 2] ^ index * 23 % 241 ^ 135);
         int days = BitConverter.ToInt32(bytes1, 16);
         DateTime expiry = days >= ushort.MaxValue ? DateTime.MaxValue : new DateTime(2007, 10, 1).AddDays(days);
-        this.SetExpiryDate(expiry);
-        this.SetLicencedFunctions((LicencedFunctions) BitConverter.ToInt32(bytes1, 12));
-        this.SetLicence(licence);
-        this.SetLicenceData(licenceData);
+        this.Expiry = expiry;
+        this.Functions = (LicencedFunctions) BitConverter.ToInt32(bytes1, 12);
+        this.Session = licence;
+        this.Token = licenceData;
         this.filePath = assemblyPath;
-        this.SetLicenceFilePath(licencePath);
-        DicomLogger.LogLicenceMessage(string.Format("{0} licence available [{1}] ({2})", this.LicenceDescription(), this.SourceType(), this.IssueDate()), "");
+        this.LicenceFilePath = licencePath;
+        DicomLogger.LogLicenceMessage(string.Format("{0} licence available [{1}] ({2})", this.Source, this.Expiry, this.Functions), "");
       }
     }
 
-    internal override DicomLicence RequestActivation(out string message)
+    internal override DicomLicence LoadLicence(out string message)
     {
       LicenceBase response = this.CallLicenceServer(LicenceServerWebCall.SignHashBytes, this);
-      message = response.ErrorMessage();
-      if (string.IsNullOrWhiteSpace(response.SignedLicenceText()) || !string.IsNullOrEmpty(response.ErrorMessage()))
+      message = response.Error;
+      if (string.IsNullOrWhiteSpace(response.Token) || !string.IsNullOrEmpty(response.Error))
         return null;
       return new DicomLicence(response);
     }
 
     internal override void RemoveLicenceFile()
     {
-      if (File.Exists(this.LicenceFilePath()))
+      if (File.Exists(this.LicenceFilePath))
       {
-        File.Delete(this.LicenceFilePath());
-        DicomLogger.LogLicenceMessage("Signed licence file deleted", this.LicenceFilePath());
+        File.Delete(this.LicenceFilePath);
+        DicomLogger.LogLicenceMessage("Signed licence file deleted", this.LicenceFilePath);
       }
     }
 

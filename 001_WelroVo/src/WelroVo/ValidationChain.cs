@@ -3,25 +3,25 @@ using WelroVo.Validation;
 
 namespace WelroVo
 {
-	class ValidationChain
+	class ValidationContext
 	{
 		internal bool ThrowOnError;
-		internal ValidationOptions ValidationOptions;
-        internal List<ValidationException> list = new List<ValidationException>();
+		internal ValidationOptions Options;
+        internal List<ValidationException> ExceptionList = new List<ValidationException>();
 
-        internal ValidationChain(bool throwonerror,ValidationOptions validationOption)
+        internal ValidationContext(bool throwonerror,ValidationOptions validationOption)
 		{
 			ThrowOnError=throwonerror;
-			ValidationOptions=validationOption;
+			Options=validationOption;
         }
 
         /// <summary>
         /// In throwing mode the error is raised at once and never reaches the list.
         /// </summary>
-        internal void Add(ValidationException e)
+        internal void AddException(ValidationException e)
         {
             if (ThrowOnError) throw e;
-            list.Add(e);
+            ExceptionList.Add(e);
         }
 
     }

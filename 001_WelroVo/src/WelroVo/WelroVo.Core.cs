@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading;
 using WelroVo.Enums;
 using WelroVo.Internal;
+using WelroVo.Validation;
 
 namespace WelroVo
 {
@@ -288,32 +289,32 @@ namespace WelroVo
 			Pixels.Extend(this);
 		}
 
-		internal event FrameReader OnUpdate
+		internal event Action OnUpdate
 		{
 			add
 			{
 				// This is a lock-free compare-and-swap loop. If another thread changed frameReader
 				// between the read and the exchange, the loop retries with the newer list, so
 				// neither handler is lost.
-				FrameReader current = frameReader;
-				FrameReader previous;
+				Action current = frameReader;
+				Action previous;
 				do
 				{
 					previous = current;
-					FrameReader combined = (FrameReader)Delegate.Combine(previous, value);
+					Action combined = (Action)Delegate.Combine(previous, value);
 					current = Interlocked.CompareExchange(ref frameReader, combined, previous);
 				}
 				while ((object)current != (object)previous);
 			}
 			remove
 			{
-				FrameReader current = frameReader;
-				FrameReader previous;
+				Action current = frameReader;
+				Action previous;
 				do
 				{
 					previous = current;
 					// Removing a handler that is not subscribed leaves the list unchanged.
-					FrameReader reduced = (FrameReader)Delegate.Remove(previous, value);
+					Action reduced = (Action)Delegate.Remove(previous, value);
 					current = Interlocked.CompareExchange(ref frameReader, reduced, previous);
 				}
 				while ((object)current != (object)previous);
@@ -341,7 +342,7 @@ namespace WelroVo
 			// This runs the same attribute-writing pass used for output, starting from an empty
 			// location stack. Unlike ValidateAll, it builds the context with true and returns
 			// nothing.
-			WriteContext Options = new WriteContext(true, ValidationOptions);
+			ValidationContext Options = new ValidationContext(true, ValidationOptions);
 			WriteAttributes(Options, new Stack<ItemLocation>());
 		}
 
@@ -349,7 +350,7 @@ namespace WelroVo
 		{
 			// The context is built with false, and the errors gathered during the pass are
 			// returned from its ExceptionList.
-			WriteContext validateOptions = new WriteContext(false, ValidationOptions);
+			ValidationContext validateOptions = new ValidationContext(false, ValidationOptions);
 			WriteAttributes(validateOptions, new Stack<ItemLocation>());
 			return validateOptions.ExceptionList;
 		}

@@ -39,5 +39,16 @@ public enum LicencedFunctions
     /// <summary>
     /// Defines the SCPN (Normalized)
     /// </summary>
-    NormalisedSCP = 64
+    NormalisedSCP = 64,
+
+    // Product bits (inside the 0x3fff function mask, clear of the 0x0800 diagnostic bit)
+    /// <summary>
+    /// Licence is for WelroVoCore
+    /// </summary>
+    WelroVoCore = 0x1000,
+
+    /// <summary>
+    /// Licence is for WelroVoNET
+    /// </summary>
+    WelroVoNET = 0x2000
 }

@@ -1,17 +1,18 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Numerics;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Timers;
 using WelroVo.Enums;
-using WelroVo.ServiceReference;
+using ServiceReference;
 using Timer = System.Timers.Timer;
 
-namespace WelroVo.Licensing
+namespace WelroVo
 {
-    internal abstract  class LicenceInfoBase
+    internal abstract  class LicenceBase
     {
         protected static readonly DateTime BaseDate = new DateTime(2007, START_OF_ID2, 1);
 
@@ -26,7 +27,7 @@ namespace WelroVo.Licensing
 
         #region Licencing
 
-        protected static readonly Encoding Utf8 = Encoding.UTF8;
+        protected static readonly Encoding Utf = Encoding.UTF8;
         protected static readonly Encoding LicenceEncoding = Encoding.GetEncoding(1252);
 
         protected static readonly BigInteger CommonMod =
@@ -49,11 +50,11 @@ namespace WelroVo.Licensing
 
         private int licenceKeyId;
         private int licenceId;
-        private readonly DateTime expiry;
-        private readonly LicencedFunctions functions;
-        private readonly LicenceActivationInfo activationDetails;
-        private readonly string activatedLicenceToken;
-        private readonly string licenceFilepath;
+        private DateTime expiry;
+        private LicencedFunctions functions;
+        private Licence session;
+        private string token;
+        private string licenceFilePath;
         private string error;
 
         private static LicenseServiceSoapClient LicenceServerWebService => new LicenseServiceSoapClient(LicenseServiceSoapClient.EndpointConfiguration.LicenseServiceSoap);
@@ -70,16 +71,16 @@ namespace WelroVo.Licensing
         /// </summary>
         protected bool IsMachineIdInTokenValid(string machineIdFromToken)
         {
-            var machineIds = MachineIdUtilities.GetMachineIDs();
+            var machineIds = MachineIdProvider.LoadMachineIds();
             if (machineIds.Contains(machineIdFromToken)) return true;
 
-            CLogger.LogLicenceInfo(
+            DicomLogger.LogLicenceMessage(
                 $"MachineID [{machineIdFromToken}] from licence token doesn't match!{(!machineIds.Any() ? " No MachineIDs were obtained for this system." : String.Empty)}",
                 "");
             throw new DicomException(599, "Invalid MachineId");
         }
 
-        protected internal void StartExpiryWarningTimer()
+        protected internal void Validate()
         {
             // If the licence has already expired, or is so far off that the delay would reach
             // int.MaxValue milliseconds (about 24.8 days), no timer is started, because a
@@ -115,12 +116,12 @@ namespace WelroVo.Licensing
             };
             WarningTimer.Elapsed += (object sender, ElapsedEventArgs args) =>
             {
-                DicomLicence.OnLicenceExpiration(null);
+                DicomLicence.RaiseLicenceExpired(null);
             };
             WarningTimer.Start();
         }
 
-        protected internal void StopExpiryWarningTimer()
+        protected internal void Release()
         {
             if (WarningTimer == null) return;
 
@@ -140,22 +141,22 @@ namespace WelroVo.Licensing
         /// escapes the switch is logged and stored in Error together with its stack trace, and the
         /// current instance is returned.
         /// </summary>
-        protected LicenceInfoBase WebServiceCall(LicenceServerWebCall licenceServerWebCall, LicenceInfoBase licenceInfo)
+        internal LicenceBase CallLicenceServer(LicenceServerWebCall licenceServerWebCall, LicenceBase licenceInfo)
         {
             var webServiceResult = string.Empty;
-            var resultLicenceInfo = default(LicenceInfoBase);
+            var resultLicenceInfo = default(LicenceBase);
             var fileSigningWebServiceError = default(Exception);
-            LicenceInfoConcurrent resultLicInfo = null;
+            ConcurrentLicence resultLicInfo = null;
             LicenseServiceSoapClient licensingWebService = null;
             byte[] resultBytes = { };
             var ramWebServiceError = default(Exception);
-            LicenceInfoSigned signedExe = null;
+            SignedLicence signedExe = null;
             var execAssembly = Assembly.GetEntryAssembly();
             var fileName = string.Empty;
             byte[] id = { };
             var signingResult = string.Empty;
             LicenseServiceSoapClient service = null;
-            var activationDetails = licenceInfo.ActivationDetails;
+            var activationDetails = licenceInfo.Session;
             var count = 0;
 
             try
@@ -174,19 +175,19 @@ namespace WelroVo.Licensing
                                 // FullLicenceServerNames holds fewer entries than
                                 // LicenceServerCount, the indexer throws and the outer catch
                                 // records the error.
-                                var currentLicServer = activationDetails.FullLicenceServerNames.ToList()[count];
+                                var currentLicServer = activationDetails.Details.ToList()[count];
                                 var remoWebService = LicenceServerWebService;
                                 remoWebService.Endpoint.Address = new System.ServiceModel.EndpointAddress(currentLicServer);
 
-                                CLogger.LogLicenceInfo($"'{licenceServerWebCall}' web-call to", remoWebService.Endpoint.Address.ToString());
+                                DicomLogger.LogLicenceMessage($"'{licenceServerWebCall}' web-call to", remoWebService.Endpoint.Address.ToString());
                                 // .Result blocks on the async call, and any failure from it
                                 // reaches the catch below, which moves on to the next server.
-                                webServiceResult = remoWebService.RemoveLicenseAsync(new ArrayOfString { licenceInfo.ActivatedLicenceToken }, activationDetails.CustomerInfo1, activationDetails.CustomerInfo2, DicomGlobal.FileVersion).Result.Body.RemoveLicenseResult;
-                                CLogger.LogLicenceInfo($"'{licenceServerWebCall}' response", webServiceResult);
+                                webServiceResult = remoWebService.RemoveLicenseAsync(new ArrayOfString { licenceInfo.Token }, activationDetails.FirstName, activationDetails.LastName, DicomGlobal.FileVersion).Result.Body.RemoveLicenseResult;
+                                DicomLogger.LogLicenceMessage($"'{licenceServerWebCall}' response", webServiceResult);
                             }
                             catch (Exception ex)
                             {
-                                CLogger.LogLicenceInfo($"'{licenceServerWebCall}' web-call exception occured", ex.Message);
+                                DicomLogger.LogLicenceMessage($"'{licenceServerWebCall}' web-call exception occured", ex.Message);
 
                                 fileSigningWebServiceError = ex;
                             }
@@ -203,18 +204,18 @@ namespace WelroVo.Licensing
                         {
                             try
                             {
-                                var currentLicServer = activationDetails.FullLicenceServerNames.ToList()[count];
+                                var currentLicServer = activationDetails.Details.ToList()[count];
 
                                 var remoWebService = LicenceServerWebService;
                                 remoWebService.Endpoint.Address = new System.ServiceModel.EndpointAddress(currentLicServer);
 
-                                CLogger.LogLicenceInfo($"'{licenceServerWebCall}' web-call to", remoWebService.Endpoint.Address.ToString());
+                                DicomLogger.LogLicenceMessage($"'{licenceServerWebCall}' web-call to", remoWebService.Endpoint.Address.ToString());
                                 webServiceResult = remoWebService.RemoveRAMLicenseAsync(DicomLicence.MachineId).Result.Body.RemoveRAMLicenseResult;
-                                CLogger.LogLicenceInfo($"'{licenceServerWebCall}' response", webServiceResult);
+                                DicomLogger.LogLicenceMessage($"'{licenceServerWebCall}' response", webServiceResult);
                             }
                             catch (Exception ex)
                             {
-                                CLogger.LogLicenceInfo($"'{licenceServerWebCall}' web-call exception occured", ex.Message);
+                                DicomLogger.LogLicenceMessage($"'{licenceServerWebCall}' web-call exception occured", ex.Message);
 
                                 ramWebServiceError = ex;
                             }
@@ -227,31 +228,31 @@ namespace WelroVo.Licensing
                     case LicenceServerWebCall.GetLicense2:
                         // This throws before any server is contacted if the key or the MachineId
                         // is malformed. The outer catch then turns that into Error.
-                        VerifyMandatoryWebRequestParameters(activationDetails.LicenceKey);
+                        VerifyMandatoryWebRequestParameters(activationDetails.ProductCode);
                         var address = LicenceServerWebService.Endpoint.Address;
                         do
                         {
-                            var currentLicServer = activationDetails.FullLicenceServerNames.ToList()[count];
+                            var currentLicServer = activationDetails.Details.ToList()[count];
                             licensingWebService = LicenceServerWebService;
                             licensingWebService.Endpoint.Address = new System.ServiceModel.EndpointAddress(currentLicServer);
-                            CLogger.LogLicenceInfo($"'{licenceServerWebCall}' web-call to", licensingWebService.Endpoint.Address.ToString());
+                            DicomLogger.LogLicenceMessage($"'{licenceServerWebCall}' web-call to", licensingWebService.Endpoint.Address.ToString());
                             // In this loop an exception is not caught per server. It ends the
                             // whole call through the outer catch, so only a reply with an invalid
                             // token format leads to the next server.
                             webServiceResult = licensingWebService.GetLicense2Async(
                                                                     DicomLicence.MachineId,
                                                                     DicomGlobal.FileVersion,
-                                                                    activationDetails.InternalInfo,
-                                                                    activationDetails.LicenceKey,
-                                                                    activationDetails.CustomerInfo1,
-                                                                    activationDetails.CustomerInfo2,
+                                                                    activationDetails.GetSystemInfo(),
+                                                                    activationDetails.ProductCode,
+                                                                    activationDetails.FirstName,
+                                                                    activationDetails.LastName,
                                                                     activationDetails.SourceType.ToString()).Result.Body.GetLicense2Result;
                             count++;
-                        } while (count < DicomLicence.LicenceServerCount && !DicomLicenceUtils.ValidLicTokenFormat(webServiceResult));
+                        } while (count < DicomLicence.LicenceServerCount && !LicenceManager.IsValidLicenceKey(webServiceResult));
 
-                        if (DicomLicenceUtils.ValidLicTokenFormat(webServiceResult))
+                        if (LicenceManager.IsValidLicenceKey(webServiceResult))
                         {
-                            resultLicenceInfo = new LicenceInfoStandard(activationDetails, webServiceResult, (string)null);
+                            resultLicenceInfo = new LicenceRecord(activationDetails, webServiceResult, (string)null);
                             break;
                         }
 
@@ -261,18 +262,18 @@ namespace WelroVo.Licensing
                         resultLicenceInfo = this;
                         break;
                     case LicenceServerWebCall.RamLicense2:
-                        VerifyMandatoryWebRequestParameters(activationDetails.LicenceKey);
+                        VerifyMandatoryWebRequestParameters(activationDetails.ProductCode);
                         resultLicInfo = null;
 
                         do
                         {
-                            var currentLicServer = activationDetails.FullLicenceServerNames.ToList()[count];
+                            var currentLicServer = activationDetails.Details.ToList()[count];
                             licensingWebService = LicenceServerWebService;
                             licensingWebService.Endpoint.Address = new System.ServiceModel.EndpointAddress(currentLicServer);
-                            CLogger.LogLicenceInfo($"'{licenceServerWebCall}' web-call to", licensingWebService.Endpoint.Address.ToString());
+                            DicomLogger.LogLicenceMessage($"'{licenceServerWebCall}' web-call to", licensingWebService.Endpoint.Address.ToString());
                             // DateTime.Now.Ticks is sent with each request, so every request
                             // carries the current time.
-                            var body = licensingWebService.RamLicense2Async(activationDetails.LicenceKey, DicomLicence.MachineId, DateTime.Now.Ticks, activationDetails.CustomerInfo1 + ", " + activationDetails.CustomerInfo2).Result.Body;
+                            var body = licensingWebService.RamLicense2Async(activationDetails.ProductCode, DicomLicence.MachineId, DateTime.Now.Ticks, activationDetails.FirstName + ", " + activationDetails.LastName).Result.Body;
                             resultBytes = body.RamLicense2Result;
 
                             // A reply that names an error, or a licence made only of zero bytes,
@@ -290,7 +291,7 @@ namespace WelroVo.Licensing
                                 continue;
                             }
 
-                            resultLicInfo = new LicenceInfoConcurrent(activationDetails, resultBytes);
+                            resultLicInfo = new ConcurrentLicence(activationDetails, resultBytes);
                         } while (resultLicInfo == null && count < DicomLicence.LicenceServerCount);
 
                         // If no server gave a usable licence, this instance is returned. In that
@@ -323,22 +324,22 @@ namespace WelroVo.Licensing
                         resultLicenceInfo = this;
                         do
                         {
-                            var currentLicServer = activationDetails.FullLicenceServerNames.ToList()[count];
+                            var currentLicServer = activationDetails.Details.ToList()[count];
                             service = LicenceServerWebService;
                             service.Endpoint.Address = new System.ServiceModel.EndpointAddress(currentLicServer);
-                            CLogger.LogLicenceInfo($"'{licenceServerWebCall}' web-call to", service.Endpoint.Address.ToString());
+                            DicomLogger.LogLicenceMessage($"'{licenceServerWebCall}' web-call to", service.Endpoint.Address.ToString());
                             var a = activationDetails;
                             var fs = service;
-                            var expiry = a.DesiredExpiryDate.Equals(default(DateTime)) ? DateTime.MaxValue : a.DesiredExpiryDate;
+                            var expiry = a.IssueDate.Equals(default(DateTime)) ? DateTime.MaxValue : a.IssueDate;
 
-                            signingResult = fs.SignHashBytesAsync(id, a.LicenceKey, a.CustomerInfo1, a.CustomerInfo2, expiry).Result.Body.SignHashBytesResult;
+                            signingResult = fs.SignHashBytesAsync(id, a.ProductCode, a.FirstName, a.LastName, expiry).Result.Body.SignHashBytesResult;
 
                             // Replies shorter than 300 characters are treated as invalid, and the
                             // next server is tried.
                             if (string.IsNullOrWhiteSpace(signingResult) || signingResult.Length < 300)
                             {
                                 Error = "Invalid Web call response with incorrect length";
-                                CLogger.LogLicenceInfo($"Invalid '{licenceServerWebCall}' web call response received", signingResult);
+                                DicomLogger.LogLicenceMessage($"Invalid '{licenceServerWebCall}' web call response received", signingResult);
                                 count++;
                                 continue;
                             }
@@ -346,7 +347,7 @@ namespace WelroVo.Licensing
                             var signingResultFile = fileName + ".lic";
                             File.WriteAllText(signingResultFile, signingResult, LicenceEncoding);
 
-                            signedExe = new LicenceInfoSigned(activationDetails, fileName, signingResultFile);
+                            signedExe = new SignedLicence(activationDetails, fileName, signingResultFile);
                             resultLicenceInfo = signedExe;
                             // This break leaves only the do-while. The case then ends at the break
                             // that follows the loop.
@@ -364,7 +365,7 @@ namespace WelroVo.Licensing
             }
             catch (Exception ex)
             {
-                CLogger.LogLicenceInfo($"Exception with web call '{licenceServerWebCall}'", ex.Message);
+                DicomLogger.LogLicenceMessage($"Exception with web call '{licenceServerWebCall}'", ex.Message);
 
                 Error = ex.Message;
                 Error += Environment.NewLine + ex.StackTrace;
@@ -408,13 +409,13 @@ namespace WelroVo.Licensing
         internal DateTime Expiry
         {
             get => expiry;
-            init => expiry = value;
+            set => expiry = value;
         }
 
         internal LicencedFunctions Functions
         {
             get => functions;
-            init => functions = value;
+            set => functions = value;
         }
 
         /// <summary>
@@ -428,24 +429,24 @@ namespace WelroVo.Licensing
         /// </summary>
         internal bool LicenceDiagnosticMode => ((int)Functions & LICENCE_DIAGNOSTIC_MODE_MASK) > 0;
 
-        internal LicenceSourceType Source => ActivationDetails.SourceType;
+        internal LicenceSourceType Source => Session.SourceType;
 
-        internal LicenceActivationInfo ActivationDetails
+        internal Licence Session
         {
-            get => activationDetails;
-            init => activationDetails = value;
+            get => session;
+            set => session = value;
         }
 
-        internal string ActivatedLicenceToken
+        internal string Token
         {
-            get => activatedLicenceToken;
-            init => activatedLicenceToken = value;
+            get => token;
+            set => token = value;
         }
 
-        internal string LicenceFilepath
+        internal string LicenceFilePath
         {
-            get => licenceFilepath;
-            init => licenceFilepath = value;
+            get => licenceFilePath;
+            set => licenceFilePath = value;
         }
 
         internal string Error
@@ -456,9 +457,29 @@ namespace WelroVo.Licensing
         #endregion Properties
 
         #region Activate/Deactivate
-        internal abstract DicomLicence Activate(out string error);
+        internal abstract DicomLicence LoadLicence(out string error);
 
-        internal abstract void Deactivate();
+        /// <summary>
+        /// Removes this licence: a concurrent licence is returned to the server first, then the
+        /// source-specific clean-up runs (signed: licence file, concurrent: in-memory list).
+        /// </summary>
+        internal virtual void Remove()
+        {
+            if (Source == LicenceSourceType.CONCURRENT)
+                CallLicenceServer(LicenceServerWebCall.RemoveRAMLicense, this);
+            RemoveLicenceFile();
+            ReleaseLicence();
+        }
+
+        internal virtual void RemoveLicenceFile() { }
+
+        internal virtual void ReleaseLicence() { }
+
+        /// <summary>
+        /// The version carried in a licence token must have this library's major version.
+        /// </summary>
+        internal bool IsSupportedVersion(string version) =>
+            Version.TryParse(version.Trim('\0', ' '), out var v) && Version.TryParse(DicomGlobal.FileVersion, out var mine) && v.Major == mine.Major;
         #endregion Activate/Deactivate
     }
 }

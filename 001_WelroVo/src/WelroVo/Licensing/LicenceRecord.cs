@@ -5,22 +5,23 @@ using System.Linq;
 using System.Numerics;
 using System.Security.Cryptography;
 using WelroVo.Enums;
+using WelroVo.Licensing;
 
-namespace WelroVo.Licensing
+namespace WelroVo
 {
-    internal class LicenceInfoStandard : LicenceInfoBase
+    internal class LicenceRecord : LicenceBase
     {
-        internal LicenceInfoStandard(LicenceActivationInfo activationDetails)
+        internal LicenceRecord(Licence activationDetails)
         {            
-            ActivationDetails = activationDetails;
+            Session = activationDetails;
         }
 
-        internal LicenceInfoStandard(LicenceActivationInfo activationDetails,
+        internal LicenceRecord(Licence activationDetails,
             string activatedLicenceToken, string error)
         {
-            if (!DicomLicenceUtils.ValidLicTokenFormat(activatedLicenceToken))
+            if (!LicenceManager.IsValidLicenceKey(activatedLicenceToken))
             {
-                CLogger.LogLicenceInfo("Invalid licence token format", activatedLicenceToken);
+                DicomLogger.LogLicenceMessage("Invalid licence token format", activatedLicenceToken);
 
                 throw new DicomException(599, "Invalid licence token");
             }            
@@ -36,7 +37,7 @@ namespace WelroVo.Licensing
                 // reads below throw, and that exception is not wrapped here.
                 tokenBytes = BigInteger.ModPow(Alpha.FromAlpha(activatedLicenceToken), E, CommonMod).ToByteArray();
                 // The first four bytes become eight uppercase hex characters, so bytes 1A 2B 3C 4D
-                // give "1A2B3C4D". That matches the eight-character ids from MachineIdSource.
+                // give "1A2B3C4D". That matches the eight-character ids from MachineInfo.
                 machineIdInToken = string.Join(string.Empty, tokenBytes.Take(4).Select(x => x.ToString("X2")));
             }
             catch (Exception)
@@ -47,7 +48,7 @@ namespace WelroVo.Licensing
             if (!IsMachineIdInTokenValid(machineIdInToken))
             {
                 // A token for another machine is not an error. The object is returned with only
-                // default values: no expiry, no functions and no ActivationDetails.
+                // default values: no expiry, no functions and no Session.
                 return;
             }
 
@@ -63,47 +64,47 @@ namespace WelroVo.Licensing
             LicenceKeyId = BitConverter.ToUInt16(tokenBytes, 8);
             LicenceId = BitConverter.ToUInt16(tokenBytes, 10);
 
-            ActivationDetails = activationDetails;            
+            Session = activationDetails;            
 
-            ActivatedLicenceToken = activatedLicenceToken;
+            Token = activatedLicenceToken;
             Error = error;
 
-            CLogger.LogLicenceInfo($"{Source} licence available [{Expiry}] ({Functions})", "");
+            DicomLogger.LogLicenceMessage($"{Source} licence available [{Expiry}] ({Functions})", "");
         }
 
-        internal override DicomLicence Activate(out string error)
+        internal override DicomLicence LoadLicence(out string error)
         {
             // Activate sends this object to the server and builds the licence from the reply, not
             // from this object's own fields.
-            var licenceInfo = WebServiceCall(LicenceServerWebCall.GetLicense2, this);
+            var licenceInfo = CallLicenceServer(LicenceServerWebCall.GetLicense2, this);
             error = licenceInfo.Error;
 
             // Returns null when the server gave an error or no token, and error carries the
             // reason.
-            return CreateAndSaveStandardLicenceOnDisk(licenceInfo);
+            return Install(licenceInfo);
         }
 
-        internal override void Deactivate()
+        internal override void Remove()
         {
             // The server removal comes before the local delete. If the web call throws, the file
             // entry is kept.
-            WebServiceCall(LicenceServerWebCall.RemoveLicense, this);
+            CallLicenceServer(LicenceServerWebCall.RemoveLicense, this);
             DeleteStandardLicenceFromDisk(this);
         }
 
         #region static methods
 
-        internal static IEnumerable<DicomLicence> FindLicences()
+        internal static IEnumerable<DicomLicence> GetLicences()
         {
             // The common file is read before the local one. Duplicates across the two files are
             // not removed.
-            return ReadStoredLicencesOnDisk(DicomLicenceUtils.CommonLicenceFilePath).Concat(ReadStoredLicencesOnDisk(DicomLicenceUtils.LocalLicenceFilePath));
+            return ReadStoredLicencesOnDisk(LicenceManager.GetCommonLicenceFilePath()).Concat(ReadStoredLicencesOnDisk(LicenceManager.GetLocalLicenceFilePath()));
         }
 
-        internal static DicomLicence CreateAndSaveStandardLicenceOnDisk(LicenceInfoBase newLicenceInfo)
+        internal static DicomLicence Install(LicenceBase newLicenceInfo)
         {            
             // A licence with an error or a blank token is never stored and never returned.
-            if (string.IsNullOrWhiteSpace(newLicenceInfo.ActivatedLicenceToken) || !string.IsNullOrEmpty(newLicenceInfo.Error))
+            if (string.IsNullOrWhiteSpace(newLicenceInfo.Token) || !string.IsNullOrEmpty(newLicenceInfo.Error))
             {
                 // If Error then nothing to save/cache        
                 return null;
@@ -111,7 +112,7 @@ namespace WelroVo.Licensing
 
             // When the store hook returns true, it has handled storage and the disk write is
             // skipped.
-            if (!DicomLicence.OnLicenceStore(newLicenceInfo))
+            if (!DicomLicence.RaiseLicenceStore(newLicenceInfo))
             {
                 try
                 {
@@ -119,7 +120,7 @@ namespace WelroVo.Licensing
                 }
                 catch (Exception ex)
                 {
-                    CLogger.LogLicenceInfo("Failed to save licence on disk", ex.Message);
+                    DicomLogger.LogLicenceMessage("Failed to save licence on disk", ex.Message);
                     // The raw exception text is only logged. Callers see a generic 599 error.
                     throw new DicomException(599, "Failed to save licence on system");
                 }
@@ -156,43 +157,43 @@ namespace WelroVo.Licensing
                                 activationMethodStr.Equals(LicenceActivationMethod.OFFLINE_ACTIVATION.ToString())))
                                 { activationMethod = LicenceActivationMethod.ONLINE_ACTIVATION; }
 
-                            CLogger.LogLicenceInfo($"Licence from disk [{filepath}]", $"{licenceKeyHash} / {token}");
+                            DicomLogger.LogLicenceMessage($"Licence from disk [{filepath}]", $"{licenceKeyHash} / {token}");
                             
-                            var activationInfo = new LicenceActivationInfo(activationMethod, licenceKeyHash);
+                            var activationInfo = new Licence(activationMethod, licenceKeyHash);
 
                             // One bad record is logged and skipped, so the other records still
                             // load.
-                            try { standardLicences.Add(new DicomLicence(new LicenceInfoStandard(activationInfo, token, null))); }
-                            catch (Exception ex) { CLogger.LogLicenceInfo("Failed to initialize licence from disk", ex.Message); }                           
+                            try { standardLicences.Add(new DicomLicence(new LicenceRecord(activationInfo, token, null))); }
+                            catch (Exception ex) { DicomLogger.LogLicenceMessage("Failed to initialize licence from disk", ex.Message); }                           
                         }
                     }
                 }
             }            
-            catch { CLogger.LogLicenceInfo("Failed to read licence from disk", filepath); }
+            catch { DicomLogger.LogLicenceMessage("Failed to read licence from disk", filepath); }
 
             return standardLicences;
         }
 
-        static void StoreOnDisk(LicenceInfoBase activatedLicenceInfo)
+        static void StoreOnDisk(LicenceBase activatedLicenceInfo)
         {                               
             // Appends a record. Storing the same token twice leaves two records in the file.
-            using (StreamWriter writer = new StreamWriter(DicomLicenceUtils.LicenceFilepath, true))
+            using (StreamWriter writer = new StreamWriter(LicenceManager.GetDataLicenceFilePath(), true))
             {
-                writer.WriteLine(activatedLicenceInfo.ActivatedLicenceToken);
-                writer.WriteLine(activatedLicenceInfo.ActivationDetails.LicenceKeyHash);
-                writer.WriteLine(activatedLicenceInfo.ActivationDetails.ActivationMethod);
+                writer.WriteLine(activatedLicenceInfo.Token);
+                writer.WriteLine(activatedLicenceInfo.Session.LicenceKey);
+                writer.WriteLine(activatedLicenceInfo.Session.ActivationMethod);
             }
         }
         
-        static void DeleteStandardLicenceFromDisk(LicenceInfoStandard licenceInfoStandard)
+        static void DeleteStandardLicenceFromDisk(LicenceRecord licenceInfoStandard)
         {
             try
             {
                 // Records are copied to a temp file and then swapped in, so the original is only
                 // replaced after a full pass.
-                string tmpFilepath = DicomLicenceUtils.LicenceFilepath + ".tmp";
+                string tmpFilepath = LicenceManager.GetDataLicenceFilePath() + ".tmp";
                 
-                using (StreamReader reader = new StreamReader(DicomLicenceUtils.LicenceFilepath))
+                using (StreamReader reader = new StreamReader(LicenceManager.GetDataLicenceFilePath()))
                 {
                     using (StreamWriter writer = new StreamWriter(tmpFilepath, false))
                     {
@@ -203,7 +204,7 @@ namespace WelroVo.Licensing
                             string activationMethod = reader.ReadLine();
 
                             // Every record with this token is dropped, including duplicates.
-                            if (token != licenceInfoStandard.ActivatedLicenceToken)
+                            if (token != licenceInfoStandard.Token)
                             {
                                 writer.WriteLine(token);
                                 writer.WriteLine(licenceKeyHash);
@@ -215,14 +216,14 @@ namespace WelroVo.Licensing
 
                 // The old file is deleted before the move, because File.Move here fails when the
                 // destination exists.
-                File.Delete(DicomLicenceUtils.LicenceFilepath);
-                File.Move(tmpFilepath, DicomLicenceUtils.LicenceFilepath);
+                File.Delete(LicenceManager.GetDataLicenceFilePath());
+                File.Move(tmpFilepath, LicenceManager.GetDataLicenceFilePath());
             }
             catch (Exception ex)
             {
                 // Failures are only logged, so Deactivate still completes after the server
                 // removal.
-                CLogger.LogLicenceInfo("Failed to delete licence from disk", ex.Message);                
+                DicomLogger.LogLicenceMessage("Failed to delete licence from disk", ex.Message);                
             }
         }
 
@@ -230,7 +231,7 @@ namespace WelroVo.Licensing
     }
 
 
-    internal sealed class MachineIdSource
+    internal sealed class MachineInfo
     {
         const int MACHINEID_LEN = 8;
 
@@ -241,7 +242,7 @@ namespace WelroVo.Licensing
         string _systemId;
         
         // machine ids in decreasing order of importance to ensuring consistency
-        internal MachineIdSource(string processorId, string motherboardId, string hardDiskId, string macAddress, string systemId)
+        internal MachineInfo(string processorId, string motherboardId, string hardDiskId, string macAddress, string systemId)
         {            
             _processorId = processorId;
             _motherboardId = motherboardId;
@@ -251,7 +252,7 @@ namespace WelroVo.Licensing
         }
         
         // returns list empty if none of the ids are available
-        internal List<string> GenerateIDs()
+        internal List<string> GetHashList()
         {
             var ids = new List<string>();
 
@@ -281,7 +282,7 @@ namespace WelroVo.Licensing
             // empty.
             if (string.IsNullOrWhiteSpace(identifier))
             {
-                CLogger.LogLicenceInfo($"{identifierName} identifier not found", "");
+                DicomLogger.LogLicenceMessage($"{identifierName} identifier not found", "");
                 return;                                          
             }
             
@@ -289,7 +290,7 @@ namespace WelroVo.Licensing
             
             ids.Add(machineId);
             
-            CLogger.LogLicenceInfo($"MachineID based on {identifierName}", machineId);
+            DicomLogger.LogLicenceMessage($"MachineID based on {identifierName}", machineId);
         }
 
         static string EncryptId(string x)

@@ -155,8 +155,8 @@ namespace WelroVo.Validation
             this.Path = new List<ItemLocation>();
             foreach (ItemLocation Item in path)
             {
-                // Each item is added through Item.a() rather than as the stack element itself.
-                Path.Add(Item.a());
+                // Each item is added through Item.Clone() rather than as the stack element itself.
+                Path.Add(Item.Clone());
             }
         }
     }
