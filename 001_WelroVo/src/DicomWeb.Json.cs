@@ -204,7 +204,7 @@ class DicomJsonSerializer
 					DicomLogger.LogEntry(null, ProcessPhase.Unset, LogLevel.WARNING, "No matching attribute found for '" + a.Key + "'");
 					continue;
 				}
-				tag = DicomMediaUtilities.CombineTag(item.group, item.element);
+				tag = DicomAttribute.CombineTag(item.group, item.element);
 			}
 			else
 				tag = uint.Parse(a.Key, NumberStyles.AllowHexSpecifier);

@@ -206,15 +206,15 @@ internal class NativeXmlSerializer
 						string text4 = "";
 						if (personName.Alphabetic != null)
 						{
-							text2 = personName.Alphabetic.a();
+							text2 = personName.Alphabetic.DicomName();
 						}
 						if (personName.Ideographic != null)
 						{
-							text3 = personName.Ideographic.a();
+							text3 = personName.Ideographic.DicomName();
 						}
 						if (personName.Phonetic != null)
 						{
-							text4 = personName.Phonetic.a();
+							text4 = personName.Phonetic.DicomName();
 						}
 						// Trailing '=' are trimmed so that a name with only an alphabetic part
 						// comes back as "Smith" rather than "Smith==".

@@ -79,8 +79,13 @@ namespace WelroVo.DicomWeb
 
     public void Listen(string BaseUri, string CertficatePath = null, string CertificatePassword = null)
     {
-      string internalUri = BaseUri;
       LicenceChecks.CheckAcceptorLicence();
+      StartHost(BaseUri, CertficatePath, CertificatePassword);
+    }
+
+    internal void StartHost(string BaseUri, string CertficatePath, string CertificatePassword)
+    {
+      string internalUri = BaseUri;
 
       WadoUrlForStow = internalUri + "/wado";
       // The threshold is passed as a value here, so changing BulkDataThreshold after Listen does
@@ -118,6 +123,8 @@ namespace WelroVo.DicomWeb
                              });
                            }
 
+                           // The part writers write to the response synchronously.
+                           options.AllowSynchronousIO = true;
                            options.Limits.MaxConcurrentConnections = 100;
                            // Raises the body limit to about 2 GB so large stored studies are not
                            // rejected.
@@ -170,7 +177,7 @@ namespace WelroVo.DicomWeb
 
     internal string GetBulkDataUrl(SequencePath path)
     {
-      return BulkData.GetUniversalUrl(path);
+      return BulkData.GetBulkDataUri(path);
     }
   }
 }

@@ -48,18 +48,18 @@ namespace WelroVo.DicomWeb
                     // When the WADO-RS controller has a transfer syntax set, only accepted entries
                     // with no syntax, that exact syntax, or the "*" wildcard are kept, so a
                     // secondary syntax in the Accept header cannot be chosen.
-                    available = new ContentTypeList(header.FromTransferSyntaxes(GetAcceptedMediaTypes().Where(q => string.IsNullOrEmpty(q.TransferSyntax) ||
+                    available = new ContentTypeList(header.SelectAcceptable(GetAcceptedMediaTypes().Where(q => string.IsNullOrEmpty(q.TransferSyntax) ||
                                                                                                                  q.TransferSyntax.Equals(transferSyntax) ||
                                                                                                                  q.TransferSyntax.Equals("*"))));
                 }
                 else
                 {
-                    available = new ContentTypeList(header.FromTransferSyntaxes(GetAcceptedMediaTypes()));
+                    available = new ContentTypeList(header.SelectAcceptable(GetAcceptedMediaTypes()));
                 }
             }
             else
             {
-                available = new ContentTypeList(header.FromTransferSyntaxes(GetAcceptedMediaTypes()));
+                available = new ContentTypeList(header.SelectAcceptable(GetAcceptedMediaTypes()));
             }
 
             // Entries with a negative adjusted weight are left out of the mixed-type check below,
@@ -79,7 +79,7 @@ namespace WelroVo.DicomWeb
             // The explicitly requested media types (query parameter first, then headers) take
             // priority; the first available entry is the fallback, and the result is null only
             // when nothing is available.
-            result = available.FromTransferSyntaxes(GetRequestedMediaTypes()).FirstOrDefault();
+            result = available.SelectAcceptable(GetRequestedMediaTypes()).FirstOrDefault();
             if (result == null) result = available.FirstOrDefault();
 
             return result;
@@ -93,7 +93,7 @@ namespace WelroVo.DicomWeb
         {
             ContentTypeList results = new ContentTypeList();
 
-            var list = TransferSyntaxLister.GetAvaialbleMediaTypes(dataset);
+            var list = TransferSyntaxLister.GetAvailableMediaTypes(dataset);
 
             if (hasBulkData)
             {

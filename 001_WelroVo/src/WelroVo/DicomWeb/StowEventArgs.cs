@@ -92,7 +92,7 @@ namespace WelroVo.DicomWeb
                 {
                     { Keyword.ReferencedSOPClassUID, DataSet.SOPClass },
                     { Keyword.ReferencedSOPInstanceUID, DataSet.InstanceUID },
-                    { Keyword.RetrieveURL, WadoBaselUrl + "/wado/studies/" + DataSet.StudyUID + "/series/" + DataSet.SeriesUID + "/instances/" + DataSet.InstanceUID}
+                    { Keyword.RetrieveURL, WadoBaselUrl + "/studies/" + DataSet.StudyUID + "/series/" + DataSet.SeriesUID + "/instances/" + DataSet.InstanceUID}
                 };
             OK_SOP_Sequence.Add(item);
         }

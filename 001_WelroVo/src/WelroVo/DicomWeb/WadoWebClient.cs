@@ -37,7 +37,7 @@ namespace WelroVo.DicomWeb
                 // When a query root is given, the study and series are ignored and the instance
                 // UID names the procedure step; a SOP class UID, if present, is appended as a
                 // further path segment.
-                URI = $"{Destination}ups/{InstanceUID}";
+                URI = $"{Destination.TrimEnd('/')}/ups/{InstanceUID}";
 
                 if (!string.IsNullOrWhiteSpace(SOPClassUID))
                     URI += "/" + SOPClassUID;
@@ -102,7 +102,7 @@ namespace WelroVo.DicomWeb
                     foreach (var header in ExtraHeaders)
                         client.DefaultRequestHeaders.Add(header.Key, header.Value);
 
-                AddXmlHeadeaders(client, RestfulResponse.XMLResponseMultiPart, TransferSyntaxes);
+                AddXmlHeaders(client, RestfulResponse.XMLResponseMultiPart, TransferSyntaxes);
 
                 // The "/metadata" suffix goes after the deepest level present, so the same method
                 // serves study, series or instance metadata.

@@ -81,7 +81,7 @@ namespace WelroVo.DicomWeb
                             // declared inside the loop, so each part keeps its own format.
                             ImageFormat imageFormat = (contentType.Type == "image/jpeg") ? ImageFormat.Jpeg : ImageFormat.Png;
                             MemoryStream memoryStream = new MemoryStream();
-                            ((Image)new ImageRenderer(dicomDataSet).RenderBitmap()).Save(memoryStream, imageFormat);
+                            ((Image)new ImageRenderer(dicomDataSet).RenderCurrentFrame()).Save(memoryStream, imageFormat);
                             memoryStream.WriteTo(stream);
                         }, null, false);
                         break;
@@ -195,7 +195,7 @@ namespace WelroVo.DicomWeb
                         // Encapsulated multi-frame pixel data that is not video is published one
                         // URI per frame, for example three frames give uri/frames/1 to
                         // uri/frames/3, all pointing at the same attribute.
-                        if (path.TargetAttribute.KeywordCode == Keyword.PixelData && DicomMediaUtilities.IsEncapsulatedTransferSyntax(transferSyntax) && !DicomMediaUtilities.IsVideoTransferSyntax(transferSyntax) && target.FrameCount > 1)
+                        if (path.TargetAttribute.KeywordCode == Keyword.PixelData && Utils.IsEncapsulated(transferSyntax) && !DicomMediaUtilities.IsVideoTransferSyntax(transferSyntax) && target.FrameCount > 1)
                         {
                             for (int i = 1; i <= target.FrameCount; i++)
                             {
@@ -280,7 +280,7 @@ namespace WelroVo.DicomWeb
             }
             // Non-pixel attributes, and pixel data in a native syntax, are written as raw bytes.
             // Only encapsulated pixel data goes through re-encoding and fragment extraction.
-            if (attribute.KeywordCode != Keyword.PixelData || !DicomMediaUtilities.IsEncapsulatedTransferSyntax(contentType.TransferSyntax))
+            if (attribute.KeywordCode != Keyword.PixelData || !Utils.IsEncapsulated(contentType.TransferSyntax))
             {
                 AddPart(contentType, delegate (Stream stream)
                 {
@@ -418,7 +418,7 @@ namespace WelroVo.DicomWeb
                         ImageFormat imgFormat = mediaType == "image/jpeg" ? ImageFormat.Jpeg : ImageFormat.Png;
                         ImageRenderer renderer = new ImageRenderer(dataSet);
                         MemoryStream memoryStream = new MemoryStream();
-                        ((Image)renderer.RenderBitmap()).Save(memoryStream, imgFormat);
+                        ((Image)renderer.RenderCurrentFrame()).Save(memoryStream, imgFormat);
                         Parts.Add(new ContentPart(ContentTypes.MultipartJpeg, WriteData = delegate (Stream stream)
                         {
                             memoryStream.WriteTo(stream);

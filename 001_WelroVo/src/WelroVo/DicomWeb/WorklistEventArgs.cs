@@ -162,8 +162,8 @@ namespace WelroVo.DicomWeb
 			QueryStrings = queryStrings;
 			// A missing or unparsable "limit" is expected to fall back to Int32.MaxValue, which
 			// leaves the result count uncapped; a missing "offset" starts at the first result.
-			Limit = QueryParser.Parse(queryStrings, "limit", Int32.MaxValue);
-			Offset = QueryParser.Parse(queryStrings, "offset", 0);
+			Limit = queryStrings.ParseInt("limit", Int32.MaxValue);
+			Offset = queryStrings.ParseInt("offset", 0);
 			// Only the first "fuzzymatching" entry counts, and only the exact lowercase value
 			// "true" turns matching on; "True", "1" or a missing key all leave it false.
 			FuzzyMatching = queryStrings.FirstOrDefault(q => q.Key == "fuzzymatching").Value == "true";
@@ -226,26 +226,26 @@ namespace WelroVo.DicomWeb
 						// "includefield=all" expands to every key in _supportedReturnKeys, each
 						// added with a null value so it is requested back without constraining the
 						// match.
-						foreach (var keyword in _supportedReturnKeys.Select(k => RestfulController.Parse(k)))
+						foreach (var keyword in _supportedReturnKeys.Select(k => RestfulController.ParseKeywordPath(k)))
 						{
-							RestfulController.Add(dataSet, keyword, null);
+							RestfulController.SetNestedValue(dataSet, keyword, null);
 						}
 					}
 					else
 					{
 						// Any other includefield value names a single attribute to return, again
 						// added with no value so it does not filter.
-						var keyword = RestfulController.Parse(queryString.Value);
-						RestfulController.Add(dataSet, keyword, null);
+						var keyword = RestfulController.ParseKeywordPath(queryString.Value);
+						RestfulController.SetNestedValue(dataSet, keyword, null);
 					}
 				}
 				else
 				{
 					// Every other key is treated as an attribute to match, with the query string
 					// value as the matching value.
-					var code = RestfulController.Parse(queryString.Key);
+					var code = RestfulController.ParseKeywordPath(queryString.Key);
 					var value = queryString.Value;
-					RestfulController.Add(dataSet, code, value);
+					RestfulController.SetNestedValue(dataSet, code, value);
 				}
 			}
 			return dataSet;

@@ -1,6 +1,6 @@
 using System.Xml.Serialization;
 
-namespace WelroVo.DicomWeb.Internal
+namespace WelroVo.DicomWeb.Formatters
 {
    /// <summary>
    /// XML form of a bulk data reference, serialised as attributes on the element.

@@ -16,7 +16,7 @@ namespace WelroVo.DicomWeb.Internal
    /// </summary>
    public class BulkDataController : RestfulController
    {
-      [Route( "bulk/{studyUID}/{seriesUID}/{instanceUID}/{attributes}" )]
+      [Route( "bulk/{studyUID}/{seriesUID}/{instanceUID}/{*attributes}" )]
       public IActionResult GetItem( string studyUID, string seriesUID, string instanceUID, string attributes )
       {
          // Only a literal "async=true" in the query string picks the awaited handler path;
@@ -43,7 +43,7 @@ namespace WelroVo.DicomWeb.Internal
             attributes = attributes.Substring( 0, n );
          }
 
-         ContentType mediaType = SelectContentType( TransferSyntaxLister.a() );
+         ContentType mediaType = SelectContentType( TransferSyntaxLister.VisibleContentTypes() );
          if (mediaType == null)
             return new HttpResponseMessageResult( new HttpResponseMessage( HttpStatusCode.NotAcceptable ) );
 

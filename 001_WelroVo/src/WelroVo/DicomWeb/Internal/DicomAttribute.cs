@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Xml.Serialization;
 
-namespace WelroVo.DicomWeb.Internal
+namespace WelroVo.DicomWeb.Formatters
 {
    /// <summary>
    /// XML form of one attribute; only the members that apply to its value representation are

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Xml.Serialization;
 
-namespace WelroVo.DicomWeb.Internal
+namespace WelroVo.DicomWeb.Formatters
 {
    /// <summary>
    /// One sequence item in XML form, holding nested attributes and its number.

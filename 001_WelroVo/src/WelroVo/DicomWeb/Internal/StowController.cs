@@ -51,9 +51,9 @@ namespace WelroVo.DicomWeb.Internal
         [HttpOptions(@"Stow/")]
         [HttpOptions(@"Stow/studies")]
         [HttpOptions(@"Stow/studies/{studyUID}")]
-        public HttpResponseMessage Options()
+        public IActionResult Options()
         {
-            return new HttpResponseMessage(HttpStatusCode.OK)
+            return new HttpResponseMessageResult(new HttpResponseMessage(HttpStatusCode.OK)
             {
                 Headers =
                 {
@@ -62,7 +62,7 @@ namespace WelroVo.DicomWeb.Internal
                     { "Access-Control-Allow-Methods", "POST" },
                     { "Access-Control-Allow-Headers", "Access-Control-Allow-Headers, Origin,Accept, X-Requested-With, Content-Type, Access-Control-Request-Method, Access-Control-Request-Headers" }
                 }
-            };
+            });
         }
          
         /// <summary>

@@ -40,7 +40,7 @@ namespace WelroVo.DicomWeb.Internal
         [Route("WADO/studies/{studyUID}/series/{seriesUID}/metadata")]
         [Route("WADO/studies/{studyUID}/series/{seriesUID}/instances/{instanceUID}/metadata")]
         [HttpOptions]
-        public static IActionResult Options()
+        public IActionResult Options()
         {
             return new HttpResponseMessageResult
             (

@@ -42,7 +42,7 @@ namespace WelroVo.DicomWeb.Internal
 		[Route("WADO/studies/{studyUID}/series/{seriesUID}/instances/{instanceUID}/rendered")]
 		[Route("WADO/studies/{studyUID}/series/{seriesUID}/rendered")]
 		[Route("WADO/studies/{studyUID}/rendered")]
-		public static IActionResult Options()
+		public IActionResult Options()
 		{
 			// Same preflight headers as the native WADO-RS routes, so both kinds of request behave
 			// alike across origins.
