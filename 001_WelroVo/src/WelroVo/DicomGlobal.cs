@@ -69,6 +69,8 @@ namespace WelroVo
         /// </summary>
         internal static Dictionary<string, string> uidNames;
 
+        internal static Dictionary<string, string> UIDList => uidNames;
+
         private static LogLevel flushLevel;
 
         private static ReadBehaviours defaultReadBehaviour;
@@ -197,7 +199,7 @@ namespace WelroVo
             maximumNesting = 20;
             defaultIpAddressFamily = AddressFamily.InterNetwork;
             displayCacheTime = new TimeSpan(0, 0, 25);
-            colourConverter = new RgbCielabConverter();
+            colourConverter = new ColourConverter();
             renderException = false;
             validDateMin = DateTime.MinValue;
             validDateMax = DateTime.MaxValue;
@@ -1357,7 +1359,7 @@ namespace WelroVo
                 CodecFactory codec = assembly.CreateInstance("FFmpeg.Adapter.MpegFactory") as CodecFactory;
                 if (codec != null)
                 {
-                    WelroVo.Internal.DicomCodecs.CodecGlobal.RegisterCodec(codec);
+                    WelroVo.Codecs.CodecGlobal.RegisterCodec(codec);
                 }
                 AcceptedTransferSyntaxes(SOPClassGroups.Images8Bit).Add(TransferSyntaxes.MPEG2);
                 AcceptedTransferSyntaxes(SOPClassGroups.Images8Bit).Add(TransferSyntaxes.MPEG2_HL);

@@ -116,6 +116,21 @@ public enum StatusCode : int
     Cancel = 0xfe00,
 
     /// <summary>
+    /// Warning (0xB000)
+    /// </summary>
+    Warning = 0xb000,
+
+    /// <summary>
+    /// Pending (0xFF00)
+    /// </summary>
+    Pending = 0xff00,
+
+    /// <summary>
+    /// Pending, with a warning that optional keys are not supported (0xFF01)
+    /// </summary>
+    PendingWarning = 0xff01,
+
+    /// <summary>
     /// Defines the Success
     /// </summary>
     Success = 0x0000
