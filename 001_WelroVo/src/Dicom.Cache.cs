@@ -80,7 +80,7 @@ abstract class CacheBase<T> where T: CacheableItem
                 {
                     for (int i = cacheBase.items.Count - 1; i >= 0; i--)
                     {
-                        count += cacheBase.items[i].Size();
+                        count += cacheBase.items[i].SizeInBytes;
                     }
                 }
 
@@ -106,7 +106,7 @@ abstract class CacheBase<T> where T: CacheableItem
 
                 // Re-adding an item that is already cached just renews its timestamp, which delays
                 // its expiry and eviction.
-                item.DateTime = DateTime.Now;
+                item.LastUsed = DateTime.Now;
             }
 
 
@@ -157,7 +157,7 @@ abstract class CacheBase<T> where T: CacheableItem
                 // Keeps only items used within the display cache time. The query runs lazily, when
                 // ToList is called below.
                 enumeration = from item in cache.items
-                              where item.DateTime + DicomGlobal.DisplayCacheTime > dt
+                              where item.LastUsed + DicomGlobal.DisplayCacheTime > dt
                               select item;
 
                 // See if the cache should be limited by number of items
@@ -165,7 +165,7 @@ abstract class CacheBase<T> where T: CacheableItem
                 {
                     // Keeps the most recently used maxCount items. A maxCount of zero empties the
                     // cache, and -1 means no limit.
-                    enumeration = enumeration.OrderByDescending(item => item.DateTime).Take(cache.maxCount);
+                    enumeration = enumeration.OrderByDescending(item => item.LastUsed).Take(cache.maxCount);
                 }
 
                 // The items list is replaced with a new list rather than edited in place.
@@ -255,9 +255,9 @@ abstract class CacheBase<T> where T: CacheableItem
                     // remove the items not used since the limit
                     for (j = cacheBase.items.Count - 1; j >= 0; j--)
                     {
-                        if (cacheBase.items[j].DateTime <= limit)
+                        if (cacheBase.items[j].LastUsed <= limit)
                         {
-                            bytesToFree -= cacheBase.items[j].Size();
+                            bytesToFree -= cacheBase.items[j].SizeInBytes;
                             cacheBase.items.RemoveAt(j);
 
                             if (bytesToFree < 0)

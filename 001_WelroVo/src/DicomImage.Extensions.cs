@@ -67,7 +67,7 @@ internal partial class ImageRenderer : IDisposable
         // The buffer size is height x width x bytes per sample x samples. A 100x50 MONO16 render
         // needs 100*50*2*1 = 10000 bytes.
         byte[] pixels = DicomMediaUtilities.CreateByteArray((long)(area.Height * area.Width * bytesPerSample * samples));
-        this.RenderIntoBuffer(pixels, null, area, drawType, matrix, area, area.Width * bytesPerSample * samples, bytesPerSample * samples, bits, null, true, PixelBufferKind.Second, frame, true, false, true);
+        this.RenderPixels(pixels, null, area, drawType, matrix, area, area.Width * bytesPerSample * samples, bytesPerSample * samples, bits, null, true, PixelBufferKind.Second, frame, true, false, true);
         imageData.SetUShort(Keyword.BitsAllocated, (ushort)(bytesPerSample * 8));
 
         if (samples == 3 && (ushort)imageData[Keyword.PlanarConfiguration].Value == 0 && planarConfiguration == 1)
@@ -105,20 +105,20 @@ internal partial class ImageRenderer : IDisposable
         {
             return true;
         }
-        if (this.get_Palette() != null)
+        if (this.Palette != null)
         {
             return true;
         }
         // Only the first 16 entries are checked, one for each overlay group from 0x6000 to 0x601E.
         for (int index = 0; index < 16; index++)
         {
-            if (this.FrameFlags()[index] && DicomMediaUtilities.IsNonGray(this.Palette()[index]))
+            if (this.FrameFlags[index] && DicomMediaUtilities.IsNonGray(this.OverlayColours[index]))
             {
                 return true;
             }
         }
 
-        DicomDataSet presentationState = this.ApplyPresentationState(this.SelectPresentationState(this.CurrentFrame()), PresentationStateFeatures.All);
+        DicomDataSet presentationState = this.ApplyPresentationState(this.SelectPresentationState(this.CurrentFrame), PresentationStateFeatures.All);
         GraphicLayer2 layer = new GraphicLayer2(presentationState);
         while (layer.FindNextLayer() != null)
         {

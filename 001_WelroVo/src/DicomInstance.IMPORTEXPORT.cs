@@ -43,15 +43,15 @@ internal partial class ImageRenderer
         else if (extension == "AVI")
             extension = "VIDEO/AVI/MPEG4";
 
-        object pixelSource = this.DataSet().Pixels;
+        object pixelSource = this.DataSet.Pixels;
 
         // Only when the dataset already holds the matching video encoding is the first fragment
         // written out unchanged, avoiding a decode and re-encode. The MP4 branch also requires
         // fragmented pixel data; the MPEG-2 branch does not check it.
-        if ((extension == "VIDEO/MPEG/MPEG2VIDEO" && DicomMediaUtilities.IsMpeg2TransferSyntax(this.DataSet().OriginalTS)) ||
-            (extension == "VIDEO/MP4/MPEG4" && DicomMediaUtilities.IsMpeg4TransferSyntax(this.DataSet().OriginalTS) && pixelSource is FragmentCodec))
+        if ((extension == "VIDEO/MPEG/MPEG2VIDEO" && DicomMediaUtilities.IsMpeg2TransferSyntax(this.DataSet.OriginalTS)) ||
+            (extension == "VIDEO/MP4/MPEG4" && DicomMediaUtilities.IsMpeg4TransferSyntax(this.DataSet.OriginalTS) && pixelSource is FragmentCodec))
         {
-            DicomMediaUtilities.CopyStream((pixelSource as FragmentCodec).GetFragmentStream(1, this.DataSet()), outputStream);
+            DicomMediaUtilities.CopyStream((pixelSource as FragmentCodec).GetFragmentStream(1, this.DataSet), outputStream);
             return;
         }
 
@@ -70,10 +70,10 @@ internal partial class ImageRenderer
             // rendered at 8 bits, scale 1, over the full frame of the current frame.
             int renderMode = this.ValidateAttributes(true) ? 3 : 1;
 
-            ImageRenderer helper = this.RenderScaled(8, renderMode, true, 1f, new Rectangle(new Point(0, 0), this.GetFrameSize(this.GetDefaultMatrix(true))), true, this.CurrentFrame(), 0);
+            ImageRenderer helper = this.RenderScaled(8, renderMode, true, 1f, new Rectangle(new Point(0, 0), this.GetRenderedSize(this.GetDefaultMatrix(true))), true, this.CurrentFrame, 0);
             // The compressor receives the rendered helper's first frame as raw bytes, not the
             // source pixels.
-            byte[] pixels = helper.DataSet().Pixels.ConvertFrame(1, this.DataSet(), null, true).GetPixels();
+            byte[] pixels = helper.DataSet.Pixels.ConvertFrame(1, this.DataSet, null, true).GetPixels();
 
             var arguments = new CompressionArguments(ExtractDataSet(helper), null, pixels, outputStream, extension, options, new WriteBehaviours());
             compressor.Compress(arguments);
@@ -121,14 +121,14 @@ internal partial class ImageRenderer
                 }
             }
         }
-        else if (this.DataSet().BitsAllocated <= 8)
+        else if (this.DataSet.BitsAllocated <= 8)
         {
             greyscale = true;
-            this.DataSet().ApplyPhotometricDefaults(false);
+            this.DataSet.ApplyPhotometricDefaults(false);
             // Frame length times frameIndex allocates room for all frames; frameIndex carries the
             // frame count here.
-            var framePixels = DicomMediaUtilities.CreateByteArray(this.DataSet().ExpandedFrameLength * frameIndex);
-            DicomMediaUtilities.CopyImagePixels(image, framePixels, 3, frameIndex, this.DataSet().Bytes, this.DataSet().Size);
+            var framePixels = DicomMediaUtilities.CreateByteArray(this.DataSet.ExpandedFrameLength * frameIndex);
+            DicomMediaUtilities.CopyImagePixels(image, framePixels, 3, frameIndex, this.DataSet.Bytes, this.DataSet.Size);
 
             // Keeps one byte per RGB triple, so 300 bytes of RGB give 100 greyscale bytes. The
             // scan stops at the first pixel whose channels differ, leaving the rest of the array
@@ -150,7 +150,7 @@ internal partial class ImageRenderer
         if (!greyscale)
             return this.CopyPixelBytes(image, frameIndex);
 
-        this.DataSet().ApplyPhotometricDefaults(true);
+        this.DataSet.ApplyPhotometricDefaults(true);
 
         // An all-zero reduced buffer is not trusted; the pixels are copied again as single-channel
         // data instead.
@@ -160,21 +160,21 @@ internal partial class ImageRenderer
         }
         else
         {
-            pixels = DicomMediaUtilities.CreateByteArray(this.DataSet().ExpandedFrameLength * frameIndex);
-            DicomMediaUtilities.CopyImagePixels(image, pixels, 1, frameIndex, this.DataSet().Bytes, this.DataSet().Size);
+            pixels = DicomMediaUtilities.CreateByteArray(this.DataSet.ExpandedFrameLength * frameIndex);
+            DicomMediaUtilities.CopyImagePixels(image, pixels, 1, frameIndex, this.DataSet.Bytes, this.DataSet.Size);
         }
 
         // A window of width 255 centred on 128 spans the full 8-bit range.
-        this.DataSet().Add(Keyword.WindowWidth, 255);
-        this.DataSet().Add(Keyword.WindowCenter, 128);
+        this.DataSet.Add(Keyword.WindowWidth, 255);
+        this.DataSet.Add(Keyword.WindowCenter, 128);
         return pixels;
     }
 
     private byte[] CopyPixelBytes(Image image, int frameIndex)
     {
-        this.DataSet().ApplyPhotometricDefaults(false);
-        var pixels = DicomMediaUtilities.CreateByteArray(this.DataSet().ExpandedFrameLength * frameIndex);
-        DicomMediaUtilities.CopyImagePixels(image, pixels, 3, frameIndex, this.DataSet().Bytes, this.DataSet().Size);
+        this.DataSet.ApplyPhotometricDefaults(false);
+        var pixels = DicomMediaUtilities.CreateByteArray(this.DataSet.ExpandedFrameLength * frameIndex);
+        DicomMediaUtilities.CopyImagePixels(image, pixels, 3, frameIndex, this.DataSet.Bytes, this.DataSet.Size);
         return pixels;
     }
 
@@ -218,7 +218,7 @@ internal partial class ImageRenderer
         else
             bitsPerPixel = 8;
 
-        this.DataSet().SetImageAttributes(image.Width, image.Height, frames, bitsPerPixel);
+        this.DataSet.SetImageAttributes(image.Width, image.Height, frames, bitsPerPixel);
 
         string lossyType = "";
         long lossyOriginalSize = 0;
@@ -241,7 +241,7 @@ internal partial class ImageRenderer
                 var imageStream = new MemoryStream();
                 image.Save(imageStream, ImageFormat.Jpeg);
 
-                ImportArguments arguments = new ImportArguments(this.DataSet(), imageStream, image.RawFormat.Guid.ToString());
+                ImportArguments arguments = new ImportArguments(this.DataSet, imageStream, image.RawFormat.Guid.ToString());
 
                 converted = codec.Import(arguments);
 
@@ -262,7 +262,7 @@ internal partial class ImageRenderer
 
                 // Single-byte samples are stored directly; wider samples are regrouped into words
                 // first.
-                if (this.GetByteCount() == 1)
+                if (this.GetByteCount == 1)
                     this.SetPixelData(pixels);
                 else
                     this.SetPixelData(DicomMediaUtilities.ToWordArray(pixels));
@@ -287,14 +287,14 @@ internal partial class ImageRenderer
 
         if (codec != null)
         {
-            ImportArguments arguments = new ImportArguments(this.DataSet(), stream, extension);
+            ImportArguments arguments = new ImportArguments(this.DataSet, stream, extension);
             converted = codec.Import(arguments);
 
             // The stream is retained only when import succeeded and produced pixel data, because
             // that data may still read from it.
-            if (converted && this.DataSet().Pixels != null)
+            if (converted && this.DataSet.Pixels != null)
             {
-                this.DataSet().Pixels.PendingStreams.Add(stream);
+                this.DataSet.Pixels.PendingStreams.Add(stream);
                 lossyType = arguments.LossyType;
                 lossyOriginalSize = stream.Length;
             }

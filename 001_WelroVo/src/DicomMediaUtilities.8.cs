@@ -252,7 +252,7 @@ internal static partial class DicomMediaUtilities
         internal byte[] Data;
 
         public ByteArrayWrapper(byte[] value) { this.Data = value; }
-        public override int GetLength() => Data.Length;
+        public override int SizeInBytes => Data.Length;
 
     }
 

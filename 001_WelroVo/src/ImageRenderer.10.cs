@@ -29,7 +29,7 @@ internal partial class ImageRenderer : IDisposable
 
     public Size GetImageSize()
     {
-        return DataSet().Size;
+        return DataSet.Size;
     }
 
     internal Rectangle GetBounds(Matrix transform)
@@ -41,7 +41,7 @@ internal partial class ImageRenderer : IDisposable
 
     internal RectangleF GetTransformedBounds(Matrix transform)
     {
-        DicomDataSet presentationState = DataSet(CurrentFrame());
+        DicomDataSet presentationState = SelectPresentationState(CurrentFrame);
         // Without a display area, the bounds are the whole image with its origin at (0,0).
         RectangleF bounds = new RectangleF(Point.Empty, GetImageSize());
         if (presentationState != null && HasFeature(PresentationStateFeatures.DisplayArea))
@@ -131,7 +131,7 @@ internal partial class ImageRenderer : IDisposable
             isActive = value;
             // The cache is refreshed only when the active flag actually changes; setting the same
             // value again does nothing.
-            RefreshCache();
+            RedrawImage();
         }
     }
 
@@ -180,7 +180,7 @@ internal partial class ImageRenderer : IDisposable
     //*** A presentation state with a displayed area decides the stretch mode
     internal StretchModes ResolveStretchMode()
     {
-        DicomDataSet presentationState = DataSet(CurrentFrame());
+        DicomDataSet presentationState = SelectPresentationState(CurrentFrame);
         if (presentationState != null && HasFeature(PresentationStateFeatures.DisplayArea))
             return GetStretchMode(presentationState);
         return stretchMode;
@@ -188,119 +188,119 @@ internal partial class ImageRenderer : IDisposable
 
     public string GetPatientName()
     {
-        return DataSet().Name;
+        return DataSet.Name;
     }
 
     public void SetPatientName(string value)
     {
-        DataSet().Name = value;
+        DataSet.Name = value;
     }
 
     public string GetPatientSex()
     {
-        return DataSet().Sex;
+        return DataSet.Sex;
     }
 
     public void SetPatientSex(string value)
     {
-        DataSet().Sex = value;
+        DataSet.Sex = value;
     }
 
     public DateTime GetBirthDate()
     {
-        return DataSet().DateOfBirth;
+        return DataSet.DateOfBirth;
     }
 
     public void SetBirthDate(DateTime value)
     {
-        DataSet().DateOfBirth = value;
+        DataSet.DateOfBirth = value;
     }
 
     public DicomAttribute GetAttribute(int group, int element)
     {
-        return DataSet()[group, element];
+        return DataSet[group, element];
     }
 
     public DicomAttribute GetAttribute(Keyword keyword)
     {
-        return DataSet()[keyword];
+        return DataSet[keyword];
     }
 
     public string GetPatientId()
     {
-        return DataSet().PatientID;
+        return DataSet.PatientID;
     }
 
     public void SetPatientId(string value)
     {
-        DataSet().PatientID = value;
+        DataSet.PatientID = value;
     }
 
     public string GetAccessionNumber()
     {
-        return DataSet().AccessionNumber;
+        return DataSet.AccessionNumber;
     }
 
     public void SetAccessionNumber(string value)
     {
-        DataSet().AccessionNumber = value;
+        DataSet.AccessionNumber = value;
     }
 
     public string GetOriginalTransferSyntax()
     {
-        return DataSet().OriginalTS;
+        return DataSet.OriginalTS;
     }
 
     public void AddAttribute(Keyword keyword, byte[] data)
     {
         // No VR is given here, so an empty string is passed on to the dataset.
-        DataSet().AddByReference(keyword, "", data);
+        DataSet.AddByReference(keyword, "", data);
     }
 
     public void AddAttribute(Keyword keyword, string vr, byte[] data)
     {
-        DataSet().AddByReference(keyword, vr, data);
+        DataSet.AddByReference(keyword, vr, data);
     }
 
     public void AddAttribute(int group, int element, object value)
     {
-        DataSet().Add(group, element, "", value);
+        DataSet.Add(group, element, "", value);
     }
 
     public void AddAttribute(DicomAttribute attribute)
     {
-        DataSet().Add(attribute);
+        DataSet.Add(attribute);
     }
 
     public void AddAttribute(Keyword keyword, object value)
     {
-        DataSet().Add(keyword, "", value);
+        DataSet.Add(keyword, "", value);
     }
 
     public void AddAttributes(IEnumerable<DicomAttribute> attributes)
     {
-        DataSet().Add(attributes);
+        DataSet.Add(attributes);
     }
 
     public void AddAttribute(string name, object value)
     {
-        DataSet().Add(name, value);
+        DataSet.Add(name, value);
     }
 
     public void AddAttribute(Keyword keyword, string vr, object value)
     {
         // The keyword is split into group and element so that the explicit VR can go through the
         // group/element overload.
-        DataSet().Add((int)DicomMediaUtilities.GetGroup(keyword), (int)DicomMediaUtilities.GetElement(keyword), vr, value);
+        DataSet.Add((int)DicomMediaUtilities.GetGroup(keyword), (int)DicomMediaUtilities.GetElement(keyword), vr, value);
     }
 
     public void AddAttribute(int group, int element, string vr, object value)
     {
-        DataSet().Add(group, element, vr, value);
+        DataSet.Add(group, element, vr, value);
     }
 
     internal string GetPhotometricInterpretation()
     {
-        return DataSet().UncompressedPI;
+        return DataSet.UncompressedPI;
     }
 }

@@ -19,8 +19,8 @@ internal partial class ImageRenderer
 	/// <returns>The new mapping matrix.</returns>
 	protected virtual Matrix ComputeTransform(SizeF sz, bool correctAspect, StretchModes? stretchMode, float? zoom, SizeF? targetSize, PointF panOffset, bool forceRotatedBounds = false)
 	{
-		if (GetOverrideMatrix() != null)
-			return GetOverrideMatrix();
+		if (GetTransform() != null)
+			return GetTransform();
 
 		DicomDataSet presentationState = SelectPresentationState(CurrentFrame);
 		SizeF pixelSpacing;
@@ -81,11 +81,11 @@ internal partial class ImageRenderer
 			mCurrent.Multiply(new Matrix(1, 0, 0, -1, 0, ramp.Height), MatrixOrder.Append);
 
 		if (sz.IsEmpty)
-			sz = (SizeF)GetOutputSize(mCurrent);
+			sz = (SizeF)GetRenderedSize(mCurrent);
 
 		if (stretchMode.Value == StretchModes.StretchCentred || stretchMode.Value == StretchModes.StretchTopLeft)
 		{
-			SizeF natural = (SizeF)GetOutputSize(mCurrent);
+			SizeF natural = (SizeF)GetRenderedSize(mCurrent);
 			// Guarding empty sizes avoids dividing by a zero natural size; zoom then falls back to
 			// 1.
 			if (sz.IsEmpty || natural.IsEmpty)

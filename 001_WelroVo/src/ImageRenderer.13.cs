@@ -69,12 +69,12 @@ internal partial class ImageRenderer : IDisposable
     }
 
 
-    public Color[] Palette
+    public Color[] OverlayColours
     {
         get { return palette; }
     }
 
-    private void SetPalette(Color[] value)
+    private void SetOverlayColours(Color[] value)
     {
         palette = value;
     }
@@ -367,7 +367,7 @@ internal partial class ImageRenderer : IDisposable
         var encoderParameters = new EncoderParameters();
         // The quality value is passed straight to the encoder as its Quality parameter.
         encoderParameters.Param[0] = new EncoderParameter(Encoder.Quality, extensions);
-        Visual.Save(path, ImageCodecInfo(jpegImageFormat), encoderParameters);
+        RenderCurrentFrame().Save(path, DicomDataSet.FindCodecInfo(jpegImageFormat), encoderParameters);
     }
 
     /// <summary>
@@ -380,6 +380,6 @@ internal partial class ImageRenderer : IDisposable
     {
         var encoderParameters = new EncoderParameters();
         encoderParameters.Param[0] = new EncoderParameter(Encoder.Quality, extensions);
-        Visual.Save(stream, ImageCodecInfo(jpegImageFormat), encoderParameters);
+        RenderCurrentFrame().Save(stream, DicomDataSet.FindCodecInfo(jpegImageFormat), encoderParameters);
     }
 }

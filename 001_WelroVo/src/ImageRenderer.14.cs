@@ -17,10 +17,10 @@ internal partial class ImageRenderer : IDisposable
     {
         if (!string.IsNullOrEmpty(method) && compressedLength != 0L)
         {
-            this.DataSet().Add(Keyword.LossyImageCompressionMethod, method);
-            this.DataSet().Add(Keyword.LossyImageCompression, "01");
+            this.DataSet.Add(Keyword.LossyImageCompressionMethod, method);
+            this.DataSet.Add(Keyword.LossyImageCompression, "01");
             // Example: a 524288-byte expanded frame compressed to 65536 bytes gives a ratio of 8.
-            this.DataSet().Add(Keyword.LossyImageCompressionRatio, (float)this.DataSet().ExpandedFrameLength / compressedLength);
+            this.DataSet.Add(Keyword.LossyImageCompressionRatio, (float)this.DataSet.ExpandedFrameLength / compressedLength);
         }
     }
 
@@ -43,7 +43,7 @@ internal partial class ImageRenderer : IDisposable
         }
         // The clone is reshaped into a single uncompressed frame, so the frame count cache is
         // reset to match the new Number of Frames.
-        DicomDataSet dicomDataSet = this.DataSet().Clone(true, false) as DicomDataSet;
+        DicomDataSet dicomDataSet = this.DataSet.Clone(true, false) as DicomDataSet;
         dicomDataSet.RemoveMatchingAttributes(false);
         dicomDataSet.SetTransferSyntax(TransferSyntaxes.ExplicitVRLittleEndian);
         dicomDataSet.FrameCountCache = 0;
@@ -84,12 +84,12 @@ internal partial class ImageRenderer : IDisposable
         dicomDataSet.SetUShort(Keyword.Rows, (ushort)rectangle.Height);
         dicomDataSet.SetUShort(Keyword.Columns, (ushort)rectangle.Width);
         dicomDataSet.SetString(Keyword.PhotometricInterpretation, this.GetPhotometricInterpretation());
-        int num = this.GetByteCount() * dicomDataSet.Planes;
+        int num = this.GetByteCount * dicomDataSet.Planes;
         // Example: a 200x100 output with 2 bytes per sample and 1 plane needs 200*100*2 = 40000
         // bytes.
         long num2 = size2.Width * size2.Height * num;
         byte[] array = DicomMediaUtilities.CreateByteArray(num2);
-        if (this.DataSet().EffectivePhotometricInterpretation.StartsWith("YBR") && !this.DataSet().EffectivePhotometricInterpretation.EndsWith("RCT"))
+        if (this.DataSet.EffectivePhotometricInterpretation.StartsWith("YBR") && !this.DataSet.EffectivePhotometricInterpretation.EndsWith("RCT"))
         {
             int num3 = 0;
             // Steps one three-byte pixel at a time, writing bytes 1 and 2, so the buffer length is
@@ -113,7 +113,7 @@ internal partial class ImageRenderer : IDisposable
         dicomDataSet.NormalizeFrameGroups(frame);
         Point point = new Point(0, 0);
         Rectangle rectangle3 = new Rectangle(point, size2);
-        int num6 = Convert.ToInt32(this.DataSet()[Keyword.BitsAllocated].Value);
+        int num6 = Convert.ToInt32(this.DataSet[Keyword.BitsAllocated].Value);
         // The selected source frame is rendered through the matrix straight into the new pixel
         // array, using a stride of output width times bytes per pixel.
         this.i(array, (ushort[])null, rectangle3, DrawType.UNCHANGED, matrix, rectangle3, rectangle.Width * num, num, num6, (IList<Color>)null, true, PixelBufferKind.Fourth, frame, true, false, false);
@@ -212,7 +212,7 @@ internal partial class ImageRenderer : IDisposable
                 // between its minimum and maximum match.
                 if (dicomMaskRange2.ApplicableFrames == null || (frame >= dicomMaskRange2.ApplicableFrames.Min() && frame <= dicomMaskRange2.ApplicableFrames.Max()))
                 {
-                    dicomMaskRange = (dicomMaskRange2.c() as DicomMaskRange);
+                    dicomMaskRange = (dicomMaskRange2.Clone() as DicomMaskRange);
                     break;
                 }
             }
@@ -233,7 +233,7 @@ internal partial class ImageRenderer : IDisposable
                 dicomMaskRange.MaskFrames[0] = dicomMaskRange.ApplicableFrames[i] - (dicomMaskRange.TIDOffset + i * 2);
             }
         }
-        DicomDataSet dicomDataSet = this.DataSet().FunctionalGroupDataSet(Keyword.FramePixelShiftSequence, frame);
+        DicomDataSet dicomDataSet = this.DataSet.FunctionalGroupDataSet(Keyword.FramePixelShiftSequence, frame);
         if (dicomDataSet != null && dicomDataSet[Keyword.MaskSubPixelShift].ExistsWithValue)
         {
             object subtractionItemId = dicomDataSet.Value(Keyword.SubtractionItemID);

@@ -10,7 +10,7 @@ internal partial class ImageRenderer : IDisposable
 		private DicomMaskRange[] BuildMaskRanges()
 		{
 			List<DicomMaskRange> ranges = new List<DicomMaskRange>();
-			DicomDataSet presentationState = this.SelectPresentationState(this.CurrentFrame());
+			DicomDataSet presentationState = this.SelectPresentationState(this.CurrentFrame);
 			if (presentationState != null && presentationState[Keyword.MaskSubtractionSequence].Exists)
 			{
 				// The mask item is read from the image's own data set, while the presence check
@@ -63,7 +63,7 @@ internal partial class ImageRenderer : IDisposable
 						{
 							// Only references to this instance that carry frame numbers
 							// contribute.
-							if (image[Keyword.ReferencedSOPInstanceUID].String == this.InstanceUid() && image[Keyword.ReferencedFrameNumber] != null && image[Keyword.ReferencedFrameNumber].ExistsWithValue)
+							if (image[Keyword.ReferencedSOPInstanceUID].String == this.InstanceUid && image[Keyword.ReferencedFrameNumber] != null && image[Keyword.ReferencedFrameNumber].ExistsWithValue)
 							{
 								frames.AddRange(image[Keyword.ReferencedFrameNumber].ad());
 							}
@@ -78,11 +78,11 @@ internal partial class ImageRenderer : IDisposable
 				return ranges.ToArray();
 			}
 			// No presentation-state mask and no image mask means no subtraction ranges.
-			if (!this.DataSet()[Keyword.MaskSubtractionSequence].Exists)
+			if (!this.DataSet[Keyword.MaskSubtractionSequence].Exists)
 			{
 				return ranges.ToArray();
 			}
-			foreach (DicomDataSet item in this.DataSet()[Keyword.MaskSubtractionSequence].Value as DicomDataSetCollection)
+			foreach (DicomDataSet item in this.DataSet[Keyword.MaskSubtractionSequence].Value as DicomDataSetCollection)
 			{
 				DicomMaskRange range = new DicomMaskRange();
 				ranges.Add(range);
@@ -123,7 +123,7 @@ internal partial class ImageRenderer : IDisposable
 					range.ApplicableFrames = new int[]
 					{
 						1,
-						this.FrameCount()
+						this.FrameCount
 					};
 				}
 				ushort[] maskFrames = item[Keyword.MaskFrameNumbers].Value as ushort[];

@@ -66,7 +66,7 @@ internal partial class ImageRenderer : IDisposable
     /// True when any bit of the given flags is set in PresentationFeatures(), not only when all
     /// are.
     /// </summary>
-    internal bool HasFeature(PresentationStateFeatures feature) => (feature & this.PresentationFeatures()) != 0;
+    internal bool HasFeature(PresentationStateFeatures feature) => (feature & this.PresentationFeatures) != 0;
 
     internal virtual float GetBaseScale() => 1.0f;
 
@@ -74,7 +74,7 @@ internal partial class ImageRenderer : IDisposable
     /// Limits a frame number to 1..FrameCount(), so frames are 1-based; e.g. with 10 frames, 0
     /// becomes 1 and 12 becomes 10. If FrameCount() is below 1, Math.Max makes the result 1.
     /// </summary>
-    private int ClampToRange(int value) => Math.Max(Math.Min(value, this.FrameCount()), 1);
+    private int ClampToRange(int value) => Math.Max(Math.Min(value, this.FrameCount), 1);
 
     internal class CacheEntry
     {

@@ -79,8 +79,8 @@ internal partial class ImageRenderer : IDisposable
         }
         this.SetDataSet(source.GetDataSet());
         this.SetPresentationStates(source.GetPresentationStates());
-        this.SetFrameFlags(source.FrameFlags().Clone() as bool[]);
-        this.SetPalette(source.Palette().Clone() as Color[]);
+        this.SetFrameFlags(source.FrameFlags.Clone() as bool[]);
+        this.SetOverlayColours(source.OverlayColours.Clone() as Color[]);
         // Palette2 is only overwritten when this renderer already holds one; a null Palette2 stays
         // null.
         if (this.Palette2 != null)
@@ -91,7 +91,7 @@ internal partial class ImageRenderer : IDisposable
         this.SetWindowIndex(source.GetWindowIndex());
         this.SetLutIndex(source.GetLutIndex());
         this.SetFrameIndex(source.GetFrameIndex());
-        this.SetCurrentFrame(source.CurrentFrame());
+        this.SetCurrentFrame(source.CurrentFrame);
         this.SetStretchMode(source.GetStretchMode());
         this.SetPan(source.GetPan());
         this.SetCachedValue(source.GetCachedValue());
@@ -190,8 +190,8 @@ internal partial class ImageRenderer : IDisposable
         {
             target.Palette2 = source.GetPalette();
         }
-        target.SetFrameFlags(source.FrameFlags().Clone() as bool[]);
-        target.SetPalette(source.Palette().Clone() as Color[]);
+        target.SetFrameFlags(source.FrameFlags.Clone() as bool[]);
+        target.SetOverlayColours(source.OverlayColours.Clone() as Color[]);
     }
 
     internal static void SetFlagPair(bool first, bool second)
@@ -357,7 +357,7 @@ internal partial class ImageRenderer : IDisposable
         // -1 means the current frame.
         if (frame == -1)
         {
-            frame = this.CurrentFrame();
+            frame = this.CurrentFrame;
         }
         if ((this.DataSet == null) || (this.DataSet.Pixels == null))
         {
@@ -370,7 +370,7 @@ internal partial class ImageRenderer : IDisposable
         // unchanged.
         if (this.frameIndex == -1)
         {
-            this.frameIndex = this.CurrentFrame();
+            this.frameIndex = this.CurrentFrame;
         }
         return pixels;
     }

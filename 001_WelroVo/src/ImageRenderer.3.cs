@@ -15,15 +15,15 @@ internal partial class ImageRenderer : IDisposable
     internal ushort[] GetPixelsUShort(int frame, PixelRequest request)
     {
         if (frame == -1)
-            frame = CurrentFrame();
+            frame = CurrentFrame;
 
-        if (DataSet() == null || DataSet().Pixels == null)
+        if (DataSet == null || DataSet.Pixels == null)
             throw new DicomException((DicomStreamBase?)null, 85);
 
-        ushort[] result = DataSet().Pixels.GetFrameUInt16(frame, DataSet(), request, true).ToUInt16();
+        ushort[] result = DataSet.Pixels.GetFrameUInt16(frame, DataSet, request, true).ToUInt16();
         // The frame index is only recorded the first time; later calls leave it as it is.
         if (this.frameIndex == -1)
-            this.frameIndex = CurrentFrame();
+            this.frameIndex = CurrentFrame;
 
         return result;
     }
@@ -31,14 +31,14 @@ internal partial class ImageRenderer : IDisposable
     internal uint[] GetPixelsUInt(int frame, PixelRequest request)
     {
         if (frame == -1)
-            frame = CurrentFrame();
+            frame = CurrentFrame;
 
-        if (DataSet() == null || DataSet().Pixels == null)
+        if (DataSet == null || DataSet.Pixels == null)
             throw new DicomException((DicomStreamBase?)null, 85);
 
-        uint[] result = DataSet().Pixels.GetFrameUInt32(frame, DataSet(), request, true).ToUInt32();
+        uint[] result = DataSet.Pixels.GetFrameUInt32(frame, DataSet, request, true).ToUInt32();
         if (this.frameIndex == -1)
-            this.frameIndex = CurrentFrame();
+            this.frameIndex = CurrentFrame;
 
         return result;
     }
@@ -56,7 +56,7 @@ internal partial class ImageRenderer : IDisposable
         // Zero and negative frame numbers both mean the current frame here, whereas the pixel
         // getters only treat -1 that way.
         if (frame <= 0)
-            frame = CurrentFrame();
+            frame = CurrentFrame;
 
         DicomDataSet? presentationState = SelectPresentationState(frame);
         if (presentationState != null)
@@ -104,7 +104,7 @@ internal partial class ImageRenderer : IDisposable
         {
             // Any exception while resolving spacing or parsing the aspect ratio is absorbed by the
             // catch below and yields 1.
-            if (DataSet().ResolvePixelSpacing(out height, out width, out string units, RectangleF.Empty, frame) && units.Contains("mm"))
+            if (DataSet.ResolvePixelSpacing(out height, out width, out string units, RectangleF.Empty, frame) && units.Contains("mm"))
             {
                 size = new SizeF(width, height);
                 // This branch returns width over height, the inverse of the presentation-state
@@ -112,7 +112,7 @@ internal partial class ImageRenderer : IDisposable
                 return width / height;
             }
 
-            DicomAttribute attributePixelAspectRatio = DataSet().GetAttributeByKeyword(Keyword.PixelAspectRatio);
+            DicomAttribute attributePixelAspectRatio = DataSet.GetAttributeByKeyword(Keyword.PixelAspectRatio);
             if (!attributePixelAspectRatio.ExistsWithValue)
                 return 1f;
 
@@ -165,7 +165,7 @@ internal partial class ImageRenderer : IDisposable
     public void SetDataSet(DicomDataSet value)
     {
         currentDataSet = value;
-        RefreshCache();
+        RedrawImage();
     }
 
     public DicomDataSetCollection GetPresentationStates()
@@ -180,7 +180,7 @@ internal partial class ImageRenderer : IDisposable
             return;
 
         dataSets = value;
-        RefreshCache();
+        RedrawImage();
     }
 
     internal DicomDataSetCollection FindPresentationStates(int frame)
@@ -197,7 +197,7 @@ internal partial class ImageRenderer : IDisposable
 
     internal DicomDataSetCollection GetPresentationStatesForCurrentFrame()
     {
-        return FindPresentationStates(CurrentFrame());
+        return FindPresentationStates(CurrentFrame);
     }
 
     internal DicomDataSet SelectPresentationState(int frame)
@@ -225,7 +225,7 @@ internal partial class ImageRenderer : IDisposable
         if (frame == 0)
             throw new DicomException(999, "'Frame' parameter is 1-index not 0, first frame number should be 1");
 
-        if (DataSet().Pixels == null)
+        if (DataSet.Pixels == null)
             throw new DicomException(520);
 
         // An empty output size means rendering at the image's own size.
@@ -238,8 +238,8 @@ internal partial class ImageRenderer : IDisposable
         if (outputArea.Height * outputArea.Width <= 0)
             throw new DicomException(999, "Invalid Area, check the Matrix parameter");
 
-        if (DataSet()[Keyword.VOILUTSequence].ExistsWithValue)
-            voilutSequence = (DataSet()[Keyword.VOILUTSequence].Value as DicomDataSetCollection)!;
+        if (DataSet[Keyword.VOILUTSequence].ExistsWithValue)
+            voilutSequence = (DataSet[Keyword.VOILUTSequence].Value as DicomDataSetCollection)!;
         else
             voilutSequence = new DicomDataSetCollection();
 
@@ -248,15 +248,15 @@ internal partial class ImageRenderer : IDisposable
         // the dataset itself, so later renders no longer see it.
         if (windowCentre != float.MinValue && windowWidth != float.MinValue && (!applyBasicVOITransform || voilutSequence.Count == 0))
         {
-            DataSet().Remove(Keyword.VOILUTSequence);
+            DataSet.Remove(Keyword.VOILUTSequence);
             SetLevel(windowCentre);
             SetCachedValue(windowWidth);
         }
 
-        return RenderBitmap(true, matrix, outputArea, frame).Resize(outputSize, quality);
+        return RenderSkBitmap(true, matrix, outputArea, frame).Resize(outputSize, quality);
     }
 
-    public Bitmap RenderToBitmap(Size outputSize, PixelFormat outputFormat, Matrix matrix) => RenderToBitmap(outputSize, outputFormat, matrix, CurrentFrame(), float.MinValue, float.MinValue, true);
+    public Bitmap RenderToBitmap(Size outputSize, PixelFormat outputFormat, Matrix matrix) => RenderToBitmap(outputSize, outputFormat, matrix, CurrentFrame, float.MinValue, float.MinValue, true);
 
     #endregion INTERNAL
 }

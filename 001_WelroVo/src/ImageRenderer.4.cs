@@ -17,7 +17,7 @@ internal partial class ImageRenderer : IDisposable
         {
             throw new DicomException(999, "'Frame' parameter is 1-index not 0, first frame number should be 1");
         }
-        if (this.DataSet().Pixels == null)
+        if (this.DataSet.Pixels == null)
         {
             throw new DicomException(520);
         }
@@ -26,11 +26,11 @@ internal partial class ImageRenderer : IDisposable
         {
             size = this.GetImageSize();
         }
-        this.DataSet().CreatePixelRequest(matrix, frame, RequestType.Synchronous).a(this.GetImageSize(), size, matrix);
+        this.DataSet.CreatePixelRequest(matrix, frame, RequestType.Synchronous).a(this.GetImageSize(), size, matrix);
         DicomDataSetCollection dicomDataSetCollection;
-        if (this.DataSet()[Keyword.VOILUTSequence].ExistsWithValue)
+        if (this.DataSet[Keyword.VOILUTSequence].ExistsWithValue)
         {
-            dicomDataSetCollection = (this.DataSet()[Keyword.VOILUTSequence].Value as DicomDataSetCollection);
+            dicomDataSetCollection = (this.DataSet[Keyword.VOILUTSequence].Value as DicomDataSetCollection);
         }
         else
         {
@@ -42,7 +42,7 @@ internal partial class ImageRenderer : IDisposable
         if (level != float.MinValue && width != float.MinValue && (!keepVoiLut || voiLutItems.Count == 0))
         {
             // The VOI LUT sequence is removed so it no longer overrides the new level and width.
-            this.DataSet().Remove(Keyword.VOILUTSequence);
+            this.DataSet.Remove(Keyword.VOILUTSequence);
             this.SetLevel(level);
             this.SetCachedValue(width);
         }
@@ -66,7 +66,7 @@ internal partial class ImageRenderer : IDisposable
 
     public Bitmap RenderCurrentFrame()
     {
-        return this.RenderToBitmap(this.CurrentFrame(), float.MinValue, float.MinValue, true);
+        return this.RenderToBitmap(this.CurrentFrame, float.MinValue, float.MinValue, true);
     }
 
     public Bitmap RenderToBitmap(int frame, float level = float.MinValue, float width = float.MinValue, bool keepVoiLut = true)
@@ -78,9 +78,9 @@ internal partial class ImageRenderer : IDisposable
     internal DisplayMode EffectiveDisplayMode()
     {
         // Auto picks monochrome or RGB from Evaluate; any explicit mode is returned unchanged.
-        if (this.DisplayMode() != WelroVo.Enums.DisplayMode.Auto)
+        if (this.DisplayMode != WelroVo.Enums.DisplayMode.Auto)
         {
-            return this.DisplayMode();
+            return this.DisplayMode;
         }
         if (this.Evaluate())
         {
@@ -108,38 +108,38 @@ internal partial class ImageRenderer : IDisposable
 
     internal virtual void Draw(ViewportItem item, IViewer viewer)
     {
-        Rectangle rectangle = Rectangle.Intersect(item.Clip(), item.Bounds());
+        Rectangle rectangle = Rectangle.Intersect(item.Clip, item.Bounds);
         // Nothing is drawn when the clip and viewport bounds do not overlap.
         if (rectangle.Width != 0 && rectangle.Height != 0)
         {
-            using (PixelDataAccessor accessor = new PixelDataAccessor(this.DataSet()))
+            using (ReaderLock accessor = new ReaderLock(this.DataSet))
             {
-                Rectangle rectangle2 = this.GetBounds(item.Transform());
-                rectangle2.Intersect(item.Clip());
+                Rectangle rectangle2 = this.GetBounds(item.Transform);
+                rectangle2.Intersect(item.Clip);
                 // Also stops when the transformed image misses the clip entirely.
                 if (rectangle2.Height * rectangle2.Width <= 0)
                 {
                     return;
                 }
-                float zoom = DicomGlobal.Zoom(item.Transform());
+                float zoom = DicomGlobal.Zoom(item.Transform);
                 // When the GPU filter is chosen or the transform rotates or shears, the whole
                 // image is rendered untransformed and the target applies the transform; otherwise
                 // only the visible clipped region is rendered already transformed.
-                bool wholeImage = this.GetFilterMode(zoom, zoom) == FilterMode.Gpu || !MatrixExtensions.IsAxisAligned(item.Transform());
+                bool wholeImage = this.GetFilterMode(zoom, zoom) == FilterMode.Gpu || !MatrixExtensions.IsAxisAligned(item.Transform);
                 Bitmap bitmap;
                 if (wholeImage)
                 {
                     Rectangle rectangle3 = new Rectangle(Point.Empty, this.GetImageSize());
-                    bitmap = this.RenderBitmap(true, new Matrix(), rectangle3, item.Level());
+                    bitmap = this.RenderBitmap(true, new Matrix(), rectangle3, item.Level);
                 }
-                else if (this.DataSet().Pixels == null)
+                else if (this.DataSet.Pixels == null)
                 {
-                    Rectangle bounds = item.Bounds();
+                    Rectangle bounds = item.Bounds;
                     bitmap = new Bitmap(bounds.Width, bounds.Height);
                 }
                 else
                 {
-                    bitmap = this.RenderBitmap(true, item.Transform(), rectangle2, item.Level());
+                    bitmap = this.RenderBitmap(true, item.Transform, rectangle2, item.Level);
                 }
                 object sync = DicomMediaUtilities.GetGdiLockObject();
                 bool lockTaken = false;
@@ -148,24 +148,24 @@ internal partial class ImageRenderer : IDisposable
                     // GDI+ drawing is serialised through a shared lock; every lock taken here is
                     // released in the finally block even if drawing throws.
                     Monitor.Enter(sync, ref lockTaken);
-                    item.Target().SaveState();
-                    item.Target().SetClip(item.Clip());
-                    item.Target().SetTextColor(this.GetBackgroundColor());
+                    item.Target.SaveState();
+                    item.Target.SetClip(item.Clip);
+                    item.Target.SetTextColor(this.GetBackgroundColor());
                     if (wholeImage)
                     {
-                        item.Target().SaveState();
-                        item.Target().SetTransform(item.Transform());
+                        item.Target.SaveState();
+                        item.Target.SetTransform(item.Transform);
                         // The half-pixel offset places source pixel centres on integer coordinates
                         // once the target transform is applied.
-                        item.Target().DrawImageParallelogram(bitmap, PointF.Empty, new PointF(-0.5f, -0.5f));
-                        item.Target().RestoreState();
+                        item.Target.DrawImageParallelogram(bitmap, PointF.Empty, new PointF(-0.5f, -0.5f));
+                        item.Target.RestoreState();
                     }
                     else
                     {
-                        item.Target().DrawImageParallelogram(bitmap, rectangle2.Location, PointF.Empty);
+                        item.Target.DrawImageParallelogram(bitmap, rectangle2.Location, PointF.Empty);
                     }
-                    item.Target().ResetClip();
-                    item.Target().RestoreState();
+                    item.Target.ResetClip();
+                    item.Target.RestoreState();
                 }
                 finally
                 {
@@ -184,7 +184,7 @@ internal partial class ImageRenderer : IDisposable
         bool monochrome = this.EffectiveDisplayMode() == WelroVo.Enums.DisplayMode.Monochrome;
         int colourWidth = DicomGlobal.GetRegWord("ColourPixelWidth", 4);
         int pixelWidth = monochrome ? 1 : colourWidth;
-        DrawType drawType = monochrome ? DrawType.MONO8 : DrawType.COLOR32BIT;
+        DrawType drawType = monochrome ? DrawType.MONO8 : DrawType.RGB;
         // Rounds each row's byte count up to a multiple of four, the row alignment GDI+ bitmaps
         // require; e.g. width 101 at 3 bytes per pixel gives 303, padded to 304.
         int stride = area.Width * pixelWidth + 3 & -4;
@@ -213,7 +213,7 @@ internal partial class ImageRenderer : IDisposable
             colourFormat = PixelFormat.Format24bppRgb;
         }
         PixelFormat pixelFormat = monochrome ? PixelFormat.Format8bppIndexed : colourFormat;
-        DrawType drawType = monochrome ? DrawType.MONO8 : DrawType.COLOR32BIT;
+        DrawType drawType = monochrome ? DrawType.MONO8 : DrawType.RGB;
         int stride = area.Width * pixelWidth + 3 & -4;
         GCHandle gchandle = default(GCHandle);
         Bitmap result;

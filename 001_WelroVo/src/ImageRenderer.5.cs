@@ -161,7 +161,7 @@ internal partial class ImageRenderer : IDisposable
     public virtual Size GetDisplaySize()
     {
         Matrix matrix = ComputeTransform(GetImageSize(), true, StretchModes.NoStretch, null, null, GetPan(), false);
-        return ComputeDisplaySize(matrix);
+        return GetRenderedSize(matrix);
     }
 
     public void DrawImage(Array pixels, bool isColour, int bitsPerSample)
@@ -210,7 +210,7 @@ internal partial class ImageRenderer : IDisposable
     internal float[] GetRescaledValues(Array pixels, int frame, bool applyModality)
     {
         var mapper = new LookupMapper();
-        bool signed = GetPixelRepresentation() > 0;
+        bool signed = GetPixelRepresentation > 0;
         // The mask keeps only the stored bits. For example, BitsStored 12 gives 0xFFF.
         mapper.Mask = (1 << DataSet.BitsStored) - 1;
         // Signed data gets a bias of half the range, for example 2048 for 12 bits. This is passed

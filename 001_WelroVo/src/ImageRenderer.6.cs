@@ -131,7 +131,7 @@ internal partial class ImageRenderer : IDisposable
         if (request.ByteBuffer == null && request.ShortBuffer == null)
             request.ByteBuffer = DicomMediaUtilities.CreateByteArray((long)(request.Width * subPlaneOffset.Height));
 
-        PixelRequest pixelRequest = DataSet.CreatePixelRequest(transform, request.Stride, realTime ? RequestType.RealTime : RequestType.Normal);
+        PixelRequest pixelRequest = DataSet.CreatePixelRequest(transform, request.Stride, realTime ? RequestType.Synchronous : RequestType.Background);
         if (pixelRequest == null)
             return request.ByteBuffer;
 
@@ -385,7 +385,7 @@ internal partial class ImageRenderer : IDisposable
             {
                 if (!renderedOverlayGroups[cnt] && FrameFlags[cnt])
                 {
-                    CopyPixelData(request.Kind, request.ByteBuffer, request.Threshold, maskSourcePoints, maskDestPoints, request.Flags, height, request.Width, request.Height, (ushort)(0x6000 + cnt * 2), presentationState, DataSet, DicomMediaUtilities.ToGrayscaleByte(Palette[cnt]) * shutterMaskDepth, Palette[cnt], request.OffsetX, request.Stride);
+                    CopyPixelData(request.Kind, request.ByteBuffer, request.Threshold, maskSourcePoints, maskDestPoints, request.Flags, height, request.Width, request.Height, (ushort)(0x6000 + cnt * 2), presentationState, DataSet, DicomMediaUtilities.ToGrayscaleByte(OverlayColours[cnt]) * shutterMaskDepth, OverlayColours[cnt], request.OffsetX, request.Stride);
                 }
             }
         }

@@ -1086,11 +1086,11 @@ internal partial class ImageRenderer : IDisposable
 			// when a frame is needed. The delegate takes an int argument.
 			StreamCache cache = new StreamCache(transferSyntax, new Func<int, Stream>(source.OpenStream), this.GetCacheMode());
 			DicomAttribute dicomAttribute = new DicomAttribute(ExtractDataSet(this), cache);
-			this.DataSet().Add(dicomAttribute);
+			this.DataSet.Add(dicomAttribute);
 			// Recording the source transfer syntax lets later decoding treat the attribute's
 			// fragments as compressed in that syntax. Without it they would be read as native
 			// data.
-			this.DataSet().sourceTransferSyntax = transferSyntax;
+			this.DataSet.sourceTransferSyntax = transferSyntax;
 			return;
 		}
 		// Non-encapsulated data ignores transferSyntax entirely. The frames are always described
@@ -1099,6 +1099,6 @@ internal partial class ImageRenderer : IDisposable
 		// Only the offset and length are stored here. Nothing is read until the writer is asked
 		// for a frame.
 		writer.SetFileSource(source.Path, offset, length, UIDs.TransferSyntaxes.ExplicitVRLittleEndian);
-		this.DataSet().Add(new DicomAttribute(ExtractDataSet(this), writer));
+		this.DataSet.Add(new DicomAttribute(ExtractDataSet(this), writer));
 	}
 }

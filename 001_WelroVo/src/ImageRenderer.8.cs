@@ -151,7 +151,7 @@ internal partial class ImageRenderer : IDisposable
         {
             IPixelDecompressor decompressor = this.DataSet.GetDecompressor(this.DataSet.OriginalTS, this.CurrentFrame, false) as IPixelDecompressor;
             WelroVo.DicomDataSet dataSet = this.DataSet;
-            WelroVo.Internal.PixelRequest rp = dataSet.CreatePixelRequest(wait ? RequestType.Synchronous : RequestType.Asynchronous);
+            WelroVo.Internal.PixelRequest rp = dataSet.CreatePixelRequest(wait ? RequestType.Synchronous : RequestType.Background);
             if (decompressor != null && !decompressor.IsRequestComplete(rp))
             {
                 JobScheduler.Enqueue(new DecodeWorkItem(this, rp, 6000, true, true));

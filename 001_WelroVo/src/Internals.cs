@@ -20,7 +20,7 @@ internal class WeakItemCache<T> : CacheBase<T> where T : CacheableItem, ICompara
     }
   }
 
-  public void RemoveItem(T item)
+  public void Add(T item)
   {
     lock (GetSyncRoot())
     {
@@ -29,7 +29,7 @@ internal class WeakItemCache<T> : CacheBase<T> where T : CacheableItem, ICompara
     }
   }
 
-  public void GetTotalSize()
+  public void Clear()
   {
     lock (GetSyncRoot())
     {

@@ -40,10 +40,12 @@ internal class PaletteLut : CacheableItem, IComparable<PaletteLut>
 		Initialize();
 	}
 
+	public override int SizeInBytes => ByteCount();
+
 	/// <summary>
 	/// Sums the sizes of the existing tables for cache accounting. A null table counts as zero.
 	/// </summary>
-	public override int ByteCount()
+	public int ByteCount()
 	{
 		int num = 0;
 		if (GetRedLut().GetLookupTable() != null)
@@ -298,7 +300,7 @@ internal class PaletteLut : CacheableItem, IComparable<PaletteLut>
 	{
 		if (cacheable && DicomGlobal.GetRegWord("UseGlobalLUTCache", 1) > 0)
 		{
-			cache.RemoveItem(this);
+			cache.Add(this);
 		}
 	}
 

@@ -2,11 +2,11 @@ using System;
 
 namespace WelroVo
 {
-	internal abstract class Cacheable
+	internal abstract class CacheableItem
 	{
 		DateTime xd;
 
-		protected Cacheable()
+		protected CacheableItem()
 		{ }
 
 		public abstract int SizeInBytes { get; }
@@ -16,35 +16,33 @@ namespace WelroVo
 
 
 
-	internal class CacheArray<T> : CacheBase<T> where T : Cacheable
+	internal class ItemCache<T> : CacheBase<T> where T : CacheableItem
 	{
 		private readonly WeakReference[] array;
 
-		internal CacheArray(long n)
+		internal ItemCache(long n)
 		{
 			array = new WeakReference[n];
 		}
 
-        protected override bool Cleanable => true;
+        protected override bool IsEnabled => true;
 
-        public T this[int n]
+        public T Get(int n)
 		{
-			get
-			{
                 // An empty slot gives null without touching the usage time.
                 if (array == null || array[n] == null) return default;
                 // The target may already have been collected, in which case the result is null.
                 T tData = array[n].Target as T;
-				UsedNow(tData);
+				AddItem(tData);
 				return tData;
-			}
-			set
-			{
+		}
+
+		public void Set(int n, T value)
+		{
 				// The old entry is released before being replaced.
-				RemoveFromHardList(array[n]);
-				UsedNow(value);
+				RemoveItem(array[n]);
+				AddItem(value);
 				array[n] = new WeakReference(value);
-			}
 		}
 	}
 }

@@ -128,7 +128,7 @@ namespace WelroVo
 			{
 				match = table;
 				match.BuildTables();
-				HuffmanTable.cache.RemoveItem(match);
+				HuffmanTable.cache.Add(match);
 			}
 			return match;
 		}

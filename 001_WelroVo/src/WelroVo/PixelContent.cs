@@ -6,7 +6,7 @@ namespace WelroVo
     /// Holds one decoded pixel buffer in exactly one of four forms (raw array, byte, ushort or uint
     /// pool buffer) inside a ReusableGeneric, plus the size and request it was produced for.
     /// </summary>
-    internal class PixelContent : Cacheable, System.IDisposable
+    internal class PixelContent : CacheableItem, System.IDisposable
     {
         internal Size ActualSize;
 

@@ -18,7 +18,7 @@ namespace WelroVo
             public Exception e;
         }
 
-        internal class CacheableByteArray : Cacheable
+        internal class CacheableByteArray : CacheableItem
         {
             internal byte[] data;
 

@@ -2,9 +2,9 @@ using System;
 #nullable disable
 namespace WelroVo.InternalCodecs.JPEG
 {
-  internal class HuffmanTable : Cacheable, IComparable<HuffmanTable>
+  internal class HuffmanTable : CacheableItem, IComparable<HuffmanTable>
   {
-    private static readonly CacheCollection<HuffmanTable> Cache = new CacheCollection<HuffmanTable>(10);
+    private static readonly WeakItemCache<HuffmanTable> Cache = new WeakItemCache<HuffmanTable>(10);
     public static ushort[] ExtendLimit;
     public static ushort[] ExtendDiff;
     public static ushort[] DCBitMask;
@@ -98,7 +98,7 @@ namespace WelroVo.InternalCodecs.JPEG
     internal static HuffmanTable FromSignature(byte[] b, byte[] v, bool AC)
     {
       HuffmanTable key = new HuffmanTable(b, v, AC);
-      HuffmanTable huffmanTable = HuffmanTable.Cache.Find(key);
+      HuffmanTable huffmanTable = HuffmanTable.Cache.FindMatch(key);
       if (huffmanTable == null)
       {
         key.Populate();
