@@ -67,7 +67,7 @@ namespace TestClient2
             qido.ServerCertificateCustomValidationCallback = ValidateWindowsCertificate;
             var query = new WelroVo.DicomQuery()
             {
-                Level = WelroVo.Enums.QueryLevel.Instance,
+                Level = WelroVo.Enums.QueryLevel.INSTANCE,
                 Root = WelroVo.Enums.QueryRoot.Study
             };
 
@@ -76,7 +76,7 @@ namespace TestClient2
             // back, not just this image.
             queryDs.Add(WelroVo.Enums.Keyword.PatientID, ds.PatientID);
 
-            var results = qido.Query(queryDs, WelroVo.Enums.QueryRoot.Study, WelroVo.Enums.QueryLevel.Study);
+            var results = qido.Query(queryDs, WelroVo.Enums.QueryRoot.Study, WelroVo.Enums.QueryLevel.STUDY);
             Utils.Dump("QIDO", results);
         }
 

@@ -105,14 +105,14 @@ namespace WelroVo.DicomWeb
         }
 
         /// <summary>
-        /// The media type of a body sent in the given encoding: DICOM JSON, multipart DICOM XML or
-        /// multipart native DICOM.
+        /// The media type of a body sent in the given encoding: multipart DICOM JSON, DICOM XML or
+        /// native DICOM (the server reads request bodies as multipart).
         /// </summary>
         protected ContentType ReturnContentTypeForEncoding(DicomDataEncoding Encoding, string TransferSyntax)
         {
             switch (Encoding)
             {
-                case DicomDataEncoding.Json: return new ContentType(ContentTypes.DicomJson.MainType, TransferSyntax, null, false);
+                case DicomDataEncoding.Json: return new ContentType(ContentTypes.MultipartDicomJson.SubType, TransferSyntax, null, true);
                 case DicomDataEncoding.Xml: return new ContentType(ContentTypes.MultipartDicomXml.SubType, TransferSyntax, null, true);
                 default: return new ContentType(ContentTypes.MultipartDicom.SubType, TransferSyntax, null, true);
             }

@@ -175,6 +175,32 @@ namespace WelroVo.DicomWeb
         await WadoReceivedAsync.Invoke(args);
     }
 
+    public event Delegates.WorklistReceivedDelegate WorklistReceived;
+    internal void RaiseWorklistReceived(WorklistEventArgs args)
+    {
+      WorklistReceived?.Invoke(args);
+    }
+
+    public event Delegates.WorklistReceivedDelegateAsync WorklistReceivedAsync;
+    internal async Task InvokeWorklistAsync(WorklistEventArgs args)
+    {
+      if (WorklistReceivedAsync != null)
+        await WorklistReceivedAsync.Invoke(args);
+    }
+
+    public event Delegates.ErrorReceivedDelegate ErrorReceived;
+    internal void RaiseErrorReceived(ErrorEventArgs args)
+    {
+      ErrorReceived?.Invoke(args);
+    }
+
+    public event Delegates.ErrorReceivedDelegateAsync ErrorReceivedAsync;
+    internal async Task InvokeErrorAsync(ErrorEventArgs args)
+    {
+      if (ErrorReceivedAsync != null)
+        await ErrorReceivedAsync.Invoke(args);
+    }
+
     internal string GetBulkDataUrl(SequencePath path)
     {
       return BulkData.GetBulkDataUri(path);

@@ -7,6 +7,7 @@ namespace WelroVo.DicomWeb
     {
         NativeDICOM = 0,
         MetaDataOnly = 1,
-        Rendered = 2
+        Rendered = 2,
+        Thumbnail = 3
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using WelroVo.Enums;
-using WelroVo.Messages;
 
 namespace WelroVo.DicomWeb
 {
@@ -117,10 +116,10 @@ namespace WelroVo.DicomWeb
             // The work item is sent as a one-element collection. Binary parts are labelled with
             // TransferSyntax, and non-binary parts with an empty transfer syntax.
             WebContent? content = null;
-            content = WebContent.Create(new DicomDataSetCollection() { WorkItem },
-                                        _ => ReturnContentTypeForEncoding(Encoding, TransferSyntax),
-                                        (binary, _) => new PartContentType(ContentType.FromTransferSyntax(binary ? TransferSyntax : "")),
-                                        null, w=>Encoder.EncodeSequencePath(w));
+            content = WebContent.CreateFromDataSets(new DicomDataSetCollection() { WorkItem },
+                                        _ => new ContentTypeList(ReturnContentTypeForEncoding(Encoding, TransferSyntax)),
+                                        (binary, _) => new ContentTypeList(new ContentType(ContentTypes.MultipartOctetStream.SubType, binary ? TransferSyntax : "", null, true)),
+                                        null, null);
           
             System.Net.Http.HttpClientHandler? httpClientHandler = null;
 
@@ -168,7 +167,7 @@ namespace WelroVo.DicomWeb
                 AddAcceptHeaders(httpClient, RestfulResponse.XMLResponseMultiPart);
                 // .Result blocks the calling thread until the response arrives. A transport
                 // failure surfaces as an AggregateException, not as an error response.
-                Result = httpClient.PostAsync(Destination, RestfulRequest.Encode(content) as System.Net.Http.MultipartContent).Result;
+                Result = httpClient.PostAsync(Destination, RestfulRequest.ToHttpContent(content) as System.Net.Http.MultipartContent).Result;
                 // Result also keeps the last response on the instance, so callers can inspect it
                 // after methods that return only data.
                 return Result;
@@ -314,10 +313,10 @@ namespace WelroVo.DicomWeb
         
             WebContent? content;
             
-            content = WebContent.Create(new DicomDataSetCollection() { Json },
-                                         _ => ReturnContentTypeForEncoding(Encoding, WelroVo.UIDs.TransferSyntaxes.ExplicitVRLittleEndian),
-                                         (binary, _) => new PartContentType(ContentType.FromTransferSyntax(binary ? WelroVo.UIDs.TransferSyntaxes.ExplicitVRLittleEndian : "")),
-                                         null, w=>Encoder.EncodeSequencePath(w));
+            content = WebContent.CreateFromDataSets(new DicomDataSetCollection() { Json },
+                                         _ => new ContentTypeList(ReturnContentTypeForEncoding(Encoding, WelroVo.UIDs.TransferSyntaxes.ExplicitVRLittleEndian)),
+                                         (binary, _) => new ContentTypeList(new ContentType(ContentTypes.MultipartOctetStream.SubType, binary ? WelroVo.UIDs.TransferSyntaxes.ExplicitVRLittleEndian : "", null, true)),
+                                         null, null);
 
             System.Net.Http.HttpClientHandler? httpClientHandler = null;
 
@@ -348,7 +347,7 @@ namespace WelroVo.DicomWeb
                         httpClient.DefaultRequestHeaders.Add(keyValuePair.Key, keyValuePair.Value);
 
                 AddAcceptHeaders(httpClient, RestfulResponse.XMLResponseMultiPart);
-                Result= httpClient.PutAsync(Destination.TrimEnd('/') + "/" + TransactionUID + "/state", RestfulRequest.Encode(content) as System.Net.Http.MultipartContent).Result;
+                Result= httpClient.PutAsync(Destination.TrimEnd('/') + "/" + TransactionUID + "/state", RestfulRequest.ToHttpContent(content) as System.Net.Http.MultipartContent).Result;
                 return Result;
             }
             finally
@@ -384,10 +383,10 @@ namespace WelroVo.DicomWeb
             WebContent? content;
             
             
-            content = WebContent.Create(new DicomDataSetCollection() { WorkItem },
-                                        _ => ReturnContentTypeForEncoding(Encoding, TransferSyntax),
-                                        (binary, _) => new PartContentType(ContentType.FromTransferSyntax(binary ? TransferSyntax : "")),
-                                        null, w=>Encoder.EncodeSequencePath(w));
+            content = WebContent.CreateFromDataSets(new DicomDataSetCollection() { WorkItem },
+                                        _ => new ContentTypeList(ReturnContentTypeForEncoding(Encoding, TransferSyntax)),
+                                        (binary, _) => new ContentTypeList(new ContentType(ContentTypes.MultipartOctetStream.SubType, binary ? TransferSyntax : "", null, true)),
+                                        null, null);
           
 
             System.Net.Http.HttpClientHandler? httpClientHandler = null;
@@ -421,7 +420,7 @@ namespace WelroVo.DicomWeb
 
                 AddAcceptHeaders(httpClient, RestfulResponse.XMLResponseMultiPart);
                 string url = Destination.TrimEnd('/') + "/workitem?" + TransactionUID;
-                Result=httpClient.PostAsync(url, RestfulRequest.Encode(content) as System.Net.Http.MultipartContent).Result;
+                Result=httpClient.PostAsync(url, RestfulRequest.ToHttpContent(content) as System.Net.Http.MultipartContent).Result;
                 return Result;
             }
             finally
@@ -516,10 +515,10 @@ namespace WelroVo.DicomWeb
          
             // ReasonForCancellation may be null, in which case the collection holds a single null
             // entry for WebContent.Create to encode.
-            content = WebContent.Create(new DicomDataSetCollection() { ReasonForCancellation},
-                                        _ => ReturnContentTypeForEncoding(Encoding, TransferSyntax),
-                                        (binary, _) => new PartContentType(ContentType.FromTransferSyntax(binary ? TransferSyntax : "")),
-                                        null, w=>Encoder.EncodeSequencePath(w));
+            content = WebContent.CreateFromDataSets(new DicomDataSetCollection() { ReasonForCancellation},
+                                        _ => new ContentTypeList(ReturnContentTypeForEncoding(Encoding, TransferSyntax)),
+                                        (binary, _) => new ContentTypeList(new ContentType(ContentTypes.MultipartOctetStream.SubType, binary ? TransferSyntax : "", null, true)),
+                                        null, null);
           
             System.Net.Http.HttpClientHandler? httpClientHandler = null;
 
@@ -551,7 +550,7 @@ namespace WelroVo.DicomWeb
 
                 AddAcceptHeaders(httpClient, RestfulResponse.XMLResponseMultiPart);
                 string url = Destination.TrimEnd('/') + "/" + WorkItemUID + "/cancelrequest";
-                Result=httpClient.PostAsync(url, RestfulRequest.Encode(content) as System.Net.Http.MultipartContent).Result;
+                Result=httpClient.PostAsync(url, RestfulRequest.ToHttpContent(content) as System.Net.Http.MultipartContent).Result;
                 return Result;
             }
             finally

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Http;
-using WelroVo.Serializer;
 using WelroVo.Enums;
 using System.IO;
 using System.Linq;
@@ -15,8 +14,6 @@ using System.Net.Http.Headers;
 using System.Security.Principal;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
-using WelroVo.Enums.HL7;
-using WelroVo.Configuration;
 using System.Security.Claims;
 
 namespace WelroVo.DicomWeb
@@ -35,7 +32,7 @@ namespace WelroVo.DicomWeb
         [HttpOptions("workitems/{workItemUID}/cancelrequest")]
         [HttpOptions("workitems/")]
         [HttpOptions("workitems/{transactionUID}/state")]
-        public HttpResponseMessage Options()
+        public IActionResult Options()
         {
             // This answers CORS preflight for every workitem route. It allows any origin and lets
             // browsers cache the result for 86400 seconds, which is one day.
@@ -46,8 +43,13 @@ namespace WelroVo.DicomWeb
             // controller use.
             response.Headers.Add("Access-Control-Allow-Methods", "GET, POST, PUT");
             response.Headers.Add("Access-Control-Allow-Headers", "Access-Control-Allow-Headers, Origin,Accept, X-Requested-With, Content-Type, Access-Control-Request-Method, Access-Control-Request-Headers");
-            return response;
+            return new HttpResponseMessageResult(response);
         }
+
+        /// <summary>
+        /// As in the other DICOMweb routes, "async=true" in the query awaits the async handlers.
+        /// </summary>
+        bool UseAsyncEvents => Request.QueryString.Value?.Contains("async=true") ?? false;
 
         [HttpPost]
         [Route("workitems/")]
@@ -62,7 +64,7 @@ namespace WelroVo.DicomWeb
         {
             WorklistEventArgs eventArgs = null;
 
-            DicomWebServer webServer = DicomWebServer.Instance;
+            DicomWebServer webServer = DicomWebServer.GetCurrent();
             DicomDataSetCollection reader = new DicomDataSetCollection();
 
             try
@@ -70,7 +72,7 @@ namespace WelroVo.DicomWeb
                 // Parsing, the boundary lookup (capped at 4000 characters) and payload reading all
                 // happen inside this try. A missing or malformed Content-Type, or a body over the
                 // size cap, ends up in the catch as a 400, not an unhandled error.
-                RestfulResponse payload = new RestfulResponse(new MultipartReader(GetBoundary(Microsoft.Net.Http.Headers.MediaTypeHeaderValue.Parse(Request.ContentType), 4000), HttpContext.Request.Body), maximumMultipartBodyLength);
+                RestfulResponse payload = new RestfulResponse(new MultipartReader(GetMultipartBoundary(Microsoft.Net.Http.Headers.MediaTypeHeaderValue.Parse(Request.ContentType), 4000), HttpContext.Request.Body), maximumMultipartBodyLength);
                 payload.ResolveInternalUris(true);
                 reader = payload.Results;
             }
@@ -78,10 +80,10 @@ namespace WelroVo.DicomWeb
             {
                 ErrorEventArgs errorArgs = new ErrorEventArgs("Worklist: Create", ex);
 
-                if (webServer.UseAsyncEvents)
-                    await webServer.RaiseEventAsync(errorArgs);
+                if (UseAsyncEvents)
+                    await webServer.InvokeErrorAsync(errorArgs);
                 else
-                    webServer.RaiseEvent(errorArgs);
+                    webServer.RaiseErrorReceived(errorArgs);
 
                 // A handler can replace the default error text only by setting both
                 // CustomErrorName and CustomErrorDiscription. If either is empty, the exception
@@ -138,15 +140,15 @@ namespace WelroVo.DicomWeb
                 // success.
                 eventArgs = new WorklistEventArgs(WorkItemOperation.Create, dataSet, Request, dataSet.InstanceUID);
 
-                if (webServer.UseAsyncEvents)
-                    await webServer.RaiseEventAsync(eventArgs);
+                if (UseAsyncEvents)
+                    await webServer.InvokeWorklistAsync(eventArgs);
                 else
-                    webServer.RaiseEvent(eventArgs);
+                    webServer.RaiseWorklistReceived(eventArgs);
 
                 DicomDataSetCollection collection = new DicomDataSetCollection();
                 collection.Add(eventArgs.ResponseDataSet);
 
-                return new CustomActionResult(CreateResponse(collection, contentItem => ContentTypeList.ForWorkitem(), null, SelectContentType, null, eventArgs.Status));
+                return new HttpResponseMessageResult(CreateMultipartResponse(collection, contentItem => ContentTypeList.CreateFallback(), null, SelectContentType, null, eventArgs.Status));
             }
             else
             {
@@ -175,12 +177,12 @@ namespace WelroVo.DicomWeb
                 return BadRequest(ModelState);
             }
 
-            DicomWebServer webServer = DicomWebServer.Instance;
+            DicomWebServer webServer = DicomWebServer.GetCurrent();
             DicomDataSetCollection reader = new DicomDataSetCollection();
 
             try
             {
-                RestfulResponse payload = new RestfulResponse(new MultipartReader(GetBoundary(Microsoft.Net.Http.Headers.MediaTypeHeaderValue.Parse(Request.ContentType), 4000), HttpContext.Request.Body), maximumMultipartBodyLength);
+                RestfulResponse payload = new RestfulResponse(new MultipartReader(GetMultipartBoundary(Microsoft.Net.Http.Headers.MediaTypeHeaderValue.Parse(Request.ContentType), 4000), HttpContext.Request.Body), maximumMultipartBodyLength);
                 payload.ResolveInternalUris(true);
                 reader = payload.Results;
             }
@@ -188,10 +190,10 @@ namespace WelroVo.DicomWeb
             {
                 ErrorEventArgs errorArgs = new ErrorEventArgs("Worklist: Update", ex);
 
-                if (webServer.UseAsyncEvents)
-                    await webServer.RaiseEventAsync(errorArgs);
+                if (UseAsyncEvents)
+                    await webServer.InvokeErrorAsync(errorArgs);
                 else
-                    webServer.RaiseEvent(errorArgs);
+                    webServer.RaiseErrorReceived(errorArgs);
 
                 if (string.IsNullOrEmpty(errorArgs.CustomErrorName) || string.IsNullOrEmpty(errorArgs.CustomErrorDiscription))
                 {
@@ -225,15 +227,15 @@ namespace WelroVo.DicomWeb
 
                 eventArgs = new WorklistEventArgs(WorkItemOperation.Update, dataSet, Request, transactionUID);
 
-                if (webServer.UseAsyncEvents)
-                    await webServer.RaiseEventAsync(eventArgs);
+                if (UseAsyncEvents)
+                    await webServer.InvokeWorklistAsync(eventArgs);
                 else
-                    webServer.RaiseEvent(eventArgs);
+                    webServer.RaiseWorklistReceived(eventArgs);
 
                 DicomDataSetCollection collection = new DicomDataSetCollection();
                 collection.Add(eventArgs.ResponseDataSet);
 
-                return new CustomActionResult(CreateResponse(collection, contentItem => ContentTypeList.ForWorkitem(), null, SelectContentType, null, eventArgs.Status));
+                return new HttpResponseMessageResult(CreateMultipartResponse(collection, contentItem => ContentTypeList.CreateFallback(), null, SelectContentType, null, eventArgs.Status));
             }
             else
             {
@@ -254,12 +256,12 @@ namespace WelroVo.DicomWeb
         {
             WorklistEventArgs eventArgs = null;
 
-            DicomWebServer webServer = DicomWebServer.Instance;
+            DicomWebServer webServer = DicomWebServer.GetCurrent();
             DicomDataSetCollection reader = new DicomDataSetCollection();
 
             try
             {
-                RestfulResponse payload = new RestfulResponse(new MultipartReader(GetBoundary(Microsoft.Net.Http.Headers.MediaTypeHeaderValue.Parse(Request.ContentType), 4000), HttpContext.Request.Body), maximumMultipartBodyLength);
+                RestfulResponse payload = new RestfulResponse(new MultipartReader(GetMultipartBoundary(Microsoft.Net.Http.Headers.MediaTypeHeaderValue.Parse(Request.ContentType), 4000), HttpContext.Request.Body), maximumMultipartBodyLength);
                 payload.ResolveInternalUris(true);
                 reader = payload.Results;
             }
@@ -267,10 +269,10 @@ namespace WelroVo.DicomWeb
             {
                 ErrorEventArgs errorArgs = new ErrorEventArgs("Worklist: ChangeState", ex);
 
-                if (webServer.UseAsyncEvents)
-                    await webServer.RaiseEventAsync(errorArgs);
+                if (UseAsyncEvents)
+                    await webServer.InvokeErrorAsync(errorArgs);
                 else
-                    webServer.RaiseEvent(errorArgs);
+                    webServer.RaiseErrorReceived(errorArgs);
 
                 if (string.IsNullOrEmpty(errorArgs.CustomErrorName) || string.IsNullOrEmpty(errorArgs.CustomErrorDiscription))
                 {
@@ -345,15 +347,15 @@ namespace WelroVo.DicomWeb
                     // The URL transactionUID, not the dataset value, is passed as the event's UID.
                     eventArgs = new WorklistEventArgs(WorkItemOperation.ChangeState, dataSet, Request, transactionUID);
 
-                    if (webServer.UseAsyncEvents)
-                        await webServer.RaiseEventAsync(eventArgs);
+                    if (UseAsyncEvents)
+                        await webServer.InvokeWorklistAsync(eventArgs);
                     else
-                        webServer.RaiseEvent(eventArgs);
+                        webServer.RaiseWorklistReceived(eventArgs);
 
                     DicomDataSetCollection collection = new DicomDataSetCollection();
                     collection.Add(eventArgs.ResponseDataSet);
 
-                    return new CustomActionResult(CreateResponse(collection, contentItem => ContentTypeList.ForWorkitem(), null, SelectContentType, null, eventArgs.Status));
+                    return new HttpResponseMessageResult(CreateMultipartResponse(collection, contentItem => ContentTypeList.CreateFallback(), null, SelectContentType, null, eventArgs.Status));
                 }
             }
             else
@@ -375,22 +377,22 @@ namespace WelroVo.DicomWeb
         {
             WorklistEventArgs eventArgs = null;
 
-            DicomWebServer webServer = DicomWebServer.Instance;
+            DicomWebServer webServer = DicomWebServer.GetCurrent();
 
             try
             {
                 // All query-string pairs are passed to the handler as filters, including repeated
                 // keys, because a list is used rather than a dictionary.
-                List<KeyValuePair<string, string>> filterMatches = RestfulController.CollectQueryParameters(request);
+                List<KeyValuePair<string, string>> filterMatches = RestfulController.ParseQueryString(request);
 
                 // Searches always use the UnifiedProcedureStep root at IMAGE level. The handler
                 // fills Results and may adjust Limit, Offset and Warnings.
                 eventArgs = new WorklistEventArgs(WorkItemOperation.Search, filterMatches, QueryRoot.UnifiedProcedureStep, QueryLevel.IMAGE, request);
 
-                if (webServer.UseAsyncEvents)
-                    await webServer.RaiseEventAsync(eventArgs);
+                if (UseAsyncEvents)
+                    await webServer.InvokeWorklistAsync(eventArgs);
                 else
-                    webServer.RaiseEvent(eventArgs);
+                    webServer.RaiseWorklistReceived(eventArgs);
 
                 // Offset and Limit come from the event handler after it runs. With Offset 10,
                 // Limit 5 and 20 results, 20 > 15, so the warning is added and results 11 to 15
@@ -409,10 +411,10 @@ namespace WelroVo.DicomWeb
                 // response.
                 if (!results.Any())
                 {
-                    return new CustomActionResult(CreateResponse(HttpStatusCode.NoContent, ""));
+                    return new HttpResponseMessageResult(CreateErrorResponse(HttpStatusCode.NoContent, ""));
                 }
 
-                var message = CreateResponse(results, contentItem => ContentTypeList.ForSearch(), null, SelectContentType, null, HttpStatusCode.OK);
+                var message = CreateMultipartResponse(results, contentItem => ContentTypeList.CreateDefault(), null, SelectContentType, null, HttpStatusCode.OK);
 
                 foreach (string warning in eventArgs.Warnings)
                 {
@@ -422,16 +424,16 @@ namespace WelroVo.DicomWeb
                     message.Headers.Warning.Add(new WarningHeaderValue(299, "SERVICE", $"\"{warning}\""));
                 }
 
-                return new CustomActionResult(message);
+                return new HttpResponseMessageResult(message);
             }
             catch (Exception ex)
             {
                 ErrorEventArgs errorArgs = new ErrorEventArgs("Worklist: Search", ex);
 
-                if (webServer.UseAsyncEvents)
-                    await webServer.RaiseEventAsync(errorArgs);
+                if (UseAsyncEvents)
+                    await webServer.InvokeErrorAsync(errorArgs);
                 else
-                    webServer.RaiseEvent(errorArgs);
+                    webServer.RaiseErrorReceived(errorArgs);
 
                 if (string.IsNullOrEmpty(errorArgs.CustomErrorName) || string.IsNullOrEmpty(errorArgs.CustomErrorDiscription))
                 {
@@ -456,7 +458,7 @@ namespace WelroVo.DicomWeb
 
         async Task<IActionResult> RetrieveWorkitemAsync(string workitemUID)
         {
-            DicomWebServer webServer = DicomWebServer.Instance;
+            DicomWebServer webServer = DicomWebServer.GetCurrent();
 
             try
             {
@@ -464,42 +466,42 @@ namespace WelroVo.DicomWeb
                 // here.
                 if (string.IsNullOrEmpty(workitemUID))
                 {
-                    return new CustomActionResult(new HttpResponseMessage(HttpStatusCode.BadRequest));
+                    return new HttpResponseMessageResult(new HttpResponseMessage(HttpStatusCode.BadRequest));
                 }
 
                 // The candidate list holds the supported types first, then every default type.
                 // SelectContentType picks the transfer syntax from this list based on the request.
-                ContentTypeList supportedContentTypes = ContentTypeList.From(ContentTypeDefaults.Get(true, true));
+                ContentTypeList supportedContentTypes = ContentTypeList.ParseContentTypes(TransferSyntaxLister.VisibleContentTypes(true, true));
                 ContentTypeList candidates = new ContentTypeList(supportedContentTypes);
-                candidates.AddRange(ContentTypeDefaults.All());
+                candidates.AddRange(TransferSyntaxLister.VisibleContentTypes());
 
                 WorklistEventArgs eventArgs = new WorklistEventArgs(WorkItemOperation.Retreive, workitemUID, SelectContentType(candidates).TransferSyntax, Request);
                 // The client's Accept types are handed to the handler so that it can choose what
                 // to return.
-                eventArgs.RequestedContentTypes = GetAcceptedContentTypes().ToList();
+                eventArgs.RequestedContentTypes = GetAcceptedMediaTypes().ToList();
 
-                if (webServer.UseAsyncEvents)
-                    await webServer.RaiseEventAsync(eventArgs);
+                if (UseAsyncEvents)
+                    await webServer.InvokeWorklistAsync(eventArgs);
                 else
-                    webServer.RaiseEvent(eventArgs);
+                    webServer.RaiseWorklistReceived(eventArgs);
 
                 // Each returned dataset is typed by the supported list. The attribute filter
                 // callback from the server lets the host trim attributes before they are sent.
-                return new CustomActionResult(CreateResponse(eventArgs.Results,
+                return new HttpResponseMessageResult(CreateMultipartResponse(eventArgs.Results,
                                                             dataSet => supportedContentTypes.ForDataSet(dataSet),
-                                                            (flag, text) => ContentTypeDefaults.All(),
+                                                            (flag, text) => TransferSyntaxLister.VisibleContentTypes(),
                                                             SelectContentType,
-                                                            webServer.AttributeFilterCallback,
+                                                            webServer.GetBulkDataUrl,
                                                             HttpStatusCode.OK));
             }
             catch (Exception ex)
             {
                 ErrorEventArgs errorArgs = new ErrorEventArgs("Worklist: Retrieve", ex);
 
-                if (webServer.UseAsyncEvents)
-                    await webServer.RaiseEventAsync(errorArgs);
+                if (UseAsyncEvents)
+                    await webServer.InvokeErrorAsync(errorArgs);
                 else
-                    webServer.RaiseEvent(errorArgs);
+                    webServer.RaiseErrorReceived(errorArgs);
 
                 if (string.IsNullOrEmpty(errorArgs.CustomErrorName) || string.IsNullOrEmpty(errorArgs.CustomErrorDiscription))
                 {
@@ -532,12 +534,12 @@ namespace WelroVo.DicomWeb
                 return BadRequest(ModelState);
             }
 
-            DicomWebServer webServer = DicomWebServer.Instance;
+            DicomWebServer webServer = DicomWebServer.GetCurrent();
             DicomDataSetCollection reader = new DicomDataSetCollection();
 
             try
             {
-                RestfulResponse payload = new RestfulResponse(new MultipartReader(GetBoundary(Microsoft.Net.Http.Headers.MediaTypeHeaderValue.Parse(Request.ContentType), 4000), HttpContext.Request.Body), maximumMultipartBodyLength);
+                RestfulResponse payload = new RestfulResponse(new MultipartReader(GetMultipartBoundary(Microsoft.Net.Http.Headers.MediaTypeHeaderValue.Parse(Request.ContentType), 4000), HttpContext.Request.Body), maximumMultipartBodyLength);
                 payload.ResolveInternalUris(true);
                 reader = payload.Results;
             }
@@ -545,10 +547,10 @@ namespace WelroVo.DicomWeb
             {
                 ErrorEventArgs errorArgs = new ErrorEventArgs("Worklist: Cancel", ex);
 
-                if (webServer.UseAsyncEvents)
-                    await webServer.RaiseEventAsync(errorArgs);
+                if (UseAsyncEvents)
+                    await webServer.InvokeErrorAsync(errorArgs);
                 else
-                    webServer.RaiseEvent(errorArgs);
+                    webServer.RaiseErrorReceived(errorArgs);
 
                 if (string.IsNullOrEmpty(errorArgs.CustomErrorName) || string.IsNullOrEmpty(errorArgs.CustomErrorDiscription))
                 {
@@ -578,15 +580,15 @@ namespace WelroVo.DicomWeb
                 // no checks on its contents.
                 eventArgs = new WorklistEventArgs(WorkItemOperation.RequestCancellation, dataSet, Request, workItemUID);
 
-                if (webServer.UseAsyncEvents)
-                    await webServer.RaiseEventAsync(eventArgs);
+                if (UseAsyncEvents)
+                    await webServer.InvokeWorklistAsync(eventArgs);
                 else
-                    webServer.RaiseEvent(eventArgs);
+                    webServer.RaiseWorklistReceived(eventArgs);
 
                 DicomDataSetCollection collection = new DicomDataSetCollection();
                 collection.Add(eventArgs.ResponseDataSet);
 
-                return new CustomActionResult(CreateResponse(collection, contentItem => ContentTypeList.ForWorkitem(), null, SelectContentType, null, eventArgs.Status));
+                return new HttpResponseMessageResult(CreateMultipartResponse(collection, contentItem => ContentTypeList.CreateFallback(), null, SelectContentType, null, eventArgs.Status));
             }
             else
             {

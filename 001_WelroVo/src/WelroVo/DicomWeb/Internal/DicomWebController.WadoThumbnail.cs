@@ -83,7 +83,7 @@ namespace WelroVo.DicomWeb.Internal
         [Route("WADO/studies/{studyUID}/series/{seriesUID}/instances/{instanceUID}/thumbnail")]
         [Route("WADO/studies/{studyUID}/series/{seriesUID}/instances/{instanceUID}/frames/{frames}/thumbnail")]
         [HttpOptions]
-        public static IActionResult Options()
+        public IActionResult Options()
         {
             // The same CORS headers are repeated on GET responses, so changing one set without the
             // other gives preflight and actual responses that disagree; a max age of 86400 seconds
@@ -99,7 +99,7 @@ namespace WelroVo.DicomWeb.Internal
                 }
             };
 
-            return new RestfulActionResult(result);
+            return new HttpResponseMessageResult(result);
         }
 
         /// <summary>
@@ -119,9 +119,7 @@ namespace WelroVo.DicomWeb.Internal
         /// <returns>The thumbnail image that is created.</returns>
         private async Task<IActionResult> GetWadoThumbnail(string level, string studyUID, string seriesUID = null, string instanceUID = null, string frames = null)
         {
-            // The HTTP context must be set before the server instance is fetched from the request.
-            SetHttpContext(Request);
-            var controller = DicomWebServer.GetInstance(Request);
+            var controller = DicomWebServer.GetCurrent();
 
             try
             {
@@ -129,53 +127,45 @@ namespace WelroVo.DicomWeb.Internal
                 // empty study UID or level.
                 if (String.IsNullOrEmpty(studyUID))
                 {
-                    return new RestfulActionResult(RestfulController.GetError(HttpStatusCode.BadRequest, "StudyUID is required and cannot be null or empty."));
+                    return new HttpResponseMessageResult(CreateErrorResponse(HttpStatusCode.BadRequest, "StudyUID is required and cannot be null or empty."));
                 }
 
                 if (String.IsNullOrEmpty(level))
                 {
-                    return new RestfulActionResult(RestfulController.GetError(HttpStatusCode.BadRequest, "Level is required and cannot be null or empty."));
+                    return new HttpResponseMessageResult(CreateErrorResponse(HttpStatusCode.BadRequest, "Level is required and cannot be null or empty."));
                 }
 
                 WadoEventArgs e = null;
 
                 //Get the wado response items from the url.
 
-                var queryItems = GetQueryItems(Request);
-
-                e = new WadoEventArgs(Request, level, null, false, studyUID, seriesUID, instanceUID, frames, queryItems);
+                e = new WadoEventArgs(Request, level, null, false, studyUID, seriesUID, instanceUID, frames);
 
                 e.WadoOperation = WADOOption.Thumbnail;
 
                 //Send to the product owner for processing.
 
-                if (controller.HasAsyncRetrieveHandler)
+                // As in the other WADO routes, "async=true" in the query awaits the async handlers.
+                if (Request.QueryString.Value?.Contains("async=true") ?? false)
                 {
-                    // When an async handler is registered it is awaited and the synchronous one is
-                    // not called; only one of the two runs per request.
-                    await controller.RetrieveDataSetsS(e);
+                    await controller.InvokeWadoAsync(e);
                 }
                 else
                 {
-                    controller.RetrieveDataSets(e);
+                    controller.RaiseWadoReceived(e);
                 }
 
-                // An error with status OK or PartialContent does not stop the response;
-                // PartialContent instead becomes the status of the image response below.
-                if (e.Error != null && e.Error.StatusCode != HttpStatusCode.OK && e.Error.StatusCode != HttpStatusCode.PartialContent)
-                    return e.Error;
-
-                var dicomDataSets = e.Results;
+                var dicomDataSets = e.results;
 
                 // Both a null result and an empty result give a NoContent response with an empty
                 // message.
                 if (dicomDataSets == null)
                 {
-                    return new RestfulActionResult(RestfulController.GetError(HttpStatusCode.NoContent, ""));
+                    return new HttpResponseMessageResult(CreateErrorResponse(HttpStatusCode.NoContent, ""));
                 }
                 if (dicomDataSets != null && !dicomDataSets.Any())
                 {
-                    return new RestfulActionResult(RestfulController.GetError(HttpStatusCode.NoContent, ""));
+                    return new HttpResponseMessageResult(CreateErrorResponse(HttpStatusCode.NoContent, ""));
                 }
                 ContentType contentType = null;
 
@@ -187,23 +177,24 @@ namespace WelroVo.DicomWeb.Internal
 
                 //Determine the thumbnail data.
 
-                var renderInfo = RestfulController.GetRenderInfo(dicomDataSets.First(), true, true);
-                contentType = GetThumbnailContentType(renderInfo);
+                // The rendered media types of the first data set, multipart when more than one data
+                // set is returned, negotiated against the request.
+                contentType = SelectContentType(CreateMediaTypes(dicomDataSets.First(), dicomDataSets.Count() <= 1, dicomDataSets.Count() > 1));
 
                 if (contentType == null)
                 {
                     // JPEG is the fallback format, and it is marked multipart only when more than
                     // one data set is returned.
-                    contentType = new ContentType("image/jpeg", multipart: dicomDataSets.Count() > 1);
+                    contentType = new ContentType("image/jpeg", null, null, dicomDataSets.Count() > 1);
                 }
 
                 var webContent = new WebContent();
                 // Every data set receives the same content type through the callback.
-                webContent.SetContent(dicomDataSets, GetContentType);
+                webContent.AddParts(dicomDataSets, GetContentType);
 
-                var result = new HttpResponseMessage(e.Error == null ? HttpStatusCode.OK : e.Error.StatusCode)
+                var result = new HttpResponseMessage(HttpStatusCode.OK)
                 {
-                    Content = webContent.ToHttpContent(),
+                    Content = RestfulRequest.ToHttpContent(webContent),
                     Headers =
                     {
                         { "Access-Control-Allow-Origin", "*" },
@@ -213,13 +204,13 @@ namespace WelroVo.DicomWeb.Internal
                     }
                 };
 
-                return new RestfulActionResult(result);
+                return new HttpResponseMessageResult(result);
             }
             catch (Exception ex)
             {
                 // Any exception, including one from the retrieval handler, becomes a 500 response
                 // whose body carries the message and stack trace.
-                return new RestfulActionResult(RestfulController.GetError(HttpStatusCode.InternalServerError, ex.Message + Environment.NewLine + ex.StackTrace));
+                return new HttpResponseMessageResult(CreateErrorResponse(HttpStatusCode.InternalServerError, ex.Message + Environment.NewLine + ex.StackTrace));
             }
         }
     }
