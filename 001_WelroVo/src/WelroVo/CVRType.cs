@@ -205,6 +205,34 @@ namespace WelroVo
             QuestionPair = 0x3F3F, // ??
             ImplicitUidCode = 0x4955;
 
+        /// <summary>
+        /// Codes that are not on the wire: no VR set yet (resolved from the dictionary when
+        /// needed), and the dictionary's "either" VRs, resolved from the data set when written
+        /// (DicomAttribute.ResolveVR). OB-or-OW is the PD code that ResolveVR keeps for pixel data
+        /// and turns into OW elsewhere; US-or-SS reads with a 2 byte length (Z2) and US-or-OW is
+        /// binary (Z5, IsStringVR).
+        /// </summary>
+        public const UInt16
+            Unspecified = 0,
+            Empty = Unspecified,
+            Unknown = Unspecified,
+            None = Unspecified,
+            OBorOW = PersonDataCode,
+            USorSS = ProprietaryTwo,
+            USorOW = ProprietaryFive;
+
+        /// <summary>
+        /// The same codes under the RT_ names that the element-reading switches use.
+        /// </summary>
+        public const UInt16
+            RT_AE = AE, RT_AS = AS, RT_AT = AT, RT_CS = CS, RT_DA = DA, RT_DS = DS, RT_DT = DT,
+            RT_FL = FL, RT_FD = FD, RT_IS = IS, RT_LO = LO, RT_LT = LT, RT_OB = OB, RT_OD = OD,
+            RT_OF = OF, RT_OL = OL, RT_OV = OV, RT_OW = OW, RT_PN = PN, RT_SH = SH, RT_SL = SL,
+            RT_SQ = SQ, RT_SS = SS, RT_ST = ST, RT_SV = SV, RT_TM = TM, RT_UC = UC, RT_UI = UI,
+            RT_UL = UL, RT_UN = UN, RT_UR = UR, RT_US = US, RT_UT = UT, RT_UV = UV,
+            RT_Z2 = ProprietaryTwo, RT_Z3 = ProprietaryThree,
+            RT_NO = NoneCode, RT_Blank = Blank, RT_Unknown = QuestionPair, RT_IU = ImplicitUidCode;
+
         #region CVRType Validators
 
         internal static readonly DicomAttribute.Validator Validator_NoBackslash = new DicomAttribute.Validator(DicomAttribute.BackslashPattern, 800, false);

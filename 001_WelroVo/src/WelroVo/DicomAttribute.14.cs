@@ -14,78 +14,78 @@ namespace WelroVo
 				var validatorTypes = new List<Validator>();
 				// Each representation maps to the rules its text must pass; an empty list means no
 				// text rule applies, including UN and any representation not listed.
-				switch ((VR)VR2)
+				switch ((ushort)VR2)
 				{
 
 					// Return empty lists
-					case VR.AT:
-					case VR.FD:
-					case VR.FL:
-					case VR.LT:
-					case VR.OB:
-					case VR.OD:
-					case VR.OF:
-					case VR.OL:
-					case VR.OW:
-					case VR.SL:
-					case VR.SQ:
-					case VR.SS:
-					case VR.ST:
-					case VR.UL:
-					case VR.SV:
-					case VR.US:
-					case VR.UV:
+					case CVRType.AT:
+					case CVRType.FD:
+					case CVRType.FL:
+					case CVRType.LT:
+					case CVRType.OB:
+					case CVRType.OD:
+					case CVRType.OF:
+					case CVRType.OL:
+					case CVRType.OW:
+					case CVRType.SL:
+					case CVRType.SQ:
+					case CVRType.SS:
+					case CVRType.ST:
+					case CVRType.UL:
+					case CVRType.SV:
+					case CVRType.US:
+					case CVRType.UV:
 						break;
 
 
-					case VR.AE:
+					case CVRType.AE:
 						validatorTypes.Add(CVRType.ValidatorAE);
 						break;
-					case VR.AS:
+					case CVRType.AS:
 						validatorTypes.Add(CVRType.ValidatorAS);
 						break;
-					case VR.CS:
+					case CVRType.CS:
 						validatorTypes.Add(CVRType.ValidatorCS);
 						break;
-					case VR.DA:
+					case CVRType.DA:
 						validatorTypes.Add(CVRType.ValidatorDA);
 						break;
-					case VR.DS:
+					case CVRType.DS:
 						validatorTypes.Add(CVRType.ValidatorDS);
 						break;
-					case VR.DT:
+					case CVRType.DT:
 						validatorTypes.Add(CVRType.ValidatorDT);
 						break;
-					case VR.IS:
+					case CVRType.IS:
 						validatorTypes.Add(CVRType.ValidatorIS);
 						break;
-					case VR.LO:
-					case VR.UC:
+					case CVRType.LO:
+					case CVRType.UC:
 						validatorTypes.Add(CVRType.Validator_NoBackslash);
 						break;
-					case VR.PN:
+					case CVRType.PN:
 						validatorTypes.Add(CVRType.Validator_NoBackslash);
 						// PN gets both checks, so a name must pass the backslash rule and the
 						// component delimiter rule as separate list entries.
 						validatorTypes.Add(CVRType.ValidatorPN_ExceedingComponentDelimeters);
 						break;
-					case VR.TM:
+					case CVRType.TM:
 						validatorTypes.Add(CVRType.ValidatorTM);
 						break;
 					// UID values are checked by five separate rules, each in its own list entry.
-					case VR.UI:
+					case CVRType.UI:
 						validatorTypes.Add(CVRType.ValidatorUI_DOTStartEnd);
 						validatorTypes.Add(CVRType.ValidatorUI_DOTDouble);
 						validatorTypes.Add(CVRType.ValidatorUI_DOTMissing);
 						validatorTypes.Add(CVRType.ValidatorUI_Leading0);
 						validatorTypes.Add(CVRType.ValidatorUI_NonNumeric);
 						break;
-					case VR.UN:
+					case CVRType.UN:
 						break;
-					case VR.UR:
+					case CVRType.UR:
 						validatorTypes.Add(CVRType.ValidatorUR);
 						break;
-					case VR.SH:
+					case CVRType.SH:
 						validatorTypes.Add(CVRType.Validator_NoBackslash);
 						break;
 					default: break;
