@@ -5,14 +5,8 @@ using WelroVo.Internal;
 
 internal interface IViewer : IDisposable
 {
-    /// <summary>
-    /// SpecialName marks these methods as special to tools that read the metadata, while they are
-    /// still ordinary methods in C#.
-    /// </summary>
-    [System.Runtime.CompilerServices.SpecialName]
-    ViewerState CurrentItem();
-    [System.Runtime.CompilerServices.SpecialName]
-    ViewerMode Mode();
+    ViewerState CurrentItem { get; }
+    ViewerMode Mode { get; }
     void Open(ImageRenderer renderer, ViewportItem item);
     void Attach(ViewerState state);
     void Detach(ViewerState state);

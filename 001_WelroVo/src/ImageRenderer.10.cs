@@ -46,7 +46,7 @@ internal partial class ImageRenderer : IDisposable
         RectangleF bounds = new RectangleF(Point.Empty, GetImageSize());
         if (presentationState != null && HasFeature(PresentationStateFeatures.DisplayArea))
             bounds = ComputeDisplayArea(presentationState);
-        return DicomMediaUtilities.TransformBounds(transform, bounds);
+        return Utils.BoundingRectangle(transform, bounds);
     }
 
     //*** Displayed area taken from the presentation state's displayed area selection
@@ -71,7 +71,7 @@ internal partial class ImageRenderer : IDisposable
                 area = Rectangle.FromLTRB(topLeft[0], topLeft[1], bottomRight[0], bottomRight[1]);
                 // Normalize runs before the shift so that corners given in reverse order still
                 // give a positive width and height.
-                area = DicomMediaUtilities.Normalize(area);
+                area = Utils.NormalizeRect(area);
                 // DICOM displayed-area corners are 1-based and inclusive; shifting X and Y back by
                 // one gives 0-based pixel coordinates. Example: corners (1,1) and (512,512) become
                 // X=0, Y=0.

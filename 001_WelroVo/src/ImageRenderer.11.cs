@@ -293,11 +293,11 @@ internal partial class ImageRenderer
 	{
 		// Inverting always takes the stretched path, whatever doStretched was passed as.
 		doStretched |= invert;
-		viewport = DicomMediaUtilities.NormalizeRectangle(viewport);
+		viewport = Utils.NormalizeRect(viewport);
 		// A viewport with zero Right or Bottom (including Rectangle.Empty) is replaced by the size
 		// of the default matrix for the chosen stretch flag.
 		if (viewport.Right == 0 || viewport.Bottom == 0)
-			viewport.Size = CalculateMatrix(GetDefaultMatrix(doStretched));
+			viewport.Size = GetRenderedSize(GetDefaultMatrix(doStretched));
 		// A zoom of 0 is treated as 1 so the target size below never collapses to nothing.
 		if (zoom == 0)
 			zoom = 1f;

@@ -107,13 +107,13 @@ internal partial class ImageRenderer
 		mSpatial.Scale(zoom.Value, zoom.Value, MatrixOrder.Append);
 		// Translating by the normalized bounds' location moves the scaled image's top-left corner
 		// to zero before centring or panning.
-		PointF origin = DicomMediaUtilities.NormalizeRectangle(GetTransformedBounds(mSpatial)).Location;
+		PointF origin = Utils.NormalizeRect(GetTransformedBounds(mSpatial)).Location;
 		mCurrent.Translate(-origin.X, -origin.Y, MatrixOrder.Append);
 
 		switch (stretchMode.Value)
 		{
 			case StretchModes.StretchCentred:
-				SizeF scaled = DicomMediaUtilities.NormalizeRectangle(GetTransformedBounds(mCurrent)).Size;
+				SizeF scaled = Utils.NormalizeRect(GetTransformedBounds(mCurrent)).Size;
 				mCurrent.Translate((sz.Width - scaled.Width) / 2f, (sz.Height - scaled.Height) / 2f, MatrixOrder.Append);
 				break;
 			case StretchModes.TrueSize:

@@ -108,7 +108,7 @@ internal partial class ImageRenderer : IDisposable
             }
         }
         dicomDataSet.Add(new DicomAttribute(Keyword.PixelData, array, dicomDataSet));
-        dicomDataSet.aa();
+        dicomDataSet.AddSourceImageSequence();
         dicomDataSet.SetString(Keyword.SOPInstanceUID, DicomGlobal.NewUID());
         dicomDataSet.NormalizeFrameGroups(frame);
         Point point = new Point(0, 0);
@@ -116,7 +116,7 @@ internal partial class ImageRenderer : IDisposable
         int num6 = Convert.ToInt32(this.DataSet[Keyword.BitsAllocated].Value);
         // The selected source frame is rendered through the matrix straight into the new pixel
         // array, using a stride of output width times bytes per pixel.
-        this.i(array, (ushort[])null, rectangle3, DrawType.UNCHANGED, matrix, rectangle3, rectangle.Width * num, num, num6, (IList<Color>)null, true, PixelBufferKind.Fourth, frame, true, false, false);
+        this.RenderPixels(array, (ushort[])null, rectangle3, DrawType.UNCHANGED, matrix, rectangle3, rectangle.Width * num, num, num6, (IList<Color>)null, true, PixelBufferKind.Fourth, frame, true, false, false);
         // When mask subtraction applies, the result can be negative, so the pixel representation
         // is marked as signed.
         if (this.GetMaskRange(frame) != null)
@@ -132,7 +132,7 @@ internal partial class ImageRenderer : IDisposable
         {
             case DrawType.MONO32:
             {
-                byte grey = DicomMediaUtilities.ToGrayscaleByte(this.ck());
+                byte grey = DicomMediaUtilities.ToGrayscaleByte(this.GetBackgroundColor());
                 for (int i = 0; i < buffer.Length; i++)
                 {
                     buffer[i] = grey;
@@ -141,7 +141,7 @@ internal partial class ImageRenderer : IDisposable
             }
             case DrawType.MONO16:
             {
-                byte[] greyBytes = BitConverter.GetBytes(DicomMediaUtilities.ToGrayscaleUShort(this.ck()));
+                byte[] greyBytes = BitConverter.GetBytes(DicomMediaUtilities.ToGrayscaleUShort(this.GetBackgroundColor()));
                 for (int i = 0; i < buffer.Length; i += 2)
                 {
                     // Each 16-bit grey value is written high byte first, the reverse of the order
@@ -163,7 +163,7 @@ internal partial class ImageRenderer : IDisposable
             }
             case DrawType.MONO8:
             {
-                byte grey = DicomMediaUtilities.ToGrayscaleByte(this.ck());
+                byte grey = DicomMediaUtilities.ToGrayscaleByte(this.GetBackgroundColor());
                 for (int i = 0; i < buffer.Length; i++)
                 {
                     buffer[i] = grey;
@@ -175,9 +175,9 @@ internal partial class ImageRenderer : IDisposable
             {
                 for (int i = 0; i < buffer.Length; i += 3)
                 {
-                    buffer[i] = this.ck().R;
-                    buffer[i + 1] = this.ck().G;
-                    buffer[i + 2] = this.ck().B;
+                    buffer[i] = this.GetBackgroundColor().R;
+                    buffer[i + 1] = this.GetBackgroundColor().G;
+                    buffer[i + 2] = this.GetBackgroundColor().B;
                 }
                 break;
             }

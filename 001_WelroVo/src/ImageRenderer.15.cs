@@ -42,7 +42,7 @@ internal partial class ImageRenderer : IDisposable
 				// appears more than once.
 				while (layer.FindNextLayer() != null)
 				{
-					DicomDataSetCollection annotations = presentationState.GetAttributeByKeyword(Keyword.GraphicAnnotationSequence).ah();
+					DicomDataSetCollection annotations = presentationState.GetAttributeByKeyword(Keyword.GraphicAnnotationSequence).MaterializeSequence();
 					if (annotations == null)
 					{
 						continue;
@@ -54,7 +54,7 @@ internal partial class ImageRenderer : IDisposable
 						{
 							continue;
 						}
-						DicomDataSetCollection images = annotation.GetAttributeByKeyword(Keyword.ReferencedImageSequence).ah();
+						DicomDataSetCollection images = annotation.GetAttributeByKeyword(Keyword.ReferencedImageSequence).MaterializeSequence();
 						if (images == null || images.Count <= 0)
 						{
 							continue;
@@ -65,7 +65,7 @@ internal partial class ImageRenderer : IDisposable
 							// contribute.
 							if (image[Keyword.ReferencedSOPInstanceUID].String == this.InstanceUid && image[Keyword.ReferencedFrameNumber] != null && image[Keyword.ReferencedFrameNumber].ExistsWithValue)
 							{
-								frames.AddRange(image[Keyword.ReferencedFrameNumber].ad());
+								frames.AddRange(image[Keyword.ReferencedFrameNumber].ParseInt32Values());
 							}
 						}
 					}

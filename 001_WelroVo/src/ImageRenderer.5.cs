@@ -73,7 +73,7 @@ internal partial class ImageRenderer : IDisposable
             // Rendered coordinates are mapped into image space, then truncated and clamped to the
             // image, so points outside the image repeat the nearest edge pixel instead of reading
             // outside the buffer.
-            DicomMediaUtilities.TransformPoints(transform, rowPositions);
+            Utils.EfficientTransformPoints(transform, rowPositions);
             int imageHeight = imageSize.Height;
             int imageWidth = imageSize.Width;
 
@@ -112,7 +112,7 @@ internal partial class ImageRenderer : IDisposable
                 columnPositions[i].X = left;
             }
 
-            DicomMediaUtilities.TransformPoints(transform, columnPositions);
+            Utils.EfficientTransformPoints(transform, columnPositions);
 
             for (int i = 0; i < height; i++)
             {

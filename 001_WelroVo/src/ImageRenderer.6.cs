@@ -408,9 +408,9 @@ internal partial class ImageRenderer : IDisposable
         PaletteLut paletteLut = GetPaletteLut(drawType, bitsToShift, null, PixelBufferKind.First, DataSet.Bytes, null, false);
 
         if (drawType == DrawType.MONO8)
-            return paletteLut.GreenBytes;
+            return paletteLut.GreenBytes();
 
-        return paletteLut.GreenWords;
+        return paletteLut.GreenWords();
     }
 
     private PaletteLut GetPaletteLut(DrawType drawType, int bitsToShift, IList<Color> palette, PixelBufferKind bufferKind, int bytesPerPixelPerSample, DicomDataSet presentationState, bool masked)
@@ -421,10 +421,10 @@ internal partial class ImageRenderer : IDisposable
 
         // The previous table is reused only while its source settings compare equal; otherwise it
         // is dropped.
-        if (k != null && k.CompareTo(source) == 0)
-            return k;
+        if (buffer != null && buffer.CompareTo(source) == 0)
+            return buffer;
 
-        k = null;
+        buffer = null;
 
         if (drawType == DrawType.UNCHANGED)
             return new PaletteLut();

@@ -15,7 +15,7 @@ internal partial class ImageRenderer
     {
         ushort shift; int index, maximum, tableSize, firstMapped, endMapped; byte[] redBytes, greenBytes, blueBytes;
 
-        DicomAttribute descriptor = DataSet.GetAttribute(Keyword.RedPaletteColorLookupTableDescriptor);
+        DicomAttribute descriptor = DataSet.GetAttributeByKeyword(Keyword.RedPaletteColorLookupTableDescriptor);
 
         ushort[] redTable, greenTable, blueTable;
 
@@ -55,8 +55,8 @@ internal partial class ImageRenderer
             // If the red data holds at least two bytes per entry, it is read as 16-bit words
             // whatever bit count the descriptor declares. For example, 256 entries with 512 bytes
             // of data gives 16 bits.
-            if ((DataSet.GetAttribute(Keyword.RedPaletteColorLookupTableData).ExistsWithValue) &&
-                (DataSet.GetAttribute(Keyword.RedPaletteColorLookupTableData).ByteArrayData.Length >= 2 * entries))
+            if ((DataSet.GetAttributeByKeyword(Keyword.RedPaletteColorLookupTableData).ExistsWithValue) &&
+                (DataSet.GetAttributeByKeyword(Keyword.RedPaletteColorLookupTableData).ByteArrayData.Length >= 2 * entries))
                 bits = 16;
 
             // A shift of 8 marks 8-bit entries stored one per byte. Any other value leads to
@@ -65,15 +65,15 @@ internal partial class ImageRenderer
         }
 
         /* Make the LUTs */
-        if (DataSet.GetAttribute(Keyword.RedPaletteColorLookupTableData).ExistsWithValue)
+        if (DataSet.GetAttributeByKeyword(Keyword.RedPaletteColorLookupTableData).ExistsWithValue)
         {
             // Each byte is one entry here, widened to a ushort. At most 256 entries are kept, and
             // never more than the shortest of the three colour arrays.
             if (shift == 8)
             {
-                redBytes = DataSet.GetAttribute(Keyword.RedPaletteColorLookupTableData).ByteArrayData;
-                greenBytes = DataSet.GetAttribute(Keyword.GreenPaletteColorLookupTableData).ByteArrayData;
-                blueBytes = DataSet.GetAttribute(Keyword.BluePaletteColorLookupTableData).ByteArrayData;
+                redBytes = DataSet.GetAttributeByKeyword(Keyword.RedPaletteColorLookupTableData).ByteArrayData;
+                greenBytes = DataSet.GetAttributeByKeyword(Keyword.GreenPaletteColorLookupTableData).ByteArrayData;
+                blueBytes = DataSet.GetAttributeByKeyword(Keyword.BluePaletteColorLookupTableData).ByteArrayData;
 
                 int count = Math.Min(256, Math.Min(redBytes.Length, Math.Min(greenBytes.Length, blueBytes.Length)));
 
@@ -91,24 +91,24 @@ internal partial class ImageRenderer
             {
                 // These word tables may differ in length. Only the shortest length is used further
                 // down.
-                redTable = DicomMediaUtilities.ToUShortArray(DataSet.GetAttribute(Keyword.RedPaletteColorLookupTableData).ByteArrayData);
-                greenTable = DicomMediaUtilities.ToUShortArray(DataSet.GetAttribute(Keyword.GreenPaletteColorLookupTableData).ByteArrayData);
-                blueTable = DicomMediaUtilities.ToUShortArray(DataSet.GetAttribute(Keyword.BluePaletteColorLookupTableData).ByteArrayData);
+                redTable = DicomMediaUtilities.ToUShortArray(DataSet.GetAttributeByKeyword(Keyword.RedPaletteColorLookupTableData).ByteArrayData);
+                greenTable = DicomMediaUtilities.ToUShortArray(DataSet.GetAttributeByKeyword(Keyword.GreenPaletteColorLookupTableData).ByteArrayData);
+                blueTable = DicomMediaUtilities.ToUShortArray(DataSet.GetAttributeByKeyword(Keyword.BluePaletteColorLookupTableData).ByteArrayData);
             }
         }
         else
         {
             /* Look for a big red LUT. */
-            if (DataSet.GetAttribute(Keyword.LargeRedPaletteColorLookupTableData).ExistsWithValue)
+            if (DataSet.GetAttributeByKeyword(Keyword.LargeRedPaletteColorLookupTableData).ExistsWithValue)
             {
-                redTable = DicomMediaUtilities.ToUShortArray(DataSet.GetAttribute(Keyword.LargeRedPaletteColorLookupTableData).ByteArrayData);
-                greenTable = DicomMediaUtilities.ToUShortArray(DataSet.GetAttribute(Keyword.LargeGreenPaletteColorLookupTableData).ByteArrayData);
-                blueTable = DicomMediaUtilities.ToUShortArray(DataSet.GetAttribute(Keyword.LargeBluePaletteColorLookupTableData).ByteArrayData);
+                redTable = DicomMediaUtilities.ToUShortArray(DataSet.GetAttributeByKeyword(Keyword.LargeRedPaletteColorLookupTableData).ByteArrayData);
+                greenTable = DicomMediaUtilities.ToUShortArray(DataSet.GetAttributeByKeyword(Keyword.LargeGreenPaletteColorLookupTableData).ByteArrayData);
+                blueTable = DicomMediaUtilities.ToUShortArray(DataSet.GetAttributeByKeyword(Keyword.LargeBluePaletteColorLookupTableData).ByteArrayData);
             }
             else
             {
                 /* No. is there a segmented LUT? */
-                if (!DataSet.GetAttribute(Keyword.SegmentedRedPaletteColorLookupTableData).ExistsWithValue)
+                if (!DataSet.GetAttributeByKeyword(Keyword.SegmentedRedPaletteColorLookupTableData).ExistsWithValue)
                 {
                     // Having no standard, large or segmented palette data is reported as the same
                     // error as a bad descriptor.

@@ -342,7 +342,7 @@ internal partial class ImageRenderer : IDisposable
         {
             if (this.clipRegion != value)
             {
-                this.SetClipRegion(this.clipRegion);
+                SetClipRegion(this.clipRegion);
                 this.clipRegion = value;
             }
         }

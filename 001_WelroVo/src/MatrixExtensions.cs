@@ -87,7 +87,7 @@ internal static class MatrixExtensions
 
         if (normalize)
         {
-            result = DicomMediaUtilities.NormalizeRectangle(result);
+            result = WelroVo.Utils.NormalizeRect(result);
         }
 
         return result;
@@ -106,13 +106,13 @@ internal static class MatrixExtensions
 
         var points = new[] { rectangle.Location, DicomMediaUtilities.GetBottomRightF(rectangle) };
 
-        DicomMediaUtilities.TransformPoints(matrix, points);
+        WelroVo.Utils.EfficientTransformPoints(matrix, points);
 
         result = RectangleF.FromLTRB(points[0].X, points[0].Y, points[1].X, points[1].Y);
 
         if (normalize)
         {
-            result = DicomMediaUtilities.NormalizeRectangle(result);
+            result = WelroVo.Utils.NormalizeRect(result);
         }
 
         return result;
@@ -128,7 +128,7 @@ internal static class MatrixExtensions
         var points = new PointF[1];
         points[0] = geometry;
         
-        DicomMediaUtilities.TransformPoints(matrix, points);
+        WelroVo.Utils.EfficientTransformPoints(matrix, points);
         
         return points[0];
     }

@@ -88,8 +88,8 @@ internal class PathShape : IDrawingSurface, IDisposable
     {
         // Both angles are negated before normalizing, so positive input angles run opposite to the
         // usual GDI+ direction.
-        float start = DicomMediaUtilities.NormalizeAngle((double)-startAngle);
-        float sweep = DicomMediaUtilities.NormalizeAngle((double)-sweepAngle);
+        float start = WelroVo.Utils.RadiansToDegrees((double)-startAngle);
+        float sweep = WelroVo.Utils.RadiansToDegrees((double)-sweepAngle);
         this.GetPath().AddArc(rect, start, sweep);
     }
 

@@ -19,7 +19,7 @@ internal class ViewerContext : IViewer, IDisposable
 
     public void Open(ImageRenderer renderer, ViewportItem item)
     {
-        renderer.AttachViewer(item, this);
+        renderer.Draw(item, this);
     }
 
     public void Dispose()

@@ -35,7 +35,7 @@ internal class WindowLevelMapper {
 	public ushort[] GetLookupTable() {
 		if (lookupTable == null) {
 			if (GetSamples() != null) {
-				lookupTable = DicomMediaUtilities.c(GetSamples());
+				lookupTable = Utils.CopyIntArrayToUShortArray(GetSamples());
 			}
 			else {
 				return new ushort[0];
@@ -48,7 +48,7 @@ internal class WindowLevelMapper {
 	internal byte[] GetByteTable() {
 		if (byteTable == null) {
 			if (GetSamples() != null) {
-				byteTable = DicomMediaUtilities.d(GetSamples());
+				byteTable = Utils.CopyIntArrayToByteArray(GetSamples());
 			}
 			else {
 				return new byte[0];
@@ -262,14 +262,14 @@ internal class WindowLevelMapper {
 			return false;
 		}
 
-		var descriptor = DicomMediaUtilities.f(descriptorAttribute.ByteArrayData);
+		var descriptor = Utils.ConvertByteArrayToUshortArray(descriptorAttribute.ByteArrayData);
 		if (descriptor == null || descriptor.Length < 3) {
 			return false;
 		}
 
 		var signedDescriptor = descriptorAttribute.VR == "SS";
-		var unsignedData = DicomMediaUtilities.f(dataAttribute.ByteArrayData);
-		var signedData = DicomMediaUtilities.d(dataAttribute.ByteArrayData);
+		var unsignedData = Utils.ConvertByteArrayToUshortArray(dataAttribute.ByteArrayData);
+		var signedData = Utils.ConvertByteArrayToShortArray(dataAttribute.ByteArrayData);
 		var signedValues = dataAttribute.VR == "SS";
 		int count = descriptor[0];
 		if (count == 0) {
