@@ -7,7 +7,6 @@ using System.Threading;
 using WelroVo;
 using WelroVo.Codecs;
 using WelroVo.Enums;
-using WelroVo.Internal.DicomCodecs;
 
 internal partial class ImageRenderer
 {
@@ -265,7 +264,7 @@ internal partial class ImageRenderer
                 if (this.GetByteCount == 1)
                     this.SetPixelData(pixels);
                 else
-                    this.SetPixelData(DicomMediaUtilities.ToWordArray(pixels));
+                    this.SetPixelData(DicomMediaUtilities.BytesToUShorts(pixels));
             }
         }
         finally

@@ -2,8 +2,6 @@ using WelroVo;
 using WelroVo.Codecs;
 using WelroVo.Enums;
 using WelroVo.Internal;
-using WelroVo.Internal.DicomCodecs;
-using WelroVo.Internal.DicomParser.DataHandlers;
 using WelroVo.Validation;
 using System;
 using System.Collections.Generic;
@@ -344,7 +342,7 @@ internal partial class ImageRenderer : IDisposable
         {
             return true;
         }
-        ICompressor compressor = CodecGlobal.GetCodec(CodecOperation.Compress, transferSyntax, false);
+        ICompressor compressor = CodecGlobal.GetCompressor(CodecOperation.Compress, transferSyntax, false);
         if (compressor == null)
         {
             return false;

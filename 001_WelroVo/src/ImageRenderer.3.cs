@@ -20,7 +20,7 @@ internal partial class ImageRenderer : IDisposable
         if (DataSet == null || DataSet.Pixels == null)
             throw new DicomException((DicomStreamBase?)null, 85);
 
-        ushort[] result = DataSet.Pixels.GetFrameUInt16(frame, DataSet, request, true).ToUInt16();
+        ushort[] result = DataSet.Pixels.ConvertToBytes(frame, DataSet, request, true).GetUShorts();
         // The frame index is only recorded the first time; later calls leave it as it is.
         if (this.frameIndex == -1)
             this.frameIndex = CurrentFrame;
@@ -36,7 +36,7 @@ internal partial class ImageRenderer : IDisposable
         if (DataSet == null || DataSet.Pixels == null)
             throw new DicomException((DicomStreamBase?)null, 85);
 
-        uint[] result = DataSet.Pixels.GetFrameUInt32(frame, DataSet, request, true).ToUInt32();
+        uint[] result = DataSet.Pixels.ConvertToUShorts(frame, DataSet, request, true).GetUInts();
         if (this.frameIndex == -1)
             this.frameIndex = CurrentFrame;
 

@@ -26,7 +26,7 @@ internal partial class ImageRenderer : IDisposable
         {
             size = this.GetImageSize();
         }
-        this.DataSet.CreatePixelRequest(matrix, frame, RequestType.Synchronous).a(this.GetImageSize(), size, matrix);
+        this.DataSet.CreatePixelRequest(matrix, frame, RequestType.Synchronous).SetArea(this.GetImageSize(), size, matrix);
         DicomDataSetCollection dicomDataSetCollection;
         if (this.DataSet[Keyword.VOILUTSequence].ExistsWithValue)
         {

@@ -204,7 +204,7 @@ internal partial class ImageRenderer : IDisposable
 
     public Array GetPixelArray(int frame)
     {
-        return DataSet.Pixels.ExtractFrame(frame, DataSet, (PixelRequest)null, true).AsArray();
+        return DataSet.Pixels.DispatchFrame(frame, DataSet, (PixelRequest)null, true).GetArray();
     }
 
     internal float[] GetRescaledValues(Array pixels, int frame, bool applyModality)

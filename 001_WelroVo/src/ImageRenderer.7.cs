@@ -1090,7 +1090,7 @@ internal partial class ImageRenderer : IDisposable
 			// Recording the source transfer syntax lets later decoding treat the attribute's
 			// fragments as compressed in that syntax. Without it they would be read as native
 			// data.
-			this.DataSet.sourceTransferSyntax = transferSyntax;
+			this.DataSet.cacheKey = transferSyntax;
 			return;
 		}
 		// Non-encapsulated data ignores transferSyntax entirely. The frames are always described
@@ -1098,7 +1098,7 @@ internal partial class ImageRenderer : IDisposable
 		FrameWriterBase2 writer = new FrameWriterBase2();
 		// Only the offset and length are stored here. Nothing is read until the writer is asked
 		// for a frame.
-		writer.SetFileSource(source.Path, offset, length, UIDs.TransferSyntaxes.ExplicitVRLittleEndian);
+		writer.SetFileSource(source.Path, offset, length, WelroVo.UIDs.TransferSyntaxes.ExplicitVRLittleEndian);
 		this.DataSet.Add(new DicomAttribute(ExtractDataSet(this), writer));
 	}
 }

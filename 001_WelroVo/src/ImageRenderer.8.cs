@@ -11,7 +11,7 @@ internal partial class ImageRenderer : IDisposable
     {
         this.DataSet.Add(Keyword.NumberOfFrames, frames);
         this.AddPixelData(tsUIDInRuntime, func);
-        IImporter importer = WelroVo.Internal.DicomCodecs.CodecGlobal.GetImporter(tsUIDInRuntime, true);
+        IImporter importer = WelroVo.Codecs.CodecGlobal.GetImporter(tsUIDInRuntime, true);
         // Headers are read from the first fragment only; pixel data is not imported here.
         System.IO.Stream stream = (this.DataSet.Pixels as StreamCache).GetFragmentStream(1, this.DataSet);
         var importArgs = new ImportArguments(this.DataSet, stream, tsUIDInRuntime) { ImportPixelData = false };
@@ -42,9 +42,9 @@ internal partial class ImageRenderer : IDisposable
 
     private ushort[] ReadPixelWords(WelroVo.Enums.Keyword descriptorKeyword, WelroVo.Enums.Keyword dataKeyword)
     {
-        ushort[] descriptor = DicomMediaUtilities.ToUInt16Array(this.DataSet.GetAttributeByKeyword(descriptorKeyword).ByteArrayData);
+        ushort[] descriptor = DicomMediaUtilities.BytesToUShorts(this.DataSet.GetAttributeByKeyword(descriptorKeyword).ByteArrayData);
         WelroVo.DicomAttribute d = this.DataSet.GetAttributeByKeyword(dataKeyword);
-        ushort[] lut = DicomMediaUtilities.ToUInt16Array(d.ByteArrayData);
+        ushort[] lut = DicomMediaUtilities.BytesToUShorts(d.ByteArrayData);
         int values = (int)d.DataLength / 2;
         int size = descriptor[0];
         // A descriptor size of zero is read as 65536 entries, because 65536 does not fit in 16

@@ -39,7 +39,7 @@ internal partial class ImageRenderer
         if (descriptor.ExistsWithValue)
         {
             /* Get the descriptor values. */
-            ushort[] values = DicomMediaUtilities.ToUShortArray(descriptor.ByteArrayData);
+            ushort[] values = DicomMediaUtilities.BytesToUShorts(descriptor.ByteArrayData);
 
             if (values.Length < 3)
                 throw new DicomException((DicomStreamBase)null, 475);
@@ -91,9 +91,9 @@ internal partial class ImageRenderer
             {
                 // These word tables may differ in length. Only the shortest length is used further
                 // down.
-                redTable = DicomMediaUtilities.ToUShortArray(DataSet.GetAttributeByKeyword(Keyword.RedPaletteColorLookupTableData).ByteArrayData);
-                greenTable = DicomMediaUtilities.ToUShortArray(DataSet.GetAttributeByKeyword(Keyword.GreenPaletteColorLookupTableData).ByteArrayData);
-                blueTable = DicomMediaUtilities.ToUShortArray(DataSet.GetAttributeByKeyword(Keyword.BluePaletteColorLookupTableData).ByteArrayData);
+                redTable = DicomMediaUtilities.BytesToUShorts(DataSet.GetAttributeByKeyword(Keyword.RedPaletteColorLookupTableData).ByteArrayData);
+                greenTable = DicomMediaUtilities.BytesToUShorts(DataSet.GetAttributeByKeyword(Keyword.GreenPaletteColorLookupTableData).ByteArrayData);
+                blueTable = DicomMediaUtilities.BytesToUShorts(DataSet.GetAttributeByKeyword(Keyword.BluePaletteColorLookupTableData).ByteArrayData);
             }
         }
         else
@@ -101,9 +101,9 @@ internal partial class ImageRenderer
             /* Look for a big red LUT. */
             if (DataSet.GetAttributeByKeyword(Keyword.LargeRedPaletteColorLookupTableData).ExistsWithValue)
             {
-                redTable = DicomMediaUtilities.ToUShortArray(DataSet.GetAttributeByKeyword(Keyword.LargeRedPaletteColorLookupTableData).ByteArrayData);
-                greenTable = DicomMediaUtilities.ToUShortArray(DataSet.GetAttributeByKeyword(Keyword.LargeGreenPaletteColorLookupTableData).ByteArrayData);
-                blueTable = DicomMediaUtilities.ToUShortArray(DataSet.GetAttributeByKeyword(Keyword.LargeBluePaletteColorLookupTableData).ByteArrayData);
+                redTable = DicomMediaUtilities.BytesToUShorts(DataSet.GetAttributeByKeyword(Keyword.LargeRedPaletteColorLookupTableData).ByteArrayData);
+                greenTable = DicomMediaUtilities.BytesToUShorts(DataSet.GetAttributeByKeyword(Keyword.LargeGreenPaletteColorLookupTableData).ByteArrayData);
+                blueTable = DicomMediaUtilities.BytesToUShorts(DataSet.GetAttributeByKeyword(Keyword.LargeBluePaletteColorLookupTableData).ByteArrayData);
             }
             else
             {
@@ -191,7 +191,7 @@ internal partial class ImageRenderer
     public int[] GetPixels(int width, int height, int frameIndex)
     {
         // The default request runs synchronously at the current zoom.
-        PixelRequest request = new PixelRequest(PixelRequest.Default, this.GetZoom(), RequestType.Synchronous, 1, 1);
+        PixelRequest request = new PixelRequest(PixelRequest.FullArea, this.GetZoom(), RequestType.Synchronous, 1, 1);
         return this.DataSet.GetPixels(width, height, frameIndex, this.DataSet, request);
     }
 

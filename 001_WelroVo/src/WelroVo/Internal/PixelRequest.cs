@@ -40,6 +40,15 @@ namespace WelroVo.Internal
 		/// <summary>
 		/// The size in pixels of the decoded result for this data set.
 		/// </summary>
+		/// <summary>
+		/// Sets Area to the part of the image, as fractions of imageSize, that the matrix maps
+		/// onto an output of outputSize.
+		/// </summary>
+		internal void SetArea(Size imageSize, Size outputSize, System.Drawing.Drawing2D.Matrix matrix)
+		{
+			Area = DicomMediaUtilities.NormalizeRect(MatrixExtensions.TransformRectangle(MatrixExtensions.Inverse(matrix), new Rectangle(Point.Empty, outputSize), true), imageSize);
+		}
+
 		internal Size GetOutputSize(DicomDataSet ds)
 		{
 			Size size = ds.Size;
