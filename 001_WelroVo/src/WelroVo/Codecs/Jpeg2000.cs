@@ -1,7 +1,6 @@
 using WelroVo.Enums;
 using WelroVo.Internal;
 using WelroVo.InternalCodecs.JPEG2000;
-using WelroVo.IO;
 using WelroVo.UIDs;
 using System;
 using System.Collections.Generic;
@@ -113,7 +112,7 @@ namespace WelroVo.Codecs
 				Compress(args);
 				return;
 			}
-			throw new DicomException((CAssociationBase)null, 721);
+			throw new DicomException(721);
 		}
 
 		public bool Import(ImportArguments args)
@@ -186,10 +185,10 @@ namespace WelroVo.Codecs
 			}
 			else if (args.ImportPixelData)
 			{
-				var objComponent = new CPixelDataCompressedMemory((string)ts);
-				args.DataSet.SetTS((string)ts);
-				objComponent.AddFragment(buffer);
-				var objAttr = new DicomAttribute(args.DataSet, (CPixelData)objComponent);
+				var objComponent = new EncapsulatedFrameWriter((string)ts);
+				args.DataSet.SetTransferSyntax((string)ts);
+				objComponent.AddFragmentBytes(buffer);
+				var objAttr = new DicomAttribute(args.DataSet, objComponent);
 				args.DataSet.Add(objAttr);
 			}
 

@@ -156,7 +156,7 @@ namespace WelroVo.Codecs
 				return null;
 			}
 
-			Jpeg2000Codec oCodec = DataSet.GetDecompressor(DataSet.OriginalTS, Frame, false) as Jpeg2000Codec;
+			Jpeg2000 oCodec = DataSet.GetDecompressor(DataSet.OriginalTS, Frame, false) as Jpeg2000;
 			if (oCodec == null)
 			{
 				return null;
@@ -165,19 +165,19 @@ namespace WelroVo.Codecs
 			// Only progression, layers, levels and precinct size come from the header; Rate,
 			// Lossy, ForJpip and Transform keep the constructor defaults.
 			Jpeg2000CompressionOptions oOptions = new Jpeg2000CompressionOptions();
-			oOptions.Progression = (Progression)oCodec.Header.CodingStyle.ProgressionOrder;
-			oOptions.Layers = oCodec.Header.CodingStyle.LayerCount;
-			oOptions.Levels = oCodec.Header.CodingStyle.DecompositionLevels;
+			oOptions.Progression = (Progression)oCodec.j2k.cod.Progression;
+			oOptions.Layers = oCodec.j2k.cod.Layers;
+			oOptions.Levels = oCodec.j2k.cod.Levels;
 
 			// -1 records that the header carries no precinct sizes; otherwise only the first entry
 			// is kept.
-			if (oCodec.Header.CodingStyle.PrecinctSizes == null)
+			if (oCodec.j2k.cod.PrecintSizes == null)
 			{
 				oOptions.PrecinctSize = -1;
 			}
 			else
 			{
-				oOptions.PrecinctSize = oCodec.Header.CodingStyle.PrecinctSizes[0];
+				oOptions.PrecinctSize = oCodec.j2k.cod.PrecintSizes[0];
 			}
 
 			return oOptions;

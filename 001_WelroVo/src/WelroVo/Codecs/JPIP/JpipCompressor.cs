@@ -20,7 +20,7 @@ namespace WelroVo.Codecs.JPIP
     {
       // Pixel data is removed and replaced by a URL from which a streaming server serves it.
       ModificationArguments.DataSet.Remove(Enums.Keyword.PixelData);
-      ModificationArguments.DataSet.Add(Enums.Keyword.PixelDataProviderURL, Jpip.InternalGetUrl(ModificationArguments.DataSet));
+      ModificationArguments.DataSet.Add(Enums.Keyword.PixelDataProviderURL, Jpip.ResolveUri(ModificationArguments.DataSet));
     }
     public int MaximumBits => 32;
     public bool NeedsPlanarConfigTransform => false;

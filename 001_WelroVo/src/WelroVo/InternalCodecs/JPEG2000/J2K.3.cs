@@ -1,4 +1,3 @@
-using WelroVo.Utility;
 using WelroVo.Codecs;
 using WelroVo.Enums;
 using WelroVo.UIDs;
@@ -80,7 +79,7 @@ namespace WelroVo.InternalCodecs.JPEG2000
         {
             switch (d)
             {
-                case Direction.Read:
+                case Direction.READ:
                     val = ReadByte();
                     return;
             }
@@ -120,7 +119,7 @@ namespace WelroVo.InternalCodecs.JPEG2000
         {
             switch (d)
             {
-                case Direction.Read:
+                case Direction.READ:
                     val = ReadBytes(len);
                     return;
             }
@@ -131,7 +130,7 @@ namespace WelroVo.InternalCodecs.JPEG2000
         {
             switch (d)
             {
-                case Direction.Read:
+                case Direction.READ:
                     val = ReadShort();
                     return;
             }
@@ -142,7 +141,7 @@ namespace WelroVo.InternalCodecs.JPEG2000
         {
             switch (d)
             {
-                case Direction.Read:
+                case Direction.READ:
                     val = ReadByte();
                     return;
             }
@@ -174,7 +173,7 @@ namespace WelroVo.InternalCodecs.JPEG2000
         {
             switch (d)
             {
-                case Direction.Read:
+                case Direction.READ:
                     val = ReadInt();
                     return;
             }

@@ -561,7 +561,7 @@ namespace WelroVo.InternalCodecs.JPEG2000
 		internal int m_priority;
 		private readonly PixelRequest bdt;
 
-		public ExplicitQueueItem(DicomImage image,PixelRequest Request,int Priority,bool g,bool d) : base(image,g,d,image.Frame)
+		public ExplicitQueueItem(ImageRenderer image,PixelRequest Request,int Priority,bool g,bool d) : base(image,g,d,image.CurrentFrame)
 		{
 			m_priority=Priority;
 			bdt=Request;

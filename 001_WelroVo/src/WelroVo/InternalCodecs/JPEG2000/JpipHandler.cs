@@ -146,7 +146,7 @@ namespace WelroVo.InternalCodecs.JPEG2000
         #endregion
 
         #region JpipThreadHolder
-        internal class JpipThreadHolder : ILoggable
+        internal class JpipThreadHolder : ILogTarget
         {
             #region Fields
             internal string ID;
@@ -154,7 +154,7 @@ namespace WelroVo.InternalCodecs.JPEG2000
             #endregion
 
             #region READ_ONLY_PROPERTIES
-            public string Name
+            public string Label
             {
                 get
                 {
@@ -162,11 +162,11 @@ namespace WelroVo.InternalCodecs.JPEG2000
                 }
             }
 
-            public LogLevel FileLogLevel
+            public LogLevel Level
             {
                 get
                 {
-                    return CLogger.InitialLogLevel;
+                    return DicomLogger.GetLevel();
                 }
             }
             #endregion
@@ -234,7 +234,7 @@ namespace WelroVo.InternalCodecs.JPEG2000
                     {
                         // The loop keeps running after an error so one failing item does not stop
                         // the thread.
-                        CLogger.Log(this, LogLevel.ERROR, ex.Message);
+                        DicomLogger.LogMessage(this, LogLevel.ERROR, ex.Message);
 
                         //WE MUST set the wait handle, and/or inform the holding decompressor else the download thread will hang forever
                         if (item != null)

@@ -100,7 +100,7 @@ namespace WelroVo.InternalCodecs.JPEG2000
         public void Log(string p)
         {
             string txt = Thread.CurrentThread.Name + "(" + parent.InternalID + "):" + p;
-            CLogger.Log(null, LogLevel.JPIP, txt);
+            DicomLogger.LogMessage(null, LogLevel.JPIP, txt);
         }
 
         public object DownloadLock
@@ -116,7 +116,7 @@ namespace WelroVo.InternalCodecs.JPEG2000
         public void StatusUpdate(PixelRequest pixelRequest)
         {
             Log("Calling StatusUpdate: " + DownloadStatus(pixelRequest));
-            Jpip.OnStatusUpdate(parent, pixelRequest, DownloadStatus(pixelRequest));
+            Jpip.NotifyProgress(parent, pixelRequest, DownloadStatus(pixelRequest));
         }
 
         public override PixelRequest BestRequest(float Zoom, RequestType Sync, DicomDataSet parent, int Frame)

@@ -87,7 +87,7 @@ namespace WelroVo.InternalCodecs.JPEG2000
 				// Any progression type outside 0 to 4 is rejected the first time two packets in
 				// the same range are compared.
 				default:
-					throw new DicomException(DicomException.ErrorType.Unspecified);
+					throw new DicomException(DicomError.Unspecified);
 			}
 		}
 

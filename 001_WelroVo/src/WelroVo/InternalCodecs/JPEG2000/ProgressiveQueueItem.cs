@@ -46,7 +46,7 @@ namespace WelroVo.InternalCodecs.JPEG2000
         /// <param name="decomp">if set to <see langword="true" />, decompress the image. Set to <see langword="false" />
         ///   if only the jpip request output is required.</param>
         /// <param name="Frame">The frame being requested.</param>
-        protected ProgressiveQueueItem(DicomImage im, bool get, bool decomp, int Frame)
+        protected ProgressiveQueueItem(ImageRenderer im, bool get, bool decomp, int Frame)
             {
             // Held weakly so a queued job never keeps the image, and its pixel data, alive; once
             // the image is collected, Image and DataSet return null.
@@ -58,7 +58,7 @@ namespace WelroVo.InternalCodecs.JPEG2000
             // dataset's original transfer syntax; the "as" cast leaves it null when that decoder
             // is not progressive.
             if (DataSet != null)
-                decompressor = DataSet.DecompressorObject(DataSet.OriginalTS, Frame, false)
+                decompressor = DataSet.GetDecompressor(DataSet.OriginalTS, Frame, false)
                             as WelroVo.Codecs.IProgressiveDecompressor;
             }
 
@@ -79,7 +79,7 @@ namespace WelroVo.InternalCodecs.JPEG2000
             // Same lookup as the image constructor; the dataset can already be gone by the time
             // DataSet reads the weak target.
             if (DataSet != null)
-                decompressor = DataSet.DecompressorObject(DataSet.OriginalTS, Frame, false)
+                decompressor = DataSet.GetDecompressor(DataSet.OriginalTS, Frame, false)
                             as WelroVo.Codecs.IProgressiveDecompressor;
             }
         #endregion Constructor
@@ -135,13 +135,13 @@ namespace WelroVo.InternalCodecs.JPEG2000
         ///   Gets the image this item is attached to.
         /// </summary>
         /// <value>The image.</value>
-        public DicomImage Image
+        public ImageRenderer Image
             {
             get
                 {
                 // Returns null when the item was built from a dataset rather than an image, or
                 // after the image is collected.
-                return ds.Target as DicomImage;
+                return ds.Target as ImageRenderer;
                 }
             }
 
@@ -160,8 +160,8 @@ namespace WelroVo.InternalCodecs.JPEG2000
 
                 // An image target is unwrapped to its own dataset, so both constructors yield a
                 // DataSet.
-                if (ds.Target is DicomImage)
-                    return (ds.Target as DicomImage).DataSet;
+                if (ds.Target is ImageRenderer)
+                    return (ds.Target as ImageRenderer).DataSet;
                 return null;
                 }
             }

@@ -1,5 +1,4 @@
 using WelroVo.Codecs;
-using WelroVo.InternalCodecs.Filters;
 
 
 namespace WelroVo.InternalCodecs.JPEG2000
