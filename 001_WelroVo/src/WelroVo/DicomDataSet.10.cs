@@ -13,6 +13,29 @@ namespace WelroVo
     /// </summary>
     public partial class DicomDataSet : IEnumerable<DicomAttribute>, IDisposable
     {
+        /// <summary>The Pixel Padding Value, or uint.MaxValue (unset) when there is none.</summary>
+        internal uint GetPixelPaddingValue()
+        {
+            DicomAttribute padding = this[Keyword.PixelPaddingValue];
+            return padding.ExistsWithValue ? padding.GetFirstUInt16() : uint.MaxValue;
+        }
+
+        /// <summary>
+        /// Describes pixels rescaled as value * scale + offset into bitsStored bits: the bit depth
+        /// attributes and the smallest and largest pixel values follow the new values.
+        /// </summary>
+        internal void ApplyPixelRescale(int bitsStored, float scale, float offset)
+        {
+            Add(Keyword.BitsAllocated, (ushort)(bitsStored > 8 ? 16 : 8));
+            Add(Keyword.BitsStored, (ushort)bitsStored);
+            Add(Keyword.HighBit, (ushort)(bitsStored - 1));
+            foreach (Keyword keyword in new[] { Keyword.SmallestImagePixelValue, Keyword.LargestImagePixelValue })
+            {
+                if (this[keyword].ExistsWithValue)
+                    Add(keyword, (ushort)(this[keyword].GetFirstUInt16() * scale + offset));
+            }
+        }
+
         /// <summary>
         /// Creates a copy of this dataset prepared for the transcoder's target syntax,
         /// or returns this dataset when no change is needed.

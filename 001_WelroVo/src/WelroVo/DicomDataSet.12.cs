@@ -58,7 +58,22 @@ namespace WelroVo
 		}
 
 
-		internal void InitializeDirectoryRecords(string tsUid, DicomDataSet full)
+		/// <summary>
+		/// A directory being read is one whose file meta names the Media Storage Directory class;
+		/// one being written is a DICOMDIR (root offset present) or a file-set built by
+		/// AddToDirectory.
+		/// </summary>
+		internal bool IsDirectory(ProcessPhase phase)
+		{
+			if (phase == ProcessPhase.Unset)
+				return sourceDataSet != null && sourceDataSet[Keyword.MediaStorageSOPClassUID].String == (string)SOPClasses.MediaStorageDirectory;
+			return SOPClass == (string)SOPClasses.MediaStorageDirectory || GetAttributeByKeyword(Keyword.FileSetID).Exists;
+		}
+
+		/// <summary>A DICOMDIR is always encoded in Explicit VR Little Endian (PS3.10).</summary>
+		internal bool RequiresExplicitLittleEndian(ProcessPhase phase) => IsDirectory(phase);
+
+		internal void PrepareDirectory(string tsUid, DicomDataSet full)
 		{
 			uint lastOffset = 0;
 
@@ -80,7 +95,9 @@ namespace WelroVo
 				LowerLevelItems = new DicomDataSetCollection();
 
 			FlattenRecords(LowerLevelItems, offsets);
-			new UncompressedPixelData { TransferSyntax = full }.GetValueLength(this, ProcessPhase.Finished);
+			// A measuring pass with the same syntax and meta as the real write records each
+			// record's position.
+			new UncompressedPixelData().StoreMessage(ProcessPhase.Finished, this, true, tsUid, null, full);
 			Remove(0x0004, 0x1200);
 			Remove(0x0004, 0x1202);
 

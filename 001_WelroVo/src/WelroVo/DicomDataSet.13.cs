@@ -218,7 +218,7 @@ namespace WelroVo
 					if ((DicomGlobal.GetRegWord("AllowColourIcons", 0) > 0) && this.IsMonochromeImage())
 						samples = 3;
 					var icon = renderer.RenderWithDefaults(8, samples, false, zoom, default(Rectangle), true);
-					var dataSetCollection = new DicomDataSetCollection { icon.DataSet() };
+					var dataSetCollection = new DicomDataSetCollection { icon.DataSet };
 					Object b = dataSetCollection;
 					// The returned collection holds one record per level, with PATIENT as the
 					// first, so the level value minus 1 selects the record that gets the icon.

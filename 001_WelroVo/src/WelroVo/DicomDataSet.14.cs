@@ -8,7 +8,6 @@ using System.Net.Http;
 using WelroVo.Codecs;
 using WelroVo.Enums;
 using WelroVo.Internal;
-using WelroVo.Internal.DicomCodecs;
 using WelroVo.Validation;
 
 namespace WelroVo
@@ -257,7 +256,7 @@ namespace WelroVo
             ep.Param[0] = new EncoderParameter(Encoder.Quality, Quality);
             {
                 using var xp = new ImageRenderer(this);
-                xp.ExportBitmap().Save(Filename, FindCodecInfo(Format), ep);
+                xp.RenderCurrentFrame().Save(Filename, FindCodecInfo(Format), ep);
             }
         }
 
@@ -274,7 +273,7 @@ namespace WelroVo
             ep.Param[0] = new EncoderParameter(Encoder.Quality, Quality);
             {
                 using var x = new ImageRenderer(this);
-                x.ExportBitmap().Save(Stream, FindCodecInfo(Format), ep);
+                x.RenderCurrentFrame().Save(Stream, FindCodecInfo(Format), ep);
             }
         }
 
@@ -301,7 +300,7 @@ namespace WelroVo
         /// <summary>
         /// Returns the installed GDI+ encoder whose format ID matches, or null when none does.
         /// </summary>
-        static ImageCodecInfo FindCodecInfo(ImageFormat format)
+        internal static ImageCodecInfo FindCodecInfo(ImageFormat format)
         {
             var codecs = ImageCodecInfo.GetImageEncoders();
             for (int index = 0; index < codecs.Length; index++)

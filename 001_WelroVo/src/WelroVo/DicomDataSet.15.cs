@@ -215,7 +215,7 @@ namespace WelroVo
 		}
 		internal DicomDataSet CreateRenderedImage(int bits, int planes, bool flag, float zoom, Rectangle area, bool squarePixels, int frame)
 		{
-			return new ImageRenderer(this).RenderScaled(bits, planes, flag, zoom, area, squarePixels, frame, 1).DataSet();
+			return new ImageRenderer(this).RenderScaled(bits, planes, flag, zoom, area, squarePixels, frame, 1).DataSet;
 		}
 		/// <summary>
 		/// Render a single frame of this dataset as a new dataset suitable for printing.
@@ -233,7 +233,7 @@ namespace WelroVo
 			Rectangle Area, bool SquarePixels, int Frame)
 		{
 			return new ImageRenderer(this).
-				RenderScaled(Bits, Planes, false, Zoom, Area, SquarePixels, Frame, 1).DataSet();
+				RenderScaled(Bits, Planes, false, Zoom, Area, SquarePixels, Frame, 1).DataSet;
 		}
 		/// <summary>
 		/// A general-purpose method for generating subimages
@@ -247,7 +247,7 @@ namespace WelroVo
 		public DicomDataSet SubImage(Point Offset, Size Size, float Magnification,
 			int Frame, ScaleMode Scaling = ScaleMode.Unspecified)
 		{
-			return new ImageRenderer(this).ResizeFrame(Offset, Size, Magnification, Frame,Scaling).DataSet();
+			return new ImageRenderer(this).ResizeFrame(Offset, Size, Magnification, Frame,Scaling).DataSet;
 		}
 		private void SetWordValue(ushort s)
 		{

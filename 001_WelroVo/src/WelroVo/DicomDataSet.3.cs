@@ -127,6 +127,12 @@ public partial class DicomDataSet : IEnumerable<DicomAttribute>, IDisposable
     public void Read(Stream Stream, ReadBehaviours Behaviour)
     {
         LicenceChecks.CheckReadLicence();
+        ReadInternal(Stream, Behaviour);
+    }
+
+    /// <summary>The read itself, after Read's licence check.</summary>
+    internal void ReadInternal(Stream Stream, ReadBehaviours Behaviour)
+    {
         // Existing attributes are cleared first, so that reading twice never merges two datasets.
         attributes?.Clear();
 

@@ -5,7 +5,7 @@ using System.IO;
 using System.Linq;
 using WelroVo.Enums;
 using WelroVo.Internal;
-using static WelroVo.UIDs;
+using WelroVo.UIDs;
 namespace WelroVo;
 
 public partial class DicomDataSet : IEnumerable<DicomAttribute>, IDisposable

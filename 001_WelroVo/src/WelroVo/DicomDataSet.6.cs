@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using WelroVo.Internal.DicomCodecs;
 using WelroVo.UIDs;
 using System.IO;
 using System.Drawing;
@@ -99,7 +98,7 @@ namespace WelroVo {
                 }
                 else
                 {
-                    decompressor = CodecGlobal.CreateCodec(CodecOperation.Decompress, transferSyntax, strict, stream, this, index);
+                    decompressor = CodecGlobal.GetDecompressor(CodecOperation.Decompress, transferSyntax, strict, stream, this, index);
                 }
                 VideoCodec video = decompressor as VideoCodec;
                 if (video != null)
@@ -363,7 +362,12 @@ namespace WelroVo {
 			
 			DicomLogger.LogMessage(null, LogLevel.DEBUG, "Post-permission check");
 			
-			var _P = new DicomStreamWriter(stream, true, ProcessPhase.Pending, true, CompressedFrameStream);
+			WriteToStreamInternal(stream, isPart10, transferSyntax, quality, metaHeader, behaviour);
+        }
+
+        /// <summary>The write itself, after WriteToStream's syntax and licence checks.</summary>
+        internal void WriteToStreamInternal(Stream stream, bool isPart10, string transferSyntax, object quality, DicomDataSet metaHeader, WriteBehaviours behaviour) {
+			var _P = new StreamPixelData(stream, true, ProcessPhase.Pending, true, CompressedFrameStream);
 				
             DicomLogger.LogMessage(_P, LogLevel.DEBUG, "Post-CAssociationFile");
 				

@@ -21,6 +21,41 @@ namespace WelroVo
       Coordinates,
     }
 
+    private sealed class FrameFunctionCache
+    {
+      internal static readonly FrameFunctionCache Instance = new FrameFunctionCache();
+      internal static Func<int, float> FloatSelector;
+      internal static Func<float, float> FloatScaler;
+
+      internal float ToFloat(int frame) => frame;
+
+      // Frame times are in milliseconds; display times are in seconds.
+      internal float Scale(float time) => time / 1000f;
+
+      internal Keyword GetKeyword(DicomAttribute attribute) => attribute.KeywordCode;
+
+      internal long GetStreamLength(KeyValuePair<int, System.IO.Stream> item) => item.Value.Length;
+
+      // Frame streams not yet opened count as zero.
+      internal long GetStreamSize(KeyValuePair<int, System.IO.Stream> item) => item.Value == null ? 0 : item.Value.Length;
+
+      // A directory record keeps only the content items that modify the document's concept.
+      internal bool HasConceptModifier(DicomDataSet item) => item[Keyword.RelationshipType].String == "HAS CONCEPT MOD";
+    }
+
+    private sealed class FilterState
+    {
+      public bool IncludeAll;
+      public DicomDataSet Source;
+
+      // Matches the overlay groups (60xx) and, unless IncludeAll preserves them, the private
+      // attributes.
+      internal bool IsOverlayElement(DicomAttribute attribute)
+      {
+        return (attribute.Group & 0xFF00) == 0x6000 || (!IncludeAll && attribute.IsPrivate);
+      }
+    }
+
     #endregion
 
     #region Histogram Counting

@@ -23,6 +23,7 @@ namespace WelroVo
         internal DicomDataSet sourceDataSet = null;
 
         internal System.IO.Stream OutputStream = null;
+        private StreamPixelData exportWriter;
         static int instanceCount = 0;
         DicomDataSet owner;
 
@@ -108,7 +109,7 @@ namespace WelroVo
             // without touching this data set.
             using (ImageRenderer bg = new ImageRenderer(Clone(true) as DicomDataSet))
             {
-                return bg.Bitmap(frame, windowWidth, windowCenter, useVOIIfPresent);
+                return bg.RenderToBitmap(frame, windowWidth, windowCenter, useVOIIfPresent);
             }
         }
         public SkiaSharp.SKBitmap SKBitmap(SkiaSharp.SKFilterQuality Quality, int WantedFrame, float WindowWidth = float.MinValue, float WindowCenter = float.MinValue, bool UseVOIIfPresent = true)

@@ -366,7 +366,7 @@ namespace WelroVo
             KOS.Add(Keyword.SpecificCharacterSet, "ISO_IR 100");
             KOS.Add(Keyword.InstanceCreationDate, System.DateTime.Now);
             KOS.Add(Keyword.InstanceCreationTime, System.DateTime.Now);
-            KOS.Add(Keyword.InstitutionName);
+            KOS.AddEmptyAttribute(Keyword.InstitutionName);
             KOS.Add(Keyword.StationName, "");
             KOS.Add(Keyword.SeriesDescription, firstDataset.SeriesDescription);
             KOS.Add(Keyword.ManufacturerModelName, "");

@@ -74,7 +74,7 @@ namespace WelroVo
 
         internal WriterLock(DicomDataSet ds)
         {
-            m_lock = ds.LockObject;
+            m_lock = ds.attributeLock;
             // A timeout of -1 waits indefinitely; the lock is held until Dispose, so use this in a
             // using block.
             m_lock.AcquireWriterLock(-1);

@@ -12,7 +12,7 @@ namespace WelroVo
 
         internal ReaderLock(DicomDataSet ds)
         {
-            m_lock = ds.LockObject;
+            m_lock = ds.attributeLock;
             // A timeout of -1 waits without limit.
             m_lock.AcquireReaderLock(-1);    // aquire reader permission (wait if writer is active)
         }
