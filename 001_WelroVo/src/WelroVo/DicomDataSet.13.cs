@@ -208,14 +208,14 @@ namespace WelroVo
 
 			if ((IconSize > 0) && (dataSet.Pixels != null))
 			{
-				using (var renderer = new ImageRenderer(this))
+				using (var renderer = new ImageRenderer(dataSet))
 				{
 					// The zoom fits the image into a square of IconSize by IconSize.
 					Single zoom = DicomGlobal.Zoom(renderer.CalculateMatrix(new SizeF((Single)IconSize, (Single)IconSize)));
 					Int32 samples = 1;
 					// Colour icons are produced only when the registry setting is positive and the
 					// image is monochrome; otherwise a single sample is rendered.
-					if ((DicomGlobal.GetRegWord("AllowColourIcons", 0) > 0) && this.IsMonochromeImage())
+					if ((DicomGlobal.GetRegWord("AllowColourIcons", 0) > 0) && dataSet.IsMonochromeImage())
 						samples = 3;
 					var icon = renderer.RenderWithDefaults(8, samples, false, zoom, default(Rectangle), true);
 					var dataSetCollection = new DicomDataSetCollection { icon.DataSet };

@@ -1,0 +1,297 @@
+using System.Drawing;
+using System.Drawing.Imaging;
+using WelroVo.Enums;
+using Xunit;
+
+namespace WelroVo.Tests;
+
+/// <summary>
+/// Issue 5: frames rendered to bitmaps (window/level, LUTs, colour, overlays, presentation
+/// states), export, print/sub images, import of pictures and DICOMDIR icons.
+/// </summary>
+public class RenderingTests
+{
+    const string SecondaryCapture = "1.2.840.10008.5.1.4.1.1.7";
+    const string GrayscalePresentationState = "1.2.840.10008.5.1.4.1.1.11.1";
+
+    /// <summary>A one-row 16-bit image: stored values as given.</summary>
+    static DicomDataSet Mono16(string photometric, params ushort[] values) => new DicomDataSet
+    {
+        { Keyword.SOPClassUID, SecondaryCapture },
+        { Keyword.SOPInstanceUID, "1.2.826.0.1.3680043.2.1143.5.1" },
+        { Keyword.SamplesPerPixel, 1 },
+        { Keyword.PhotometricInterpretation, photometric },
+        { Keyword.Rows, 1 },
+        { Keyword.Columns, values.Length },
+        { Keyword.BitsAllocated, 16 },
+        { Keyword.BitsStored, 16 },
+        { Keyword.HighBit, 15 },
+        { Keyword.PixelRepresentation, 0 },
+        { Keyword.PixelData, values },
+    };
+
+    static int Grey(Bitmap b, int x) => b.GetPixel(x, 0).R;
+
+    [Fact]
+    public void Bitmap_WindowMapsCentreToMidGreyBelowToBlackAboveToWhite()
+    {
+        using var bitmap = Mono16("MONOCHROME2", 1000, 0, 2000).Bitmap(1, 1000, 1000);
+        Assert.InRange(Grey(bitmap, 0), 120, 135);
+        Assert.Equal(0, Grey(bitmap, 1));
+        Assert.Equal(255, Grey(bitmap, 2));
+
+        using var sk = Mono16("MONOCHROME2", 1000, 0, 2000).SKBitmap(SkiaSharp.SKFilterQuality.None, 1, 1000, 1000);
+        Assert.Equal(3, sk.Width);
+        Assert.Equal(0, sk.GetPixel(1, 0).Red);
+        Assert.Equal(255, sk.GetPixel(2, 0).Red);
+    }
+
+    [Fact]
+    public void Bitmap_Monochrome1Inverts()
+    {
+        using var bitmap = Mono16("MONOCHROME1", 0, 2000).Bitmap(1, 1000, 1000);
+        Assert.Equal(255, Grey(bitmap, 0));
+        Assert.Equal(0, Grey(bitmap, 1));
+    }
+
+    [Fact]
+    public void Bitmap_AppliesRescaleAndWindowOfTheDataSet()
+    {
+        // Stored 500 * 2 - 1000 = 0 and 1500 * 2 - 1000 = 2000 against a window 500..1500.
+        var ds = Mono16("MONOCHROME2", 500, 1500);
+        ds.Add(Keyword.RescaleSlope, "2");
+        ds.Add(Keyword.RescaleIntercept, "-1000");
+        ds.Add(Keyword.WindowCenter, "1000");
+        ds.Add(Keyword.WindowWidth, "1000");
+        using var bitmap = ds.Bitmap();
+        Assert.Equal(0, Grey(bitmap, 0));
+        Assert.Equal(255, Grey(bitmap, 1));
+    }
+
+    [Fact]
+    public void Bitmap_AppliesVoiLutSequence()
+    {
+        // A 3-entry 8-bit VOI LUT starting at stored value 0 that reverses the values.
+        var ds = Mono16("MONOCHROME2", 0, 1, 2);
+        ds.Add(Keyword.VOILUTSequence, new DicomDataSetCollection
+        {
+            new DicomDataSet
+            {
+                { Keyword.LUTDescriptor, new ushort[] { 3, 0, 8 } },
+                { Keyword.LUTData, new ushort[] { 255, 128, 0 } },
+            }
+        });
+        using var bitmap = ds.Bitmap();
+        Assert.True(Grey(bitmap, 0) > Grey(bitmap, 1) && Grey(bitmap, 1) > Grey(bitmap, 2));
+    }
+
+    [Fact]
+    public void Bitmap_GivesTheColoursOfRgbAndPaletteColourImages()
+    {
+        var rgb = new DicomDataSet
+        {
+            { Keyword.SOPClassUID, SecondaryCapture },
+            { Keyword.SamplesPerPixel, 3 },
+            { Keyword.PhotometricInterpretation, "RGB" },
+            { Keyword.PlanarConfiguration, 0 },
+            { Keyword.Rows, 1 },
+            { Keyword.Columns, 2 },
+            { Keyword.BitsAllocated, 8 },
+            { Keyword.BitsStored, 8 },
+            { Keyword.HighBit, 7 },
+            { Keyword.PixelRepresentation, 0 },
+            { Keyword.PixelData, new byte[] { 255, 0, 0, 0, 0, 255 } },
+        };
+        using (var bitmap = rgb.Bitmap())
+        {
+            Assert.Equal(Color.FromArgb(255, 0, 0).ToArgb(), bitmap.GetPixel(0, 0).ToArgb());
+            Assert.Equal(Color.FromArgb(0, 0, 255).ToArgb(), bitmap.GetPixel(1, 0).ToArgb());
+        }
+
+        var palette = new DicomDataSet
+        {
+            { Keyword.SOPClassUID, SecondaryCapture },
+            { Keyword.SamplesPerPixel, 1 },
+            { Keyword.PhotometricInterpretation, "PALETTE COLOR" },
+            { Keyword.Rows, 1 },
+            { Keyword.Columns, 2 },
+            { Keyword.BitsAllocated, 8 },
+            { Keyword.BitsStored, 8 },
+            { Keyword.HighBit, 7 },
+            { Keyword.PixelRepresentation, 0 },
+            { Keyword.RedPaletteColorLookupTableDescriptor, new ushort[] { 2, 0, 16 } },
+            { Keyword.GreenPaletteColorLookupTableDescriptor, new ushort[] { 2, 0, 16 } },
+            { Keyword.BluePaletteColorLookupTableDescriptor, new ushort[] { 2, 0, 16 } },
+            { Keyword.RedPaletteColorLookupTableData, new ushort[] { 0, 0xFFFF } },
+            { Keyword.GreenPaletteColorLookupTableData, new ushort[] { 0xFFFF, 0 } },
+            { Keyword.BluePaletteColorLookupTableData, new ushort[] { 0, 0 } },
+            { Keyword.PixelData, new byte[] { 0, 1 } },
+        };
+        using (var bitmap = palette.Bitmap())
+        {
+            Assert.Equal(Color.FromArgb(0, 255, 0).ToArgb(), bitmap.GetPixel(0, 0).ToArgb());
+            Assert.Equal(Color.FromArgb(255, 0, 0).ToArgb(), bitmap.GetPixel(1, 0).ToArgb());
+        }
+    }
+
+    [Fact]
+    public void PresentationState_AppliesItsWindowAndDrawsTheOverlayItActivates()
+    {
+        // 8x2 image of zeros with an overlay plane whose first row is set.
+        var image = new DicomDataSet
+        {
+            { Keyword.SOPClassUID, SecondaryCapture },
+            { Keyword.SOPInstanceUID, "1.2.826.0.1.3680043.2.1143.5.2" },
+            { Keyword.SamplesPerPixel, 1 },
+            { Keyword.PhotometricInterpretation, "MONOCHROME2" },
+            { Keyword.Rows, 2 },
+            { Keyword.Columns, 8 },
+            { Keyword.BitsAllocated, 16 },
+            { Keyword.BitsStored, 16 },
+            { Keyword.HighBit, 15 },
+            { Keyword.PixelRepresentation, 0 },
+            { Keyword.PixelData, new ushort[] { 0, 0, 0, 0, 0, 0, 0, 0, 100, 100, 100, 100, 100, 100, 100, 100 } },
+        };
+        image.Add(0x6000, 0x0010, (ushort)2);
+        image.Add(0x6000, 0x0011, (ushort)8);
+        image.Add(0x6000, 0x0040, "G");
+        image.Add(0x6000, 0x0050, new short[] { 1, 1 });
+        image.Add(0x6000, 0x0100, (ushort)1);
+        image.Add(0x6000, 0x0102, (ushort)0);
+        image.Add(0x6000, 0x3000, new byte[] { 0xFF, 0x00 });
+
+        var ps = new DicomDataSet
+        {
+            { Keyword.SOPClassUID, GrayscalePresentationState },
+            { Keyword.ReferencedSeriesSequence, new DicomDataSetCollection { new DicomDataSet {
+                { Keyword.ReferencedImageSequence, new DicomDataSetCollection { new DicomDataSet {
+                    { Keyword.ReferencedSOPClassUID, SecondaryCapture },
+                    { Keyword.ReferencedSOPInstanceUID, "1.2.826.0.1.3680043.2.1143.5.2" } } } } } } },
+            { Keyword.SoftcopyVOILUTSequence, new DicomDataSetCollection { new DicomDataSet {
+                { Keyword.WindowCenter, "50" }, { Keyword.WindowWidth, "100" } } } },
+            { Keyword.GraphicLayerSequence, new DicomDataSetCollection { new DicomDataSet {
+                { Keyword.GraphicLayer, "OVERLAY" }, { Keyword.GraphicLayerOrder, "1" },
+                { Keyword.GraphicLayerRecommendedDisplayGrayscaleValue, (ushort)0xFFFF } } } },
+        };
+        ps.Add(0x6000, 0x1001, "OVERLAY");
+        Assert.True(ps.IsPresentationStateFor(image));
+
+        using var renderer = new ImageRenderer(image);
+        renderer.SetDataSet(ps);
+        using var bitmap = renderer.RenderToBitmap(1);
+        Assert.Equal(255, bitmap.GetPixel(0, 0).R);      // overlay bit set
+        Assert.Equal(255, bitmap.GetPixel(0, 1).R);      // 100 is above the window 0..100
+        var plain = image.Bitmap(1, 100, 0);
+        Assert.Equal(0, plain.GetPixel(0, 0).R);         // no overlay without the state
+    }
+
+    [Theory]
+    [InlineData(".png")]
+    [InlineData(".bmp")]
+    [InlineData(".gif")]
+    [InlineData(".jpg")]
+    public void Export_WritesAPictureOtherSoftwareReadsWithTheRenderedPixels(string extension)
+    {
+        var file = Path.Combine(Path.GetTempPath(), "welrovo-render-" + Guid.NewGuid() + extension);
+        try
+        {
+            var ds = Mono16("MONOCHROME2", Enumerable.Range(0, 64).Select(i => (ushort)(i < 32 ? 0 : 2000)).ToArray());
+            ds[Keyword.Rows].Value = (ushort)8;
+            ds[Keyword.Columns].Value = (ushort)8;
+            ds.Add(Keyword.WindowCenter, "1000");
+            ds.Add(Keyword.WindowWidth, "1000");
+            ds.Export(file);
+
+            using var sk = SkiaSharp.SKBitmap.Decode(file);
+            Assert.Equal(8, sk.Width);
+            Assert.InRange((int)sk.GetPixel(4, 1).Red, 0, 20);
+            Assert.InRange((int)sk.GetPixel(4, 6).Red, 235, 255);
+        }
+        finally
+        {
+            File.Delete(file);
+        }
+    }
+
+    [Fact]
+    public void PrinterImageAndSubImage_GiveDataSetsOfTheAskedSizeAndContent()
+    {
+        var ds = Mono16("MONOCHROME2", Enumerable.Range(0, 16).Select(i => (ushort)(i * 100)).ToArray());
+        ds[Keyword.Rows].Value = (ushort)4;
+        ds[Keyword.Columns].Value = (ushort)4;
+
+        var print = ds.PrinterImage(8, 1, 2f, new Rectangle(0, 0, 8, 8), true, 1);
+        Assert.Equal(8, Convert.ToInt32(print[Keyword.Columns].Value));
+        Assert.Equal(8, Convert.ToInt32(print[Keyword.Rows].Value));
+        Assert.Equal(8, Convert.ToInt32(print[Keyword.BitsStored].Value));
+
+        var sub = ds.SubImage(new Point(2, 1), new Size(2, 2), 1f, 1, ScaleMode.None);
+        Assert.Equal(2, Convert.ToInt32(sub[Keyword.Columns].Value));
+        var pixels = (ushort[])sub[Keyword.PixelData].Value;
+        Assert.Equal(new ushort[] { 600, 700, 1000, 1100 }, pixels);
+    }
+
+    [Fact]
+    public void Import_OfPngAndJpegAndBitmapConstructor_GiveSecondaryCaptureWithThePixels()
+    {
+        var png = Path.Combine(Path.GetTempPath(), "welrovo-import-" + Guid.NewGuid() + ".png");
+        var jpg = Path.ChangeExtension(png, ".jpg");
+        try
+        {
+            using (var picture = new Bitmap(4, 2, PixelFormat.Format24bppRgb))
+            {
+                for (var x = 0; x < 4; x++)
+                {
+                    picture.SetPixel(x, 0, Color.FromArgb(200, 10, 10));
+                    picture.SetPixel(x, 1, Color.FromArgb(10, 10, 200));
+                }
+                picture.Save(png, ImageFormat.Png);
+                picture.Save(jpg, ImageFormat.Jpeg);
+
+                var fromBitmap = new DicomDataSet(picture);
+                Assert.Equal(SecondaryCapture, fromBitmap[Keyword.SOPClassUID].Value?.ToString());
+                Assert.Equal(4, Convert.ToInt32(fromBitmap[Keyword.Columns].Value));
+            }
+
+            var ds = new DicomDataSet();
+            ds.Import(png);
+            Assert.Equal(SecondaryCapture, ds[Keyword.SOPClassUID].Value?.ToString());
+            Assert.Equal("RGB", ds[Keyword.PhotometricInterpretation].Value?.ToString());
+            Assert.Equal(2, Convert.ToInt32(ds[Keyword.Rows].Value));
+            using (var back = ds.Bitmap())
+                Assert.Equal(Color.FromArgb(200, 10, 10).ToArgb(), back.GetPixel(1, 0).ToArgb());
+
+            var fromJpeg = new DicomDataSet();
+            fromJpeg.Import(jpg);
+            using (var back = fromJpeg.Bitmap())
+                Assert.InRange((int)back.GetPixel(1, 1).B, 170, 230);
+        }
+        finally
+        {
+            File.Delete(png);
+            File.Delete(jpg);
+        }
+    }
+
+    [Fact]
+    public void AddToDirectory_AddsARecordWithAnIconOfTheAskedSize()
+    {
+        var image = Mono16("MONOCHROME2", Enumerable.Range(0, 256).Select(i => (ushort)(i * 10)).ToArray());
+        image[Keyword.Rows].Value = (ushort)16;
+        image[Keyword.Columns].Value = (ushort)16;
+        image.Add(Keyword.PatientID, "P1");
+        image.Add(Keyword.PatientName, "Doe^John");
+        image.Add(Keyword.StudyInstanceUID, "1.2.826.0.1.3680043.2.1143.5.10");
+        image.Add(Keyword.SeriesInstanceUID, "1.2.826.0.1.3680043.2.1143.5.11");
+        image.Add(Keyword.Modality, "OT");
+
+        var dir = new DicomDataSet();
+        var records = dir.AddToDirectory(image, "IMG1", "1.2.840.10008.1.2.1", 8);
+
+        var withIcon = records.Cast<DicomDataSet>().Single(r => r[Keyword.IconImageSequence].ExistsWithValue);
+        var icon = ((DicomDataSetCollection)withIcon[Keyword.IconImageSequence].Value)[0];
+        Assert.Equal(8, Convert.ToInt32(icon[Keyword.Rows].Value));
+        Assert.Equal(8, Convert.ToInt32(icon[Keyword.Columns].Value));
+        Assert.True(icon[Keyword.PixelData].ExistsWithValue);
+    }
+}
