@@ -205,9 +205,9 @@ namespace WelroVo.InternalCodecs.JPEG2000
 
         private void WritePackets()
         {
-            // Packets are reordered by progression order only for JP2 output. Otherwise they are
-            // written in list order.
-            if (type == StreamType.JP2)
+            // Packets are put in the progression order the COD announces (the reader sorts them
+            // the same way); the list holds them component by component.
+            if (type != StreamType.JPP)
             {
                 //Sort out the progression order
                 ProgressionSorter referee = new ProgressionSorter(CurrentTile.Progression, CurrentTile.ActivePOC);
