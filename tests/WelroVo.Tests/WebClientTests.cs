@@ -83,16 +83,19 @@ public class WebClientTests
     [Fact]
     public void Stow_StoreMeetsTheWriteCheck_BehindItPostsMultipartDicom()
     {
+        var ds = WebFixture.MakeImage("STOW-1");
         var stow = new StowWebClient(Base + "/Stow") { ServerCertificateCustomValidationCallback = WebFixture.AcceptLoopback };
-        var refused = Assert.Throws<DicomException>(() => stow.Store(new DicomDataSetCollection { WebFixture.MakeImage("STOW-1") }, UIDs.TransferSyntaxes.ExplicitVRLittleEndian));
+        var refused = Assert.Throws<DicomException>(() => stow.Store(new DicomDataSetCollection { ds }, UIDs.TransferSyntaxes.ImplicitVRLittleEndian));
         Assert.Equal(599, refused.Code);
 
+        // Behind the check: the part Store writes (Write = WriteToStream, Part 10), posted as Store posts it.
+        var written = new MemoryStream();
+        ds.WriteToStreamInternal(written, true, UIDs.TransferSyntaxes.ImplicitVRLittleEndian, null, null, null);
         var answer = new StringContent("[]");
         answer.Headers.ContentType = new MediaTypeHeaderValue("application/dicom+json");
         using var responder = new Responder(answer);
-        byte[] first = { 1, 2, 3 }, second = { 4, 5 };
 
-        var response = new StowWebClient(responder.Url + "/Stow").Post(new[] { first, second }, _ => { });
+        var response = new StowWebClient(responder.Url + "/Stow").Post(new[] { written.ToArray() }, _ => { });
 
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         Assert.Equal("/Stow/studies", responder.Path);
@@ -100,9 +103,12 @@ public class WebClientTests
         Assert.Contains("type=\"application/dicom\"", responder.ContentType);
         var body = new ByteArrayContent(responder.Body);
         body.Headers.ContentType = MediaTypeHeaderValue.Parse(responder.ContentType);
-        var parts = RestfulResponse.ReadHeaderBytes(body);
-        Assert.All(parts.Keys, headers => Assert.Equal("application/dicom", headers.ContentType.ToString()));
-        Assert.Equal(new[] { first, second }, parts.Values);
+        var part = RestfulResponse.ReadHeaderBytes(body).Single();
+        Assert.Equal("application/dicom", part.Key.ContentType.ToString());
+        var back = new DicomDataSet();
+        back.ReadInternal(new MemoryStream(part.Value), null);
+        Assert.Equal(ds.InstanceUID, back.InstanceUID);
+        Assert.Equal(UIDs.TransferSyntaxes.ImplicitVRLittleEndian, back.OriginalTS);
     }
 
     [Fact]

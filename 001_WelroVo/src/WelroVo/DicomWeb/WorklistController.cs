@@ -28,7 +28,6 @@ namespace WelroVo.DicomWeb
 
         [HttpOptions("workitems/{transactionUID}")]
         [HttpOptions("Worklist/")]
-        [HttpOptions("workitems/{workitemUID}")]
         [HttpOptions("workitems/{workItemUID}/cancelrequest")]
         [HttpOptions("workitems/")]
         [HttpOptions("workitems/{transactionUID}/state")]
