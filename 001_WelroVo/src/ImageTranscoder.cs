@@ -45,12 +45,12 @@ internal class ImageTranscoder
 		this.SourceSyntax = stream.TransferSyntax;
 		Context = stream;
 		this.RequiresTranscode = !DicomMediaUtilities.AreCompatibleSyntaxes(this.TargetSyntax, this.SourceSyntax);
-		bool flag = DicomDataSet.b(dataSet) ? (this.TargetSyntax == UIDs.TransferSyntaxes.JPEGLSLossless) : false;
+		bool flag = DicomDataSet.IsPossibleBadLSJpeg(dataSet) ? (this.TargetSyntax == UIDs.TransferSyntaxes.JPEGLSLossless) : false;
 		this.RequiresTranscode = ((this.RequiresTranscode || flag));
 		// Frame 1 is read only when no transcode is decided yet, the pixel syntax is JPEG Lossless
 		// and the decompressor is JpegLossless. If the read flags the fragments for rebuild,
 		// transcoding is forced.
-		if (!this.RequiresTranscode && this.TargetSyntax == UIDs.TransferSyntaxes.JPEGLossless && (JpegLossless.CheckForBadCompression || DicomDataSet.a(dataSet)) && dataSet.GetDecompressor(this.TargetSyntax, 1, true) is JpegLossless)
+		if (!this.RequiresTranscode && this.TargetSyntax == UIDs.TransferSyntaxes.JPEGLossless && (JpegLossless.CheckForBadCompression || DicomDataSet.IsPossibleBadJpeg(dataSet)) && dataSet.GetDecompressor(this.TargetSyntax, 1, true) is JpegLossless)
 		{
 			pixels.ReadFrame(1, dataSet, null, true);
 			if ((dataSet.Pixels as FragmentCodec).NeedsRebuild)

@@ -204,7 +204,7 @@ namespace WelroVo
 			}
 		}
 
-		internal long ActualFrameCount => Pixels.FrameCountFor(this);
+		internal long ActualFrameCount => Pixels.GetFrameSize(this);
 
 		internal bool DelayedPixelData
 		{

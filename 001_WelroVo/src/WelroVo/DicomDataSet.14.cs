@@ -86,7 +86,7 @@ namespace WelroVo
                 else
                 {
                     TransferSyntax = OriginalTS;
-                    return pd.DispatchFrame(Frame, this, null, true).ToArray();
+                    return pd.DispatchFrame(Frame, this, null, true).GetArray();
                 }
             }
             else

@@ -60,6 +60,14 @@ public partial class DicomDataSet : IEnumerable<DicomAttribute>, IDisposable
     #region Variables
 
     internal string characterSet = "";
+
+    // The Implementation Class UID of the source that wrote the data is kept in characterSet. A
+    // source known to write faulty JPEG Lossless or JPEG-LS data would be suspected here, so its
+    // pixel data is checked or re-encoded; the code names no such source, so none is suspected
+    // (JpegLossless.CheckForBadCompression still forces the check).
+    internal static bool IsPossibleBadJpeg(DicomDataSet dataSet) => false;
+
+    internal static bool IsPossibleBadLSJpeg(DicomDataSet dataSet) => false;
     internal string cacheKey = "";
 
     /// <summary>The original transfer syntax from which the dataset was read.</summary>

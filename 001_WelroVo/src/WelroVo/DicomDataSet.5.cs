@@ -278,7 +278,7 @@ namespace WelroVo
         // With pixel data present the interpretation comes from Pixels, so it can differ from the
         // attribute in the dataset.
         if (Pixels != null)
-          return Pixels.z(this);
+          return Pixels.GetPhotometricInterpretation(this);
 
         return EffectivePhotometricInterpretation;
       }

@@ -100,7 +100,7 @@ namespace WelroVo
 					deflate = new DeflateStream(transcoder, CompressionMode.Decompress);
 
 				StreamPixelData inner = new StreamPixelData(deflate, false, phase, false, CompressedFrameStream);
-				inner.SetTransferSyntax(TransferSyntaxHelper.w(stream.TransferSyntax));
+				inner.SetTransferSyntax(DicomMediaUtilities.ToInflatedSyntax(stream.TransferSyntax));
 				uint result = WriteAttributes(inner, phase);
 				// Only in the Pending phase are the inner stream and the deflate layer flushed and
 				// closed before the outer segment is written. Closing earlier would cut off
@@ -125,7 +125,7 @@ namespace WelroVo
 
 			if (phase != ProcessPhase.Unset)
 			{
-				stream.Counter.a(Pixels, stream, this);
+				stream.Counter.Prepare(Pixels, stream, this);
 				// Elements are written from a transcoded copy, so this instance keeps its own
 				// contents.
 				DicomDataSet transcoded = Transcode(stream.Counter);
@@ -265,7 +265,7 @@ namespace WelroVo
 			if (decompressor != null) return decompressor.BestRequest(zoom, requestType, this, frame);
 			// When there is no decompressor for the original transfer syntax, the request uses a
 			// scale of 1 regardless of the zoom.
-			return new PixelRequest(PixelRequest.ajf, 1f, requestType, frame, Planes);
+			return new PixelRequest(PixelRequest.FullArea, 1f, requestType, frame, Planes);
 		}
 
 		#region FrameSubSet

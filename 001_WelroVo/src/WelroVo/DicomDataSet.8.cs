@@ -155,5 +155,49 @@ namespace WelroVo
         {
             GetMinAndMax(out Min, out Max, Centile, ScaleLUT, ScaleRescale, null);
         }
+
+        /// <summary>
+        /// The centile-based minimum and maximum stored values of the requested frame (the default
+        /// request when null), passed through the Modality LUT when ScaleLUT is set and one is
+        /// present, otherwise through the rescale slope and intercept when ScaleRescale is set.
+        /// </summary>
+        internal void GetMinAndMax(out float Min, out float Max, float Centile, bool ScaleLUT, bool ScaleRescale, PixelRequest Request)
+        {
+            int bits = BitsStored;
+            int lowest = PixelRepresentation > 0 ? -(1 << (bits - 1)) : 0;
+            int highest = PixelRepresentation > 0 ? (1 << (bits - 1)) - 1 : (1 << bits) - 1;
+            int[] counts = GetFrameSamples(lowest, highest, 1, this, Request);
+
+            // Centile is a percentage taken off each end: 10 gives the 10% and 90% centiles, 0
+            // the smallest and largest values present.
+            long tail = (long)(counts.Sum(c => (long)c) * Centile / 100f);
+            int first = 0, last = counts.Length - 1;
+            for (long seen = 0; first < last && (seen += counts[first]) <= tail; first++) ;
+            for (long seen = 0; last > first && (seen += counts[last]) <= tail; last--) ;
+
+            int frame = Request != null ? Request.Frame : 1;
+            Min = MapStoredValue(first + lowest, ScaleLUT, ScaleRescale, frame);
+            Max = MapStoredValue(last + lowest, ScaleLUT, ScaleRescale, frame);
+            // A negative slope or a falling LUT swaps the ends.
+            if (Min > Max)
+                (Min, Max) = (Max, Min);
+        }
+
+        private float MapStoredValue(int value, bool useLut, bool useRescale, int frame)
+        {
+            DicomDataSet lut = GetSequenceItem(Keyword.ModalityLUTSequence, 1);
+            if (useLut && lut[Keyword.LUTData].ExistsWithValue)
+            {
+                // LUT Descriptor: number of entries, first stored value mapped, bits per entry.
+                ushort[] descriptor = lut[Keyword.LUTDescriptor].GetUShortValues();
+                ushort[] data = lut[Keyword.LUTData].GetUShortValues();
+                int first = PixelRepresentation > 0 ? (short)descriptor[1] : descriptor[1];
+                return data[Math.Clamp(value - first, 0, data.Length - 1)];
+            }
+            if (!useRescale)
+                return value;
+            GetRescaleSlopeIntercept(out float slope, out float intercept, true, frame);
+            return value * slope + intercept;
+        }
     }
 }

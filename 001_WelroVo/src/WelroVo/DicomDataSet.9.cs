@@ -66,7 +66,7 @@ namespace WelroVo
         internal DicomDataSet AddPixelData2(string transferSyntax, bool force)
         {
             var transcoder = new ImageTranscoder();
-            transcoder.Configure(Pixels, transferSyntax);
+            transcoder.Retarget(Pixels, transferSyntax);
             // Forcing only adds to the configured need; it never clears it.
             transcoder.RequiresTranscode |= force;
             return Transcode(transcoder);

@@ -43,6 +43,13 @@ namespace WelroVo
       internal bool HasConceptModifier(DicomDataSet item) => item[Keyword.RelationshipType].String == "HAS CONCEPT MOD";
     }
 
+    private sealed class ErrorMatcher
+    {
+      public DicomException Error;
+
+      internal bool MatchesCode(int code) => Error.Code == code;
+    }
+
     private sealed class FilterState
     {
       public bool IncludeAll;

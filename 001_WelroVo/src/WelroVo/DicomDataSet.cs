@@ -80,14 +80,14 @@ namespace WelroVo
             var p = new ImageTranscoder();
             // XML output is always written from an Explicit VR Little Endian transcoded copy; this
             // data set keeps its own encoding.
-            p.Configure(this.Pixels, WelroVo.UIDs.TransferSyntaxes.ExplicitVRLittleEndian);
+            p.Retarget(this.Pixels, WelroVo.UIDs.TransferSyntaxes.ExplicitVRLittleEndian);
             DicomDataSet ds = Transcode(p);
             NativeXmlSerializer.WriteNativeXml(Stream, ds);
         }
         public void WriteJson(Stream Stream)
         {
             var p = new ImageTranscoder();
-            p.Configure(this.Pixels, WelroVo.UIDs.TransferSyntaxes.ExplicitVRLittleEndian);
+            p.Retarget(this.Pixels, WelroVo.UIDs.TransferSyntaxes.ExplicitVRLittleEndian);
             DicomDataSet ds = Transcode(p);
             DicomJsonSerializer.WriteDataSet(Stream, ds);
         }
@@ -238,7 +238,7 @@ namespace WelroVo
                     if (Pixels == null) { return; }
                 }
                 ImageTranscoder p = new ImageTranscoder();
-                p.Configure(this.Pixels, WelroVo.UIDs.TransferSyntaxes.ExplicitVRLittleEndian);
+                p.Retarget(this.Pixels, WelroVo.UIDs.TransferSyntaxes.ExplicitVRLittleEndian);
                 // Setting RequiresTranscode makes the transcoder decode even when it might
                 // otherwise pass the pixel data through unchanged, so frames come back
                 // uncompressed.

@@ -333,7 +333,7 @@ namespace WelroVo
 			// Does nothing when there is no pixel data.
 			if (Pixels != null)
 			{
-				Pixels.Decompress(this);
+				Pixels.PreloadFrames(this);
 			}
 		}
 

@@ -12,7 +12,8 @@ namespace WelroVo
             CloseFilesAfterReading = DicomGlobal.CloseFilesAfterReading;
         }
 
-        public bool IgnoreExceptions { get; set; }
+        /// <summary>DicomException codes that do not stop a read.</summary>
+        public System.Collections.Generic.List<int> IgnoreExceptions { get; set; }
         public uint IgnoreAfterTag { get; set; }
         public bool DiscardBadIcons { get; set; }
         public bool CloseFilesAfterReading { get; set; }
@@ -48,6 +49,8 @@ namespace WelroVo
 
         public bool ChangeLossyUIDs { get; set; }
         public bool ChangeLossyAttributes { get; set; } = true;
+        /// <summary>A rescale made while compressing is stored as Rescale Slope/Intercept (CT, or data that has them) rather than folded into the window.</summary>
+        public bool RescaleCTs { get; set; } = true;
         public bool OmitBOT { get; set; }
         public bool OmitJpegComments { get; set; }
         public BasicOffsetTableHandling SeekableBotHandling { get; set; } = BasicOffsetTableHandling.Seek;
