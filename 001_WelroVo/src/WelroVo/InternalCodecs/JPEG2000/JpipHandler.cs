@@ -69,12 +69,17 @@ namespace WelroVo.InternalCodecs.JPEG2000
             // Starts below every possible priority, so the first eligible item is always accepted.
             int p = int.MinValue;
 
-            CheckList(List, ref best, ref p, holder);
-
-            // Only a chosen item is marked; a null result means no item was eligible on this pass.
-            if (best != null)
+            lock (List)
             {
-                best.MarkWorkToDo();
+                CheckList(List, ref best, ref p, holder);
+
+                // Only a chosen item is taken off the queue and marked; a null result means no item
+                // was eligible on this pass. An unfinished item is queued again by its thread.
+                if (best != null)
+                {
+                    List.Remove(best);
+                    best.MarkWorkToDo();
+                }
             }
 
             return best;
