@@ -85,7 +85,7 @@ namespace WelroVo
 
                 // Embedded syntaxes cannot point to external pixels, so the provider URL is
                 // removed and the pixel attribute is rebuilt from Pixels.
-                if (DicomMediaUtilities.IsEmbeddedPixelSyntax(transcoder.TargetSyntax))
+                if (!DicomMediaUtilities.IsJpipSyntax(transcoder.TargetSyntax))
                 {
                     result.Remove(Keyword.PixelDataProviderURL);
                     pixels = FrameReader.Wrap(Pixels, this, transcoder.TargetSyntax, transcoder.SourceSyntax);

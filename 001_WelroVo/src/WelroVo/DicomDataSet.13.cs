@@ -44,10 +44,10 @@ namespace WelroVo
 								region.GetAttributeByKeyword(Keyword.RegionLocationMinY0).GetFirstInt32(),
 								region.GetAttributeByKeyword(Keyword.RegionLocationMaxX1).GetFirstInt32(),
 								region.GetAttributeByKeyword(Keyword.RegionLocationMaxY1).GetFirstInt32());
-					regionRectangle = DicomMediaUtilities.NormalizeRectangle(regionRectangle);
+					regionRectangle = Utils.NormalizeRect(regionRectangle);
 					// A region is used only if it fully contains the normalized markup, so a
 					// measurement spanning two regions gets no region calibration.
-					if (!regionRectangle.Contains(Rectangle.Truncate(DicomMediaUtilities.NormalizeRectangleF(MarkupRectangle))))
+					if (!regionRectangle.Contains(Rectangle.Truncate(Utils.NormalizeRect(MarkupRectangle))))
 						continue;
 
 					UInt16 unitsX = region[Keyword.PhysicalUnitsXDirection].GetFirstUInt16();

@@ -158,8 +158,8 @@ namespace WelroVo
 			}
 			decompressors[0] = dec;
 			ReadStreamElement stream1 = new ReadStreamElement((string)TS);
-			stream1.AddFragmentStream(Stream);
-			PixelData2 stream2 = stream1;
+			stream1.AddFragmentAt(new EmbeddedChunk(Stream, 0, Stream.Length), 0);
+			FrameReader stream2 = stream1;
 			DicomAttribute attribute = new DicomAttribute(Keyword.PixelData, this)
 			{
 				pixels = stream2
@@ -170,7 +170,7 @@ namespace WelroVo
 		{
 			SetTransferSyntax("NON-DICOM");
 			FrameSourceReader stream1 = new FrameSourceReader(source);
-			PixelData2 stream2 = stream1;
+			FrameReader stream2 = stream1;
 			DicomAttribute attribute = new DicomAttribute(Keyword.PixelData, this)
 			{
 				pixels = stream2

@@ -288,7 +288,7 @@ public partial class DicomDataSet : IEnumerable<DicomAttribute>, IDisposable
     {
         // Encapsulated (compressed) syntaxes are cached as a single stream. Native syntaxes are
         // cached frame by frame.
-        if (DicomMediaUtilities.IsEncapsulated(TransferSyntax)) {
+        if (Utils.IsEncapsulated(TransferSyntax)) {
             var attrib = new DicomAttribute(this, new StreamCache(TransferSyntax, GetData, CacheMode));
             Add(attrib);
         }
@@ -313,7 +313,7 @@ public partial class DicomDataSet : IEnumerable<DicomAttribute>, IDisposable
         long FrameOffset
     )
     {
-        if (DicomMediaUtilities.IsEncapsulated(TransferSyntax)) {
+        if (Utils.IsEncapsulated(TransferSyntax)) {
             var X = new DicomAttribute(
                 this,
                 new StreamCache(
@@ -328,11 +328,10 @@ public partial class DicomDataSet : IEnumerable<DicomAttribute>, IDisposable
         }
 
         var fragments = new FrameWriterBase2();
-        fragments.AddFile(
-            FileName,
+        fragments.SetDelayedStream(
+            new FileStream(FileName, FileMode.Open, FileAccess.Read, FileShare.Read),
             InitialOffset,
-            FrameOffset,
-            TransferSyntaxes.ExplicitVRLittleEndian
+            FrameOffset
         );
         Add(new DicomAttribute(this, fragments));
     }

@@ -37,7 +37,7 @@ namespace WelroVo {
                 if (DicomGlobal.shutdownRequested) {
                     return pixelDataHandler;
                 }
-                if (!DicomMediaUtilities.IsJpipTransferSyntax(OriginalTS)) {
+                if (!DicomMediaUtilities.IsJpipSyntax(OriginalTS)) {
                     return null;
                 }
                 if (!this.GetAttributeByKeyword(Keyword.PixelDataProviderURL).ExistsWithValue) {
@@ -296,7 +296,7 @@ namespace WelroVo {
             {
                 //Predict expansion of image.
                 long _Pixels = NativeFrameLength * FrameCount;
-                if (DicomMediaUtilities.IsCompressedTransferSyntax(transferSyntax))
+                if (Utils.IsEncapsulated(transferSyntax))
                 {
                     _Pixels /= 2;
                 }

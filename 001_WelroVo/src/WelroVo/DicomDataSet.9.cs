@@ -36,14 +36,14 @@ namespace WelroVo
                 if (pointer.ExistsWithValue && pointer.DataLength >= 4u)
                 {
                     uint tag = pointer.GetWordPairUInt32(0);
-                    if (tag == DicomMediaUtilities.GetTag(Keyword.FrameTime))
+                    if (tag == (uint)Keyword.FrameTime)
                     {
                         var frameTime = new FrameTimeData();
                         frameTime.FrameTime = this[Keyword.FrameTime];
                         if (frameTime.FrameTime.ExistsWithValue)
                             times = Enumerable.Range(0, FrameCount).Select(new Func<int, float>(frameTime.FromFrameTime));
                     }
-                    else if (tag == DicomMediaUtilities.GetTag(Keyword.FrameTimeVector))
+                    else if (tag == (uint)Keyword.FrameTimeVector)
                     {
                         DicomAttribute vector = this[Keyword.FrameTimeVector];
                         // With a vector, the count of times comes from the vector and not from

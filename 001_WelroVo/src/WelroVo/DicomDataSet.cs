@@ -234,7 +234,7 @@ namespace WelroVo
             {
                 if (!force)
                 {
-                    if (!DicomMediaUtilities.IsEncapsulated(OriginalTS)) { return; }
+                    if (!Utils.IsEncapsulated(OriginalTS)) { return; }
                     if (Pixels == null) { return; }
                 }
                 ImageTranscoder p = new ImageTranscoder();
