@@ -42,8 +42,8 @@ internal abstract class DicomStreamBase : ILogTarget, DicomErrorSource
     #endregion
 
     #region Abstract members
-    internal abstract ReadBehaviours ReadBehaviours { get; }
-    internal abstract WriteBehaviours WriteOptions { get; }
+    internal abstract ReadBehaviours ReadBehaviours();
+    internal abstract WriteBehaviours WriteOptions();
     internal abstract bool HasMoreData();
     internal abstract uint GetValueLength(DicomDataSet dataSet, ProcessPhase phase);
     internal abstract void ProcessBlock(WorkflowState state, uint blockSize);
@@ -66,7 +66,7 @@ internal abstract class DicomStreamBase : ILogTarget, DicomErrorSource
     protected DicomStreamBase()
     {
         IsFinished = false;
-        Stage = 0;
+        Stage(0);
         CurrentContext = WorkflowState.Stopped;
         IsExplicitVr = false;
         IsEncapsulated = false;
@@ -90,16 +90,14 @@ internal abstract class DicomStreamBase : ILogTarget, DicomErrorSource
     #endregion
 
     #region Properties
-    public int Stage
+    public int Stage()
     {
-        get
-        {
-            return stage;
-        }
-        set
-        {
-            stage = value;
-        }
+        return stage;
+    }
+
+    public void Stage(int value)
+    {
+        stage = value;
     }
 
     public LogLevel Level
@@ -129,7 +127,7 @@ internal abstract class DicomStreamBase : ILogTarget, DicomErrorSource
 
     internal ReadBehaviours GetReadOptions()
     {
-        return ReadBehaviours;
+        return ReadBehaviours();
     }
 
     internal virtual bool SupportsRandomAccess()
@@ -182,13 +180,15 @@ internal abstract class DicomStreamBase : ILogTarget, DicomErrorSource
     internal void SetTransferSyntax(string ts)
     {
         if (String.IsNullOrEmpty(ts))
-            ts = ReadBehaviours.BlankTransferSyntax;
+            ts = ReadBehaviours().BlankTransferSyntax;
         ts = ts.Trim();
         TransferSyntax = ts;
-        IsExplicitVr = DicomMediaUtilities.IsExplicitVrSyntax(ts);
-        IsEncapsulated = DicomMediaUtilities.IsEncapsulatedSyntax(ts);
-        IsImplicitVr = DicomMediaUtilities.IsImplicitVrSyntax(ts);
-        IsBigEndian = DicomMediaUtilities.IsBigEndianSyntax(ts);
+        // The four flags are used by the readers and writers as, in order: swap bytes (big endian),
+        // VR on the wire (explicit), encapsulated pixel data, deflated.
+        IsExplicitVr = DicomMediaUtilities.IsBigEndianSyntax(ts);
+        IsEncapsulated = DicomMediaUtilities.IsExplicitSyntax(ts);
+        IsImplicitVr = DicomMediaUtilities.IsEncapsulated(ts);
+        IsBigEndian = DicomMediaUtilities.IsDeflatedSyntax(ts);
     }
 
     internal void MarkAsFinished()
@@ -217,13 +217,13 @@ internal abstract class DicomStreamBase : ILogTarget, DicomErrorSource
 
     internal BasicOffsetTableHandling GetOffsetTableMode()
     {
-        if (WriteOptions.OmitBOT)
+        if (WriteOptions().OmitBOT)
             return BasicOffsetTableHandling.Omit;
         if (DicomMediaUtilities.IsReservedName(TransferSyntax))
             return BasicOffsetTableHandling.Omit;
         if (CanSeekBot())
-            return WriteOptions.SeekableBotHandling;
-        return WriteOptions.NonSeekableBotHandling;
+            return WriteOptions().SeekableBotHandling;
+        return WriteOptions().NonSeekableBotHandling;
     }
 
     private static void convertEndianness(byte[] buffer, uint length, uint itemLength)
@@ -279,7 +279,7 @@ internal abstract class DicomStreamBase : ILogTarget, DicomErrorSource
                     else
                     {
                         IsStreamOpen = false;
-                        if (!ReadBehaviours.SilentEndOfFileReached)
+                        if (!ReadBehaviours().SilentEndOfFileReached)
                             throw new DicomException(this, 58);
                         return 0u;
                     }

@@ -1,4 +1,5 @@
 using System;
+using WelroVo;
 using System.Drawing;
 using System.Threading;
 using WelroVo.Enums;
@@ -181,7 +182,7 @@ internal static partial class DicomMediaUtilities
 	public static PixelBuffer<ushort> BytesToUShortBuffer(byte[] source)
 	{
 		PixelBuffer<ushort> result = new PixelBuffer<ushort>(source.Length / 2);
-		ushort[] c = result.c;
+		ushort[] c = result.Data;
 		Buffer.BlockCopy(source, 0, c, 0, source.Length);
 		return result;
 	}
@@ -189,7 +190,7 @@ internal static partial class DicomMediaUtilities
 	public static PixelBuffer<uint> BytesToUIntBuffer(byte[] source)
 	{
 		PixelBuffer<uint> result = new PixelBuffer<uint>(source.Length / 4);
-		uint[] c = result.c;
+		uint[] c = result.Data;
 		Buffer.BlockCopy(source, 0, c, 0, source.Length);
 		return result;
 	}
@@ -197,7 +198,7 @@ internal static partial class DicomMediaUtilities
 	public static PixelBuffer<uint> UShortsToUIntBuffer(ushort[] source)
 	{
 		PixelBuffer<uint> result = new PixelBuffer<uint>(source.Length / 2);
-		uint[] c = result.c;
+		uint[] c = result.Data;
 		Buffer.BlockCopy(source, 0, c, 0, source.Length * 2);
 		return result;
 	}
@@ -205,7 +206,7 @@ internal static partial class DicomMediaUtilities
 	public static PixelBuffer<byte> UShortsToByteBuffer(ushort[] source)
 	{
 		PixelBuffer<byte> result = new PixelBuffer<byte>(source.Length * 2);
-		byte[] c = result.c;
+		byte[] c = result.Data;
 		Buffer.BlockCopy(source, 0, c, 0, source.Length * 2);
 		return result;
 	}
@@ -213,7 +214,7 @@ internal static partial class DicomMediaUtilities
 	public static PixelBuffer<byte> UIntsToByteBuffer(uint[] source)
 	{
 		PixelBuffer<byte> result = new PixelBuffer<byte>(source.Length * 4);
-		byte[] c = result.c;
+		byte[] c = result.Data;
 		Buffer.BlockCopy(source, 0, c, 0, source.Length * 4);
 		return result;
 	}
@@ -221,12 +222,12 @@ internal static partial class DicomMediaUtilities
 	public static PixelBuffer<ushort> UIntsToUShortBuffer(uint[] source)
 	{
 		PixelBuffer<ushort> result = new PixelBuffer<ushort>(source.Length * 2);
-		ushort[] c = result.c;
+		ushort[] c = result.Data;
 		Buffer.BlockCopy(source, 0, c, 0, source.Length * 4);
 		return result;
 	}
 
-	public static bool IsCustomTransferSyntax(string syntax)
+	public static bool IsEncapsulated(string syntax)
 	{
 		if (syntax == (string)TransferSyntaxes.ImplicitVRLittleEndian)
 		{
@@ -272,8 +273,8 @@ internal static partial class DicomMediaUtilities
 		bool result = syntax == (string)TransferSyntaxes.JPIPReferenced || syntax == (string)TransferSyntaxes.JPIPReferencedDeflate;
 		if (result)
 		{
-			// A match also calls JobScheduler.a, so this is not a pure test.
-			JobScheduler.a();
+			// A match also triggers the JPIP handler, so this is not a pure test.
+			WelroVo.InternalCodecs.JPEG2000.JpipHandler.Trigger();
 		}
 		return result;
 	}

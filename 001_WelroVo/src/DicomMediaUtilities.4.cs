@@ -24,7 +24,7 @@ internal static partial class DicomMediaUtilities
 
         // Any two uncompressed syntaxes count as interchangeable, because only the byte layout
         // differs.
-        if (!IsCompressedSyntax(TransferSyntaxUIDinFile) && !IsCompressedSyntax(preferredTS))
+        if (!IsEncapsulated(TransferSyntaxUIDinFile) && !IsEncapsulated(preferredTS))
         {
             return true;
         }

@@ -354,7 +354,7 @@ internal static partial class DicomMediaUtilities
     /// <summary>
     /// Treats MPEG-2, MPEG-4, unrecognised names and "IMPORT" alike.
     /// </summary>
-    internal static bool IsReservedName(string s) => IsMpeg2TransferSyntax(s) || IsMpeg4TransferSyntax(s) || !IsRecognised(s) || s == "IMPORT";
+    internal static bool IsReservedName(string s) => IsMpeg2TransferSyntax(s) || IsMpeg4TransferSyntax(s) || !IsEncapsulated(s) || s == "IMPORT";
 
     internal static bool IsMpeg2TransferSyntax(string s) => s == WelroVo.UIDs.TransferSyntaxes.MPEG2 || s == WelroVo.UIDs.TransferSyntaxes.MPEG2_HL;
 }

@@ -201,7 +201,7 @@ internal static partial class DicomMediaUtilities
 		// The two lines are the perpendicular bisectors of A_0-A_1 and A_1-A_2. Each runs through
 		// a midpoint along the segment direction rotated by 90 degrees, and they meet at the
 		// circumcentre.
-		DicomMediaUtilities.FindIntersection(new PointF(num, num2), new PointF(num + num4, num2 + num3), new PointF(num5, num6), new PointF(num5 + num8, num6 + num7), out flag, out flag2, out pointF, out pointF2, out pointF3);
+		DicomMediaUtilities.IntersectLines(new PointF(num, num2), new PointF(num + num4, num2 + num3), new PointF(num5, num6), new PointF(num5 + num8, num6 + num7), out flag, out flag2, out pointF, out pointF2, out pointF3);
 		// When the bisectors do not intersect, as with collinear points, the centre is the origin
 		// and the radius is 0.
 		if (!flag)

@@ -4,6 +4,7 @@ using WelroVo;
 using WelroVo.Enums;
 using WelroVo.Internal;
 using WelroVo.Validation;
+using WelroVo.UIDs;
 
 /// <summary>
 /// The abstract base class for reading and writing DICOM messages and files.
@@ -36,11 +37,11 @@ internal abstract class DicomReaderBase : DicomStreamBase
         // Unset is the reading phase, and every other phase opens the buffers for writing.
         if (o == ProcessPhase.Unset)
         {
-            this.Buffers.OpenForReading(GetBlockSize());
+            this.Buffers.InitializeFirst(GetBlockSize());
         }
         else
         {
-            this.Buffers.OpenForWriting(GetBlockSize());
+            this.Buffers.InitializeBuffer(GetBlockSize());
         }
 
         this.IsFinished = false;
@@ -52,24 +53,18 @@ internal abstract class DicomReaderBase : DicomStreamBase
     /// <summary>
     /// Gets the read behaviours.
     /// </summary>
-    internal override ReadBehaviours ReadBehaviours
+    internal override ReadBehaviours ReadBehaviours()
     {
-        get
-        {
-            // Behaviours are parsed from the global default on first use and then cached.
-            return this.readBehaviours ?? (this.readBehaviours = ReadBehaviours.Clone(DicomGlobal.DefaultReadBehaviour));
-        }
+        // Behaviours are parsed from the global default on first use and then cached.
+        return this.readBehaviours ?? (this.readBehaviours = WelroVo.ReadBehaviours.Clone(DicomGlobal.DefaultReadBehaviour));
     }
 
     /// <summary>
     /// Gets the write behaviours.
     /// </summary>
-    internal override WriteBehaviours WriteOptions
+    internal override WriteBehaviours WriteOptions()
     {
-        get
-        {
-            return this.TagConstants ?? (this.TagConstants = WriteBehaviours.Clone(DicomGlobal.DefaultWriteBehaviour));
-        }
+        return this.TagConstants ?? (this.TagConstants = WriteBehaviours.Clone(DicomGlobal.DefaultWriteBehaviour));
     }
 
     /// <summary>
@@ -137,7 +132,7 @@ internal abstract class DicomReaderBase : DicomStreamBase
         this.ByteCount = 0;
         var dicmWithoutMeta = false;
         uint metaStart = 132;
-        string metaTS = UIDs.TransferSyntaxes.ExplicitVRLittleEndian;
+        string metaTS = TransferSyntaxes.ExplicitVRLittleEndian;
         var includeLength = true;
         var bufferLast = 0;
 
@@ -209,7 +204,7 @@ internal abstract class DicomReaderBase : DicomStreamBase
 
             if (whereTo == ProcessPhase.Unset)
             {
-                this.Buffers.Seek(WorkflowState.Idle, metaStart);
+                this.Buffers.SetPosition(WorkflowState.Idle, metaStart);
                 var attribute = new DicomAttribute(dataSet);
                 this.IsBuffered = true;
                 var header = DicomMediaUtilities.CreateByteArray(6);
@@ -253,7 +248,7 @@ internal abstract class DicomReaderBase : DicomStreamBase
 
                 if ((whereTo == ProcessPhase.Pending) || (whereTo == ProcessPhase.Finished))
                 {
-                    this.TransferBytes(buffer, ref bufferLast, 132U, WorkflowState.Idle, whereTo, 0U);
+                    this.WriteBytes(buffer, ref bufferLast, 132U, WorkflowState.Idle, whereTo, 0U);
                 }
 
                 DicomLogger.LogMessage(this, LogLevel.DEBUG, "Post set buffer");
@@ -270,9 +265,9 @@ internal abstract class DicomReaderBase : DicomStreamBase
                 // treated as lossy, so the instance gets a new UID when ChangeLossyUIDs is set.
                 if (DicomMediaUtilities.IsJpegTransferSyntax(this.transferSyntax)
                     && !DicomMediaUtilities.AreCompatibleSyntaxes(dataSet.OriginalTS, this.transferSyntax)
-                    && this.WriteOptions.ChangeLossyUIDs)
+                    && this.WriteOptions().ChangeLossyUIDs)
                 {
-                    var newUid = DicomGlobal.RaiseChangeUid(dataSet, ChangeUidReason.LossyCompression, this.Counter.Identifier, null, DicomGlobal.NewUID());
+                    var newUid = DicomGlobal.RaiseChangeUid(dataSet, ChangeUidReason.LossyCompression, this.Counter.SourceSyntax, null, DicomGlobal.NewUID());
                     this.Description = newUid;
                     part10Data.SetString(Keyword.MediaStorageSOPInstanceUID, newUid);
                 }
@@ -283,7 +278,7 @@ internal abstract class DicomReaderBase : DicomStreamBase
                 }
                 else if (dataSet.GetAttributeByKeyword(Keyword.OffsetOfTheFirstDirectoryRecordOfTheRootDirectoryEntity).Exists)
                 {
-                    part10Data.SetString(Keyword.MediaStorageSOPClassUID, UIDs.SOPClasses.MediaStorageDirectory);
+                    part10Data.SetString(Keyword.MediaStorageSOPClassUID, SOPClasses.MediaStorageDirectory);
                     this.IsInitialized = Convert.ToBoolean(DicomGlobal.GetRegWord("WriteUIDs", 0));
                 }
                 else
@@ -357,7 +352,7 @@ internal abstract class DicomReaderBase : DicomStreamBase
             // A directory read from a file takes its SOP Instance UID from the media storage
             // instance UID in the meta.
             if ((whereTo == ProcessPhase.Unset)
-                && part10Data.GetAttributeByKeyword(Keyword.MediaStorageSOPClassUID).String.Equals((string)UIDs.SOPClasses.MediaStorageDirectory))
+                && part10Data.GetAttributeByKeyword(Keyword.MediaStorageSOPClassUID).String.Equals((string)SOPClasses.MediaStorageDirectory))
             {
                 dataSet.SetStringWithoutValidation(Keyword.SOPInstanceUID, part10Data.GetAttributeByKeyword(Keyword.MediaStorageSOPInstanceUID).String);
             }
@@ -369,7 +364,7 @@ internal abstract class DicomReaderBase : DicomStreamBase
                 // Reading restarts at 132 when only the marker was found, and at 0 when there is
                 // no marker, so the header bytes are not parsed as data.
                 this.Position = dicmWithoutMeta ? 132 : 0;
-                this.Buffers.Seek(WorkflowState.Idle, (uint)this.Position);
+                this.Buffers.SetPosition(WorkflowState.Idle, (uint)this.Position);
             }
 
             if (!string.IsNullOrEmpty(dataSet.OverrideTS))
@@ -459,7 +454,7 @@ internal abstract class DicomReaderBase : DicomStreamBase
     {
         if (this.transferSyntax == "")
         {
-            this.transferSyntax = UIDs.TransferSyntaxes.ExplicitVRLittleEndian;
+            this.transferSyntax = TransferSyntaxes.ExplicitVRLittleEndian;
         }
         else
         {

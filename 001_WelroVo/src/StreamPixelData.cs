@@ -30,7 +30,7 @@ internal class StreamPixelData : DicomReaderBase
         this.isFirstPass = isFirstPass;
         // The optional factory is handed on even when null, which is the default for callers that
         // pass no factory.
-        this.Counter.a(streamFactory);
+        this.Counter.FrameStreamProvider = streamFactory;
     }
 
     /// <summary>
@@ -62,10 +62,10 @@ internal class StreamPixelData : DicomReaderBase
         {
             length = DicomStreamBase.GetBlockSize();
         }
-        StreamHelper.a(this.stream, length, state, false);
+        this.Buffers.FillFromStream(this.stream, length, state, false);
         // A zero count left in the state after the read marks the end of data and finishes the
         // reader.
-        if (StreamHelper.g(state) == 0U)
+        if (this.Buffers.GetRemaining(state) == 0U)
         {
             this.IsFinished = true;
         }
@@ -79,8 +79,8 @@ internal class StreamPixelData : DicomReaderBase
     {
         // The pending count from the state is passed with the stream before the count is cleared;
         // the order matters, since clearing first would pass zero.
-        StreamHelper.a(this.stream, (int)StreamHelper.d(state));
-        StreamHelper.b(state, 0U);
+        this.Buffers.WriteBufferTo(this.stream, (int)this.Buffers.GetEndPosition(state));
+        this.Buffers.SetEnd(state, 0U);
     }
 
     /// <summary>

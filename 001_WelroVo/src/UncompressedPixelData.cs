@@ -44,7 +44,7 @@ internal class UncompressedPixelData : DicomReaderBase
     {
         // Closing a segment only resets the state counter to zero, since there is no stream
         // position to advance.
-        StreamHelper.b(state, 0U);
+        this.Buffers.SetEnd(state, 0U);
     }
 
     /// <summary>

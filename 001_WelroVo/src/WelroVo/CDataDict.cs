@@ -56,7 +56,7 @@ namespace WelroVo
         {
             protected override uint GetKeyForItem(CDictItem item)
             {
-                return DicomMediaUtilities.MakeTag(item.group, item.element);
+                return DicomMediaUtilities.MakeUInt(item.group, item.element);
             }
 
             public CDictItem Find(ushort g, ushort e, DicomDataSet ds)
@@ -81,7 +81,7 @@ namespace WelroVo
                 }
                 // Falls through to the standard dictionary when no creator is set or no private
                 // entry matches.
-                _key = DicomMediaUtilities.MakeTag(g, e);
+                _key = DicomMediaUtilities.MakeUInt(g, e);
                 if (Contains(_key))
                     return this[_key];
                 return null;
@@ -123,7 +123,7 @@ namespace WelroVo
             // Find is passed no dataset so only the standard tag is matched, never a private
             // entry.
             if (Dictionary.Find(g, e, null) != null)
-                Dictionary.Remove(DicomMediaUtilities.MakeTag(g, e));
+                Dictionary.Remove(DicomMediaUtilities.MakeUInt(g, e));
         }
         public static void RemovePrivateElement(ushort g, byte e, string creator)
         {

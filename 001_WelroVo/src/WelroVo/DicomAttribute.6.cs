@@ -97,8 +97,8 @@ namespace WelroVo
 
 			if ((phase == ProcessPhase.Pending || phase == ProcessPhase.Finished || phase == ProcessPhase.Active)
 				&& DataLength > 65534u
-				&& stream.Counter.h == (string)UIDs.TransferSyntaxes.ImplicitVRLittleEndian
-				&& stream.Counter.i == (string)UIDs.TransferSyntaxes.ExplicitVRLittleEndian
+				&& stream.Counter.TargetSyntax == (string)UIDs.TransferSyntaxes.ImplicitVRLittleEndian
+				&& stream.Counter.SourceSyntax == (string)UIDs.TransferSyntaxes.ExplicitVRLittleEndian
 				&& VR2 != CVRType.OB && VR2 != CVRType.OD && VR2 != CVRType.OF && VR2 != CVRType.OW
 				&& VR2 != CVRType.SQ && VR2 != CVRType.UR && VR2 != CVRType.UT)
 			{

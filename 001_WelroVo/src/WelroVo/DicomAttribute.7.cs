@@ -214,7 +214,7 @@ namespace WelroVo
 			}
 			// OB is chosen only for encapsulated syntaxes with 8 or fewer bits allocated. Native
 			// data and wider samples use OW.
-			if (bitsAllocated > 8 || !DicomMediaUtilities.IsEncapsulatedTransferSyntax(transferSyntax))
+			if (bitsAllocated > 8 || !DicomMediaUtilities.IsEncapsulated(transferSyntax))
 			{
 				return CVRType.OW;
 			}

@@ -245,7 +245,7 @@ namespace WelroVo
         internal DicomAttribute(Keyword A_0, ushort[] A_1, DicomDataSet A_2)
         {
             LoadElement(A_0, A_2);
-            SetValueBytes(DicomMediaUtilities.d(A_1), false);
+            SetValueBytes(DicomMediaUtilities.CopyUShortsToBytes(A_1), false);
         }
 
         internal DicomAttribute(Keyword A_0, byte[] A_1, CVRType A_2, DicomDataSet A_3)

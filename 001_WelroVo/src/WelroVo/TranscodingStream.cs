@@ -99,7 +99,7 @@ namespace WelroVo
         public override void Write(byte[] buffer, int offset, int count)
         {
             int num = 0;
-            baseStream.TransferBytes(buffer, ref num, (uint)count, WorkflowState.Idle, phase, 0u);
+            baseStream.WriteBytes(buffer, ref num, (uint)count, WorkflowState.Idle, phase, 0u);
         }
     }
 }
