@@ -59,7 +59,7 @@ internal class ArrayFrameSource : PixelDataWriter
 
     #region Internal Methods
 
-    internal override FrameReader CloneFrame(bool CopyData)
+    internal override FrameReader Clone(bool CopyData)
     {
         var pd = MemberwiseClone() as ArrayFrameSource;
         if (CopyData)
@@ -72,9 +72,9 @@ internal class ArrayFrameSource : PixelDataWriter
         return pd;
     }
 
-    internal override Array GetBuffer(DicomDataSet DataSet) => Buffer;
+    internal override Array ReadAllFrames(DicomDataSet DataSet) => Buffer;
 
-    internal override long GetBufferLength(DicomDataSet DataSet)
+    internal override long GetFrameSize(DicomDataSet DataSet)
     {
         long? length = Buffer?.Length;
         long frameLength = DataSet.ExpandedFrameLength;
@@ -82,7 +82,7 @@ internal class ArrayFrameSource : PixelDataWriter
         return (length / frameLength).GetValueOrDefault();
     }
 
-    internal override DecodedFrame RequestFrame(int FrameNumber, DicomDataSet DataSet, PixelRequest options, bool IsCached)
+    internal override DecodedFrame ReadFrame(int FrameNumber, DicomDataSet DataSet, PixelRequest options, bool IsCached)
     {
         FrameBuffer pd;
         var length = DataSet.ExpandedFrameLength;
@@ -122,7 +122,7 @@ internal class ArrayFrameSource : PixelDataWriter
 
         // FrameNumber is one-based here, unlike WriteFrame, e.g. frame 2 of 100-element frames
         // starts at element 100.
-        Array.Copy(Buffer, (FrameNumber - 1) * length, pd.GetArray(), 0L, (long)length);
+        Array.Copy(Buffer, (FrameNumber - 1) * length, pd.Data, 0L, (long)length);
         return new DecodedFrame(pd, DataSet);
     }
 
@@ -130,11 +130,11 @@ internal class ArrayFrameSource : PixelDataWriter
     {
     }
 
-    internal override uint WritePixelBytes(DicomStreamBase Transcoder, ProcessPhase SourceTransferSyntax, DicomDataSet DataSet, uint ExistingFrameLength)
+    internal override uint WriteFrame(DicomStreamBase Transcoder, ProcessPhase SourceTransferSyntax, DicomDataSet DataSet, uint ExistingFrameLength)
     {
         var FrameNumber = 0;
         if (SourceTransferSyntax != ProcessPhase.Unset)
-            return base.WritePixelBytes(Transcoder, SourceTransferSyntax, DataSet, ExistingFrameLength);
+            return base.WriteFrame(Transcoder, SourceTransferSyntax, DataSet, ExistingFrameLength);
 
         WriteFrameSequence(DataSet.FrameCount, DataSet);
         // Total native length rounded up to even, e.g. 3 frames of 5 bytes gives 16.

@@ -19,7 +19,7 @@ internal class CompressedFrameReader : FragmentCodec
 
         CopyFrom(clone);
         if (FrameStream != null && clone != null)
-            clone.FrameStream = FrameStream.Clone();
+            clone.FrameStream = FrameStream.Copy();
         FrameReader.ResetFrameCache(clone);
         return clone;
     }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using WelroVo;
 
 internal class EmbeddedChunk
 {
@@ -14,7 +15,7 @@ internal class EmbeddedChunk
 
     public EmbeddedChunk(Stream source, long offset, long length)
     {
-        this.stream = new SubStream(source, offset, length);
+        this.stream = new StreamWrapper(source, offset, length);
     }
 
     public EmbeddedChunk(Stream source, ref long position, ref bool notItem)
@@ -29,7 +30,7 @@ internal class EmbeddedChunk
         {
             throw new InvalidDataException("Item length exceeds the remaining stream data.");
         }
-        this.stream = new SubStream(source, position + 8L, length);
+        this.stream = new StreamWrapper(source, position + 8L, length);
         // Only element 57344 counts as an item; any other header is reported through notItem.
         notItem = element != 57344;
         // Moves position past the header and data, so 8 + 100 advances it by 108 for a 100-byte

@@ -5,13 +5,9 @@ using System.IO;
 using System.Threading;
 using WelroVo;
 using WelroVo.Internal;
-using WelroVo.Utility;
-using WelroVo.Internal.DicomCodecs;
 using WelroVo.Enums;
-using WelroVo.Internal.DicomCodecs.CharPlane;
 using WelroVo.EventArguments;
 using WelroVo.UIDs;
-using WelroVo.Utility.Extensions;
 using SkiaSharp;
 
 internal class EncapsulatedFrameWriter : FragmentCodec, IDataSetNotifier
@@ -42,7 +38,7 @@ internal class EncapsulatedFrameWriter : FragmentCodec, IDataSetNotifier
             Monitor.Exit(this);
         }
 
-        throw new DicomException(DicomExceptionCode.InvalidFrameNumber, frameNumber.ToString());
+        throw new DicomException(708, frameNumber.ToString());
     }
 
     internal override FrameReader Clone(bool createStreams)

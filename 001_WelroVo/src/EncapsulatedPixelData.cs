@@ -24,7 +24,7 @@ internal class EncapsulatedPixelData : FragmentCodec, FrameReader.IFrameContextP
     }
 
     internal override FrameReader Clone(bool deep) {
-        throw new DicomException(DicomErrorCodes.CannotCompressFurther);
+        throw new DicomException(109);
     }
 
     private void ApplyMask(Array pixels) {
@@ -72,7 +72,7 @@ internal class EncapsulatedPixelData : FragmentCodec, FrameReader.IFrameContextP
         var offsetTableLength = 0U;
         var tableStart = 0U;
         var mode = stream.GetOffsetTableMode();
-        if(mode != BasicOffsetTableHandling.None) {
+        if(mode != BasicOffsetTableHandling.Omit) {
             offsetTableLength = (uint) (dataSet.FrameCount * 4);
             offsets = new uint[(int) (offsetTableLength / 4)];
         }
@@ -95,7 +95,7 @@ internal class EncapsulatedPixelData : FragmentCodec, FrameReader.IFrameContextP
             num += WriteOffsetEntries(stream, phase, offsets, offsetTableLength);
         }
 
-        if(stream.Stage > 0 || phase == ProcessPhase.Pending) {
+        if(stream.Stage() > 0 || phase == ProcessPhase.Pending) {
             num += (uint) CompressFrames(stream, dataSet, fragments, offsets, phase == ProcessPhase.Pending);
         }
 
@@ -178,20 +178,20 @@ internal class EncapsulatedPixelData : FragmentCodec, FrameReader.IFrameContextP
             // Each offset is the running total of prior fragments plus 8 bytes per fragment for
             // its item tag and length. For example, fragments of 100 and 200 bytes give offsets 0
             // and 108.
-            if(job.Source.GetOffsetTableMode() != BasicOffsetTableHandling.None) {
+            if(job.Source.GetOffsetTableMode() != BasicOffsetTableHandling.Omit) {
                 offsets[i] = (uint) offset;
-                offset += job.Fragments[i].Length + 8L;
+                offset += job.Fragments[i].Length() + 8L;
                 // The limit is the registry value in megabytes times 1048576, so the default 4096
                 // gives 4294967296, the first value a uint offset cannot hold.
                 if(offset >= limitBytes) {
-                    throw new DicomException(DicomErrorCodes.BOT_Overflow, limitBytes);
+                    throw new DicomException(561, limitBytes);
                 }
             }
 
             // Fragments are kept only when this pass just measures them for a later write;
             // otherwise each stream is closed and dropped to release memory as soon as possible.
             if(writeFrames || (job.Source.GetOffsetTableMode() != BasicOffsetTableHandling.CompressAndCache && job.Source.GetOffsetTableMode() != BasicOffsetTableHandling.CompressTwice)) {
-                job.Fragments[i].BaseStream.Close();
+                job.Fragments[i].BaseStream().Close();
                 job.Fragments[i] = null;
             }
 
@@ -281,7 +281,7 @@ internal class EncapsulatedPixelData : FragmentCodec, FrameReader.IFrameContextP
         // Planar colour data is reordered into interleaved triples for compressors that need it.
         // For a 2x2 image, plane values R0..R3, G0..G3, B0..B3 become R0 G0 B0 R1 G1 B1 and so on.
         if(dataSet.Planes > 1 && dataSet.PlanarConfig == 1 && transcoder.Compressor.NeedsPlanarConfigTransform) {
-            var pixelData = ConvertFrame(frameIndex + 1, dicomDataSet, null, true).x();
+            var pixelData = ConvertFrame(frameIndex + 1, dicomDataSet, null, true).GetBytes();
             var imgSize = dataSet.Size;
             var num = imgSize.Width;
             imgSize = dataSet.Size;
@@ -296,7 +296,7 @@ internal class EncapsulatedPixelData : FragmentCodec, FrameReader.IFrameContextP
             array = interleaved;
         } else {
             using(var frame = DispatchFrame(frameIndex + 1, dicomDataSet, (PixelRequest) null, concurrent)) {
-                array = frame.v();
+                array = frame.GetArray();
             }
         }
 
@@ -307,8 +307,8 @@ internal class EncapsulatedPixelData : FragmentCodec, FrameReader.IFrameContextP
         }
 
         Stream stream;
-        if(transcoder.a() != null) {
-            stream = transcoder.a()(frameIndex + 1);
+        if(transcoder.FrameStreamProvider != null) {
+            stream = transcoder.FrameStreamProvider(frameIndex + 1);
         } else {
             // The initial capacity assumes compressed output of about a third of the input size;
             // the stream grows if more is needed.
@@ -318,7 +318,7 @@ internal class EncapsulatedPixelData : FragmentCodec, FrameReader.IFrameContextP
         using(var renderer = new ImageRenderer(dicomDataSet)) {
             WriteBehaviours writeBehaviours;
             if(transcoder.Context != null) {
-                writeBehaviours = transcoder.Context.WriteOptions;
+                writeBehaviours = transcoder.Context.WriteOptions();
             } else {
                 writeBehaviours = new WriteBehaviours();
             }

@@ -47,6 +47,7 @@ internal abstract class FrameReader : IDisposable
   internal virtual string TransferSyntaxUid
   {
     get { return transferSyntaxUid; }
+    set { transferSyntaxUid = value; }
   }
 
   internal long GetCachedSize()
@@ -261,9 +262,9 @@ internal abstract class FrameReader : IDisposable
       result = new DecodedFrame( DicomMediaUtilities.UShortsToBytes( frame.GetArray() as ushort[] ), dataSet );
       frame.Dispose();
     }
-    else if ( frame.GetArray() is int[] )
+    else if ( frame.GetArray() is uint[] )
     {
-      result = new DecodedFrame( DicomMediaUtilities.UIntsToBytes( frame.GetArray() as uint[] ), dataSet );
+      result = new DecodedFrame( DicomMediaUtilities.UIntsToByteBuffer( frame.GetArray() as uint[] ), dataSet );
       frame.Dispose();
     }
     else
@@ -279,7 +280,7 @@ internal abstract class FrameReader : IDisposable
     if ( frame.GetArray() is byte[] )
       frame = new DecodedFrame( DicomMediaUtilities.BytesToUShorts( frame.GetArray() as byte[] ), dataSet );
     if ( frame.GetArray() is uint[] )
-      frame = new DecodedFrame( DicomMediaUtilities.UIntsToUShorts( frame.GetArray() as uint[] ), dataSet );
+      frame = new DecodedFrame( DicomMediaUtilities.UIntsToUShortBuffer( frame.GetArray() as uint[] ), dataSet );
     CacheFrame( frame, frameNumber, dataSet.FrameCount, dataSet, request, cache );
     return frame;
   }
@@ -518,7 +519,7 @@ internal abstract class FrameReader : IDisposable
   {
     if ( photometricInterpretation != null )
       return photometricInterpretation;
-    if ( DicomMediaUtilities.IsCompressedTransferSyntax( TransferSyntaxUid ) )
+    if ( Utils.IsEncapsulated( TransferSyntaxUid ) )
     {
       IDecompressor decompressor = dataSet.GetDecompressor( TransferSyntaxUid, 1, false );
       if ( decompressor != null )
@@ -656,7 +657,7 @@ internal abstract class FrameReader : IDisposable
   {
     if ( dataSet.OutputStream != null )
     {
-      if ( !DicomMediaUtilities.IsCompressedTransferSyntax( dataSet.OriginalTS ) )
+      if ( !Utils.IsEncapsulated( dataSet.OriginalTS ) )
         return new FrameStreamWriter( dataSet.OutputStream );
       return new UncompressedFrameReader( dataSet.OutputStream, dataSet.OriginalTS );
     }
@@ -728,7 +729,7 @@ internal abstract class FrameReader : IDisposable
 
   internal static FrameReader Wrap( FrameReader source, DicomDataSet dataSet, string sourceSyntax, string targetSyntax )
   {
-    if ( !DicomMediaUtilities.IsCompressedTransferSyntax( targetSyntax ) )
+    if ( !Utils.IsEncapsulated( targetSyntax ) )
       return new DecompressedFrameReader( source, dataSet, sourceSyntax );
     return new EncapsulatedPixelData( source, dataSet, sourceSyntax, targetSyntax );
   }

@@ -19,7 +19,7 @@ internal class FrameStreamWriter : FrameWriterBase2
 
     internal override uint WriteFrame(DicomStreamBase Transcoder, ProcessPhase SourceTransferSyntax, DicomDataSet DataSet, uint ExistingFrameLength)
     {
-        var source = DataSet.SourceStream;
+        var source = DataSet.exportWriter;
         var PixelDataLength = 0U;
 
         // Pixel data values must have even length, so an odd length is padded by one, e.g. 7
@@ -32,7 +32,7 @@ internal class FrameStreamWriter : FrameWriterBase2
         if (SourceTransferSyntax == ProcessPhase.Unset)
         {
             PixelDataLength += FrameReader.WriteRun(source, ExistingFrameLength);
-            CopyStreamRange(pixelStream, source.ByteCount, 0L);
+            SetDelayedStream(pixelStream, source.ByteCount, 0L);
             Transcoder.CopyValueTo(source, ExistingFrameLength);
             source.WriteSegmentValue(WorkflowState.Idle, ProcessPhase.Pending, true);
             PixelDataLength += ExistingFrameLength;
@@ -50,9 +50,9 @@ internal class FrameStreamWriter : FrameWriterBase2
         return PixelDataLength;
     }
 
-    internal override void Flush()
+    internal override void ResetState()
     {
-        ByteStream.Release(ref streamBuffer);
+        ByteStream.ChangeFileToReadMode(ref DelayedStream);
     }
 
     #endregion

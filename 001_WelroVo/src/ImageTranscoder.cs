@@ -3,7 +3,7 @@ using System.IO;
 using WelroVo;
 using WelroVo.Codecs;
 using WelroVo.Enums;
-using WelroVo.Internal.DicomCodecs;
+using WelroVo.UIDs;
 
 internal class ImageTranscoder
 {
@@ -45,12 +45,12 @@ internal class ImageTranscoder
 		this.SourceSyntax = stream.TransferSyntax;
 		Context = stream;
 		this.RequiresTranscode = !DicomMediaUtilities.AreCompatibleSyntaxes(this.TargetSyntax, this.SourceSyntax);
-		bool flag = DicomDataSet.IsPossibleBadLSJpeg(dataSet) ? (this.TargetSyntax == UIDs.TransferSyntaxes.JPEGLSLossless) : false;
+		bool flag = DicomDataSet.IsPossibleBadLSJpeg(dataSet) ? (this.TargetSyntax == TransferSyntaxes.JPEGLSLossless) : false;
 		this.RequiresTranscode = ((this.RequiresTranscode || flag));
 		// Frame 1 is read only when no transcode is decided yet, the pixel syntax is JPEG Lossless
 		// and the decompressor is JpegLossless. If the read flags the fragments for rebuild,
 		// transcoding is forced.
-		if (!this.RequiresTranscode && this.TargetSyntax == UIDs.TransferSyntaxes.JPEGLossless && (JpegLossless.CheckForBadCompression || DicomDataSet.IsPossibleBadJpeg(dataSet)) && dataSet.GetDecompressor(this.TargetSyntax, 1, true) is JpegLossless)
+		if (!this.RequiresTranscode && this.TargetSyntax == TransferSyntaxes.JPEGLossless && (JpegLossless.CheckForBadCompression || DicomDataSet.IsPossibleBadJpeg(dataSet)) && dataSet.GetDecompressor(this.TargetSyntax, 1, true) is JpegLossless)
 		{
 			pixels.ReadFrame(1, dataSet, null, true);
 			if ((dataSet.Pixels as FragmentCodec).NeedsRebuild)
@@ -62,15 +62,15 @@ internal class ImageTranscoder
 		{
 			return;
 		}
-		this.IsSourceLossy = DicomMediaUtilities.y(this.SourceSyntax);
-		this.IsTargetLossy = DicomMediaUtilities.y(this.TargetSyntax);
+		this.IsSourceLossy = Utils.IsEncapsulated(this.SourceSyntax);
+		this.IsTargetLossy = Utils.IsEncapsulated(this.TargetSyntax);
 		// The compressor is fetched and checked only on this path. Otherwise Compressor keeps
 		// whatever it held before.
 		if (!this.IsSourceLossy)
 		{
 			return;
 		}
-		this.Compressor = CodecGlobal.a(CodecOperation.Compress, stream.TransferSyntax, true);
+		this.Compressor = CodecGlobal.GetCompressor(CodecOperation.Compress, stream.TransferSyntax, true);
 		// The stored bit depth must fit the compressor for the stream's syntax. For example, 16
 		// stored bits against a maximum of 12 throws.
 		if (dataSet.BitsStored > this.Compressor.MaximumBits)
@@ -100,11 +100,11 @@ internal class ImageTranscoder
 		{
 			return;
 		}
-		this.IsSourceLossy = DicomMediaUtilities.y(this.SourceSyntax);
-		this.IsTargetLossy = DicomMediaUtilities.y(this.TargetSyntax);
+		this.IsSourceLossy = Utils.IsEncapsulated(this.SourceSyntax);
+		this.IsTargetLossy = Utils.IsEncapsulated(this.TargetSyntax);
 		if (this.IsSourceLossy)
 		{
-			this.Compressor = CodecGlobal.a(CodecOperation.Compress, this.SourceSyntax, true);
+			this.Compressor = CodecGlobal.GetCompressor(CodecOperation.Compress, this.SourceSyntax, true);
 		}
 	}
 }

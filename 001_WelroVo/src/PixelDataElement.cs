@@ -33,7 +33,7 @@ internal class PixelDataElement : EncapsulatedFrameWriter
 		if (data.Length >= 2 && data[0] != 0xFF && data[1] == 0xFF)
 		{
 			for (int i = 0; i + 1 < data.Length; i += 2)
-				DicomMediaUtilities.a<byte>(ref data[i], ref data[i + 1]);
+				DicomMediaUtilities.Swap<byte>(ref data[i], ref data[i + 1]);
 		}
 
 		// trailing sequence delimiter

@@ -136,14 +136,14 @@ internal abstract class PixelDataWriter : FrameWriterBase, IDataSetNotifier {
         throw new DicomException((DicomStreamBase)null, 26);
     }
 
-    internal override bool TryGetRequest(int frame, out DecodedFrame frameData, PixelRequest request, DicomDataSet dicomDataSet) {
+    internal override bool TryGetFrame(int frame, out DecodedFrame frameData, PixelRequest request, DicomDataSet dicomDataSet) {
         frameData = null;
         return false;
     }
 
     internal virtual void WriteBufferedFrame(DecodedFrame frameData, int frame, int bytes, DicomDataSet dicomDataSet, PixelRequest request) {
         // The frame argument here is 1-based, while WriteFrame takes a 0-based frame index.
-        this.WriteFrame(frameData.v(), frame - 1, dicomDataSet);
+        this.WriteFrame(frameData.GetArray(), frame - 1, dicomDataSet);
     }
 
     internal virtual void WriteTypedPixels<T>(T[] buffer, DicomDataSet dicomDataSet) where T : struct {
@@ -189,7 +189,7 @@ internal abstract class PixelDataWriter : FrameWriterBase, IDataSetNotifier {
         }
     }
 
-    internal override uint WritePixelBytes(DicomStreamBase stream, ProcessPhase phase, DicomDataSet dicomDataSet, uint length) {
+    internal override uint WriteFrame(DicomStreamBase stream, ProcessPhase phase, DicomDataSet dicomDataSet, uint length) {
         bool shouldBe422 = dicomDataSet.ShouldBe422;
         uint frameLength = dicomDataSet.NativeFrameLength;
         int frameCount = dicomDataSet.FrameCount;
@@ -206,7 +206,7 @@ internal abstract class PixelDataWriter : FrameWriterBase, IDataSetNotifier {
         // happens if validation is off or the stream stage is above zero; otherwise error 502 is
         // thrown.
         if (length < expectedLength) {
-            qa = true;
+            IsCached = true;
             if (DicomGlobal.GetRegWord("ValidatePixelLength", 1) != 0 && stream.Stage() <= 0) {
                 throw new DicomException(502);
             }
@@ -219,7 +219,7 @@ internal abstract class PixelDataWriter : FrameWriterBase, IDataSetNotifier {
         // every other phase reports the whole length as written.
         if (phase != 0) {
             if (phase == ProcessPhase.Pending || phase == ProcessPhase.Finished) {
-                written += this.ao(stream, phase, dicomDataSet);
+                written += this.TransferFrames(stream, phase, dicomDataSet);
             } else {
                 written += length;
             }

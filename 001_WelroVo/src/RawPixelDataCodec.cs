@@ -8,24 +8,24 @@ internal class RawPixelDataCodec : PixelDataWriter
     System.Array[] frames;
     protected byte[] pixelData;
 
-    protected override uint ReadAllFrames(DicomStreamBase stream, ProcessPhase phase, DicomDataSet dataset)
+    protected override uint TransferFrames(DicomStreamBase stream, ProcessPhase phase, DicomDataSet dataset)
     {
         int index = 0;
-        uint wantedSize = GetFrameByteCount(dataset, stream.TransferSyntax);
+        uint wantedSize = ComputeFrameLength(dataset, stream.TransferSyntax);
         return stream.TransferValue(phase, pixelData, ref index, wantedSize, WorkflowState.Idle, GetOffsetSize());
     }
 
-    internal override uint GetFrameByteCount(DicomDataSet dataset, string syntax)
+    internal override uint ComputeFrameLength(DicomDataSet dataset, string syntax)
     {
         return (uint)(((long)(ulong)dataset.BasicExpandedFrameLengthInBits * dataset.FrameCount + 15L) / 8L & ~1L);
     }
 
-    internal override uint WritePixelBytes(DicomStreamBase stream, ProcessPhase phase, DicomDataSet dataset, uint compressesSize)
+    internal override uint WriteFrame(DicomStreamBase stream, ProcessPhase phase, DicomDataSet dataset, uint compressesSize)
     {
         uint result = 0;
         int nFrames = dataset.FrameCount;
         int index = 0;
-        uint wantedSize = GetFrameByteCount(dataset, stream.TransferSyntax);
+        uint wantedSize = ComputeFrameLength(dataset, stream.TransferSyntax);
         bool tooShort = true;
 
         DicomReaderBase reader = stream as DicomReaderBase;
@@ -58,7 +58,7 @@ internal class RawPixelDataCodec : PixelDataWriter
 
             case ProcessPhase.Pending:
             case ProcessPhase.Finished:
-                result += ReadAllFrames(stream, phase, dataset);
+                result += TransferFrames(stream, phase, dataset);
                 break;
 
             default:
@@ -73,12 +73,22 @@ internal class RawPixelDataCodec : PixelDataWriter
         frames = new System.Array[numFrames];
     }
 
+    protected override void WriteAllFrames(DicomDataSet dataset)
+    {
+        throw new NotSupportedException();
+    }
+
+    protected override void WriteSequenceFrames(System.Array[] frames, DicomDataSet dataset)
+    {
+        throw new NotSupportedException();
+    }
+
     protected override void WriteFrame(System.Array data, int frameNr, DicomDataSet dataSet)
     {
         frames[frameNr] = data;
     }
 
-    internal override DecodedFrame DecodeFrame(int frameNr, DicomDataSet dataSet, PixelRequest pixelRequest, bool cooked)
+    internal override DecodedFrame ReadFrame(int frameNr, DicomDataSet dataSet, PixelRequest pixelRequest, bool cooked)
     {
         DrawType drawType = dataSet.GetDrawType();
         Size size = dataSet.Size;
@@ -147,7 +157,7 @@ internal class RawPixelDataCodec : PixelDataWriter
                         img[i + 2] = DicomMediaUtilities.ClampToByte(R + (1772 * G) / 1000);
                     }
                     if (dataSet.ShouldBe422)
-                        img = FrameWriterBase.Fix422(img, dataSet);
+                        img = Expand422(img, dataSet);
                     return new DecodedFrame(img, dataSet);
                 }
             default:
@@ -155,7 +165,7 @@ internal class RawPixelDataCodec : PixelDataWriter
         }
     }
 
-    internal override FrameReader CloneCodec(bool forPixelLinker)
+    internal override FrameReader Clone(bool forPixelLinker)
     {
         RawPixelDataCodec clone = (RawPixelDataCodec)this.MemberwiseClone();
         clone.frames = null;
@@ -164,7 +174,7 @@ internal class RawPixelDataCodec : PixelDataWriter
         return clone;
     }
 
-    internal override long GetStoredLength(DicomDataSet dataSet)
+    internal override long GetFrameSize(DicomDataSet dataSet)
     {
         int len = 0;
         switch (pixelData)

@@ -28,7 +28,7 @@ internal class ReadStreamElement : FragmentCodec
 
 		CopyFrom(clone);
 		if (Stream != null && clone != null)
-			clone.Stream = Stream.h();
+			clone.Stream = Stream.Copy();
 		FrameReader.ResetFrameCache(clone);
 		return clone;
 	}

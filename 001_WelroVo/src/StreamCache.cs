@@ -3,9 +3,8 @@ using System.Collections.Generic;
 using System.Threading;
 using WelroVo;
 using WelroVo.Internal;
-using WelroVo.Internal.DicomCodecs.CharPlane;
 using System.IO;
-using WelroVo.Internal.DicomCodecs;
+using WelroVo.Codecs;
 using WelroVo.Enums;
 
 internal class StreamCache : FragmentCodec
@@ -18,8 +17,8 @@ internal class StreamCache : FragmentCodec
         this.StreamFactory = action;
         if (cacheType.HasFlag(CacheTypes.CompressedData))
             Streams = new Dictionary<int, Stream> { { 1, this.StreamFactory(1) } };
-        if (!(Streams == null || CodecGlobal.IsCacheMode(Streams[1], tsuid)))
-            throw new DicomException(DicomExceptionCode.UnknownTransferSyntax, tsuid);
+        if (!(Streams == null || CodecGlobal.CheckCompressedFileType(Streams[1], tsuid)))
+            throw new DicomException(709, tsuid);
     }
 
     internal override Stream GetFragmentStream(int fragmentNumber, DicomDataSet dataSet)
@@ -41,10 +40,7 @@ internal class StreamCache : FragmentCodec
 
         if (fragment.Length % 2 == 1)
         {
-            FragmentStream de = new FragmentStream();
-            de.AddSegment(fragment);
-            de.AddSegment(new MemoryStream(new byte[1]));
-            return de;
+            return ConcatStreams(fragment, new MemoryStream(new byte[1]));
         }
 
         return fragment;

@@ -50,9 +50,9 @@ internal class StreamFrameCache : CacheFrameSourceBase
 
     #region Internal Methods
 
-    internal override DecodedFrame RequestFrame(int FrameNumber, DicomDataSet DataSet, PixelRequest options, bool IsCached)
+    internal override DecodedFrame ReadFrame(int FrameNumber, DicomDataSet DataSet, PixelRequest options, bool IsCached)
     {
-        DicomMediaUtilities.EnsureFrameNumberIsValid(FrameNumber, DataSet);
+        Utils.CheckFrame(FrameNumber, DataSet);
         var ms = new MemoryStream();
         // Copies again so the frame gets its own byte array independent of the returned stream.
         GetFrameStream(FrameNumber).CopyTo(ms);
@@ -61,19 +61,19 @@ internal class StreamFrameCache : CacheFrameSourceBase
         return p;
     }
 
-    internal override long GetStreamCount(DicomDataSet DataSet)
+    internal override long GetFrameSize(DicomDataSet DataSet)
     {
         if (Streams == null)
             return 0;
         return Streams.Count;
     }
 
-    internal override void CloseStreams(DicomDataSet CallingDataset)
+    internal override void ClearFrameCache(DicomDataSet CallingDataset)
     {
         // Locking on the data set serialises closing against other users of the same data set.
         lock (CallingDataset)
         {
-            base.CloseStreams(CallingDataset);
+            base.ClearFrameCache(CallingDataset);
             if (Streams == null)
                 return;
 
@@ -83,7 +83,7 @@ internal class StreamFrameCache : CacheFrameSourceBase
         }
     }
 
-    internal override FrameReader CloneFrame(bool CopyData)
+    internal override FrameReader Clone(bool CopyData)
     {
         // Shallow copy, so both objects share the same Streams dictionary and open streams.
         return MemberwiseClone() as StreamFrameCache;

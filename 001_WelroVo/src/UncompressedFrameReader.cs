@@ -11,7 +11,7 @@ internal class UncompressedFrameReader : ReadStreamElement
 
     internal override uint WriteFrame(DicomStreamBase stream, ProcessPhase option, DicomDataSet dataSet, uint length)
     {
-        DicomStreamBase ds = dataSet._uncompressedPixelData;
+        DicomStreamBase ds = dataSet.exportWriter;
         var totalTagLength = 0u;
 
         if (option != ProcessPhase.Unset)
@@ -59,6 +59,6 @@ internal class UncompressedFrameReader : ReadStreamElement
 
     internal override void ResetState()
     {
-        ByteStream.Release(ref Stream);
+        ByteStream.ChangeFileToReadMode(ref Stream);
     }
 }

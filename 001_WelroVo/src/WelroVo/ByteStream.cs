@@ -6,13 +6,13 @@ namespace WelroVo
     /// Several owners share one stream. Close only drops a reference, and the inner stream is
     /// closed when the count reaches zero.
     /// </summary>
-    internal class CRefCountedStream: Stream
+    internal class ByteStream: Stream
     {
         int count;
         readonly bool isDisposed;
         readonly Stream stream;
 
-        internal CRefCountedStream(Stream s)
+        internal ByteStream(Stream s)
         {
             stream = s;
             count = 1;
@@ -48,7 +48,7 @@ namespace WelroVo
         /// The same instance is returned with one more reference, so each holder must call Close
         /// exactly once.
         /// </summary>
-        internal CRefCountedStream Copy()
+        internal ByteStream Copy()
         {
             AddRef();
             return this;
@@ -94,13 +94,13 @@ namespace WelroVo
         /// Drops this holder's reference and replaces it with a fresh read-only stream on the same
         /// file. Streams that are not files are left as they are.
         /// </summary>
-        internal static void ChangeFileToReadMode(ref CRefCountedStream Stream)
+        internal static void ChangeFileToReadMode(ref ByteStream Stream)
         {
             if (Stream.stream is FileStream fOutput)
             {
                 var n = fOutput.Name;
                 Stream.Close();
-                Stream = new CRefCountedStream(
+                Stream = new ByteStream(
                     new FileStream(
                         n,
                         FileMode.Open,

@@ -1,160 +1,111 @@
 using System;
 using System.IO;
-using WelroVo.IO;
+using WelroVo;
 using WelroVo.Internal;
 
-namespace WelroVo
+/// <summary>
+/// Uncompressed pixel data left in the stream it was read from; frames are read from there when
+/// asked for.
+/// </summary>
+internal class FrameWriterBase2 : FrameWriterBase
 {
-	internal class CPixelDataUncompressedDisk : CPixelDataUncompressed
+	protected ByteStream DelayedStream;
+
+	private long MappedFrameOffset = 0;
+	private long MappedStartOffset = 0;
+
+	internal override FrameReader Clone(bool deep)
 	{
-		protected CRefCountedStream DelayedStream;
+		FrameWriterBase2 c = this.MemberwiseClone() as FrameWriterBase2;
 
-		private long MappedFrameOffset = 0;
-		private long MappedStartOffset = 0;
-
-		internal override CPixelData Clone(bool deep)
+		if (deep)
 		{
-			CPixelDataUncompressedDisk c = this.MemberwiseClone() as CPixelDataUncompressedDisk;
+			// The copy holds its own reference, so disposing one does not close the other's stream.
+			if (DelayedStream != null)
+				c.DelayedStream = DelayedStream.Copy();
 
-			if (deep)
-			{
-				if (DelayedStream != null)
-					c.DelayedStream = DelayedStream.Copy();
-
-				CPixelData.ClearCacheForClone(c);
-			}
-
-			return c;
+			ResetFrameCache(c);
 		}
 
+		return c;
+	}
 
+	internal override long GetFrameSize(DicomDataSet Parent)
+	{
+		return (DelayedStream.Length - MappedStartOffset) / Parent.NativeFrameLength;
+	}
 
+	internal override DecodedFrame ReadFrame(int frame, DicomDataSet parent, PixelRequest request, bool Cache)
+	{
+		Array o;
 
-		internal void SetPixelFile(string Filename, long InitialOffset, long FrameOffset, string TransferSyntax)
-		{
-			SetDelayedStream(new FileStream(Filename, FileMode.Open, FileAccess.Read, FileShare.Read), InitialOffset, FrameOffset);
-		}
+		Utils.CheckFrame(frame, parent);
 
-		internal override long ActualFrameCount(DicomDataSet Parent)
-		{
-			// Counts only whole frames after the start offset; a trailing partial frame is
-			// ignored.
-			return (DelayedStream.Length - MappedStartOffset) / Parent.NativeFrameLength;
-		}
-
-		internal override PixelContent UncompressedAddressNative(int frame, DicomDataSet parent, PixelRequest request, bool Cache)
-		{
-			PixelContent pc;
-			Array o;
-
-			Utils.CheckFrame(frame, parent);
-
-			if (Cached(frame, out pc, request, parent))
-				return pc;
-
-			// A zero frame offset means frames are packed back to back at the native frame length.
-			if (MappedFrameOffset == 0)
-				MappedFrameOffset = parent.NativeFrameLength;
-
-
-			// Frames are one-based, so frame 1 starts at MappedStartOffset.
-			if (parent.BitsAllocated <= 8)
-				o = Utils.BytesAt(DelayedStream, MappedStartOffset + (frame - 1) * MappedFrameOffset, parent.NativeFrameLength);
-			else if (parent.BitsAllocated <= 16)
-				o = Utils.ShortsAt(DelayedStream, MappedStartOffset + (frame - 1) * MappedFrameOffset, parent.NativeFrameLength / 2, 0);
-			else
-				o = Utils.IntsAt(DelayedStream, MappedStartOffset + (frame - 1) * MappedFrameOffset, parent.NativeFrameLength / 4, 0);
-
-
-			if (parent.ShouldBe422 == true)
-			{
-				// Only 8-bit samples can be expanded from 4:2:2.
-				if (o is byte[])
-					o = Expand422(o as byte[], parent);
-				else
-					throw new DicomException(707, parent.EffectivePhotometricInterpretation);
-			}
-
-			pc = new PixelContent(o, parent);
-			CacheResult(pc, frame, parent.FrameCount, parent, request, Cache);
-
+		if (TryGetFrame(frame, out DecodedFrame pc, request, parent))
 			return pc;
-		}
 
+		if (MappedFrameOffset == 0)
+			MappedFrameOffset = parent.NativeFrameLength;
 
-		internal override uint Transfer(CAssociationBase a, Direction d, DicomDataSet parent, uint len)
+		if (parent.BitsAllocated <= 8)
+			o = Utils.BytesAt(DelayedStream, MappedStartOffset + (frame - 1) * MappedFrameOffset, parent.NativeFrameLength);
+		else if (parent.BitsAllocated <= 16)
+			o = Utils.ShortsAt(DelayedStream, MappedStartOffset + (frame - 1) * MappedFrameOffset, parent.NativeFrameLength / 2, 0);
+		else
+			o = Utils.IntsAt(DelayedStream, MappedStartOffset + (frame - 1) * MappedFrameOffset, parent.NativeFrameLength / 4, 0);
+
+		if (parent.ShouldBe422 == true)
 		{
-			uint ret = 0;
-			uint totalin = 0;
-
-			// Element lengths are padded to even, matching the write-side rounding.
-			if ((len & 1) > 0)
-				len++;
-
-			if (d == Direction.READ)
-			{
-				CAssociationStore s = a as CAssociationStore;
-				if (s != null)
-				{
-					Stream str = parent.OurFileStream;
-					// When there is no file stream behind the data set, a copy of the association
-					// stream is used, so the pixels can be read after the message moves on.
-					if (str == null)
-						str = s.StreamCopy();
-
-					SetDelayedStream(str, s.totalin, 0);
-					totalin = len;
-					s.totalin += totalin;
-
-					// The pixel bytes are skipped, not read; only the next 16-byte header is
-					// loaded if more of the message follows.
-					if (s.MoreMessage())
-					{
-						s.Seek(MappedStartOffset + totalin, d);
-						s.ReadBlock(DataType.DATA, 16);
-					}
-					ret += totalin;
-				}
-			}
-			else if (d == Direction.WRITE || d == Direction.MOCKWRITE)
-				ret += WriteUncompressed(a, d, parent);
+			if (o is byte[])
+				o = Expand422(o as byte[], parent);
 			else
-				ret += len;
-
-			return ret;
+				throw new DicomException(707, parent.EffectivePhotometricInterpretation);
 		}
 
-		internal void SetDelayedStream(Stream s, long StartOffset, long FrameOffset)
-		{
-			DelayedStream = new CRefCountedStream(s);
-			MappedStartOffset = StartOffset;
-			MappedFrameOffset = FrameOffset;
-		}
+		pc = new DecodedFrame(o, parent);
+		CacheFrame(pc, frame, parent.FrameCount, parent, request, Cache);
 
-		private void DisposeManaged()
+		return pc;
+	}
+
+	internal override uint WriteFrame(DicomStreamBase a, ProcessPhase d, DicomDataSet parent, uint len)
+	{
+		if ((len & 1) > 0)
+			len++;
+
+		if (d == ProcessPhase.Unset)
 		{
-			// The lock makes sure that concurrent disposals close the stream only once.
+			// The value is not read now: the stream is kept and the reader moves past the value.
+			StreamPixelData s = a as StreamPixelData;
+			if (s != null)
+			{
+				SetDelayedStream(s.OpenStream(), s.Position, 0);
+				s.Position += len;
+				s.SetEndPosition(s.Position, d);
+			}
+			return len;
+		}
+		if (d == ProcessPhase.Pending || d == ProcessPhase.Finished)
+			return TransferFrames(a, d, parent);
+		return len;
+	}
+
+	internal void SetDelayedStream(Stream s, long StartOffset, long FrameOffset)
+	{
+		DelayedStream = new ByteStream(s);
+		MappedStartOffset = StartOffset;
+		MappedFrameOffset = FrameOffset;
+	}
+
+	protected override void Release(bool disposing)
+	{
+		if (disposing)
 			lock (this)
 			{
-				if (DelayedStream != null)
-				{
-					DelayedStream.Close();
-					DelayedStream = null;
-				}
+				DelayedStream?.Close();
+				DelayedStream = null;
 			}
-		}
 
-		protected override void Dispose(bool disposing)
-		{
-			if (disposing)
-				DisposeManaged();
-
-			base.Dispose(disposing);
-		}
-
-		public new void Dispose()
-		{
-			Dispose(true);
-		}
+		base.Release(disposing);
 	}
 }

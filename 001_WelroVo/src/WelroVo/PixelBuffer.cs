@@ -7,7 +7,7 @@ namespace WelroVo
     /// Wraps an array that may come from, and on disposal return to, a static pool shared by all
     /// instances of the same T.
     /// </summary>
-    internal class Reusable<T> : System.IDisposable
+    internal class PixelBuffer<T> : System.IDisposable
     {
         /// <summary>
         /// Weak references let the garbage collector reclaim pooled arrays that nobody picks up.
@@ -18,12 +18,12 @@ namespace WelroVo
 
         readonly int aau;
 
-        internal Reusable(T[] d)
+        internal PixelBuffer(T[] d)
         {
             Data = d;
         }
 
-        internal Reusable(int length)
+        internal PixelBuffer(int length)
         {
             lock (Available)
             {
@@ -72,7 +72,7 @@ namespace WelroVo
             }
         }
 
-        internal Reusable(uint length)
+        internal PixelBuffer(uint length)
             : this((int)length)
         {
         }
@@ -109,18 +109,18 @@ namespace WelroVo
             Dispose(true);
         }
 
-        static Reusable()
+        static PixelBuffer()
         {
             Available = new List<System.WeakReference>();
         }
 
         private bool disposedValue;
     }
-    internal class ReusableGeneric
+    internal class FrameBuffer
     {
-        internal Reusable<byte> databyte;
-        internal Reusable<ushort> datashort;
-        internal Reusable<uint> datauint;
+        internal PixelBuffer<byte> ByteBuffer;
+        internal PixelBuffer<ushort> UShortBuffer;
+        internal PixelBuffer<uint> UIntBuffer;
         internal System.Array RawData;
 
         /// <summary>
@@ -130,7 +130,7 @@ namespace WelroVo
         {
             get
             {
-                return RawData ?? databyte?.Data ?? datashort?.Data ?? (System.Array)datauint?.Data;
+                return RawData ?? ByteBuffer?.Data ?? UShortBuffer?.Data ?? (System.Array)UIntBuffer?.Data;
             }
         }
 
@@ -139,9 +139,9 @@ namespace WelroVo
             get
             {
                 if (RawData is not null) return RawData.Length;
-                if (databyte is not null) return databyte.Length;
-                if (datashort is not null) return datashort.Length;
-                return datauint?.Length ?? 0;
+                if (ByteBuffer is not null) return ByteBuffer.Length;
+                if (UShortBuffer is not null) return UShortBuffer.Length;
+                return UIntBuffer?.Length ?? 0;
             }
         }
 
@@ -149,7 +149,7 @@ namespace WelroVo
         {
             get
             {
-                if (databyte?.Data is not null) return databyte.Data;
+                if (ByteBuffer?.Data is not null) return ByteBuffer.Data;
                 return RawData as byte[];
             }
         }
@@ -157,7 +157,7 @@ namespace WelroVo
         {
             get
             {
-                if (datashort?.Data is not null) return datashort.Data;
+                if (UShortBuffer?.Data is not null) return UShortBuffer.Data;
                 return RawData as ushort[];
             }
         }
@@ -166,7 +166,7 @@ namespace WelroVo
         {
             get
             {
-                if (datauint?.Data is not null) return datauint.Data;
+                if (UIntBuffer?.Data is not null) return UIntBuffer.Data;
                 return RawData as uint[];
             }
         }
@@ -175,17 +175,17 @@ namespace WelroVo
         /// </summary>
         public void Dispose()
         {
-            if (databyte is not null)
+            if (ByteBuffer is not null)
             {
-                databyte.Dispose();
+                ByteBuffer.Dispose();
             }
-            else if (datashort is not null)
+            else if (UShortBuffer is not null)
             {
-                datashort?.Dispose();
+                UShortBuffer?.Dispose();
             }
             else
             {
-                datauint?.Dispose();
+                UIntBuffer?.Dispose();
             }
         }
     }

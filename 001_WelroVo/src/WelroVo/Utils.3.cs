@@ -158,43 +158,43 @@ namespace WelroVo {
         /// Pooled variants follow the same length rules as the plain ones; the caller owns the
         /// returned Reusable and its Data buffer.
         /// </summary>
-        public static Reusable<ushort> ConvertByteArrayToUshortArrayReusable(byte[] b) {
-            var r = new Reusable<ushort>(b.Length / 2);
+        public static PixelBuffer<ushort> ConvertByteArrayToUshortArrayReusable(byte[] b) {
+            var r = new PixelBuffer<ushort>(b.Length / 2);
             var a = r.Data;
             Buffer.BlockCopy(b, 0, a, 0, b.Length);
             return r;
         }
 
-        public static Reusable<uint> ConvertByteArrayToUintArrayReusable(byte[] b) {
-            var r = new Reusable<uint>(b.Length / 4);
+        public static PixelBuffer<uint> ConvertByteArrayToUintArrayReusable(byte[] b) {
+            var r = new PixelBuffer<uint>(b.Length / 4);
             var a = r.Data;
             Buffer.BlockCopy(b, 0, a, 0, b.Length);
             return r;
         }
 
-        public static Reusable<uint> ConvertUshortArrayToUintArrayReusable(ushort[] b) {
-            var r = new Reusable<uint>(b.Length / 2);
+        public static PixelBuffer<uint> ConvertUshortArrayToUintArrayReusable(ushort[] b) {
+            var r = new PixelBuffer<uint>(b.Length / 2);
             var a = r.Data;
             Buffer.BlockCopy(b, 0, a, 0, b.Length*2);
             return r;
         }
 
-        public static Reusable<byte> ConvertUshortArrayToByteArrayReusable(ushort[] b) {
-            var r = new Reusable<byte>(b.Length * 2);
+        public static PixelBuffer<byte> ConvertUshortArrayToByteArrayReusable(ushort[] b) {
+            var r = new PixelBuffer<byte>(b.Length * 2);
             var a = r.Data;
             Buffer.BlockCopy(b, 0, a, 0, b.Length * 2);
             return r;
         }
 
-        public static Reusable<byte> ConvertUintArrayToByteArrayReusable(uint[] b) {
-            var r = new Reusable<byte>(b.Length * 4);
+        public static PixelBuffer<byte> ConvertUintArrayToByteArrayReusable(uint[] b) {
+            var r = new PixelBuffer<byte>(b.Length * 4);
             var a = r.Data;
             Buffer.BlockCopy(b, 0, a, 0, b.Length * 4);
             return r;
         }
 
-        public static Reusable<ushort> ConvertUintArrayToUshortArrayReusable(uint[] b) {
-            var r = new Reusable<ushort>(b.Length * 2);
+        public static PixelBuffer<ushort> ConvertUintArrayToUshortArrayReusable(uint[] b) {
+            var r = new PixelBuffer<ushort>(b.Length * 2);
             var a = r.Data;
             Buffer.BlockCopy(b, 0, a, 0, b.Length * 4);
             return r;

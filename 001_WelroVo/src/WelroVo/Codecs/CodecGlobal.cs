@@ -23,24 +23,25 @@ namespace WelroVo.Codecs
                 codecs[operation] = new Dictionary<string, CodecFactory>();
 
             // Default codecs
-            RegisterCodec(new RLE());
-            RegisterCodec(new Deflate());
-            RegisterCodec(new J2K());
-            RegisterCodec(new JLS());
-            RegisterCodec(new JPEG());
-            RegisterCodec(new JPEGLossless());
-            RegisterCodec(new JPEGLS());
-            RegisterCodec(new JPEGLSLossless());
-            RegisterCodec(new JPEGLossless14());
-            RegisterCodec(new HTJ2K());
+            RegisterCodec(new CodecFactories.RleFactory());
+            RegisterCodec(new CodecFactories.JpegLossyFactory());
+            RegisterCodec(new CodecFactories.JpegLosslessFactory());
+            RegisterCodec(new CodecFactories.JpegLSFactory());
+            RegisterCodec(new CodecFactories.Jpeg2000Factory());
+            RegisterCodec(new CodecFactories.JP2Factory());
+            RegisterCodec(new CodecFactories.JpipFactory());
+            RegisterCodec(new CodecFactories.EncapsulatedDocumentFactory());
+            RegisterCodec(new WelroVo.InternalCodecs.CodecFactories.TgaFactory());
+            RegisterCodec(new CodecFactories.PgcFactory());
 
             // Failure to find or start the video adapter is only logged, so the type initializer
             // still completes and the built-in codecs stay usable.
             try
             {
-                Assembly assembly = Common.LoadAssembly("MpegLibraryLocation", "FFmpeg.Adapter.x86.40.dll", "FFmpeg.Adapter.x64.40.dll", "FFmpeg", false);
+                string adapter = Path.Combine(AppContext.BaseDirectory, Environment.Is64BitProcess ? "FFmpeg.Adapter.x64.40.dll" : "FFmpeg.Adapter.x86.40.dll");
+                Assembly assembly = File.Exists(adapter) ? Assembly.LoadFrom(adapter) : null;
                 if (assembly == null)
-                    Logging.Log(null, LogLevel.WARNING, "MPEG Adapter DLL not found");
+                    DicomLogger.LogMessage(null, LogLevel.WARNING, "MPEG Adapter DLL not found");
                 else
                 {
                     CodecFactory factory = null;
@@ -53,7 +54,7 @@ namespace WelroVo.Codecs
             }
             catch (Exception errorLoadingAdapter)
             {
-                Logging.LogError(null, errorLoadingAdapter, "Error loading FFmpeg adapter");
+                DicomLogger.LogExceptionChain(null, errorLoadingAdapter, "Error loading FFmpeg adapter");
             }
         }
 
@@ -96,8 +97,8 @@ namespace WelroVo.Codecs
                 factory = codecs[operation][TransferSyntax];
             // A miss throws only when asked to and only for a string that is a transfer syntax
             // UID, so export extensions and other non-UID keys return null instead of throwing.
-            if ((factory == null) && throwerror && Common.IsTransferSyntaxUid(TransferSyntax))
-                throw new DicomException(null, GlobalMessage.UnSupportedCodec, TransferSyntax);
+            if ((factory == null) && throwerror && TransferSyntax.StartsWith("1.2.840.10008.1.2"))
+                throw new DicomException(DicomError.UnsupportedFormat, TransferSyntax);
 
             return factory;
         }
@@ -108,11 +109,6 @@ namespace WelroVo.Codecs
             // An unknown or null transfer syntax is accepted without checking the stream.
             if (codec == null) return true;
             return codec.CheckStart(aFile, transferSyntax);
-        }
-
-        internal static bool CheckCompressedFileType(FileData aFile, string transferSyntax)
-        {
-            return CheckCompressedFileType(aFile.Stream(), transferSyntax);
         }
 
         /// <summary>
@@ -167,7 +163,7 @@ namespace WelroVo.Codecs
         /// </summary>
         public static void AddCodec(Assembly Assembly)
         {
-            Logging.Log(null, LogLevel.DEBUG, "Doing " + Assembly);
+            DicomLogger.LogMessage(null, LogLevel.DEBUG, "Doing " + Assembly);
             try
             {
                 Type[] types;
@@ -203,7 +199,7 @@ namespace WelroVo.Codecs
 
         public static void AddCodec(string AsemblyFilename)
         {
-            Logging.Log(null, LogLevel.CODEC, "Loading file: " + AsemblyFilename);
+            DicomLogger.LogMessage(null, LogLevel.CODEC, "Loading file: " + AsemblyFilename);
             try
             {
                 AddCodec(Assembly.Load(AsemblyFilename));
@@ -236,7 +232,7 @@ namespace WelroVo.Codecs
             if (anException is ReflectionTypeLoadException)
                 foreach (Exception ex in (anException as ReflectionTypeLoadException).LoaderExceptions)
                     s.AppendLine("\r\nLoaderException is " + ex.Message);
-            Logging.Log(null, LogLevel.CODEC, s.ToString());
+            DicomLogger.LogMessage(null, LogLevel.CODEC, s.ToString());
         }
 
         /// <summary>
@@ -257,12 +253,12 @@ namespace WelroVo.Codecs
 
             if (IncludeOnlyDecompress == false)
                 foreach (string sCompress in codecs[CodecOperation.Compress].Keys)
-                    if (Common.IsListed(TransferSyntaxLookup.Find(sCompress)))
+                    if (sCompress.StartsWith("1.2.840.10008.1.2"))
                         sorted.Add(sCompress);
 
             if (IncludeOnlyCompress == false)
                 foreach (string sDecompress in codecs[CodecOperation.Decompress].Keys)
-                    if (Common.IsListed(TransferSyntaxLookup.Find(sDecompress)))
+                    if (sDecompress.StartsWith("1.2.840.10008.1.2"))
                         if (!sorted.Contains(sDecompress))
                             sorted.Add(sDecompress);
 
@@ -310,7 +306,7 @@ namespace WelroVo.Codecs
             IDecompressor decompressor = GetDecompressor(CodecOperation.Decompress, TransferSyntax, true,
                 CompressedData, ds, ObjectsInstance);
             DecompressionArguments instance = new DecompressionArguments(ds,
-                CompressedData, DestinationData, TransferSyntax, null, ObjectsInstance);
+                CompressedData, DestinationData, TransferSyntax, null, ObjectsInstance, ObjectsInstance);
             decompressor.Decompress(instance);
             }
     }
