@@ -54,7 +54,7 @@ def jpp_stream(cs):
             cod = body
         pos += 2 + length
     main_header = cs[:pos]
-    csiz = struct.unpack(">H", siz[36:38])[0]
+    csiz = struct.unpack(">H", siz[34:36])[0]
     scod, progression, layers, levels = cod[0], cod[1], struct.unpack(">H", cod[2:4])[0], cod[5]
     if scod & 1:
         raise SystemExit("precinct partitions are not supported")
