@@ -166,9 +166,9 @@ internal static partial class DicomMediaUtilities
     {
         // Matching is by prefix, so any UID that begins with the General Purpose Worklist UID maps
         // to it.
-        if (DicomUid.ToUidString(A_0).StartsWith((string)UIDs.MetaSOPClasses.GeneralPurposeWorklist))
+        if (DicomUid.ToUidString(A_0).StartsWith((string)WelroVo.UIDs.MetaSOPClasses.GeneralPurposeWorklist))
         {
-            return DicomUid.FromString(UIDs.MetaSOPClasses.GeneralPurposeWorklist.Value);
+            return DicomUid.FromString(WelroVo.UIDs.MetaSOPClasses.GeneralPurposeWorklist.Value);
         }
 
         return A_0;

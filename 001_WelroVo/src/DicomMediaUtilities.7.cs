@@ -271,7 +271,7 @@ internal static partial class DicomMediaUtilities
     // Frame numbers are 1-based, and FrameCount is the highest one accepted.
     if (frame >= 1 && frame <= dataSet.FrameCount)
       return;
-    throw new DicomException((DicomStreamBase) null, DicomErrorType.InvalidFrameNumber);
+    throw new DicomException((DicomStreamBase) null, DicomError.InvalidFrameNumber);
   }
 
   internal static float ClampUnit(float value)

@@ -53,7 +53,7 @@ internal static partial class DicomMediaUtilities
         DicomGlobal.AddDictionaryElement(0x7e01, 0x1012, "OB",
             "1-n", "hologic pixel");
 
-        dataset[0x7e01, pixelTag].vr1 = (CVRType)"SQ";
+        dataset[0x7e01, pixelTag].VR = "SQ";
         DicomDataSetCollection hpc = dataset[0x7e01, pixelTag].Value as DicomDataSetCollection;
 
         // A missing manufacturer element counts as not Hologic.

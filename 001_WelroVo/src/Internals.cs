@@ -78,7 +78,7 @@ internal class GraphicLayer2
     layerName = "";
     grayscaleValue = 0;
     LayerColor = Color.Black;
-    GraphicsLayerSequence = ds.GetAttributeByKeyword(Keyword.GraphicLayerSequence).SQ;
+    GraphicsLayerSequence = ds.GetAttributeByKeyword(Keyword.GraphicLayerSequence).MaterializeSequence();
   }
 
   internal DicomDataSet FindNextLayer()
@@ -98,7 +98,8 @@ internal class GraphicLayer2
     {
       i++;
       // A layer with no order value is treated as order 1.
-      int owner = Int32.Parse(ds.GetAttributeByKeyword(Keyword.GraphicLayerOrder).GetValueOrDefault(1));
+      DicomAttribute order = ds.GetAttributeByKeyword(Keyword.GraphicLayerOrder);
+      int owner = order.ExistsWithValue ? Int32.Parse(order.GetValuePart(1)) : 1;
       // Skips a layer unless its order is the smallest found so far above the current order, or it
       // repeats the current order at a later position and is the first such. Example: with orders
       // 2,1,1, calls return positions 2, 3, then 1, then null.
@@ -122,7 +123,7 @@ internal class GraphicLayer2
 
     // An explicit grey level wins; otherwise it is derived from the resolved colour.
     grayscaleValue = selDS[Keyword.GraphicLayerRecommendedDisplayGrayscaleValue].Exists
-      ? selDS[Keyword.GraphicLayerRecommendedDisplayGrayscaleValue].US
+      ? selDS[Keyword.GraphicLayerRecommendedDisplayGrayscaleValue].GetFirstUInt16()
       : DicomMediaUtilities.ToGrayscaleUShort(LayerColor);
     return selDS;
   }

@@ -374,9 +374,9 @@ namespace WelroVo
             // With ISO 2022 the first value may be empty, meaning the default repertoire. In that
             // case the second value names the set, and if that is also empty the global default is
             // used.
-            string definedTerm = dataSet.ValidationDataSet[ Keyword.SpecificCharacterSet ].i( 1 );
+            string definedTerm = dataSet.ValidationDataSet[ Keyword.SpecificCharacterSet ].GetValuePart( 1 );
             if ( definedTerm == "" && dataSet.ValidationDataSet[ Keyword.SpecificCharacterSet ].Count > 1 )
-                definedTerm = dataSet.ValidationDataSet[ Keyword.SpecificCharacterSet ].i( 2 );
+                definedTerm = dataSet.ValidationDataSet[ Keyword.SpecificCharacterSet ].GetValuePart( 2 );
             if ( definedTerm == "" )
                 definedTerm = DicomGlobal.DefaultCharacterSet;
 

@@ -63,14 +63,14 @@ namespace WelroVo
                 case CVRType.RT_Blank:
                 case CVRType.RT_Unknown:
                 case CVRType.RT_IU:
-                    DicomLogger.LogMessage(null, LogLevel.LL_Warning,
+                    DicomLogger.LogMessage(null, LogLevel.WARNING,
                         "Invalid VR detected - treated as 2 byte - '" + A_1 + "'");
                     return false;
 
                 // Any VR not listed above is assumed to use a 4 byte length, so values after it
                 // are still read from the right offset; the warning is the only sign of this.
                 default:
-                    DicomLogger.LogMessage(null, LogLevel.LL_Warning,
+                    DicomLogger.LogMessage(null, LogLevel.WARNING,
                         "Invalid VR detected - treated as 4 byte - '" + A_1 + "'");
                     return true;
             }
@@ -156,7 +156,7 @@ namespace WelroVo
 
             // The value is trimmed before it is split on backslashes, so padding on the first and
             // last values is dropped, but padding between values is kept.
-            string[] pVals = String.Trim().Split(ConstantsInternal.BackSlashCharacter);
+            string[] pVals = String.Trim().Split('\\');
             // The index is 1 based; zero, negative or out-of-range indexes give an empty string
             // rather than an exception.
             if (Index > 0 && Index <= pVals.Length) return pVals[Index - 1];
@@ -186,7 +186,7 @@ namespace WelroVo
         {
             // Unlike GetValuePart there is no empty check here, and an empty string still splits
             // into one element, so the count is never below 1.
-            return (String.Split(ConstantsInternal.BackSlashCharacter)).Length;
+            return (String.Split('\\')).Length;
         }
 
         /// <summary>

@@ -13,8 +13,55 @@ namespace WelroVo
 
       #endregion
 
+      /// <summary>
+      /// The flat buffer that CreatePixelArray fills: Stride × Rows × Columns (frames) samples.
+      /// </summary>
+      private sealed class ArrayLayout
+      {
+         internal int Rows;
+         internal int Stride;
+         internal int Columns;
+         internal Array Owner;
+      }
+
+      /// <summary>
+      /// The layout and the zero-based frame being copied, shared by the writers of one frame.
+      /// </summary>
+      private sealed class ByteCursor { internal ArrayLayout Layout; internal int Offset; }
+      private sealed class UShortCursor { internal ArrayLayout Layout; internal int Offset; }
+      private sealed class FrameLayout { internal ArrayLayout Layout; internal int Offset; }
+
+      private sealed class ByteArrayWriter
+      {
+         internal ByteCursor Context;
+         internal byte[] Data;
+
+         internal void WriteBytes(int column)
+         {
+            byte[] target = (byte[])Context.Layout.Owner;
+            for (int row = 0; row < Context.Layout.Rows; row++)
+               target[column * Context.Layout.Rows * Context.Layout.Columns + row * Context.Layout.Columns + Context.Offset] = Data[row * Context.Layout.Stride + column];
+         }
+      }
+
+      private sealed class UShortArrayWriter
+      {
+         internal UShortCursor Context;
+         internal ushort[] Data;
+
+         internal void WriteUShorts(int column)
+         {
+            ushort[] target = (ushort[])Context.Layout.Owner;
+            for (int row = 0; row < Context.Layout.Rows; row++)
+               target[column * Context.Layout.Rows * Context.Layout.Columns + row * Context.Layout.Columns + Context.Offset] = Data[row * Context.Layout.Stride + column];
+         }
+      }
+
       private sealed partial class FrameWriter
       {
+         internal FrameLayout Context;
+         internal uint[] Data;
+
          internal void WriteSlice(int frame)
          {
             for (int row = 0; row < Context.Layout.Rows; row++)

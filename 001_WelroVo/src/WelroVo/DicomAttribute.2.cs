@@ -403,7 +403,7 @@ namespace WelroVo
             for (int i = 0; i < dataSet.FrameCount; i++)
             {
                 // Frame numbers start at 1, so loop index i asks for frame i + 1.
-                frame = dataSet.Pixels.ConvertFrame(i + 1, dataSet, new PixelRequest(PixelRequest.DefaultMatrix, 1f, RequestType.Synchronous, i + 1, dataSet.Planes), true);
+                frame = dataSet.Pixels.ConvertFrame(i + 1, dataSet, new PixelRequest(PixelRequest.FullArea, 1f, RequestType.Synchronous, i + 1, dataSet.Planes), true);
                 if (dataSet.ShouldBe422)
                 {
                     // The packed frame replaces the decoded one, and the decoded one is disposed

@@ -78,7 +78,7 @@ namespace WelroVo
       if (count > 1 && VR2 != (ushort) 21833 && options.ForQuery
           && !(_Group == (ushort) 8 && _Element >= (ushort) 4449 && _Element <= (ushort) 4451))
       {
-        context.AddError(new ValidationException(850, count.ToString(), this.Tags, this, location, 0));
+        context.AddException(new ValidationException(850, count.ToString(), this.Tags, this, location, 0));
         return;
       }
       // The dictionary VM is either a single number ("1"), "min-n", "min-stepn" or "min-max".
@@ -89,13 +89,13 @@ namespace WelroVo
       {
         // For a fixed VM, the count must match exactly, except for this VR in query mode.
         if (count != minimum && !(VR2 == (ushort) 21833 && options.ForQuery))
-          context.AddError(new ValidationException(851, count, minimum, this.Tags, this, location, 0));
+          context.AddException(new ValidationException(851, count, minimum, this.Tags, this, location, 0));
         return;
       }
       if (multiplicity[1] == "n")
       {
         if (count < minimum)
-          context.AddError(new ValidationException(852, count, minimum, this.Tags, this, location, 0));
+          context.AddException(new ValidationException(852, count, minimum, this.Tags, this, location, 0));
         return;
       }
       int nIndex = multiplicity[1].IndexOf("n");
@@ -104,12 +104,12 @@ namespace WelroVo
         // With "2-2n" the step is 2, so a count of 6 passes and 5 fails.
         int step = int.Parse(multiplicity[1].Substring(0, nIndex));
         if (count < minimum || count % step != 0)
-          context.AddError(new ValidationException(853, count, minimum, step, this.Tags, this, location, 0));
+          context.AddException(new ValidationException(853, count, minimum, step, this.Tags, this, location, 0));
         return;
       }
       int maximum = int.Parse(multiplicity[1]);
       if (count < minimum || count > maximum)
-        context.AddError(new ValidationException(854, count, minimum, maximum, this.Tags, this, location, 0));
+        context.AddException(new ValidationException(854, count, minimum, maximum, this.Tags, this, location, 0));
     }
 
     private byte[] ConvertToBytes(object value, TypeCode typeCode, bool swapWords)

@@ -19,8 +19,8 @@ namespace WelroVo
          pixels = null;
          ParentDataSet = dataSet;
          IsDirty = true;
-         UShortValues = ArrayAllocator.CreateUInt16Array ( 4L );
-         UIntValues = ArrayAllocator.CreateUInt32Array ( 4L );
+         UShortValues = DicomMediaUtilities.CreateUInt16Array ( 4L );
+         UIntValues = DicomMediaUtilities.CreateUInt32Array ( 4L );
       }
 
       Array CreatePixelArray ( DicomDataSet dataSet ) {
@@ -75,7 +75,7 @@ namespace WelroVo
                   byteWriter.Context = byteCursor;
                   // Frame numbers passed to the conversion are one-based while the cursor offset
                   // starts at zero, so the first frame is requested as 1.
-                  byteWriter.Data = pixels.ConvertFrame ( byteWriter.Context.Offset + 1 , dataSet , null , true ).x ();
+                  byteWriter.Data = pixels.ConvertFrame ( byteWriter.Context.Offset + 1 , dataSet , null , true ).GetBytes ();
                   Parallel.For ( 0 , byteWriter.Context.Layout.Stride , new Action < int > ( byteWriter.WriteBytes ) );
                   byteCursor.Offset = byteCursor.Offset + 1;
                }
@@ -88,7 +88,7 @@ namespace WelroVo
                while ( ushortCursor.Offset < ushortCursor.Layout.Columns ) {
                   var ushortWriter = new UShortArrayWriter ();
                   ushortWriter.Context = ushortCursor;
-                  ushortWriter.Data = pixels.ConvertToBytes ( ushortWriter.Context.Offset + 1 , dataSet , null , true ).y ();
+                  ushortWriter.Data = pixels.ConvertToBytes ( ushortWriter.Context.Offset + 1 , dataSet , null , true ).GetUShorts ();
                   Parallel.For ( 0 , ushortWriter.Context.Layout.Stride , new Action < int > ( ushortWriter.WriteUShorts ) );
                   ushortCursor.Offset = ushortCursor.Offset + 1;
                }
@@ -101,7 +101,7 @@ namespace WelroVo
                while ( frameLayout.Offset < frameLayout.Layout.Columns ) {
                   var frameWriter = new FrameWriter ();
                   frameWriter.Context = frameLayout;
-                  frameWriter.Data = pixels.ConvertToUShorts ( frameWriter.Context.Offset + 1 , dataSet , null , true ).z ();
+                  frameWriter.Data = pixels.ConvertToUShorts ( frameWriter.Context.Offset + 1 , dataSet , null , true ).GetUInts ();
                   Parallel.For ( 0 , frameWriter.Context.Layout.Stride , new Action < int > ( frameWriter.WriteSlice ) );
                   frameLayout.Offset = frameLayout.Offset + 1;
                }

@@ -14,7 +14,7 @@ namespace WelroVo
         private UIDString(string s1)
         {
             // Trimming lets a padded value equal its unpadded form, and a null input stays null.
-            s = s1?.Trim(DicomAttribute.TrimChars);
+            s = s1?.Trim(DicomAttribute.PaddingChars2);
         }
 
         public uint Length => (uint) s.Length;

@@ -193,8 +193,8 @@ namespace WelroVo
         /// </summary>
         internal static void CheckFrame(int Frame1, DicomDataSet parent)
         {
-            if (Frame1 < 1) throw new DicomException(null, DicomExceptionType.frame_or_index);
-            if (Frame1 > parent.FrameCount) throw new DicomException(null, DicomExceptionType.frame_or_index);
+            if (Frame1 < 1) throw new DicomException((DicomErrorSource)null, DicomError.InvalidFrameNumber);
+            if (Frame1 > parent.FrameCount) throw new DicomException((DicomErrorSource)null, DicomError.InvalidFrameNumber);
         }
 
         /// <summary>
@@ -266,7 +266,7 @@ namespace WelroVo
             DicomGlobal.AddDictionaryElement(0x7E01, 0x1012, "OB", "1-n", "hologic pixel");
             // The VR is forced to SQ before Value is read, so the raw element is parsed as a
             // sequence of items.
-            image[0x7E01, element].vr1 = "SQ";
+            image[0x7E01, element].VR = "SQ";
             var hologicSequences = image[0x7E01, element].Value as DicomDataSetCollection;
 
             var creator = image[0x7E01, 0x0010].Value;

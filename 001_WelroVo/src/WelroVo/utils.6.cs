@@ -57,7 +57,7 @@ namespace WelroVo {
       }
       catch (ArgumentException x) {
         throw new DicomException(
-          Elements.BadPixelData,
+          726,
           x);
       }
     }

@@ -55,6 +55,16 @@ namespace WelroVo
         public bool OmitJpegComments { get; set; }
         public BasicOffsetTableHandling SeekableBotHandling { get; set; } = BasicOffsetTableHandling.Seek;
         public BasicOffsetTableHandling NonSeekableBotHandling { get; set; } = BasicOffsetTableHandling.Omit;
+        /// <summary>Sequences are written with undefined length (and delimiters) rather than an explicit length.</summary>
+        public bool ImplicitSequenceLength { get; set; }
+        /// <summary>Sequence items are written with undefined length (and delimiters) rather than an explicit length.</summary>
+        public bool ImplicitSequenceItemLength { get; set; }
+        /// <summary>In explicit VR, the VR from the dictionary is written instead of the one held.</summary>
+        public bool OverwriteWithCorrectVR { get; set; }
+        /// <summary>Odd value lengths are written as they are instead of being padded to even.</summary>
+        public bool AllowOddLengths { get; set; }
+        /// <summary>Icon sequences stay uncompressed (explicit VR little endian) in a compressed syntax.</summary>
+        public bool DontCompressIcons { get; set; }
 
         /// <summary>A copy of the given behaviours, or new defaults where none are given.</summary>
         public static WriteBehaviours Clone(WriteBehaviours behaviours)
