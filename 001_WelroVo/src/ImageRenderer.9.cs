@@ -183,7 +183,7 @@ internal partial class ImageRenderer
     /// <summary>Gets the rendered pixels for the given request.</summary>
     internal int[] GetPixelsForRequest(int width, int height, int frameIndex, PixelRequest request)
     {
-        return this.DataSet.GetPixelsForRequest(width, height, frameIndex, this.DataSet, request);
+        return this.DataSet.GetFrameSamples(width, height, frameIndex, this.DataSet, request);
     }
 
     /* -------------------------------------------------------------------------------- */
@@ -192,7 +192,7 @@ internal partial class ImageRenderer
     {
         // The default request runs synchronously at the current zoom.
         PixelRequest request = new PixelRequest(PixelRequest.FullArea, this.GetZoom(), RequestType.Synchronous, 1, 1);
-        return this.DataSet.GetPixels(width, height, frameIndex, this.DataSet, request);
+        return this.DataSet.GetFrameSamples(width, height, frameIndex, this.DataSet, request);
     }
 
     /* -------------------------------------------------------------------------------- */
@@ -206,7 +206,7 @@ internal partial class ImageRenderer
     /// <summary>Gets the minimum and maximum values within the pixels.</summary>
     public void GetMinAndMaxDetailed(out float minimum, out float maximum, float limit, bool flag, bool extraFlag)
     {
-        this.DataSet.GetMinAndMaxDetailed(out minimum, out maximum, limit, flag, extraFlag, null);
+        this.DataSet.GetMinAndMax(out minimum, out maximum, limit, flag, extraFlag, null);
     }
 
     #endregion
