@@ -12,8 +12,8 @@ class FrameSourceReader : FragmentCodec
     internal override DecodedFrame ReadFrame(int frame, WelroVo.DicomDataSet dataSet, WelroVo.Internal.PixelRequest request, bool cache)
     {
         var buffer = CreateFrameBuffer(dataSet, request);
-        _frameSource.ReadFrame(frame - 1, buffer.Pixels.Data, dataSet.FrameCount);
-        return new DecodedFrame(buffer.Pixels, dataSet, request);
+        _frameSource.ReadFrame(frame - 1, buffer.Data, dataSet.FrameCount);
+        return new DecodedFrame(buffer, dataSet, request);
     }
 
     internal override string GetPhotometricInterpretation(WelroVo.DicomDataSet dataSet)

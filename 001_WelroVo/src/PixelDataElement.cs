@@ -1,5 +1,6 @@
 using System;
 using WelroVo;
+using WelroVo.InternalCodecs.JPEG;
 
 internal class PixelDataElement : EncapsulatedFrameWriter
 {
@@ -46,19 +47,19 @@ internal class PixelDataElement : EncapsulatedFrameWriter
 		}
 		else
 		{
-			JpegCodecBase.JpegMarker? marker = JpegCodecBase.FindMarker(data);
+			JPEG_Base.JpegMarker? marker = JPEG_Base.GuessType(data);
 			if (!marker.HasValue)
 			{
 				IsCached = true;
 			}
 			else
 			{
-				JpegCodecBase.JpegMarker frameMarker = marker.Value;
-				if (frameMarker == JpegCodecBase.JpegMarker.StartOfFrameBaseline)
+				JPEG_Base.JpegMarker frameMarker = marker.Value;
+				if (frameMarker == JPEG_Base.JpegMarker.M_SOF0)
 					TransferSyntaxUid = (string)WelroVo.UIDs.TransferSyntaxes.JPEGBaseline;
-				else if (frameMarker == JpegCodecBase.JpegMarker.StartOfFrameExtended)
+				else if (frameMarker == JPEG_Base.JpegMarker.M_SOF1)
 					TransferSyntaxUid = (string)WelroVo.UIDs.TransferSyntaxes.JPEGExtended;
-				else if (frameMarker == JpegCodecBase.JpegMarker.StartOfFrameLossless)
+				else if (frameMarker == JPEG_Base.JpegMarker.M_SOF3)
 					TransferSyntaxUid = (string)WelroVo.UIDs.TransferSyntaxes.JPEGLossless;
 			}
 		}

@@ -23,7 +23,7 @@ namespace WelroVo
         internal DicomDataSet sourceDataSet = null;
 
         internal System.IO.Stream OutputStream = null;
-        private StreamPixelData exportWriter;
+        internal StreamPixelData exportWriter;
         static int instanceCount = 0;
         DicomDataSet owner;
 

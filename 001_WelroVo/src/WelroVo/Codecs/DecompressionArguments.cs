@@ -51,7 +51,7 @@ namespace WelroVo.Codecs
 				// Planes is built on every read, so changes to it are not kept.
 				if (m_PixelRequest == null)
 				{
-					return new PixelRequest(PixelRequest.AllZeros, 1, Enums.RequestType.Synchronous, this.Frame, this.Planes);
+					return new PixelRequest(PixelRequest.FullArea, 1, Enums.RequestType.Synchronous, this.Frame, this.Planes);
 				}
 				else
 				{

@@ -1,4 +1,5 @@
 using System;
+using WelroVo.InternalCodecs.JPEG;
 
 namespace WelroVo.Codecs
 {
@@ -18,9 +19,7 @@ namespace WelroVo.Codecs
 			if (args.BitsAllocated > 8)
 			{
 				DicomDataSet oImage = args.DataSet;
-				string sValidation = oImage.EffectiveValidationSet;
-
-				return DicomDataSet.ConvertCharacterSet(sValidation);
+				return DicomDataSet.IsPossibleBadJpeg(oImage.EffectiveValidationSet);
 			}
 			else
 			{
@@ -30,7 +29,7 @@ namespace WelroVo.Codecs
 
 		public override void Decompress(DecompressionArguments args)
 		{
-			JpegLosslessDecoder oComp;
+			JPEG_Lossless oComp;
 			Array arr;
 			uint bytesPerSample;
 			ushort[] shortArr;
@@ -42,24 +41,24 @@ namespace WelroVo.Codecs
 			// sample width.
 			if ((bytesPerSample == 1 && arr is byte[]) || (bytesPerSample == 2 && arr is ushort[]))
 			{
-				oComp = new JpegLosslessDecoder(args.SourceStream, arr, args.ReadBehaviour);
-				oComp.UseHighPrecision = this.firstOrderPrediction(args);
-				oComp.Decompress();
+				oComp = new JPEG_Lossless(args.SourceStream, arr, args.ReadBehaviour);
+				oComp.SignedPsv = this.firstOrderPrediction(args);
+				oComp.ReadWrapper();
 			}
 			else
 			{
 				// Otherwise decoding goes through a temporary ushort buffer of half the byte
 				// length, then the bytes are copied back into the caller's array.
 				shortArr = DicomMediaUtilities.CreateUInt16Array(arr.Length / 2);
-				oComp = new JpegLosslessDecoder(args.SourceStream, shortArr, args.ReadBehaviour);
-				oComp.UseHighPrecision = this.firstOrderPrediction(args);
-				oComp.Decompress();
+				oComp = new JPEG_Lossless(args.SourceStream, shortArr, args.ReadBehaviour);
+				oComp.SignedPsv = this.firstOrderPrediction(args);
+				oComp.ReadWrapper();
 				System.Buffer.BlockCopy(shortArr, 0, arr, 0, arr.Length);
 			}
 
 			// When the high-precision path was taken, the pixel fragments are flagged to be
 			// rebuilt.
-			if (oComp.UseHighPrecision)
+			if (oComp.SignedPsv)
 			{
 				(args.DataSet.Pixels as FragmentCodec).NeedsRebuild = true;
 			}
@@ -67,7 +66,7 @@ namespace WelroVo.Codecs
 
 		public override void Compress(CompressionArguments args)
 		{
-			JpegLosslessDecoder oComp;
+			JPEG_Lossless oComp;
 			byte lossless;
 			int[][] diffValues;
 			byte k;
@@ -80,17 +79,17 @@ namespace WelroVo.Codecs
 			bytesPerSample = (uint)((args.BitsAllocated + 7) / 8);
 			if ((bytesPerSample == 1 && arr is byte[]) || (bytesPerSample == 2 && arr is ushort[]))
 			{
-				oComp = new JpegLosslessDecoder(arr, args.DestinationStream, args.WriteBehaviour);
+				oComp = new JPEG_Lossless(arr, args.DestinationStream, args.WriteBehaviour);
 			}
 			else
 			{
 				shortArr = DicomMediaUtilities.CreateUInt16Array(arr.Length / 2);
 				System.Buffer.BlockCopy(arr, 0, shortArr, 0, arr.Length);
-				oComp = new JpegLosslessDecoder(shortArr, args.DestinationStream, args.WriteBehaviour);
+				oComp = new JPEG_Lossless(shortArr, args.DestinationStream, args.WriteBehaviour);
 			}
 
-			oComp.InitializeFromDataSet(args.DataSet);
-			oComp.Comments.Add("Compressed by WelroVo: " + DicomGlobal.FileVersion);
+			oComp.FromDataSet(args.DataSet);
+			oComp.comments.Add("Compressed by WelroVo: " + DicomGlobal.FileVersion);
 			lossless = 0;
 			// First-order transfer syntax forces predictor 1; a Quality outside 1..7 lets the
 			// encoder pick the best predictor, otherwise Quality is the predictor.
@@ -100,25 +99,25 @@ namespace WelroVo.Codecs
 			}
 			else if ((System.Convert.ToByte(args.Quality) < 1) || (System.Convert.ToByte(args.Quality) > 7))
 			{
-				lossless = oComp.FindBestPartition();
+				lossless = oComp.FindBestPsv();
 			}
 			else
 			{
 				lossless = System.Convert.ToByte(args.Quality);
 			}
 
-			oComp.SetPrecision(lossless);
+			oComp.Psv = lossless;
 			// Huffman tables are built from per-component histograms of the chosen predictor, so
 			// SetPrecision must come first.
-			diffValues = oComp.BuildHistograms(lossless);
+			diffValues = oComp.CountDataStream(lossless);
 			k = 0;
-			while (k < oComp.ScanComponentCount)
+			while (k < oComp.Ns)
 			{
-				HuffmanTable.BuildCodeLengths(diffValues[k], out arr1, out arr2);
+				HuffmanTable.HuffmanTableOptimise(diffValues[k], out arr1, out arr2);
 				oComp.SetHuffmanTable(true, k, arr1, arr2);
 				k = (byte) (k + 1);
 			}
-			oComp.Initialize();
+			oComp.Write();
 
 			// Pads the output to an even length with one zero byte, e.g. a 1001-byte stream
 			// becomes 1002.

@@ -58,14 +58,14 @@ namespace WelroVo.Codecs
       // The header has room for at most 15 offsets after the count; the input must be long enough
       // for the count and every offset it names.
       if (segmentCount > 15 || input.Length < (segmentCount + 1L) * 4)
-        throw new DicomException(DicomClientError.RleSegmentCountMismatch);
+        throw new DicomException(DicomError.Invalid, "RLE segment count");
 
       if (segmentCount != args.Planes * (long)slicePixelSize)
       {
         // The only mismatch accepted is one segment for 16-bit data: it is then decoded as a
         // single byte stream covering twice the plane size.
         if (segmentCount != 1 || slicePixelSize != 2)
-          throw new DicomException(DicomClientError.RleSegmentCountMismatch);
+          throw new DicomException(DicomError.Invalid, "RLE segment count");
         slicePixelSize = 1;
         PlaneSize *= 2;
       }

@@ -8,7 +8,6 @@ namespace WelroVo.InternalCodecs
 	/// <summary>
 	/// Compressor/decompressor for the encapsulated document SOP Classes.
 	/// </summary>
-	[CodecImplementation(TransferSyntaxes.CDA, TransferSyntaxes.STL, TransferSyntaxes.PDF)]
 	internal class EncapsulatedDocument : IImporter, IExporter
 	{
 		#region IImporter Members
@@ -29,10 +28,10 @@ namespace WelroVo.InternalCodecs
 			// The cast to int limits a single document to about 2 GB.
 			args.SourceStream.Read(bytes, 0, (int) args.SourceStream.Length);
 			
-			args.DataSet.Add(Group.Document, Element.EncapsulatedDocument, bytes);
+			args.DataSet.Add(Keyword.EncapsulatedDocument, bytes);
 			// Every import gets a fresh SOP Instance UID, so importing the same file twice yields
 			// two distinct instances.
-			args.DataSet.Add(Group.SOPCommon, Element.SOPInstanceUID, DicomGlobal.NewUID());
+			args.DataSet.Add(Keyword.SOPInstanceUID, DicomGlobal.NewUID());
 			
 			// An unrecognised syntax still returns true, but without a SOP Class UID or MIME type
 			// set.
@@ -40,22 +39,22 @@ namespace WelroVo.InternalCodecs
 			{
 				case "CDA":
 					
-					args.DataSet.Add(Group.SOPCommon, Element.SOPClassUID, SOPClasses.EncapsulatedCDA);
-					args.DataSet.Add(Group.Document, Element.MIMETypeOfEncapsulatedDocument, "text/XML");
+					args.DataSet.Add(Keyword.SOPClassUID, SOPClasses.EncapsulatedCDA);
+					args.DataSet.Add(Keyword.MIMETypeOfEncapsulatedDocument, "text/XML");
 					
 					break;
 
 				case "PDF":
 					
-					args.DataSet.Add(Group.SOPCommon, Element.SOPClassUID, SOPClasses.EncapsulatedPDF);
-					args.DataSet.Add(Group.Document, Element.MIMETypeOfEncapsulatedDocument, "application/pdf");
+					args.DataSet.Add(Keyword.SOPClassUID, SOPClasses.EncapsulatedPDF);
+					args.DataSet.Add(Keyword.MIMETypeOfEncapsulatedDocument, "application/pdf");
 
 					break;
 
 				case "STL":
 					
-					args.DataSet.Add(Group.SOPCommon, Element.SOPClassUID, SOPClasses.EncapsulatedSTL);
-					args.DataSet.Add(Group.Document, Element.MIMETypeOfEncapsulatedDocument, "application/stl");
+					args.DataSet.Add(Keyword.SOPClassUID, SOPClasses.EncapsulatedSTL);
+					args.DataSet.Add(Keyword.MIMETypeOfEncapsulatedDocument, "application/stl");
 					
 					break;
 			}

@@ -5,7 +5,6 @@ namespace WelroVo.InternalCodecs.JPEG
     using System.IO;
     using System.Threading.Tasks;
     using WelroVo.Codecs;
-    using WelroVo.IO;
 
     internal class JPEG_LS : JPEG_Base
     {
@@ -57,9 +56,9 @@ namespace WelroVo.InternalCodecs.JPEG
         {
             // these two are identical (but not for JPEG LOSSY)
             NEAR = Ss = options.Near;
-            T1 = (ushort)options.T1;
-            T2 = (ushort)options.T2;
-            T3 = (ushort)options.T3;
+            T1 = (ushort)options.Threshold1;
+            T2 = (ushort)options.Threshold2;
+            T3 = (ushort)options.Threshold3;
         }
 
         protected override JpegMarker[] ExpectedSOF
@@ -322,7 +321,7 @@ namespace WelroVo.InternalCodecs.JPEG
 
                         if (bufferbitsin > 24)
                         {
-                            throw new DicomException((CAssociationBase)null, 723);
+                            throw new DicomException(723);
                         }
                         return;
                     }
