@@ -13,12 +13,11 @@ namespace WelroVo.Codecs
 
         public bool Import(ImportArguments args)
         {
-            DicomDataSet tags = args.DataSet;
             Stream stream = GetJPCGuts(args.SourceStream);
             if (stream == null)
                 return false;
-            new DicomDataSet(tags).Import(stream, "JPC");
-            return true;
+            // The codestream goes into this same data set through the codestream importer.
+            return new Jpeg2000().Import(new ImportArguments(args.DataSet, stream, "JPC"));
         }
 
         internal static uint BEValue4(Stream stream)

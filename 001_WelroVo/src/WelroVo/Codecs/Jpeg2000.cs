@@ -109,10 +109,24 @@ namespace WelroVo.Codecs
 			// Export only writes bare codestreams. Any other output syntax raises error 721.
 			if (args.OutputTransferSyntax == "J2K" || args.OutputTransferSyntax == "JPC")
 			{
+				// An exporter is handed the data set alone; the pixels of its first frame are used.
+				if (args.SourceArray == null)
+					args = new CompressionArguments(args.DataSet, null, FramePixels(args.DataSet), args.DestinationStream, args.OutputTransferSyntax, args.Quality, args.WriteBehaviour);
 				Compress(args);
 				return;
 			}
 			throw new DicomException(721);
+		}
+
+		/// <summary>Native pixels of frame 1: bytes up to 8 bits allocated, ushorts above.</summary>
+		static Array FramePixels(DicomDataSet ds)
+		{
+			byte[] bytes = ds.Pixels.ConvertFrame(1, ds, null, true).GetBytes();
+			if (ds.BitsAllocated <= 8)
+				return bytes;
+			var words = new ushort[bytes.Length / 2];
+			Buffer.BlockCopy(bytes, 0, words, 0, words.Length * 2);
+			return words;
 		}
 
 		public bool Import(ImportArguments args)
