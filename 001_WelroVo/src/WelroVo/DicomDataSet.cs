@@ -27,7 +27,9 @@ namespace WelroVo
         static int instanceCount = 0;
         DicomDataSet owner;
 
-        private static readonly Regex AttributeNamePattern;
+        // A DICOM File ID (PS3.10): up to 8 components of 1 to 8 upper-case letters, digits or
+        // underscores, separated by backslashes.
+        private static readonly Regex AttributeNamePattern = new Regex(@"^[A-Z0-9_]{1,8}(\\[A-Z0-9_]{1,8}){0,7}$");
         private string overrideTransferSyntax;
 
         internal int FrameCountCache;
