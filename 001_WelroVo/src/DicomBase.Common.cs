@@ -226,7 +226,7 @@ internal abstract class DicomStreamBase : ILogTarget, DicomErrorSource
         return WriteOptions().NonSeekableBotHandling;
     }
 
-    private static void convertEndianness(byte[] buffer, uint length, uint itemLength)
+    internal static void convertEndianness(byte[] buffer, uint length, uint itemLength)
     {
         for (int i = 0; i < length; i += (int)itemLength)
             Array.Reverse(buffer, i, (int)itemLength);

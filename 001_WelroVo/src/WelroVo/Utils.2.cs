@@ -13,7 +13,7 @@ namespace WelroVo
     {
       // Any SOP UID that begins with the General Purpose Worklist root is mapped to that single
       // meta class.
-      if (SOP.StartsWith(UIDs.MetaSOPClasses.GeneralPurposeWorklist)) 
+      if (((string)SOP).StartsWith(UIDs.MetaSOPClasses.GeneralPurposeWorklist)) 
         SOP = UIDs.MetaSOPClasses.GeneralPurposeWorklist;
 
       return SOP;

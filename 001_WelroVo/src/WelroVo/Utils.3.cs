@@ -1,9 +1,6 @@
 using System;
-using WelroVo.Internal.IO;
 using WelroVo.Enums;
 using System.Drawing;
-using WelroVo.CodeGeneration;
-using WelroVo.Exceptions;
 using SkiaSharp;
 using WelroVo.UIDs;
 
@@ -18,7 +15,7 @@ namespace WelroVo {
                 return r2;
             if (r2.IsEmpty)
                 return r1;
-            return RectangleF.Union(r1, r2);
+            return System.Drawing.RectangleF.Union(r1, r2);
         }
 
         public static float RadiansToDegrees(double rad) {
@@ -45,7 +42,7 @@ namespace WelroVo {
 
         public static bool IsError(int status) {
             switch (status) {
-                case Status.Success: return false;
+                case (int)StatusCode.Success: return false;
                 // Codes with high byte 0xFF are never errors, and neither is anything IsWarning
                 // accepts; e.g. 0xFF00 and 0xB000 both return false here, while 0xA700 returns
                 // true.

@@ -215,7 +215,7 @@ namespace WelroVo
                     break;
             }
             if (u == "")
-                throw new DicomException((IO.CAssociationBase)null, 8, root.ToString());
+                throw new DicomException((DicomErrorSource)null, 8, root.ToString());
             return u;
         }
         public static Boolean IsUID(UIDString x)

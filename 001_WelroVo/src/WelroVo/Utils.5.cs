@@ -10,7 +10,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Threading;
-using static WelroVo.UIDs;
+using WelroVo.UIDs;
 
 namespace WelroVo
 {
@@ -211,14 +211,14 @@ namespace WelroVo
         internal static RectangleF RectangleDivide(Rectangle a, Size sz)
         {
             // Gives the rectangle as fractions of sz, e.g. left 50 over width 200 gives 0.25.
-            return RectangleF.FromLTRB((float)a.Left / (float)sz.Width, (float)a.Top / (float)sz.Height, (float)a.Right / (float)sz.Width, (float)a.Bottom / (float)sz.Height);
+            return System.Drawing.RectangleF.FromLTRB((float)a.Left / (float)sz.Width, (float)a.Top / (float)sz.Height, (float)a.Right / (float)sz.Width, (float)a.Bottom / (float)sz.Height);
         }
-        internal static string LogID(ILoggable a)
+        internal static string LogID(ILogTarget a)
         {
             // A non-empty CustomLogID setting overrides the name of every loggable.
             if (!string.IsNullOrEmpty( DicomGlobal.GetRegString("CustomLogID", ""))) return DicomGlobal.GetRegString("CustomLogID", "");
             if (a == null) return "-";
-            return a.Name;
+            return a.Label;
         }
         internal static IPAddress[] SuitableIPAddreses(string address, AddressFamily IpAddressfamily)
         {

@@ -177,7 +177,9 @@ namespace WelroVo
         {
             // The match is by substring on the upper-cased format, so identifiers are expected in
             // upper case.
-            return CodecFactories.VideoFactory.VideoFormats.Any(identifier => format.ToUpper().Contains(identifier));
+            // The video factory and its format list come with the FFmpeg adapter, which is not
+            // shipped; the callers name every video format as "VIDEO/...".
+            return format.ToUpper().Contains("VIDEO/");
         }
     }
 }

@@ -9,11 +9,8 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
-using WelroVo.DataComponents;
-using WelroVo.DataItems;
 using WelroVo.Enums;
 using WelroVo.Internal;
-using WelroVo.IO;
 using Serilog;
 
 namespace WelroVo
@@ -131,12 +128,12 @@ namespace WelroVo
                 var alternative = Path.Combine(loc, assemblyName + assembly + ".dll");
                 if (File.Exists(desired))
                 {
-                    CLogger.Log(null, LogLevel.DEBUG, $"Loading assembly - {desired}");
+                    DicomLogger.LogMessage(null, LogLevel.DEBUG, $"Loading assembly - {desired}");
                     return Assembly.LoadFrom(desired);
                 }
                 if (File.Exists(alternative))
                 {
-                    CLogger.Log(null, LogLevel.DEBUG, $"Loading assembly - {alternative}");
+                    DicomLogger.LogMessage(null, LogLevel.DEBUG, $"Loading assembly - {alternative}");
                     return Assembly.LoadFrom(alternative);
                 }
             }
@@ -192,7 +189,7 @@ namespace WelroVo
                     if (stream.Read(buf, 0, cLen) != cLen)
                         throw new DicomException(504);
                     if (itemLen > AssumeFrame1)
-                        CAssociationBase.Swap(buf, (uint)cLen, itemLen);
+                        DicomStreamBase.convertEndianness(buf, (uint)cLen, itemLen);
                     Buffer.BlockCopy(buf, 0, data, idx, cLen);
                     idx += cLen;
                     rem -= (uint)cLen;
@@ -232,7 +229,7 @@ namespace WelroVo
                     if (stream.Read(buf, 0, cLen) != cLen)
                         throw new DicomException(504);
                     if (itemLen > 1)
-                        CAssociationBase.Swap(buf, (uint)cLen, itemLen);
+                        DicomStreamBase.convertEndianness(buf, (uint)cLen, itemLen);
                     Buffer.BlockCopy(buf, 0, data, idx, cLen);
                     idx += cLen;
                     rem -= (uint)cLen;
