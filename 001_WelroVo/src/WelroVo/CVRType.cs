@@ -209,8 +209,8 @@ namespace WelroVo
         /// Codes that are not on the wire: no VR set yet (resolved from the dictionary when
         /// needed), and the dictionary's "either" VRs, resolved from the data set when written
         /// (DicomAttribute.ResolveVR). OB-or-OW is the PD code that ResolveVR keeps for pixel data
-        /// and turns into OW elsewhere; US-or-SS reads with a 2 byte length (Z2) and US-or-OW is
-        /// binary (Z5, IsStringVR).
+        /// and turns into OW elsewhere; US-or-SS (Z2) and US-or-OW (Z3) read with a 2 byte length
+        /// (ValidateVR) as 16-bit values (ParseVrTypeCode).
         /// </summary>
         public const UInt16
             Unspecified = 0,
@@ -219,7 +219,7 @@ namespace WelroVo
             None = Unspecified,
             OBorOW = PersonDataCode,
             USorSS = ProprietaryTwo,
-            USorOW = ProprietaryFive;
+            USorOW = ProprietaryThree;
 
         /// <summary>
         /// The same codes under the RT_ names that the element-reading switches use.
