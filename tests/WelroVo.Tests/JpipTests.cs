@@ -1,0 +1,45 @@
+using System.Diagnostics;
+using WelroVo.Codecs;
+using WelroVo.Enums;
+using WelroVo.UIDs;
+using Xunit;
+
+namespace WelroVo.Tests;
+
+/// <summary>
+/// Issue 4, JPIP: pixel data referenced by URL (.94) and fetched from the loopback stand-in
+/// server in stubs/jpip-server (python3), which serves a codestream from opj_compress -SOP.
+/// </summary>
+public class JpipTests
+{
+    internal static string Stub(string path)
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(dir.FullName, "stubs")))
+            dir = dir.Parent!;
+        return Path.Combine(dir.FullName, "stubs", path);
+    }
+
+    [Fact]
+    public void JpipReferenced_HoldsTheUrlAndItsFrameDecodesThroughTheServer()
+    {
+        const string uid = "1.2.826.0.1.3680043.2.1143.4.94";
+        var ds = Jpeg2000Tests.Image(45, 33, 3, 8, out Array pixels, uid);
+        string source = Jpeg2000Tests.Netpbm(pixels, 45, 33, 3, 8), j2k = Path.Combine(Path.GetDirectoryName(source)!, uid + ".j2k");
+        Jpeg2000Tests.Run("opj_compress", $"-i {source} -o {j2k} -SOP -r 20,1 -n 4");
+        using var server = Process.Start(new ProcessStartInfo("python3", $"{Stub("jpip-server/jpip_server.py")} 0 {j2k}") { RedirectStandardOutput = true })!;
+        try
+        {
+            Jpip.JpipUriBase = $"http://127.0.0.1:{server.StandardOutput.ReadLine()}/";
+            var back = Jpeg2000Tests.WriteAndRead(ds, TransferSyntaxes.JPIPReferenced, null);
+
+            Assert.Equal(Jpip.JpipUriBase + uid, back[Keyword.PixelDataProviderURL].Value?.ToString());
+            Assert.False(back[Keyword.PixelData].Exists);
+            Assert.Equal(pixels, Jpeg2000Tests.Frame(back));
+        }
+        finally
+        {
+            server.Kill();
+        }
+    }
+}
