@@ -1080,7 +1080,7 @@ internal partial class ImageRenderer : IDisposable
 	{
 		ImageRenderer.FileSource source = new ImageRenderer.FileSource();
 		source.Path = fileName;
-		if (DicomMediaUtilities.IsEncapsulatedTransferSyntax(transferSyntax))
+		if (DicomMediaUtilities.IsEncapsulated(transferSyntax))
 		{
 			// The cache gets a delegate rather than an open stream, so the file is opened only
 			// when a frame is needed. The delegate takes an int argument.
@@ -1098,7 +1098,7 @@ internal partial class ImageRenderer : IDisposable
 		FrameWriterBase2 writer = new FrameWriterBase2();
 		// Only the offset and length are stored here. Nothing is read until the writer is asked
 		// for a frame.
-		writer.SetFileSource(source.Path, offset, length, WelroVo.UIDs.TransferSyntaxes.ExplicitVRLittleEndian);
+		writer.SetPixelFile(source.Path, offset, length, WelroVo.UIDs.TransferSyntaxes.ExplicitVRLittleEndian);
 		this.DataSet.Add(new DicomAttribute(ExtractDataSet(this), writer));
 	}
 }

@@ -23,7 +23,7 @@ internal partial class ImageRenderer : IDisposable
     {
         // Uncompressed transfer syntaxes use a plain stream cache, and compressed ones use a
         // per-frame cache.
-        if (DicomMediaUtilities.IsPixelDataAlwaysUncompressed(tsUIDInRuntime))
+        if (WelroVo.Utils.IsUncompressed_TS(tsUIDInRuntime))
         {
             StreamCache pixelStream = new StreamCache(tsUIDInRuntime, func, this.GetCacheMode());
             WelroVo.DicomAttribute da = new WelroVo.DicomAttribute(ExtractDataSet(this), (FrameReader)pixelStream);
@@ -149,12 +149,12 @@ internal partial class ImageRenderer : IDisposable
         // defaults may depend on pixel values.
         if (this.DataSet != null && !(this.defaultsApplied && this.invertEnabled))
         {
-            IPixelDecompressor decompressor = this.DataSet.GetDecompressor(this.DataSet.OriginalTS, this.CurrentFrame, false) as IPixelDecompressor;
+            IProgressiveDecompressor decompressor = this.DataSet.GetDecompressor(this.DataSet.OriginalTS, this.CurrentFrame, false) as IProgressiveDecompressor;
             WelroVo.DicomDataSet dataSet = this.DataSet;
             WelroVo.Internal.PixelRequest rp = dataSet.CreatePixelRequest(wait ? RequestType.Synchronous : RequestType.Background);
-            if (decompressor != null && !decompressor.IsRequestComplete(rp))
+            if (decompressor != null && !decompressor.AlreadyFullyDecompressed(rp))
             {
-                JobScheduler.Enqueue(new DecodeWorkItem(this, rp, 6000, true, true));
+                WelroVo.InternalCodecs.JPEG2000.JpipHandler.Add(new WelroVo.InternalCodecs.JPEG2000.ExplicitQueueItem(this, rp, 6000, true, true));
                 if (!wait)
                 {
                     width = center = 0.0f;

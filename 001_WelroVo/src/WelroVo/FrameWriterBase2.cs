@@ -90,6 +90,11 @@ internal class FrameWriterBase2 : FrameWriterBase
 		return len;
 	}
 
+	internal void SetPixelFile(string Filename, long InitialOffset, long FrameOffset, string TransferSyntax)
+	{
+		SetDelayedStream(new FileStream(Filename, FileMode.Open, FileAccess.Read, FileShare.Read), InitialOffset, FrameOffset);
+	}
+
 	internal void SetDelayedStream(Stream s, long StartOffset, long FrameOffset)
 	{
 		DelayedStream = new ByteStream(s);
