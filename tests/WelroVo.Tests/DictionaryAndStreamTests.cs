@@ -1,0 +1,81 @@
+using WelroVo.Enums;
+using WelroVo.UIDs;
+using Xunit;
+
+namespace WelroVo.Tests;
+
+/// <summary>
+/// The data dictionary (generated from dcmtk's dicom.dic) and the value rules that reading and
+/// writing rest on: padding, multi-valued strings, binary VRs, byte order and deflate, checked
+/// against dcmtk's dump2dcm and dcmdump.
+/// </summary>
+public class DictionaryAndStreamTests
+{
+    [Theory]
+    [InlineData(0x0010, 0x0010, "PN", "1", "PatientName")]
+    [InlineData(0x0008, 0x0008, "CS", "2-n", "ImageType")]
+    [InlineData(0x6002, 0x0010, "US", "1", "OverlayRows")] // repeating group, stored at 6000
+    [InlineData(0x0029, 0x0010, "LO", "1", "Private Creator")] // no entry: a private creator slot
+    public void Dictionary_GivesVrVmAndDescription(int group, int element, string vr, string vm, string description)
+    {
+        Assert.Equal(vr, CDataDict.FindVR((ushort)group, (ushort)element, null).ToString());
+        Assert.Equal(vm, CDataDict.FindVM((ushort)group, (ushort)element, null));
+        Assert.Equal(description, CDataDict.FindDescription((ushort)group, (ushort)element, null));
+    }
+
+    [Fact]
+    public void EitherVrs_AreResolvedFromTheDataSet()
+    {
+        var ds = new DicomDataSet();
+        ds.Add(Keyword.SmallestImagePixelValue, 7);
+        Assert.Equal("US", ds[Keyword.SmallestImagePixelValue].VR);
+        ds.Add(Keyword.PixelRepresentation, 1);
+        Assert.Equal("SS", ds[Keyword.SmallestImagePixelValue].VR);
+        // OB or OW: OW outside the pixel data element.
+        ds.Add(0x6000, 0x3000, new byte[] { 1, 2, 3, 4 });
+        Assert.Equal("OW", ds[0x6000, 0x3000].VR);
+    }
+
+    // Odd-length text and UID (padded), a multi-valued string, US values and OB bytes.
+    const string Dump = @"(0008,0008) CS [ORIGINAL\PRIMARY]
+(0008,0018) UI [1.2.3]
+(0010,0020) LO [ODD]
+(0018,1310) US 0\256\256\0
+(0028,0106) US 7
+(0042,0011) OB 01\02\03\04
+";
+
+    static string DataSetLines(string file) =>
+        DataSetTests.Run("dcmdump", file).Split("# Dicom-Data-Set")[1].Split('\n', 3)[2];
+
+    [Theory]
+    [InlineData("--write-xfer-big", TransferSyntaxes.ExplicitVRBigEndian)]
+    [InlineData("--write-xfer-deflated", TransferSyntaxes.DeflatedExplicitVRLittleEndian)]
+    [InlineData("--write-xfer-implicit", TransferSyntaxes.ImplicitVRLittleEndian)]
+    public void ReadAndWrite_BigEndianDeflatedImplicit_MatchDcmtk(string xferOption, string syntax)
+    {
+        string dcmtkFile = DataSetTests.MakeFile(xferOption, Dump);
+
+        var read = new DicomDataSet();
+        using (var stream = File.OpenRead(dcmtkFile))
+            read.ReadInternal(stream, new ReadBehaviours { CloseFilesAfterReading = false });
+        Assert.Equal(syntax, read.OriginalTS);
+        Assert.Equal("ODD", read[Keyword.PatientID].String);
+        Assert.Equal("1.2.3", read[Keyword.SOPInstanceUID].String);
+        Assert.Equal(2, read[Keyword.ImageType].VM);
+        Assert.Equal(7, Convert.ToInt32(read[Keyword.SmallestImagePixelValue].Value));
+
+        var built = new DicomDataSet();
+        built.Add(Keyword.ImageType, @"ORIGINAL\PRIMARY");
+        built.Add(Keyword.SOPInstanceUID, "1.2.3");
+        built.Add(Keyword.PatientID, "ODD");
+        built.Add(Keyword.AcquisitionMatrix, new ushort[] { 0, 256, 256, 0 });
+        built.Add(Keyword.SmallestImagePixelValue, 7);
+        built.Add(Keyword.EncapsulatedDocument, new byte[] { 1, 2, 3, 4 });
+        string written = Path.Combine(Path.GetDirectoryName(dcmtkFile), "ours.dcm");
+        using (var stream = File.Create(written))
+            built.WriteToStreamInternal(stream, true, syntax, null, null, null);
+
+        Assert.Equal(DataSetLines(dcmtkFile), DataSetLines(written));
+    }
+}
