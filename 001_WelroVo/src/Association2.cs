@@ -78,10 +78,10 @@ internal abstract class Association2 : DicomStreamBase, IDisposable
         PresentationContexts = new DicomContextCollection();
 
         Parameters = new AssociationParameters();
-        Parameters.d = "";
-        Parameters.e = "";
-        Parameters.g = 0;
-        Parameters.pa = 0;
+        Parameters.sRemoteHost = "";
+        Parameters.sLocalHost = "";
+        Parameters.iLocalPort = 0;
+        Parameters.iRemotePort = 0;
         ReadPdvHeader = new PdvHeader();
         ReadState = new PduHeader(0);
         WritePdvHeader = new PdvHeader();
@@ -141,13 +141,13 @@ internal abstract class Association2 : DicomStreamBase, IDisposable
         string text = "";
         if (direction != ProcessPhase.Unset)
         {
-            text = AssociationParameters.AeTitleCodec.pd(title);
+            text = (string)title;
         }
         text = text.PadRight(16);
         uint length = ReadStringValue(direction, ref text, 16u, 32, state);
         if (direction == ProcessPhase.Unset)
         {
-            title = AssociationParameters.AeTitleCodec.pd(text);
+            title = (AssociationParameters.AeTitleCodec)text;
         }
         return length;
     }
@@ -169,6 +169,11 @@ internal abstract class Association2 : DicomStreamBase, IDisposable
         return true;
     }
 
+    internal override void SeekTo(long position)
+    {
+        throw new NotSupportedException();
+    }
+
     internal override Stream OpenStream()
     {
         throw new NotImplementedException("Internal Error - StreamCopy");
@@ -176,7 +181,7 @@ internal abstract class Association2 : DicomStreamBase, IDisposable
 
     internal bool IsSocketReadable()
     {
-        return GetConnection().Socket().Poll(0, SelectMode.SelectRead);
+        return GetConnection().Socket.Poll(0, SelectMode.SelectRead);
     }
 
     internal void SendResponse(ushort messageID)
@@ -548,7 +553,7 @@ internal abstract class Association2 : DicomStreamBase, IDisposable
                 break;
         }
 
-        Buffers.FillFromStream(GetConnection().Stream(), count, state, true);
+        Buffers.FillFromStream(GetConnection().Stream, count, state, true);
         LogLevel logLevel = LogLevel.LIMITEDBYTESIN;
         if (state == WorkflowState.Idle)
         {
@@ -599,7 +604,7 @@ internal abstract class Association2 : DicomStreamBase, IDisposable
                 WriteState.Write(this, ProcessPhase.Pending);
                 Buffers.LogHeader(this, LogLevel.LIMITEDBYTESOUT, state);
                 Buffers.LogHeader(this, LogLevel.ALLBYTESOUT, state == WorkflowState.Idle ? state : WorkflowState.Paused);
-                Buffers.WriteBufferTo(GetConnection().Stream(), (int)pduLength);
+                Buffers.WriteBufferTo(GetConnection().Stream, (int)pduLength);
                 ResetWriteHeader();
                 break;
         }
@@ -670,10 +675,10 @@ internal abstract class Association2 : DicomStreamBase, IDisposable
     internal N_Event_ReportArgs CreateEventArgs(AssociationEvent associationEvent, DicomAssociation association, DicomServer server)
     {
         int status = 0;
-        N_Event_ReportArgs nEventReportArgs = new N_Event_ReportArgs(association, associationEvent.b.GetAttributeByKeyword(Keyword.EventTypeID).GetFirstUInt16(), associationEvent, status);
+        N_Event_ReportArgs nEventReportArgs = new N_Event_ReportArgs(association, associationEvent.DataSetCommand.GetAttributeByKeyword(Keyword.EventTypeID).GetFirstUInt16(), associationEvent, status);
         if (association != null)
         {
-            association.a(nEventReportArgs);
+            association.OnEventReport(nEventReportArgs);
         }
         if (server != null)
         {
@@ -704,8 +709,8 @@ internal abstract class Association2 : DicomStreamBase, IDisposable
             sendTimeout = 0;
         }
 
-        Transport.ReceiveTimeout(receiveTimeout);
-        Transport.SendTimeout(sendTimeout);
+        Transport.ReceiveTimeout = receiveTimeout;
+        Transport.SendTimeout = sendTimeout;
     }
 
     protected internal string DescribeRejectReason(int result, int source, int reason)
@@ -805,7 +810,7 @@ internal abstract class Association2 : DicomStreamBase, IDisposable
         return text;
     }
 
-    protected AssociationEvent Logger()
+    internal AssociationEvent ReceiveData()
     {
         AssociationEvent associationEvent = new AssociationEvent();
         byte pduType = 0;
@@ -818,9 +823,9 @@ internal abstract class Association2 : DicomStreamBase, IDisposable
         {
             base.IsFinished = false;
             SendDataSetCore(dataSet, ProcessPhase.Unset, true);
-            associationEvent.b = dataSet;
-            associationEvent.c = ActivePresentationContextId;
-            associationEvent.a = false;
+            associationEvent.DataSetCommand = dataSet;
+            associationEvent.PCID = ActivePresentationContextId;
+            associationEvent.EndsAssociation = false;
         }
         else if (pduType == PduTypeReleaseRq)
         {
@@ -831,7 +836,7 @@ internal abstract class Association2 : DicomStreamBase, IDisposable
             release.Write(this, ProcessPhase.Unset);
             release.PduType = 6;
             release.Write(this, ProcessPhase.Pending);
-            associationEvent.a = true;
+            associationEvent.EndsAssociation = true;
         }
         else
         {
@@ -858,7 +863,7 @@ internal abstract class Association2 : DicomStreamBase, IDisposable
             int offset = 0;
             if (direction != ProcessPhase.Unset)
             {
-                uidLength = (ushort)Uid.b();
+                uidLength = (ushort)Uid.GetLength();
             }
             if (direction == ProcessPhase.Pending)
             {
@@ -895,7 +900,7 @@ internal abstract class Association2 : DicomStreamBase, IDisposable
             ushort uidLength = 0;
             if (direction != ProcessPhase.Unset)
             {
-                uidLength = (ushort)SopClassUid.b();
+                uidLength = (ushort)SopClassUid.GetLength();
             }
             if (direction == ProcessPhase.Pending)
             {
@@ -1043,7 +1048,7 @@ internal abstract class Association2 : DicomStreamBase, IDisposable
 
         internal bool Matches(DicomUid uid)
         {
-            return DicomUid.ToUidString(Value, DicomMediaUtilities.MapWorklistUid(uid));
+            return DicomUid.AreEqual(Value, DicomMediaUtilities.MapWorklistUid(uid));
         }
     }
 
@@ -1281,11 +1286,11 @@ internal abstract class Association2 : DicomStreamBase, IDisposable
                     };
                     num += association.TransferValue(direction, header, ref offset, 2u, WorkflowState.Paused, 0u);
                     num += association.WriteUInt16Value(direction, (ushort)2, WorkflowState.Paused);
-                    num += association.WriteAeTitle(direction, ref association.Parameters.oz, WorkflowState.Paused);
-                    num += association.WriteAeTitle(direction, ref association.Parameters.b, WorkflowState.Paused);
+                    num += association.WriteAeTitle(direction, ref association.Parameters.applicationEntityTitle, WorkflowState.Paused);
+                    num += association.WriteAeTitle(direction, ref association.Parameters.callingApplicationEntityTitle, WorkflowState.Paused);
                     if (PduType == 2 && association.IgnoreTrailingBytes)
                     {
-                        num += association.WriteAeTitle(direction, ref association.Parameters.c, WorkflowState.Paused);
+                        num += association.WriteAeTitle(direction, ref association.Parameters.respondingApplicationEntityTitle, WorkflowState.Paused);
                     }
                     else
                     {
@@ -1294,8 +1299,8 @@ internal abstract class Association2 : DicomStreamBase, IDisposable
                     num += association.WriteUInt16Value(direction, (ushort)16, WorkflowState.Paused);
 
                     DicomLogger.LogEntry(association, direction, LogLevel.DETAILED, "Association " + (PduType == 1 ? "request" : "acceptance"));
-                    DicomLogger.LogEntry(association, direction, LogLevel.DETAILED, "  Initiating AET=" + AssociationParameters.AeTitleCodec.pd(association.Parameters.b));
-                    DicomLogger.LogEntry(association, direction, LogLevel.DETAILED, "  Called AET=" + AssociationParameters.AeTitleCodec.pd(association.Parameters.oz));
+                    DicomLogger.LogEntry(association, direction, LogLevel.DETAILED, "  Initiating AET=" + (string)association.Parameters.callingApplicationEntityTitle);
+                    DicomLogger.LogEntry(association, direction, LogLevel.DETAILED, "  Called AET=" + (string)association.Parameters.applicationEntityTitle);
 
                     if (direction == ProcessPhase.Unset)
                     {

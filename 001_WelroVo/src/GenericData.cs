@@ -31,7 +31,7 @@ internal class IncomingAssociation : Association2
         }
     }
 
-    public void GetAbstractSyntaxes()
+    public void ControllingFunction()
     {
         DicomServer s;
 
@@ -50,7 +50,7 @@ internal class IncomingAssociation : Association2
                 s.RaiseInfoMessage(1, E.Message, AssociationInfo);
                 s.RaiseErrorReceived(E, AssociationInfo);
             }
-            if (Transport.Socket() != null)
+            if (Transport.Socket != null)
             {
                 // Only written while a socket still exists; a failure before the socket was set up
                 // skips this write.
@@ -86,7 +86,7 @@ internal class IncomingAssociation : Association2
     {
         try
         {
-            Socket s = Transport.Socket();
+            Socket s = Transport.Socket;
             WelroVo.EventArguments.AssociationRequestArgs associationRequestArgs;
             AssociationEvent associationEvent;
             AssociationPdu requestPdu;
@@ -116,7 +116,7 @@ internal class IncomingAssociation : Association2
             {
                 // The TLS stream replaces the raw stream before any PDU is read, so all
                 // negotiation bytes pass through the wrapper.
-                Transport.Stream(SecureAcceptor.Invoke(Transport.Stream(), Parameters.sRemoteHost, Parameters.iLocalPort));
+                Transport.Stream = SecureAcceptor.Invoke(Transport.Stream, Parameters.sRemoteHost, Parameters.iLocalPort);
             }
 
             pduType = 0;
@@ -168,7 +168,7 @@ internal class IncomingAssociation : Association2
                 // not passed to the server's command handler.
                 while (!IsAccepted)
                 {
-                    associationEvent = Logger();
+                    associationEvent = ReceiveData();
                     if (!associationEvent.EndsAssociation)
                     {
                         GetServer().HandleCommand(AssociationInfo, associationEvent);
@@ -187,7 +187,7 @@ internal class IncomingAssociation : Association2
         {
             // Exceptions that already carry association data are rethrown as they are; all others
             // are wrapped so the caller always receives a DicomException.
-            if ((E is DicomException) && ((E as DicomException).BasicData != null))
+            if ((E is DicomException) && ((E as DicomException).Association != null))
             {
                 throw;
             }
@@ -200,8 +200,8 @@ internal class IncomingAssociation : Association2
 
     private void PrepareAcceptedContexts()
     {
-        // The responding title is set to the calling title taken from the request.
-        Parameters.respondingApplicationEntityTitle = Parameters.callingApplicationEntityTitle;
+        // The responding title is set to the called title taken from the request.
+        Parameters.respondingApplicationEntityTitle = Parameters.applicationEntityTitle;
 
         foreach (DicomContext context in PresentationContexts)
         {
@@ -248,8 +248,8 @@ internal class IncomingAssociation : Association2
         }
 
         PresentationContexts.Syntaxes.ImplementationClassUid.Value = DicomUid.FromString(DicomGlobal.ImplementationUID);
-        PresentationContexts.Syntaxes.ImplementationVersionName.Value = DicomUid.FromString(DicomGlobal.ImplementationName);
-        PresentationContexts.Syntaxes.MaxLength.Length = MaxPduLength;
+        PresentationContexts.Syntaxes.ImplementationVersion.Value = DicomUid.FromString(DicomGlobal.ImplementationName);
+        PresentationContexts.Syntaxes.MaxLength.MaxLength = MaxPduLength;
     }
 
     internal override DicomServer GetServer()
@@ -269,14 +269,14 @@ internal class IncomingAssociation : Association2
     /// <summary>
     /// Runs the whole negotiation and serving on its own thread so the listener is not blocked.
     /// </summary>
-    public void NextMessageId()
+    public void StartIncomingWorker()
     {
-        WorkerThread = new Thread(GetAbstractSyntaxes);
-        WorkerThread.SetDefaultName($"Incoming Association Thread: {InstanceId}");
+        WorkerThread = new Thread(ControllingFunction);
+        DicomMediaUtilities.SetThreadName(WorkerThread, $"Incoming Association Thread: {InstanceId}");
         WorkerThread.Start();
     }
 
-    public void GetActiveAssociations()
+    public void StopIncomingWorker()
     {
         if (WorkerThread != null)
         {
@@ -375,10 +375,10 @@ internal sealed class OutgoingAssociation : Association2, System.IDisposable
                 GetActiveAssociations().Add(Transport);
             }
 
-            int sourcePort = ((IPEndPoint)Transport.Socket().LocalEndPoint).Port;
+            int sourcePort = ((IPEndPoint)Transport.Socket.LocalEndPoint).Port;
             DicomLogger.LogFormattedInt(this, ProcessPhase.Pending, LogLevel.DETAILED, "Socket connected, outgoing Port : {0:D}", sourcePort);
 
-            if (Transport.Socket() != null)
+            if (Transport.Socket != null)
             {
                 StartAssociation();
             }
@@ -400,8 +400,8 @@ internal sealed class OutgoingAssociation : Association2, System.IDisposable
             Parameters.callingApplicationEntityTitle = AssociationParameters.AeTitleCodec.Encode(callingApplicationEntityTitle);
 
             PresentationContexts.Syntaxes.ImplementationClassUid.Value = DicomUid.FromString(DicomGlobal.ImplementationUID);
-            PresentationContexts.Syntaxes.ImplementationVersionName.Value = DicomUid.FromString(DicomGlobal.ImplementationName);
-            PresentationContexts.Syntaxes.MaxLength.Length = MaxPduLength;
+            PresentationContexts.Syntaxes.ImplementationVersion.Value = DicomUid.FromString(DicomGlobal.ImplementationName);
+            PresentationContexts.Syntaxes.MaxLength.MaxLength = MaxPduLength;
 
             requestPdu.Write(this, ProcessPhase.Pending);
 

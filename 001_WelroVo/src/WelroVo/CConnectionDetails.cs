@@ -4,32 +4,32 @@ using T = System.String;
 
 namespace WelroVo
 {
-	class CConnectionDetails
+	class AssociationParameters
     {
-        internal AET CalledAE;
-        internal AET CallingAE;
-        internal AET RespondingAE;
-        internal string RemoteIP;
-        internal string LocalIP;
-        internal int RemotePort;
-        internal int LocalPort;
+        internal AeTitleCodec applicationEntityTitle;
+        internal AeTitleCodec callingApplicationEntityTitle;
+        internal AeTitleCodec respondingApplicationEntityTitle;
+        internal string sRemoteHost;
+        internal string sLocalHost;
+        internal int iRemotePort;
+        internal int iLocalPort;
 
 		/// <summary>
 		/// Station title that compares by text with leading and trailing whitespace removed, so "
 		/// ABC " and "ABC" are equal and hash alike.
 		/// </summary>
-		internal class AET
+		internal class AeTitleCodec
 		{
             readonly T s;
 
-            AET(T s1)
+            AeTitleCodec(T s1)
 			{
 				s = s1.Trim();
 			}
 
 			internal int Length { get { return s.Length; } }
 
-			public static implicit operator T(AET u)
+			public static implicit operator T(AeTitleCodec u)
 			{
 				return u.s.Trim();
 			}
@@ -37,36 +37,41 @@ namespace WelroVo
 			/// <summary>
 			/// Converting from null throws, because the constructor calls Trim on the input.
 			/// </summary>
-			public static implicit operator AET(T s1)
+			public static implicit operator AeTitleCodec(T s1)
 			{
-				return new AET(s1);
+				return new AeTitleCodec(s1);
+			}
+
+			internal static AeTitleCodec Encode(T s1)
+			{
+				return s1;
 			}
 
 			/// <summary>
 			/// Either operand being null throws rather than comparing, since both fields are read
 			/// directly.
 			/// </summary>
-			public static bool operator ==(AET a, AET b)
+			public static bool operator ==(AeTitleCodec a, AeTitleCodec b)
 			{
 				return a.s == b.s;
 			}
-			public static bool operator != (AET a, AET b)
+			public static bool operator != (AeTitleCodec a, AeTitleCodec b)
 			{
 				return a.s != b.s;
 			}
 
-			public static bool operator ==(AET a, T b)
+			public static bool operator ==(AeTitleCodec a, T b)
 			{
 				return a.s == b.Trim();
 			}
-			public static bool operator != (AET a, T b)
+			public static bool operator != (AeTitleCodec a, T b)
 			{
 				return a.s != b.Trim();
 			}
 
 			public override bool Equals(Object a)
 			{
-				return a is AET other && other.s == s;
+				return a is AeTitleCodec other && other.s == s;
 			}
 
             public override int GetHashCode()

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 
 namespace WelroVo
 {
-	class CDicomListenSocket : TcpListener, IDisposable
+	class ServerListener : TcpListener, IDisposable
 	{
 		internal DicomServer parent;
 		internal WelroVo.Delegates.TlsAcceptor security;
@@ -21,7 +21,7 @@ namespace WelroVo
 		/// Start runs before the worker thread exists, so a port that is already in use throws here
 		/// and no thread is left running.
 		/// </summary>
-		public CDicomListenSocket(IPEndPoint address,DicomServer p,WelroVo.Delegates.TlsAcceptor s) : base(address)
+		public ServerListener(IPEndPoint address,DicomServer p,WelroVo.Delegates.TlsAcceptor s) : base(address)
 		{
 			security = s;
 			Start();
@@ -33,6 +33,11 @@ namespace WelroVo
 			thread.Start();
         }
 
+
+        public void M_ObjectDispose()
+        {
+            Close();
+        }
 
         public void Dispose()
         {
@@ -49,10 +54,10 @@ namespace WelroVo
 			ShuttingDown = true;
 		}
 
-		public virtual void OnAccept(MyTcpClient s1)
+		public virtual void OnAccept(SocketConnection s1)
 		{
-			CLogger.Log(null, Direction.READ, WelroVo.Enums.LogLevel.DETAILED, "New TCP Connection received");
-			CAssociationSocketIn ass = new CAssociationSocketIn(s1, parent, security);
+			DicomLogger.LogEntry(null, ProcessPhase.Unset, WelroVo.Enums.LogLevel.DETAILED, "New TCP Connection received");
+			IncomingAssociation ass = new IncomingAssociation(s1, parent, security);
 			ass.StartIncomingWorker();
 		}
 
@@ -72,7 +77,7 @@ namespace WelroVo
 					Socket.Select(listenSocket1, listenSocket2, listenSocket3, 100000);
 					if (listenSocket1.Count > 0)
 					{
-						MyTcpClient s1 = new MyTcpClient(AcceptSocket());
+						SocketConnection s1 = new SocketConnection(AcceptSocket());
 						OnAccept(s1);
 					}
 				}

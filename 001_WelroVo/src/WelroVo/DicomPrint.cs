@@ -413,7 +413,7 @@ namespace WelroVo
 	    {
             string InstanceUID;
             string ClassUID;
-	        BitmapRenderer SourceImage;
+	        ImageRenderer SourceImage;
 
 	        if (Connection == null)
 	            throw new DicomException((DicomErrorSource)null, 438);
@@ -476,9 +476,9 @@ namespace WelroVo
 	            }
 	        }
 
-	        SourceImage = new BitmapRenderer(Image);
+	        SourceImage = new ImageRenderer(Image);
 	        if (!Raw)
-	            SourceImage = SourceImage.Render(PrintColor ? 8 : BitDepth, PrintColor ? 3 : 1, false, 1f, default(Rectangle), false, 1);
+	            SourceImage = SourceImage.RenderWithOrigin(PrintColor ? 8 : BitDepth, PrintColor ? 3 : 1, false, 1f, default(Rectangle), false, 1);
 
 	        // FNextPosition counts the boxes already used, while Image Box Position is 1-based, so
 	        // it is incremented before use. For example, with NextPosition = 2 the image goes to
@@ -550,7 +550,7 @@ namespace WelroVo
 	        // status throws with the operation description.
 	        if (status == 0)
 	            return;
-	        if (ArrayAllocator.IsWarningStatus(status))
+	        if (Utils.IsWarning(status))
 	        {
 	            string Msg = string.Format("Warning code received during printing: {0:G}.  Status code=0x{1:X}", Message, status);
 

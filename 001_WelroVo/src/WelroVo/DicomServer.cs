@@ -133,7 +133,7 @@ namespace WelroVo
                 // itself and is rejected, and a null value throws.
                 if (!value.IsSubclassOf(typeof(WelroVo.DicomAssociation)))
                 {
-                    throw new DicomException(DicomExceptionCode.AssociationTypeException);
+                    throw new DicomException(DicomError.AssociationTypeException);
                 }
 
                 this.newAssociationType = value;
@@ -194,7 +194,7 @@ namespace WelroVo
                         // are left as they are.
                         if (association is IncomingAssociation)
                         {
-                            (association as IncomingAssociation).GetActiveAssociations();
+                            (association as IncomingAssociation).StopIncomingWorker();
                             association.WritePadding(0, 0);
                         }
                     }
@@ -649,7 +649,7 @@ namespace WelroVo
             });
             // Each accepted connection runs on its own thread, stored on the association before it
             // starts.
-            Thread newAssociationThread = new Thread(newAssociation.GetAbstractSyntaxes);
+            Thread newAssociationThread = new Thread(newAssociation.ControllingFunction);
 
             newAssociation.WorkerThread = newAssociationThread;
             DicomMediaUtilities.SetThreadName(newAssociationThread, "Incoming Association Thread");

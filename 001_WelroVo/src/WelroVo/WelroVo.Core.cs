@@ -286,7 +286,7 @@ namespace WelroVo
 
 		internal void UpdatePixels()
 		{
-			Pixels.Extend(this);
+			Pixels.ClearFrameCache(this);
 		}
 
 		internal event Action OnUpdate

@@ -80,7 +80,7 @@ namespace WelroVo.Codecs
             // refused unless the AllowProgressiveImport registry word is non-zero.
             if (j.FrameType != JPEG_Base.JpegMarker.M_SOF0 && j.FrameType != JPEG_Base.JpegMarker.M_SOF1 && DicomGlobal.GetRegWord("AllowProgressiveImport") == 0)
             {
-                CLogger.Log(null, LogLevel.WARNING, "Non-standard JPEG - will be decompressed");
+                DicomLogger.LogMessage(null, LogLevel.WARNING, "Non-standard JPEG - will be decompressed");
                 return false;
             }
 
@@ -106,17 +106,13 @@ namespace WelroVo.Codecs
 
             // The imported fragment is stored as-is, so the dataset must declare the baseline
             // syntax.
-            args.DataSet.SetTS(UIDs.TransferSyntaxes.JPEGBaseline);
+            args.DataSet.SetTransferSyntax(UIDs.TransferSyntaxes.JPEGBaseline);
 
             if (args.ImportPixelData)
             {
-                CPixelDataCompressedMemory pd = new CPixelDataCompressedMemory(UIDs.TransferSyntaxes.JPEGBaseline);
-                pd.AddFragment(j1);
-                DicomAttribute da = new DicomAttribute(Keyword.PixelData, args.DataSet)
-                {
-                    pixels = pd
-                };
-                args.DataSet.Add(da);
+                EncapsulatedFrameWriter pd = new EncapsulatedFrameWriter(UIDs.TransferSyntaxes.JPEGBaseline);
+                pd.AddFragmentBytes(j1);
+                args.DataSet.Add(new DicomAttribute(args.DataSet, pd));
             }
             return true;
         }
@@ -277,7 +273,7 @@ namespace WelroVo.Codecs
             // Baseline JPEG only carries 8-bit samples.
             if (BPS > 1 && JPEG.Baseline)
             {
-                throw new DicomException(Error.ImageCodecIncompatible);
+                throw new DicomException(DicomError.UnsupportedFormat, args.OutputTransferSyntax);
             }
 
             JPEG.comments.Add("Compressed by WelroVo: " + DicomGlobal.FileVersion);

@@ -69,7 +69,7 @@ namespace WelroVo.EventArguments
             {
                 // Read from the incoming request's Move Destination attribute on each call, so it
                 // reflects the request rather than any stored value.
-                return Incoming.b.GetAttributeByKeyword(Keyword.MoveDestination).String;
+                return Incoming.DataSetCommand.GetAttributeByKeyword(Keyword.MoveDestination).String;
             }
         }
 
@@ -176,12 +176,12 @@ namespace WelroVo.EventArguments
 
         public void SendResponse(IEnumerable<DicomDataSet> Data, int Status)
         {
-            RequestAssociation.a(Incoming, Data, Status);
+            RequestAssociation.SendQueryResponses(Incoming, Data, Status);
         }
 
         public void SendResponse(DicomDataSet Data, int Status)
         {
-            RequestAssociation.a(Incoming, Data, Status);
+            RequestAssociation.SendQueryResponse(Incoming, Data, Status);
         }
 
         /// <summary>
@@ -190,7 +190,7 @@ namespace WelroVo.EventArguments
         /// </summary>
         public void SendPending()
         {
-            RequestAssociation.a((ushort)0xFF00, Incoming, (DicomDataSet)null, (DicomDataSet)null);
+            RequestAssociation.SendResponse((ushort)0xFF00, Incoming, (DicomDataSet)null, (DicomDataSet)null);
         }
 
         internal void RecordFailedInstance(DicomUid uid)

@@ -22,7 +22,8 @@ namespace WelroVo
         NoPixelDataToRender = 5,
         MissingRequiredElementInPresentationState = 6,
         InvalidFrameNumber = 7,
-        Unspecified = 9
+        Unspecified = 9,
+        AssociationTypeException = 10
     }
 
     /// <summary>
@@ -52,11 +53,21 @@ namespace WelroVo
             Association = source as DicomStreamBase;
         }
 
+        /// <summary>Wraps an exception raised while serving an association.</summary>
+        internal DicomException(DicomErrorSource source, Exception inner)
+            : base(inner.Message, inner)
+        {
+            Association = source as DicomStreamBase;
+        }
+
         /// <summary>The error code.</summary>
         public int Code { get; }
 
         /// <summary>The stream or association the error was raised on, if any.</summary>
         internal DicomStreamBase Association { get; set; }
+
+        /// <summary>Set when the error made the association send an A-ABORT.</summary>
+        internal bool CausedAbort { get; set; }
 
         /// <summary>The message for a code: the code and the values raised with it.</summary>
         public static string Str(int code, params object[] values)
