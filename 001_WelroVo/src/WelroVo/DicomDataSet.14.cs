@@ -190,9 +190,13 @@ namespace WelroVo
         /// <param name="Format">Format of the source data</param>
         public void Import(Stream Stream, string Format)
         {
-            ImportArguments request = null;
-
             LicenceChecks.CheckReadLicence();
+            ImportInternal(Stream, Format);
+        }
+
+        internal void ImportInternal(Stream Stream, string Format)
+        {
+            ImportArguments request = null;
 
             var lossyType = "";
             var lossyRatio = 0L;
