@@ -333,9 +333,13 @@ internal sealed class OutgoingAssociation : Association2, System.IDisposable
     /// </summary>
     public bool Connect(string host, int port, Socket connectedSocket, Stream connectedStream, string applicationEntityTitle, string callingApplicationEntityTitle, DicomUid transferSyntax, AddressFamily ipAddressFamily, WelroVo.Delegates.TlsInitiator TlsInitiator)
     {
-        bool result = false;
-
         LicenceChecks.CheckInitiatorLicence();
+        return ConnectBehindCheck(host, port, connectedSocket, connectedStream, applicationEntityTitle, callingApplicationEntityTitle, transferSyntax, ipAddressFamily, TlsInitiator);
+    }
+
+    internal bool ConnectBehindCheck(string host, int port, Socket connectedSocket, Stream connectedStream, string applicationEntityTitle, string callingApplicationEntityTitle, DicomUid transferSyntax, AddressFamily ipAddressFamily, WelroVo.Delegates.TlsInitiator TlsInitiator)
+    {
+        bool result = false;
 
         try
         {

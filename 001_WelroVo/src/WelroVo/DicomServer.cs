@@ -656,7 +656,44 @@ namespace WelroVo
             newAssociationThread.Start();
         }
 
-        internal void HandleCommand(WelroVo.DicomAssociation AAssociation, AssociationEvent APDU)
+        /// <summary>
+        /// Checks the licence the command needs (C-ECHO and C-STORE: Initiator, C-FIND/MOVE/GET:
+        /// CompositeSCP, N-services: NormalisedSCP); a failed check is answered with a failure
+        /// response, otherwise the command is handled.
+        /// </summary>
+        internal virtual void HandleCommand(WelroVo.DicomAssociation AAssociation, AssociationEvent APDU)
+        {
+            try
+            {
+                switch ((Enums.DicomOperation)APDU.DataSetCommand.GetAttributeByKeyword(Keyword.CommandField).GetFirstUInt16())
+                {
+                    case Enums.DicomOperation.C_ECHO:
+                    case Enums.DicomOperation.C_STORE:
+                        LicenceChecks.CheckInitiatorLicence();
+                        break;
+                    case Enums.DicomOperation.C_FIND:
+                    case Enums.DicomOperation.C_MOVE:
+                    case Enums.DicomOperation.C_GET:
+                        LicenceChecks.CheckCompositeScpLicence();
+                        break;
+                    case Enums.DicomOperation.N_SET:
+                    case Enums.DicomOperation.N_GET:
+                    case Enums.DicomOperation.N_ACTION:
+                    case Enums.DicomOperation.N_CREATE:
+                    case Enums.DicomOperation.N_DELETE:
+                        LicenceChecks.CheckNormalisedScpLicence();
+                        break;
+                }
+            }
+            catch (Exception e)
+            {
+                SendFailureResponse(AAssociation, APDU, e);
+                return;
+            }
+            HandleCommandBehindCheck(AAssociation, APDU);
+        }
+
+        internal void HandleCommandBehindCheck(WelroVo.DicomAssociation AAssociation, AssociationEvent APDU)
         {
             string affectedSOPClassUID;
             UInt16 command;
@@ -713,9 +750,6 @@ namespace WelroVo
                 switch (command)
                 {
                     case (UInt16)Enums.DicomOperation.C_ECHO:		// We handle C-ECHO commands here.
-                        // The licence is checked before the verify handler runs, so a failed check
-                        // becomes a failure reply through the catch block.
-                        LicenceChecks.CheckInitiatorLicence();
                         DicomLogger.LogEntry(AAssociation.InternalAssociation, ProcessPhase.Unset, WelroVo.Enums.LogLevel.LOG, "Verification request Received");
 
                         opArgs = this.M_Create_C_ECHO(AAssociation, APDU, acceptedStatus);
@@ -727,8 +761,6 @@ namespace WelroVo
 
                         #region 'Query
 
-                        // Same licence rule for query and retrieve.
-                        LicenceChecks.CheckCompositeScpLicence();
                         root = WelroVo.Enums.QueryRoot.None;
                         level = WelroVo.Enums.QueryLevel.NONE;
                         retrieveType = WelroVo.Enums.RetrieveType.Full;
@@ -798,7 +830,6 @@ namespace WelroVo
 
                     case (UInt16)Enums.DicomOperation.C_STORE:
 
-                        LicenceChecks.CheckInitiatorLicence();
                         // The Move Originator Message ID is stored before the store handler runs,
                         // so a store that is a C-MOVE sub-operation can be tied to its C-MOVE.
                         UInt16 originatorID = commandSet.GetAttributeByKeyword(Keyword.MoveOriginatorMessageID).GetFirstUInt16();
@@ -820,8 +851,6 @@ namespace WelroVo
                     case (UInt16)Enums.DicomOperation.N_CREATE:
                     case (UInt16)Enums.DicomOperation.N_DELETE:
 
-                        // Same licence rule for normalised requests.
-                        LicenceChecks.CheckNormalisedScpLicence();
                         // The SOP class is looked up and stored on the association before the
                         // normalised handler runs, so the handler can read it.
                         AAssociation.dicomSOPClass = DicomUid.FromString(affectedSOPClassUID);
@@ -843,6 +872,14 @@ namespace WelroVo
                 AAssociation.M_SendResponse(opArgs);
             }
             catch (Exception e)
+            {
+                SendFailureResponse(AAssociation, APDU, e);
+            }
+        }
+
+        private void SendFailureResponse(WelroVo.DicomAssociation AAssociation, AssociationEvent APDU, Exception e)
+        {
+            WelroVo.DicomDataSet commandSet = APDU.DataSetCommand, returnSet;
             {
                 DicomLogger.LogEntry(AAssociation.InternalAssociation, ProcessPhase.Unset, WelroVo.Enums.LogLevel.ERROR, "Uncaught Error from User Code in event: " + e.Message);
                 // 0xCFFF is the failure status sent whenever a handler throws, replacing any
