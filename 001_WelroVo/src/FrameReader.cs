@@ -259,7 +259,7 @@ internal abstract class FrameReader : IDisposable
     DecodedFrame result;
     if ( frame.GetArray() is ushort[] )
     {
-      result = new DecodedFrame( DicomMediaUtilities.UShortsToBytes( frame.GetArray() as ushort[] ), dataSet );
+      result = new DecodedFrame( DicomMediaUtilities.UShortsToByteBuffer( frame.GetArray() as ushort[] ), dataSet );
       frame.Dispose();
     }
     else if ( frame.GetArray() is uint[] )

@@ -125,9 +125,9 @@ namespace WelroVo
         /// <returns></returns>
         private bool IsValidLength(DicomStreamBase A_0, uint A_1, ProcessPhase A_2)
         {
-            // Outside the pending phase the length is acceptable only once pixel storage has been
+            // Outside the read phase (Unset) the length is acceptable only once pixel storage has been
             // set up for this attribute.
-            if (A_2 != ProcessPhase.Pending) return pixels != null;
+            if (A_2 != ProcessPhase.Unset) return pixels != null;
 
             // Only a writable Pixel Data element (7FE0,0010) can have its length accepted while
             // pending; every other tag is rejected here.

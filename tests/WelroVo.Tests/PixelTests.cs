@@ -1,0 +1,108 @@
+using WelroVo.Enums;
+using WelroVo.UIDs;
+using Xunit;
+
+namespace WelroVo.Tests;
+
+/// <summary>
+/// Pixel storage: the frames of uncompressed multi-frame images, read from dcmtk files and built
+/// in memory, give back the stored values.
+/// </summary>
+public class PixelTests
+{
+    internal const int Width = 16, Height = 12, Frames = 3;
+
+    /// <summary>Distinct sample values for every frame, plane and pixel.</summary>
+    internal static byte[] Samples(int bits, int planes)
+    {
+        int count = Width * Height * planes * Frames;
+        var bytes = new byte[count * (bits / 8)];
+        for (int i = 0; i < count; i++)
+        {
+            int value = bits == 8 ? (i * 7 + i / 97) & 255 : (i * 37 + 100) & 4095;
+            if (bits == 8)
+                bytes[i] = (byte)value;
+            else
+                BitConverter.GetBytes((ushort)value).CopyTo(bytes, i * 2);
+        }
+        return bytes;
+    }
+
+    internal static string Header(int bits, int planes, int planar) =>
+        $@"(0008,0016) UI =SecondaryCaptureImageStorage
+(0008,0018) UI [1.2.3.4.5.{bits}.{planes}.{planar}]
+(0028,0002) US {planes}
+(0028,0004) CS [{(planes == 3 ? "RGB" : "MONOCHROME2")}]
+{(planes == 3 ? $"(0028,0006) US {planar}\n" : "")}(0028,0008) IS [{Frames}]
+(0028,0010) US {Height}
+(0028,0011) US {Width}
+(0028,0100) US {bits}
+(0028,0101) US {(bits == 8 ? 8 : 12)}
+(0028,0102) US {(bits == 8 ? 7 : 11)}
+(0028,0103) US 0
+";
+
+    /// <summary>The same image built in memory through AddPixelData.</summary>
+    internal static DicomDataSet InMemory(int bits, int planes, int planar)
+    {
+        var ds = new DicomDataSet
+        {
+            { Keyword.SOPClassUID, (string)SOPClasses.SecondaryCapture },
+            { Keyword.SOPInstanceUID, "1.2.3.4.6" },
+            { Keyword.SamplesPerPixel, planes },
+            { Keyword.PhotometricInterpretation, planes == 3 ? "RGB" : "MONOCHROME2" },
+            { Keyword.NumberOfFrames, Frames },
+            { Keyword.Rows, Height },
+            { Keyword.Columns, Width },
+            { Keyword.BitsAllocated, bits },
+            { Keyword.BitsStored, bits == 8 ? 8 : 12 },
+            { Keyword.HighBit, bits == 8 ? 7 : 11 },
+            { Keyword.PixelRepresentation, 0 },
+        };
+        if (planes == 3)
+            ds.Add(Keyword.PlanarConfiguration, planar);
+        ds.AddPixelData(Samples(bits, planes), TransferSyntaxes.ExplicitVRLittleEndian);
+        return ds;
+    }
+
+    /// <summary>A Part 10 file dump2dcm writes from a dump and a raw pixel file.</summary>
+    internal static string DcmtkFile(int bits, int planes, int planar)
+    {
+        string dir = Directory.CreateTempSubdirectory("pixels").FullName;
+        File.WriteAllBytes(Path.Combine(dir, "pixels.raw"), Samples(bits, planes));
+        string vr = bits == 8 ? "OB" : "OW";
+        File.WriteAllText(Path.Combine(dir, "in.dump"), Header(bits, planes, planar) + $"(7fe0,0010) {vr} ={Path.Combine(dir, "pixels.raw")}\n");
+        string file = Path.Combine(dir, "in.dcm");
+        DataSetTests.Run("dump2dcm", "--write-file", "--write-xfer-little", Path.Combine(dir, "in.dump"), file);
+        return file;
+    }
+
+    internal static DicomDataSet Read(string file)
+    {
+        var ds = new DicomDataSet();
+        using var stream = new MemoryStream(File.ReadAllBytes(file));
+        ds.ReadInternal(stream, new ReadBehaviours());
+        return ds;
+    }
+
+    internal static byte[] Frame(byte[] all, int frame) =>
+        all.Skip((frame - 1) * (all.Length / Frames)).Take(all.Length / Frames).ToArray();
+
+    [Theory]
+    [InlineData(8, 1, 0)]
+    [InlineData(16, 1, 0)]
+    [InlineData(8, 3, 0)]
+    [InlineData(8, 3, 1)]
+    public void Frames_OfUncompressedMultiFrame_GiveTheStoredValues(int bits, int planes, int planar)
+    {
+        byte[] stored = Samples(bits, planes);
+        foreach (var ds in new[] { Read(DcmtkFile(bits, planes, planar)), InMemory(bits, planes, planar) })
+        {
+            Assert.Equal(Frames, ds.FrameCount);
+            for (int frame = 1; frame <= Frames; frame++)
+                Assert.Equal(Frame(stored, frame), ds.GetRawFrame(frame, false));
+            // Uncompressed data has no fragment stream.
+            Assert.Null(ds.GetPixelStream(1));
+        }
+    }
+}
