@@ -907,7 +907,7 @@ internal abstract class Association2 : DicomStreamBase, IDisposable
                 length = (ushort)(Write(association, ProcessPhase.Active) - 4u);
                 int offset = 0;
                 ushort[] itemType = new ushort[] { 84 };
-                association.TransferValue(direction, itemType, ref offset, 1u, WorkflowState.Paused, 2u);
+                association.TransferValue(direction, itemType, ref offset, 1u, WorkflowState.Paused, 0u);
             }
 
             association.WriteUInt16Value(direction, (ushort)1, WorkflowState.Paused);

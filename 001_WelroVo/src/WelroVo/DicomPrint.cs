@@ -350,6 +350,12 @@ namespace WelroVo
         /// Printer and a new film session is created from Session.</remarks>
         public void Open(string Node, int Port, string CallingAE, string CalledAE)
         {
+            Open(new DicomAssociation(), Node, Port, CallingAE, CalledAE);
+        }
+
+        // Opens the given association as the connection
+        internal void Open(DicomAssociation Association, string Node, int Port, string CallingAE, string CalledAE)
+        {
             DicomDataSet Attributes;
 
             // Closing first prints any partly filled film on the previous association before it is
@@ -357,7 +363,7 @@ namespace WelroVo
             Close();
 
             //Create the new connection
-            Connection = new DicomAssociation();
+            Connection = Association;
 
             DicomContextCollection PC = Connection.RequestedContexts;
             // Both the print meta class and the annotation box class are proposed, because

@@ -348,14 +348,18 @@ namespace WelroVo
 		{
 			ValidateQueryRoot();
 			using (DicomAssociation association = new())
-			{
-				OpenAssociation(association, DicomOperation.C_GET);
-				association.Get(Root, Request, NoBulkData);
-				CloseAssociation(association);
-				// The instances are read inside the using block, before the association is
-				// disposed.
-				return association.ReturnedInstances;
-			}
+				return Get(association, Request);
+		}
+
+		// The C-GET on the given association
+		internal DicomDataSetCollection Get(DicomAssociation association, DicomDataSet Request)
+		{
+			OpenAssociation(association, DicomOperation.C_GET);
+			association.Get(Root, Request, NoBulkData);
+			CloseAssociation(association);
+			// The instances are read inside the using block, before the association is
+			// disposed.
+			return association.ReturnedInstances;
 		}
 
 
@@ -376,14 +380,18 @@ namespace WelroVo
 		{
 			ValidateQueryRoot();
 			using (DicomAssociation association = new())
-			{
-				OpenAssociation(association, DicomOperation.C_MOVE);
-				association.Move(Root, Destination, Request);
-				CloseAssociation(association);
-				// The last command holds the final move status, which is returned instead of any
-				// images, because the images go to Destination.
-				return association.LastCommand;
-			}
+				return Move(association, Request);
+		}
+
+		// The C-MOVE on the given association
+		internal DicomDataSet Move(DicomAssociation association, DicomDataSet Request)
+		{
+			OpenAssociation(association, DicomOperation.C_MOVE);
+			association.Move(Root, Destination, Request);
+			CloseAssociation(association);
+			// The last command holds the final move status, which is returned instead of any
+			// images, because the images go to Destination.
+			return association.LastCommand;
 		}
 		
 
