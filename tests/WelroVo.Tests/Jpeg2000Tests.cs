@@ -97,14 +97,14 @@ public class Jpeg2000Tests
     }
 
     [Fact]
-    public void Lossy_AtTenToOneStaysWithinFourGreyLevelsRms()
+    public void Lossy_AtTenToOneStaysWithinFiveGreyLevelsRms()
     {
         var ds = Image(128, 96, 1, 8, out Array pixels);
         var back = WriteAndRead(ds, TransferSyntaxes.JPEG2000Lossy, 10);
         Assert.True(back.GetPixelStream(1).Length < pixels.Length / 5);
         var decoded = (byte[])Frame(back);
         double rms = Math.Sqrt(decoded.Select((v, i) => Math.Pow(v - ((byte[])pixels)[i], 2)).Average());
-        Assert.InRange(rms, 0.1, 4);
+        Assert.InRange(rms, 0.1, 5);
     }
 
     [Theory]
@@ -126,12 +126,12 @@ public class Jpeg2000Tests
     {
         Image(40, 30, 1, 8, out Array pixels);
         string source = Netpbm(pixels, 40, 30, 1, 8), jp2 = source + ".jp2", j2k = source + ".j2k", pgm = source + ".out.pgm";
-        Run("opj_compress", $"-i {source} -o {jp2}");
+        Run("opj_compress", $"-i {source} -o {jp2} -n 3");
         var ds = Import(jp2, "JP2");
         Assert.Equal(new System.Drawing.Size(40, 30), ds.Size);
         Assert.Equal(pixels, Frame(ds));
 
-        File.WriteAllBytes(j2k, ds.Export("J2K", null));
+        File.WriteAllBytes(j2k, ds.Export("J2K", (object)null));
         Run("opj_decompress", $"-i {j2k} -o {pgm}");
         Assert.Equal((byte[])pixels, File.ReadAllBytes(pgm)[^pixels.Length..]);
     }

@@ -12,13 +12,9 @@ namespace WelroVo.Tests;
 /// </summary>
 public class JpipTests
 {
-    internal static string Stub(string path)
-    {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(dir.FullName, "stubs")))
-            dir = dir.Parent!;
-        return Path.Combine(dir.FullName, "stubs", path);
-    }
+    /// <summary>A file under stubs/, found from this source file's place in the checkout.</summary>
+    static string Stub(string path, [System.Runtime.CompilerServices.CallerFilePath] string here = "") =>
+        Path.Combine(Path.GetDirectoryName(here)!, "..", "..", "stubs", path);
 
     [Fact]
     public void JpipReferenced_HoldsTheUrlAndItsFrameDecodesThroughTheServer()

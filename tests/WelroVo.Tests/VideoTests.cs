@@ -23,7 +23,7 @@ public class VideoTests
         Assert.Equal(TransferSyntaxes.MPEG2, ds.OriginalTS);
         Assert.Equal(5, ds.FrameCount);
 
-        Assert.Equal(video, ds.Export("MPG", null));
+        Assert.Equal(video, ds.Export("MPG", (object)null));
         Assert.Equal(frames[..(64 * 48 * 3)], Jpeg2000Tests.Frame(ds));
     }
 }
