@@ -80,8 +80,6 @@ namespace WelroVo.Codecs
 		void MarkWorkDone(bool Get, bool Decompress);
 		void StatusUpdate(PixelRequest pixelRequest);
 		void Log(string p);
-		bool NeedsDownloadNow(PixelRequest Request);
-		bool NeedsDecompressionNow(PixelRequest Request);
 		bool AlreadyFullyDecompressed(PixelRequest pr);
 	}
 }
