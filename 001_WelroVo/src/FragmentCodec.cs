@@ -184,7 +184,7 @@ internal abstract class FragmentCodec : FrameReader
       uint total = stream.ReadUInt32Value( phase, ref offsetTableLength );
       uint[] table = new uint[offsetTableLength / 4];
       int offset = 0;
-      total += stream.TransferValue( phase, table, ref offset, offsetTableLength, WorkflowState.Idle, 4u );
+      total += stream.TransferValue( phase, table, ref offset, offsetTableLength, WorkflowState.Idle, stream.IsExplicitVr ? 4u : 0u );
       BasicOffsetTable = table.Length > 0 ? table : null;
       return total;
     }
@@ -223,7 +223,7 @@ internal abstract class FragmentCodec : FrameReader
     if ( length > 0u )
     {
       int offset = 0;
-      total += stream.TransferValue( phase, offsets, ref offset, length, WorkflowState.Idle, 4u );
+      total += stream.TransferValue( phase, offsets, ref offset, length, WorkflowState.Idle, stream.IsExplicitVr ? 4u : 0u );
     }
     return total;
   }

@@ -74,7 +74,7 @@ internal class DelayedFrameSource : PixelDataWriter
                 StreamPixelData s = a as StreamPixelData;
                 if (s == null)
                     return 0;
-                isBigEndian = a.IsBigEndian;
+                isBigEndian = a.IsExplicitVr; // the stream's big-endian flag
                 DelayedStream = new ByteStream(s.OpenStream());
                 MappedStartOffset = s.Position;
                 MappedFrameOffset = 0;
