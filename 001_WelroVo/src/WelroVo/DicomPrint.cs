@@ -495,9 +495,9 @@ namespace WelroVo
 	        // The image goes into the grayscale or colour sequence that matches the negotiated
 	        // meta class.
 	        if (PrintColor)
-	            ImageBox.AddSequenceItem(Keyword.BasicColorImageSequence, SourceImage.GetDataSet());
+	            ImageBox.AddSequenceItem(Keyword.BasicColorImageSequence, SourceImage.DataSet);
 	        else
-	            ImageBox.AddSequenceItem(Keyword.BasicGrayscaleImageSequence, SourceImage.GetDataSet());
+	            ImageBox.AddSequenceItem(Keyword.BasicGrayscaleImageSequence, SourceImage.DataSet);
 
 	        // The SCP-assigned image box UIDs and classes are kept in the order returned, so index
 	        // FNextPosition - 1 matches the position just written.
