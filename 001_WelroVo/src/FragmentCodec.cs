@@ -91,12 +91,7 @@ internal abstract class FragmentCodec : FrameReader
       else
         chunks = Fragments[GetFragmentIndex( frameNumber )];
     }
-    if ( chunks.Count == 1 )
-    {
-      Stream single = chunks[0].BaseStream();
-      single.Position = 0L;
-      return single;
-    }
+    // A copy is handed out: decoders close the stream they are given.
     List<Stream> streams = chunks.ConvertAll( chunk => chunk.BaseStream() );
     return ConcatStreams( streams.ToArray() );
   }

@@ -12,19 +12,30 @@ public class PixelTests
 {
     internal const int Width = 16, Height = 12, Frames = 3;
 
-    /// <summary>Distinct sample values for every frame, plane and pixel.</summary>
-    internal static byte[] Samples(int bits, int planes)
+    /// <summary>
+    /// Smooth sample values, different in every frame and plane, laid out interleaved (planar 0)
+    /// or plane by plane (planar 1).
+    /// </summary>
+    internal static byte[] Samples(int bits, int planes, int planar = 0)
     {
-        int count = Width * Height * planes * Frames;
-        var bytes = new byte[count * (bits / 8)];
-        for (int i = 0; i < count; i++)
-        {
-            int value = bits == 8 ? (i * 7 + i / 97) & 255 : (i * 37 + 100) & 4095;
-            if (bits == 8)
-                bytes[i] = (byte)value;
-            else
-                BitConverter.GetBytes((ushort)value).CopyTo(bytes, i * 2);
-        }
+        int size = bits / 8, index = 0;
+        var bytes = new byte[Width * Height * planes * Frames * size];
+        for (int f = 0; f < Frames; f++)
+            for (int outer = 0; outer < (planar == 1 ? planes : 1); outer++)
+                for (int y = 0; y < Height; y++)
+                    for (int x = 0; x < Width; x++)
+                        for (int inner = 0; inner < (planar == 1 ? 1 : planes); inner++)
+                        {
+                            int p = outer + inner;
+                            int value = bits == 8 ? x * 3 + y * 5 + f * 20 + p * 40 : x * 60 + y * 90 + f * 300 + 7;
+                            if (bits == 8)
+                                bytes[index++] = (byte)value;
+                            else
+                            {
+                                BitConverter.GetBytes((ushort)value).CopyTo(bytes, index);
+                                index += 2;
+                            }
+                        }
         return bytes;
     }
 
@@ -61,7 +72,7 @@ public class PixelTests
         };
         if (planes == 3)
             ds.Add(Keyword.PlanarConfiguration, planar);
-        ds.AddPixelData(Samples(bits, planes), TransferSyntaxes.ExplicitVRLittleEndian);
+        ds.AddPixelData(Samples(bits, planes, planar), TransferSyntaxes.ExplicitVRLittleEndian);
         return ds;
     }
 
@@ -69,7 +80,7 @@ public class PixelTests
     internal static string DcmtkFile(int bits, int planes, int planar)
     {
         string dir = Directory.CreateTempSubdirectory("pixels").FullName;
-        File.WriteAllBytes(Path.Combine(dir, "pixels.raw"), Samples(bits, planes));
+        File.WriteAllBytes(Path.Combine(dir, "pixels.raw"), Samples(bits, planes, planar));
         string vr = bits == 8 ? "OB" : "OW";
         File.WriteAllText(Path.Combine(dir, "in.dump"), Header(bits, planes, planar) + $"(7fe0,0010) {vr} ={Path.Combine(dir, "pixels.raw")}\n");
         string file = Path.Combine(dir, "in.dcm");
@@ -95,7 +106,7 @@ public class PixelTests
     [InlineData(8, 3, 1)]
     public void Frames_OfUncompressedMultiFrame_GiveTheStoredValues(int bits, int planes, int planar)
     {
-        byte[] stored = Samples(bits, planes);
+        byte[] stored = Samples(bits, planes, planar);
         foreach (var ds in new[] { Read(DcmtkFile(bits, planes, planar)), InMemory(bits, planes, planar) })
         {
             Assert.Equal(Frames, ds.FrameCount);

@@ -1,0 +1,132 @@
+using WelroVo.Enums;
+using WelroVo.UIDs;
+using Xunit;
+
+namespace WelroVo.Tests;
+
+/// <summary>
+/// Codecs: writing in each transfer syntax (behind the Write check) and reading back, against
+/// dcmtk's compressors and decompressors; in-place decompression; picture and document import and
+/// export.
+/// </summary>
+public class CodecTests
+{
+    // 8-bit JPEG is decoded by the library's own decoder, not by System.Drawing.
+    public CodecTests() => WelroVo.Codecs.JpegLossy.DecompressionType = CodecUsage.WelroVo;
+
+    static byte[] Write(DicomDataSet ds, string syntax, object quality = null)
+    {
+        using var stream = new MemoryStream();
+        ds.WriteToStreamInternal(stream, true, syntax, quality, null, null);
+        return stream.ToArray();
+    }
+
+    static DicomDataSet Read(byte[] file)
+    {
+        var ds = new DicomDataSet();
+        ds.ReadInternal(new MemoryStream(file), new ReadBehaviours());
+        return ds;
+    }
+
+    /// <summary>The largest difference between two frames of samples of the given width.</summary>
+    static int MaxError(byte[] expected, byte[] actual, int bits)
+    {
+        Assert.Equal(expected.Length, actual.Length);
+        int max = 0;
+        for (int i = 0; i < expected.Length; i += bits / 8)
+        {
+            int a = bits == 8 ? expected[i] : BitConverter.ToUInt16(expected, i);
+            int b = bits == 8 ? actual[i] : BitConverter.ToUInt16(actual, i);
+            max = Math.Max(max, Math.Abs(a - b));
+        }
+        return max;
+    }
+
+    static void AssertFrames(byte[] stored, DicomDataSet ds, int bits, int tolerance)
+    {
+        for (int frame = 1; frame <= PixelTests.Frames; frame++)
+            Assert.InRange(MaxError(PixelTests.Frame(stored, frame), ds.GetRawFrame(frame, false), bits), 0, tolerance);
+    }
+
+    static string TempFile(byte[] content)
+    {
+        string file = Path.Combine(Directory.CreateTempSubdirectory("codecs").FullName, "f.dcm");
+        File.WriteAllBytes(file, content);
+        return file;
+    }
+
+    /// <summary>
+    /// Each syntax written by the library reads back to the same pixels (lossy ones within a
+    /// stated error), and the dcmtk decompressor for that syntax gives the same pixels too.
+    /// </summary>
+    [Theory]
+    [InlineData(TransferSyntaxes.RLELossless, 16, 1, 0, "dcmdrle")]
+    [InlineData(TransferSyntaxes.RLELossless, 8, 3, 0, "dcmdrle")] // planar
+    [InlineData(TransferSyntaxes.DeflatedExplicitVRLittleEndian, 16, 1, 0, null)]
+    [InlineData(TransferSyntaxes.JPEGLossless, 16, 1, 0, "dcmdjpeg")]
+    [InlineData(TransferSyntaxes.JPEGLosslessFirstOrder, 8, 3, 0, "dcmdjpeg")]
+    [InlineData(TransferSyntaxes.JPEGLSLossless, 16, 1, 0, "dcmdjpls")]
+    [InlineData(TransferSyntaxes.JPEGLSLossy, 8, 3, 2, "dcmdjpls")]
+    [InlineData(TransferSyntaxes.JPEGBaseline, 8, 1, 12, "dcmdjpeg")]
+    [InlineData(TransferSyntaxes.JPEGBaseline, 8, 3, 40, "dcmdjpeg")]
+    [InlineData(TransferSyntaxes.JPEGExtended, 16, 1, 24, "dcmdjpeg")]
+    public void Write_InSyntax_ReadsBack_AndDcmtkDecodesIt(string syntax, int bits, int planes, int tolerance, string dcmtkTool)
+    {
+        // RGB is given planar to RLE, which keeps it so, and interleaved to the JPEG coders.
+        int planar = planes == 3 && syntax == TransferSyntaxes.RLELossless ? 1 : 0;
+        byte[] stored = PixelTests.Samples(bits, planes, planar);
+        object quality = syntax == TransferSyntaxes.JPEGLSLossy ? 2 : null;
+        byte[] file = Write(PixelTests.InMemory(bits, planes, planar), syntax, quality);
+
+        string compressed = TempFile(file), decoded = compressed + ".raw.dcm";
+        Assert.Equal(syntax, DataSetTests.DcmDumpValues(compressed)["0002,0010"]);
+        var back = Read(file);
+        AssertFrames(stored, back, bits, tolerance);
+
+        if (dcmtkTool == null)
+            return;
+        DataSetTests.Run(dcmtkTool, compressed, decoded);
+        var native = Read(File.ReadAllBytes(decoded));
+        Assert.Equal(TransferSyntaxes.ExplicitVRLittleEndian, native.OriginalTS);
+        // dcmtk keeps the planar configuration the library wrote, so both are compared as read.
+        for (int frame = 1; frame <= PixelTests.Frames; frame++)
+            Assert.InRange(MaxError(back.GetRawFrame(frame, false), native.GetRawFrame(frame, false), bits), 0, syntax == TransferSyntaxes.JPEGBaseline || syntax == TransferSyntaxes.JPEGExtended ? 2 : 0);
+    }
+
+    /// <summary>Files dcmtk compresses decode in the library to the stored pixels.</summary>
+    [Theory]
+    [InlineData("dcmcrle", "", TransferSyntaxes.RLELossless, 16, 1, 0)]
+    [InlineData("dcmcjpeg", "+el", TransferSyntaxes.JPEGLossless, 16, 1, 0)]
+    [InlineData("dcmcjpeg", "+e1", TransferSyntaxes.JPEGLosslessFirstOrder, 8, 3, 0)]
+    [InlineData("dcmcjpeg", "+eb", TransferSyntaxes.JPEGBaseline, 8, 3, 40)]
+    [InlineData("dcmcjpeg", "+ee", TransferSyntaxes.JPEGExtended, 16, 1, 24)]
+    [InlineData("dcmcjpls", "+el", TransferSyntaxes.JPEGLSLossless, 16, 1, 0)]
+    [InlineData("dcmcjpls", "+en", TransferSyntaxes.JPEGLSLossy, 8, 1, 2)]
+    public void DcmtkCompressed_DecodesInTheLibrary(string tool, string option, string syntax, int bits, int planes, int tolerance)
+    {
+        string source = PixelTests.DcmtkFile(bits, planes, 0), compressed = source + ".c.dcm";
+        if (option == "")
+            DataSetTests.Run(tool, source, compressed);
+        else
+            DataSetTests.Run(tool, option, source, compressed);
+
+        var ds = Read(File.ReadAllBytes(compressed));
+        Assert.Equal(syntax, ds.OriginalTS);
+        Assert.NotNull(ds.GetPixelStream(1));
+        AssertFrames(PixelTests.Samples(bits, planes), ds, bits, tolerance);
+    }
+
+    [Fact]
+    public void ChangeToDecompressed_And_DecompressAll_GiveNativePixels()
+    {
+        byte[] stored = PixelTests.Samples(16, 1);
+        var ds = Read(Write(PixelTests.InMemory(16, 1, 0), TransferSyntaxes.RLELossless));
+        ds.DecompressAll();
+        AssertFrames(stored, ds, 16, 0);
+
+        ds.ChangeToDecompressed();
+        Assert.False(Utils.IsEncapsulated(ds.OriginalTS));
+        Assert.Null(ds.GetPixelStream(1));
+        AssertFrames(stored, ds, 16, 0);
+    }
+}
