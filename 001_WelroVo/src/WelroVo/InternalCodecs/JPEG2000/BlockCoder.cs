@@ -222,7 +222,9 @@ namespace WelroVo.InternalCodecs.JPEG2000
 						}
 						break;
 				}
-				d.RatesByPass[p] = (int)ms.Length;
+				// The coder still holds the last bytes, so a pass never counts as costing nothing
+				// (a rate of 0 keeps a block out of every layer).
+				d.RatesByPass[p] = (int)ms.Length + 1;
 				d.DbyPass[p] = reduction * weight;
 			}
 			mq.Flush();
