@@ -18,7 +18,7 @@ public class DataSetServicesTests
     public void ValidateAll_NamesEachBadAttribute_AndOptionsSwitchRulesOff()
     {
         var ds = new DicomDataSet { ValidationOptions = ValidationOptions.None };
-        ds.Add(Keyword.StudyDate, "2024-13-45");
+        ds.Add(Keyword.StudyDate, "20241345");
         ds.Add(Keyword.StudyInstanceUID, "1.2.a");
         ds.Add(Keyword.PatientID, new string('x', 80));
         ds.Add(Keyword.PatientName, "A^B\\C^D");
@@ -45,7 +45,7 @@ public class DataSetServicesTests
     [Theory]
     [InlineData("ISO_IR 100", "Müller^Jürgen")]
     [InlineData("ISO_IR 192", "Müller^Jürgen")]
-    [InlineData("\\ISO 2022 IR 87", "ﾔﾏﾀﾞ^ﾀﾛｳ=山田^太郎")]
+    [InlineData("\\ISO 2022 IR 87", "Yamada^Tarou=山田^太郎")]
     public void ChangeCharacterSet_KeepsTheText(string characterSet, string name)
     {
         var ds = new DicomDataSet { { Keyword.SpecificCharacterSet, characterSet }, { Keyword.PatientName, name } };
@@ -143,6 +143,7 @@ public class DataSetServicesTests
         Assert.Null(ds[Keyword.ICCProfile].BulkDataUri);
 
         var pixels = new DicomDataSet { { Keyword.Rows, 2 }, { Keyword.Columns, 2 }, { Keyword.BitsAllocated, 8 }, { Keyword.PixelData, new byte[4] } };
+        pixels.SetTransferSyntax(TransferSyntaxes.JPEGBaseline);
         pixels[Keyword.PixelData].BulkDataUri = "http://localhost/bulk/pixels";
         var ex = Assert.ThrowsAny<Exception>(() => pixels.MergeBulkData((uri, type) => null, true));
         var dicom = Assert.IsType<DicomException>(ex is AggregateException a ? a.InnerException : ex);

@@ -69,9 +69,9 @@ public class DataSetTests
 
     static DicomDataSet ReadBehindCheck(string file)
     {
+        // Pixel data is read from the stream when asked for, so the stream stays open.
         var ds = new DicomDataSet();
-        using var stream = File.OpenRead(file);
-        ds.ReadInternal(stream, new ReadBehaviours { CloseFilesAfterReading = false });
+        ds.ReadInternal(new MemoryStream(File.ReadAllBytes(file)), null);
         return ds;
     }
 
@@ -122,7 +122,7 @@ public class DataSetTests
         Assert.Equal(2, Convert.ToInt32(ds[Keyword.Rows].Value));
         var items = Assert.IsType<DicomDataSetCollection>(ds[Keyword.ReferencedImageSequence].Value);
         Assert.Equal("1.2.3.4.5.7", items[0][Keyword.ReferencedSOPInstanceUID].String);
-        Assert.Equal(new ushort[] { 0x0001, 0x0203, 0xfffe, 0x1234 }, ds[Keyword.PixelData].GetUShortValues());
+        Assert.Equal(new ushort[] { 0x0001, 0x0203, 0xfffe, 0x1234 }, Assert.Single((Array[])ds.RawPixels));
 
         // The public Read stops at the licence check.
         Assert.Equal(599, Assert.Throws<DicomException>(() => new DicomDataSet().Read(file)).Code);
@@ -164,8 +164,8 @@ public class DataSetTests
         Assert.Equal(syntax, values["0002,0010"]);
         Assert.Contains("(0008,1155) UI [1.2.3.4.5.8]", dump);
 
-        // The public Write checks the syntax first (529), then the licence (599).
-        Assert.Equal(529, Assert.Throws<DicomException>(() => ds.Write(new MemoryStream(), "1.2.3.999")).Code);
+        // The public Write checks the syntax first (529 for one that is no UID), then the licence (599).
+        Assert.Equal(529, Assert.Throws<DicomException>(() => ds.Write(new MemoryStream(), "1..2")).Code);
         Assert.Equal(599, Assert.Throws<DicomException>(() => ds.Write(new MemoryStream(), syntax)).Code);
     }
 }

@@ -272,12 +272,12 @@ namespace WelroVo
         internal static readonly DicomAttribute.Validator ValidatorUI_Leading0 = new DicomAttribute.Validator(DicomAttribute.LeadingZeroPattern, 817, false);
         internal static readonly DicomAttribute.Validator ValidatorUI_NonNumeric = new DicomAttribute.Validator(DicomAttribute.NonNumericPattern, 818, false);
 
-        internal static Func<string, bool> IllegalTryParseTime = (s) => FailureParseAgainstFormats(out DateTime dt, s, DicomAttribute.TimeFormats);
+        internal static Func<string, bool> IllegalTryParseTime => (s) => FailureParseAgainstFormats(out DateTime dt, s, DicomAttribute.TimeFormats);
         /// <summary>
         /// These validators return true when the text is illegal, matching the other validator
         /// conditions, which flag a fault when they hold.
         /// </summary>
-        internal static Func<string, bool> IllegalTryParseDate = (s) =>
+        internal static Func<string, bool> IllegalTryParseDate => (s) =>
                                                                  {
                                                                      bool b = FailureParseAgainstFormats(out DateTime dt, s, DicomAttribute.DateFormats);
                                                                      // Only the date from the last range part is checked
@@ -285,7 +285,7 @@ namespace WelroVo
                                                                      // that is the only value returned.
                                                                      return b |= dt < DicomGlobal.ValidDateMin || dt > DicomGlobal.ValidDateMax;
                                                                  };
-        internal static Func<string, bool> IllegalTryParseDateTime = (s) =>
+        internal static Func<string, bool> IllegalTryParseDateTime => (s) =>
                                                                      {
                                                                          bool b = FailureParseAgainstFormats(out DateTime dt, s, DicomAttribute.DateTimeFormats);
                                                                          return b |= dt < DicomGlobal.ValidDateMin || dt > DicomGlobal.ValidDateMax;
