@@ -876,7 +876,7 @@ namespace WelroVo.InternalCodecs.JPEG
         {
             int i;
 
-            SendMarker(JpegMarker.M_SOS, 6 + Ns * 2);
+            SendMarker(JpegMarker.M_SOS, 6 + (c2 - c1 + 1) * 2);
 
             //Number components
             WriteByte((byte) (c2 - c1 + 1));
