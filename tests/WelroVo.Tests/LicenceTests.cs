@@ -15,6 +15,9 @@ namespace WelroVo.Tests
 
         static RefusingLicenceServer StartServer()
         {
+            // DicomGlobal's start-up applies WelroVo.Config (which also sets LicenceServer), so it
+            // runs first and the stand-in's address set below is the one used.
+            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(DicomGlobal).TypeHandle);
             var server = new RefusingLicenceServer();
             DicomLicence.LicenceServer = server.Url;
             DicomLicence.LicenceServerCount = 1;
