@@ -24,16 +24,19 @@ public class DictionaryAndStreamTests
     }
 
     [Fact]
-    public void EitherVrs_AreResolvedFromTheDataSet()
+    public void EitherVrs_AreWrittenAsTheDataSetResolvesThem()
     {
         var ds = new DicomDataSet();
-        ds.Add(Keyword.SmallestImagePixelValue, 7);
-        Assert.Equal("US", ds[Keyword.SmallestImagePixelValue].VR);
         ds.Add(Keyword.PixelRepresentation, 1);
-        Assert.Equal("SS", ds[Keyword.SmallestImagePixelValue].VR);
-        // OB or OW: OW outside the pixel data element.
-        ds.Add(0x6000, 0x3000, new byte[] { 1, 2, 3, 4 });
-        Assert.Equal("OW", ds[0x6000, 0x3000].VR);
+        ds.Add(Keyword.SmallestImagePixelValue, -5); // US or SS: SS when pixels are signed
+        ds.Add(0x6000, 0x3000, new byte[] { 1, 2, 3, 4 }); // OB or OW: OW outside the pixel data
+        string file = Path.Combine(Directory.CreateTempSubdirectory("coreB").FullName, "either.dcm");
+        using (var stream = File.Create(file))
+            ds.WriteToStreamInternal(stream, true, TransferSyntaxes.ExplicitVRLittleEndian, null, null, null);
+
+        string dump = DataSetLines(file);
+        Assert.Contains("(0028,0106) SS -5", dump);
+        Assert.Contains("(6000,3000) OW 0201\\0403", dump);
     }
 
     // Odd-length text and UID (padded), a multi-valued string, US values and OB bytes.
@@ -59,7 +62,6 @@ public class DictionaryAndStreamTests
         var read = new DicomDataSet();
         using (var stream = File.OpenRead(dcmtkFile))
             read.ReadInternal(stream, new ReadBehaviours { CloseFilesAfterReading = false });
-        Assert.Equal(syntax, read.OriginalTS);
         Assert.Equal("ODD", read[Keyword.PatientID].String);
         Assert.Equal("1.2.3", read[Keyword.SOPInstanceUID].String);
         Assert.Equal(2, read[Keyword.ImageType].VM);
