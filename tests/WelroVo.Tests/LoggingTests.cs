@@ -59,6 +59,21 @@ namespace WelroVo.Tests
         }
 
         [Fact]
+        public void ErrorsWithNoLogOpen_AreWrittenWhenALogOpens()
+        {
+            string error = Guid.NewGuid().ToString(), warning = Guid.NewGuid().ToString();
+            DicomLogger.LogMessage(null, LogLevel.ERROR, error);     // kept
+            DicomLogger.LogMessage(null, LogLevel.WARNING, warning); // dropped
+            var stream = new MemoryStream();
+            DicomGlobal.LogToStream(stream, (int)LogLevel.LOW);
+            DicomGlobal.LogToFileStop();
+            string text = System.Text.Encoding.UTF8.GetString(stream.ToArray());
+            Assert.Contains("===Stored Errors===", text);
+            Assert.Contains("(-) " + error, text);
+            Assert.DoesNotContain(warning, text);
+        }
+
+        [Fact]
         public void LogToLogger_SendsLinesToILogger()
         {
             var logger = new ListLogger();
