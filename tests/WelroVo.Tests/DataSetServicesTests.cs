@@ -134,6 +134,27 @@ public class DataSetServicesTests
     }
 
     [Fact]
+    public void SimplifyOverlays_MovesAnOverlayFromTheHighBitsToItsOwnPlane()
+    {
+        var ds = new DicomDataSet
+        {
+            { Keyword.Rows, 2 }, { Keyword.Columns, 2 }, { Keyword.BitsAllocated, 16 }, { Keyword.BitsStored, 12 }, { Keyword.HighBit, 11 },
+            { Keyword.PixelRepresentation, 0 }, { Keyword.SamplesPerPixel, 1 }, { Keyword.PhotometricInterpretation, "MONOCHROME2" },
+            { Keyword.OverlayRows, 2 }, { Keyword.OverlayColumns, 2 }, { Keyword.OverlayType, "G" },
+            { Keyword.OverlayBitsAllocated, 16 }, { Keyword.OverlayBitPosition, 12 },
+            { Keyword.PixelData, new ushort[] { 0x1001, 0x0002, 0x1003, 0x0004 } },
+        };
+
+        ds.SimplifyOverlays();
+
+        // Pixels 1 and 3 had bit 12 set: bits 0 and 2 of the overlay plane.
+        Assert.Equal(new byte[] { 0x05, 0x00 }, ds[0x6000, 0x3000].RawData as byte[]);
+        Assert.Equal(1, ds[0x6000, 0x0100].GetFirstUInt16());
+        Assert.Equal(0, ds[0x6000, 0x0102].GetFirstUInt16());
+        Assert.Equal(new ushort[] { 1, 2, 3, 4 }, Assert.Single((Array[])ds.RawPixels));
+    }
+
+    [Fact]
     public void MergeBulkData_PutsFetchedValuesInPlace_AndRequireBulkDataFailsOnAMissingFrame()
     {
         var ds = new DicomDataSet { { Keyword.PatientID, "P1" }, { Keyword.ICCProfile, new byte[] { 0 } } };

@@ -268,6 +268,53 @@ namespace WelroVo
             // Passing force skips the encapsulation and null-pixel checks, so the pixel data is
             // rebuilt even for an uncompressed data set.
             ConvertPixelData(true);
+            SeparateEmbeddedOverlays();
+        }
+
+        /// <summary>
+        /// Moves each overlay held in a bit of 16-bit pixel data (no Overlay Data, Overlay Bits
+        /// Allocated above 1) into its own Overlay Data (60xx,3000), one bit per pixel, and
+        /// clears that bit in the pixels.
+        /// </summary>
+        private void SeparateEmbeddedOverlays()
+        {
+            if (Pixels == null || BitsAllocated != 16)
+                return;
+            Array[] frames = RawPixels as Array[];
+            int pixelsPerFrame = Size.Width * Size.Height;
+            bool changed = false;
+            for (int group = 0x6000; group <= 0x601E; group += 2)
+            {
+                if (!this[group, 0x0010].ExistsWithValue || this[group, 0x3000].Exists || this[group, 0x0100].GetFirstUInt16() <= 1)
+                    continue;
+                ushort mask = (ushort)(1 << this[group, 0x0102].GetFirstUInt16());
+                // Number of Frames in Overlay; without it the overlay belongs to frame 1.
+                int count = Math.Min(frames.Length, Math.Max(1, this[group, 0x0015].ExistsWithValue ? Convert.ToInt32(this[group, 0x0015].String) : 1));
+                // Overlay Data is packed with the first pixel in the lowest bit, padded to even length.
+                byte[] bits = new byte[((count * pixelsPerFrame + 7) / 8 + 1) & ~1];
+                for (int frame = 0; frame < count; frame++)
+                {
+                    ushort[] samples = (ushort[])frames[frame];
+                    for (int i = 0; i < pixelsPerFrame; i++)
+                    {
+                        if ((samples[i] & mask) == 0)
+                            continue;
+                        int bit = frame * pixelsPerFrame + i;
+                        bits[bit / 8] |= (byte)(1 << (bit % 8));
+                    }
+                }
+                foreach (ushort[] samples in frames)
+                {
+                    for (int i = 0; i < samples.Length; i++)
+                        samples[i] &= (ushort)~mask;
+                }
+                Add(group, 0x3000, bits);
+                Add(group, 0x0100, (ushort)1);
+                Add(group, 0x0102, (ushort)0);
+                changed = true;
+            }
+            if (changed)
+                RawPixels = frames;
         }
 
     }
