@@ -129,4 +129,70 @@ public class CodecTests
         Assert.Null(ds.GetPixelStream(1));
         AssertFrames(stored, ds, 16, 0);
     }
+
+    /// <summary>A 32-bit bottom-up TGA of the first frame of the RGB samples.</summary>
+    static byte[] Tga(byte[] rgb)
+    {
+        var tga = new List<byte> { 0, 0, 2, 0, 0, 0, 0, 0, 0, 0, 0, 0, PixelTests.Width, 0, PixelTests.Height, 0, 32, 0 };
+        for (int y = PixelTests.Height - 1; y >= 0; y--)
+            for (int x = 0; x < PixelTests.Width; x++)
+            {
+                int i = (y * PixelTests.Width + x) * 3;
+                tga.AddRange(new[] { rgb[i + 2], rgb[i + 1], rgb[i], (byte)255 });
+            }
+        return tga.ToArray();
+    }
+
+    [Fact]
+    public void Import_PicturesAndDocuments_AndExportBack()
+    {
+        // The public Import checks the Read licence first.
+        Assert.Equal(599, Assert.Throws<DicomException>(() => new DicomDataSet().Import(new MemoryStream(new byte[4]), "PDF")).Code);
+
+        // JPEG: the JPEG dcmtk writes for the first frame is kept as it is and decodes.
+        byte[] rgb = PixelTests.Frame(PixelTests.Samples(8, 3), 1);
+        string source = PixelTests.DcmtkFile(8, 3, 0), compressed = source + ".c.dcm";
+        DataSetTests.Run("dcmcjpeg", "+eb", source, compressed);
+        var jpeg = new MemoryStream();
+        Read(File.ReadAllBytes(compressed)).GetPixelStream(1).CopyTo(jpeg);
+        var fromJpeg = new DicomDataSet();
+        fromJpeg.ImportInternal(new MemoryStream(jpeg.ToArray()), "JPG");
+        Assert.Equal(TransferSyntaxes.JPEGBaseline, fromJpeg.OriginalTS);
+        Assert.Equal(PixelTests.Width, fromJpeg[Keyword.Columns].GetFirstUInt16());
+        Assert.InRange(MaxError(rgb, fromJpeg.GetRawFrame(1, false), 8), 0, 8);
+
+        // TGA (32-bit, bottom-up) gives the RGB pixels.
+        var fromTga = new DicomDataSet();
+        fromTga.ImportInternal(new MemoryStream(Tga(rgb)), "TGA");
+        Assert.Equal(rgb, fromTga.GetRawFrame(1, false));
+
+        // PGC: a PGX header, then big-endian 12-bit samples.
+        byte[] mono = PixelTests.Frame(PixelTests.Samples(16, 1), 1);
+        var pgx = new List<byte>(System.Text.Encoding.ASCII.GetBytes($"PG ML + 12 {PixelTests.Width} {PixelTests.Height}\n"));
+        for (int i = 0; i < mono.Length; i += 2)
+            pgx.AddRange(new[] { mono[i + 1], mono[i] });
+        var fromPgc = new DicomDataSet();
+        fromPgc.ImportInternal(new MemoryStream(pgx.ToArray()), "PGC");
+        Assert.Equal(12, fromPgc.BitsStored);
+        Assert.Equal(mono, fromPgc.GetRawFrame(1, false));
+
+        // Pictures export as pictures: the JPEG export of the imported TGA reads back as a JPEG.
+        var exported = new MemoryStream();
+        fromTga.Export(exported, "JPG", 95);
+        var again = new DicomDataSet();
+        again.ImportInternal(new MemoryStream(exported.ToArray()), "JPG");
+        Assert.Equal(PixelTests.Height, again[Keyword.Rows].GetFirstUInt16());
+
+        // Documents are wrapped unchanged with their SOP class and exported back byte for byte.
+        foreach (var (format, sopClass) in new[] { ("PDF", SOPClasses.EncapsulatedPDF), ("CDA", SOPClasses.EncapsulatedCDA), ("STL", SOPClasses.EncapsulatedSTL) })
+        {
+            byte[] document = System.Text.Encoding.ASCII.GetBytes(format + " document body");
+            var ds = new DicomDataSet();
+            ds.ImportInternal(new MemoryStream(document), format);
+            Assert.Equal((string)sopClass, ds[Keyword.SOPClassUID].String);
+            var back = new MemoryStream();
+            ds.Export(back, format, null);
+            Assert.Equal(document, back.ToArray().Take(document.Length));
+        }
+    }
 }
