@@ -171,7 +171,7 @@ public class NetworkServerTests
         association.NCreate(filmSession, instance, new DicomDataSet { { Keyword.NumberOfCopies, "2" } });
         Assert.Equal((0, instance), (association.LastStatus, association.LastInstanceUID));
         association.NSet(filmSession, instance, new DicomDataSet { { Keyword.NumberOfCopies, "3" } });
-        association.NGet(filmSession, instance, new DicomDataSet());
+        association.NGet(filmSession, instance, new DicomDataSet { { Keyword.NumberOfCopies, "1" } });
         Assert.Equal("NORMAL", association.ReturnedIdentifier[Keyword.PrinterStatus].Value.ToString());
         association.NAction(filmSession, instance, 1, null);
         association.NDelete(filmSession, instance);
@@ -189,18 +189,30 @@ public class NetworkServerTests
         var received = events.OfType<NormalisedReceivedArgs>().ToList();
         Assert.Equal(new[] { DicomOperation.N_CREATE, DicomOperation.N_SET, DicomOperation.N_GET, DicomOperation.N_ACTION, DicomOperation.N_DELETE }, received.Select(r => r.Operation));
         Assert.Equal("3", received[1].Request[Keyword.NumberOfCopies].Value.ToString());
+        Assert.True(received[2].Command[Keyword.AttributeIdentifierList].Exists);
         Assert.Equal(2, events.OfType<N_Event_ReportArgs>().Single().EventTypeID);
     }
 
     [Fact]
-    public void AssociationRequest_RejectsByCallingAeTitle()
+    public void AssociationRequest_RejectsByCallingAeTitle_OnTheListenerListenStarts()
     {
         var (server, events) = RecordingServer();
-        using var acceptor = new Acceptor(server);
+        int port = Peer.FreePort();
+        server.ListenBehindCheck(port, "127.0.0.1", AddressFamily.InterNetwork, null);
+        try
+        {
+            var (rc, output) = Peer.Run("echoscu", $"-aet INTRUDER -aec SERVER 127.0.0.1 {port}");
+            Assert.NotEqual(0, rc);
+            Assert.Contains("Calling AE Title Not Recognized", output);
+            Assert.Empty(events);
 
-        var (rc, output) = Peer.Run("echoscu", $"-aet INTRUDER -aec SERVER 127.0.0.1 {acceptor.Port}");
-        Assert.NotEqual(0, rc);
-        Assert.Contains("Calling AE Title Not Recognized", output);
-        Assert.Empty(events);
+            (rc, output) = Peer.Run("echoscu", $"-aet ME -aec SERVER 127.0.0.1 {port}");
+            Assert.Equal(0, rc);
+            Assert.Single(events.OfType<VerifyReceivedArgs>());
+        }
+        finally
+        {
+            server.UnlistenAll();
+        }
     }
 }

@@ -552,7 +552,7 @@ namespace WelroVo
         /// </summary>
         internal void M_SendResponse(OperationBaseArgs args)
         {
-            if (args.Operation == DicomOperation.C_CANCEL || args.Incoming.ResponseFailed)
+            if (args.Incoming.ResponseFailed)
                 return;
             SendResponse((ushort)args.Status, args.Incoming, null, args.ResultDataSet);
         }

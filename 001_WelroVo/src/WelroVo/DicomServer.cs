@@ -545,14 +545,19 @@ namespace WelroVo
         /// <param name="AcceptTls">If supplied, the routine to use to accept an SSL stream</param>
         public void Listen(int Port, string Address, AddressFamily IpAddressFamily, WelroVo.Delegates.TlsAcceptor AcceptTls)
         {
+            // The licence is checked before any address is resolved or port opened.
+            LicenceChecks.CheckAcceptorLicence();
+            ListenBehindCheck(Port, Address, IpAddressFamily, AcceptTls);
+        }
+
+        internal void ListenBehindCheck(int Port, string Address, AddressFamily IpAddressFamily, WelroVo.Delegates.TlsAcceptor AcceptTls)
+        {
 #pragma warning disable CS0618
             int z2;
             IPAddress[] addresses = new IPAddress[1];
             IPAddress address;
             ServerListener listener;
 
-            // The licence is checked before any address is resolved or port opened.
-            LicenceChecks.CheckAcceptorLicence();
             address = DicomMediaUtilities.GetAnyAddress(IpAddressFamily);
 
             // A host name is only resolved when the family's any-address is IPAddress.Any; the
