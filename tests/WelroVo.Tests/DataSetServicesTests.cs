@@ -117,6 +117,9 @@ public class DataSetServicesTests
         using (var stream = File.Create(ours))
             directory.WriteToStreamInternal(stream, true, TransferSyntaxes.ExplicitVRLittleEndian, null, null, null);
 
+        // A DICOMDIR is Explicit VR Little Endian only (519, checked before the licence).
+        Assert.Equal(519, Assert.Throws<DicomException>(() => directory.Write(new MemoryStream(), TransferSyntaxes.ImplicitVRLittleEndian)).Code);
+
         string[] expected = { "PATIENT", "STUDY", "SERIES", "IMAGE", "STUDY", "SERIES", "IMAGE" };
         Assert.Equal(expected, RecordTypes(ours));
         // dcmtk's own directory of the same two files has the same records in the same order.

@@ -135,7 +135,8 @@ public class DataSetTests
         // Cut inside the pixel data value.
         var cut = new MemoryStream(whole, 0, whole.Length - 5);
         var ex = Assert.Throws<DicomException>(() => new DicomDataSet().ReadInternal(cut, null));
-        Assert.NotEqual(599, ex.Code);
+        // 58: the stream ended inside a value.
+        Assert.Equal(58, ex.Code);
     }
 
     [Theory]
