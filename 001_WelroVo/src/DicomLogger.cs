@@ -331,7 +331,7 @@ class DicomLogger
 				  (level.HasFlag(LogLevel.ELEMENTSOUT) && phase == ProcessPhase.Pending)))
 				return;
 
-			string text = new string('>', stream.Stage) + attribute.Tags + " " + attribute.VR + " : ";
+			string text = new string('>', stream.Stage()) + attribute.Tags + " " + attribute.VR + " : ";
 
 			// The two-character VR is packed into a 16-bit value, so this compares against
 			// sequences.

@@ -338,7 +338,7 @@ internal partial class ImageRenderer : IDisposable
     /// </summary>
     public bool CompressFile(string transferSyntax)
     {
-        if (!DicomMediaUtilities.IsCompressedTransferSyntax(transferSyntax))
+        if (!DicomMediaUtilities.IsEncapsulated(transferSyntax))
         {
             return true;
         }

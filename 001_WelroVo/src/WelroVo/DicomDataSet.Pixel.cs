@@ -212,7 +212,7 @@ namespace WelroVo
         state.Loader = this;
         state.TransferSyntaxes = new List<string>();
 
-        if (attribute.KeywordCode == Keyword.PixelData && DicomMediaUtilities.IsCustomTransferSyntax(DataSet.OriginalTS))
+        if (attribute.KeywordCode == Keyword.PixelData && DicomMediaUtilities.IsEncapsulated(DataSet.OriginalTS))
         {
           state.FrameCount = DataSet.FrameCount;
 
