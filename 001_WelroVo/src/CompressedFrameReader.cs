@@ -127,7 +127,10 @@ internal class CompressedFrameReader : FragmentCodec
                         fragmentList.Add(chunk);
                 }
 
-                Fragments.Add(fragmentList);
+                // Frames may be asked for in any order, so each list goes to its own frame's slot.
+                while (Fragments.Count <= index)
+                    Fragments.Add(new List<EmbeddedChunk>());
+                Fragments[index] = fragmentList;
             }
 
             _lastFramePosition = position;

@@ -106,7 +106,7 @@ internal class ReadStreamElement : FragmentCodec
 			if (BasicOffsetTable.Length > frame)
 			{
 				current = frame;
-				position = BasicOffsetTable[frame];
+				position = BasicOffsetTable[frame] + startPosition;
 			}
 			else
 			{
@@ -127,7 +127,10 @@ internal class ReadStreamElement : FragmentCodec
 						chunks.Add(chunk);
 				}
 
-				Fragments.Add(chunks);
+				// Frames may be asked for in any order, so each list goes to its own frame's slot.
+				while (Fragments.Count <= current)
+					Fragments.Add(new List<EmbeddedChunk>());
+				Fragments[current] = chunks;
 			}
 
 			lastPosition = position;

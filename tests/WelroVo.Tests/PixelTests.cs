@@ -116,4 +116,30 @@ public class PixelTests
             Assert.Null(ds.GetPixelStream(1));
         }
     }
+
+    /// <summary>
+    /// A file read with the file kept open leaves the pixels there and reads each frame on demand,
+    /// through the offset table when there is one and fragment by fragment when it is empty.
+    /// </summary>
+    [Theory]
+    [InlineData(null)]
+    [InlineData("dcmcrle")]
+    [InlineData("dcmcjpeg", "+el")]
+    [InlineData("dcmcjpeg", "+el", "-ot")]
+    public void Frames_OfAFileKeptOpen_AreReadOnDemand(string tool, params string[] options)
+    {
+        string file = DcmtkFile(16, 1, 0);
+        if (tool != null)
+        {
+            DataSetTests.Run(tool, options.Concat(new[] { file, file + ".c" }).ToArray());
+            file += ".c";
+        }
+        var ds = new DicomDataSet();
+        using var stream = File.OpenRead(file);
+        ds.ReadInternal(stream, new ReadBehaviours { CloseFilesAfterReading = false });
+
+        byte[] stored = Samples(16, 1);
+        for (int frame = Frames; frame >= 1; frame--)
+            Assert.Equal(Frame(stored, frame), ds.GetRawFrame(frame, false));
+    }
 }
