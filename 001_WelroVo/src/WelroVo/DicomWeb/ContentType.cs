@@ -103,7 +103,9 @@ namespace WelroVo.DicomWeb {
 			}
 		}
 
-		internal ContentType(System.Net.Http.Headers.MediaTypeHeaderValue v) : this(v.MediaType, DicomMediaUtilities.GetMediaTypeParameter(v, "type"), DicomMediaUtilities.GetMediaTypeParameter(v, "transfer-syntax")) {
+		// The explicit null weight binds this to the negotiation constructor below (three strings
+		// alone bind to the public MainType/SubType/TransferSyntax one, which leaves Type unset).
+		internal ContentType(System.Net.Http.Headers.MediaTypeHeaderValue v) : this(v.MediaType, DicomMediaUtilities.GetMediaTypeParameter(v, "type"), DicomMediaUtilities.GetMediaTypeParameter(v, "transfer-syntax"), null) {
 			Weight = (v as MediaTypeWithQualityHeaderValue)?.Quality ?? 1;
 		}
 		

@@ -37,11 +37,12 @@ namespace WelroVo.DicomWeb
         }
 
         /// <summary>
-        /// Every DICOM media type (native, JSON, XML, bulk data) in each syntax.
+        /// The media types a client accepts bulk data in (sent as Accept headers, so weights stay
+        /// within 0..1): the bulk data media types.
         /// </summary>
         internal static IEnumerable<ContentType> GetContentTypes()
         {
-            return ContentTypeList.ParseContentTypes(GetTransferSyntaxes(true, true));
+            return VisibleContentTypes();
         }
 
         /// <summary>
