@@ -11,9 +11,6 @@ namespace WelroVo.Tests;
 /// </summary>
 public class CodecTests
 {
-    // 8-bit JPEG is decoded by the library's own decoder, not by System.Drawing.
-    public CodecTests() => WelroVo.Codecs.JpegLossy.DecompressionType = CodecUsage.WelroVo;
-
     static byte[] Write(DicomDataSet ds, string syntax, object quality = null)
     {
         using var stream = new MemoryStream();
@@ -110,10 +107,16 @@ public class CodecTests
         else
             DataSetTests.Run(tool, option, source, compressed);
 
-        var ds = Read(File.ReadAllBytes(compressed));
-        Assert.Equal(syntax, ds.OriginalTS);
-        Assert.NotNull(ds.GetPixelStream(1));
-        AssertFrames(PixelTests.Samples(bits, planes), ds, bits, tolerance);
+        // 8-bit DCT JPEG is decoded by System.Drawing by default, or by the library's own decoder.
+        foreach (var decoder in new[] { CodecUsage.Windows, CodecUsage.WelroVo })
+        {
+            WelroVo.Codecs.JpegLossy.DecompressionType = decoder;
+            var ds = Read(File.ReadAllBytes(compressed));
+            Assert.Equal(syntax, ds.OriginalTS);
+            Assert.NotNull(ds.GetPixelStream(1));
+            AssertFrames(PixelTests.Samples(bits, planes), ds, bits, tolerance);
+        }
+        WelroVo.Codecs.JpegLossy.DecompressionType = CodecUsage.Windows;
     }
 
     [Fact]

@@ -87,8 +87,8 @@ namespace WelroVo
             }
             if (imageIsCopy) { image.Dispose(); }
             // LockBits returns 24 and 48 bpp RGB in blue, green, red order, so samples are swapped
-            // in place; the pixel size is 3 bytes for 8-bit and 6 bytes for 16-bit samples.
-            if (planes == 3) { BGR2RGB(Destination, bytes == 1 ? 3 : 6, Index); }
+            // in place; BGR2RGB takes the bytes per sample (1 for 8-bit, 2 for 16-bit).
+            if (planes == 3) { BGR2RGB(Destination, bytes, Index); }
             else
             {
                 if (bytes==1)
