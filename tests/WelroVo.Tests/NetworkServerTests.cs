@@ -37,7 +37,7 @@ internal sealed class Acceptor : IDisposable
                     server.Accept(socket, new NetworkStream(socket, true));
                 }
             }
-            catch (SocketException) { }
+            catch (Exception e) when (e is SocketException || e is InvalidOperationException) { }
         }) { IsBackground = true }.Start();
     }
 
