@@ -104,6 +104,27 @@ public class DataSetTests
         Assert.Equal("Test Element", ds[0x0011, 0x1010].Description);
     }
 
+    [Fact]
+    public void GetMinAndMax_ReadsSignedStoredBits_TakesCentiles_AndRescales()
+    {
+        var ds = new DicomDataSet
+        {
+            { Keyword.Rows, 2 }, { Keyword.Columns, 3 }, { Keyword.BitsAllocated, 16 }, { Keyword.BitsStored, 12 }, { Keyword.HighBit, 11 },
+            { Keyword.PixelRepresentation, 1 }, { Keyword.SamplesPerPixel, 1 }, { Keyword.PhotometricInterpretation, "MONOCHROME2" },
+            // 12-bit two's complement: 0x800 is -2048, 0xFFF is -1.
+            { Keyword.PixelData, new ushort[] { 0x0800, 0x0FFF, 0x0005, 0x0006, 0x0007, 0x07FF } },
+        };
+        ds.GetMinAndMax(out float min, out float max, 0, false, false);
+        Assert.Equal((-2048f, 2047f), (min, max));
+        // 20% of six samples drops one at each end.
+        ds.GetMinAndMax(out min, out max, 20, false, false);
+        Assert.Equal((-1f, 7f), (min, max));
+        ds.Add(Keyword.RescaleSlope, "2");
+        ds.Add(Keyword.RescaleIntercept, "-10");
+        ds.GetMinAndMax(out min, out max, 20, false, true);
+        Assert.Equal((-12f, 4f), (min, max));
+    }
+
     [Theory]
     [InlineData("--write-xfer-little", TransferSyntaxes.ExplicitVRLittleEndian)]
     [InlineData("--write-xfer-implicit", TransferSyntaxes.ImplicitVRLittleEndian)]
