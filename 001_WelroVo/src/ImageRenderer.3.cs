@@ -203,12 +203,13 @@ internal partial class ImageRenderer : IDisposable
     internal DicomDataSet SelectPresentationState(int frame)
     {
         // The current dataset takes priority when it applies to this frame; otherwise the first
-        // matching presentation state is used, or the empty dataset when none match.
+        // matching presentation state is used, or null when none match (every caller tests for
+        // null).
         if (currentDataSet != null && currentDataSet.IsPresentationStateFor(ExtractDataSet(this), frame))
             return currentDataSet;
 
         DicomDataSetCollection presentationStates = FindPresentationStates(frame);
-        return presentationStates.Count == 0 ? DicomDataSet.Empty : presentationStates[0];
+        return presentationStates.Count == 0 ? null : presentationStates[0];
     }
 
     #endregion Presenation State

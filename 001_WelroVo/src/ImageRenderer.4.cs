@@ -184,7 +184,7 @@ internal partial class ImageRenderer : IDisposable
         bool monochrome = this.EffectiveDisplayMode() == WelroVo.Enums.DisplayMode.Monochrome;
         int colourWidth = DicomGlobal.GetRegWord("ColourPixelWidth", 4);
         int pixelWidth = monochrome ? 1 : colourWidth;
-        DrawType drawType = monochrome ? DrawType.MONO8 : DrawType.RGB;
+        DrawType drawType = monochrome ? DrawType.MONO8 : DrawType.BGR;
         // Rounds each row's byte count up to a multiple of four, the row alignment GDI+ bitmaps
         // require; e.g. width 101 at 3 bytes per pixel gives 303, padded to 304.
         int stride = area.Width * pixelWidth + 3 & -4;
@@ -213,7 +213,7 @@ internal partial class ImageRenderer : IDisposable
             colourFormat = PixelFormat.Format24bppRgb;
         }
         PixelFormat pixelFormat = monochrome ? PixelFormat.Format8bppIndexed : colourFormat;
-        DrawType drawType = monochrome ? DrawType.MONO8 : DrawType.RGB;
+        DrawType drawType = monochrome ? DrawType.MONO8 : DrawType.BGR;
         int stride = area.Width * pixelWidth + 3 & -4;
         GCHandle gchandle = default(GCHandle);
         Bitmap result;

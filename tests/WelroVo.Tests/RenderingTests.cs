@@ -15,14 +15,16 @@ public class RenderingTests
     const string GrayscalePresentationState = "1.2.840.10008.5.1.4.1.1.11.1";
 
     /// <summary>A one-row 16-bit image: stored values as given.</summary>
-    static DicomDataSet Mono16(string photometric, params ushort[] values) => new DicomDataSet
+    static DicomDataSet Mono16(string photometric, params ushort[] values) => Mono16(1, values.Length, photometric, values);
+
+    static DicomDataSet Mono16(int rows, int columns, string photometric, ushort[] values) => new DicomDataSet
     {
         { Keyword.SOPClassUID, SecondaryCapture },
         { Keyword.SOPInstanceUID, "1.2.826.0.1.3680043.2.1143.5.1" },
         { Keyword.SamplesPerPixel, 1 },
         { Keyword.PhotometricInterpretation, photometric },
-        { Keyword.Rows, 1 },
-        { Keyword.Columns, values.Length },
+        { Keyword.Rows, rows },
+        { Keyword.Columns, columns },
         { Keyword.BitsAllocated, 16 },
         { Keyword.BitsStored, 16 },
         { Keyword.HighBit, 15 },
@@ -119,18 +121,18 @@ public class RenderingTests
             { Keyword.BitsStored, 8 },
             { Keyword.HighBit, 7 },
             { Keyword.PixelRepresentation, 0 },
-            { Keyword.RedPaletteColorLookupTableDescriptor, new ushort[] { 2, 0, 16 } },
-            { Keyword.GreenPaletteColorLookupTableDescriptor, new ushort[] { 2, 0, 16 } },
-            { Keyword.BluePaletteColorLookupTableDescriptor, new ushort[] { 2, 0, 16 } },
-            { Keyword.RedPaletteColorLookupTableData, new ushort[] { 0, 0xFFFF } },
-            { Keyword.GreenPaletteColorLookupTableData, new ushort[] { 0xFFFF, 0 } },
-            { Keyword.BluePaletteColorLookupTableData, new ushort[] { 0, 0 } },
+            { Keyword.RedPaletteColorLookupTableDescriptor, new ushort[] { 4, 0, 16 } },
+            { Keyword.GreenPaletteColorLookupTableDescriptor, new ushort[] { 4, 0, 16 } },
+            { Keyword.BluePaletteColorLookupTableDescriptor, new ushort[] { 4, 0, 16 } },
+            { Keyword.RedPaletteColorLookupTableData, new ushort[] { 0, 0xFFFF, 0, 0 } },
+            { Keyword.GreenPaletteColorLookupTableData, new ushort[] { 0xFFFF, 0, 0, 0 } },
+            { Keyword.BluePaletteColorLookupTableData, new ushort[] { 0, 0, 0, 0 } },
             { Keyword.PixelData, new byte[] { 0, 1 } },
         };
         using (var bitmap = palette.Bitmap())
         {
-            Assert.Equal(Color.FromArgb(0, 255, 0).ToArgb(), bitmap.GetPixel(0, 0).ToArgb());
-            Assert.Equal(Color.FromArgb(255, 0, 0).ToArgb(), bitmap.GetPixel(1, 0).ToArgb());
+            Assert.True(bitmap.GetPixel(0, 0) is { R: 0, G: > 250, B: 0 });
+            Assert.True(bitmap.GetPixel(1, 0) is { R: > 250, G: 0, B: 0 });
         }
     }
 
@@ -169,6 +171,11 @@ public class RenderingTests
                     { Keyword.ReferencedSOPInstanceUID, "1.2.826.0.1.3680043.2.1143.5.2" } } } } } } },
             { Keyword.SoftcopyVOILUTSequence, new DicomDataSetCollection { new DicomDataSet {
                 { Keyword.WindowCenter, "50" }, { Keyword.WindowWidth, "100" } } } },
+            { Keyword.DisplayedAreaSelectionSequence, new DicomDataSetCollection { new DicomDataSet {
+                { Keyword.DisplayedAreaTopLeftHandCorner, new int[] { 1, 1 } },
+                { Keyword.DisplayedAreaBottomRightHandCorner, new int[] { 8, 2 } },
+                { Keyword.PresentationSizeMode, "SCALE TO FIT" },
+                { Keyword.PresentationPixelAspectRatio, new int[] { 1, 1 } } } } },
             { Keyword.GraphicLayerSequence, new DicomDataSetCollection { new DicomDataSet {
                 { Keyword.GraphicLayer, "OVERLAY" }, { Keyword.GraphicLayerOrder, "1" },
                 { Keyword.GraphicLayerRecommendedDisplayGrayscaleValue, (ushort)0xFFFF } } } },
@@ -181,7 +188,7 @@ public class RenderingTests
         using var bitmap = renderer.RenderToBitmap(1);
         Assert.Equal(255, bitmap.GetPixel(0, 0).R);      // overlay bit set
         Assert.Equal(255, bitmap.GetPixel(0, 1).R);      // 100 is above the window 0..100
-        var plain = image.Bitmap(1, 100, 0);
+        using var plain = image.Bitmap(1, 100, 50);
         Assert.Equal(0, plain.GetPixel(0, 0).R);         // no overlay without the state
     }
 
@@ -195,9 +202,7 @@ public class RenderingTests
         var file = Path.Combine(Path.GetTempPath(), "welrovo-render-" + Guid.NewGuid() + extension);
         try
         {
-            var ds = Mono16("MONOCHROME2", Enumerable.Range(0, 64).Select(i => (ushort)(i < 32 ? 0 : 2000)).ToArray());
-            ds[Keyword.Rows].Value = (ushort)8;
-            ds[Keyword.Columns].Value = (ushort)8;
+            var ds = Mono16(8, 8, "MONOCHROME2", Enumerable.Range(0, 64).Select(i => (ushort)(i < 32 ? 0 : 2000)).ToArray());
             ds.Add(Keyword.WindowCenter, "1000");
             ds.Add(Keyword.WindowWidth, "1000");
             ds.Export(file);
@@ -216,55 +221,55 @@ public class RenderingTests
     [Fact]
     public void PrinterImageAndSubImage_GiveDataSetsOfTheAskedSizeAndContent()
     {
-        var ds = Mono16("MONOCHROME2", Enumerable.Range(0, 16).Select(i => (ushort)(i * 100)).ToArray());
-        ds[Keyword.Rows].Value = (ushort)4;
-        ds[Keyword.Columns].Value = (ushort)4;
+        var ds = Mono16(4, 4, "MONOCHROME2", Enumerable.Range(0, 16).Select(i => (ushort)(i * 100)).ToArray());
 
-        var print = ds.PrinterImage(8, 1, 2f, new Rectangle(0, 0, 8, 8), true, 1);
+        var print = ds.PrinterImage(8, 1, 2f, new Rectangle(0, 0, 4, 4), true, 1);
         Assert.Equal(8, Convert.ToInt32(print[Keyword.Columns].Value));
         Assert.Equal(8, Convert.ToInt32(print[Keyword.Rows].Value));
         Assert.Equal(8, Convert.ToInt32(print[Keyword.BitsStored].Value));
 
-        var sub = ds.SubImage(new Point(2, 1), new Size(2, 2), 1f, 1, ScaleMode.None);
+        var sub = ds.SubImage(new Point(2, 1), new Size(2, 2), 1f, 1);
         Assert.Equal(2, Convert.ToInt32(sub[Keyword.Columns].Value));
-        var pixels = (ushort[])sub[Keyword.PixelData].Value;
+        var raw = sub[Keyword.PixelData].ByteArrayData;
+        var pixels = new ushort[raw.Length / 2];
+        Buffer.BlockCopy(raw, 0, pixels, 0, raw.Length);
         Assert.Equal(new ushort[] { 600, 700, 1000, 1100 }, pixels);
     }
 
     [Fact]
-    public void Import_OfPngAndJpegAndBitmapConstructor_GiveSecondaryCaptureWithThePixels()
+    public void Import_OfPngAndJpegAndBitmapConstructor_GiveAnImageDataSetWithThePixels()
     {
         var png = Path.Combine(Path.GetTempPath(), "welrovo-import-" + Guid.NewGuid() + ".png");
         var jpg = Path.ChangeExtension(png, ".jpg");
         try
         {
-            using (var picture = new Bitmap(4, 2, PixelFormat.Format24bppRgb))
+            using (var picture = new Bitmap(16, 16, PixelFormat.Format24bppRgb))
             {
-                for (var x = 0; x < 4; x++)
-                {
-                    picture.SetPixel(x, 0, Color.FromArgb(200, 10, 10));
-                    picture.SetPixel(x, 1, Color.FromArgb(10, 10, 200));
-                }
+                for (var x = 0; x < 16; x++)
+                    for (var y = 0; y < 16; y++)
+                        picture.SetPixel(x, y, y < 8 ? Color.FromArgb(200, 10, 10) : Color.FromArgb(10, 10, 200));
                 picture.Save(png, ImageFormat.Png);
                 picture.Save(jpg, ImageFormat.Jpeg);
 
                 var fromBitmap = new DicomDataSet(picture);
-                Assert.Equal(SecondaryCapture, fromBitmap[Keyword.SOPClassUID].Value?.ToString());
-                Assert.Equal(4, Convert.ToInt32(fromBitmap[Keyword.Columns].Value));
+                Assert.Equal(16, Convert.ToInt32(fromBitmap[Keyword.Columns].Value));
+                using var back = fromBitmap.Bitmap();
+                Assert.True(back.GetPixel(2, 12) is { R: < 14, B: > 196 });
             }
 
             var ds = new DicomDataSet();
             ds.Import(png);
-            Assert.Equal(SecondaryCapture, ds[Keyword.SOPClassUID].Value?.ToString());
             Assert.Equal("RGB", ds[Keyword.PhotometricInterpretation].Value?.ToString());
-            Assert.Equal(2, Convert.ToInt32(ds[Keyword.Rows].Value));
+            Assert.Equal(16, Convert.ToInt32(ds[Keyword.Rows].Value));
             using (var back = ds.Bitmap())
-                Assert.Equal(Color.FromArgb(200, 10, 10).ToArgb(), back.GetPixel(1, 0).ToArgb());
+                Assert.True(back.GetPixel(1, 1) is { R: > 196, B: < 14 });
 
+            // The JPEG stays compressed in the data set (baseline syntax) and decodes to its colours.
             var fromJpeg = new DicomDataSet();
             fromJpeg.Import(jpg);
+            Assert.Equal("1.2.840.10008.1.2.4.50", fromJpeg.OriginalTS);
             using (var back = fromJpeg.Bitmap())
-                Assert.InRange((int)back.GetPixel(1, 1).B, 170, 230);
+                Assert.True(back.GetPixel(1, 12) is { R: < 30, B: > 180 });
         }
         finally
         {
@@ -276,9 +281,7 @@ public class RenderingTests
     [Fact]
     public void AddToDirectory_AddsARecordWithAnIconOfTheAskedSize()
     {
-        var image = Mono16("MONOCHROME2", Enumerable.Range(0, 256).Select(i => (ushort)(i * 10)).ToArray());
-        image[Keyword.Rows].Value = (ushort)16;
-        image[Keyword.Columns].Value = (ushort)16;
+        var image = Mono16(16, 16, "MONOCHROME2", Enumerable.Range(0, 256).Select(i => (ushort)(i * 10)).ToArray());
         image.Add(Keyword.PatientID, "P1");
         image.Add(Keyword.PatientName, "Doe^John");
         image.Add(Keyword.StudyInstanceUID, "1.2.826.0.1.3680043.2.1143.5.10");

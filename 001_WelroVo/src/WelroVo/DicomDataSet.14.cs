@@ -181,6 +181,8 @@ namespace WelroVo
             using var dicom = new ImageRenderer();
             dicom.LoadFile(FileName);
             CopyAttributes(dicom.DataSet, this, true, true);
+            // An imported JPEG keeps its encapsulated pixels, so their transfer syntax comes too.
+            SetTransferSyntax(dicom.DataSet.cacheKey);
         }
 
         /// <summary>
