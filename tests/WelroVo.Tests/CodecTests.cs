@@ -127,6 +127,12 @@ public class CodecTests
         ds.DecompressAll();
         AssertFrames(stored, ds, 16, 0);
 
+        // The static helper decodes one compressed frame into a caller's array.
+        Assert.Contains(TransferSyntaxes.RLELossless, WelroVo.Codecs.CodecGlobal.AvailableTransferSyntaxes(true, true));
+        var pixels = new ushort[PixelTests.Width * PixelTests.Height];
+        WelroVo.Codecs.CodecGlobal.Decompress(ds.GetPixelStream(2), pixels, new System.Drawing.Size(PixelTests.Width, PixelTests.Height), 16, 1, TransferSyntaxes.RLELossless);
+        Assert.Equal(PixelTests.Frame(stored, 2), pixels.SelectMany(BitConverter.GetBytes));
+
         ds.ChangeToDecompressed();
         Assert.False(Utils.IsEncapsulated(ds.OriginalTS));
         Assert.Null(ds.GetPixelStream(1));
