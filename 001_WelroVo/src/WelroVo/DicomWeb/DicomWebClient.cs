@@ -134,7 +134,9 @@ namespace WelroVo.DicomWeb
         internal static string Encode(SequencePath path, bool useNames)
         {
             var name = string.Join(".", path.ParentAttributes.Select(a => useNames && !string.IsNullOrEmpty(a.Keyword) ? a.Keyword : string.Format("{0:X4}{1:X4}", a.Group, a.Element)));
-            var value = path.TargetAttribute.Value;
+            // An attribute without data (RawData empty) is a return key, whatever its Value reads as
+            // (an empty US attribute reads as 0).
+            var value = path.TargetAttribute.RawData?.Length > 0 ? path.TargetAttribute.Value : null;
             var text = value is Array array && !(value is string) ? string.Join("\\", array.Cast<object>()) : value?.ToString() ?? "";
             return name + "=" + text;
         }
