@@ -130,6 +130,10 @@ public class DataSetServicesTests
         var back = new DicomDataSet();
         using (var stream = File.OpenRead(ours))
             back.ReadInternal(stream, null);
+        // The root offset is the byte position of the first record item in the file.
+        byte[] bytes = File.ReadAllBytes(ours);
+        int firstItem = Enumerable.Range(0, bytes.Length - 4).First(i => bytes[i] == 0xFE && bytes[i + 1] == 0xFF && bytes[i + 2] == 0x00 && bytes[i + 3] == 0xE0);
+        Assert.Equal((uint)firstItem, back[Keyword.OffsetOfTheFirstDirectoryRecordOfTheRootDirectoryEntity].GetFirstUInt32());
         var patient = Assert.Single(back.Children);
         Assert.Equal("P1", patient[Keyword.PatientID].String);
         Assert.Equal(new[] { "1.2.3.1", "1.2.3.2" }, patient.Children.Select(s => s[Keyword.StudyInstanceUID].String));
