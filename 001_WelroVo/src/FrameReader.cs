@@ -389,7 +389,7 @@ internal abstract class FrameReader : IDisposable
         int index = 0;
         if ( !shiftOddBytes )
         {
-          written += stream.TransferValue( phase, pixels, ref index, frameLength, WorkflowState.Idle, 0u );
+          written += stream.TransferValue( phase, pixels, ref index, frameLength, WorkflowState.Idle, stream.IsExplicitVr ? ( dataSet.BitsAllocated <= 8 ? 1u : 2u ) : 0u );
         }
         else if ( frameLength % 2u > 0u && ( i + 1 ) % 2 == 1 )
         {

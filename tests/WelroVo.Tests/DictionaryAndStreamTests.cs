@@ -39,13 +39,17 @@ public class DictionaryAndStreamTests
         Assert.Contains("(6000,3000) OW 0201\\0403", dump);
     }
 
-    // Odd-length text and UID (padded), a multi-valued string, US values and OB bytes.
+    // Odd-length text and UID (padded), a multi-valued string, US values and 16-bit pixels.
     const string Dump = @"(0008,0008) CS [ORIGINAL\PRIMARY]
 (0008,0018) UI [1.2.3]
 (0010,0020) LO [ODD]
 (0018,1310) US 0\256\256\0
+(0028,0002) US 1
+(0028,0010) US 1
+(0028,0011) US 2
+(0028,0100) US 16
 (0028,0106) US 7
-(0042,0011) OB 01\02\03\04
+(7fe0,0010) OW 0001\0203
 ";
 
     static string DataSetLines(string file) =>
@@ -72,8 +76,12 @@ public class DictionaryAndStreamTests
         built.Add(Keyword.SOPInstanceUID, "1.2.3");
         built.Add(Keyword.PatientID, "ODD");
         built.Add(Keyword.AcquisitionMatrix, new ushort[] { 0, 256, 256, 0 });
+        built.Add(Keyword.SamplesPerPixel, 1);
+        built.Add(Keyword.Rows, 1);
+        built.Add(Keyword.Columns, 2);
+        built.Add(Keyword.BitsAllocated, 16);
         built.Add(Keyword.SmallestImagePixelValue, 7);
-        built.Add(Keyword.EncapsulatedDocument, new byte[] { 1, 2, 3, 4 });
+        built.Add(Keyword.PixelData, new ushort[] { 0x0001, 0x0203 });
         string written = Path.Combine(Path.GetDirectoryName(dcmtkFile), "ours.dcm");
         using (var stream = File.Create(written))
             built.WriteToStreamInternal(stream, true, syntax, null, null, null);
