@@ -173,6 +173,14 @@ public class DataSetTests
         ds.Add(Keyword.PatientID, "PID-7");
         ds.Add(Keyword.StudyDate, "20240131");
         ds.Add(Keyword.ReferencedImageSequence, new DicomDataSetCollection { new DicomDataSet { { Keyword.ReferencedSOPInstanceUID, "1.2.3.4.5.8" } } });
+        ds.Add(Keyword.Rows, 2);
+        ds.Add(Keyword.Columns, 2);
+        ds.Add(Keyword.BitsAllocated, 16);
+        ds.Add(Keyword.BitsStored, 16);
+        ds.Add(Keyword.HighBit, 15);
+        ds.Add(Keyword.SamplesPerPixel, 1);
+        ds.Add(Keyword.PhotometricInterpretation, "MONOCHROME2");
+        ds.Add(Keyword.PixelData, new ushort[] { 0x0001, 0x0203, 0xfffe, 0x1234 });
 
         string file = Path.Combine(Directory.CreateTempSubdirectory("coreA").FullName, "w.dcm");
         using (var stream = File.Create(file))
@@ -186,6 +194,7 @@ public class DataSetTests
         Assert.Equal("20240131", values["0008,0020"]);
         Assert.Equal(syntax, values["0002,0010"]);
         Assert.Contains("(0008,1155) UI [1.2.3.4.5.8]", dump);
+        Assert.Contains("(7fe0,0010) OW 0001\\0203\\fffe\\1234", dump);
 
         // The public Write checks the syntax first (529 for one that is no UID), then the licence (599).
         Assert.Equal(529, Assert.Throws<DicomException>(() => ds.Write(new MemoryStream(), "1..2")).Code);
