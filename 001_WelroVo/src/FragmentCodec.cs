@@ -96,6 +96,15 @@ internal abstract class FragmentCodec : FrameReader
     return ConcatStreams( streams.ToArray() );
   }
 
+  private static void ToPlanar( System.Array data )
+  {
+    System.Array interleaved = (System.Array) data.Clone();
+    int plane = data.Length / 3;
+    for ( int i = 0; i < plane; i++ )
+      for ( int p = 0; p < 3; p++ )
+        data.SetValue( interleaved.GetValue( i * 3 + p ), p * plane + i );
+  }
+
   internal static Stream ConcatStreams( params Stream[] streams )
   {
     MemoryStream result = new MemoryStream();
@@ -119,6 +128,10 @@ internal abstract class FragmentCodec : FrameReader
     DecompressionArguments args = new DecompressionArguments( dataSet, source, buffer.Data, TransferSyntaxUid, request, frameNumber, dataSet.FrameCount );
     lock ( decompressor.LockObject() )
       decompressor.Decompress( args );
+    // Codecs that work on interleaved colour (their compressors are given planar data
+    // interleaved) decode interleaved, so a frame declared planar is put back plane by plane.
+    if ( dataSet.Planes == 3 && dataSet.PlanarConfig == 1 && decompressor.NeedsPlanarConfigTransform )
+      ToPlanar( buffer.Data );
     DecodedFrame frame = new DecodedFrame( buffer, dataSet, request );
     CacheFrame( frame, frameNumber, dataSet.FrameCount, dataSet, request, cache );
     return frame;

@@ -62,6 +62,7 @@ public class CodecTests
     [InlineData(TransferSyntaxes.DeflatedExplicitVRLittleEndian, 16, 1, 0, null)]
     [InlineData(TransferSyntaxes.JPEGLossless, 16, 1, 0, "dcmdjpeg")]
     [InlineData(TransferSyntaxes.JPEGLosslessFirstOrder, 8, 3, 0, "dcmdjpeg")]
+    [InlineData(TransferSyntaxes.JPEGLSLossless, 8, 3, 0, null)] // planar
     [InlineData(TransferSyntaxes.JPEGLSLossless, 16, 1, 0, "dcmdjpls")]
     [InlineData(TransferSyntaxes.JPEGLSLossy, 8, 3, 2, "dcmdjpls")]
     [InlineData(TransferSyntaxes.JPEGBaseline, 8, 1, 12, "dcmdjpeg")]
@@ -69,8 +70,9 @@ public class CodecTests
     [InlineData(TransferSyntaxes.JPEGExtended, 16, 1, 24, "dcmdjpeg")]
     public void Write_InSyntax_ReadsBack_AndDcmtkDecodesIt(string syntax, int bits, int planes, int tolerance, string dcmtkTool)
     {
-        // RGB is given planar to RLE, which keeps it so, and interleaved to the JPEG coders.
-        int planar = planes == 3 && syntax == TransferSyntaxes.RLELossless ? 1 : 0;
+        // RGB is given planar where marked (the JPEG coders code it interleaved and give it back
+        // planar), else interleaved.
+        int planar = planes == 3 && (syntax == TransferSyntaxes.RLELossless || dcmtkTool == null) ? 1 : 0;
         byte[] stored = PixelTests.Samples(bits, planes, planar);
         object quality = syntax == TransferSyntaxes.JPEGLSLossy ? 2 : null;
         byte[] file = Write(PixelTests.InMemory(bits, planes, planar), syntax, quality);
