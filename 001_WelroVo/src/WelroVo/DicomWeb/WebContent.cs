@@ -143,7 +143,7 @@ namespace WelroVo.DicomWeb
             {
                 transcode = true;
             }
-            else if (contentType.Type == ContentTypes.MultipartDicom.MainType)
+            else if (contentType.Type == ContentTypes.MultipartDicom.SubType)
             {
                 transcode = false;
             }
