@@ -241,7 +241,7 @@ internal abstract class PixelDataWriter : FrameWriterBase, IDataSetNotifier {
                 frameBuffer = DicomMediaUtilities.CreateArray<byte>(frameLength);
             }
             int offset = 0;
-            written += stream.TransferValue(phase, frameBuffer, ref offset, frameLength, WorkflowState.Idle, 0u);
+            written += stream.TransferValue(phase, frameBuffer, ref offset, frameLength, WorkflowState.Idle, stream.IsExplicitVr ? (dicomDataSet.BitsAllocated <= 8 ? 1u : 2u) : 0u);
             this.WriteFrame(frameBuffer, frame, dicomDataSet);
         }
         // Bytes beyond frameLength * frameCount are still read from the stream so its position

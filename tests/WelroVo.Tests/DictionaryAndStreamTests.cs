@@ -64,12 +64,12 @@ public class DictionaryAndStreamTests
         string dcmtkFile = DataSetTests.MakeFile(xferOption, Dump);
 
         var read = new DicomDataSet();
-        using (var stream = File.OpenRead(dcmtkFile))
-            read.ReadInternal(stream, new ReadBehaviours { CloseFilesAfterReading = false });
+        read.ReadInternal(new MemoryStream(File.ReadAllBytes(dcmtkFile)), null);
         Assert.Equal("ODD", read[Keyword.PatientID].String);
         Assert.Equal("1.2.3", read[Keyword.SOPInstanceUID].String);
         Assert.Equal(2, read[Keyword.ImageType].VM);
         Assert.Equal(7, Convert.ToInt32(read[Keyword.SmallestImagePixelValue].Value));
+        Assert.Equal(new ushort[] { 0x0001, 0x0203 }, ((Array)read[Keyword.PixelData].Value).Cast<ushort>());
 
         var built = new DicomDataSet();
         built.Add(Keyword.ImageType, @"ORIGINAL\PRIMARY");
