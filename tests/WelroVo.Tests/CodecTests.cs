@@ -141,6 +141,22 @@ public class CodecTests
         AssertFrames(stored, ds, 16, 0);
     }
 
+    /// <summary>Pixel data set as a stream per frame, native or compressed, is read from those streams.</summary>
+    [Fact]
+    public void SetPixelData_ReadsFramesFromTheGivenStreams()
+    {
+        byte[] stored = PixelTests.Samples(16, 1);
+        var native = PixelTests.InMemory(16, 1, 0);
+        native.SetPixelData(TransferSyntaxes.ExplicitVRLittleEndian, frame => new MemoryStream(PixelTests.Frame(stored, frame)));
+        AssertFrames(stored, native, 16, 0);
+
+        var rle = Read(Write(PixelTests.InMemory(16, 1, 0), TransferSyntaxes.RLELossless));
+        var compressed = PixelTests.InMemory(16, 1, 0);
+        compressed.SetPixelData(TransferSyntaxes.RLELossless, frame => rle.GetPixelStream(frame));
+        Assert.Equal(TransferSyntaxes.RLELossless, compressed.OriginalTS);
+        AssertFrames(stored, compressed, 16, 0);
+    }
+
     /// <summary>A 32-bit bottom-up TGA of the first frame of the RGB samples.</summary>
     static byte[] Tga(byte[] rgb)
     {
