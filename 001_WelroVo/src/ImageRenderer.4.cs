@@ -191,7 +191,7 @@ internal partial class ImageRenderer : IDisposable
         byte[] array = this.RenderPixels(null, null, area, drawType, matrix, area, stride, pixelWidth, 8, null, true, PixelBufferKind.Second, level, true, true, wholeImage);
         holder.Handle = GCHandle.Alloc(array, GCHandleType.Pinned);
         SKBitmap skbitmap = new SKBitmap();
-        SKImageInfo info = new SKImageInfo(area.Width, area.Height, SKColorType.Bgra8888, SKAlphaType.Unpremul);
+        SKImageInfo info = new SKImageInfo(area.Width, area.Height, SKColorType.Bgra8888, SKAlphaType.Opaque);
         // The pinned array must outlive the SKBitmap, so the handle is released by the holder's
         // callback when Skia lets go of the pixels, not here.
         skbitmap.InstallPixels(info, holder.Handle.AddrOfPinnedObject(), info.RowBytes, new SKBitmapReleaseDelegate(holder.Release), null);

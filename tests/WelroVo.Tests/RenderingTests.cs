@@ -46,6 +46,8 @@ public class RenderingTests
         Assert.Equal(3, sk.Width);
         Assert.Equal(0, sk.GetPixel(1, 0).Red);
         Assert.Equal(255, sk.GetPixel(2, 0).Red);
+        using var shown = SkiaSharp.SKBitmap.Decode(sk.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100));
+        Assert.Equal(255, shown.GetPixel(1, 0).Alpha);   // opaque, not transparent
     }
 
     [Fact]
