@@ -172,7 +172,7 @@ public class RenderingTests
                     { Keyword.ReferencedSOPClassUID, SecondaryCapture },
                     { Keyword.ReferencedSOPInstanceUID, "1.2.826.0.1.3680043.2.1143.5.2" } } } } } } },
             { Keyword.SoftcopyVOILUTSequence, new DicomDataSetCollection { new DicomDataSet {
-                { Keyword.WindowCenter, "50" }, { Keyword.WindowWidth, "100" } } } },
+                { Keyword.WindowCenter, "200" }, { Keyword.WindowWidth, "400" } } } },
             { Keyword.DisplayedAreaSelectionSequence, new DicomDataSetCollection { new DicomDataSet {
                 { Keyword.DisplayedAreaTopLeftHandCorner, new int[] { 1, 1 } },
                 { Keyword.DisplayedAreaBottomRightHandCorner, new int[] { 8, 2 } },
@@ -189,7 +189,7 @@ public class RenderingTests
         renderer.SetDataSet(ps);
         using var bitmap = renderer.RenderToBitmap(1);
         Assert.Equal(255, bitmap.GetPixel(0, 0).R);      // overlay bit set
-        Assert.Equal(255, bitmap.GetPixel(0, 1).R);      // 100 is above the window 0..100
+        Assert.InRange((int)bitmap.GetPixel(0, 1).R, 55, 75);   // 100 in the state's window 0..400
         using var plain = image.Bitmap(1, 100, 50);
         Assert.Equal(0, plain.GetPixel(0, 0).R);         // no overlay without the state
     }
