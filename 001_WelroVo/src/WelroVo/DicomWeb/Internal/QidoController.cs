@@ -79,7 +79,7 @@ namespace WelroVo.DicomWeb.Internal
                 server.RaiseQidoReceived(e);
 
             var found = e.Results ?? new DicomDataSetCollection();
-            if (found.Count > e.Limit + e.Offset)
+            if (found.Count > (long)e.Limit + e.Offset)
                 e.Warnings.Add("The number of results exceeded the maximum supported by the server. Additional results can be requested.");
             var results = new DicomDataSetCollection { found.Skip(e.Offset).Take(e.Limit) };
 
