@@ -260,6 +260,7 @@ internal class EncapsulatedPixelData : FragmentCodec, FrameReader.IFrameContextP
 
     internal virtual Stream GetFrameStream(ImageTranscoder transcoder, int frameIndex, object quality, DicomDataSet dataSet, bool concurrent) {
         Array array = null;
+        DecodedFrame frame = null;
         DicomDataSet dicomDataSet;
         // When source and target syntax match and no transcode is required, the existing fragment
         // is copied unchanged rather than decoded and recompressed.
@@ -295,9 +296,8 @@ internal class EncapsulatedPixelData : FragmentCodec, FrameReader.IFrameContextP
 
             array = interleaved;
         } else {
-            using(var frame = DispatchFrame(frameIndex + 1, dicomDataSet, (PixelRequest) null, concurrent)) {
-                array = frame.GetArray();
-            }
+            frame = DispatchFrame(frameIndex + 1, dicomDataSet, (PixelRequest) null, concurrent);
+            array = frame.GetArray();
         }
 
         // A mask of all ones would leave every value unchanged, so masking is skipped in that
@@ -326,6 +326,10 @@ internal class EncapsulatedPixelData : FragmentCodec, FrameReader.IFrameContextP
             var data = new CompressionArguments(ImageRenderer.ExtractDataSet(renderer), dataSet, array, stream, transcoder.SourceSyntax, quality, writeBehaviours);
             transcoder.Compressor.Compress(data);
         }
+
+        // An uncached frame's array goes back to the pool shared by all threads only once the
+        // compressor has read it.
+        frame?.Dispose();
 
         // The stream is rewound so later readers start at the first compressed byte.
         if(stream.CanSeek) {

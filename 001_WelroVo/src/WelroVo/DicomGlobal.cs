@@ -250,7 +250,10 @@ namespace WelroVo
             usePerformanceCounters = false;
             lockGdiOperations = false;
             defaultFFmpegFilter = "yadif=deint=interlaced";
-            reuseOnlyExactArraySize = false;
+            // Pooled frame buffers are shared by all threads, and their users (GetRawFrame, the
+            // byte/ushort converters, the decoders) take the whole array as the frame, so only an
+            // array of exactly the asked length may be handed out again.
+            reuseOnlyExactArraySize = true;
             reUseArrays = true;
             failOnSuspiciousPreamble = false;
             preambleFileSignatures = new List<FileSignature>
