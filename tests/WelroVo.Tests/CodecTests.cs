@@ -58,6 +58,7 @@ public class CodecTests
     /// </summary>
     [Theory]
     [InlineData(TransferSyntaxes.RLELossless, 16, 1, 0, "dcmdrle")]
+    [InlineData(TransferSyntaxes.RLELossless, 8, 1, 0, "dcmdrle")] // small frame: coded larger than the samples
     [InlineData(TransferSyntaxes.RLELossless, 8, 3, 0, "dcmdrle")] // planar
     [InlineData(TransferSyntaxes.DeflatedExplicitVRLittleEndian, 16, 1, 0, null)]
     [InlineData(TransferSyntaxes.JPEGLossless, 16, 1, 0, "dcmdjpeg")]
@@ -221,5 +222,19 @@ public class CodecTests
             ds.Export(back, format, null);
             Assert.Equal(document, back.ToArray().Take(document.Length));
         }
+    }
+    /// <summary>The offsets of the RLE segments a frame does not use are 0 (PS3.5 G.5), even when the pooled buffer held old data.</summary>
+    [Fact]
+    public void Rle_UnusedSegmentOffsets_AreZero()
+    {
+        var pool = System.Buffers.ArrayPool<byte>.Shared;
+        var used = Enumerable.Range(0, 64).Select(_ => pool.Rent(64 + 4 * PixelTests.Width * PixelTests.Height)).ToList();
+        used.ForEach(junk => { Array.Fill(junk, (byte)0xFF); pool.Return(junk); });
+        byte[] file = Write(PixelTests.InMemory(16, 1, 0), TransferSyntaxes.RLELossless);
+
+        byte[] header = { 2, 0, 0, 0, 64, 0, 0, 0 };
+        int start = file.AsSpan().IndexOf(header);
+        Assert.True(start > 0);
+        Assert.All(file.AsSpan(start + 12, 52).ToArray(), b => Assert.Equal(0, b));
     }
 }

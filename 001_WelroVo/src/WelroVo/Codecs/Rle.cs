@@ -167,13 +167,15 @@ namespace WelroVo.Codecs
           break;
       }
 
-      // Worst case literal coding adds one control byte per 128 bytes, plus the 64-byte header;
-      // the 20% margin covers that.
-      var dest = Utils.RentByteArray((uint)(source.Length * 1.2));
+      // Worst case is two bytes a sample (a lone sample at a row end costs a control byte too),
+      // plus the 64-byte header.
+      var dest = Utils.RentByteArray((uint)(64 + source.Length * 2));
       var width = args.Size.Width;
       var height = args.Size.Height;
       // Encoded data starts after the fixed 64-byte header of count plus 15 offsets.
       var DestIndex = 64;
+      // The pooled buffer may hold old data; offsets of unused segments must be 0.
+      Array.Clear(dest, 0, 64);
       BitConverter.GetBytes((uint)args.Planes * segment).CopyTo(dest, 0);
 
       uint stride;
