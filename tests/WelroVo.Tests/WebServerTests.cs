@@ -239,11 +239,8 @@ public class WebServerTests
 
         Assert.Equal(HttpStatusCode.OK, workItems.Create(item, DicomDataEncoding.Json).StatusCode);
         Assert.Equal(HttpStatusCode.OK, workItems.ChangeState(UPSState.INPROGRESS, transaction).StatusCode);
-        var found = new WorkItemWebClient(Base + "/worklist") { ServerCertificateCustomValidationCallback = WebFixture.AcceptLoopback, IncludeAll = false }
-            .Query(new DicomDataSet { { Keyword.PatientID, "UPS-1" } });
-        Assert.Equal(uid, found.Single().InstanceUID);
-        using (var client = WebFixture.Client("application/dicom+json"))
-            Assert.Equal(uid, new RestfulResponse(client.GetAsync($"{Base}/workitems/{uid}").Result.Content).Results.Single().InstanceUID);
+        Assert.Equal(uid, workItems.Query(new DicomDataSet { { Keyword.PatientID, "UPS-1" } }).Single().InstanceUID);
+        Assert.Equal(uid, workItems.Retrieve(uid).InstanceUID);
         Assert.Equal(HttpStatusCode.OK, workItems.RequestCancel(uid, new DicomDataSet { { Keyword.ReasonForCancellation, "test" } }).StatusCode);
 
         Assert.Equal(new[] { WorkItemOperation.Create, WorkItemOperation.ChangeState, WorkItemOperation.Search, WorkItemOperation.Retreive, WorkItemOperation.RequestCancellation },

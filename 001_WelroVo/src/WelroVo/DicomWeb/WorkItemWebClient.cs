@@ -419,7 +419,7 @@ namespace WelroVo.DicomWeb
                         httpClient.DefaultRequestHeaders.Add(keyValuePair.Key, keyValuePair.Value);
 
                 AddAcceptHeaders(httpClient, RestfulResponse.XMLResponseMultiPart);
-                string url = Destination.TrimEnd('/') + "/workitem?" + TransactionUID;
+                string url = Destination.TrimEnd('/') + "/" + TransactionUID;
                 Result=httpClient.PostAsync(url, RestfulRequest.ToHttpContent(content) as System.Net.Http.MultipartContent).Result;
                 return Result;
             }
@@ -478,7 +478,7 @@ namespace WelroVo.DicomWeb
                         httpClient.DefaultRequestHeaders.Add(keyValuePair.Key, keyValuePair.Value);
 
                 //The response SHOULD contain exactly one instance of the requested DICOM Attribute.
-                AddAcceptHeaders(new List<string> {WelroVo.UIDs.TransferSyntaxes.ExplicitVRLittleEndian}, httpClient);
+                AddAcceptHeaders(httpClient, RestfulResponse.XMLResponseMultiPart);
                 Result = httpClient.GetAsync(url).Result;
                 // FirstOrDefault returns null when the body has no data sets, so callers must
                 // handle a null result despite the non-nullable return type.

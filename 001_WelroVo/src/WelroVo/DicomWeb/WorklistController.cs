@@ -365,7 +365,7 @@ namespace WelroVo.DicomWeb
         }
 
 
-        [Route("worklist/")]
+        [Route("workitems/")]
         [HttpGet]
         public IActionResult GetWorkitems()
         {
