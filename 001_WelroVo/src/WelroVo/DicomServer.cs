@@ -702,7 +702,7 @@ namespace WelroVo
         {
             string affectedSOPClassUID;
             UInt16 command;
-            WelroVo.DicomDataSet commandSet, returnSet;
+            WelroVo.DicomDataSet commandSet;
             WelroVo.EventArguments.OperationBaseArgs opArgs;
             WelroVo.Enums.QueryRoot root;
             WelroVo.Enums.QueryLevel level;

@@ -23,26 +23,12 @@ namespace WelroVo.DicomWeb
                 .ToList();
         }
 
-        internal static IEnumerable<string> VisibleContentTypes(bool compressed, bool uncompressed)
-        {
-            return GetTransferSyntaxes(compressed, uncompressed);
-        }
-
         /// <summary>
         /// The bulk data media types: multipart application/octet-stream in each syntax.
         /// </summary>
         internal static ContentTypeList VisibleContentTypes()
         {
             return new ContentTypeList(GetTransferSyntaxes(true, true).Select(ts => new ContentType(ContentTypes.MultipartOctetStream.SubType, ts, null, true)));
-        }
-
-        /// <summary>
-        /// The media types a client accepts bulk data in (sent as Accept headers, so weights stay
-        /// within 0..1): the bulk data media types.
-        /// </summary>
-        internal static IEnumerable<ContentType> GetContentTypes()
-        {
-            return VisibleContentTypes();
         }
 
         /// <summary>

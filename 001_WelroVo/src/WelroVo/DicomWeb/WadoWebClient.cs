@@ -190,7 +190,7 @@ namespace WelroVo.DicomWeb
 
                 // Content types with no transfer syntax are kept alongside the configured ones, so
                 // they are still accepted in the reply.
-                new ContentTypeList(TransferSyntaxLister.GetContentTypes()
+                new ContentTypeList(TransferSyntaxLister.VisibleContentTypes()
                         .Where(t => TransferSyntaxes.Contains(t.TransferSyntax) || string.IsNullOrEmpty(t.TransferSyntax)))
                     .AddAcceptHeaders(client);
 

@@ -362,7 +362,7 @@ namespace WelroVo.DicomWeb
 
         /// <summary>
         /// The request message body SHALL contain one or more data set elements to update on the target work item.
-        /// The request message must contain the UID of the transaction as a query parameter in the URI: {BaseURL}/workitems/{WorkitemInstanceUID}?transaction-uid={TransactionUID}
+        /// The request goes to {Destination}/{TransactionUID}, the server's workitems/{transactionUID} route.
         /// If the relevant work item  state was in SCHEDULED state when creating the target resource, the request message body MAY include
         /// non-zero length sequence element values that refer to existing Items (as well as additional new Items)
         /// </summary>
@@ -514,7 +514,7 @@ namespace WelroVo.DicomWeb
             WebContent? content;
          
             // ReasonForCancellation may be null, in which case the collection holds a single null
-            // entry for WebContent.Create to encode.
+            // entry for WebContent.CreateFromDataSets to encode.
             content = WebContent.CreateFromDataSets(new DicomDataSetCollection() { ReasonForCancellation},
                                         _ => new ContentTypeList(ReturnContentTypeForEncoding(Encoding, TransferSyntax)),
                                         (binary, _) => new ContentTypeList(new ContentType(ContentTypes.MultipartOctetStream.SubType, binary ? TransferSyntax : "", null, true)),

@@ -470,7 +470,7 @@ namespace WelroVo.DicomWeb
 
                 // The candidate list holds the supported types first, then every default type.
                 // SelectContentType picks the transfer syntax from this list based on the request.
-                ContentTypeList supportedContentTypes = ContentTypeList.ParseContentTypes(TransferSyntaxLister.VisibleContentTypes(true, true));
+                ContentTypeList supportedContentTypes = ContentTypeList.ParseContentTypes(TransferSyntaxLister.GetTransferSyntaxes(true, true));
                 ContentTypeList candidates = new ContentTypeList(supportedContentTypes);
                 candidates.AddRange(TransferSyntaxLister.VisibleContentTypes());
 
@@ -484,8 +484,8 @@ namespace WelroVo.DicomWeb
                 else
                     webServer.RaiseWorklistReceived(eventArgs);
 
-                // Each returned dataset is typed by the supported list. The attribute filter
-                // callback from the server lets the host trim attributes before they are sent.
+                // Each returned dataset is typed by the supported list. The server's bulk data URL
+                // callback gives the BulkDataURI of each bulk data attribute.
                 return new HttpResponseMessageResult(CreateMultipartResponse(eventArgs.Results,
                                                             dataSet => supportedContentTypes.ForDataSet(dataSet),
                                                             (flag, text) => TransferSyntaxLister.VisibleContentTypes(),

@@ -103,7 +103,7 @@ namespace WelroVo.DicomWeb.Internal
                 return new HttpResponseMessageResult(new HttpResponseMessage(HttpStatusCode.BadRequest));
             // The list parsed with both flags set is also used below to pick each data set's part
             // type, while lct adds the default visible types for negotiation only.
-            ContentTypeList visibleTypes = ContentTypeList.ParseContentTypes(TransferSyntaxLister.VisibleContentTypes(true, true));
+            ContentTypeList visibleTypes = ContentTypeList.ParseContentTypes(TransferSyntaxLister.GetTransferSyntaxes(true, true));
             ContentTypeList lct = new ContentTypeList(visibleTypes);
             lct.AddRange(TransferSyntaxLister.VisibleContentTypes());
             // The transfer syntax passed in comes from matching the Accept header against the
