@@ -357,8 +357,8 @@ namespace WelroVo
 			OpenAssociation(association, DicomOperation.C_GET);
 			association.Get(Root, Request, NoBulkData);
 			CloseAssociation(association);
-			// The instances are read inside the using block, before the association is
-			// disposed.
+			// The instances are read here, before the caller's using block disposes the
+			// association.
 			return association.ReturnedInstances;
 		}
 
