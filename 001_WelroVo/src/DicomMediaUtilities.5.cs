@@ -352,7 +352,7 @@ internal static partial class DicomMediaUtilities
     internal static ushort GetElement(Keyword keyword) => (ushort) ((uint) keyword & ushort.MaxValue);
 
     /// <summary>
-    /// Treats MPEG-2, MPEG-4, unrecognised names and "IMPORT" alike.
+    /// Treats MPEG-2, MPEG-4, native (not encapsulated) syntaxes and "IMPORT" alike.
     /// </summary>
     internal static bool IsReservedName(string s) => IsMpeg2TransferSyntax(s) || IsMpeg4TransferSyntax(s) || !IsEncapsulated(s) || s == "IMPORT";
 

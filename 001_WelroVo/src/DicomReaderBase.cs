@@ -55,7 +55,7 @@ internal abstract class DicomReaderBase : DicomStreamBase
     /// </summary>
     internal override ReadBehaviours ReadBehaviours()
     {
-        // Behaviours are parsed from the global default on first use and then cached.
+        // Behaviours are copied from the global default on first use and then cached.
         return this.readBehaviours ?? (this.readBehaviours = WelroVo.ReadBehaviours.Clone(DicomGlobal.DefaultReadBehaviour));
     }
 
@@ -136,7 +136,7 @@ internal abstract class DicomReaderBase : DicomStreamBase
         var includeLength = true;
         var bufferLast = 0;
 
-        if ((whereTo == ProcessPhase.Pending) && dataSet.IsDirectory(whereTo))
+        if ((whereTo == ProcessPhase.Pending) && dataSet.IsDirectoryRoot(whereTo))
         {
             dataSet.PrepareDirectory(this.transferSyntax, this.overrideDataSet);
         }
@@ -384,7 +384,7 @@ internal abstract class DicomReaderBase : DicomStreamBase
         {
             dataSet.sourceDataSet = part10Data;
 
-            if (dataSet.IsDirectory(whereTo))
+            if (dataSet.IsDirectoryRoot(whereTo))
             {
                 dataSet.WalkDirectoryRecords(this);
             }

@@ -17,7 +17,7 @@ internal abstract class FrameReader : IDisposable
   internal bool IsCached;
   protected string transferSyntaxUid;
   protected ItemCache<DecodedFrame>[] FrameCache;
-  private CVRType valueRepresentation = CVRType.Unknown;
+  private CVRType valueRepresentation = CVRType.Unspecified;
   internal List<Stream> PendingStreams = new List<Stream>();
 
   protected FrameReader()

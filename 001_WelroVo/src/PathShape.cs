@@ -86,8 +86,8 @@ internal class PathShape : IDrawingSurface, IDisposable
 
     public void ZoomAt(RectangleF rect, float startAngle, float sweepAngle)
     {
-        // Both angles are negated before normalizing, so positive input angles run opposite to the
-        // usual GDI+ direction.
+        // The angles come in radians and are negated and turned into degrees, as in
+        // GdiPathTarget.AddArc.
         float start = WelroVo.Utils.RadiansToDegrees((double)-startAngle);
         float sweep = WelroVo.Utils.RadiansToDegrees((double)-sweepAngle);
         this.GetPath().AddArc(rect, start, sweep);

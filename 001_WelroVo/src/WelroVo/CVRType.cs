@@ -194,12 +194,12 @@ namespace WelroVo
             UT = 0x5554,
             UV = 0x5556,
 
-            ProprietaryTwo = 0x5A32,
-            ProprietaryThree = 0x5A33,
+            USorSS = 0x5A32,
+            USorOW = 0x5A33,
             ProprietaryFour = 0x5A34,
             ProprietaryFive = 0x5A35,
 
-            PersonDataCode = 0x5044,
+            OBorOW = 0x5044,
             NoneCode = 0x4E4F,
             Blank = 0x2020, // blank
             QuestionPair = 0x3F3F, // ??
@@ -212,26 +212,7 @@ namespace WelroVo
         /// and turns into OW elsewhere; US-or-SS (Z2) and US-or-OW (Z3) read with a 2 byte length
         /// (ValidateVR) as 16-bit values (ParseVrTypeCode).
         /// </summary>
-        public const UInt16
-            Unspecified = 0,
-            Empty = Unspecified,
-            Unknown = Unspecified,
-            None = Unspecified,
-            OBorOW = PersonDataCode,
-            USorSS = ProprietaryTwo,
-            USorOW = ProprietaryThree;
-
-        /// <summary>
-        /// The same codes under the RT_ names that the element-reading switches use.
-        /// </summary>
-        public const UInt16
-            RT_AE = AE, RT_AS = AS, RT_AT = AT, RT_CS = CS, RT_DA = DA, RT_DS = DS, RT_DT = DT,
-            RT_FL = FL, RT_FD = FD, RT_IS = IS, RT_LO = LO, RT_LT = LT, RT_OB = OB, RT_OD = OD,
-            RT_OF = OF, RT_OL = OL, RT_OV = OV, RT_OW = OW, RT_PN = PN, RT_SH = SH, RT_SL = SL,
-            RT_SQ = SQ, RT_SS = SS, RT_ST = ST, RT_SV = SV, RT_TM = TM, RT_UC = UC, RT_UI = UI,
-            RT_UL = UL, RT_UN = UN, RT_UR = UR, RT_US = US, RT_UT = UT, RT_UV = UV,
-            RT_Z2 = ProprietaryTwo, RT_Z3 = ProprietaryThree,
-            RT_NO = NoneCode, RT_Blank = Blank, RT_Unknown = QuestionPair, RT_IU = ImplicitUidCode;
+        public const UInt16 Unspecified = 0;
 
         #region CVRType Validators
 

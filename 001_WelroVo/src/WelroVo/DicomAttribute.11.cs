@@ -22,47 +22,47 @@ namespace WelroVo
             {
                 // These VRs use a 2 byte reserved field followed by a 4 byte length in explicit VR
                 // encoding.
-                case CVRType.RT_NO:
-                case CVRType.RT_OB:
-                case CVRType.RT_OF:
-                case CVRType.RT_OL:
-                case CVRType.RT_OW:
-                case CVRType.RT_SQ:
-                case CVRType.RT_UN:
-                case CVRType.RT_UR:
-                case CVRType.RT_UT:
+                case CVRType.NoneCode:
+                case CVRType.OB:
+                case CVRType.OF:
+                case CVRType.OL:
+                case CVRType.OW:
+                case CVRType.SQ:
+                case CVRType.UN:
+                case CVRType.UR:
+                case CVRType.UT:
                     return true;
 
-                case CVRType.RT_AE:
-                case CVRType.RT_AS:
-                case CVRType.RT_AT:
-                case CVRType.RT_CS:
-                case CVRType.RT_DA:
-                case CVRType.RT_DS:
-                case CVRType.RT_DT:
-                case CVRType.RT_FD:
-                case CVRType.RT_FL:
-                case CVRType.RT_IS:
-                case CVRType.RT_LO:
-                case CVRType.RT_LT:
-                case CVRType.RT_PN:
-                case CVRType.RT_SH:
-                case CVRType.RT_SL:
-                case CVRType.RT_SS:
-                case CVRType.RT_ST:
-                case CVRType.RT_TM:
-                case CVRType.RT_UI:
-                case CVRType.RT_UL:
-                case CVRType.RT_US:
-                case CVRType.RT_Z2:
-                case CVRType.RT_Z3:
+                case CVRType.AE:
+                case CVRType.AS:
+                case CVRType.AT:
+                case CVRType.CS:
+                case CVRType.DA:
+                case CVRType.DS:
+                case CVRType.DT:
+                case CVRType.FD:
+                case CVRType.FL:
+                case CVRType.IS:
+                case CVRType.LO:
+                case CVRType.LT:
+                case CVRType.PN:
+                case CVRType.SH:
+                case CVRType.SL:
+                case CVRType.SS:
+                case CVRType.ST:
+                case CVRType.TM:
+                case CVRType.UI:
+                case CVRType.UL:
+                case CVRType.US:
+                case CVRType.USorSS:
+                case CVRType.USorOW:
                     return false;
 
                 // Blank, unknown and IU VRs are logged and read with a 2 byte length instead of
                 // failing the parse.
-                case CVRType.RT_Blank:
-                case CVRType.RT_Unknown:
-                case CVRType.RT_IU:
+                case CVRType.Blank:
+                case CVRType.QuestionPair:
+                case CVRType.ImplicitUidCode:
                     DicomLogger.LogMessage(null, LogLevel.WARNING,
                         "Invalid VR detected - treated as 2 byte - '" + A_1 + "'");
                     return false;
@@ -96,8 +96,8 @@ namespace WelroVo
 
             switch (A_1)
             {
-                case CVRType.RT_DS:
-                case CVRType.RT_IS:
+                case CVRType.DS:
+                case CVRType.IS:
                     return true;
                 default:
                     return false;
@@ -108,9 +108,9 @@ namespace WelroVo
         {
             switch (A_1)
             {
-                case CVRType.RT_DA:
-                case CVRType.RT_DT:
-                case CVRType.RT_TM:
+                case CVRType.DA:
+                case CVRType.DT:
+                case CVRType.TM:
                     return true;
                 default:
                     return false;
@@ -130,7 +130,7 @@ namespace WelroVo
             if (A_2 != ProcessPhase.Unset) return pixels != null;
 
             // Only a writable Pixel Data element (7FE0,0010) can have its length accepted while
-            // pending; every other tag is rejected here.
+            // reading; every other tag is rejected here.
             if (this._Group != 0x7FE0) return false;
             if (this._Element != 0x0010) return false;
             if (isReadOnly) return false;

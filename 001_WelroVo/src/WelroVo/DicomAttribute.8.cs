@@ -15,7 +15,7 @@ namespace WelroVo
          data = null;
          sequence = null;
          IsEmptyValue = false;
-         VR2 = CVRType.Empty;
+         VR2 = CVRType.Unspecified;
          pixels = null;
          ParentDataSet = dataSet;
          IsDirty = true;

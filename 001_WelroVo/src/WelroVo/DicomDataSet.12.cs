@@ -58,21 +58,6 @@ namespace WelroVo
 		}
 
 
-		/// <summary>
-		/// A directory being read is one whose file meta names the Media Storage Directory class;
-		/// one being written is a DICOMDIR (root offset present) or a file-set built by
-		/// AddToDirectory.
-		/// </summary>
-		internal bool IsDirectory(ProcessPhase phase)
-		{
-			if (phase == ProcessPhase.Unset)
-				return sourceDataSet != null && sourceDataSet[Keyword.MediaStorageSOPClassUID].String == (string)SOPClasses.MediaStorageDirectory;
-			return SOPClass == (string)SOPClasses.MediaStorageDirectory || GetAttributeByKeyword(Keyword.FileSetID).Exists;
-		}
-
-		/// <summary>A DICOMDIR is always encoded in Explicit VR Little Endian (PS3.10).</summary>
-		internal bool RequiresExplicitLittleEndian(ProcessPhase phase) => IsDirectory(phase);
-
 		internal void PrepareDirectory(string tsUid, DicomDataSet full)
 		{
 			uint lastOffset = 0;

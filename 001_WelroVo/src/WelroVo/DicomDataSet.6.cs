@@ -346,7 +346,7 @@ namespace WelroVo {
             // A dataset that must be written in Explicit VR Little Endian is rejected with code
             // 519 if any other syntax is asked for. This check runs before the transfer syntax
             // support check and the licence check.
-            if (this.RequiresExplicitLittleEndian(ProcessPhase.Pending) && transferSyntax != TransferSyntaxes.ExplicitVRLittleEndian) {
+            if (this.IsDirectoryRoot(ProcessPhase.Pending) && transferSyntax != TransferSyntaxes.ExplicitVRLittleEndian) {
                 throw new DicomException(519);
             }
             // A transfer syntax that cannot be processed fails with code 529, and no bytes are

@@ -69,8 +69,6 @@ namespace WelroVo
         /// </summary>
         internal static Dictionary<string, string> uidNames;
 
-        internal static Dictionary<string, string> UIDList => uidNames;
-
         private static LogLevel flushLevel;
 
         private static ReadBehaviours defaultReadBehaviour;

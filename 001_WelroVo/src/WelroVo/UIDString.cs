@@ -81,9 +81,9 @@ namespace WelroVo
 
         public override string ToString()
         {
-            // A UID registered in DicomGlobal.UIDList is shown with its description in brackets.
-            if (DicomGlobal.UIDList.ContainsKey(s))
-                return s + " (" + DicomGlobal.UIDList[s] + ")";
+            // A UID registered in DicomGlobal.uidNames is shown with its description in brackets.
+            if (DicomGlobal.uidNames.ContainsKey(s))
+                return s + " (" + DicomGlobal.uidNames[s] + ")";
             return s;
         }
     }

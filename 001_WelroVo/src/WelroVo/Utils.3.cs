@@ -153,7 +153,7 @@ namespace WelroVo {
 
         /// <summary>
         /// Pooled variants follow the same length rules as the plain ones; the caller owns the
-        /// returned Reusable and its Data buffer.
+        /// returned PixelBuffer and its Data buffer.
         /// </summary>
         public static PixelBuffer<ushort> ConvertByteArrayToUshortArrayReusable(byte[] b) {
             var r = new PixelBuffer<ushort>(b.Length / 2);

@@ -108,7 +108,7 @@ namespace WelroVo.Codecs
 
 			oComp.Psv = lossless;
 			// Huffman tables are built from per-component histograms of the chosen predictor, so
-			// SetPrecision must come first.
+			// Psv must be set first.
 			diffValues = oComp.CountDataStream(lossless);
 			k = 0;
 			while (k < oComp.Ns)
