@@ -129,7 +129,7 @@ internal partial class ImageRenderer : IDisposable
         if (value != isActive)
         {
             isActive = value;
-            // The cache is refreshed only when the active flag actually changes; setting the same
+            // The image is redrawn only when the active flag actually changes; setting the same
             // value again does nothing.
             RedrawImage();
         }

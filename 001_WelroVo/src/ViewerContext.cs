@@ -4,7 +4,7 @@ using WelroVo.Enums;
 
 /// <summary>
 /// Viewer that never renders: every call is a no-op or a fixed answer, except Open, which still
-/// registers this instance with the renderer.
+/// has the renderer draw the item (ImageRenderer.Draw).
 /// </summary>
 internal class ViewerContext : IViewer, IDisposable
 {
