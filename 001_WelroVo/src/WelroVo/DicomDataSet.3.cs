@@ -328,10 +328,11 @@ public partial class DicomDataSet : IEnumerable<DicomAttribute>, IDisposable
         }
 
         var fragments = new FrameWriterBase2();
-        fragments.SetDelayedStream(
-            new FileStream(FileName, FileMode.Open, FileAccess.Read, FileShare.Read),
+        fragments.SetPixelFile(
+            FileName,
             InitialOffset,
-            FrameOffset
+            FrameOffset,
+            TransferSyntaxes.ExplicitVRLittleEndian
         );
         Add(new DicomAttribute(this, fragments));
     }
