@@ -21,6 +21,51 @@ internal class JpipCodecFactory : WelroVo.Codecs.CodecFactory {
         return stream.ReadByte() == 79;
     }
 }
+internal class PgcCodecFactory : WelroVo.Codecs.CodecFactory {
+    public override string[] SupportedTransferSyntaxes(WelroVo.Enums.CodecOperation Operation) {
+        if (Operation == WelroVo.Enums.CodecOperation.Import) {
+            return new string[]{"PGC", "PGX"};
+        }
+        return System.Array.Empty<string>();
+    }
+    public override WelroVo.Codecs.IDecompressor Decompressor(string TransferSyntax, System.IO.Stream Data, WelroVo.DicomDataSet DataSet, int Frame) {
+        // Only Import is listed for this factory, so compression and decompression throw.
+        throw new System.NotSupportedException();
+    }
+    public override WelroVo.Codecs.ICompressor Compressor(string TransferSyntax) {
+        throw new System.NotSupportedException();
+    }
+    public override WelroVo.Codecs.IImporter Importer(string Format) {
+        return new PgmImporter();
+    }
+}
+internal class RleCodecFactory : WelroVo.Codecs.CodecFactory {
+    public override string[] SupportedTransferSyntaxes(WelroVo.Enums.CodecOperation Operation) {
+        if (Operation == WelroVo.Enums.CodecOperation.Decompress || Operation == WelroVo.Enums.CodecOperation.Compress) {
+            return new string[]{WelroVo.UIDs.TransferSyntaxes.RLELossless};
+        }
+        return System.Array.Empty<string>();
+    }
+    public override WelroVo.Codecs.IDecompressor Decompressor(string TransferSyntax, System.IO.Stream Data, WelroVo.DicomDataSet DataSet, int Frame) {
+        return new RleCodec();
+    }
+    public override WelroVo.Codecs.ICompressor Compressor(string TransferSyntax) {
+        return new RleCodec();
+    }
+    public override bool CheckStart(System.IO.Stream stream, string TransferSyntax) {
+        // Byte 0, the low byte of the RLE segment count, is skipped, so any count is accepted.
+        // Bytes 1–3 must be zero and bytes 4–7 must read 64 little-endian, the offset of the first
+        // segment just after the 64-byte header.
+        stream.Position = 1L;
+        if (stream.ReadByte() != 0 || stream.ReadByte() != 0 || stream.ReadByte() != 0) {
+            return false;
+        }
+        if (stream.ReadByte() != 64) {
+            return false;
+        }
+        return stream.ReadByte() == 0 && stream.ReadByte() == 0 && stream.ReadByte() == 0;
+    }
+}
 internal class MpegCodecFactory : WelroVo.Codecs.CodecFactory {
     public override string[] SupportedTransferSyntaxes(WelroVo.Enums.CodecOperation Operation) {
         if (Operation == WelroVo.Enums.CodecOperation.Decompress || Operation == WelroVo.Enums.CodecOperation.Compress) {

@@ -4,6 +4,145 @@ using System.Drawing;
 internal partial class CodeBlockDecoder
 {
     /// <summary>
+    /// Do 2D-IDWT
+    /// </summary>
+    /// <param name="tile">The tile</param>
+    /// <param name="band">Object holding the band layout and flags of the tile</param>
+    /// <param name="resolution">The resolution</param>
+    /// <returns>Success</returns>
+    public bool ReconstructBlock(int tile, BandInfo band, int resolution)
+    {
+        this.LogTiming("Start of I-IDWT");
+        // The level index counts down as the resolution rises, so resN - 1 is the next finer level
+        // that receives the result.
+        int resN = GetBlockCount(band, tile) - resolution + 1;
+        // Resolution 0 has no level below it to rebuild, so it returns before any array is
+        // touched.
+        if (resolution == 0)
+        {
+            return false;
+        }
+        this.EnsureBlockArrays<float>(tile, resN - 1, GetBlockCount(band, tile), this.Coefficients2);
+        // If none of the four subband flags is set, this level has already been rebuilt or holds
+        // nothing, and the method returns false.
+        if (!band.ac[tile][resN][0] && !band.ac[tile][resN][1] && !band.ac[tile][resN][2] && !band.ac[tile][resN][3])
+        {
+            return false;
+        }
+        // Clearing these flags and setting the low band flag of the finer level makes a repeated
+        // call for the same level return false.
+        for (int subband = 0; subband < 4; subband++)
+        {
+            band.ac[tile][resN][subband] = false;
+        }
+        band.ac[tile][resN - 1][0] = true;
+
+        float[][][,] vm = this.Coefficients2[tile];
+        Rectangle rec = band.l(tile, resolution + 1);
+        float[][,] lowpass = new float[2][,];
+
+        /* horizontal pass for low pass and high pass rows */
+        for (int pass = 0; pass < 2; pass++)
+        {
+            // Both horizontal passes must finish first, because the vertical pass below reads
+            // lowpass[0] and lowpass[1].
+            this.ApplyLifting(tile, band, resolution, -1.5861343f, -0.052980117f, 0.8829111f, 0.44350687f, 1.2301741f, 0.8128931f, resN, vm, rec, lowpass, pass);
+        }
+
+        this.LogTiming("Middle of I-IDWT");
+        int offV = band.k(tile, resolution, 0);
+        int offVP = band.l(tile, resolution, 0);
+        int offH = band.k(tile, resolution, 2);
+        float[,] low = vm[resN - 1][0];
+        float[,] lowCP = lowpass[0];
+        float[,] highCP = lowpass[1];
+        int left = rec.Left;
+        int right = rec.Right;
+        // Even rows use ceiling bounds and odd rows use floor bounds. For example, Top = 3 and
+        // Bottom = 8 give even j in 2..3 (rows 4 and 6) and odd j in 1..3 (rows 3, 5 and 7).
+        int vdcFloorTop = rec.Top / 2;
+        int vdcFloorBottom = rec.Bottom / 2;
+        int vdcCeilTop = (rec.Top + 1) / 2;
+        int vdcCeilBottom = (rec.Bottom + 1) / 2;
+
+        if (rec.Height == 1)
+        {
+            /* single row: copy, halving a high pass sample at an odd position */
+            for (int k = 0, i = left; i < right; k++, i++)
+            {
+                // A one-row area is not lifted. A lone sample on an odd row comes from the high
+                // pass and is halved, while one on an even row is copied unchanged.
+                low[i, rec.Top] = rec.Top % 2 == 1 ? highCP[k, 0] / 2f : lowCP[k, 0];
+            }
+        }
+        else
+        {
+            /* interleaving with scaling */
+            for (int j = vdcCeilTop; j < vdcCeilBottom; j++)
+            {
+                // Mirroring keeps the source row inside Top..Bottom before it is halved to an
+                // index in the low band.
+                int src = this.MirrorPosition(j * 2, rec.Top, rec.Bottom) / 2;
+                for (int k = 0, i = left; i < right; k++, i++)
+                {
+                    low[i, 2 * j] = 1.2301741f * lowCP[k, src - offV];
+                }
+            }
+            for (int j = vdcFloorTop; j < vdcFloorBottom; j++)
+            {
+                for (int k = 0, i = left; i < right; k++, i++)
+                {
+                    low[i, 2 * j + 1] = 0.8128931f * highCP[k, j - offH];
+                }
+            }
+
+            /* lifting steps */
+            for (int j = vdcCeilTop; j < vdcCeilBottom; j++)
+            {
+                // Neighbours past an edge are reflected back inside, so the first and last rows
+                // still have two neighbours.
+                int prev = this.MirrorPosition(j * 2 - 1, rec.Top, rec.Bottom);
+                int next = this.MirrorPosition(j * 2 + 1, rec.Top, rec.Bottom);
+                for (int i = left; i < right; i++)
+                {
+                    low[i, 2 * j] = low[i, 2 * j] - 0.44350687f * (low[i, prev] + low[i, next]);
+                }
+            }
+            for (int j = vdcFloorTop; j < vdcFloorBottom; j++)
+            {
+                // Odd rows are mirrored against the band bounds offV*2..offVP*2, not against rec.
+                int prev = this.MirrorPosition(j * 2, offV * 2, offVP * 2);
+                int next = this.MirrorPosition(j * 2 + 2, offV * 2, offVP * 2);
+                for (int i = left; i < right; i++)
+                {
+                    low[i, 2 * j + 1] = low[i, 2 * j + 1] - 0.8829111f * (low[i, prev] + low[i, next]);
+                }
+            }
+            for (int j = vdcCeilTop; j < vdcCeilBottom; j++)
+            {
+                int prev = this.MirrorPosition(j * 2 - 1, rec.Top, rec.Bottom);
+                int next = this.MirrorPosition(j * 2 + 1, rec.Top, rec.Bottom);
+                for (int i = left; i < right; i++)
+                {
+                    low[i, 2 * j] = low[i, 2 * j] - -0.052980117f * (low[i, prev] + low[i, next]);
+                }
+            }
+            for (int j = vdcFloorTop; j < vdcFloorBottom; j++)
+            {
+                int prev = this.MirrorPosition(j * 2, offV * 2, offVP * 2);
+                int next = this.MirrorPosition(j * 2 + 2, offV * 2, offVP * 2);
+                for (int i = left; i < right; i++)
+                {
+                    low[i, 2 * j + 1] = low[i, 2 * j + 1] - -1.5861343f * (low[i, prev] + low[i, next]);
+                }
+            }
+        }
+
+        this.LogTiming("End of I-IDWT");
+        return true;
+    }
+
+    /// <summary>
     /// Horizontal 1D-IDWT of the low pass or high pass rows of a resolution
     /// </summary>
     /// <param name="tileNumber">tile number</param>

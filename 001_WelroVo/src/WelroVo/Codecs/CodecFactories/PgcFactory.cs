@@ -3,7 +3,7 @@ using System;
 namespace WelroVo.Codecs.CodecFactories
 {
 	/// <summary>
-	/// PGC/PGX pictures: import only (moved here from ClassN.cs).
+	/// PGC/PGX pictures: import only (written after the one in ClassN.cs).
 	/// </summary>
 	internal class PgcFactory : CodecFactory
 	{

@@ -3,7 +3,7 @@ using System.Drawing;
 
 namespace WelroVo.InternalCodecs.JPEG2000
 {
-    // The two inverse wavelet transforms, moved here from the other copy of this class
+    // The two inverse wavelet transforms, written after the ones in the other copy of this class
     // (CodeBlockDecoder.cs and CodeBlockDecoder.2.cs, which stay out of the build).
     partial class J2K
     {
