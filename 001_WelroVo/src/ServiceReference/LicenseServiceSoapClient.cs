@@ -81,6 +81,47 @@ namespace ServiceReference {
         }
         
         [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Advanced)]
+        System.Threading.Tasks.Task<GetLicenseResponse> LicenseServiceSoap.GetLicenseAsync(GetLicenseRequest request) {
+            return base.Channel.GetLicenseAsync(request);
+        }
+        
+        public System.Threading.Tasks.Task<GetLicenseResponse> GetLicenseAsync(string MachineID, string Version, string AuthenticationKey, string CustomerInfo1, string CustomerInfo2, string LicenseType) {
+            GetLicenseRequest inValue = new GetLicenseRequest();
+            inValue.Body = new GetLicenseRequestBody();
+            inValue.Body.MachineID = MachineID;
+            inValue.Body.Version = Version;
+            inValue.Body.AuthenticationKey = AuthenticationKey;
+            inValue.Body.CustomerInfo1 = CustomerInfo1;
+            inValue.Body.CustomerInfo2 = CustomerInfo2;
+            inValue.Body.LicenseType = LicenseType;
+            return ((LicenseServiceSoap)(this)).GetLicenseAsync(inValue);
+        }
+        
+        [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Advanced)]
+        System.Threading.Tasks.Task<GetActiveRamLicensesResponse> LicenseServiceSoap.GetActiveRamLicensesAsync(GetActiveRamLicensesRequest request) {
+            return base.Channel.GetActiveRamLicensesAsync(request);
+        }
+        
+        public System.Threading.Tasks.Task<GetActiveRamLicensesResponse> GetActiveRamLicensesAsync(string AuthenticationKey) {
+            GetActiveRamLicensesRequest inValue = new GetActiveRamLicensesRequest();
+            inValue.Body = new GetActiveRamLicensesRequestBody();
+            inValue.Body.AuthenticationKey = AuthenticationKey;
+            return ((LicenseServiceSoap)(this)).GetActiveRamLicensesAsync(inValue);
+        }
+        
+        [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Advanced)]
+        System.Threading.Tasks.Task<LicenseDiagnosticResponse> LicenseServiceSoap.LicenseDiagnosticAsync(LicenseDiagnosticRequest request) {
+            return base.Channel.LicenseDiagnosticAsync(request);
+        }
+        
+        public System.Threading.Tasks.Task<LicenseDiagnosticResponse> LicenseDiagnosticAsync(string info) {
+            LicenseDiagnosticRequest inValue = new LicenseDiagnosticRequest();
+            inValue.Body = new LicenseDiagnosticRequestBody();
+            inValue.Body.info = info;
+            return ((LicenseServiceSoap)(this)).LicenseDiagnosticAsync(inValue);
+        }
+        
+        [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Advanced)]
         System.Threading.Tasks.Task<GetLicense2Response> LicenseServiceSoap.GetLicense2Async(GetLicense2Request request) {
             return base.Channel.GetLicense2Async(request);
         }
@@ -96,6 +137,56 @@ namespace ServiceReference {
             inValue.Body.CustomerInfo2 = CustomerInfo2;
             inValue.Body.LicenseType = LicenseType;
             return ((LicenseServiceSoap)(this)).GetLicense2Async(inValue);
+        }
+        
+        [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Advanced)]
+        System.Threading.Tasks.Task<OfflineActivationResponse> LicenseServiceSoap.OfflineActivationAsync(OfflineActivationRequest request) {
+            return base.Channel.OfflineActivationAsync(request);
+        }
+        
+        public System.Threading.Tasks.Task<OfflineActivationResponse> OfflineActivationAsync(string MachineID, string Version, string Info, string AuthenticationKey, string CustomerInfo1, string CustomerInfo2, string LicenseType) {
+            OfflineActivationRequest inValue = new OfflineActivationRequest();
+            inValue.Body = new OfflineActivationRequestBody();
+            inValue.Body.MachineID = MachineID;
+            inValue.Body.Version = Version;
+            inValue.Body.Info = Info;
+            inValue.Body.AuthenticationKey = AuthenticationKey;
+            inValue.Body.CustomerInfo1 = CustomerInfo1;
+            inValue.Body.CustomerInfo2 = CustomerInfo2;
+            inValue.Body.LicenseType = LicenseType;
+            return ((LicenseServiceSoap)(this)).OfflineActivationAsync(inValue);
+        }
+        
+        [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Advanced)]
+        System.Threading.Tasks.Task<SignExecutableResponse> LicenseServiceSoap.SignExecutableAsync(SignExecutableRequest request) {
+            return base.Channel.SignExecutableAsync(request);
+        }
+        
+        public System.Threading.Tasks.Task<SignExecutableResponse> SignExecutableAsync(byte[] Executable, string AuthenticationKey, string CustomerInfo1, string CustomerInfo2, System.DateTime RequestedExpiryDate) {
+            SignExecutableRequest inValue = new SignExecutableRequest();
+            inValue.Body = new SignExecutableRequestBody();
+            inValue.Body.Executable = Executable;
+            inValue.Body.AuthenticationKey = AuthenticationKey;
+            inValue.Body.CustomerInfo1 = CustomerInfo1;
+            inValue.Body.CustomerInfo2 = CustomerInfo2;
+            inValue.Body.RequestedExpiryDate = RequestedExpiryDate;
+            return ((LicenseServiceSoap)(this)).SignExecutableAsync(inValue);
+        }
+        
+        [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Advanced)]
+        System.Threading.Tasks.Task<SignHashStringResponse> LicenseServiceSoap.SignHashStringAsync(SignHashStringRequest request) {
+            return base.Channel.SignHashStringAsync(request);
+        }
+        
+        public System.Threading.Tasks.Task<SignHashStringResponse> SignHashStringAsync(string Hash, string AuthenticationKey, string CustomerInfo1, string CustomerInfo2, System.DateTime RequestedExpiryDate) {
+            SignHashStringRequest inValue = new SignHashStringRequest();
+            inValue.Body = new SignHashStringRequestBody();
+            inValue.Body.Hash = Hash;
+            inValue.Body.AuthenticationKey = AuthenticationKey;
+            inValue.Body.CustomerInfo1 = CustomerInfo1;
+            inValue.Body.CustomerInfo2 = CustomerInfo2;
+            inValue.Body.RequestedExpiryDate = RequestedExpiryDate;
+            return ((LicenseServiceSoap)(this)).SignHashStringAsync(inValue);
         }
         
         [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Advanced)]

@@ -275,4 +275,140 @@ namespace ServiceReference {
         [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 0)]
         public string SignHashBytesResult;
     }
+    // Messages of GetLicense, GetActiveRamLicenses, LicenseDiagnostic, OfflineActivation, SignExecutable and SignHashString
+    // (the client sends their request bodies; no caller reads their responses)
+    [System.ServiceModel.MessageContractAttribute(IsWrapped = false)]
+    [System.CodeDom.Compiler.GeneratedCode("Microsoft.Tools.ServiceModel.Svcutil", "2.0.2")]
+    public class GetLicenseRequest {
+        [System.ServiceModel.MessageBodyMemberAttribute(Name = "GetLicense", Namespace = "http://licensing.vendor.example/", Order = 0)]
+        public GetLicenseRequestBody Body;
+    }
+    [System.CodeDom.Compiler.GeneratedCode("Microsoft.Tools.ServiceModel.Svcutil", "2.0.2")]
+    [System.Runtime.Serialization.DataContract(Namespace = "http://licensing.vendor.example/")]
+    public class GetLicenseRequestBody {
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 0)]
+        public string MachineID;
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 1)]
+        public string Version;
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 2)]
+        public string AuthenticationKey;
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 3)]
+        public string CustomerInfo1;
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 4)]
+        public string CustomerInfo2;
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 5)]
+        public string LicenseType;
+    }
+    [System.ServiceModel.MessageContractAttribute(IsWrapped = false)]
+    [System.CodeDom.Compiler.GeneratedCode("Microsoft.Tools.ServiceModel.Svcutil", "2.0.2")]
+    public class GetLicenseResponse {
+    }
+    [System.ServiceModel.MessageContractAttribute(IsWrapped = false)]
+    [System.CodeDom.Compiler.GeneratedCode("Microsoft.Tools.ServiceModel.Svcutil", "2.0.2")]
+    public class GetActiveRamLicensesRequest {
+        [System.ServiceModel.MessageBodyMemberAttribute(Name = "GetActiveRamLicenses", Namespace = "http://licensing.vendor.example/", Order = 0)]
+        public GetActiveRamLicensesRequestBody Body;
+    }
+    [System.CodeDom.Compiler.GeneratedCode("Microsoft.Tools.ServiceModel.Svcutil", "2.0.2")]
+    [System.Runtime.Serialization.DataContract(Namespace = "http://licensing.vendor.example/")]
+    public class GetActiveRamLicensesRequestBody {
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 0)]
+        public string AuthenticationKey;
+    }
+    [System.ServiceModel.MessageContractAttribute(IsWrapped = false)]
+    [System.CodeDom.Compiler.GeneratedCode("Microsoft.Tools.ServiceModel.Svcutil", "2.0.2")]
+    public class GetActiveRamLicensesResponse {
+    }
+    [System.ServiceModel.MessageContractAttribute(IsWrapped = false)]
+    [System.CodeDom.Compiler.GeneratedCode("Microsoft.Tools.ServiceModel.Svcutil", "2.0.2")]
+    public class LicenseDiagnosticRequest {
+        [System.ServiceModel.MessageBodyMemberAttribute(Name = "LicenseDiagnostic", Namespace = "http://licensing.vendor.example/", Order = 0)]
+        public LicenseDiagnosticRequestBody Body;
+    }
+    [System.CodeDom.Compiler.GeneratedCode("Microsoft.Tools.ServiceModel.Svcutil", "2.0.2")]
+    [System.Runtime.Serialization.DataContract(Namespace = "http://licensing.vendor.example/")]
+    public class LicenseDiagnosticRequestBody {
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 0)]
+        public string info;
+    }
+    [System.ServiceModel.MessageContractAttribute(IsWrapped = false)]
+    [System.CodeDom.Compiler.GeneratedCode("Microsoft.Tools.ServiceModel.Svcutil", "2.0.2")]
+    public class LicenseDiagnosticResponse {
+    }
+    [System.ServiceModel.MessageContractAttribute(IsWrapped = false)]
+    [System.CodeDom.Compiler.GeneratedCode("Microsoft.Tools.ServiceModel.Svcutil", "2.0.2")]
+    public class OfflineActivationRequest {
+        [System.ServiceModel.MessageBodyMemberAttribute(Name = "OfflineActivation", Namespace = "http://licensing.vendor.example/", Order = 0)]
+        public OfflineActivationRequestBody Body;
+    }
+    [System.CodeDom.Compiler.GeneratedCode("Microsoft.Tools.ServiceModel.Svcutil", "2.0.2")]
+    [System.Runtime.Serialization.DataContract(Namespace = "http://licensing.vendor.example/")]
+    public class OfflineActivationRequestBody {
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 0)]
+        public string MachineID;
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 1)]
+        public string Version;
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 2)]
+        public string Info;
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 3)]
+        public string AuthenticationKey;
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 4)]
+        public string CustomerInfo1;
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 5)]
+        public string CustomerInfo2;
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 6)]
+        public string LicenseType;
+    }
+    [System.ServiceModel.MessageContractAttribute(IsWrapped = false)]
+    [System.CodeDom.Compiler.GeneratedCode("Microsoft.Tools.ServiceModel.Svcutil", "2.0.2")]
+    public class OfflineActivationResponse {
+    }
+    [System.ServiceModel.MessageContractAttribute(IsWrapped = false)]
+    [System.CodeDom.Compiler.GeneratedCode("Microsoft.Tools.ServiceModel.Svcutil", "2.0.2")]
+    public class SignExecutableRequest {
+        [System.ServiceModel.MessageBodyMemberAttribute(Name = "SignExecutable", Namespace = "http://licensing.vendor.example/", Order = 0)]
+        public SignExecutableRequestBody Body;
+    }
+    [System.CodeDom.Compiler.GeneratedCode("Microsoft.Tools.ServiceModel.Svcutil", "2.0.2")]
+    [System.Runtime.Serialization.DataContract(Namespace = "http://licensing.vendor.example/")]
+    public class SignExecutableRequestBody {
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 0)]
+        public byte[] Executable;
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 1)]
+        public string AuthenticationKey;
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 2)]
+        public string CustomerInfo1;
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 3)]
+        public string CustomerInfo2;
+        [System.Runtime.Serialization.DataMember(Order = 4)]
+        public System.DateTime RequestedExpiryDate;
+    }
+    [System.ServiceModel.MessageContractAttribute(IsWrapped = false)]
+    [System.CodeDom.Compiler.GeneratedCode("Microsoft.Tools.ServiceModel.Svcutil", "2.0.2")]
+    public class SignExecutableResponse {
+    }
+    [System.ServiceModel.MessageContractAttribute(IsWrapped = false)]
+    [System.CodeDom.Compiler.GeneratedCode("Microsoft.Tools.ServiceModel.Svcutil", "2.0.2")]
+    public class SignHashStringRequest {
+        [System.ServiceModel.MessageBodyMemberAttribute(Name = "SignHashString", Namespace = "http://licensing.vendor.example/", Order = 0)]
+        public SignHashStringRequestBody Body;
+    }
+    [System.CodeDom.Compiler.GeneratedCode("Microsoft.Tools.ServiceModel.Svcutil", "2.0.2")]
+    [System.Runtime.Serialization.DataContract(Namespace = "http://licensing.vendor.example/")]
+    public class SignHashStringRequestBody {
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 0)]
+        public string Hash;
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 1)]
+        public string AuthenticationKey;
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 2)]
+        public string CustomerInfo1;
+        [System.Runtime.Serialization.DataMember(EmitDefaultValue = false, Order = 3)]
+        public string CustomerInfo2;
+        [System.Runtime.Serialization.DataMember(Order = 4)]
+        public System.DateTime RequestedExpiryDate;
+    }
+    [System.ServiceModel.MessageContractAttribute(IsWrapped = false)]
+    [System.CodeDom.Compiler.GeneratedCode("Microsoft.Tools.ServiceModel.Svcutil", "2.0.2")]
+    public class SignHashStringResponse {
+    }
 }
