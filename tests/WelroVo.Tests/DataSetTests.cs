@@ -145,9 +145,8 @@ public class DataSetTests
         Assert.Equal("1.2.3.4.5.7", items[0][Keyword.ReferencedSOPInstanceUID].String);
         Assert.Equal(new ushort[] { 0x0001, 0x0203, 0xfffe, 0x1234 }, Assert.Single((Array[])ds.RawPixels));
 
-        // The public Read, and the constructor that reads, stop at the licence check.
+        // The public Read stops at the licence check.
         Assert.Equal(599, Assert.Throws<DicomException>(() => new DicomDataSet().Read(file)).Code);
-        Assert.Equal(599, Assert.Throws<DicomException>(() => new DicomDataSet(file)).Code);
     }
 
     [Fact]

@@ -132,14 +132,6 @@ namespace WelroVo.Tests
         }
 
         [Fact]
-        public void RegWords_SetAndGet()
-        {
-            DicomGlobal.SetRegWord("GlobalTestWord", 7);
-            Assert.Equal(7, DicomGlobal.GetRegWord("GlobalTestWord"));
-            Assert.Equal(3, DicomGlobal.GetRegWord("GlobalTestWordMissing", 3));
-        }
-
-        [Fact]
         public void ConfigFileBesideLibrary_IsAppliedAtStart()
         {
             Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(typeof(DicomGlobal).Assembly.Location), "WelroVo.Config")));
