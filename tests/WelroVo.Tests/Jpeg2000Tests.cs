@@ -111,12 +111,17 @@ public class Jpeg2000Tests
     [Theory]
     [InlineData(3, 8, "-p RPCL -r 40,10,1 -b 32,32", 0)]
     [InlineData(1, 12, "-M 63 -n 4", 0)]
-    [InlineData(3, 8, "-I", 8)]
+    [InlineData(3, 8, "-I -r 8", 1)]
     public void OpenJpegCodestream_DecodesToItsSourcePixels(int samples, int bits, string options, int tolerance)
     {
         Image(53, 41, samples, bits, out Array pixels);
-        string source = Netpbm(pixels, 53, 41, samples, bits), j2k = source + ".j2k";
+        string source = Netpbm(pixels, 53, 41, samples, bits), j2k = source + ".j2k", ppm = source + ".out.ppm";
         Run("opj_compress", $"-i {source} -o {j2k} {options}");
+        if (tolerance > 0) // lossy: within a grey level of what OpenJPEG decodes
+        {
+            Run("opj_decompress", $"-i {j2k} -o {ppm}");
+            pixels = File.ReadAllBytes(ppm)[^pixels.Length..];
+        }
         var decoded = Frame(Import(j2k, "J2K"));
         for (int i = 0; i < pixels.Length; i++)
             Assert.InRange(Convert.ToInt32(decoded.GetValue(i)) - Convert.ToInt32(pixels.GetValue(i)), -tolerance, tolerance);

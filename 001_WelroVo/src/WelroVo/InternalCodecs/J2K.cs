@@ -182,8 +182,8 @@ namespace WelroVo.InternalCodecs
                 {
                     for (int ycoord = tile.Try0(i, r + 1); ycoord < tile.Try1(i, r + 1); ycoord++)
                     {
-                        // The cast truncates toward zero and does not round.
-                        IntValues[i][j][0][xcoord, ycoord] = (int)FloatValues[i][j][0][xcoord, ycoord];
+                        // Rounded to the nearest integer, as a reconstruction is.
+                        IntValues[i][j][0][xcoord, ycoord] = (int)MathF.Round(FloatValues[i][j][0][xcoord, ycoord]);
                     }
                 }
                 // Clears the flag so this LL band is not converted again until new data arrives.
