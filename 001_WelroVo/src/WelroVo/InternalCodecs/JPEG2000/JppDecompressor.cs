@@ -541,7 +541,7 @@ namespace WelroVo.InternalCodecs.JPEG2000
             if (init)
             {
                 // Initial request: whole stream for this frame, capped at the global initial size.
-                return "?type=jpp-stream&tid=0&cnew=http&stream=" + req.Frame + "&len=" + DicomGlobal.JpipInitialSize;
+                return "type=jpp-stream&tid=0&cnew=http&stream=" + req.Frame + "&len=" + DicomGlobal.JpipInitialSize;
             }
 
             int req_len;
