@@ -16,22 +16,48 @@ public class JpipTests
     static string Stub(string path, [System.Runtime.CompilerServices.CallerFilePath] string here = "") =>
         Path.Combine(Path.GetDirectoryName(here)!, "..", "..", "stubs", path);
 
+    /// <summary>The stand-in serving the pixels as UID.j2k (opj_compress -SOP); its base URL comes out.</summary>
+    static Process Serve(Array pixels, string uid, out string url)
+    {
+        string source = Jpeg2000Tests.Netpbm(pixels, 45, 33, 3, 8), j2k = Path.Combine(Path.GetDirectoryName(source)!, uid + ".j2k");
+        Jpeg2000Tests.Run("opj_compress", $"-i {source} -o {j2k} -SOP -r 20,1 -n 4");
+        var server = Process.Start(new ProcessStartInfo("python3", $"{Stub("jpip-server/jpip_server.py")} 0 {j2k}") { RedirectStandardOutput = true })!;
+        url = $"http://127.0.0.1:{server.StandardOutput.ReadLine()}/";
+        return server;
+    }
+
     [Fact]
     public void JpipReferenced_HoldsTheUrlAndItsFrameDecodesThroughTheServer()
     {
         const string uid = "1.2.826.0.1.3680043.2.1143.4.94";
         var ds = Jpeg2000Tests.Image(45, 33, 3, 8, out Array pixels, uid);
-        string source = Jpeg2000Tests.Netpbm(pixels, 45, 33, 3, 8), j2k = Path.Combine(Path.GetDirectoryName(source)!, uid + ".j2k");
-        Jpeg2000Tests.Run("opj_compress", $"-i {source} -o {j2k} -SOP -r 20,1 -n 4");
-        using var server = Process.Start(new ProcessStartInfo("python3", $"{Stub("jpip-server/jpip_server.py")} 0 {j2k}") { RedirectStandardOutput = true })!;
+        using var server = Serve(pixels, uid, out string url);
         try
         {
-            Jpip.JpipUriBase = $"http://127.0.0.1:{server.StandardOutput.ReadLine()}/";
+            Jpip.JpipUriBase = url;
             var back = Jpeg2000Tests.WriteAndRead(ds, TransferSyntaxes.JPIPReferenced, null);
 
             Assert.Equal(Jpip.JpipUriBase + uid, back[Keyword.PixelDataProviderURL].Value?.ToString());
             Assert.False(back[Keyword.PixelData].Exists);
             Assert.Equal(pixels, Jpeg2000Tests.Frame(back));
+        }
+        finally
+        {
+            server.Kill();
+        }
+    }
+
+    [Fact]
+    public void JppStreamImport_DecodesToTheServedPixels()
+    {
+        const string uid = "1.2.826.0.1.3680043.2.1143.4.96";
+        Jpeg2000Tests.Image(45, 33, 3, 8, out Array pixels, uid);
+        using var server = Serve(pixels, uid, out string url);
+        try
+        {
+            var ds = new DicomDataSet();
+            ds.ImportInternal(new MemoryStream(new HttpClient().GetByteArrayAsync(url + uid + "?type=jpp-stream").Result), "JPP");
+            Assert.Equal(pixels, Jpeg2000Tests.Frame(ds));
         }
         finally
         {

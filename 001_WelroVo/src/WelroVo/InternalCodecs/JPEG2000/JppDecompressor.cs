@@ -39,6 +39,13 @@ namespace WelroVo.InternalCodecs.JPEG2000
             BinTypes[MessageClassType.TileHeader] = new BinSet();
             URL = parent[WelroVo.Enums.Keyword.PixelDataProviderURL].ToString();
             LastJpipRequestSize = Parent.m_JpipRequestSize;
+            // An imported JPP-stream is read into the data-bins as a JPIP response is.
+            if (ImportStream != null)
+            {
+                AddJPPData(ImportStream);
+                DataToProcess = true;
+                UnpackData();
+            }
         }
 
         internal DateTime LastActioned
