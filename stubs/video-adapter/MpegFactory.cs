@@ -1,6 +1,6 @@
 // Stand-in for the FFmpeg video adapter (FFmpeg.Adapter.x64.40.dll) that WelroVo's CodecGlobal
 // loads by reflection. It is not the product's adapter: it hands the work to Debian's ffmpeg and
-// ffprobe command-line tools (package "ffmpeg"). Import keeps the MPEG-2 / H.264 / HEVC stream
+// ffprobe command-line tools (package "ffmpeg"). Import keeps the MPEG-2 / H.264 stream
 // as it is, in one fragment; frames are decoded by ffmpeg to 8-bit RGB.
 using System;
 using System.Diagnostics;
@@ -16,14 +16,12 @@ namespace FFmpeg.Adapter
 {
 	public class MpegFactory : CodecFactory
 	{
-		const string HEVC = "1.2.840.10008.1.2.4.107", HEVC_M10 = "1.2.840.10008.1.2.4.108";
-
 		public override string[] SupportedTransferSyntaxes(CodecOperation Operation)
 		{
 			if (Operation == CodecOperation.Decompress)
-				return new[] { TransferSyntaxes.MPEG2, TransferSyntaxes.MPEG2_HL, TransferSyntaxes.MPEG4, TransferSyntaxes.MPEG4_BD, HEVC, HEVC_M10 };
+				return new[] { TransferSyntaxes.MPEG2, TransferSyntaxes.MPEG2_HL, TransferSyntaxes.MPEG4, TransferSyntaxes.MPEG4_BD };
 			if (Operation == CodecOperation.Import)
-				return new[] { "MPEG", "MPG", "MP2", "M2V", "MP4", "H264", "264", "HEVC", "H265", "VIDEO" };
+				return new[] { "MPEG", "MPG", "MP2", "M2V", "MP4", "H264", "264", "VIDEO" };
 			return Array.Empty<string>();
 		}
 
@@ -48,7 +46,6 @@ namespace FFmpeg.Adapter
 		{
 			"mpeg2video" => height > 576 ? TransferSyntaxes.MPEG2_HL : TransferSyntaxes.MPEG2,
 			"h264" => TransferSyntaxes.MPEG4,
-			"hevc" => HEVC,
 			_ => throw new NotSupportedException("Video codec " + codec)
 		};
 	}
