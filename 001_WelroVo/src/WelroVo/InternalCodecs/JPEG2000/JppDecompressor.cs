@@ -39,6 +39,13 @@ namespace WelroVo.InternalCodecs.JPEG2000
             BinTypes[MessageClassType.TileHeader] = new BinSet();
             URL = parent[WelroVo.Enums.Keyword.PixelDataProviderURL].ToString();
             LastJpipRequestSize = Parent.m_JpipRequestSize;
+            // An imported JPP-stream is read into the data-bins as a JPIP response is.
+            if (ImportStream != null)
+            {
+                AddJPPData(ImportStream);
+                DataToProcess = true;
+                UnpackData();
+            }
         }
 
         internal DateTime LastActioned
@@ -541,7 +548,7 @@ namespace WelroVo.InternalCodecs.JPEG2000
             if (init)
             {
                 // Initial request: whole stream for this frame, capped at the global initial size.
-                return "?type=jpp-stream&tid=0&cnew=http&stream=" + req.Frame + "&len=" + DicomGlobal.JpipInitialSize;
+                return "type=jpp-stream&tid=0&cnew=http&stream=" + req.Frame + "&len=" + DicomGlobal.JpipInitialSize;
             }
 
             int req_len;
