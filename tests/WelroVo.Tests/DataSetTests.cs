@@ -91,6 +91,9 @@ public class DataSetTests
         Assert.Equal("20240131", ds["StudyDate"].String);
         var items = Assert.IsType<DicomDataSetCollection>(ds[Keyword.ReferencedImageSequence].Value);
         Assert.Equal("1.2.3.4.5", items[0][Keyword.ReferencedSOPInstanceUID].String);
+        // attr[i] is the i-th value (1-based) for FD as for the other binary VRs.
+        ds.Add(Keyword.DiffusionGradientOrientation, new double[] { 0.5, -1.25, 2 });
+        Assert.Equal(-1.25, ds[Keyword.DiffusionGradientOrientation][2]);
 
         // VR and description come from the dictionary built from dcmtk's dicom.dic.
         Assert.Equal("US", ds[Keyword.Rows].VR);

@@ -110,9 +110,7 @@ namespace WelroVo
                     return GetWordPairUInt32(n - 1);
                 case VrCodeFD:
                     if (n == -1) return GetDoubleValues().Length;
-                    // Unlike the other numeric cases, FD returns every value whenever allValues is
-                    // set, even if n is positive.
-                    if (allValues) return GetDoubleValues();
+                    if (allValues && n == 0) return GetDoubleValues();
                     return GetDoubleAt(n - 1);
                 case VrCodeFL:
                 case VrCodeOF:
