@@ -184,6 +184,8 @@ public class DataSetTests
         ds.Add(Keyword.SamplesPerPixel, 1);
         ds.Add(Keyword.PhotometricInterpretation, "MONOCHROME2");
         ds.Add(Keyword.PixelData, new ushort[] { 0x0001, 0x0203, 0xfffe, 0x1234 });
+        // With 16 bits allocated only native Pixel Data is OW; other OB attributes stay OB.
+        ds.Add(Keyword.ICCProfile, new byte[] { 1, 2, 3, 4 });
 
         string file = Path.Combine(Directory.CreateTempSubdirectory("coreA").FullName, "w.dcm");
         using (var stream = File.Create(file))
@@ -198,6 +200,8 @@ public class DataSetTests
         Assert.Equal(syntax, values["0002,0010"]);
         Assert.Contains("(0008,1155) UI [1.2.3.4.5.8]", dump);
         Assert.Contains("(7fe0,0010) OW 0001\\0203\\fffe\\1234", dump);
+        Assert.Contains("(0028,2000) OB 01\\02\\03\\04", dump);
+        Assert.Equal("OB", ds[Keyword.ICCProfile].VR);
 
         // The public Write checks the syntax first (529 for one that is no UID), then the licence (599).
         Assert.Equal(529, Assert.Throws<DicomException>(() => ds.Write(new MemoryStream(), "1..2")).Code);

@@ -92,7 +92,8 @@ namespace WelroVo
 			}
 
 			int bitsAllocated = dataSet[Enums.Keyword.BitsAllocated].ExistsWithValue ? dataSet.BitsAllocated : 8;
-			if (phase == ProcessPhase.Pending && VR2 == CVRType.OB && bitsAllocated > 8)
+			if (phase == ProcessPhase.Pending && VR2 == CVRType.OB && bitsAllocated > 8
+				&& _Group == 0x7FE0 && _Element == 0x0010 && !DicomMediaUtilities.IsEncapsulated(stream.TransferSyntax))
 				VR2 = CVRType.OW;
 
 			if ((phase == ProcessPhase.Pending || phase == ProcessPhase.Finished || phase == ProcessPhase.Active)
