@@ -177,7 +177,7 @@ class DicomJsonSerializer
 							if (a.VR == "DS")
 							{
 								for (var i = 0; i < mult.Length; i++)
-									mult[i] = float.Parse(mult[i].ToString(), CultureInfo.InvariantCulture);
+									mult[i] = double.Parse(mult[i].ToString(), CultureInfo.InvariantCulture);
 							}
 							ja.Value = mult;
 							break;
@@ -212,14 +212,14 @@ class DicomJsonSerializer
 			VR = y.vr;
 			if (y.InlineBinary != null)
 			{
-				// Inline binary and bulk data references are added without a VR, and any Value
+				// Inline binary and bulk data references are added with their VR, and any Value
 				// alongside them is ignored.
-				ds.Add(new DicomAttribute((Keyword)tag, y.InlineBinary, ds));
+				ds.Add(new DicomAttribute((Keyword)tag, y.InlineBinary, VR, ds));
 				continue;
 			}
 			if (y.BulkDataURI != null)
 			{
-				ds.Add(new DicomAttribute((Keyword)tag, ds) { BulkDataUri = y.BulkDataURI });
+				ds.Add(new DicomAttribute((Keyword)tag, ds) { VR = VR, BulkDataUri = y.BulkDataURI });
 				//skip
 				continue;
 			}

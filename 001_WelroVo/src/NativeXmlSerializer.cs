@@ -135,6 +135,10 @@ internal class NativeXmlSerializer
 							{
 								xmlValue.content = attribute.GetValuePart(number);
 							}
+							else if (attribute.VR == "AT")
+							{
+								xmlValue.content = string.Format("{0:X8}", item);
+							}
 							else
 							{
 								xmlValue.content = item.ToString();
@@ -180,10 +184,11 @@ internal class NativeXmlSerializer
 				// 0010 under the third creator seen in a group becomes 1210.
 				element |= (ushort)(privateBlocks[key] << 8);
 			}
-			// Inline binary is tested first and wins over a bulk data link when both are present.
+			// Inline binary is tested first and wins over a bulk data link when both are present;
+			// it keeps the VR given with it.
 			if (xmlAttribute.InlineBinary != null)
 			{
-				dataSet.Add(new global::WelroVo.DicomAttribute(group, element, xmlAttribute.InlineBinary, dataSet));
+				dataSet.Add(new global::WelroVo.DicomAttribute((Keyword)global::WelroVo.DicomAttribute.CombineTag(group, element), xmlAttribute.InlineBinary, text, dataSet));
 			}
 			else if (xmlAttribute.BulkData != null && !string.IsNullOrEmpty(xmlAttribute.BulkData.uri))
 			{
@@ -255,6 +260,16 @@ internal class NativeXmlSerializer
 							bytes[NativeXmlSerializer.GetIndex(xmlValue.number, bytes.Length)] = byte.Parse(xmlValue.content);
 						}
 						value = bytes;
+					}
+					else if (text == "AT")
+					{
+						// AT values are eight hex digits, group then element, e.g. 00181063.
+						uint[] tags = new uint[xmlAttribute.Values.Count];
+						foreach (global::WelroVo.DicomWeb.Formatters.Value xmlValue in xmlAttribute.Values)
+						{
+							tags[NativeXmlSerializer.GetIndex(xmlValue.number, tags.Length)] = uint.Parse(xmlValue.content, NumberStyles.AllowHexSpecifier);
+						}
+						value = tags;
 					}
 					else
 					{

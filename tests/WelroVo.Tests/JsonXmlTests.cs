@@ -22,7 +22,12 @@ public class JsonXmlTests
             { Keyword.ReferencedImageSequence, new DicomDataSetCollection { new DicomDataSet { { Keyword.ReferencedSOPInstanceUID, "1.2.3.4" } } } },
             { Keyword.RedPaletteColorLookupTableData, new byte[] { 1, 2, 3, 4 } },
             { Keyword.ICCProfile, new byte[] { 9, 9 } },
+            { Keyword.PixelSpacing, "72.123456789\\0.5" },
+            { Keyword.FrameIncrementPointer, 0x00181063u },
+            { 0x0029, 0x0010, "CREATOR" },
         };
+        // A private OB with no dictionary entry; past 32 bytes XML writes it as InlineBinary too.
+        ds.Add(0x0029, 0x1010, "OB", new byte[34]);
         ds[Keyword.ICCProfile].BulkDataUri = "https://localhost/bulk/1/2/3/00282000";
         return ds;
     }
@@ -37,6 +42,8 @@ public class JsonXmlTests
         Assert.Equal("1.2.3.4", items[0][Keyword.ReferencedSOPInstanceUID].Value?.ToString());
         Assert.Equal(new byte[] { 1, 2, 3, 4 }, back[Keyword.RedPaletteColorLookupTableData].ByteArrayData);
         Assert.Equal("https://localhost/bulk/1/2/3/00282000", back[Keyword.ICCProfile].BulkDataUri);
+        Assert.Equal(0x00181063u, back[Keyword.FrameIncrementPointer][1]);
+        Assert.Equal("OB", back[0x0029, 0x1010].VR);
     }
 
     [Fact]
@@ -52,6 +59,7 @@ public class JsonXmlTests
         Assert.Equal("1.2.3.4", (string)json["00081140"]["Value"][0]["00081155"]["Value"][0]);
         Assert.Equal("AQIDBA==", (string)json["00281201"]["InlineBinary"]);
         Assert.Equal("https://localhost/bulk/1/2/3/00282000", (string)json["00282000"]["BulkDataURI"]);
+        Assert.Equal(72.123456789, (double)json["00280030"]["Value"][0]);
 
         stream.Position = 0;
         var back = new DicomDataSet();
@@ -71,6 +79,9 @@ public class JsonXmlTests
         var name = xml.Root.Elements(ns + "DicomAttribute").Single(e => (string)e.Attribute("tag") == "00100010");
         Assert.Equal("PatientName", (string)name.Attribute("keyword"));
         Assert.Equal("Doe", (string)name.Element(ns + "PersonName").Element(ns + "Alphabetic").Element(ns + "FamilyName"));
+        // AT values are eight hex digits, as PS3.19 and dcm2xml write them.
+        var at = xml.Root.Elements(ns + "DicomAttribute").Single(e => (string)e.Attribute("tag") == "00280009");
+        Assert.Equal("00181063", (string)at.Element(ns + "Value"));
 
         stream.Position = 0;
         var back = new DicomDataSet();
