@@ -91,6 +91,9 @@ public class DataSetTests
         Assert.Equal("20240131", ds["StudyDate"].String);
         var items = Assert.IsType<DicomDataSetCollection>(ds[Keyword.ReferencedImageSequence].Value);
         Assert.Equal("1.2.3.4.5", items[0][Keyword.ReferencedSOPInstanceUID].String);
+        // attr[i] is the i-th value (1-based) for FD as for the other binary VRs.
+        ds.Add(Keyword.DiffusionGradientOrientation, new double[] { 0.5, -1.25, 2 });
+        Assert.Equal(-1.25, ds[Keyword.DiffusionGradientOrientation][2]);
 
         // VR and description come from the dictionary built from dcmtk's dicom.dic.
         Assert.Equal("US", ds[Keyword.Rows].VR);
@@ -180,6 +183,8 @@ public class DataSetTests
         ds.Add(Keyword.SamplesPerPixel, 1);
         ds.Add(Keyword.PhotometricInterpretation, "MONOCHROME2");
         ds.Add(Keyword.PixelData, new ushort[] { 0x0001, 0x0203, 0xfffe, 0x1234 });
+        // With 16 bits allocated only native Pixel Data is OW; other OB attributes stay OB.
+        ds.Add(Keyword.ICCProfile, new byte[] { 1, 2, 3, 4 });
 
         string file = Path.Combine(Directory.CreateTempSubdirectory("coreA").FullName, "w.dcm");
         using (var stream = File.Create(file))
@@ -194,6 +199,8 @@ public class DataSetTests
         Assert.Equal(syntax, values["0002,0010"]);
         Assert.Contains("(0008,1155) UI [1.2.3.4.5.8]", dump);
         Assert.Contains("(7fe0,0010) OW 0001\\0203\\fffe\\1234", dump);
+        Assert.Contains("(0028,2000) OB 01\\02\\03\\04", dump);
+        Assert.Equal("OB", ds[Keyword.ICCProfile].VR);
 
         // The public Write checks the syntax first (529 for one that is no UID), then the licence (599).
         Assert.Equal(529, Assert.Throws<DicomException>(() => ds.Write(new MemoryStream(), "1..2")).Code);
