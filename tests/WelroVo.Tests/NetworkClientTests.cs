@@ -216,8 +216,10 @@ public class NetworkClientTests
         Assert.Equal(Peer.Pixels(images[0]), Peer.Pixels(got.Single(i => i.InstanceUID == images[0].InstanceUID)));
     }
 
-    [Fact]
-    public void DicomPrint_PrintsAFilmOnDcmprscp()
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)] // rendered first, as PrintImage does by default
+    public void DicomPrint_PrintsAFilmOnDcmprscp(bool raw)
     {
         int port = Peer.FreePort();
         string dir = Directory.CreateTempSubdirectory("welrovo-print-").FullName;
@@ -242,7 +244,7 @@ public class NetworkClientTests
             MinDensity = 20
             MaxPDU = 16384
             """);
-        // The image box content as the SCP takes it: the image pixel module only (Raw).
+        // The image box content as the SCP takes it: the image pixel module only.
         var image = new DicomDataSet
         {
             { Keyword.SamplesPerPixel, 1 }, { Keyword.PhotometricInterpretation, "MONOCHROME2" },
@@ -257,7 +259,7 @@ public class NetworkClientTests
         print.Open(connection, "127.0.0.1", port, "ME", "PRINTSCP");
         Assert.Equal(0, connection.LastStatus);
         Assert.True(print.Printer.Count > 0);
-        print.PrintImage(image, true);
+        print.PrintImage(image, raw);
         Assert.Equal(0, connection.LastStatus);
         print.Close();
         Assert.Equal(0, connection.LastStatus);

@@ -492,12 +492,22 @@ namespace WelroVo
 	        FNextPosition += 1;
 	        ImageBox.SetUShort(Keyword.ImageBoxPosition, (ushort) FNextPosition);
 
+	        // The sequence item holds only the image pixel attributes and Pixel Aspect Ratio
+	        // (PS3.4 H.4.3.1); the SCP refuses any other, such as the rendered window.
+	        DicomDataSet Item = SourceImage.DataSet.Clone(false) as DicomDataSet;
+	        Keyword[] ItemKeywords = { Keyword.SamplesPerPixel, Keyword.PhotometricInterpretation, Keyword.PlanarConfiguration,
+	            Keyword.Rows, Keyword.Columns, Keyword.PixelAspectRatio, Keyword.BitsAllocated, Keyword.BitsStored,
+	            Keyword.HighBit, Keyword.PixelRepresentation, Keyword.PixelData };
+	        foreach (DicomAttribute Attribute in new List<DicomAttribute>(Item))
+	            if (Array.IndexOf(ItemKeywords, Attribute.KeywordCode) < 0)
+	                Item.Remove(Attribute.KeywordCode);
+
 	        // The image goes into the grayscale or colour sequence that matches the negotiated
 	        // meta class.
 	        if (PrintColor)
-	            ImageBox.AddSequenceItem(Keyword.BasicColorImageSequence, SourceImage.DataSet);
+	            ImageBox.AddSequenceItem(Keyword.BasicColorImageSequence, Item);
 	        else
-	            ImageBox.AddSequenceItem(Keyword.BasicGrayscaleImageSequence, SourceImage.DataSet);
+	            ImageBox.AddSequenceItem(Keyword.BasicGrayscaleImageSequence, Item);
 
 	        // The SCP-assigned image box UIDs and classes are kept in the order returned, so index
 	        // FNextPosition - 1 matches the position just written.
