@@ -221,8 +221,45 @@ public class NetworkClientTests
     [InlineData(false)] // rendered first, as PrintImage does by default
     public void DicomPrint_PrintsAFilmOnDcmprscp(bool raw)
     {
+        using var printscp = PrintScp(out string dir);
+        // The image box content as the SCP takes it: the image pixel module only.
+        var image = new DicomDataSet
+        {
+            { Keyword.SamplesPerPixel, 1 }, { Keyword.PhotometricInterpretation, "MONOCHROME2" },
+            { Keyword.Rows, 16 }, { Keyword.Columns, 16 }, { Keyword.PixelAspectRatio, "1\\1" },
+            { Keyword.BitsAllocated, 8 }, { Keyword.BitsStored, 8 }, { Keyword.HighBit, 7 }, { Keyword.PixelRepresentation, 0 },
+            { Keyword.PixelData, Enumerable.Range(0, 256).Select(i => (byte)i).ToArray() },
+        };
+
+        var print = new DicomPrint();
+        var connection = new UncheckedAssociation();
+        print.Open(connection, "127.0.0.1", printscp.Port, "ME", "PRINTSCP");
+        Assert.Equal(0, connection.LastStatus);
+        Assert.True(print.Printer.Count > 0);
+        print.PrintImage(image, raw);
+        Assert.Equal(0, connection.LastStatus);
+        print.Close();
+        Assert.Equal(0, connection.LastStatus);
+
+        var job = Peer.ReadFile(Assert.Single(Directory.GetFiles(dir, "SP_*.dcm")));
+        Assert.Equal("1.2.840.10008.5.1.1.27", job.SOPClass); // Stored Print Storage
+    }
+
+    [Fact]
+    public void DicomPrint_FilmBoxRefusedWithInvalidValueFails()
+    {
+        using var printscp = PrintScp(out _);
+        var print = new DicomPrint { Format = "STANDARD\\9,9" }; // not a display format the SCP offers
+        print.Open(new UncheckedAssociation(), "127.0.0.1", printscp.Port, "ME", "PRINTSCP");
+        var error = Assert.Throws<DicomException>(() => print.PrintImage(new DicomDataSet(), true));
+        Assert.Contains("Failed to Create Film Box", error.Message);
+    }
+
+    /// <summary>dcmprscp as PRINTSCP, a 1,1 film printer storing its jobs in dir.</summary>
+    static Peer PrintScp(out string dir)
+    {
         int port = Peer.FreePort();
-        string dir = Directory.CreateTempSubdirectory("welrovo-print-").FullName;
+        dir = Directory.CreateTempSubdirectory("welrovo-print-").FullName;
         File.WriteAllText(Path.Combine(dir, "print.cfg"), $"""
             [[GENERAL]]
             [PRINT]
@@ -244,27 +281,7 @@ public class NetworkClientTests
             MinDensity = 20
             MaxPDU = 16384
             """);
-        // The image box content as the SCP takes it: the image pixel module only.
-        var image = new DicomDataSet
-        {
-            { Keyword.SamplesPerPixel, 1 }, { Keyword.PhotometricInterpretation, "MONOCHROME2" },
-            { Keyword.Rows, 16 }, { Keyword.Columns, 16 }, { Keyword.PixelAspectRatio, "1\\1" },
-            { Keyword.BitsAllocated, 8 }, { Keyword.BitsStored, 8 }, { Keyword.HighBit, 7 }, { Keyword.PixelRepresentation, 0 },
-            { Keyword.PixelData, Enumerable.Range(0, 256).Select(i => (byte)i).ToArray() },
-        };
-
-        using var printscp = new Peer("dcmprscp", (p, d) => $"-c {Path.Combine(dir, "print.cfg")} -p PRINTSCP", port);
-        var print = new DicomPrint();
-        var connection = new UncheckedAssociation();
-        print.Open(connection, "127.0.0.1", port, "ME", "PRINTSCP");
-        Assert.Equal(0, connection.LastStatus);
-        Assert.True(print.Printer.Count > 0);
-        print.PrintImage(image, raw);
-        Assert.Equal(0, connection.LastStatus);
-        print.Close();
-        Assert.Equal(0, connection.LastStatus);
-
-        var job = Peer.ReadFile(Assert.Single(Directory.GetFiles(dir, "SP_*.dcm")));
-        Assert.Equal("1.2.840.10008.5.1.1.27", job.SOPClass); // Stored Print Storage
+        string cfg = Path.Combine(dir, "print.cfg");
+        return new Peer("dcmprscp", (p, d) => $"-c {cfg} -p PRINTSCP", port);
     }
 }

@@ -31,10 +31,9 @@ namespace WelroVo {
         #region Status
         public static bool IsWarning(int status) {
             switch (status) {
-                case 0x0106: return true;
                 case 0x0107: return true;
                 case 0x0116: return true;
-                // Besides the three listed codes, any status whose top nibble is 0xB counts as a
+                // Besides the two listed codes, any status whose top nibble is 0xB counts as a
                 // warning, e.g. 0xB007.
                 default: return (status & 0xf000) == 0xB000;
             }
