@@ -504,21 +504,19 @@ class DicomLogger
 
 			lock(typeof(DicomLogger))
 			{
+				// The time stamp is made once for the line, for both the file and the external logger.
+				try
+				{
+					timeStamp = DateTime.Now.ToString(timeFormat);
+				}
+				catch (FormatException ex)
+				{
+					// A bad LogFileTimeFormat value must not stop logging, so the format and
+					// the error text take the place of the time.
+					timeStamp = $"'{timeFormat}': {ex.Message}";
+				}
 				if (IsFileEnabled(target, level))
 				{
-					try
-					{
-						timeStamp = DateTime.Now.ToString(timeFormat);
-					}
-					catch (FormatException ex)
-					{
-						// A bad LogFileTimeFormat value must not stop logging, so the format and
-						// the error text take the place of the time.
-						timeStamp = $"'{timeFormat}': {ex.Message}";
-					}
-					// The time stamp is computed only on the file path. The external logger below
-					// reuses the last stored value, which can be stale if only the logger is
-					// enabled.
 					GetWriter().WriteLine($"{timeStamp} ({DicomMediaUtilities.ToDisplayText(target)}) {text}");
 
 					// Levels in FlushLevel force a flush, and possibly a roll, after every line

@@ -78,7 +78,10 @@ namespace WelroVo.Tests
         {
             var logger = new ListLogger();
             string line = Guid.NewGuid().ToString();
+            const string precise = "HH:mm:ss.fffffff"; // a time no earlier line shares
+            DicomGlobal.SetRegString("LogFileTimeFormat", precise);
             DicomGlobal.LogToLogger(logger, LogLevels.Everything);
+            string before = DateTime.Now.ToString(precise), stamp;
             try
             {
                 DicomGlobal.Log(line);
@@ -86,8 +89,11 @@ namespace WelroVo.Tests
             finally
             {
                 DicomGlobal.LogToLogger(null, 0);
+                DicomGlobal.SetRegString("LogFileTimeFormat", "HH:mm:ss");
             }
-            lock (logger.Lines) Assert.Contains(logger.Lines, l => l.EndsWith("(-) " + line));
+            // Each line carries the time it was logged, as the file does.
+            lock (logger.Lines) stamp = Assert.Single(logger.Lines, l => l.EndsWith(" (-) " + line)).Split(' ')[0];
+            Assert.InRange(stamp, before, DateTime.Now.ToString(precise));
         }
 
         [Fact]
