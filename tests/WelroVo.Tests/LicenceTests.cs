@@ -43,6 +43,7 @@ namespace WelroVo.Tests
             Assert.Null(licence);
             Assert.Equal("RamLicense2", server.LastOperation);
             Assert.StartsWith("No licence obtained", result);
+            Assert.Contains("No concurrent licence available", result);
             Assert.Empty(DicomLicence.InstalledLicences);
         }
 

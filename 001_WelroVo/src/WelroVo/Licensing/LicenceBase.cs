@@ -281,6 +281,7 @@ namespace WelroVo
                             // is not rejected here.
                             if (!String.IsNullOrWhiteSpace(body.error))
                             {
+                                Error = body.error;
                                 count++;
                                 continue;
                             }
@@ -294,8 +295,8 @@ namespace WelroVo
                             resultLicInfo = new ConcurrentLicence(activationDetails, resultBytes);
                         } while (resultLicInfo == null && count < DicomLicence.LicenceServerCount);
 
-                        // If no server gave a usable licence, this instance is returned. In that
-                        // case Error is not set by this case.
+                        // If no server gave a usable licence, this instance is returned, with
+                        // the last error a server named kept in Error.
                         resultLicenceInfo = resultLicInfo ?? this;
                         break;
 
