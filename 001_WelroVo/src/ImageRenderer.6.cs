@@ -120,9 +120,6 @@ internal partial class ImageRenderer : IDisposable
         Rectangle dirtyMaskArea = Rectangle.Intersect(subPlaneOffset, pixelBounds);
         visibleMaskArea = Rectangle.Intersect(visibleMaskArea, MatrixExtensions.TransformRectangle(transform, new Rectangle(Point.Empty, GetImageSize()), true));
         dirtyMaskArea.Intersect(visibleMaskArea);
-        // This is captured before the mask branch can clear usesCache, so masked rendering keeps
-        // the caller's rounding choice.
-        bool roundToMidpoint = !usesCache;
 
         // An empty image returns an empty array, not the caller's buffer.
         if (GetImageSize().Height == 0 || GetImageSize().Width == 0 || DataSet.Bytes == 0)
@@ -285,8 +282,9 @@ internal partial class ImageRenderer : IDisposable
         Matrix fillMatrix = inverseTransform.Clone();
         fillMatrix.Scale(pixelRequest.Zoom, pixelRequest.Zoom, MatrixOrder.Append);
 
-        if (roundToMidpoint)
-            fillMatrix.Translate(.5F, .5F, MatrixOrder.Prepend); // Midpoint adjustment
+        // Each output pixel takes the source pixel under its centre, so a flip or rotation maps
+        // output column 0 onto the last source column rather than one past it.
+        fillMatrix.Translate(.5F, .5F, MatrixOrder.Prepend);
 
         Point[] maskSourcePoints, maskDestPoints;
         TraceLinePixels(out request.Lengths, out request.Offsets, out maskSourcePoints, out maskDestPoints, left, top, sampleStep, rowStep, request.Flags, height, fillMatrix, false, sourceSize);

@@ -139,6 +139,22 @@ public class RenderingTests
     }
 
     [Fact]
+    public void RenderToBitmap_ReducedRenderAveragesAndFlippedRenderKeepsEveryColumn()
+    {
+        // Columns alternate 0 and 200; centre 100 width 200 maps them to 0 and 255.
+        var ds = Mono16(4, 4, "MONOCHROME2", Enumerable.Range(0, 16).Select(i => (ushort)(i % 2 * 200)).ToArray());
+        ds.Add(Keyword.WindowCenter, "100");
+        ds.Add(Keyword.WindowWidth, "200");
+        using (var renderer = new ImageRenderer(ds))
+        using (var half = renderer.RenderToBitmap(new Size(2, 2), PixelFormat.Format32bppArgb, new System.Drawing.Drawing2D.Matrix(0.5f, 0, 0, 0.5f, 0, 0), 1))
+            Assert.All(new[] { half.GetPixel(0, 0), half.GetPixel(1, 1) }, p => Assert.InRange((int)p.R, 120, 135));
+
+        using var flipper = new ImageRenderer(Mono16("MONOCHROME2", 0, 600, 1200, 1800));
+        using var flipped = flipper.RenderToBitmap(new Size(4, 1), PixelFormat.Format32bppArgb, new System.Drawing.Drawing2D.Matrix(-1, 0, 0, 1, 4, 0), 1);
+        Assert.True(Grey(flipped, 0) > Grey(flipped, 1) && Grey(flipped, 2) > Grey(flipped, 3));
+    }
+
+    [Fact]
     public void PresentationState_AppliesItsWindowAndDrawsTheOverlayItActivates()
     {
         // 8x2 image of zeros with an overlay plane whose first row is set.
