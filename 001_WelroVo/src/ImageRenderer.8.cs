@@ -226,22 +226,24 @@ internal partial class ImageRenderer : IDisposable
                 }
             }
 
-            // Without Evaluate, the window spans the whole stored range. Example: BitsStored 12
-            // gives center 2048 and width 4095, and signed pixels centre on 0.
+            // Without Evaluate, the window maps the whole stored range onto the whole output
+            // range. Example: BitsStored 8 gives center 127.5 and width 255, so 8-bit values
+            // render unchanged; BitsStored 12 gives 2047.5 and 4095; signed pixels centre on -0.5;
+            // palette indices 0..255 take 127.5 and 255.
             if (!this.Evaluate())
             {
                 if (this.DataSet.EffectivePhotometricInterpretation == "PALETTE COLOR")
                 {
-                    center = 128f;
-                    width = 256f;
+                    center = 127.5f;
+                    width = 255f;
                 }
                 else
                 {
-                    center = 1 << (this.DataSet.BitsStored - 1);
+                    center = ((1 << this.DataSet.BitsStored) - 1) / 2f;
                     width = (1 << this.DataSet.BitsStored) - 1;
                     if (this.DataSet[WelroVo.Enums.Keyword.PixelRepresentation].GetFirstUInt16() == 1)
                     {
-                        center = 0f;
+                        center = -0.5f;
                     }
                 }
             }

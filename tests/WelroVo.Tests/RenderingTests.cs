@@ -37,12 +37,13 @@ public class RenderingTests
     [Fact]
     public void Bitmap_WindowMapsCentreToMidGreyBelowToBlackAboveToWhite()
     {
-        using var bitmap = Mono16("MONOCHROME2", 1000, 0, 2000).Bitmap(1, 1000, 1000);
+        // Width 400 about centre 1000: a swap (window -100..900) would turn 1000 white.
+        using var bitmap = Mono16("MONOCHROME2", 1000, 0, 2000).Bitmap(1, 400, 1000);
         Assert.InRange(Grey(bitmap, 0), 120, 135);
         Assert.Equal(0, Grey(bitmap, 1));
         Assert.Equal(255, Grey(bitmap, 2));
 
-        using var sk = Mono16("MONOCHROME2", 1000, 0, 2000).SKBitmap(SkiaSharp.SKFilterQuality.None, 1, 1000, 1000);
+        using var sk = Mono16("MONOCHROME2", 1000, 0, 2000).SKBitmap(SkiaSharp.SKFilterQuality.None, 1, 400, 1000);
         Assert.Equal(3, sk.Width);
         Assert.Equal(0, sk.GetPixel(1, 0).Red);
         Assert.Equal(255, sk.GetPixel(2, 0).Red);
@@ -99,17 +100,18 @@ public class RenderingTests
             { Keyword.PhotometricInterpretation, "RGB" },
             { Keyword.PlanarConfiguration, 0 },
             { Keyword.Rows, 1 },
-            { Keyword.Columns, 2 },
+            { Keyword.Columns, 3 },
             { Keyword.BitsAllocated, 8 },
             { Keyword.BitsStored, 8 },
             { Keyword.HighBit, 7 },
             { Keyword.PixelRepresentation, 0 },
-            { Keyword.PixelData, new byte[] { 255, 0, 0, 0, 0, 255 } },
+            { Keyword.PixelData, new byte[] { 255, 0, 0, 0, 0, 255, 1, 127, 254 } },
         };
         using (var bitmap = rgb.Bitmap())
         {
             Assert.Equal(Color.FromArgb(255, 0, 0).ToArgb(), bitmap.GetPixel(0, 0).ToArgb());
             Assert.Equal(Color.FromArgb(0, 0, 255).ToArgb(), bitmap.GetPixel(1, 0).ToArgb());
+            Assert.Equal(Color.FromArgb(1, 127, 254).ToArgb(), bitmap.GetPixel(2, 0).ToArgb());   // 8-bit colour renders unchanged
         }
 
         var palette = new DicomDataSet
@@ -134,7 +136,7 @@ public class RenderingTests
         using (var bitmap = palette.Bitmap())
         {
             Assert.True(bitmap.GetPixel(0, 0) is { R: 0, G: > 250, B: 0 });
-            Assert.True(bitmap.GetPixel(1, 0) is { R: > 250, G: 0, B: 0 });
+            Assert.True(bitmap.GetPixel(1, 0) is { R: 255, G: 0, B: 0 });
         }
     }
 
