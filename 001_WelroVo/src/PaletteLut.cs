@@ -605,13 +605,6 @@ internal class PaletteLut : CacheableItem, IComparable<PaletteLut>
 					lutFunction = image.LutFunction;
 				}
 
-				GetGreenLut().SetMaxValue(65535d);
-				GetGreenLut().SetMinValue(0d);
-				GetRedLut().SetMaxValue(65535d);
-				GetRedLut().SetMinValue(0d);
-				GetBlueLut().SetMaxValue(65535d);
-				GetBlueLut().SetMinValue(0d);
-
 				int windowEnd;
 				int windowStart;
 				if (presentation)
@@ -640,13 +633,20 @@ internal class PaletteLut : CacheableItem, IComparable<PaletteLut>
 				}
 				else if (lutFunction == VoiLUTFunction.Sigmoid)
 				{
-					// Sigmoid window: a value equal to center maps to the middle of the min..max
-					// range, and the curve steepens as width shrinks.
-					GetGreenLut().ComputeWindowedValues();
-					int[] values = GetGreenLut().GetSamples();
-					for (int i = 0; i < values.Length; i++)
+					// Sigmoid window (PS3.3 C.11.2.1.3.1): the value x each table holds so far maps
+					// to windowStart + (windowEnd - windowStart) / (1 + exp(-4 (x - center) / width)),
+					// so center lands in the middle of the output range and the curve steepens as
+					// width shrinks. Red and blue carry their own values only outside palette mode.
+					foreach (WindowLevelMapper lut in GetIsPaletteMode() ? new[] { GetGreenLut() } : new[] { GetGreenLut(), GetRedLut(), GetBlueLut() })
 					{
-						values[i] = (int)(GetGreenLut().GetMinValue() + (GetGreenLut().GetMaxValue() - GetGreenLut().GetMinValue()) / (1d + Math.Exp((double)(-4f * (values[i] - center) / width))));
+						lut.ComputeWindowedValues();
+						int[] values = lut.GetSamples();
+						for (int i = 0; i < values.Length; i++)
+						{
+							values[i] = (int)(windowStart + (windowEnd - windowStart) / (1d + Math.Exp(-4d * (values[i] - center) / width)));
+						}
+						lut.SetMinValue(windowStart);
+						lut.SetMaxValue(windowEnd);
 					}
 				}
 			}

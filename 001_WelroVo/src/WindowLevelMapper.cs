@@ -440,15 +440,15 @@ internal class WindowLevelMapper {
 		}
 		else {
 			for (var i = start; i < lowLimit; ++i) {
-				result[i - GetWindowStart()] = (ushort)belowValue;
+				result[i - GetWindowStart()] = belowValue;
 			}
 
 			for (var i = highLimit; i < count; ++i) {
-				result[i - GetWindowStart()] = (ushort)aboveValue;
+				result[i - GetWindowStart()] = aboveValue;
 			}
 
 			for (var i = lowLimit; i < highLimit; ++i) {
-				result[i - GetWindowStart()] = (ushort)(i * currentSlope + currentIntercept);
+				result[i - GetWindowStart()] = (int)(i * currentSlope + currentIntercept);
 			}
 		}
 

@@ -157,6 +157,22 @@ public class RenderingTests
     }
 
     [Fact]
+    public void Bitmap_SigmoidVoiFunctionFollowsTheStandardCurve()
+    {
+        // Stored 0..1100 with intercept -1000 give -1000..100; PS3.3 C.11.2.1.3.1 with centre 0, width 400.
+        var ds = Mono16("MONOCHROME2", 0, 900, 1000, 1100);
+        ds.Add(Keyword.RescaleIntercept, "-1000");
+        ds.Add(Keyword.RescaleSlope, "1");
+        ds.Add(Keyword.WindowCenter, "0");
+        ds.Add(Keyword.WindowWidth, "400");
+        ds.Add(Keyword.VOILUTFunction, "SIGMOID");
+        using var bitmap = ds.Bitmap();
+        var stored = new[] { 0, 900, 1000, 1100 };
+        for (var x = 0; x < 4; x++)
+            Assert.InRange(Grey(bitmap, x), 255 / (1 + Math.Exp(-4 * (stored[x] - 1000) / 400.0)) - 1, 255 / (1 + Math.Exp(-4 * (stored[x] - 1000) / 400.0)) + 1);
+    }
+
+    [Fact]
     public void PresentationState_AppliesItsWindowAndDrawsTheOverlayItActivates()
     {
         // 8x2 image of zeros with an overlay plane whose first row is set.
