@@ -32,7 +32,7 @@ internal enum FlipState
 
 /// <summary>
 /// One mask subtraction item: which frames it applies to, the mask and contrast frames, and the
-/// sub-pixel shift of the mask.
+/// sub-pixel shift of the mask. Contrast Frame Averaging, when absent, means one contrast frame.
 /// </summary>
 internal class DicomMaskRange
 {
@@ -40,7 +40,7 @@ internal class DicomMaskRange
     public int[] ApplicableFrames;
     public int[] MaskFrames;
     public int[] ContrastFrames;
-    public int NumberOfContrastFrames;
+    public int NumberOfContrastFrames = 1;
     public int SubtractionItemId;
     public int TIDOffset;
     public PointF MaskShift;

@@ -173,6 +173,20 @@ public class RenderingTests
     }
 
     [Fact]
+    public void Bitmap_MaskSubtractionWithoutContrastFrameAveragingSubtractsTheMaskFromTheFrame()
+    {
+        // Frame 1 is the mask; frame 2 minus it is 200 and 400, in the window 100..500.
+        var ds = Mono16("MONOCHROME2", 100, 100);
+        ds.Add(Keyword.NumberOfFrames, "2");
+        ds.Add(Keyword.PixelData, new ushort[] { 100, 100, 300, 500 });
+        ds.Add(Keyword.MaskSubtractionSequence, new DicomDataSetCollection { new DicomDataSet {
+            { Keyword.MaskOperation, "AVG_SUB" }, { Keyword.MaskFrameNumbers, new ushort[] { 1 } } } });
+        using var bitmap = ds.Bitmap(2, 400, 300);
+        Assert.InRange(Grey(bitmap, 0), 62, 65);
+        Assert.InRange(Grey(bitmap, 1), 190, 192);
+    }
+
+    [Fact]
     public void PresentationState_AppliesItsWindowAndDrawsTheOverlayItActivates()
     {
         // 8x2 image of zeros with an overlay plane whose first row is set.
