@@ -37,12 +37,13 @@ public class RenderingTests
     [Fact]
     public void Bitmap_WindowMapsCentreToMidGreyBelowToBlackAboveToWhite()
     {
-        using var bitmap = Mono16("MONOCHROME2", 1000, 0, 2000).Bitmap(1, 1000, 1000);
+        // Width 400 about centre 1000: a swap (window -100..900) would turn 1000 white.
+        using var bitmap = Mono16("MONOCHROME2", 1000, 0, 2000).Bitmap(1, 400, 1000);
         Assert.InRange(Grey(bitmap, 0), 120, 135);
         Assert.Equal(0, Grey(bitmap, 1));
         Assert.Equal(255, Grey(bitmap, 2));
 
-        using var sk = Mono16("MONOCHROME2", 1000, 0, 2000).SKBitmap(SkiaSharp.SKFilterQuality.None, 1, 1000, 1000);
+        using var sk = Mono16("MONOCHROME2", 1000, 0, 2000).SKBitmap(SkiaSharp.SKFilterQuality.None, 1, 400, 1000);
         Assert.Equal(3, sk.Width);
         Assert.Equal(0, sk.GetPixel(1, 0).Red);
         Assert.Equal(255, sk.GetPixel(2, 0).Red);
@@ -99,17 +100,18 @@ public class RenderingTests
             { Keyword.PhotometricInterpretation, "RGB" },
             { Keyword.PlanarConfiguration, 0 },
             { Keyword.Rows, 1 },
-            { Keyword.Columns, 2 },
+            { Keyword.Columns, 3 },
             { Keyword.BitsAllocated, 8 },
             { Keyword.BitsStored, 8 },
             { Keyword.HighBit, 7 },
             { Keyword.PixelRepresentation, 0 },
-            { Keyword.PixelData, new byte[] { 255, 0, 0, 0, 0, 255 } },
+            { Keyword.PixelData, new byte[] { 255, 0, 0, 0, 0, 255, 1, 127, 254 } },
         };
         using (var bitmap = rgb.Bitmap())
         {
             Assert.Equal(Color.FromArgb(255, 0, 0).ToArgb(), bitmap.GetPixel(0, 0).ToArgb());
             Assert.Equal(Color.FromArgb(0, 0, 255).ToArgb(), bitmap.GetPixel(1, 0).ToArgb());
+            Assert.Equal(Color.FromArgb(1, 127, 254).ToArgb(), bitmap.GetPixel(2, 0).ToArgb());   // 8-bit colour renders unchanged
         }
 
         var palette = new DicomDataSet
@@ -134,8 +136,54 @@ public class RenderingTests
         using (var bitmap = palette.Bitmap())
         {
             Assert.True(bitmap.GetPixel(0, 0) is { R: 0, G: > 250, B: 0 });
-            Assert.True(bitmap.GetPixel(1, 0) is { R: > 250, G: 0, B: 0 });
+            Assert.True(bitmap.GetPixel(1, 0) is { R: 255, G: 0, B: 0 });
         }
+    }
+
+    [Fact]
+    public void RenderToBitmap_ReducedRenderAveragesAndFlippedRenderKeepsEveryColumn()
+    {
+        // Columns alternate 0 and 200; centre 100 width 200 maps them to 0 and 255.
+        var ds = Mono16(4, 4, "MONOCHROME2", Enumerable.Range(0, 16).Select(i => (ushort)(i % 2 * 200)).ToArray());
+        ds.Add(Keyword.WindowCenter, "100");
+        ds.Add(Keyword.WindowWidth, "200");
+        using (var renderer = new ImageRenderer(ds))
+        using (var half = renderer.RenderToBitmap(new Size(2, 2), PixelFormat.Format32bppArgb, new System.Drawing.Drawing2D.Matrix(0.5f, 0, 0, 0.5f, 0, 0), 1))
+            Assert.All(new[] { half.GetPixel(0, 0), half.GetPixel(1, 1) }, p => Assert.InRange((int)p.R, 120, 135));
+
+        using var flipper = new ImageRenderer(Mono16("MONOCHROME2", 0, 600, 1200, 1800));
+        using var flipped = flipper.RenderToBitmap(new Size(4, 1), PixelFormat.Format32bppArgb, new System.Drawing.Drawing2D.Matrix(-1, 0, 0, 1, 4, 0), 1);
+        Assert.True(Grey(flipped, 0) > Grey(flipped, 1) && Grey(flipped, 2) > Grey(flipped, 3));
+    }
+
+    [Fact]
+    public void Bitmap_SigmoidVoiFunctionFollowsTheStandardCurve()
+    {
+        // Stored 0..1100 with intercept -1000 give -1000..100; PS3.3 C.11.2.1.3.1 with centre 0, width 400.
+        var ds = Mono16("MONOCHROME2", 0, 900, 1000, 1100);
+        ds.Add(Keyword.RescaleIntercept, "-1000");
+        ds.Add(Keyword.RescaleSlope, "1");
+        ds.Add(Keyword.WindowCenter, "0");
+        ds.Add(Keyword.WindowWidth, "400");
+        ds.Add(Keyword.VOILUTFunction, "SIGMOID");
+        using var bitmap = ds.Bitmap();
+        var stored = new[] { 0, 900, 1000, 1100 };
+        for (var x = 0; x < 4; x++)
+            Assert.InRange(Grey(bitmap, x), 255 / (1 + Math.Exp(-4 * (stored[x] - 1000) / 400.0)) - 1, 255 / (1 + Math.Exp(-4 * (stored[x] - 1000) / 400.0)) + 1);
+    }
+
+    [Fact]
+    public void Bitmap_MaskSubtractionWithoutContrastFrameAveragingSubtractsTheMaskFromTheFrame()
+    {
+        // Frame 1 is the mask; frame 2 minus it is 200 and 400, in the window 100..500.
+        var ds = Mono16("MONOCHROME2", 100, 100);
+        ds.Add(Keyword.NumberOfFrames, "2");
+        ds.Add(Keyword.PixelData, new ushort[] { 100, 100, 300, 500 });
+        ds.Add(Keyword.MaskSubtractionSequence, new DicomDataSetCollection { new DicomDataSet {
+            { Keyword.MaskOperation, "AVG_SUB" }, { Keyword.MaskFrameNumbers, new ushort[] { 1 } } } });
+        using var bitmap = ds.Bitmap(2, 400, 300);
+        Assert.InRange(Grey(bitmap, 0), 62, 65);
+        Assert.InRange(Grey(bitmap, 1), 190, 192);
     }
 
     [Fact]
