@@ -154,6 +154,18 @@ public class WebClientTests
     }
 
     [Fact]
+    public void Qido_PersonNameAndDateKeysReachTheServerAsDicomText()
+    {
+        var qido = new QidoWebClient(Base + "/Qido") { ServerCertificateCustomValidationCallback = WebFixture.AcceptLoopback };
+        var query = new DicomDataSet { { Keyword.PatientID, "WEB-1" }, { Keyword.PatientName, "Doe^Jane" }, { Keyword.StudyDate, "20240202" } };
+
+        qido.Query(query, QueryRoot.Study, QueryLevel.STUDY);
+
+        Assert.Contains("StudyDate=20240202&", WebFixture.LastQidoUrl);
+        Assert.Equal("Doe^Jane", WebFixture.LastQido.QueryDataSet()[Keyword.PatientName].String);
+    }
+
+    [Fact]
     public void TestClient2_StartsAndStopsAtTheReadCheck()
     {
         string dir = Directory.CreateTempSubdirectory("testclient2-").FullName;

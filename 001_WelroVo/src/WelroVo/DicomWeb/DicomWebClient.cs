@@ -137,7 +137,9 @@ namespace WelroVo.DicomWeb
             // An attribute without data (RawData empty) is a return key, whatever its Value reads as
             // (an empty US attribute reads as 0).
             var value = path.TargetAttribute.RawData?.Length > 0 ? path.TargetAttribute.Value : null;
-            var text = value is Array array && !(value is string) ? string.Join("\\", array.Cast<object>()) : value?.ToString() ?? "";
+            // DA, TM and DT read as .NET dates, so they are sent in their DICOM text form.
+            var text = value != null && new[] { "DA", "TM", "DT" }.Contains(path.TargetAttribute.VR) ? path.TargetAttribute.String
+                : value is Array array && !(value is string) ? string.Join("\\", array.Cast<object>()) : value?.ToString() ?? "";
             return name + "=" + text;
         }
     }

@@ -283,11 +283,11 @@ namespace WelroVo.DicomWeb
                 keyvalue = vars[i].Trim().Split('=');
 
                 // Pairs without exactly one "=" are dropped, such as a bare flag or a value that
-                // contains "=". Keys and values are not URL-decoded.
+                // contains "=". Keys and values are URL-decoded, so "Doe%5EJane" gives "Doe^Jane".
                 if (keyvalue.Length != 2) continue;
 
-                var key = keyvalue[0];
-                var value = keyvalue[1];
+                var key = Uri.UnescapeDataString(keyvalue[0]);
+                var value = Uri.UnescapeDataString(keyvalue[1]);
                 result.Add(new KeyValuePair<string, string>(key,value));
 
 
@@ -346,11 +346,11 @@ namespace WelroVo.DicomWeb
             string separator;
             string[] keywords;
 
-            // An encoded comma ("%2C") separates path items when present; otherwise items are
-            // separated by dots, such as "00081115.00081150".
-            if (path.Contains("%2C"))
+            // A comma (sent encoded as "%2C", decoded by ParseQueryString) separates path items
+            // when present; otherwise items are separated by dots, such as "00081115.00081150".
+            if (path.Contains(","))
             {
-                separator = "%2C";
+                separator = ",";
 
             }
             else
