@@ -166,6 +166,18 @@ public class WebClientTests
     }
 
     [Fact]
+    public void Clients_NoContentGivesEmptyResults()
+    {
+        var wado = new WadoWebClient(Base + "/Wado") { ServerCertificateCustomValidationCallback = WebFixture.AcceptLoopback };
+        var workItems = new WorkItemWebClient(Base + "/workitems") { ServerCertificateCustomValidationCallback = WebFixture.AcceptLoopback };
+        WebFixture.Worklist.Clear();
+
+        Assert.Empty(wado.RetrieveMetaData(DicomGlobal.NewUID()));
+        Assert.Empty(workItems.Query(new DicomDataSet { { Keyword.PatientID, "UPS-NONE" } }));
+        Assert.Null(workItems.Retrieve(DicomGlobal.NewUID()));
+    }
+
+    [Fact]
     public void TestClient2_StartsAndStopsAtTheReadCheck()
     {
         string dir = Directory.CreateTempSubdirectory("testclient2-").FullName;

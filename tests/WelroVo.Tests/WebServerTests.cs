@@ -176,10 +176,10 @@ public class WebServerTests
     [Fact]
     public void Qido_CurlSearchReachesQidoReceivedAndGetsJsonAndXml()
     {
-        string Curl(string accept)
+        string Curl(string accept, string query = "PatientID=WEB-1", params string[] more)
         {
             var info = new ProcessStartInfo("curl") { RedirectStandardOutput = true };
-            foreach (var argument in new[] { "-sk", "-H", "Accept: " + accept, Base + "/Qido/studies?PatientID=WEB-1" })
+            foreach (var argument in new[] { "-sk", "-H", "Accept: " + accept, Base + "/Qido/studies?" + query }.Concat(more))
                 info.ArgumentList.Add(argument);
             var curl = Process.Start(info);
             string output = curl.StandardOutput.ReadToEnd();
@@ -193,6 +193,8 @@ public class WebServerTests
         Assert.Equal("WEB-1", WebFixture.LastQido.QueryDataSet().PatientID);
 
         Assert.Contains("NativeDicomModel", Curl("multipart/related; type=\"application/dicom+xml\""));
+        // No match: 204 with no content headers, which HTTP/2 (curl's default on https) accepts.
+        Assert.Equal("204", Curl("application/dicom+json", "PatientID=NONE", "-o", "/dev/null", "-w", "%{http_code}"));
     }
 
     [Fact]

@@ -24,7 +24,8 @@ namespace WelroVo.DicomWeb
             response.StatusCode = (int)message.StatusCode;
             foreach (var header in message.Headers)
                 response.Headers[header.Key] = header.Value.ToArray();
-            if (message.Content == null)
+            // 204 No Content carries no content headers or body (HTTP/2 refuses them).
+            if (message.Content == null || message.StatusCode == System.Net.HttpStatusCode.NoContent)
                 return;
             foreach (var header in message.Content.Headers)
                 response.Headers[header.Key] = header.Value.ToArray();

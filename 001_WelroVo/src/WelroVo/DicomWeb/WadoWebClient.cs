@@ -107,6 +107,8 @@ namespace WelroVo.DicomWeb
                 // The "/metadata" suffix goes after the deepest level present, so the same method
                 // serves study, series or instance metadata.
                 Result = client.GetAsync(URI + "/metadata").Result;
+                if (Result.StatusCode == System.Net.HttpStatusCode.NoContent)
+                    return new DicomDataSetCollection();
 
                 return new RestfulResponse(Result.Content).Results;
             }

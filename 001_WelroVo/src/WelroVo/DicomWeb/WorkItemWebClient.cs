@@ -262,8 +262,9 @@ namespace WelroVo.DicomWeb
 
                 AddAcceptHeaders(httpClient, RestfulResponse.XMLResponseMultiPart);
                 Result = httpClient.GetAsync(url).Result;
-                // The body is parsed whatever the status code. An empty body gives an empty
-                // collection, which is how "no matches" comes back.
+                // "No matches" comes back as 204 No Content, given as an empty collection.
+                if (Result.StatusCode == System.Net.HttpStatusCode.NoContent)
+                    return new DicomDataSetCollection();
                 RestfulResponse response = new RestfulResponse(Result.Content);
                 return response.Results;
             }
@@ -480,8 +481,10 @@ namespace WelroVo.DicomWeb
                 //The response SHOULD contain exactly one instance of the requested DICOM Attribute.
                 AddAcceptHeaders(httpClient, RestfulResponse.XMLResponseMultiPart);
                 Result = httpClient.GetAsync(url).Result;
-                // FirstOrDefault returns null when the body has no data sets, so callers must
-                // handle a null result despite the non-nullable return type.
+                // An unknown work item comes back as 204 No Content, and FirstOrDefault returns
+                // null when the body has no data sets, so callers must handle a null result.
+                if (Result.StatusCode == System.Net.HttpStatusCode.NoContent)
+                    return null;
                 DicomDataSet? dicomDataset = new RestfulResponse(Result.Content).Results.FirstOrDefault();
                 return dicomDataset;
             }
