@@ -228,6 +228,9 @@ public class WebServerTests
                 Assert.Equal(new byte[] { 0xFF, 0xD8 }, part.Value.Take(2).ToArray());
             }
         }
+
+        using (var client = WebFixture.Client("image/png"))
+            Assert.Equal("image/png", client.GetAsync(instance + "/rendered").Result.Content.Headers.ContentType.MediaType);
     }
 
     [Fact]

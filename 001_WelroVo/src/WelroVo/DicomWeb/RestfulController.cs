@@ -145,7 +145,7 @@ namespace WelroVo.DicomWeb
             var result = new List<ContentType>();
 
             // Every request header is scanned, not only Accept; any header whose value mentions
-            // "application/" is parsed as a media type list.
+            // "application/" or "image/" is parsed as a media type list.
             foreach (var h in Request.HttpContext.Request.Headers)
             {
                 if (h.Key.Equals("Accept") && h.Value.FirstOrDefault().Equals("*/*"))
@@ -154,9 +154,9 @@ namespace WelroVo.DicomWeb
                     continue;
                 }
 
-                // Headers with no "application/" media type are skipped, so a header such as
-                // "image/jpeg" alone gives no entry.
-                if (string.IsNullOrEmpty(h.Value.ToString()) || !h.Value.ToString().ToLower().Contains("application/"))
+                // Headers with no "application/" or "image/" media type are skipped; "image/jpeg"
+                // alone gives an entry, so a rendered request can ask for it.
+                if (string.IsNullOrEmpty(h.Value.ToString()) || !(h.Value.ToString().ToLower().Contains("application/") || h.Value.ToString().ToLower().Contains("image/")))
                 {
                     continue;
                 }

@@ -87,9 +87,9 @@ namespace WelroVo.DicomWeb.Internal
 			// First() throws if the handler returned no results, so an empty result set fails here
 			// instead of giving an empty reply.
 			var ct = SelectContentType(CreateMediaTypes(welrovo.First(), true, true));
-			// Once the line above passes, Any() is always true, so isMulti is always true and each
-			// part is typed as multi-frame.
-			bool isMulti = welrovo.Any() || (ct != null && ct.Multi);
+			// Several data sets, or an accepted multipart type, give a multipart reply; one data
+			// set asked for as a single type (e.g. Accept: image/jpeg) gets a single-part reply.
+			bool isMulti = welrovo.Count() > 1 || (ct != null && ct.Multi);
 			var content = new WebContent();
 			// Each data set gets its own negotiated media type rather than one type for the whole
 			// response.
