@@ -134,23 +134,10 @@ public class WebClientTests
             Assert.Contains("transfer-syntax=\"1.2.840.10008.1.2.1\"", responder.Accept);
         }
 
-        byte[] profile = { 7, 7, 7, 7 };
-        var bulk = new MultipartContent("related");
-        using (var responder = new Responder(bulk))
-        {
-            string uri = responder.Url + "/bulk/1.2/1.2.3/1.2.3.4/00282000";
-            bulk.Add(Part("application/octet-stream", profile, uri));
-            var ds = new DicomDataSet { { Keyword.ICCProfile, new byte[] { 0, 0 } } };
-            ds.StudyUID = "1.2";
-            ds.SeriesUID = "1.2.3";
-            ds.InstanceUID = "1.2.3.4";
-            ds[Keyword.ICCProfile].BulkDataUri = uri;
-
-            new WadoWebClient(responder.Url + "/Wado").AppendBulkData(new DicomDataSetCollection { ds });
-
-            Assert.Equal(profile, ds[Keyword.ICCProfile].ByteArrayData);
-            Assert.Null(ds[Keyword.ICCProfile].BulkDataUri);
-        }
+        wado.AppendBulkData(new DicomDataSetCollection { metadata });
+        Assert.Equal(image[Keyword.PixelData].ByteArrayData, metadata[Keyword.PixelData].ByteArrayData);
+        Assert.Equal(image[Keyword.ICCProfile].ByteArrayData, metadata[Keyword.ICCProfile].ByteArrayData);
+        Assert.Null(metadata[Keyword.ICCProfile].BulkDataUri);
     }
 
     [Fact]
@@ -175,6 +162,22 @@ public class WebClientTests
         Assert.Empty(wado.RetrieveMetaData(DicomGlobal.NewUID()));
         Assert.Empty(workItems.Query(new DicomDataSet { { Keyword.PatientID, "UPS-NONE" } }));
         Assert.Null(workItems.Retrieve(DicomGlobal.NewUID()));
+    }
+
+    [Fact]
+    public void DataSet_GetAllURIBulkDataKeepsThePartContent()
+    {
+        byte[] profile = { 7, 7, 7, 7 };
+        var bulk = new MultipartContent("related");
+        using var responder = new Responder(bulk);
+        string uri = responder.Url + "/bulk/1.2/1.2.3/1.2.3.4/00282000";
+        bulk.Add(Part("application/octet-stream", profile, uri));
+        var ds = new DicomDataSet { { Keyword.ICCProfile, new byte[] { 0, 0 } } };
+        ds[Keyword.ICCProfile].BulkDataUri = uri;
+
+        ds.GetAllURIBulkData();
+
+        Assert.Equal(profile, ds[Keyword.ICCProfile].ByteArrayData);
     }
 
     [Fact]

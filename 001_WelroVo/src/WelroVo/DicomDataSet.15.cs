@@ -90,7 +90,7 @@ namespace WelroVo
 		}
 		private HttpContent DownloadBulkData(Uri uri, string type)
 		{
-			HttpContent content;
+			HttpContent content = null;
 			if (type != null)
 			{
 				using (HttpClient httpClient = new HttpClient())
@@ -101,9 +101,9 @@ namespace WelroVo
 					mediaTypeWithQualityHeaderValue.Parameters.Add(new NameValueHeaderValue("type", "\"" + type + "\""));
 					mediaTypeWithQualityHeaderValue.Parameters.Add(new NameValueHeaderValue("transfer-syntax", "\"" + OriginalTS + "\""));
 					httpClient.DefaultRequestHeaders.Accept.Add(mediaTypeWithQualityHeaderValue);
-					// This blocks on the async request, and the content is returned after the
-					// client that fetched it has been disposed.
-					content = httpClient.GetAsync(uri).Result.Content;
+					// This blocks on the async request; the value is the content of the reply's
+					// first part, read before the client that fetched it is disposed.
+					DicomWeb.RestfulResponse.ForEachPart(httpClient.GetAsync(uri).Result.Content, part => content ??= part);
 				}
 				return content;
 			}

@@ -163,7 +163,9 @@ namespace WelroVo.DicomWeb
                 {
                     DicomDataSet target;
                     string transferSyntax;
-                    if (optionsContentType != null)
+                    // Bulk data alone (octet-stream) needs no re-encoded copy: AddAttribute below
+                    // re-encodes encapsulated pixel data itself and writes other values as they are.
+                    if (optionsContentType != null && contentType?.Type != ContentTypes.MultipartOctetStream.SubType)
                     {
                         target = new DicomDataSet();
                         // Writing in the target syntax and reading the result back gives a
@@ -178,8 +180,8 @@ namespace WelroVo.DicomWeb
                     }
                     else
                     {
-                        // Without an options type the caller's data set is modified in place,
-                        // because the bulk data URIs are set on its attributes.
+                        // Without an options type, or for bulk data alone, the caller's data set
+                        // is modified in place, because the bulk data URIs are set on its attributes.
                         target = current;
                         transferSyntax = current.OriginalTS;
                     }
