@@ -145,7 +145,7 @@ namespace WelroVo.DicomWeb
             var result = new List<ContentType>();
 
             // Every request header is scanned, not only Accept; any header whose value mentions
-            // "application/" is parsed as a media type list.
+            // "application/" or "image/" is parsed as a media type list.
             foreach (var h in Request.HttpContext.Request.Headers)
             {
                 if (h.Key.Equals("Accept") && h.Value.FirstOrDefault().Equals("*/*"))
@@ -154,9 +154,9 @@ namespace WelroVo.DicomWeb
                     continue;
                 }
 
-                // Headers with no "application/" media type are skipped, so a header such as
-                // "image/jpeg" alone gives no entry.
-                if (string.IsNullOrEmpty(h.Value.ToString()) || !h.Value.ToString().ToLower().Contains("application/"))
+                // Headers with no "application/" or "image/" media type are skipped; "image/jpeg"
+                // alone gives an entry, so a rendered request can ask for it.
+                if (string.IsNullOrEmpty(h.Value.ToString()) || !(h.Value.ToString().ToLower().Contains("application/") || h.Value.ToString().ToLower().Contains("image/")))
                 {
                     continue;
                 }
@@ -283,11 +283,11 @@ namespace WelroVo.DicomWeb
                 keyvalue = vars[i].Trim().Split('=');
 
                 // Pairs without exactly one "=" are dropped, such as a bare flag or a value that
-                // contains "=". Keys and values are not URL-decoded.
+                // contains "=". Keys and values are URL-decoded, so "Doe%5EJane" gives "Doe^Jane".
                 if (keyvalue.Length != 2) continue;
 
-                var key = keyvalue[0];
-                var value = keyvalue[1];
+                var key = Uri.UnescapeDataString(keyvalue[0]);
+                var value = Uri.UnescapeDataString(keyvalue[1]);
                 result.Add(new KeyValuePair<string, string>(key,value));
 
 
@@ -346,11 +346,11 @@ namespace WelroVo.DicomWeb
             string separator;
             string[] keywords;
 
-            // An encoded comma ("%2C") separates path items when present; otherwise items are
-            // separated by dots, such as "00081115.00081150".
-            if (path.Contains("%2C"))
+            // A comma (sent encoded as "%2C", decoded by ParseQueryString) separates path items
+            // when present; otherwise items are separated by dots, such as "00081115.00081150".
+            if (path.Contains(","))
             {
-                separator = "%2C";
+                separator = ",";
 
             }
             else
