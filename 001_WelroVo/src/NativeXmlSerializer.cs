@@ -185,7 +185,7 @@ internal class NativeXmlSerializer
 				element |= (ushort)(privateBlocks[key] << 8);
 			}
 			// Inline binary is tested first and wins over a bulk data link when both are present;
-			// it keeps the VR given with it.
+			// either keeps the VR given with it.
 			if (xmlAttribute.InlineBinary != null)
 			{
 				dataSet.Add(new global::WelroVo.DicomAttribute((Keyword)global::WelroVo.DicomAttribute.CombineTag(group, element), xmlAttribute.InlineBinary, text, dataSet));
@@ -194,6 +194,7 @@ internal class NativeXmlSerializer
 			{
 				dataSet.Add(new global::WelroVo.DicomAttribute(group, element, dataSet)
 				{
+					VR = text,
 					BulkDataUri = xmlAttribute.BulkData.uri
 				});
 			}

@@ -28,6 +28,8 @@ public class JsonXmlTests
         };
         // A private OB with no dictionary entry; past 32 bytes XML writes it as InlineBinary too.
         ds.Add(0x0029, 0x1010, "OB", new byte[34]);
+        ds.Add(0x0029, 0x1011, "OB", new byte[2]);
+        ds[0x0029, 0x1011].BulkDataUri = "https://localhost/bulk/1/2/3/00291011";
         ds[Keyword.ICCProfile].BulkDataUri = "https://localhost/bulk/1/2/3/00282000";
         return ds;
     }
@@ -44,6 +46,7 @@ public class JsonXmlTests
         Assert.Equal("https://localhost/bulk/1/2/3/00282000", back[Keyword.ICCProfile].BulkDataUri);
         Assert.Equal(0x00181063u, back[Keyword.FrameIncrementPointer][1]);
         Assert.Equal("OB", back[0x0029, 0x1010].VR);
+        Assert.Equal("OB", back[0x0029, 0x1011].VR);
     }
 
     [Fact]
