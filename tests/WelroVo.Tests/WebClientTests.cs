@@ -160,6 +160,7 @@ public class WebClientTests
         WebFixture.Worklist.Clear();
 
         Assert.Empty(wado.RetrieveMetaData(DicomGlobal.NewUID()));
+        Assert.Empty(wado.RetrieveNative(DicomGlobal.NewUID()));
         Assert.Empty(workItems.Query(new DicomDataSet { { Keyword.PatientID, "UPS-NONE" } }));
         Assert.Null(workItems.Retrieve(DicomGlobal.NewUID()));
     }

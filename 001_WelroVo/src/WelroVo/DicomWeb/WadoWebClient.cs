@@ -72,6 +72,8 @@ namespace WelroVo.DicomWeb
                 // The call blocks on the task; the response is also kept in Result so callers can
                 // read the status after the method returns.
                 Result = client.GetAsync(URI).Result;
+                if (Result.StatusCode == System.Net.HttpStatusCode.NoContent)
+                    return new DicomDataSetCollection();
 
                 // Results are read before the client is disposed at the end of the using block.
                 return new RestfulResponse(Result.Content).Results;
