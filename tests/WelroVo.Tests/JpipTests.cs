@@ -55,8 +55,10 @@ public class JpipTests
         using var server = Serve(pixels, uid, out string url);
         try
         {
+            string jpp = Path.Combine(Path.GetTempPath(), uid + ".jpp");
+            File.WriteAllBytes(jpp, new HttpClient().GetByteArrayAsync(url + uid + "?type=jpp-stream").Result);
             var ds = new DicomDataSet();
-            ds.ImportInternal(new MemoryStream(new HttpClient().GetByteArrayAsync(url + uid + "?type=jpp-stream").Result), "JPP");
+            ds.Import(jpp);
             Assert.Equal(pixels, Jpeg2000Tests.Frame(ds));
         }
         finally

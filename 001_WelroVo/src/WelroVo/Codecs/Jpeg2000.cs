@@ -137,7 +137,7 @@ namespace WelroVo.Codecs
 			{
 				// A progressive (JPP) stream is fully decompressed further down rather than kept
 				// as compressed fragments.
-				j2k = new JppDecompressor(args.DataSet, args.SourceStream as MemoryStream, 1).j2k;
+				j2k = new JppDecompressor(args.DataSet, args.SourceStream, 1).j2k;
 			}
 			else
 			{

@@ -28,7 +28,7 @@ namespace WelroVo.InternalCodecs.JPEG2000
         private readonly object downloadLock = new object();
         private readonly object decompLock = new object();
 
-        internal JppDecompressor(DicomDataSet Parent, MemoryStream ImportStream, int Frame)
+        internal JppDecompressor(DicomDataSet Parent, Stream ImportStream, int Frame)
         {
             parent = Parent;
             Frame1 = Frame;
