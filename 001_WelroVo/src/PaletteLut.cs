@@ -22,6 +22,7 @@ internal class PaletteLut : CacheableItem, IComparable<PaletteLut>
 	private ImageRenderer.PixelBufferKind bufferKind;
 	private float windowWidth;
 	private float windowCenter;
+	private VoiLUTFunction lutFunction;
 	private float rescaleSlope;
 	private float rescaleIntercept;
 	private float scale;
@@ -241,6 +242,10 @@ internal class PaletteLut : CacheableItem, IComparable<PaletteLut>
 		{
 			return 1;
 		}
+		if (other.lutFunction != lutFunction)
+		{
+			return 1;
+		}
 		if (other.rescaleSlope != rescaleSlope)
 		{
 			return 1;
@@ -383,6 +388,7 @@ internal class PaletteLut : CacheableItem, IComparable<PaletteLut>
 		cacheValid = image.IsCacheValid;
 		offset = image.GetOffset();
 		scale = image.GetScale2();
+		lutFunction = image.LutFunction;
 		return image.TryGetWindow(out windowCenter, out windowWidth, kind != ImageRenderer.PixelBufferKind.First);
 	}
 

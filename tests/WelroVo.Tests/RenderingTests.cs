@@ -165,6 +165,8 @@ public class RenderingTests
         ds.Add(Keyword.RescaleSlope, "1");
         ds.Add(Keyword.WindowCenter, "0");
         ds.Add(Keyword.WindowWidth, "400");
+        // A linear render with the same window first: the shared LUT cache must not hand its table on.
+        using (ds.Bitmap()) { }
         ds.Add(Keyword.VOILUTFunction, "SIGMOID");
         using var bitmap = ds.Bitmap();
         var stored = new[] { 0, 900, 1000, 1100 };
