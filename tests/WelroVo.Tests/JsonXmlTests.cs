@@ -93,6 +93,21 @@ public class JsonXmlTests
     }
 
     [Fact]
+    public void Json_UnOnAKnownTagIsWrittenWithAHeaderThatFitsItsLength()
+    {
+        var json = "{\"00080016\":{\"vr\":\"UI\",\"Value\":[\"1.2.840.10008.5.1.4.1.1.7\"]},\"00080018\":{\"vr\":\"UI\",\"Value\":[\"1.2.3.4.9\"]}," +
+                   "\"00100021\":{\"vr\":\"UN\",\"InlineBinary\":\"" + Convert.ToBase64String("ISSUER7"u8.ToArray()) + "\"}}";
+        var ds = new DicomDataSet();
+        ds.ReadJson(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(json)));
+        var file = new MemoryStream();
+        ds.WriteToStreamInternal(file, true, "1.2.840.10008.1.2.1", null, null, null);
+
+        var back = new DicomDataSet();
+        back.ReadInternal(new MemoryStream(file.ToArray()), null);
+        Assert.Equal("ISSUER7 "u8.ToArray(), back[0x0010, 0x0021].ByteArrayData);
+    }
+
+    [Fact]
     public void Xml_ValueNumberOutOfRangeIsRefused()
     {
         var xml = "<NativeDicomModel xmlns=\"http://dicom.nema.org/PS3.19/models/NativeDICOM\">" +

@@ -77,6 +77,10 @@ namespace WelroVo
 			else
 				VR2 = CDataDict.FindVR(_Group, _Element, dataSet);
 
+			//	A written UN takes the dictionary VR, as the value part below gives it, before its header and length are counted
+			if (phase != ProcessPhase.Unset && VR2 == CVRType.UN)
+				VR2 = CDataDict.FindVR(_Group, _Element, dataSet);
+
 			bool undefinedSequenceLength = phase != ProcessPhase.Unset && VR2 == CVRType.SQ
 				&& (stream.WriteOptions().ImplicitSequenceLength || !(sequence is DicomDataSetCollection));
 			bool undefinedItemLength = phase != ProcessPhase.Unset && VR2 == CVRType.SQ
