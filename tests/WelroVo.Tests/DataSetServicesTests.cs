@@ -169,6 +169,8 @@ public class DataSetServicesTests
         ds.MergeBulkData((uri, type) => uri.ToString() == "http://localhost/bulk/icc" ? new ByteArrayContent(new byte[] { 1, 2, 3, 4 }) : null, true);
         Assert.Equal(new byte[] { 1, 2, 3, 4 }, ds[Keyword.ICCProfile].ByteArrayData);
         Assert.Null(ds[Keyword.ICCProfile].BulkDataUri);
+        ds[Keyword.ICCProfile].BulkDataUri = "http://localhost/bulk/gone";
+        Assert.Equal(0x2CA, Assert.Throws<DicomException>(() => ds.MergeBulkData((uri, type) => null, true)).Code);
 
         var pixels = new DicomDataSet { { Keyword.Rows, 2 }, { Keyword.Columns, 2 }, { Keyword.BitsAllocated, 8 }, { Keyword.PixelData, new byte[4] } };
         pixels.SetTransferSyntax(TransferSyntaxes.JPEGBaseline);

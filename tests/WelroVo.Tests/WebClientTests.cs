@@ -138,6 +138,11 @@ public class WebClientTests
         Assert.Equal(image[Keyword.PixelData].ByteArrayData, metadata[Keyword.PixelData].ByteArrayData);
         Assert.Equal(image[Keyword.ICCProfile].ByteArrayData, metadata[Keyword.ICCProfile].ByteArrayData);
         Assert.Null(metadata[Keyword.ICCProfile].BulkDataUri);
+
+        // An unknown instance is answered 204: its bulk data is missing, as the merge reports.
+        var unknown = new DicomDataSet { { Keyword.StudyInstanceUID, image.StudyUID }, { Keyword.SeriesInstanceUID, image.SeriesUID }, { Keyword.SOPInstanceUID, "1.2.3.999" }, { Keyword.ICCProfile, new byte[] { 0 } } };
+        unknown[Keyword.ICCProfile].BulkDataUri = Base + "/bulk/1.2.3.999";
+        Assert.Equal(0x2CA, Assert.Throws<DicomException>(() => wado.AppendBulkData(new DicomDataSetCollection { unknown })).Code);
     }
 
     [Fact]

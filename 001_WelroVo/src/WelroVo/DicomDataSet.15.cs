@@ -112,9 +112,8 @@ namespace WelroVo
 		}
 		private void ResolveBulkData(DicomAttribute attribute, Func<Uri, string, HttpContent> fn, bool merge)
 		{
-			// The content returned by the fetch function is read straight away, so a fetch
-			// function that returns null fails here, before the bulk data check below.
-			byte[] bkDta = fn(new Uri(attribute.BulkDataUri), "application/octet-stream").ReadAsByteArrayAsync().Result;
+			// A fetch function that returns null gives no bytes, which the check below reports.
+			byte[] bkDta = fn(new Uri(attribute.BulkDataUri), "application/octet-stream")?.ReadAsByteArrayAsync().Result;
 			if (bkDta != null)
 			{
 				attribute.SetValueBytes(bkDta, false);

@@ -200,14 +200,15 @@ namespace WelroVo.DicomWeb
 
                 Result = client.GetAsync(URI.ToString()).Result;
 
-                var response = new RestfulResponse(Result.Content);
+                // 204 No Content carries no parts, so every URI is one the server did not return.
+                var response = Result.StatusCode == System.Net.HttpStatusCode.NoContent ? null : new RestfulResponse(Result.Content);
 
                 // Each data set looks up its bulk data by URI in the one combined response; a URI
                 // the server did not return yields null for that item.
                 foreach (DicomDataSet dataSet in DataSets)
                     dataSet.MergeBulkData((uri, t) =>
                         {
-                            return response.BulkData.ContainsKey(uri)
+                            return response != null && response.BulkData.ContainsKey(uri)
                                     ? response.BulkData[uri]
                                     : null;
                         }, true);
