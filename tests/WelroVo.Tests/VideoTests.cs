@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using WelroVo.Codecs;
 using WelroVo.UIDs;
 using Xunit;
@@ -25,5 +26,19 @@ public class VideoTests
 
         Assert.Equal(video, ds.Export("MPG", (object)null));
         Assert.Equal(frames[..(64 * 48 * 3)], Jpeg2000Tests.Frame(ds));
+    }
+
+    /// <summary>Issue 22: a 3-frame image exported to MP4 and animated GIF reads back as 3 frames of its size.</summary>
+    [Fact]
+    public void MultiFrameImage_ExportsToMp4AndAnimatedGif()
+    {
+        var ds = PixelTests.InMemory(8, 1, 0);
+        foreach (var format in new[] { "MP4", "v-gif" })
+        {
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + "." + format);
+            File.WriteAllBytes(file, ds.Export(format, (object)null));
+            var probe = Process.Start(new ProcessStartInfo("ffprobe", $"-v error -count_frames -show_entries stream=nb_read_frames,width,height -of csv=p=0 {file}") { RedirectStandardOutput = true })!;
+            Assert.Equal($"{PixelTests.Width},{PixelTests.Height},{PixelTests.Frames}", probe.StandardOutput.ReadToEnd().Trim());
+        }
     }
 }

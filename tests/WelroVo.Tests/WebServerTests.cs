@@ -231,6 +231,8 @@ public class WebServerTests
 
         using (var client = WebFixture.Client("image/png"))
             Assert.Equal("image/png", client.GetAsync(instance + "/rendered").Result.Content.Headers.ContentType.MediaType);
+        using (var client = WebFixture.Client("image/gif"))
+            Assert.Equal("GIF8", System.Text.Encoding.ASCII.GetString(client.GetByteArrayAsync(instance + "/rendered").Result, 0, 4));
     }
 
     [Fact]
