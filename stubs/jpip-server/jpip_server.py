@@ -7,7 +7,8 @@ Instance UID), and names the file whose name without extension it is; an unknown
 A request must ask for type=jpp-stream (else 400) unless it names a channel (cid) made by an
 earlier cnew=http request, whose target and type it then takes (an unknown cid gets 400).
 A channel remembers what it has sent and sends only the rest; a request without one starts
-afresh. tid is answered with JPIP-tid; stream is not checked, as a target holds one codestream.
+afresh. tid is answered with JPIP-tid. A target holds one codestream, so a stream other than 0
+(absent means 0; T.808 counts codestreams from 0) gets 404 too.
 
 The view window: fsiz picks the smallest resolution at least that large (round-up; all of them
 when fsiz is absent), an empty rsiz/roff region takes no precinct data; len caps the response's
@@ -160,6 +161,8 @@ def main():
                     name, sent = query.get("target", path.rstrip("/").split("/")[-1]), {}
                 if name not in targets:
                     return self.send_error(404, "no target " + name)
+                if query.get("stream", "0") != "0":
+                    return self.send_error(404, "no stream " + query["stream"] + " in " + name)
                 cid = None
                 if "http" in query.get("cnew", "").split(","):
                     cid = "C%d" % (len(channels) + 1)

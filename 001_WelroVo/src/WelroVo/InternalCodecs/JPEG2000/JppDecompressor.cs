@@ -548,7 +548,8 @@ namespace WelroVo.InternalCodecs.JPEG2000
             if (init)
             {
                 // Initial request: whole stream for this frame, capped at the global initial size.
-                return "type=jpp-stream&tid=0&cnew=http&stream=" + req.Frame + "&len=" + DicomGlobal.JpipInitialSize;
+                // JPIP counts a target's codestreams from 0, one per frame, and req.Frame is 1-based.
+                return "type=jpp-stream&tid=0&cnew=http&stream=" + (req.Frame - 1) + "&len=" + DicomGlobal.JpipInitialSize;
             }
 
             int req_len;
