@@ -47,6 +47,26 @@ public class JpipTests
         }
     }
 
+    /// <summary>Issue 24: a provider URL that holds a query (target=UID) gets the request joined with "&".</summary>
+    [Fact]
+    public void JpipReferenced_ProviderUrlWithAQuery_DecodesThroughTheServer()
+    {
+        const string uid = "1.2.826.0.1.3680043.2.1143.4.95";
+        var ds = Jpeg2000Tests.Image(45, 33, 3, 8, out Array pixels, uid);
+        using var server = Serve(pixels, uid, out string url);
+        try
+        {
+            Jpip.JpipUriBase = url;
+            var back = Jpeg2000Tests.WriteAndRead(ds, TransferSyntaxes.JPIPReferenced, null);
+            back.Add(Keyword.PixelDataProviderURL, url + "jpip?target=" + uid);
+            Assert.Equal(pixels, Jpeg2000Tests.Frame(back));
+        }
+        finally
+        {
+            server.Kill();
+        }
+    }
+
     [Fact]
     public void JppStreamImport_DecodesToTheServedPixels()
     {

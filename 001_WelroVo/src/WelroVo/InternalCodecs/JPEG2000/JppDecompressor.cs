@@ -465,7 +465,9 @@ namespace WelroVo.InternalCodecs.JPEG2000
                         try
                         {
                             string req = JpipString(request, init);
-                            resp = RequestJpipData(URL + "?" + cd + "&" + req);
+                            // A provider URL may already hold a query (e.g. ?target=UID); with no
+                            // channel yet there is no channel field.
+                            resp = RequestJpipData(URL + (URL.Contains("?") ? "&" : "?") + (string.IsNullOrEmpty(cd) ? "" : cd + "&") + req);
                             Log("Req: " + req);
                             break;
                         }
