@@ -465,7 +465,9 @@ namespace WelroVo.InternalCodecs.JPEG2000
                         try
                         {
                             string req = JpipString(request, init);
-                            resp = RequestJpipData(URL + "?" + cd + "&" + req);
+                            // A provider URL may already hold a query (e.g. ?target=UID); with no
+                            // channel yet there is no channel field.
+                            resp = RequestJpipData(URL + (URL.Contains("?") ? "&" : "?") + (string.IsNullOrEmpty(cd) ? "" : cd + "&") + req);
                             Log("Req: " + req);
                             break;
                         }
@@ -548,7 +550,8 @@ namespace WelroVo.InternalCodecs.JPEG2000
             if (init)
             {
                 // Initial request: whole stream for this frame, capped at the global initial size.
-                return "type=jpp-stream&tid=0&cnew=http&stream=" + req.Frame + "&len=" + DicomGlobal.JpipInitialSize;
+                // JPIP counts a target's codestreams from 0, one per frame, and req.Frame is 1-based.
+                return "type=jpp-stream&tid=0&cnew=http&stream=" + (req.Frame - 1) + "&len=" + DicomGlobal.JpipInitialSize;
             }
 
             int req_len;
