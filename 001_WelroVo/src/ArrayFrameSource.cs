@@ -76,9 +76,9 @@ internal class ArrayFrameSource : PixelDataWriter
 
     internal override long GetFrameSize(DicomDataSet DataSet)
     {
-        long? length = Buffer?.Length;
+        long? length = Buffer == null ? (long?)null : System.Buffer.ByteLength(Buffer);
         long frameLength = DataSet.ExpandedFrameLength;
-        // Whole frames only, e.g. 10 elements over a 4-unit frame gives 2; a null Buffer gives 0.
+        // Whole frames only, e.g. 10 bytes over a 4-byte frame gives 2; a null Buffer gives 0.
         return (length / frameLength).GetValueOrDefault();
     }
 
