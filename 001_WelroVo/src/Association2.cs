@@ -397,7 +397,7 @@ internal abstract class Association2 : DicomStreamBase, IDisposable
                         {
                             if (command.parentDataSet.Count == 0)
                             {
-                                command.Add(new DicomAttribute((Keyword)0x00080000, 0u, command));
+                                command.parentDataSet.Add(new DicomAttribute((Keyword)0x00080000, 0u, command.parentDataSet));
                             }
                             if (!DicomGlobal.CombinePDVs)
                             {
@@ -1380,7 +1380,7 @@ internal abstract class Association2 : DicomStreamBase, IDisposable
                         association.PresentationContexts.Syntaxes.MaxLength.MaxLength = association.MaxPduLength;
                     }
                     num += association.PresentationContexts.Syntaxes.Write(association, direction);
-                    if (association.PresentationContexts.Syntaxes.MaxLength.MaxLength > 0u && direction == ProcessPhase.Unset)
+                    if (association.PresentationContexts.Syntaxes.MaxLength.MaxLength >= PdvOverhead && direction == ProcessPhase.Unset)
                     {
                         uint size = Math.Min(association.PresentationContexts.Syntaxes.MaxLength.MaxLength, association.MaxPduLength) - 12u;
                         association.Buffers.EnsureBuffer(size);
