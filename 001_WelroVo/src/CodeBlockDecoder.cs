@@ -83,9 +83,9 @@ internal partial class CodeBlockDecoder
                 for (int y = 0, row = start; row < end; y++, row++)
                 {
                     if (area.Left % 2 == 1)
-                        highOut[0, y] = input[area.Left, row] * 2;
+                        highOut[0, row] = input[0, y] * 2;
                     else
-                        lowOut[0, y] = input[area.Left, row];
+                        lowOut[0, row] = input[0, y];
                 }
             }
             else
@@ -171,8 +171,8 @@ internal partial class CodeBlockDecoder
                 // Reads even outputs written by the loop above, so this loop must stay second.
                 for (int column = highFirst; column < highLast; column++)
                 {
-                    int previous = MirrorPosition(column * 2, lowFirst * 2, lowLast * 2);
-                    int next = MirrorPosition(column * 2 + 2, lowFirst * 2, lowLast * 2);
+                    int previous = MirrorPosition(column * 2, area.Left, area.Right);
+                    int next = MirrorPosition(column * 2 + 2, area.Left, area.Right);
                     for (int y = 0, row = start; row < end; y++, row++)
                         output[column * 2 + 1 - offset, y] = highIn[column, row] + (output[previous - offset, y] + output[next - offset, y] >> 1);
                 }
@@ -210,8 +210,8 @@ internal partial class CodeBlockDecoder
         // fixed.
         for (int row = area.Top / 2; row < area.Bottom / 2; row++)
         {
-            int previous = MirrorPosition(row * 2, lowStart * 2, lowEnd * 2);
-            int next = MirrorPosition(row * 2 + 2, lowStart * 2, lowEnd * 2);
+            int previous = MirrorPosition(row * 2, area.Top, area.Bottom);
+            int next = MirrorPosition(row * 2 + 2, area.Top, area.Bottom);
             for (int x = 0, column = area.Left; column < area.Right; x++, column++)
                 target[column, row * 2 + 1] = high[x, row - highStart] + (target[column, previous] + target[column, next] >> 1);
         }
