@@ -415,7 +415,15 @@ internal abstract class DicomStreamBase : ILogTarget, DicomErrorSource
             case ProcessPhase.Pending:
             case ProcessPhase.Finished:
                 int offset = 0;
-                WriteBytes(encoding.GetBytes(value), ref offset, length, state, phase, 0u);
+                byte[] encoded = encoding.GetBytes(value);
+                if (encoded.Length < length)
+                {
+                    int used = encoded.Length;
+                    Array.Resize(ref encoded, (int)length);
+                    for (int i = used; i < encoded.Length; i++)
+                        encoded[i] = padding;
+                }
+                WriteBytes(encoded, ref offset, length, state, phase, 0u);
                 break;
             case ProcessPhase.Unset:
                 byte[] bytes = readBytes(length, state);
