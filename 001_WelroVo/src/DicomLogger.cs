@@ -52,6 +52,8 @@ class DicomLogger
 
 	static ILogger externalLogger;
 
+	static Stream logStream;
+
 	static bool configLogStarted;
 
 	StreamWriter writer;
@@ -197,6 +199,7 @@ class DicomLogger
 				logLevel = level;
 				timeFormat = DicomGlobal.GetRegString("LogFileTimeFormat", "HH:mm:ss");
 				externalLogger = logger;
+				logStream = stream;
 
 				lock(typeof(DicomLogger))
 				{
@@ -617,13 +620,13 @@ class DicomLogger
 				// rollMinutes since 2000. Example: rollMinutes 60, start at minute 125 (bucket 2),
 				// now 180 (bucket 3) gives a new file. A rollMinutes of 0 disables rolling and
 				// avoids dividing by zero.
-				if ((rollMinutes != 0) && (logStartMinutes / rollMinutes) != (DicomMediaUtilities.GetMinutesSince2000() / rollMinutes))
+				if ((rollMinutes != 0) && logStream == null && (logStartMinutes / rollMinutes) != (DicomMediaUtilities.GetMinutesSince2000() / rollMinutes))
 				{
 					GetWriter().WriteLine("Log continues .......");
 					// Reopening goes through StartLogging with force set, so it closes the current
 					// writer and creates a new timestamped file. The "Log continues" line is
 					// written to the old file before it closes.
-					StartLogging(logDirectory, null, null, logLevel, rollMinutes, true);
+					StartLogging(logDirectory, null, externalLogger, logLevel, rollMinutes, true);
 					GetWriter()?.WriteLine("Continuation Log .......");
 				}
 
