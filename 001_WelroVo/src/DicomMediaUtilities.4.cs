@@ -153,19 +153,18 @@ internal static partial class DicomMediaUtilities
 
         if (monoChrome1)
         {
-            for (int i = 0; i < pixels.Length - 1; i++)
+            for (int i = 0; i < pixels.Length; i++)
             {
-                ushort us = (ushort)(pixels[i] & mask);
+                int us = pixels[i] & mask;
 
                 // Only the MONOCHROME1 path ignores samples equal to the padding value.
                 if (us == paddingValue)
                     continue;
 
-                // This folds a value into two's complement within the mask width, stored back as a
-                // ushort. With mask 0x0FFF, 0x0FFE becomes 0x0FFE - 0x0FFF - 1 = -2, which wraps
-                // to 0xFFFE.
-                if (us > threshold)
-                    us = (ushort)(us - mask - 1);
+                // This folds a signed value into two's complement within the mask width. With mask
+                // 0x0FFF, 0x0FFE becomes 0x0FFE - 0x0FFF - 1 = -2.
+                if (signed && us > threshold)
+                    us = us - mask - 1;
 
                 if (us < left)
                 {
@@ -180,12 +179,12 @@ internal static partial class DicomMediaUtilities
         }
         else
         {
-            for (int i = 1; i < pixels.Length - 1; i++)
+            for (int i = 0; i < pixels.Length; i++)
             {
-                ushort us = (ushort)(pixels[i] & mask);
+                int us = pixels[i] & mask;
 
-                if (us > threshold)
-                    us = (ushort)(us - mask - 1);
+                if (signed && us > threshold)
+                    us = us - mask - 1;
 
                 if (us < left)
                 {
