@@ -131,7 +131,10 @@ internal static partial class DicomMediaUtilities
             if (swapChannels)
             {
                 // GDI+ stores colour pixels as BGR, so the channel order is swapped to get RGB.
-                SwapChannelOrder(buffer, bytesPerSample, frameSize);
+                byte[] frameBuffer = new byte[frameSize];
+                Buffer.BlockCopy(buffer, offset - frameSize, frameBuffer, 0, frameSize);
+                SwapChannelOrder(frameBuffer, bytesPerSample, frameSize);
+                Buffer.BlockCopy(frameBuffer, 0, buffer, offset - frameSize, frameSize);
             }
             else
             {
