@@ -57,6 +57,8 @@ internal static partial class DicomMediaUtilities
     // about one vertex per 10 units. Example: radii 20 and 20 give (251.3 - 80) / 40, rounded to
     // 4, so count is 16.
     int quarter = (int) Math.Round((double) ((float) (Math.PI * (3f * radiusX + radiusY) - Math.Sqrt((double) ((3f * radiusX + radiusY) * (radiusX + 3f * radiusY)))) / 40f));
+    if (quarter < 1)
+      quarter = 1;
     int half = quarter * 2;
     int count = quarter * 4;
     PointF[] points = new PointF[count + 1];
