@@ -361,9 +361,10 @@ internal abstract class DicomReaderBase : DicomStreamBase
         {
             if (whereTo == ProcessPhase.Unset)
             {
-                // Reading restarts at 132 when only the marker was found, and at 0 when there is
-                // no marker, so the header bytes are not parsed as data.
-                this.Position = dicmWithoutMeta ? 132 : 0;
+                // Reading restarts after the four-byte marker when only the marker was found at
+                // offset zero, and at 0 when there is no marker, so the header bytes are not
+                // parsed as data.
+                this.Position = dicmWithoutMeta ? 4 : 0;
                 this.Buffers.SetPosition(WorkflowState.Idle, (uint)this.Position);
             }
 
@@ -452,7 +453,7 @@ internal abstract class DicomReaderBase : DicomStreamBase
     /// <param name="syntax">The syntax.</param>
     private void SelectTransferSyntax(string syntax)
     {
-        if (this.transferSyntax == "")
+        if (syntax == "")
         {
             this.transferSyntax = TransferSyntaxes.ExplicitVRLittleEndian;
         }
