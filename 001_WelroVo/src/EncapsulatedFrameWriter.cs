@@ -101,7 +101,7 @@ internal class EncapsulatedFrameWriter : FragmentCodec, IDataSetNotifier
         ValidateFragmentsArgs vfa = new ValidateFragmentsArgs {
             Fragments = totalFragmentList
         };
-        if (vfa.BasicOffsetTable != null)
+        if (BasicOffsetTable != null)
             vfa.BasicOffsetTable = BasicOffsetTable.Clone() as uint[];
 
         vfa.DataSet = dataSet;
