@@ -155,7 +155,7 @@ internal abstract class FrameReader : IDisposable
           // 12 bits stored.
           ushort paddingOutput = dataSet.EffectivePhotometricInterpretation == "MONOCHROME1"
             ? (ushort) ( Math.Pow( 2d, context.DataSet.BitsStored ) - 1d )
-            : (ushort) ( Math.Pow( 2d, context.DataSet.BitsStored ) * -1d );
+            : (ushort) (short) ( Math.Pow( 2d, context.DataSet.BitsStored - 1 ) * -1d );
           for ( uint index = 0; index < count; index++ )
           {
             // With signed pixel representation, samples are reinterpreted as signed before
@@ -597,7 +597,7 @@ internal abstract class FrameReader : IDisposable
         // The requested area is shrunk slightly so float rounding at the edges does not reject a
         // cached frame that covers the full area.
         area.Inflate( new SizeF( -0.0001f, -0.0001f ) );
-        RectangleF cachedArea = frame.Request.Area;
+        RectangleF cachedArea = frame.Request != null ? frame.Request.Area : PixelRequest.FullArea;
         // A cached frame is returned only if its area covers the whole requested area.
         if ( !cachedArea.Contains( area ) )
           frame = null;
