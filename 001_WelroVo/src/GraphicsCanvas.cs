@@ -49,7 +49,7 @@ internal class GraphicsCanvas : IGraphicsCanvas, IDisposable
 
     public void DrawPolygon(Pen pen, List<PointF> points)
     {
-        this.graphics.DrawLines(pen, points.ToArray());
+        this.graphics.DrawPolygon(pen, points.ToArray());
     }
 
     public RectangleF GetRegionBounds(Region region)
@@ -59,7 +59,7 @@ internal class GraphicsCanvas : IGraphicsCanvas, IDisposable
 
     public void DrawRectangleAt(Pen pen, float x1, float y1, float x2, float y2)
     {
-        this.graphics.DrawLine(pen, x1, y1, x2, y2);
+        this.graphics.DrawRectangle(pen, x1, y1, x2, y2);
     }
 
     public void DrawLine(Pen pen, PointF start, PointF end)
@@ -83,9 +83,8 @@ internal class GraphicsCanvas : IGraphicsCanvas, IDisposable
 
     public void SetTransform(Matrix matrix)
     {
-        // Multiplies into the current transform instead of replacing it, so repeated calls
-        // accumulate.
-        this.graphics.MultiplyTransform(matrix);
+        // Replaces the current transform with the given matrix.
+        this.graphics.Transform = matrix;
     }
 
     public void MultiplyTransform(Matrix matrix)
