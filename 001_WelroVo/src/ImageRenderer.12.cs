@@ -100,7 +100,7 @@ internal partial class ImageRenderer
 		if (useRotatedBounds)
 			mSpatial = mCurrent.Clone();
 
-		if (stretchMode.Value == StretchModes.TrueSize && targetSize.HasValue && pixelSpacing != SizeF.Empty)
+		if (stretchMode.Value == StretchModes.TrueSize && targetSize.HasValue && targetSize.Value != SizeF.Empty && pixelSpacing != SizeF.Empty)
 			zoom = zoom * Math.Min(pixelSpacing.Height, pixelSpacing.Width) / Math.Min(targetSize.Value.Height, targetSize.Value.Width);
 
 		mCurrent.Scale(zoom.Value, zoom.Value, MatrixOrder.Append);
