@@ -230,7 +230,7 @@ internal partial class ImageRenderer : IDisposable
         {
             for (int i = 0; i < dicomMaskRange.MaskFrames.Length; i++)
             {
-                dicomMaskRange.MaskFrames[0] = dicomMaskRange.ApplicableFrames[i] - (dicomMaskRange.TIDOffset + i * 2);
+                dicomMaskRange.MaskFrames[i] = dicomMaskRange.ApplicableFrames[i] - (dicomMaskRange.TIDOffset + i * 2);
             }
         }
         DicomDataSet dicomDataSet = this.DataSet.FunctionalGroupDataSet(Keyword.FramePixelShiftSequence, frame);
@@ -253,9 +253,9 @@ internal partial class ImageRenderer : IDisposable
         if (DicomGlobal.GetRegWord("UseNonStandardContrastFrames", 0) > 0)
         {
             // In this setting the contrast window is centred on the frame. Example: 5 contrast
-            // frames at frame 10 gives count 3 and frames 7, 8, 9.
+            // frames at frame 10 gives frames 8 to 12.
             num4 = (int)Math.Round((double)dicomMaskRange.NumberOfContrastFrames / 2.0, MidpointRounding.AwayFromZero);
-            num3 = frame - num4;
+            num3 = frame - num4 + 1;
         }
         else
         {
@@ -264,7 +264,7 @@ internal partial class ImageRenderer : IDisposable
         }
         // Each contrast frame number is passed through ClampToRange so the window never points
         // outside the image.
-        dicomMaskRange.ContrastFrames = Enumerable.Range(num3, num4).Select(new Func<int, int>(this.ClampToRange)).ToArray<int>();
+        dicomMaskRange.ContrastFrames = Enumerable.Range(num3, dicomMaskRange.NumberOfContrastFrames).Select(new Func<int, int>(this.ClampToRange)).ToArray<int>();
         return dicomMaskRange;
     }
 }
