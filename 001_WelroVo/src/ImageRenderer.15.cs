@@ -13,9 +13,9 @@ internal partial class ImageRenderer : IDisposable
 			DicomDataSet presentationState = this.SelectPresentationState(this.CurrentFrame);
 			if (presentationState != null && presentationState[Keyword.MaskSubtractionSequence].Exists)
 			{
-				// The mask item is read from the image's own data set, while the presence check
-				// above is on the presentation state.
-				DicomDataSet maskSubtraction = Enumerable.FirstOrDefault<DicomDataSet>(this.GetDataSet()[Keyword.MaskSubtractionSequence].Value as DicomDataSetCollection);
+				// The mask item is read from the presentation state, matching the presence check
+				// above.
+				DicomDataSet maskSubtraction = Enumerable.FirstOrDefault<DicomDataSet>(presentationState[Keyword.MaskSubtractionSequence].Value as DicomDataSetCollection);
 				// An empty or absent first item yields an empty array rather than an error.
 				if (maskSubtraction == null || maskSubtraction.Count <= 0)
 				{
