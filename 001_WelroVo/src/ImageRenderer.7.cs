@@ -234,8 +234,8 @@ internal partial class ImageRenderer : IDisposable
 		{
 			// The 32-bit window runs from centre minus half the width. For example, centre 1000
 			// and width 400 give low = 800 and range = 400.
-			uint low = (uint)(this.GetCachedValue() - this.GetLevel() / 2f);
-			uint range = (uint)this.GetLevel();
+			long low = (long)(this.GetCachedValue() - this.GetLevel() / 2f);
+			long range = (long)this.GetLevel();
 			// MONO32 sources support only RGB, BGR and MONO8 destinations. Any other destination
 			// returns without writing.
 			if (destType != DrawType.RGB && destType != DrawType.BGR)
@@ -258,7 +258,7 @@ internal partial class ImageRenderer : IDisposable
 						// Samples are scaled as 256 * (value - low) / range and then clamped to
 						// 0..255. With low 800 and range 400, a sample of 1000 maps to 128 and a
 						// sample of 1300 maps to 255.
-						long value = (long)(256UL * ((ulong)sourceValues[src] - low)) / (long)range;
+						long value = 256L * ((long)sourceValues[src] - low) / range;
 						if (value < 0L)
 						{
 							value = 0L;
@@ -281,7 +281,7 @@ internal partial class ImageRenderer : IDisposable
 				{
 					int colOffset = columnOffsets[column];
 					int src = rowBase + colOffset;
-					long value = (long)(256UL * ((ulong)sourceValues[src] - low)) / (long)range;
+					long value = 256L * ((long)sourceValues[src] - low) / range;
 					if (value < 0L)
 					{
 						value = 0L;
@@ -568,7 +568,7 @@ internal partial class ImageRenderer : IDisposable
 						{
 							int colOffset = columnOffsets[column];
 							int src = rowBase + colOffset;
-							Array.Copy(BitConverter.GetBytes((short)DicomMediaUtilities.WeightedLuminanceByte((byte)redWords[src + thirdOffset], (byte)greenWords[src + secondOffset], (byte)blueWords[src])), 0, destBytes, dest, 2);
+							Array.Copy(BitConverter.GetBytes(DicomMediaUtilities.WeightedLuminanceUShort(redWords[(int)sourceBytes[src + thirdOffset]], greenWords[(int)sourceBytes[src + secondOffset]], blueWords[(int)sourceBytes[src]])), 0, destBytes, dest, 2);
 							dest += pixelStride;
 						}
 					}
@@ -580,7 +580,7 @@ internal partial class ImageRenderer : IDisposable
 						{
 							int colOffset = columnOffsets[column];
 							int src = rowBase + colOffset;
-							destWords[dest] = DicomMediaUtilities.WeightedLuminanceByte((byte)redWords[src + thirdOffset], (byte)greenWords[src + secondOffset], (byte)blueWords[src]);
+							destWords[dest] = DicomMediaUtilities.WeightedLuminanceUShort(redWords[(int)sourceBytes[src + thirdOffset]], greenWords[(int)sourceBytes[src + secondOffset]], blueWords[(int)sourceBytes[src]]);
 							dest += step;
 						}
 					}
