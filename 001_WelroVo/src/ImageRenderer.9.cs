@@ -144,15 +144,18 @@ internal partial class ImageRenderer
         red = DicomMediaUtilities.CreateUInt16Array(tableSize);
         green = DicomMediaUtilities.CreateUInt16Array(tableSize);
         blue = DicomMediaUtilities.CreateUInt16Array(tableSize);
-        // Only the red table's maximum is scanned. Green and blue are scaled by the same shift.
+        // The maximum is taken over all three tables, which are then scaled by the same shift.
         DicomMediaUtilities.ScanSegmentBounds(redTable, out _, out maximum, false, 0, 65535, false);
+        DicomMediaUtilities.ScanSegmentBounds(greenTable, out _, out int greenMaximum, false, 0, 65535, false);
+        DicomMediaUtilities.ScanSegmentBounds(blueTable, out _, out int blueMaximum, false, 0, 65535, false);
+        maximum = Math.Max(maximum, Math.Max(greenMaximum, blueMaximum));
 
-        // Shift is reduced until 2^(16 - shift) reaches the red maximum, which scales the data up
+        // Shift is reduced until 2^(16 - shift) exceeds the maximum, which scales the data up
         // to 16 bits. A maximum of 255 gives shift 8, so 255 becomes 65280. A maximum of 4095
         // gives shift 4.
         shift = 16;
 
-        while (1 << (16 - shift) < maximum)
+        while (1 << (16 - shift) <= maximum)
             shift--;
 
         // Stored values below the first mapped value all take the first table entry.
