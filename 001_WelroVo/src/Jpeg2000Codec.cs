@@ -313,9 +313,9 @@ internal class Jpeg2000Codec : CodecBase, ICompressor, ICodecBase, IDecompressor
                     {
                         for (int x = 0; x < width; x++)
                         {
-                            var vala = pixelData[p++] & mask;
-                            var valb = pixelData[p++] & mask;
-                            var valc = pixelData[p++] & mask;
+                            var vala = (pixelData[p++] & mask ^ signed_mask) - signed_mask;
+                            var valb = (pixelData[p++] & mask ^ signed_mask) - signed_mask;
+                            var valc = (pixelData[p++] & mask ^ signed_mask) - signed_mask;
 
                             // reversible colour transform
                             imageArray[0][0][0][x, y] = 2 * valb + vala + valc >> 2;
