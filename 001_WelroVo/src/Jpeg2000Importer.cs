@@ -15,7 +15,7 @@ internal class Jpeg2000Importer : IImporter
         DicomDataSet dataset = args.DataSet;
         Stream ms = ExtractCodestream(args.SourceStream);
         if (ms == null) return false;
-        var iDataset = new DicomDataSet((IEnumerable<DicomAttribute>)dataset);
+        var iDataset = dataset;
         iDataset.Import(ms, "JPC");
         return true;
     }
