@@ -303,8 +303,8 @@ internal class JpegCodec : SimpleCodec, IImporter
         else
         {
             // Else convert any type of pixel into words
-            ushort[] us = DicomMediaUtilities.CreateUInt16Array(a.Length / 2);
-            Buffer.BlockCopy(a, 0, us, 0, a.Length);
+            ushort[] us = DicomMediaUtilities.CreateUInt16Array((Buffer.ByteLength(a) + 1) / 2);
+            Buffer.BlockCopy(a, 0, us, 0, Buffer.ByteLength(a));
 
             jp = new JpegLossyCoder(us, args.DestinationStream,
                         args.WriteBehaviour);
