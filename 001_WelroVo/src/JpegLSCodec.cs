@@ -235,6 +235,8 @@ internal class JpegLsCodec : JpegCodecBase
             this.threshold2 = this.ReadUInt16();
             this.threshold3 = this.ReadUInt16();
             this.resetInterval = this.ReadUInt16();
+            if (this.resetInterval == 0)
+                this.resetInterval = 64;
             return;
         }
 
@@ -390,13 +392,13 @@ internal class JpegLsCodec : JpegCodecBase
 
                 if (ReadWords != null)
                 {
-                    for (int index = 0; index < words.Length; index++)
-                        ReadWords[index * 3 + component] = words[index];
+                    for (int index = 0; index < Width * Height; index++)
+                        ReadWords[index * FrameComponentCount + component] = words[index * ScanComponentCount + scanIndex];
                 }
                 else
                 {
-                    for (int index = 0; index < bytes.Length; index++)
-                        ReadSource[index * 3 + component] = bytes[index];
+                    for (int index = 0; index < Width * Height; index++)
+                        ReadSource[index * FrameComponentCount + component] = bytes[index * ScanComponentCount + scanIndex];
                 }
             }
         }
