@@ -352,7 +352,7 @@ internal class JpegLosslessDecoder : JpegCodecBase {
                 DecodeWordRow(words, tables, rowLength, row * rowLength, components, rowLength, predictor, prev, row == Height - 1);
                 // Only the row right after a restart uses predictor 1. Later rows use the scan's
                 // predictor.
-                predictor = GetPrecision();
+                predictor = IsProgressive ? (byte)1 : GetPrecision();
             }
         }
         else {
@@ -360,7 +360,7 @@ internal class JpegLosslessDecoder : JpegCodecBase {
                 for (var k = 0; k < ScanComponentCount; ++k)
                     prev[k] = IsProgressive ? (ushort)(1 << Precision - SuccessiveLow - 1) : bytes[(row - 1) * rowLength + k];
                 DecodeRow(bytes, tables, rowLength, row * rowLength, components, rowLength, predictor, prev, row == Height - 1);
-                predictor = GetPrecision();
+                predictor = IsProgressive ? (byte)1 : GetPrecision();
             }
         }
     }
@@ -731,8 +731,8 @@ internal class JpegLosslessDecoder : JpegCodecBase {
             for (int index = ScanComponentCount; index < numValues; ++index) {
                 EncodeCoefficient(codingTables[index % ScanComponentCount],
                     (ushort)(WriteSource[inIndex] - (WriteSource[inIndex - components] +
-                                                     ((ushort)(sbyte)WriteSource[inIndex - rowLength] -
-                                                      (ushort)(sbyte)WriteSource[inIndex - components - rowLength] >> 1))));
+                                                     (WriteSource[inIndex - rowLength] -
+                                                      WriteSource[inIndex - components - rowLength] >> 1))));
                 ++inIndex;
             }
             break;
@@ -872,8 +872,8 @@ internal class JpegLosslessDecoder : JpegCodecBase {
         case 5:
             for (int index = ScanComponentCount; index < numValues; ++index) {
                 freqs[index % ScanComponentCount][(int)HuffmanTable.FastLookup[(int)(ushort)(WriteSource[inIndex] -
-                    (WriteSource[inIndex - components] + ((ushort)(sbyte)WriteSource[inIndex - rowLength] -
-                                                          (ushort)(sbyte)WriteSource[inIndex - components - rowLength] >> 1)))]]++;
+                    (WriteSource[inIndex - components] + (WriteSource[inIndex - rowLength] -
+                                                          WriteSource[inIndex - components - rowLength] >> 1)))]]++;
                 ++inIndex;
             }
             break;
@@ -896,8 +896,7 @@ internal class JpegLosslessDecoder : JpegCodecBase {
     }
 
     /// <summary>
-    /// Mirrors CountRow for word samples. Predictor 5 casts through sbyte here, while EncodeWordRow
-    /// does not, so the two can count different categories for that case.
+    /// Mirrors CountRow for word samples, with the same predictor formulas as EncodeWordRow.
     /// </summary>
     private void CountWordRow(
         int[][] freqs,
@@ -939,8 +938,8 @@ internal class JpegLosslessDecoder : JpegCodecBase {
         case 5:
             for (int index = ScanComponentCount; index < numValues; ++index) {
                 freqs[index % ScanComponentCount][(int)HuffmanTable.FastLookup[(int)(ushort)(WriteWords[inIndex] -
-                    (WriteWords[inIndex - components] + ((ushort)(sbyte)WriteWords[inIndex - rowLength] -
-                                                         (ushort)(sbyte)WriteWords[inIndex - components - rowLength] >> 1)))]]++;
+                    (WriteWords[inIndex - components] + (WriteWords[inIndex - rowLength] -
+                                                         WriteWords[inIndex - components - rowLength] >> 1)))]]++;
                 ++inIndex;
             }
             break;
