@@ -161,9 +161,9 @@ internal abstract class PixelDataWriter : FrameWriterBase, IDataSetNotifier {
             frameLength = expandedFrameLength;
             isNative = false;
         } else {
-            // A buffer that does not fit all expanded frames is accepted only if it matches one
-            // native frame, even when the frame count is above one.
-            lengthMatches = (long)((nativeFrameLength + 1u) & ~1UL) == (buffer.Length * elementSize + 1 & -2);
+            // A buffer that does not fit all expanded frames is accepted only if it matches the
+            // native length of all frames.
+            lengthMatches = (frameCount * (long)nativeFrameLength + 1L & -2L) == (buffer.Length * elementSize + 1 & -2);
             frameLength = nativeFrameLength;
             isNative = true;
         }
