@@ -36,7 +36,7 @@ internal class RawPixelDataCodec : PixelDataWriter
             uint wantedSize2 = (uint)(endPosition - startPosition);
             tooShort = wantedSize2 < compressesSize;
             if (!tooShort)
-                wantedSize = wantedSize2;
+                wantedSize = compressesSize;
         }
 
         if (compressesSize < wantedSize && tooShort)
@@ -145,12 +145,13 @@ internal class RawPixelDataCodec : PixelDataWriter
             case DrawType.YBR:
             case DrawType.YBR_ICT:
                 {
-                    byte[] img = DicomMediaUtilities.CreateByteArray(numPixels);
-                    for (int i = 0; i < numPixels - 3 && i + 2 < pixelData.Length; i += 3)
+                    byte[] img = DicomMediaUtilities.CreateByteArray(numPixels * 3);
+                    int frameStart = numPixels * 3 * (frameNr - 1);
+                    for (int i = 0; i + 2 < numPixels * 3 && frameStart + i + 2 < pixelData.Length; i += 3)
                     {
-                        int R = pixelData[i];
-                        int G = pixelData[i + 1] - 128;
-                        int B = pixelData[i + 2] - 128;
+                        int R = pixelData[frameStart + i];
+                        int G = pixelData[frameStart + i + 1] - 128;
+                        int B = pixelData[frameStart + i + 2] - 128;
 
                         img[i] = DicomMediaUtilities.ClampToByte(R + (1402 * B) / 1000);
                         img[i + 1] = DicomMediaUtilities.ClampToByte(R - (344 * G) / 1000 - (714 * B) / 1000);
