@@ -22,27 +22,36 @@ internal class StreamFrameCache : CacheFrameSourceBase
 
     private Stream GetFrameStream(int FrameNumber)
     {
-        // A cached stream is rewound when seekable; a non-seekable one is returned at its current
-        // position.
+        // A cached stream is rewound; a non-seekable one is first replaced by an in-memory copy.
         if (Streams != null && Streams.ContainsKey(FrameNumber))
         {
             var cached = Streams[FrameNumber];
-            if (cached.CanSeek) cached.Position = 0;
+            if (!cached.CanSeek)
+            {
+                var copy = new MemoryStream();
+                cached.CopyTo(copy);
+                cached.Close();
+                Streams[FrameNumber] = copy;
+                cached = copy;
+            }
+            cached.Position = 0;
             return cached;
         }
 
         var s = StreamFactory(FrameNumber);
-        // The stream is stored only when caching; either way its contents are copied into memory,
-        // which moves its position to the end.
+        // Its contents are copied into memory and the stream is closed; the copy is stored only
+        // when caching.
+        var ms = new MemoryStream();
+        s.CopyTo(ms);
+        s.Close();
+        ms.Position = 0;
+
         if (CacheType.HasFlag(CacheTypes.PixelData))
         {
             if (Streams == null) Streams = new Dictionary<int, Stream>();
-            Streams.Add(FrameNumber, s);
+            Streams.Add(FrameNumber, ms);
         }
 
-        var ms = new MemoryStream();
-        s.CopyTo(ms);
-        ms.Position = 0;
         return ms;
     }
 
@@ -85,8 +94,10 @@ internal class StreamFrameCache : CacheFrameSourceBase
 
     internal override FrameReader Clone(bool CopyData)
     {
-        // Shallow copy, so both objects share the same Streams dictionary and open streams.
-        return MemberwiseClone() as StreamFrameCache;
+        // Both copies share one factory; the copy fetches and caches its own streams.
+        var clone = MemberwiseClone() as StreamFrameCache;
+        clone.Streams = null;
+        return clone;
     }
 
     #endregion
