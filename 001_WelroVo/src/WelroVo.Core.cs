@@ -738,7 +738,7 @@ internal abstract partial class JpegCodecBase : IDisposable
 
     protected virtual void WriteScanHeader(byte first, byte last)
     {
-        WriteMarkerHeader(JpegMarker.StartOfScan, 6 + ScanComponentCount * 2);
+        WriteMarkerHeader(JpegMarker.StartOfScan, 6 + (last - first + 1) * 2);
         WriteByteValue((byte)(last - first + 1));
         for (int i = first; i <= last; i++)
         {
