@@ -118,7 +118,7 @@ namespace WelroVo
 				session = new MyTcpClient(socket, stream);
                 var v = CAssociationSocket.TcpClients;
                 lock (v) { v.Add(session); }
-				int a = ((IPEndPoint)session.Socket.LocalEndPoint).Port;
+				int a = session.Socket != null ? ((IPEndPoint)session.Socket.LocalEndPoint).Port : 0;
 				CLogger.LogN(this, Direction.WRITE, Enums.LogLevel.DETAILED, "Socket connected, outgoing Port : {0:D}", a);
 				if (session.Socket != null)
 					SetSocketOptions();
