@@ -264,8 +264,8 @@ namespace WelroVo
             {
                 if (d == Direction.READ)
                 {
-                    // Skip the 128-byte preamble plus "DICM" when only the marker was found.
-                    totalin = dicmOnly ? 132 : 0;
+                    // Skip the four-byte "DICM" marker at offset zero when only the marker was found.
+                    totalin = dicmOnly ? 4 : 0;
                     buffers.SetPositionIn(DataType.DATA, (uint)totalin);
                 }
                 if (!string.IsNullOrEmpty(msg.OverrideTS))
