@@ -36,6 +36,7 @@ namespace WelroVo
         private static int restartinterval;
         private static string init_path = "";
         private static LogLevel init_level;
+        private static Stream init_stream;
         private static Object _logger;
         /// <summary>
         /// True while settings are being applied from the config file. A log started then is locked
@@ -199,6 +200,7 @@ namespace WelroVo
                 lastminute = Utils.SystemMinutes ();
                 init_path = path;
                 init_level = level;
+                init_stream = userStream;
 
                 logFileTimeFormat = DicomGlobal.GetRegString("LogFileTimeFormat", "HH:mm:ss");
                 _logger = logger;
@@ -249,7 +251,7 @@ namespace WelroVo
                         // above.
                         if (userStream != null)
                         {
-                            LogWriter = new StreamWriter(userStream);
+                            LogWriter = new StreamWriter(userStream, new UTF8Encoding(false, true), 1024, true);
                         }
 
                         LogInfo("Product", "WelroVo.Core");
@@ -768,7 +770,7 @@ namespace WelroVo
                         // Forced, so a config-file log still rotates. StartLog resets lastminute
                         // and closes the old writer, so the continuation line goes to the new
                         // file.
-                        StartLog (init_path, null, _logger, init_level, restartinterval, true);
+                        StartLog (init_path, init_stream, _logger, init_level, restartinterval, true);
                         LogWriter?.WriteLine ("Continuation Log .......");
                     }
                     LogWriter?.Flush();
