@@ -228,6 +228,8 @@ namespace WelroVo
             Minindex = 0;
             Maxindex = 0;
             Int_Data = null;
+            ushort_data = null;
+            byte_data = null;
         }
 
         public virtual object Clone()
@@ -273,7 +275,7 @@ namespace WelroVo
             Highclip = (1 << valbits) - 1;
             Lowclip = 0;
             lowinput = 0;
-            highinput = maxindex;
+            highinput = maxindex - lut_mininput;
         }
 
         public void FromArray(IList<Color> array, int colour)
@@ -328,7 +330,7 @@ namespace WelroVo
             {
                 valcnt = 65536;
             }
-            if (valcnt > udata.Length)
+            if (valcnt > udata.Length && !(data.len == descriptor[0] && descriptor[2] == 8))
             {
                 valcnt = udata.Length;
             }
@@ -403,7 +405,8 @@ namespace WelroVo
 
         public void ScaleTo(int mn, int mx)
         {
-            LinearTransform(0, (mx - mn) / (Highclip - Lowclip), mn, mx);
+            double k = (mx - mn) / (Highclip - Lowclip);
+            LinearTransform(mn - Lowclip * k, k, mn, mx);
         }
 
         public void Convolve(CLut conv)
@@ -417,6 +420,11 @@ namespace WelroVo
             {
                 return;
             }
+            if (conv.Int_Data == null)
+            {
+                conv = (CLut)conv.Clone();
+                conv.Realise();
+            }
             destsize = (uint)(Maxinput - Mininput + 1);
             dest = Utils.NewInt(destsize);
             if (Slope != 1 || Offset != 0)
@@ -428,7 +436,7 @@ namespace WelroVo
             {
                 for (uint j = 0; j < destsize; j++)
                 {
-                    pos = (int)(j * Slope + Offset) - conv.Mininput;
+                    pos = (int)((j + Mininput) * Slope + Offset) - conv.Mininput;
                     if (pos < 0)
                     {
                         dest[(int)j] = conv.Int_Data[0];
@@ -512,13 +520,13 @@ namespace WelroVo
             {
                 ihigh = mnindex;
             }
-            if (ilow > cnt)
+            if (ilow > Maxinput + 1)
             {
-                ilow = cnt;
+                ilow = Maxinput + 1;
             }
-            if (ihigh > cnt)
+            if (ihigh > Maxinput + 1)
             {
-                ihigh = cnt;
+                ihigh = Maxinput + 1;
             }
 
             first = (int)(Slope > 0 ? Lowclip : Highclip);
@@ -530,7 +538,7 @@ namespace WelroVo
                 {
                     data[i - Mininput] = (ushort)first;
                 }
-                for (int i = ihigh; i < cnt; i++)
+                for (int i = ihigh; i <= Maxinput; i++)
                 {
                     data[i - Mininput] = (ushort)last;
                 }
@@ -599,7 +607,7 @@ namespace WelroVo
             {
                 for (int i = Mininput; i <= Maxinput; i++)
                 {
-                    Int_Data[i] = (i << shift2 & mask) >> shift;
+                    Int_Data[i - Mininput] = (i << shift2 & mask) >> shift;
                 }
                 lowinput = 1 << highbit;
                 highinput = (1 << highbit) - 1;
