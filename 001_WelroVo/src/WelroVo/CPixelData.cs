@@ -158,8 +158,8 @@ namespace WelroVo
                     short low = PixelPaddingValue.ToShort();
                     short high = PixelPaddingRangeLimit.ExistsWithValue ? PixelPaddingRangeLimit.ToShort() : low;
                     // For MONOCHROME1 the fill is the highest stored value, for example 4095 at 12
-                    // bits stored; otherwise it is minus 2^BitsStored cast to ushort.
-                    unfilledValue = mono1 ? (ushort)(Math.Pow(2, info.sourceparent.BitsStored) - 1) : (ushort)(Math.Pow(2, info.sourceparent.BitsStored) * -1);
+                    // bits stored; otherwise it is minus 2^(BitsStored-1), the lowest signed value.
+                    unfilledValue = mono1 ? (ushort)(Math.Pow(2, info.sourceparent.BitsStored) - 1) : (ushort)(short)(Math.Pow(2, info.sourceparent.BitsStored - 1) * -1);
 
                     for(uint i16 = 0; i16 < len; i16++)
                     {
@@ -585,11 +585,14 @@ namespace WelroVo
             // byte assume d is 1, so each pixel is a single bit.
             int Start = (frame1 - 1) * nboy * d;
 
-            for(int i = 0; i < nboy; i++)
+            lock(cp)
             {
-                int x = ((Start + i) * d) / 8;
-                int start = (Start + i) - x * 8;
-                result[x] |= (byte)((src[i] & mask) << start);
+                for(int i = 0; i < nboy; i++)
+                {
+                    int x = ((Start + i) * d) / 8;
+                    int start = (Start + i) - x * 8;
+                    result[x] |= (byte)((src[i] & mask) << start);
+                }
             }
             // Only the thread that completes the final frame returns the whole packed buffer;
             // every other frame returns an empty array, so nothing is sent until all frames are
@@ -733,7 +736,7 @@ namespace WelroVo
 
                         R1.Intersect(PixelRequest.FullArea);
                         R1.Inflate(new SizeF(-0.0001F, -0.0001F));
-                        rf = result.resolution.Area;
+                        rf = result.resolution == null ? PixelRequest.FullArea : result.resolution.Area;
 
                         if(rf.Contains(R1))
                         {
