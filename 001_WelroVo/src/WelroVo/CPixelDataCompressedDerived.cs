@@ -164,8 +164,16 @@ namespace WelroVo
                             {
                                 tasks[tk] = Task.Run(() =>
                                 {
-                                    Stream ms = GetCompressedData(a.trans, currentFrame, quality, parent, true);
-                                    _sharedCompressedFragments.TryAdd(currentFrame, new Fragment(ms, 0, ms.Length));
+                                    try
+                                    {
+                                        Stream ms = GetCompressedData(a.trans, currentFrame, quality, parent, true);
+                                        _sharedCompressedFragments.TryAdd(currentFrame, new Fragment(ms, 0, ms.Length));
+                                    }
+                                    catch (Exception tex)
+                                    {
+                                        CLogger.Log((Internal.ILoggable)null, LogLevel.ERROR, $"Error compressing fragment #{currentFrame}\t{tex.Message}");
+                                        _sharedCompressedFragments.TryAdd(currentFrame, null);
+                                    }
                                 });
                             }
                             catch (Exception ex)
@@ -309,9 +317,12 @@ namespace WelroVo
 
             if (ms.CanSeek)
             {
-                ms.Position = 0;
-                if ((ms.Position & 1) > 0)
+                if ((ms.Length & 1) > 0)
+                {
+                    ms.Seek(0, SeekOrigin.End);
                     ms.WriteByte(0);
+                }
+                ms.Position = 0;
             }
 
             return ms;
