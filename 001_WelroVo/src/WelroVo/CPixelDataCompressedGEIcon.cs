@@ -14,7 +14,7 @@ namespace WelroVo
 	
 		internal override uint Transfer(CAssociationBase a, Direction d,DicomDataSet parent, uint len)
 		{
-			if (d != Direction.Read)
+			if (d != Direction.READ)
 				return base.Transfer(a, d, parent, len);
 
 			byte[] val=Utils.NewByte(len);
