@@ -113,14 +113,14 @@ namespace WelroVo {
               if(BasicOffsetTableRead == null) throw new DicomException(708,Frame1.ToString()); //corrupt with no BOT
               int LastKnownPopulatedFrame;
               long last;
-              // For a frame inside the offset table, scanning resumes from where the previous call
+              // For a frame beyond the offset table, scanning resumes from where the previous call
               // stopped instead of seeking.
               if(BasicOffsetTableRead.Length > f)  {  
+                 last=BasicOffsetTableRead[f]+MappedStartOffset;
+                 LastKnownPopulatedFrame=f;
+              } else {
                  last=lastpos;
                  LastKnownPopulatedFrame=lastframeread;
-              } else {
-                 last=BasicOffsetTableRead[f];
-                 LastKnownPopulatedFrame=f;
               }
 
               for(int i=LastKnownPopulatedFrame;i<=f; i++) {  
@@ -135,7 +135,9 @@ namespace WelroVo {
                     Fragment fs = new Fragment((System.IO.Stream)DelayedStream,ref last,ref done); 
                     if(!done) l.Add(fs); 
                  }
-                 FragmentsByFrame.Add(l); 
+                 // Frames may be asked for in any order, so each list goes to its own frame's slot.
+                 while(FragmentsByFrame.Count <= i) FragmentsByFrame.Add(new List<Fragment>());
+                 FragmentsByFrame[i] = l; 
               }
 
               // Remembering the position lets the next call continue scanning from here.
