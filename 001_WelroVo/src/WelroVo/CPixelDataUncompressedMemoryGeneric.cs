@@ -29,7 +29,7 @@ namespace WelroVo{
                 sublen=(uint)(RealLength-(d==Direction.READ ? a.totalin : a.totalout));
                 SomethingToWrite=sublen<len;
                 if(!SomethingToWrite)
-                    framelen=sublen;
+                    framelen=len;
             }
             if(len<framelen&&SomethingToWrite)
                 throw new DicomException(502);
@@ -97,12 +97,13 @@ namespace WelroVo{
                 case DrawType.YBR:
                 case DrawType.YBR_ICT:
                 {
-					var Image=Utils.NewByte(ImageSize);
+					var Image=Utils.NewByte(ImageSize*3);
 					var offset=0;
-					while(offset<ImageSize-3&&offset+2<RawPixelData.Length){
-						var curr=RawPixelData[offset];
-						var curr_b=RawPixelData[offset+1]-128;
-						var curr_r=RawPixelData[offset+2]-128;
+					var src=ImageSize*3*(frame-1);
+					while(offset+2<ImageSize*3&&src+offset+2<RawPixelData.Length){
+						var curr=RawPixelData[src+offset];
+						var curr_b=RawPixelData[src+offset+1]-128;
+						var curr_r=RawPixelData[src+offset+2]-128;
 						Image[offset]  =Utils.ByteClip(curr+curr_r*1402/1000);
 						Image[offset+1]=Utils.ByteClip(curr-344*curr_b/1000-714*curr_r/1000);
 						Image[offset+2]=Utils.ByteClip(curr+1772*curr_b/1000);
