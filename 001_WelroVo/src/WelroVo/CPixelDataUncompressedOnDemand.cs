@@ -25,20 +25,29 @@ namespace WelroVo {
 
 		private Stream GetFrameAndCache(int frame) {
 			Stream rs;
-		    // A cached stream is returned as it is, so its position carries over from the last
-		    // read.
-		    if (streamCache != null && streamCache.ContainsKey(frame))
+		    // A cached stream is rewound; a non-seekable one is first replaced by an in-memory copy.
+		    if (streamCache != null && streamCache.ContainsKey(frame)) {
+			    if (!streamCache[frame].CanSeek) {
+				    MemoryStream copy = new MemoryStream();
+				    streamCache[frame].CopyTo(copy);
+				    streamCache[frame].Close();
+				    streamCache[frame] = copy;
+			    }
+			    streamCache[frame].Position = 0;
 			    return streamCache[frame];
+		    }
 		    rs = getStream(frame);
+		    // The frame is copied into memory and the fetched stream closed; the copy is cached
+		    // when caching and returned from position zero.
+		    MemoryStream ms = new MemoryStream();
+		    rs.CopyTo(ms);
+		    rs.Close();
+		    ms.Position = 0;
 		    if (cacheTypes.HasFlag(CacheTypes.PixelData)) {
 			    if (streamCache == null)
 				    streamCache = new Dictionary<int, Stream>();
-			    streamCache.Add(frame, rs);
+			    streamCache.Add(frame, ms);
 		    }
-		    // An uncached frame is copied into memory and returned from position zero.
-		    MemoryStream ms = new MemoryStream();
-		    rs.CopyTo(ms);
-		    ms.Position = 0;
 		    return ms;
 	    }
 
@@ -70,8 +79,10 @@ namespace WelroVo {
 		}
 
 		internal override CPixelData Clone(bool deep) {
-			// Both copies share one delegate and one stream cache.
-			return MemberwiseClone() as CPixelDataUncompressedOnDemand;
+			// Both copies share one delegate; the copy fetches and caches its own streams.
+			CPixelDataUncompressedOnDemand clone = MemberwiseClone() as CPixelDataUncompressedOnDemand;
+			clone.streamCache = null;
+			return clone;
 		}
 	}
 }
