@@ -129,7 +129,7 @@ namespace WelroVo
                 new Escape(new byte[]{0x24, 0x29, 0x43}, true, 50225),
                 new Escape(new byte[]{0x25, 0x47}, false, 65001),
                 new Escape(new byte[]{0x24, 0x41}, true, 936),
-                new Escape(new byte[]{0x24, 0x28, 0x41}, true, 936)
+                new Escape(new byte[]{0x24, 0x29, 0x41}, true, 936)
             };
             // Searched in order by exact name, so the entry with an empty name is what an empty
             // character set string matches.
@@ -235,6 +235,7 @@ namespace WelroVo
             Decoder low = CachedEncoding(lu.codepage0).GetDecoder();
             Decoder high = CachedEncoding(lu.codepage1).GetDecoder();
             Decoder d0;
+            bool strip = lu.codepage0 != lu.codepage1;
             int passes = 0;
             for (int i = 0; i < data.Length; )
             {
@@ -259,6 +260,7 @@ namespace WelroVo
                             System.Text.Encoding pp = System.Text.Encoding.GetEncoding(e.codepage);
                             high.Reset();
                             high = pp.GetDecoder();
+                            strip = e.codepage == 50220 || e.codepage == 50225;
                             // The escape bytes are fed to the new decoder so it can take up the
                             // designated set; the single-char output buffer holds whatever it
                             // emits, which is discarded.
@@ -300,22 +302,18 @@ namespace WelroVo
                 q = 0;
                 try
                 {
-                    // When the lookup's two code pages match, bytes are decoded as stored;
-                    // otherwise the copy with bit 7 cleared is used, so the G1 decoder receives
+                    // Bytes are decoded as stored unless the lookup's code pages differ or an
+                    // escape designated a 7-bit G1 set; then the copy with bit 7 cleared is used, so the G1 decoder receives
                     // 7-bit bytes after the shift-out it was primed with.
-                    d0.Convert(lu.codepage0 == lu.codepage1 ? data : d, i, data.Length - i, returnvalue, r, 1, false, out len, out q, out defined);
+                    d0.Convert(strip ? d : data, i, data.Length - i, returnvalue, r, 1, false, out len, out q, out defined);
                 }
-                catch (Exception bs) when (bs.Message.Contains("The output char buffer is too small to contain the decoded characters"))
+                catch (ArgumentException)
                 {
                     try
                     {
-                        d0.Reset();
-                        d0.GetChars(data, 0, data.Length, returnvalue, 0, true);
-                        r = 0;
-                        while (r < returnvalue.Length && returnvalue[r] != 0)
-                        {
-                            r++;
-                        }
+                        // One byte sequence can give two chars (a surrogate pair), so allow room
+                        // for both.
+                        d0.Convert(strip ? d : data, i, data.Length - i, returnvalue, r, Math.Min(2, returnvalue.Length - r), false, out len, out q, out defined);
                     }
                     catch
                     {
