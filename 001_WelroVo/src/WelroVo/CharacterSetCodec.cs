@@ -34,7 +34,7 @@ namespace WelroVo
                 new EscapeSequenceInfo( new byte[]{36,41,67,}, true, 50225 ),  // Korean (KS X 1001)
                 new EscapeSequenceInfo( new byte[]{37,71,}, false, 65001 ),    // UTF8
                 new EscapeSequenceInfo( new byte[]{36,65,}, true, 936 ) ,      // Simplified Chinese (GB 2312)
-                new EscapeSequenceInfo( new byte[]{36,40,65}, true, 936 )      // Simplified Chinese, alternative escape
+                new EscapeSequenceInfo( new byte[]{36,41,65}, true, 936 )      // Simplified Chinese, alternative escape
             };
             // Each entry maps a normalised defined term to a literal code page, for bytes with the
             // high bit clear, and an interpreted code page, for bytes with it set. A 0 page goes
@@ -221,7 +221,7 @@ namespace WelroVo
             }
 
             // ISO 2022 decoders expect 7-bit bytes, so a copy with the high bit masked off is
-            // decoded whenever the literal and interpreted pages differ. The original value still
+            // decoded when the pages differ or an escape selects a 7-bit G1 set. The original value still
             // decides which decoder a byte goes to.
             byte[] strippedValue = value.Clone() as byte[];
             for ( int index = 0; index < strippedValue.Length; index++ )
@@ -237,6 +237,7 @@ namespace WelroVo
             System.Text.Encoding interpretedEncoding = GetEncodingByCodePage( characterSet.InterpretedCodePage );
             System.Text.Decoder literalDecoder = literalEncoding.GetDecoder();
             System.Text.Decoder interpretedDecoder = interpretedEncoding.GetDecoder();
+            bool stripHighBit = characterSet.LiteralCodePage != characterSet.InterpretedCodePage;
             int iterations = 0;
 
             // The iteration cap of three times the input length ends the loop even if a decoder
@@ -258,6 +259,7 @@ namespace WelroVo
                             System.Text.Encoding escapeEncoding = System.Text.Encoding.GetEncoding( escape.CodePage );
                             interpretedDecoder.Reset();
                             interpretedDecoder = escapeEncoding.GetDecoder();
+                            stripHighBit = escape.CodePage == 50220 || escape.CodePage == 50225;
                             // The escape bytes, then an SO byte, are fed through so the new
                             // decoder is left in its shifted state. Later high-bit bytes, once
                             // stripped, then decode as the designated G1 set.
@@ -298,20 +300,15 @@ namespace WelroVo
                 {
                     // At most one char is produced per call, so decoder switches happen exactly at
                     // the byte that triggers them.
-                    decoder.Convert( characterSet.LiteralCodePage == characterSet.InterpretedCodePage ? value : strippedValue, position, value.Length - position, chars, charCount, 1, false, out bytesUsed, out charsUsed, out _ );
+                    decoder.Convert( stripHighBit ? strippedValue : value, position, value.Length - position, chars, charCount, 1, false, out bytesUsed, out charsUsed, out _ );
                 }
-                catch ( Exception ex ) when ( ex.Message.Contains( "The output char buffer is too small to contain the decoded characters" ) )
+                catch ( ArgumentException )
                 {
                     try
                     {
-                        // When a single char does not fit, the whole value is decoded again from
-                        // the start with this decoder. The char count is then the position of the
-                        // first NUL in the buffer.
-                        decoder.Reset();
-                        decoder.GetChars( value, 0, value.Length, chars, 0, true );
-                        for ( charCount = 0; charCount < chars.Length && chars[ charCount ] != 0; charCount++ )
-                        {
-                        }
+                        // When a single char does not fit, the same bytes are decoded again with
+                        // room for a surrogate pair.
+                        decoder.Convert( stripHighBit ? strippedValue : value, position, value.Length - position, chars, charCount, 2, false, out bytesUsed, out charsUsed, out _ );
                     }
                     catch
                     {
