@@ -188,8 +188,8 @@ namespace WelroVo {
 					// Window mapping for 32-bit grey: the window starts at low and spans Width
 					// values, scaled to 0..255 and clamped. With Level 1000 and Width 400, low is
 					// 800, and a sample of 900 gives 256 * 100 / 400 = 64.
-					uint low = (uint)(Level - Width / 2);
-					uint high = (uint)Width;
+					long low = (long)(Level - Width / 2);
+					long high = (long)Width;
 					switch (OutputType) {
 						case DrawType.RGB:
 						case DrawType.BGR:
@@ -199,10 +199,10 @@ namespace WelroVo {
 								for (j = x1; j < x2; j++) {
 									int cl = collookup[j];
 									int index = rl + cl;
-									// The multiply and subtract run in unsigned 64-bit before the
-									// cast and divide, and the two checks below keep the result in
-									// byte range.
-									long b = (long)(256UL * ((ulong)dcSrc4S[index] - low)) / high;
+									// The subtract and multiply run in signed 64-bit before the
+									// divide, and the two checks below keep the result in byte
+									// range.
+									long b = 256L * ((long)dcSrc4S[index] - low) / high;
 									if (b < 0) {
 										b = 0;
 									}
@@ -223,7 +223,7 @@ namespace WelroVo {
 								for (j = x1; j < x2; j++) {
 									int cl = collookup[j];
 									int index = rl + cl;
-									long b = (long)(256UL * ((ulong)dcSrc4S[index] - low)) / high;
+									long b = 256L * ((long)dcSrc4S[index] - low) / high;
 									if (b < 0) {
 										b = 0;
 									}
