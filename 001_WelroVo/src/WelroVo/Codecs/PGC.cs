@@ -92,7 +92,14 @@ namespace WelroVo.Codecs
         // The buffer is rounded up to an even length, e.g. 5 bytes becomes 6.
         byte[] px = Utils.NewByte((TotalBytes + 1) & ~1);
 
-        args.SourceStream.Read(px, 0, TotalBytes);
+        int Offset = 0;
+        while (Offset < TotalBytes)
+        {
+          int r = args.SourceStream.Read(px, Offset, TotalBytes - Offset);
+          if (r <= 0)
+            throw new EndOfStreamException();
+          Offset += r;
+        }
 
         // Two-byte samples are stored high byte first in the file and are swapped here to low byte
         // first.
