@@ -415,6 +415,7 @@ namespace WelroVo
                 // Exactly one native frame length is copied for each frame, at offset i times that
                 // length, so every frame must yield at least that many bytes.
                 Buffer.BlockCopy(frame.GetBytes(), 0, array, (int)(i * (long)nativeFrameLength), (int)nativeFrameLength);
+                frame.Dispose();
             }
             return array;
         }
