@@ -118,7 +118,11 @@ namespace WelroVo
       {
         Stream stream = (Stream) value;
         byte[] buffer = new byte[stream.Length];
-        stream.Read(buffer, 0, (int) stream.Length);
+        stream.Position = 0L;
+        int offset = 0;
+        int read;
+        while (offset < buffer.Length && (read = stream.Read(buffer, offset, buffer.Length - offset)) > 0)
+          offset += read;
         return buffer;
       }
       switch (typeCode)
