@@ -95,7 +95,7 @@ namespace WelroVo
 					_WriteLength = ReadElement(stream, ProcessPhase.Active, dataSet) - 8u;
 			}
 
-			int bitsAllocated = dataSet[Enums.Keyword.BitsAllocated].ExistsWithValue ? dataSet.BitsAllocated : 8;
+			int bitsAllocated = dataSet != null && dataSet[Enums.Keyword.BitsAllocated].ExistsWithValue ? dataSet.BitsAllocated : 8;
 			if (phase == ProcessPhase.Pending && VR2 == CVRType.OB && bitsAllocated > 8
 				&& _Group == 0x7FE0 && _Element == 0x0010 && !DicomMediaUtilities.IsEncapsulated(stream.TransferSyntax))
 				VR2 = CVRType.OW;
@@ -213,8 +213,12 @@ namespace WelroVo
 				{
 					byte[] skipped = new byte[(int)_WriteLength];
 					int skippedIndex = 0;
-					stream.TransferValue(phase, skipped, ref skippedIndex, _WriteLength, WorkflowState.Idle, 0u);
-					return _WriteLength;
+					totalCount += stream.TransferValue(phase, skipped, ref skippedIndex, _WriteLength, WorkflowState.Idle, 0u);
+					stream.IsExplicitVr = wasExplicitVr;
+					if (!vrChanged || phase != ProcessPhase.Unset)
+						stream.IsEncapsulated = wasEncapsulated;
+					stream.IsImplicitVr = wasImplicitVr;
+					return totalCount;
 				}
 			}
 
