@@ -43,9 +43,9 @@ namespace WelroVo
             if (e == null)
                 e = emptyDataSet;
 
-            // A null element reports a count of 0 as a long, and null for any value request.
+            // A null element reports a count of 0, and null for any value request.
             if (IsNull)
-                return n == -1 ? (object)0L : null;
+                return n == -1 ? (object)0 : null;
 
             // When the VR check fails, n is treated as single-valued: 0 becomes 1 and -1 returns a
             // count of 1. Sequences are left out because their items are always counted.
