@@ -74,6 +74,7 @@ public class DicomContextCollection : KeyedCollection<byte, DicomContext>
 		DicomContextCollection copy=new DicomContextCollection() {
 			Syntaxes = this.Syntaxes.Clone()
 		};
+		copy.NextContextId = this.NextContextId;
 		// Each cloned context is bound to the copy's own Syntaxes, so user information is not
 		// shared between the two collections.
 		foreach(DicomContext context in this) copy.Add(context.CloneWithUserInfo(copy.Syntaxes));
@@ -87,6 +88,7 @@ public class DicomContextCollection : KeyedCollection<byte, DicomContext>
 	/// </summary>
 	internal DicomContext AddWithSyntaxes(DicomUid abstractSyntax, DicomUid transferSyntax, bool separateContexts) {
 		DicomContext context = new DicomContext(32, BufferMode.Low, this.Syntaxes);
+		List<DicomContext> pending = new List<DicomContext>();
 		bool anyShared = false;
 		foreach (string offered in Association2.GetOfferedTransferSyntaxes(abstractSyntax, transferSyntax)) {
 			string syntax = offered;
@@ -107,7 +109,7 @@ public class DicomContextCollection : KeyedCollection<byte, DicomContext>
 					Value = DicomUid.FromString(syntax.Substring(1))
 				};
 				separate.OfferedSyntaxItems.Add(separateItem);
-				this.Add(separate);
+				pending.Add(separate);
 			} else {
 				string plain = syntax;
 				if (plain.StartsWith("*", StringComparison.Ordinal)) {
@@ -128,12 +130,13 @@ public class DicomContextCollection : KeyedCollection<byte, DicomContext>
 			this.NextContextId += 2;
 			context.ContextIdentifier = id;
 			context.AbstractSyntaxItem.Value = abstractSyntax;
-			this.Add(context);
 		}
 		// NextContextId has already moved past the last id given out, so for example after id 255
 		// it is 257 and nothing is thrown; the next id would be 257, which does not fit in a byte,
 		// so the check is > 257.
 		if (this.NextContextId > 257) throw new DicomException((DicomErrorSource)null, (DicomError)89);
+		foreach (DicomContext separate in pending) this.Add(separate);
+		if (anyShared) this.Add(context);
 		// When every encoding went to a separate context, the returned context was never added and
 		// has no id.
 		return context;
