@@ -182,7 +182,7 @@ namespace WelroVo
                         // the write options allow it. Otherwise the rescale is folded into the
                         // window values.
                         if ((result[Keyword.SOPClassUID].String.StartsWith(UIDs.SOPClasses.CT) || result[Keyword.RescaleSlope].Exists)
-                            && transcoder.Context.WriteOptions().RescaleCTs)
+                            && (stream == null || stream.WriteOptions().RescaleCTs))
                         {
                             result.Add(Keyword.RescaleIntercept, intercept);
                             result.Add(Keyword.RescaleSlope, slope);
