@@ -89,9 +89,11 @@ namespace WelroVo
         /// <param name="source">The Data Set to clone</param>
         protected void CopyFrom(DicomDataSet source)
         {
-            // The attribute collection is shared by reference with the source rather than copied
-            // item by item.
-            attributes = source.attributes;
+            // The attributes are added item by item, so the clone holds its own collection.
+            foreach (DicomAttribute da in source)
+            {
+                Add(da);
+            }
             SetTransferSyntax(source.cacheKey);
         }
 
