@@ -226,7 +226,7 @@ public partial class DicomDataSet : IEnumerable<DicomAttribute>, IDisposable
     /// <summary>
     /// Returns an enumerator that iterates through the collection.
     /// </summary>
-    IEnumerator IEnumerable.GetEnumerator() => attributes.GetEnumerator();
+    IEnumerator IEnumerable.GetEnumerator() => attributes.Values.GetEnumerator();
 
     /// <summary>
     /// Returns an enumerator that iterates through the collection.
