@@ -60,9 +60,9 @@ namespace WelroVo {
                 return (Pixels as FrameReader.IFrameContextProvider).GetContext().DataSet.GetDecompressor(transferSyntax, frame, strict);
             }
             // Reserved transfer syntax names share one decompressor for the whole dataset, held in
-            // slot 0; otherwise each frame gets its own slot. A frame of 0 here gives index 0, so
-            // decompressors[index - 1] reads slot -1 and throws.
-            int index = DicomMediaUtilities.IsReservedName(transferSyntax) ? 1 : frame;
+            // slot 0; otherwise each frame gets its own slot. A frame of 0 here is treated as
+            // frame 1, so it uses slot 0.
+            int index = DicomMediaUtilities.IsReservedName(transferSyntax) ? 1 : (frame == 0 ? 1 : frame);
             // The cache array is created on first use and filled inside the lock, so two threads
             // asking for the same frame get one shared decompressor. The array is sized from
             // FrameCount at that moment and is not resized afterwards.
