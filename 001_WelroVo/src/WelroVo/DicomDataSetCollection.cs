@@ -392,7 +392,7 @@ namespace WelroVo
             KOS.Add(Keyword.InstanceNumber, 1);
             KOS.Add(Keyword.SeriesNumber, 1);
             KOS.Add(Keyword.ContentDate, System.DateTime.Now.Date);
-            KOS.Add(Keyword.ContentTime, System.DateTime.Now.Date);
+            KOS.Add(Keyword.ContentTime, System.DateTime.Now);
             // Evidence is grouped by study and then by series. For example, three images in two
             // studies give two entries in the evidence sequence, and each entry lists its own
             // series.
@@ -422,7 +422,7 @@ namespace WelroVo
             KOS.Add(Keyword.Modality, "KO");
             KOS.Add(Keyword.ReferencedPerformedProcedureStepSequence, firstDataset[Keyword.ReferencedPerformedProcedureStepSequence].Value);
             KOS.Add(Keyword.SeriesDate, System.DateTime.Now.Date);
-            KOS.Add(Keyword.SeriesTime, System.DateTime.Now.Date);
+            KOS.Add(Keyword.SeriesTime, System.DateTime.Now);
 
             return KOS;
         }
