@@ -469,8 +469,8 @@ namespace WelroVo
         public static Keyword Keyword(string group, string element)
         {
             return Keyword(
-                Convert.ToUInt16("0x" + group.Trim(new char[] { ' ', '0', 'x', '.' }), 16),
-                Convert.ToUInt16("0x" + element.Trim(new char[] { ' ', '0', 'x', '.' }), 16));
+                Convert.ToUInt16(group.Trim(new char[] { ' ', '.' }), 16),
+                Convert.ToUInt16(element.Trim(new char[] { ' ', '.' }), 16));
         }
 
         /// <summary>
