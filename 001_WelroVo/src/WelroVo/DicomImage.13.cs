@@ -288,7 +288,7 @@ namespace WelroVo
                 // those rendered bytes rather than the stored pixel data.
                 DicomImage di = this.PrinterImage(8, ftp, true, 1f, new Rectangle(new Point(0, 0), DisplaySize(Matrix(true)))
                                                   , true, Frame, 0);
-                byte[] data = di.DataSet.Pixels.UncompressedAddressByte(1, this.DataSet, null, true).ByteArray;
+                byte[] data = di.DataSet.Pixels.UncompressedAddressByte(1, di.DataSet, null, true).ByteArray;
                 CompressionArguments pms = new CompressionArguments((DicomDataSet)di, null, data, s, Format, Quality, new WriteBehaviours());
                 compressor.Compress(pms);
                 return;
