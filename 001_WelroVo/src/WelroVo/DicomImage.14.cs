@@ -111,9 +111,19 @@ namespace WelroVo
 			if (importObject != null)
 			{
 				var fs = new FileStream(FileName, FileMode.Open, FileAccess.Read, FileShare.Read);
-				// The stream is left open here because the stream import keeps it as a source
-				// stream when the codec succeeds.
-				Import(fs, LossyType);
+				// The stream is left open only when the stream import keeps it as a source
+				// stream, which happens when the codec succeeds.
+				bool kept = false;
+				try
+				{
+					Import(fs, LossyType);
+					kept = DataSet.Pixels != null && DataSet.Pixels.SourceStreams.Contains(fs);
+				}
+				finally
+				{
+					if (!kept)
+						fs.Dispose();
+				}
 				return;
 			}
 			CLogger.Log(null, LogLevel.WARNING, "No codec found for file extension: '" + LossyType + "'");
