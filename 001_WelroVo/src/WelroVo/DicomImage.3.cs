@@ -83,7 +83,7 @@ namespace WelroVo
 
             ps_DataSet = UsedPresentationState(Frame);
 
-            if (ps_DataSet != null)
+            if (ps_DataSet != null && ps_DataSet != DicomDataSet.Empty)
             {
                 // Throws if the first displayed-area item lacks the corners, the size mode, or the
                 // spacing or aspect ratio that mode needs.
@@ -315,7 +315,10 @@ namespace WelroVo
 
             // Renders the selected area first, then scales the result to the requested size at the
             // given quality.
-            return BasicSKBitmap(true, Matrix, Area, WantedFrame).Resize(ImageSize, Quality);
+            using (var source = BasicSKBitmap(true, Matrix, Area, WantedFrame))
+            {
+                return source.Resize(ImageSize, Quality);
+            }
         }
 
         public Bitmap Bitmap(Size Size, PixelFormat Format, Matrix Matrix)
