@@ -162,6 +162,7 @@ namespace WelroVo
                     DrawParams.Target.Unclip();
                     DrawParams.Target.Restore();
                 }
+                bitmap.Dispose();
             }
         }
 
@@ -193,10 +194,10 @@ namespace WelroVo
             // as long as the SKBitmap uses those pixels.
             cf.gcHandle = System.Runtime.InteropServices.GCHandle.Alloc(structure, System.Runtime.InteropServices.GCHandleType.Pinned);
             SKBitmap skBitmap = new SKBitmap();
-            // The info is always Bgra8888, with RowBytes computed from the width. This matches the
-            // stride above only when the pixel width is 4.
-            SKImageInfo info = new SKImageInfo(RenderArea.Width, RenderArea.Height, SKColorType.Bgra8888, SKAlphaType.Opaque);
-            skBitmap.InstallPixels(info, cf.gcHandle.AddrOfPinnedObject(), info.RowBytes, new SKBitmapReleaseDelegate(cf.rr), null);
+            // The info is Gray8 for mono and Bgra8888 otherwise, with the row bytes taken from the
+            // stride above.
+            SKImageInfo info = new SKImageInfo(RenderArea.Width, RenderArea.Height, isMono ? SKColorType.Gray8 : SKColorType.Bgra8888, SKAlphaType.Opaque);
+            skBitmap.InstallPixels(info, cf.gcHandle.AddrOfPinnedObject(), stride, new SKBitmapReleaseDelegate(cf.rr), null);
             return skBitmap;
         }
 
