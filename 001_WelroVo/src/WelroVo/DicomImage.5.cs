@@ -30,6 +30,13 @@ internal partial class DicomImage : IDisposable
 	{
 	    switch (mode)
 	    {
+	        case FilterMode.Replicate:
+			{
+				f[offset] = f[offset + 1] = f[offset + 2] = f[offset + 3] = 0;
+				f[z < 0.5 ? offset + 1 : offset + 2] = 1;
+				break;
+		    }
+
 	        case FilterMode.BiLinear:
 			{
 				f[offset + 1] = (float) z;
@@ -110,8 +117,8 @@ internal partial class DicomImage : IDisposable
 	    if (request.Zoom != 1)
 	    {
 		    // For a request zoom below 1 the source is rendered at bf times the size; bf is the
-		    // integer part of 1/zoom, and 0 for a zoom above 1.
-		    bf = (int) (1 / request.Zoom);
+		    // integer part of 1/zoom, and 1 for a zoom above 1.
+		    bf = Math.Max(1, (int) (1 / request.Zoom));
 		    zv = zv / request.Zoom;
 		    zh = zh / request.Zoom;
 	    }
@@ -391,9 +398,9 @@ internal partial class DicomImage : IDisposable
 
 					var val = (ushort) sum;
 					if (dcDest != null)
-						Array.Copy(BitConverter.GetBytes(val), 0, dcDest, y * MapRowStep + x * MapColStep, 2);
+						Array.Copy(BitConverter.GetBytes(val), 0, dcDest, (y + DrawableArea.Y - MapArea.Y) * MapRowStep + (DrawableArea.X - MapArea.X + x) * MapColStep, 2);
 					else
-						shDest[(y * MapRowStep + x * MapColStep) / 2] = val;
+						shDest[((y + DrawableArea.Y - MapArea.Y) * MapRowStep + (DrawableArea.X - MapArea.X + x) * MapColStep) / 2] = val;
 
 					// done
 				}
