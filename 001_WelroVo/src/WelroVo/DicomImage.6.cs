@@ -174,7 +174,7 @@ namespace WelroVo
             {
                 drawtype = DrawType.MONO16;
             }
-            int n3 = Colour ? 3 : 1;
+            int n3 = (Colour && t == 1) ? 3 : 1;
             int n4 = t * n3;
             // o5 is the row stride in elements. For example, colour at 8 bits with width 100 gives
             // 3 * 100 = 300.
@@ -238,7 +238,7 @@ namespace WelroVo
             bool flag = this.PixelRepresentation > 0;
             // For example, with BitsStored 12, mask1 is 0xFFF and mask2 is the sign bit 0x800,
             // used only when PixelRepresentation is signed.
-            data.mask1 = (1 << this.DataSet.BitsStored) - 1;
+            data.mask1 = this.DataSet.BitsStored >= 32 ? -1 : (1 << this.DataSet.BitsStored) - 1;
             data.mask2 = flag ? (1 << this.DataSet.BitsStored - 1) : 0;
             data.spmod = new CLut();
             DicomDataSet dicomDataSet = this.UsedPresentationState(frame1);
