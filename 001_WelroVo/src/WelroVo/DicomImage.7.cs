@@ -196,7 +196,7 @@ namespace WelroVo
                 offset1 = 1;
             }
 
-            if (OutputType != DrawType.UNCHANGED) {
+            if (OutputType != DrawType.UNCHANGED && DataSet.PlanarConfig == 0) {
                 // Once the output is converted, strides count samples, not bytes: for 16-bit
                 // interleaved RGB, sw * 6 bytes per row becomes sw * 3 samples.
                 mapOffset /= DataSet.Bytes;
