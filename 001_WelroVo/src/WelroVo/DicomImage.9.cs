@@ -123,16 +123,19 @@ namespace WelroVo
             redpal = Utils.NewUshort(n);   //create three palettes
             greenpal = Utils.NewUshort(n);
             bluepal = Utils.NewUshort(n);
-            // The shift is worked out again from the largest red entry. The descriptor-based value
-            // of tr set above only chooses between the byte path and the word path. Only red is
-            // examined, so green or blue entries larger than red are shifted by the same amount.
+            // The shift is worked out again from the largest entry of the three tables. The
+            // descriptor-based value of tr set above only chooses between the byte path and the
+            // word path.
             Utils.MinAndMax(rp16, out _, out int pvalue, false, 0, 65535, false);    //max value in red palette gives the left shift
+            Utils.MinAndMax(gp16, out _, out int gvalue, false, 0, 65535, false);
+            Utils.MinAndMax(bp16, out _, out int bvalue, false, 0, 65535, false);
+            pvalue = Math.Max(pvalue, Math.Max(gvalue, bvalue));
             tr = 16;
-            // This stops at the smallest power of two that is at least pvalue, and tr becomes 16
-            // minus that power. A largest entry of 255 gives 1 << 8 >= 255, so tr = 8 and 255
-            // becomes 65280. A largest entry of 4095 gives tr = 4. A largest entry of 0 or 1
-            // leaves tr at 16, and a ushort shifted left by 16 and cast back to ushort becomes 0.
-            while (1 << (16 - tr) < pvalue)             //keep reducing the shift until the max value fits
+            // This stops at the smallest power of two that is greater than pvalue, and tr becomes 16
+            // minus that power. A largest entry of 255 gives 1 << 8 > 255, so tr = 8 and 255
+            // becomes 65280. A largest entry of 4095 gives tr = 4. A largest entry of 1 gives
+            // tr = 15, and a largest entry of 0 leaves tr at 16, so every entry stays 0.
+            while (1 << (16 - tr) <= pvalue)            //keep reducing the shift until the max value fits
             {
                 tr--;
             }
