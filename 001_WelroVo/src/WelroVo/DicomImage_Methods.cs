@@ -252,7 +252,7 @@ namespace WelroVo
                         int t = 0;
                         while (t < maskRange.MaskFrames.Length)
                         {
-                            maskRange.MaskFrames[0] = maskRange.ApplicableFrames[t] - (maskRange.TIDOffset + t * 2);
+                            maskRange.MaskFrames[t] = maskRange.ApplicableFrames[t] - (maskRange.TIDOffset + t * 2);
                             t++;
                         }
                     }
@@ -279,7 +279,7 @@ namespace WelroVo
                     {
                         //V3.5.0 modification to work for even numbers of images too
                         num = (int)Math.Round(maskRange.NumberOfContrastFrames / 2.0, MidpointRounding.AwayFromZero);
-                        startNum = Frame - num;
+                        startNum = Frame - num + 1;
                     }
                     else
                     {
@@ -288,9 +288,9 @@ namespace WelroVo
                     }
 
                     // Each contrast frame number is clamped to 1..FrameCount, so near the ends
-                    // repeated frame numbers can appear, e.g. frame 2 with 3 frames centred gives
-                    // 1,1,1.
-                    maskRange.ContrastFrames = Enumerable.Range(startNum, num).Select(x => Math.Max(Math.Min(x, this.FrameCount), 1)).ToArray();
+                    // repeated frame numbers can appear, e.g. frame 1 with 3 frames centred gives
+                    // 1,1,2.
+                    maskRange.ContrastFrames = Enumerable.Range(startNum, maskRange.NumberOfContrastFrames).Select(x => Math.Max(Math.Min(x, this.FrameCount), 1)).ToArray();
 
                     return maskRange;
                 }
