@@ -275,9 +275,9 @@ namespace WelroVo
                 if (value < 0)
                     throw new DicomException((DicomErrorSource)null, 420);
                 // The upper bound is only enforced once a film box exists and its image box count
-                // is known. SOPInstanceUIDs.Count is the number of boxes on the film, and a value
-                // equal to the count is accepted here.
-                if (value > SOPInstanceUIDs.Count && !FirstPrint)
+                // is known. SOPInstanceUIDs.Count is the number of boxes on the film, and the value
+                // must be less than the count.
+                if (value >= SOPInstanceUIDs.Count && !FirstPrint)
                     throw new DicomException((DicomErrorSource)null, 420);
                 FNextPosition= value;
 			}
@@ -401,6 +401,7 @@ namespace WelroVo
 	        {
 	            PrintFilm();
 	            Connection.Close();
+	            Connection = null;
 	        }
 	        FNextPosition = 0;
 		}
@@ -504,6 +505,8 @@ namespace WelroVo
 
 	        // The image goes into the grayscale or colour sequence that matches the negotiated
 	        // meta class.
+	        ImageBox.Remove(Keyword.BasicColorImageSequence);
+	        ImageBox.Remove(Keyword.BasicGrayscaleImageSequence);
 	        if (PrintColor)
 	            ImageBox.AddSequenceItem(Keyword.BasicColorImageSequence, Item);
 	        else
