@@ -608,15 +608,18 @@ namespace WelroVo
             IPAddress address;
             string index;
 
-            // Only an empty string means the any-address; otherwise the first address from DNS for
-            // the host is used to build the key.
-            if (Address == "")
+            // The address is chosen as Listen chooses it for the default family, so the key built
+            // here matches the one stored there.
+            address = DicomMediaUtilities.GetAnyAddress(WelroVo.DicomGlobal.DefaultIpAddressFamily);
+            if (!(string.IsNullOrEmpty(Address)) && address == IPAddress.Any)
             {
-                address = IPAddress.Any;
-            }
-            else
-            {
-                address = Dns.GetHostEntry(Address).AddressList[0];
+                foreach (IPAddress candidate in Dns.GetHostAddresses(Address))
+                {
+                    if (candidate.AddressFamily != WelroVo.DicomGlobal.DefaultIpAddressFamily)
+                        continue;
+                    address = candidate;
+                    break;
+                }
             }
 
             index = this.M_DescForAddressAndPort(Port, address);
@@ -1050,10 +1053,8 @@ namespace WelroVo
                 if (AOperation == Enums.DicomOperation.C_MOVE)
                 {
                     // Create an Image Storage Association as it will be required for the C-MOVE sub-operations
-                    queryArgs.InstanceAssociation = new DicomAssociation()
-                    {
-                        RequestingQuery = queryArgs,
-                    };
+                    queryArgs.InstanceAssociation = (DicomAssociation)Activator.CreateInstance(this.newAssociationType);
+                    queryArgs.InstanceAssociation.RequestingQuery = queryArgs;
                 }
 
                 this.QueryReceivedEvent(this, queryArgs);
