@@ -55,7 +55,7 @@ namespace WelroVo.DicomWeb
                 pattern = pattern.Replace(@"\*/", ".*/");
                 pattern = pattern.Replace(@"/\*", "/.*");
 
-                return Regex.IsMatch(input, pattern);
+                return Regex.IsMatch(input, "^" + pattern + "$");
             }
 
             return true;
