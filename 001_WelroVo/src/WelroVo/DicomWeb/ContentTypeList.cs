@@ -93,14 +93,13 @@ namespace WelroVo.DicomWeb
         public static ContentTypeList QidoResponseTypes()
         {
             // Only JSON and XML are offered here. The JSON entries are built from MainType as
-            // single-part, and the XML entries from SubType with the constructor's default multi
-            // value.
+            // single-part, and the XML entries from SubType as multipart.
             return new ContentTypeList
             {
                 new ContentType(ContentTypes.JsonSinglePart.MainType, TransferSyntaxes.ImplicitVRLittleEndian, multi:false),
                 new ContentType(ContentTypes.JsonSinglePart.MainType, TransferSyntaxes.ExplicitVRLittleEndian, multi:false),
-                new ContentType(ContentTypes.DicomXML.SubType, TransferSyntaxes.ImplicitVRLittleEndian),
-                new ContentType(ContentTypes.DicomXML.SubType, TransferSyntaxes.ExplicitVRLittleEndian)
+                new ContentType(ContentTypes.DicomXML.SubType, TransferSyntaxes.ImplicitVRLittleEndian, multi:true),
+                new ContentType(ContentTypes.DicomXML.SubType, TransferSyntaxes.ExplicitVRLittleEndian, multi:true)
             };
         }
 
@@ -119,8 +118,8 @@ namespace WelroVo.DicomWeb
             {
                 new ContentType(ContentTypes.JsonSinglePart.MainType, TransferSyntaxes.ImplicitVRLittleEndian, multi:false),
                 new ContentType(ContentTypes.JsonSinglePart.MainType, TransferSyntaxes.ExplicitVRLittleEndian, multi:false),
-                new ContentType(ContentTypes.DicomXML.SubType, TransferSyntaxes.ImplicitVRLittleEndian),
-                new ContentType(ContentTypes.DicomXML.SubType, TransferSyntaxes.ExplicitVRLittleEndian),
+                new ContentType(ContentTypes.DicomXML.SubType, TransferSyntaxes.ImplicitVRLittleEndian, multi:true),
+                new ContentType(ContentTypes.DicomXML.SubType, TransferSyntaxes.ExplicitVRLittleEndian, multi:true),
                 new ContentType(ContentTypes.NativeDicom.SubType, TransferSyntaxes.ImplicitVRLittleEndian, multi:false),
                 new ContentType(ContentTypes.NativeDicom.SubType, TransferSyntaxes.ExplicitVRLittleEndian, multi:false)
             };
@@ -196,7 +195,7 @@ namespace WelroVo.DicomWeb
             {
                 list.Add(new ContentType(ContentTypes.JsonSinglePart.MainType, x, multi: false));
                 list.Add(new ContentType(ContentTypes.JsonMultiPart.SubType, x));
-                list.Add(new ContentType(ContentTypes.DicomXML.SubType, x));
+                list.Add(new ContentType(ContentTypes.DicomXML.SubType, x, multi: true));
             }
 
             return list;
