@@ -146,7 +146,7 @@ namespace WelroVo.DicomWeb
     internal async Task InvokeQidoAsync(QidoEventArgs args)
     {
       if (QidoReceivedAsync != null)
-        await QidoReceivedAsync.Invoke(args);
+        await Task.WhenAll(QidoReceivedAsync.GetInvocationList().Select(h => ((Delegates.QidoReceivedDelegateAsync)h).Invoke(args)));
     }
 
     public event Delegates.StowReceivedDelegate StowReceived;
@@ -159,7 +159,7 @@ namespace WelroVo.DicomWeb
     internal async Task InvokeStowAsync(StowEventArgs args)
     {
       if (StowReceivedAsync != null)
-        await StowReceivedAsync.Invoke(args);
+        await Task.WhenAll(StowReceivedAsync.GetInvocationList().Select(h => ((Delegates.StowReceivedDelegateAsync)h).Invoke(args)));
     }
 
     public event Delegates.WadoReceivedDelegate WadoReceived;
@@ -172,7 +172,7 @@ namespace WelroVo.DicomWeb
     internal async Task InvokeWadoAsync(WadoEventArgs args)
     {
       if (WadoReceivedAsync != null)
-        await WadoReceivedAsync.Invoke(args);
+        await Task.WhenAll(WadoReceivedAsync.GetInvocationList().Select(h => ((Delegates.WadoReceivedDelegateAsync)h).Invoke(args)));
     }
 
     public event Delegates.WorklistReceivedDelegate WorklistReceived;
@@ -185,7 +185,7 @@ namespace WelroVo.DicomWeb
     internal async Task InvokeWorklistAsync(WorklistEventArgs args)
     {
       if (WorklistReceivedAsync != null)
-        await WorklistReceivedAsync.Invoke(args);
+        await Task.WhenAll(WorklistReceivedAsync.GetInvocationList().Select(h => ((Delegates.WorklistReceivedDelegateAsync)h).Invoke(args)));
     }
 
     public event Delegates.ErrorReceivedDelegate ErrorReceived;
@@ -198,7 +198,7 @@ namespace WelroVo.DicomWeb
     internal async Task InvokeErrorAsync(ErrorEventArgs args)
     {
       if (ErrorReceivedAsync != null)
-        await ErrorReceivedAsync.Invoke(args);
+        await Task.WhenAll(ErrorReceivedAsync.GetInvocationList().Select(h => ((Delegates.ErrorReceivedDelegateAsync)h).Invoke(args)));
     }
 
     internal string GetBulkDataUrl(SequencePath path)
