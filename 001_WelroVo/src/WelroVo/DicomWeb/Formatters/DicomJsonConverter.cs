@@ -201,6 +201,7 @@ namespace WelroVo.DicomWeb.Formatters
 										// A value that does not parse, for example one out of int
 										// range, is kept as its text instead of failing the
 										// attribute.
+										if ( values[i] == null ) continue;
 										if ( int.TryParse ( values[i].ToString (), out val ) ) values[i] = val;
 										else values[i] = values[i].ToString ();
 									}
@@ -212,9 +213,10 @@ namespace WelroVo.DicomWeb.Formatters
 									for ( int i = 0; i < values.Length; i++ )
 									{
 										double val;
-										// This uses the current culture's number format. Text that
+										// This uses the invariant culture's number format. Text that
 										// fails to parse is kept as a string.
-										if ( double.TryParse ( values[i].ToString (), out val ) ) values[i] = val;
+										if ( values[i] == null ) continue;
+										if ( double.TryParse ( Convert.ToString ( values[i], System.Globalization.CultureInfo.InvariantCulture ), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out val ) ) values[i] = val;
 										else values[i] = values[i].ToString ();
 									}
 								}
