@@ -112,7 +112,7 @@ namespace WelroVo.DicomWeb
                         // Rewound so the StreamContent reads from the start.
                         ms1.Position = 0;
                         var sc1 = new StreamContent(ms1);
-                        var mtHeader = new MediaTypeHeaderValue(contentType.Type);
+                        var mtHeader = new MediaTypeHeaderValue(contentType.Type != "" ? contentType.Type : section.ContentType.Split(';')[0].Trim());
                         // The transfer syntax is carried onto the stored part so it can be decoded
                         // when merged.
                         mtHeader.Parameters.Add(new NameValueHeaderValue("transfer-syntax", contentType.TransferSyntax));
