@@ -102,7 +102,8 @@ namespace WelroVo.DicomWeb
         }
         /// <summary>
         /// Any selector passed as null is replaced by a default. An empty list selects null through
-        /// FirstOrDefault, and a null type then forces the transcoding path.
+        /// FirstOrDefault, and a null type then takes the transcoding path when a bulk data URI
+        /// selector is given.
         /// </summary>
         internal static WebContent CreateFromDataSets(IEnumerable<DicomDataSet> dataSets, Func<DicomDataSet, ContentTypeList> dataSetContentTypes, Func<bool, string, ContentTypeList> optionContentTypes, Func<ContentTypeList, ContentType> selectContentType, Func<SequencePath, string> bulkDataUriSelector)
         {
@@ -136,12 +137,12 @@ namespace WelroVo.DicomWeb
             ContentType contentType = selectContentType(dataSetContentTypes(dataSets.FirstOrDefault()));
             ContentType optionsContentType = selectContentType(optionContentTypes(true, null));
             bool transcode;
-            // Multipart DICOM keeps the data sets as they are, with bulk data inline. A null type,
-            // or a bulk data URI selector, makes each data set be rewritten so that bulk data URIs
-            // can be attached.
+            // Multipart DICOM keeps the data sets as they are, with bulk data inline. Otherwise a
+            // bulk data URI selector makes each data set be rewritten so that bulk data URIs can be
+            // attached.
             if (contentType == null)
             {
-                transcode = true;
+                transcode = bulkDataUriSelector != null;
             }
             else if (contentType.Type == ContentTypes.MultipartDicom.SubType)
             {
@@ -394,9 +395,12 @@ namespace WelroVo.DicomWeb
                     }
                     else
                     {
-                        // In the single-part case no part has been added yet, so First() throws on
-                        // an empty list.
-                        jsonPart = Parts.First();
+                        // In the single-part case no part has been added yet, so it is created here.
+                        jsonPart = new ContentPart(ContentTypes.DicomJson, delegate (Stream stream)
+                        {
+                            DataSets.WriteJson(stream);
+                        }, null, false);
+                        Parts.Add(jsonPart);
                     }
                     jsonPart.GetContentType().SubType = mediaType;
                     break;
@@ -421,7 +425,7 @@ namespace WelroVo.DicomWeb
                         ImageRenderer renderer = new ImageRenderer(dataSet);
                         MemoryStream memoryStream = new MemoryStream();
                         ((Image)renderer.RenderCurrentFrame()).Save(memoryStream, imgFormat);
-                        Parts.Add(new ContentPart(ContentTypes.MultipartJpeg, WriteData = delegate (Stream stream)
+                        Parts.Add(new ContentPart(mediaType == "image/jpeg" ? ContentTypes.MultipartJpeg : ContentTypes.MultipartPng, WriteData = delegate (Stream stream)
                         {
                             memoryStream.WriteTo(stream);
                         }, null, false));
