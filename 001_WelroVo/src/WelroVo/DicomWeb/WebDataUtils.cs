@@ -51,9 +51,9 @@ namespace WelroVo.DicomWeb
             Pattern = Pattern.Replace("\\*/", ".*/");
             Pattern = Pattern.Replace("/\\*", "/.*");
 
-            // The pattern is unanchored, so it may match anywhere inside the value, and only "*"
+            // The pattern is anchored, so it must match the whole value, and only "*"
             // directly beside a "/" becomes a wildcard.
-            return Regex.IsMatch(String, Pattern);
+            return Regex.IsMatch(String, "^" + Pattern + "$");
         }
 
         static string Dequote(string p)
