@@ -317,19 +317,18 @@ namespace WelroVo.DicomWeb
                     }
 
                     var transactionIDAttr = dataSet[Keyword.TransactionUID];
-                    string transactionIDStr = transactionIDAttr != null
+                    string transactionIDStr = transactionIDAttr != null && transactionUIDExists
                         ? transactionIDAttr.Value.ToString()
                         : null;
 
-                    // This check reads only the dataset's TransactionUID. A request that supplies
-                    // the UID only in the URL is rejected here, before the copy into the dataset
-                    // below.
-                    if (string.IsNullOrEmpty(transactionIDStr))
+                    // A UID is needed in the dataset or the URL. When both are present they must
+                    // match; a URL-only UID is copied into the dataset below.
+                    if (string.IsNullOrEmpty(transactionIDStr) && string.IsNullOrEmpty(transactionUID))
                     {
                         ModelState.AddModelError("Payload", $"TransactionUID missing");
                         return BadRequest(ModelState);
                     }
-                    else if (!string.IsNullOrEmpty(transactionUID) && !string.Equals(transactionUID, dataSet[WelroVo.Enums.Keyword.TransactionUID]?.Value.ToString()))
+                    else if (!string.IsNullOrEmpty(transactionIDStr) && !string.IsNullOrEmpty(transactionUID) && !string.Equals(transactionUID, transactionIDStr))
                     {
                         ModelState.AddModelError("Payload", $"transaction UID mismatch");
                         return BadRequest(ModelState);
