@@ -519,9 +519,9 @@ namespace WelroVo.Internal
 			}
 			CreateInternal(image, t, mininput, maxinput, OutputBits, applyModalityStage, applyVOIStage, applyPresentationStage, applyDisplayStage, final, fromMask, PS);
 			SetCacheData(image, t, OutputBits, use, fromMask, PS);
-			// The caller's flag replaces any false value set during table building, so a caller
-			// passing true can cache a table that was marked uncacheable.
-			cacheable = Cacheable;
+			// The caller's flag can only make the table uncacheable; a false value set during
+			// table building is kept.
+			cacheable &= Cacheable;
 			if (cacheable)
 			{
 				AddToCache();
@@ -549,9 +549,9 @@ namespace WelroVo.Internal
 			lastModalityLUT = image.ModalityLUT;
 			lastVOILUT = image.VoiLUT;
 			lastPresentationLUT = image.PresentationLUT;
-			// The rescale values cached here are always those of frame 1, while CreateInternal
-			// uses the current frame.
-			image.DataSet.GetSlopeAndOffset(out lastRescale, out lastIntercept, true, 1);
+			// The rescale values cached here are those of the current frame, as CreateInternal
+			// uses.
+			image.DataSet.GetSlopeAndOffset(out lastRescale, out lastIntercept, true, image.Frame);
 			lastPhotometricInterpretation = image.UncompressedPI;
 			lastStored = image.DataSet.BitsStored;
 			lastAllocated = image.DataSet.BitsAllocated;
@@ -585,7 +585,7 @@ namespace WelroVo.Internal
 			var ModalityLUTSequence = image.ModalityLUT;
 			var VoiLUTSequence = image.VoiLUT;
 			var PresentationLUTSequence = image.PresentationLUT;
-			var forPS = IsMono && PS != null;
+			var forPS = PS != null;
 			var PI = image.UncompressedPI;
 			var applyFinal = final != null;
 			var applyModality = ModStage && ModalityLUTSequence > 0;
@@ -597,6 +597,7 @@ namespace WelroVo.Internal
 			Blue.Clear();
 			var OutputBitsAllocated = OutputBits;
 			Clear();
+			cacheable = true;
 
 			int inputBitsAllocated;
 			int inputBitsStored;
@@ -721,9 +722,8 @@ namespace WelroVo.Internal
 				if (forPS && image.UsePSFeature(PresentationStateFeatures.PresentationTransform))
 				{
 					cacheable = false;
-					// The presentation table is looked up by the VOI sequence index, not by
-					// PresentationLUTSequence.
-					applyPresentation &= usePresentationLUT.FromLUT(PresentationStateLUTItem, Keyword.PresentationLUTSequence, VoiLUTSequence);
+					// The presentation table is looked up by PresentationLUTSequence.
+					applyPresentation &= usePresentationLUT.FromLUT(PresentationStateLUTItem, Keyword.PresentationLUTSequence, PresentationLUTSequence);
 				}
 				else if (image.ExplicitPresentationLUT != null)
 				{
@@ -731,7 +731,7 @@ namespace WelroVo.Internal
 				}
 				else
 				{
-					applyPresentation &= usePresentationLUT.FromLUT(PresentationStateLUTItem, Keyword.PresentationLUTSequence, VoiLUTSequence);
+					applyPresentation &= usePresentationLUT.FromLUT(PresentationStateLUTItem, Keyword.PresentationLUTSequence, PresentationLUTSequence);
 				}
 
 				cacheable &= !applyPresentation;
