@@ -88,7 +88,7 @@ namespace WelroVo.Internal
 				newfragmentlist.Add(new List<Stream>(fragments.Select(s => s.Stream)));
 			}
 			ValidateFragmentsArgs args= new ValidateFragmentsArgs { Fragments=newfragmentlist };
-			if (args.BasicOffsetTable!=null)
+			if (BasicOffsetTableRead!=null)
 				args.BasicOffsetTable=BasicOffsetTableRead.Clone() as UInt32[];
 			args.DataSet=parent;
 			ValidateFragments(args);
