@@ -171,9 +171,9 @@ namespace WelroVo.Internal {
             ex422 = false;
          }
          else {
-            // Falls back to comparing against a single native frame. A match here means the caller
+            // Falls back to comparing against the total native length of all frames. A match here means the caller
             // supplied 422 data, which is then handled after storage is filled.
-            exp = ( ( ul + 1 ) & ~1u ) == ( ( d.Length * elementSize + 1 ) & ~1 );
+            exp = ( ( nFrames * ( long )ul + 1 ) & ~1L ) == ( ( d.Length * elementSize + 1 ) & ~1 );
             rem_len = ul;
             ex422 = true;
          }
