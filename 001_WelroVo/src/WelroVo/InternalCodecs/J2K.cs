@@ -155,8 +155,8 @@ namespace WelroVo.InternalCodecs
                     int expn = bitdepth + dec[b];
                     // Quantisation step size = 2^(expn - epsilon) * (1 + mu / 2048). Example: expn
                     // 9, epsilon 8, mu 1024 gives 2 * 1.5 = 3.
-                    float stepsiz = (float)Math.Pow(2, expn - CurrentTile.ActiveQCX[i].Epsilonb(tile, r, i, b)) *
-                            (1.0f + CurrentTile.ActiveQCX[i].Mub(tile, r, i, b) / 2048.0f);
+                    float stepsiz = (float)Math.Pow(2, expn - tile.ActiveQCX[i].Epsilonb(tile, r, i, b)) *
+                            (1.0f + tile.ActiveQCX[i].Mub(tile, r, i, b) / 2048.0f);
                     int x0 = tile.Tbx0(i, r, b);
                     int x1 = tile.Tbx1(i, r, b);
                     int y0 = tile.Tby0(i, r, b);
@@ -292,9 +292,9 @@ namespace WelroVo.InternalCodecs
                         for (int k0 = 0, yy = y0; yy < y1; k0++, yy++)
                         {
                             if (rect.Left % 2 == 1)
-                                highArr[0, k0] = src[rect.Left, yy] * 2;
+                                highArr[0, yy] = src[0, k0] * 2;
                             else
-                                lowArr[0, k0] = src[rect.Left, yy];
+                                lowArr[0, yy] = src[0, k0];
                         }
                     }
                     else
