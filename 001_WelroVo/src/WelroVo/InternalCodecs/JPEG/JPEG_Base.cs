@@ -199,7 +199,7 @@ namespace WelroVo.InternalCodecs.JPEG
                 }
                 else
                 {
-                    b = temp[i + 1];
+                    b = i + 1 < BytesToRead ? temp[i + 1] : (byte) inputReader.ReadByte();
                     if (nextIsMarker(b))
                     {
                         length = i;
