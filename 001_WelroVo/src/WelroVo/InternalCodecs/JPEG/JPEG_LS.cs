@@ -78,6 +78,8 @@ namespace WelroVo.InternalCodecs.JPEG
                 T2 = ReadUShort();
                 T3 = ReadUShort();
                 RESET = ReadUShort();
+                if (RESET == 0)
+                    RESET = 64;
             }
             else if (aInt == 2)
             {
@@ -256,16 +258,16 @@ namespace WelroVo.InternalCodecs.JPEG
 
                     if (OutputShortArray != null)
                     {
-                        for (int i = 0; i < sArray.Length; i++)
+                        for (int i = 0; i < X * Y; i++)
                         {
-                            OutputShortArray[i * 3 + component] = sArray[i];
+                            OutputShortArray[i * Nf + component] = sArray[i * Ns + p];
                         }
                     }
                     else
                     {
-                        for (int i = 0; i < bArray.Length; i++)
+                        for (int i = 0; i < X * Y; i++)
                         {
-                            OutputByteArray[i * 3 + component] = bArray[i];
+                            OutputByteArray[i * Nf + component] = bArray[i * Ns + p];
                         }
                     }
                 }
@@ -1073,7 +1075,8 @@ namespace WelroVo.InternalCodecs.JPEG
                 Array.Copy(Array.ConvertAll(dst, (ushort ush) => (byte)ush), 0, DestinationByteArray, 0, DestinationByteArray.Length);
             }
 
-            Utils.ReturnArray(dst);
+            if (dst != DestinationShortArray)
+                Utils.ReturnArray(dst);
             Utils.ReturnArray(context);
         }
 
@@ -1379,7 +1382,8 @@ namespace WelroVo.InternalCodecs.JPEG
                 Array.Copy(Array.ConvertAll(dst, (ushort ush) => (byte)ush), 0, DestinationByteArray, 0, DestinationByteArray.Length);
             }
 
-            Utils.ReturnArray(dst);
+            if (dst != DestinationShortArray)
+                Utils.ReturnArray(dst);
             Utils.ReturnArray(context);
         }
 
