@@ -417,7 +417,7 @@ namespace WelroVo.InternalCodecs.JPEG
         tab[i] = DCHuffmanTables[Td[i]];
 
       UsedBits(0);
-      // The first row uses predictor 1. Each later row switches to Psv.
+      // The first row, and each row after a restart, uses predictor 1. Other rows use Psv.
       PSV = 1;
 
       if (DestinationShortArray != null)
@@ -428,7 +428,7 @@ namespace WelroVo.InternalCodecs.JPEG
             R[j] = reset ? (ushort)(1 << (P - Al - 1)) : DestinationShortArray[((i - 1) * T) + j];
 
           DecodeOneRowWord(DestinationShortArray, tab, T, i * T, A, T, PSV, R, i == Y - 1);
-          PSV = Psv;
+          PSV = reset ? (byte)1 : Psv;
         }
       }
       else
@@ -439,7 +439,7 @@ namespace WelroVo.InternalCodecs.JPEG
             R[j] = reset ? (ushort)(1 << (P - Al - 1)) : DestinationByteArray[((i - 1) * T) + j];
 
           DecodeOneRowByte(DestinationByteArray, tab, T, i * T, A, T, PSV, R, i == Y - 1);
-          PSV = Psv;
+          PSV = reset ? (byte)1 : Psv;
         }
       }
     }
@@ -1046,7 +1046,7 @@ namespace WelroVo.InternalCodecs.JPEG
         case 5:
           for (int c = Ns; c < N; c++)
           {
-            diffs[c % Ns][(int)HuffmanTable.numBits[(ushort)(InputByteArray[InputPosition] - (InputByteArray[InputPosition - hInterval] + (((ushort)((sbyte)InputByteArray[InputPosition - vInterval]) - (ushort)((sbyte)InputByteArray[InputPosition - hInterval - vInterval])) >> 1)))]]++;
+            diffs[c % Ns][(int)HuffmanTable.numBits[(ushort)(InputByteArray[InputPosition] - (InputByteArray[InputPosition - hInterval] + ((InputByteArray[InputPosition - vInterval] - InputByteArray[InputPosition - hInterval - vInterval]) >> 1)))]]++;
             InputPosition++;
           }
           break;
@@ -1114,7 +1114,7 @@ namespace WelroVo.InternalCodecs.JPEG
         case 5:
           for (int c = Ns; c < N; c++)
           {
-            diffs[c % Ns][(int)HuffmanTable.numBits[(ushort)(InputShortArray[InputPosition] - (InputShortArray[InputPosition - hInterval] + (((ushort)((sbyte)InputShortArray[InputPosition - vInterval]) - (ushort)((sbyte)InputShortArray[InputPosition - hInterval - vInterval])) >> 1)))]]++;
+            diffs[c % Ns][(int)HuffmanTable.numBits[(ushort)(InputShortArray[InputPosition] - (InputShortArray[InputPosition - hInterval] + ((InputShortArray[InputPosition - vInterval] - InputShortArray[InputPosition - hInterval - vInterval]) >> 1)))]]++;
             InputPosition++;
           }
           break;
