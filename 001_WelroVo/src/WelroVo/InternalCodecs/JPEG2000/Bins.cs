@@ -14,12 +14,12 @@ namespace WelroVo.InternalCodecs.JPEG2000 {
 		/// earlier calls assembled.
 		/// </summary>
 		public BinStream ToStream() {
-		bool isComplete=false;
-		int layers=0;
+		bool isComplete=ms.Complete;
+		int layers=ms.Layers;
 		foreach (var e in Entries.Values) {
 			// Entries starting before the bytes already copied are skipped, and a gap after them
 			// stops assembly, so only contiguous data reaches the stream.
-			if (e.start<pos) {isComplete=false; continue;}
+			if (e.start<pos) {continue;}
 			if (e.start>pos) {isComplete=false; break;}
 			ms.Position=pos;
 			ms.Write(e.data,0,(int)e.length);
