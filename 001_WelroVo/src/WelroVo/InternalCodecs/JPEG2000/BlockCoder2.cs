@@ -448,9 +448,9 @@ namespace WelroVo.InternalCodecs.JPEG2000 {
 
             // Undo the region of interest scaling.
             if(tile.ActiveRgn(i) != null) {
-                // Magnitudes at or above 2^(M-1) are treated as region-of-interest samples scaled
-                // up by SPrgn and shifted back down. Example: M = 8 gives threshold 128.
-                var threshold = 1 << (tile.ActiveQCX[i].M(tile, r, i, band) - 1);
+                // Magnitudes at or above 2^SPrgn are treated as region-of-interest samples scaled
+                // up by SPrgn and shifted back down. Example: SPrgn = 7 gives threshold 128.
+                var threshold = 1 << SPrgn;
                 for(var pd = 0; pd < LocalValues1.Length; pd++)
                     if(LocalValues1[pd] >= threshold)
                         LocalValues1[pd] >>= SPrgn;
