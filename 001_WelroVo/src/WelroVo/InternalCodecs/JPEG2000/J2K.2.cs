@@ -96,8 +96,8 @@ namespace WelroVo.InternalCodecs.JPEG2000
             for (int q = firstQ; q < lastQ; q++)
             {
                 int row = 0;
-                int left = Reflect(q * 2, qLow1 * 2, qHigh1 * 2) - qOffset;
-                int right = Reflect(q * 2 + 2, qLow1 * 2, qHigh1 * 2) - qOffset;
+                int left = Reflect(q * 2, AreaB.Left, AreaB.Right) - qOffset;
+                int right = Reflect(q * 2 + 2, AreaB.Left, AreaB.Right) - qOffset;
                 for (int p = pLow; p < pHigh; p++)
                 {
                     output[2 * q + 1 - qOffset, row] = output[2 * q + 1 - qOffset, row] - gamma * (output[left, row] + output[right, row]);
@@ -118,8 +118,8 @@ namespace WelroVo.InternalCodecs.JPEG2000
             for (int q = firstQ; q < lastQ; q++)
             {
                 int row = 0;
-                int left = Reflect(q * 2, qLow1 * 2, qHigh1 * 2) - qOffset;
-                int right = Reflect(q * 2 + 2, qLow1 * 2, qHigh1 * 2) - qOffset;
+                int left = Reflect(q * 2, AreaB.Left, AreaB.Right) - qOffset;
+                int right = Reflect(q * 2 + 2, AreaB.Left, AreaB.Right) - qOffset;
                 for (int p = pLow; p < pHigh; p++)
                 {
                     output[2 * q + 1 - qOffset, row] = output[2 * q + 1 - qOffset, row] - alpha * (output[left, row] + output[right, row]);
