@@ -524,7 +524,7 @@ namespace WelroVo.InternalCodecs.JPEG2000
 		
 		public void Write(J2K j) 
 		{
-			j.WriteMarker(MarkerType.POC);
+			j.WriteMarker(MarkerType.CRG);
 			Exchange(j,J2K.Direction.WRITE);
 		}
 		
