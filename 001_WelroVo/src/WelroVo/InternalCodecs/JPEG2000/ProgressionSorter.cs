@@ -18,7 +18,11 @@ namespace WelroVo.InternalCodecs.JPEG2000
 			if (x.ProgressionIndex != y.ProgressionIndex)
 				return Math.Sign(x.ProgressionIndex - y.ProgressionIndex);
 
-			switch (ProgressionType) {
+			var order = (poc != null && x.ProgressionIndex >= 0 && x.ProgressionIndex < poc.Ppoc.Length)
+				? (int)poc.Ppoc[x.ProgressionIndex]
+				: ProgressionType;
+
+			switch (order) {
 				case 0: // LRCP
 					if (x.l != y.l)
 						return Math.Sign(x.l - y.l);
