@@ -18,7 +18,7 @@ namespace WelroVo.InternalCodecs.JPEG2000
     public void Read(J2K j) { Exchange(j, J2K.Direction.READ); }
 
     // Write to stream
-    public void Write(J2K j) { j.WriteMarker(MarkerType.POC); Exchange(j, J2K.Direction.WRITE); }
+    public void Write(J2K j) { j.WriteMarker(MarkerType.RGN); Exchange(j, J2K.Direction.WRITE); }
 
     // Main method for reading / writing
     public void Exchange(J2K j, J2K.Direction d)
