@@ -359,9 +359,9 @@ namespace WelroVo.InternalCodecs.JPEG2000
                     __py1[i][j] = new int[PacketCount];
                     for (var m = 0; m < PacketCount; m++)
                     {
-                        __prx0[i][j][m] = Trx0(i, j) / PSizeX(i, j) * PSizeX(i, j) + m % NPWJ * PSizeX(i, j);
+                        __prx0[i][j][m] = Trx0_M(i, j) / PSizeX(i, j) * PSizeX(i, j) + m % NPWJ * PSizeX(i, j);
                         __prx1[i][j][m] = __prx0[i][j][m] + PSizeX(i, j);
-                        __pry0[i][j][m] = Try0(i, j) / PSizeX(i, j) * PSizeY(i, j) + m / NPWJ * PSizeY(i, j);
+                        __pry0[i][j][m] = Try0_M(i, j) / PSizeY(i, j) * PSizeY(i, j) + m / NPWJ * PSizeY(i, j);
                         __pry1[i][j][m] = __pry0[i][j][m] + PSizeY(i, j);
 
                         __px0[i][j][m] = Prx0(j, i, m) * nb2;
