@@ -14,6 +14,8 @@ namespace WelroVo.InternalCodecs.JPEG2000
             do
             {
                 var b = s.ReadByte();
+                if (b < 0)
+                    throw new EndOfStreamException();
                 t.value = (t.value << 7) + (b & 0x7f);
                 t.length += 7;
                 c = (b & 0x80) == 0;
