@@ -21,6 +21,7 @@ namespace WelroVo
         internal PixelBuffer(T[] d)
         {
             Data = d;
+            aau = d?.Length ?? 0;
         }
 
         internal PixelBuffer(int length)
@@ -33,9 +34,9 @@ namespace WelroVo
                 // The smallest live array at least as long as requested is chosen, or one of
                 // exactly that length when exact sizing is required.
                 if (DicomGlobal.ReuseOnlyExactArraySize)
-                    item = Available.Where(a => a.IsAlive && (a.Target as T[]).Length == length).OrderBy(a => (a.Target as T[]).Length).FirstOrDefault();
+                    item = Available.Where(a => a.IsAlive && (a.Target as T[])?.Length == length).OrderBy(a => (a.Target as T[])?.Length ?? 0).FirstOrDefault();
                 else
-                    item = Available.Where(a => a.IsAlive && (a.Target as T[]).Length >= length).OrderBy(a => (a.Target as T[]).Length).FirstOrDefault();
+                    item = Available.Where(a => a.IsAlive && (a.Target as T[])?.Length >= length).OrderBy(a => (a.Target as T[])?.Length ?? 0).FirstOrDefault();
 
                 if (item is null)
                 {
