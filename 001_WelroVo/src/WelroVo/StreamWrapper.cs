@@ -114,7 +114,7 @@ namespace WelroVo
                     m_position = offset;
                     break;
                 case SeekOrigin.End:
-                    m_position = Length - offset;
+                    m_position = Length + offset;
                     break;
             }
 
