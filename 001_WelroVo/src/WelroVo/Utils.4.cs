@@ -86,7 +86,7 @@ namespace WelroVo
         /// </summary>
         public static void MinAndMax(UInt16[] p, out Int32 mn, out Int32 mx, Boolean ispadded, UInt16 Padvalue, UInt16 mask, Boolean issigned)
         {
-            UInt16 u;
+            Int32 u;
             UInt16 x;
 
             mn = System.UInt16.MaxValue;
@@ -98,24 +98,24 @@ namespace WelroVo
 
             if (ispadded)
             {
-                for (Int32 i = 0; i < p.Length - 1; i++)
+                for (Int32 i = 0; i < p.Length; i++)
                 {
                     // Only the stored bits under the mask are kept, so the padding test compares
                     // against the masked value.
                     u = (UInt16)(p[i] & mask);
                     // Padding samples are left out of both the minimum and the maximum.
                     if (u == Padvalue) continue;
-                    if (u > x) u = (UInt16)(u - mask - 1);
+                    if (issigned && u > x) u = u - mask - 1;
                     if (u < mn) mn = u;
                     if (u > mx) mx = u;
                 }
             }
             else
             {
-                for (Int32 j = 1; j < p.Length - 1; j++)
+                for (Int32 j = 0; j < p.Length; j++)
                 {
                     u = (UInt16)(p[j] & mask);
-                    if (u > x) u = (UInt16)(u - mask - 1);
+                    if (issigned && u > x) u = u - mask - 1;
                     if (u < mn) mn = u;
                     if (u > mx) mx = u;
                 }
