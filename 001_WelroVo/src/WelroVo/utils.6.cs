@@ -176,8 +176,8 @@ namespace WelroVo {
       var a = Math.Abs(szSize.Width / 2);
       var b = Math.Abs(szSize.Height / 2);
       int
-        n = (int)Math.Round((Single)(Math.PI * ((3 * a) + b) -
-          Math.Sqrt((3 * a + b) * (a + (3 * b)))) / 40),
+        n = Math.Max(1, (int)Math.Round((Single)(Math.PI * ((3 * a) + b) -
+          Math.Sqrt((3 * a + b) * (a + (3 * b)))) / 40)),
         m = n * 2,
         np1 = n * 4;
       var points = new PointF[np1 + 1];
