@@ -205,6 +205,8 @@ internal class WindowLevelMapper {
 		SetFirstIndex(0);
 		SetLastIndex(0);
 		SetSamples(null);
+		lookupTable = null;
+		byteTable = null;
 	}
 
 	public virtual object Clone() {
@@ -236,7 +238,7 @@ internal class WindowLevelMapper {
 		SetMaxValue((1 << bits) - 1);
 		SetMinValue(0);
 		lowEntryIndex = 0;
-		highEntryIndex = last;
+		highEntryIndex = last - start;
 	}
 
 	public void LoadColors(IList<Color> colors, int channel) {
@@ -276,7 +278,7 @@ internal class WindowLevelMapper {
 			count = 65536;
 		}
 
-		if (count > unsignedData.Length) {
+		if (count > unsignedData.Length && !(dataAttribute.DataLength == descriptor[0] && descriptor[2] == 8)) {
 			count = unsignedData.Length;
 		}
 
@@ -338,7 +340,8 @@ internal class WindowLevelMapper {
 	}
 
 	public void SetWindow(int low, int high) {
-		Rescale(0, (high - low) / (GetMaxValue() - GetMinValue()), low, high);
+		var scale = (high - low) / (GetMaxValue() - GetMinValue());
+		Rescale(low - GetMinValue() * scale, scale, low, high);
 	}
 
 	public void CopyFrom(WindowLevelMapper other) {
@@ -368,7 +371,7 @@ internal class WindowLevelMapper {
 		}
 		else {
 			for (var i = 0u; i < count; ++i) {
-				var position = (int)(i * GetSlope() + GetIntercept()) - other.GetWindowStart();
+				var position = (int)((i + GetWindowStart()) * GetSlope() + GetIntercept()) - other.GetWindowStart();
 				if (position < 0) {
 					result[i] = other.GetSamples()[0];
 				}
@@ -413,12 +416,12 @@ internal class WindowLevelMapper {
 			highLimit = start;
 		}
 
-		if (lowLimit > count) {
-			lowLimit = count;
+		if (lowLimit > GetWindowEnd() + 1) {
+			lowLimit = GetWindowEnd() + 1;
 		}
 
-		if (highLimit > count) {
-			highLimit = count;
+		if (highLimit > GetWindowEnd() + 1) {
+			highLimit = GetWindowEnd() + 1;
 		}
 
 		var belowValue = (int)(currentSlope > 0 ? GetMinValue() : GetMaxValue());
@@ -443,7 +446,7 @@ internal class WindowLevelMapper {
 				result[i - GetWindowStart()] = belowValue;
 			}
 
-			for (var i = highLimit; i < count; ++i) {
+			for (var i = highLimit; i < GetWindowEnd() + 1; ++i) {
 				result[i - GetWindowStart()] = aboveValue;
 			}
 
@@ -479,7 +482,7 @@ internal class WindowLevelMapper {
 
 		if (isSigned) {
 			for (var value = GetWindowStart(); value <= GetWindowEnd(); ++value) {
-				GetSamples()[value] = ((value << alignShift) & mask) >> shift;
+				GetSamples()[value - GetWindowStart()] = ((value << alignShift) & mask) >> shift;
 			}
 
 			lowEntryIndex = 1 << highBit;
