@@ -392,7 +392,7 @@ namespace WelroVo
                             else
                             {
                                 if (msg.dataSet.Count == 0)
-                                    msg.Add(new DicomAttribute((Enums.Keyword)0x00080000, 0u, msg));
+                                    msg.dataSet.Add(new DicomAttribute((Enums.Keyword)0x00080000, 0u, msg.dataSet));
 
                                 if (!DicomGlobal.CombinePDVs)
                                     Flush(DataType.PDUHDR, d, false);
@@ -1355,7 +1355,7 @@ namespace WelroVo
 
                         len += a.presCxtList.userInfo.Transfer(a, d);
 
-                        if (a.presCxtList.userInfo.maxLength.number > 0 && d == Direction.READ)
+                        if (a.presCxtList.userInfo.maxLength.number >= BufferSafetyMargin && d == Direction.READ)
                         {
                             uint outSize = Math.Min(a.presCxtList.userInfo.maxLength.number, a.Maxbuf) - BufferSafetyMargin;
                             a.buffers.AllocateSocketOut(outSize);
