@@ -379,7 +379,7 @@ internal sealed class OutgoingAssociation : Association2, System.IDisposable
                 GetActiveAssociations().Add(Transport);
             }
 
-            int sourcePort = ((IPEndPoint)Transport.Socket.LocalEndPoint).Port;
+            int sourcePort = Transport.Socket != null ? ((IPEndPoint)Transport.Socket.LocalEndPoint).Port : 0;
             DicomLogger.LogFormattedInt(this, ProcessPhase.Pending, LogLevel.DETAILED, "Socket connected, outgoing Port : {0:D}", sourcePort);
 
             if (Transport.Socket != null)
