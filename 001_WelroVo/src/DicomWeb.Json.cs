@@ -172,12 +172,14 @@ class DicomJsonSerializer
 							if (a.VR == "IS")
 							{
 								for (var i = 0; i < mult.Length; i++)
-									mult[i] = int.Parse(mult[i].ToString(), CultureInfo.InvariantCulture);
+									if (mult[i] != null)
+										mult[i] = int.Parse(mult[i].ToString(), CultureInfo.InvariantCulture);
 							}
 							if (a.VR == "DS")
 							{
 								for (var i = 0; i < mult.Length; i++)
-									mult[i] = double.Parse(mult[i].ToString(), CultureInfo.InvariantCulture);
+									if (mult[i] != null)
+										mult[i] = double.Parse(mult[i].ToString(), CultureInfo.InvariantCulture);
 							}
 							ja.Value = mult;
 							break;
