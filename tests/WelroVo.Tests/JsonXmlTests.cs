@@ -71,6 +71,17 @@ public class JsonXmlTests
     }
 
     [Fact]
+    public void Json_EmptyValueInMultiValuedDecimalIsWrittenAsNull()
+    {
+        var stream = new MemoryStream();
+        new DicomDataSet { { Keyword.PixelSpacing, "1.5\\\\2" } }.WriteJson(stream);
+
+        var json = JObject.Parse(System.Text.Encoding.UTF8.GetString(stream.ToArray()));
+        Assert.Equal(JTokenType.Null, json["00280030"]["Value"][1].Type);
+        Assert.Equal(2.0, (double)json["00280030"]["Value"][2]);
+    }
+
+    [Fact]
     public void Xml_RoundTripsInTheNativeDicomModel()
     {
         var stream = new MemoryStream();
