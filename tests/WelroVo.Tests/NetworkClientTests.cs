@@ -255,6 +255,18 @@ public class NetworkClientTests
         Assert.Contains("Failed to Create Film Box", error.Message);
     }
 
+    [Fact]
+    public void DicomPrint_ColourCanChangeAfterClose()
+    {
+        using var printscp = PrintScp(out _);
+        var print = new DicomPrint();
+        print.Open(new UncheckedAssociation(), "127.0.0.1", printscp.Port, "ME", "PRINTSCP");
+        print.Close();
+
+        print.Colour = true;
+        Assert.Null(print.Connection);
+    }
+
     /// <summary>dcmprscp as PRINTSCP, a 1,1 film printer storing its jobs in dir.</summary>
     static Peer PrintScp(out string dir)
     {
