@@ -379,7 +379,7 @@ internal class PaletteLut : CacheableItem, IComparable<PaletteLut>
 		windowIndex = image.GetWindowIndex();
 		lutIndex = image.GetLutIndex();
 		frameIndex = image.GetFrameIndex();
-		image.DataSet.GetRescaleSlopeIntercept(out rescaleSlope, out rescaleIntercept, true, 1);
+		image.DataSet.GetRescaleSlopeIntercept(out rescaleSlope, out rescaleIntercept, true, image.CurrentFrame);
 		photometricInterpretation = image.GetPhotometricInterpretation();
 		bitsStored = image.DataSet.BitsStored;
 		bitsAllocated = image.DataSet.BitsAllocated;
