@@ -361,7 +361,7 @@ internal class PaletteLut : CacheableItem, IComparable<PaletteLut>
 		}
 		ComputeLut(image, drawType, rangeStart, rangeEnd, outputBits, modality, voi, presentation, applyPalette, palette, fixedBitDepth, presentationState);
 		LoadSource(image, drawType, outputBits, kind, fixedBitDepth, presentationState);
-		this.cacheable = cacheable;
+		this.cacheable &= cacheable;
 		if (this.cacheable)
 		{
 			UpdateGlobalCache();
