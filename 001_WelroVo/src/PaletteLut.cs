@@ -532,7 +532,7 @@ internal class PaletteLut : CacheableItem, IComparable<PaletteLut>
 			if (hasPresentationState && image.HasFeature(PresentationStateFeatures.PresentationTransform))
 			{
 				cacheable = false;
-				presentation &= presentationLut.TryLoadFromDataSet(stateDataSet, Keyword.PresentationLUTSequence, lutIndex);
+				presentation &= presentationLut.TryLoadFromDataSet(stateDataSet, Keyword.PresentationLUTSequence, frameIndex);
 			}
 			else if (image.TertiaryLookupTable != null)
 			{
@@ -540,7 +540,7 @@ internal class PaletteLut : CacheableItem, IComparable<PaletteLut>
 			}
 			else
 			{
-				presentation &= presentationLut.TryLoadFromDataSet(stateDataSet, Keyword.PresentationLUTSequence, lutIndex);
+				presentation &= presentationLut.TryLoadFromDataSet(stateDataSet, Keyword.PresentationLUTSequence, frameIndex);
 			}
 			cacheable &= !presentation;
 		}
