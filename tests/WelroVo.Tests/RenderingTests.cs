@@ -91,6 +91,23 @@ public class RenderingTests
     }
 
     [Fact]
+    public void Bitmap_AppliesEightBitVoiLutPackedOneEntryPerByte()
+    {
+        // 4 entries of 8 bits held in 4 bytes: all four must be used, not the first two.
+        var ds = Mono16("MONOCHROME2", 0, 1, 2, 3);
+        ds.Add(Keyword.VOILUTSequence, new DicomDataSetCollection
+        {
+            new DicomDataSet
+            {
+                { Keyword.LUTDescriptor, new ushort[] { 4, 0, 8 } },
+                { Keyword.LUTData, new byte[] { 0, 85, 170, 255 } },
+            }
+        });
+        using var bitmap = ds.Bitmap();
+        Assert.True(Grey(bitmap, 1) < Grey(bitmap, 2) && Grey(bitmap, 2) < Grey(bitmap, 3));
+    }
+
+    [Fact]
     public void Bitmap_GivesTheColoursOfRgbAndPaletteColourImages()
     {
         var rgb = new DicomDataSet
