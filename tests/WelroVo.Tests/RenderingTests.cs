@@ -158,6 +158,34 @@ public class RenderingTests
     }
 
     [Fact]
+    public void Bitmap_PaletteColourShiftsAllTablesByTheLargestEntryOfAny()
+    {
+        // 8-bit values in 16-bit tables; red's largest entry (128) is below green's (255).
+        var palette = new DicomDataSet
+        {
+            { Keyword.SOPClassUID, SecondaryCapture },
+            { Keyword.SamplesPerPixel, 1 },
+            { Keyword.PhotometricInterpretation, "PALETTE COLOR" },
+            { Keyword.Rows, 1 },
+            { Keyword.Columns, 2 },
+            { Keyword.BitsAllocated, 8 },
+            { Keyword.BitsStored, 8 },
+            { Keyword.HighBit, 7 },
+            { Keyword.PixelRepresentation, 0 },
+            { Keyword.RedPaletteColorLookupTableDescriptor, new ushort[] { 2, 0, 16 } },
+            { Keyword.GreenPaletteColorLookupTableDescriptor, new ushort[] { 2, 0, 16 } },
+            { Keyword.BluePaletteColorLookupTableDescriptor, new ushort[] { 2, 0, 16 } },
+            { Keyword.RedPaletteColorLookupTableData, new ushort[] { 0, 128 } },
+            { Keyword.GreenPaletteColorLookupTableData, new ushort[] { 255, 0 } },
+            { Keyword.BluePaletteColorLookupTableData, new ushort[] { 0, 0 } },
+            { Keyword.PixelData, new byte[] { 0, 1 } },
+        };
+        using var bitmap = palette.Bitmap();
+        Assert.True(bitmap.GetPixel(0, 0) is { R: 0, G: > 250, B: 0 });
+        Assert.True(bitmap.GetPixel(1, 0) is { R: > 120 and < 136, G: 0, B: 0 });
+    }
+
+    [Fact]
     public void RenderToBitmap_ReducedRenderAveragesAndFlippedRenderKeepsEveryColumn()
     {
         // Columns alternate 0 and 200; centre 100 width 200 maps them to 0 and 255.
