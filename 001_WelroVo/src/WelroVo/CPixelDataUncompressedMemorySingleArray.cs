@@ -121,7 +121,7 @@ namespace WelroVo {
 	    internal override long ActualFrameCount(DicomDataSet Parent) {
 		    long? l = null;
 		    // Reports zero when nothing has been allocated.
-		    return (SingleArrayData != null ? (SingleArrayData.Length / Parent.ExpandedFrameLength) : l).GetValueOrDefault();
+		    return (SingleArrayData != null ? (System.Buffer.ByteLength(SingleArrayData) / Parent.ExpandedFrameLength) : l).GetValueOrDefault();
 	    }
 	}
 }
