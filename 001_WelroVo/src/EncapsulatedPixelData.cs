@@ -253,8 +253,13 @@ internal class EncapsulatedPixelData : FragmentCodec, FrameReader.IFrameContextP
         public CompressionJob Job;
 
         internal void Compress() {
-            var s = Job.Owner.GetFrameStream(Job.Source.Counter, Index, Job.Quality, Job.DataSet, true);
-            Job.Owner.completedFragments.TryAdd(Index, new EmbeddedChunk(s, 0L, s.Length));
+            try {
+                var s = Job.Owner.GetFrameStream(Job.Source.Counter, Index, Job.Quality, Job.DataSet, true);
+                Job.Owner.completedFragments.TryAdd(Index, new EmbeddedChunk(s, 0L, s.Length));
+            } catch(Exception thisException) {
+                DicomLogger.LogMessage((ILogTarget) null, LogLevel.ERROR, string.Format("Error compressing fragment #{0}\t{1}", Index, thisException.Message));
+                Job.Owner.completedFragments.TryAdd(Index, null);
+            }
         }
     }
 
