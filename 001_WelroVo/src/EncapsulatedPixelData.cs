@@ -180,7 +180,7 @@ internal class EncapsulatedPixelData : FragmentCodec, FrameReader.IFrameContextP
             // and 108.
             if(job.Source.GetOffsetTableMode() != BasicOffsetTableHandling.Omit) {
                 offsets[i] = (uint) offset;
-                offset += job.Fragments[i].Length() + 8L;
+                offset += job.Fragments[i].Length() + (job.Fragments[i].Length() & 1L) + 8L;
                 // The limit is the registry value in megabytes times 1048576, so the default 4096
                 // gives 4294967296, the first value a uint offset cannot hold.
                 if(offset >= limitBytes) {
