@@ -142,4 +142,46 @@ public class PixelTests
         for (int frame = Frames; frame >= 1; frame--)
             Assert.Equal(Frame(stored, frame), ds.GetRawFrame(frame, false));
     }
+
+    /// <summary>
+    /// A 1-bit multi-frame file with an element after Pixel Data reads, and each frame gives its
+    /// own bits (least significant bit first), one byte per pixel.
+    /// </summary>
+    [Fact]
+    public void Frames_OfA1BitFile_WithAnElementAfterThePixels_AreRead()
+    {
+        string dir = Directory.CreateTempSubdirectory("pixels").FullName;
+        byte[] bits = Enumerable.Range(0, Width * Height * Frames / 8).Select(i => (byte)(i * 37)).ToArray();
+        File.WriteAllBytes(Path.Combine(dir, "bits.raw"), bits);
+        string header = Header(8, 1, 0).Replace("US 8", "US 1").Replace("US 7", "US 0");
+        File.WriteAllText(Path.Combine(dir, "in.dump"), header + $"(7fe0,0010) OW ={Path.Combine(dir, "bits.raw")}\n(7fe1,0010) LO [TEST]\n(7fe1,1001) OB 01\\02\\03\\04\n");
+        string file = Path.Combine(dir, "in.dcm");
+        DataSetTests.Run("dump2dcm", "--write-file", "--write-xfer-little", Path.Combine(dir, "in.dump"), file);
+
+        var ds = Read(file);
+        for (int frame = 1; frame <= Frames; frame++)
+        {
+            int first = (frame - 1) * Width * Height;
+            var expected = Enumerable.Range(first, Width * Height).Select(b => (byte)((bits[b / 8] >> (b % 8)) & 1)).ToArray();
+            Assert.Equal(expected, ds.GetRawFrame(frame, false));
+        }
+    }
+
+    /// <summary>Native 4:2:2 samples of all frames of a multi-frame image are taken and expanded.</summary>
+    [Fact]
+    public void Frames_SetAsNative422_AreExpanded()
+    {
+        var ds = InMemory(8, 3, 0);
+        ds.SetString(Keyword.PhotometricInterpretation, "YBR_FULL_422");
+        // Y0 Y1 Cb Cr for each pair of pixels.
+        var native = new byte[Width * Height * 2 * Frames];
+        for (int i = 0; i < native.Length; i += 4)
+            new byte[] { (byte)(i / 4), (byte)(i / 4 + 1), 100, 150 }.CopyTo(native, i);
+        ds.AddPixelData(native, TransferSyntaxes.ExplicitVRLittleEndian);
+        for (int frame = 1; frame <= Frames; frame++)
+        {
+            int pair = (frame - 1) * Width * Height / 2;
+            Assert.Equal(new byte[] { (byte)pair, 100, 150, (byte)(pair + 1), 100, 150 }, ds.GetRawFrame(frame, false).Take(6));
+        }
+    }
 }
