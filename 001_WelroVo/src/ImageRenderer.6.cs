@@ -189,7 +189,7 @@ internal partial class ImageRenderer : IDisposable
             request.FrameCount = 1;
         }
 
-        if (request.Kind != DrawType.UNCHANGED)
+        if (request.Kind != DrawType.UNCHANGED && DataSet.PlanarConfig == 0)
         {
             // Converts byte offsets to element offsets for the typed ushort and uint source
             // arrays. UNCHANGED keeps reading raw bytes.
