@@ -188,7 +188,7 @@ internal partial class ImageRenderer : IDisposable
             drawType = DrawType.MONO16;
         }
 
-        int samplesPerPixel = isColour ? 3 : 1;
+        int samplesPerPixel = (isColour && bytesPerSample == 1) ? 3 : 1;
         int bytesPerPixel = bytesPerSample * samplesPerPixel;
         // Rows are packed with no padding, so the stride is exactly the bytes per pixel times the
         // bounds width.
@@ -212,7 +212,7 @@ internal partial class ImageRenderer : IDisposable
         var mapper = new LookupMapper();
         bool signed = GetPixelRepresentation > 0;
         // The mask keeps only the stored bits. For example, BitsStored 12 gives 0xFFF.
-        mapper.Mask = (1 << DataSet.BitsStored) - 1;
+        mapper.Mask = DataSet.BitsStored >= 32 ? -1 : (1 << DataSet.BitsStored) - 1;
         // Signed data gets a bias of half the range, for example 2048 for 12 bits. This is passed
         // to the mapper along with the mask.
         mapper.Bias = signed ? 1 << DataSet.BitsStored - 1 : 0;
