@@ -254,7 +254,10 @@ internal partial class ImageRenderer : IDisposable
             SetCachedValue(windowWidth);
         }
 
-        return RenderSkBitmap(true, matrix, outputArea, frame).Resize(outputSize, quality);
+        using (SKBitmap source = RenderSkBitmap(true, matrix, outputArea, frame))
+        {
+            return source.Resize(outputSize, quality);
+        }
     }
 
     public Bitmap RenderToBitmap(Size outputSize, PixelFormat outputFormat, Matrix matrix) => RenderToBitmap(outputSize, outputFormat, matrix, CurrentFrame, float.MinValue, float.MinValue, true);
