@@ -174,6 +174,7 @@ internal partial class ImageRenderer : IDisposable
                         Monitor.Exit(sync);
                     }
                 }
+                bitmap.Dispose();
             }
         }
     }
@@ -191,10 +192,10 @@ internal partial class ImageRenderer : IDisposable
         byte[] array = this.RenderPixels(null, null, area, drawType, matrix, area, stride, pixelWidth, 8, null, true, PixelBufferKind.Second, level, true, true, wholeImage);
         holder.Handle = GCHandle.Alloc(array, GCHandleType.Pinned);
         SKBitmap skbitmap = new SKBitmap();
-        SKImageInfo info = new SKImageInfo(area.Width, area.Height, SKColorType.Bgra8888, SKAlphaType.Opaque);
+        SKImageInfo info = new SKImageInfo(area.Width, area.Height, monochrome ? SKColorType.Gray8 : SKColorType.Bgra8888, SKAlphaType.Opaque);
         // The pinned array must outlive the SKBitmap, so the handle is released by the holder's
         // callback when Skia lets go of the pixels, not here.
-        skbitmap.InstallPixels(info, holder.Handle.AddrOfPinnedObject(), info.RowBytes, new SKBitmapReleaseDelegate(holder.Release), null);
+        skbitmap.InstallPixels(info, holder.Handle.AddrOfPinnedObject(), stride, new SKBitmapReleaseDelegate(holder.Release), null);
         return skbitmap;
     }
 
@@ -242,6 +243,7 @@ internal partial class ImageRenderer : IDisposable
                 // Copies the pixels into a bitmap that owns its memory, because the wrapping
                 // bitmap only points at the pinned array, which is unpinned right after this.
                 result = new Bitmap(bitmap);
+                bitmap.Dispose();
                 gchandle.Free();
             }
             finally
