@@ -202,6 +202,11 @@ internal partial class ImageRenderer
     {
         switch (mode)
         {
+            case FilterMode.Replicate:
+                f[offset] = f[offset + 1] = f[offset + 2] = f[offset + 3] = 0;
+                f[z < 0.5 ? offset + 1 : offset + 2] = 1;
+                break;
+
             case FilterMode.BiLinear:
                 f[offset + 1] = (float)z;
                 f[offset] = (float)(1 - z);
@@ -478,9 +483,9 @@ internal partial class ImageRenderer
                 {
                     ushort val = (ushort)sum;
                     if (dcDest != null)
-                        Array.Copy(BitConverter.GetBytes(val), 0, dcDest, y * mapRowStep + x * mapColStep, 2);
+                        Array.Copy(BitConverter.GetBytes(val), 0, dcDest, (y + drawableArea.Y - mapArea.Y) * mapRowStep + (drawableArea.X - mapArea.X + x) * mapColStep, 2);
                     else
-                        shDest[(y * mapRowStep + x * mapColStep) / 2] = val;
+                        shDest[((y + drawableArea.Y - mapArea.Y) * mapRowStep + (drawableArea.X - mapArea.X + x) * mapColStep) / 2] = val;
                 }
                 else if (expandoutput)
                 {
