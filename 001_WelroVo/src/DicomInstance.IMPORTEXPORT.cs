@@ -72,7 +72,7 @@ internal partial class ImageRenderer
             ImageRenderer helper = this.RenderScaled(8, renderMode, true, 1f, new Rectangle(new Point(0, 0), this.GetRenderedSize(this.GetDefaultMatrix(true))), true, this.CurrentFrame, 0);
             // The compressor receives the rendered helper's first frame as raw bytes, not the
             // source pixels.
-            byte[] pixels = helper.DataSet.Pixels.ConvertFrame(1, this.DataSet, null, true).GetBytes();
+            byte[] pixels = helper.DataSet.Pixels.ConvertFrame(1, helper.DataSet, null, true).GetBytes();
 
             var arguments = new CompressionArguments(ExtractDataSet(helper), null, pixels, outputStream, extension, options, new WriteBehaviours());
             compressor.Compress(arguments);
