@@ -190,7 +190,7 @@ namespace WelroVo
 
             // TrueSize scales by the ratio of the smaller image pixel spacing to the smaller
             // screen pixel size, so a spacing of 0.2 on 0.25 screen pixels multiplies zoom by 0.8.
-            if (Mode.Value == StretchModes.TrueSize && ScreenPixelSize.HasValue && mysize != SizeF.Empty)
+            if (Mode.Value == StretchModes.TrueSize && ScreenPixelSize.HasValue && ScreenPixelSize.Value != SizeF.Empty && mysize != SizeF.Empty)
                 LocalZoom = LocalZoom * Math.Min(mysize.Height, mysize.Width) / Math.Min(ScreenPixelSize.Value.Height, ScreenPixelSize.Value.Width);
 
             result.Scale(LocalZoom.Value, LocalZoom.Value, MatrixOrder.Append);
