@@ -202,6 +202,57 @@ public class RenderingTests
     }
 
     [Fact]
+    public void Bitmap_32BitWindowReachingBelowZeroKeepsItsLowerBound()
+    {
+        // Centre 100 width 400: the window is -100..300, so 0 is a quarter up and 100 mid-grey.
+        var ds = Mono16("MONOCHROME2", 0, 100, 300);
+        ds.Add(Keyword.BitsAllocated, 32);
+        ds.Add(Keyword.BitsStored, 32);
+        ds.Add(Keyword.HighBit, 31);
+        ds.Add(Keyword.PixelData, new uint[] { 0, 100, 300 });
+        using var bitmap = ds.Bitmap(1, 400, 100);
+        Assert.InRange(Grey(bitmap, 0), 60, 68);
+        Assert.InRange(Grey(bitmap, 1), 124, 132);
+    }
+
+    [Fact]
+    public void Bitmap_PlanarSixteenBitRgbGivesTheSameColoursAsInterleaved()
+    {
+        DicomDataSet Rgb16(int planar, ushort[] values) => new DicomDataSet
+        {
+            { Keyword.SOPClassUID, SecondaryCapture },
+            { Keyword.SamplesPerPixel, 3 },
+            { Keyword.PhotometricInterpretation, "RGB" },
+            { Keyword.PlanarConfiguration, planar },
+            { Keyword.Rows, 1 },
+            { Keyword.Columns, 2 },
+            { Keyword.BitsAllocated, 16 },
+            { Keyword.BitsStored, 16 },
+            { Keyword.HighBit, 15 },
+            { Keyword.PixelRepresentation, 0 },
+            { Keyword.PixelData, values },
+        };
+        // Pixel 1 red, pixel 2 blue: interleaved R,G,B,R,G,B and planar R,R,G,G,B,B.
+        using var interleaved = Rgb16(0, new ushort[] { 65535, 0, 0, 0, 0, 65535 }).Bitmap();
+        using var planar = Rgb16(1, new ushort[] { 65535, 0, 0, 0, 0, 65535 }).Bitmap();
+        Assert.True(interleaved.GetPixel(0, 0) is { R: > 200, B: < 50 } && interleaved.GetPixel(1, 0) is { R: < 50, B: > 200 });
+        Assert.Equal(interleaved.GetPixel(0, 0), planar.GetPixel(0, 0));
+        Assert.Equal(interleaved.GetPixel(1, 0), planar.GetPixel(1, 0));
+    }
+
+    [Fact]
+    public void GetFloatPixels_Of32BitImageKeepsTheStoredValues()
+    {
+        var ds = Mono16("MONOCHROME2", 0, 0);
+        ds.Add(Keyword.BitsAllocated, 32);
+        ds.Add(Keyword.BitsStored, 32);
+        ds.Add(Keyword.HighBit, 31);
+        ds.Add(Keyword.PixelData, new uint[] { 7, 70000 });
+        using var renderer = new ImageRenderer(ds);
+        Assert.Equal(new float[] { 7, 70000 }, renderer.GetFloatPixels(1, false));
+    }
+
+    [Fact]
     public void Bitmap_SigmoidVoiFunctionFollowsTheStandardCurve()
     {
         // Stored 0..1100 with intercept -1000 give -1000..100; PS3.3 C.11.2.1.3.1 with centre 0, width 400.
