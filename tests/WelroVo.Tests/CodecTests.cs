@@ -93,6 +93,18 @@ public class CodecTests
             Assert.InRange(MaxError(back.GetRawFrame(frame, false), native.GetRawFrame(frame, false), bits), 0, syntax == TransferSyntaxes.JPEGBaseline || syntax == TransferSyntaxes.JPEGExtended ? 2 : 0);
     }
 
+    /// <summary>8-bit JPEG lossless with predictor 5 (Quality 5) reads back to the stored pixels.</summary>
+    [Fact]
+    public void JpegLossless_Predictor5_8Bit_ReadsBack()
+    {
+        var stored = new byte[PixelTests.Samples(8, 1).Length];
+        new Random(5).NextBytes(stored);
+        var ds = PixelTests.InMemory(8, 1, 0);
+        ds.AddPixelData(stored, TransferSyntaxes.ExplicitVRLittleEndian);
+        var back = Read(Write(ds, TransferSyntaxes.JPEGLossless, 5));
+        AssertFrames(stored, back, 8, 0);
+    }
+
     /// <summary>Files dcmtk compresses decode in the library to the stored pixels.</summary>
     [Theory]
     [InlineData("dcmcrle", "", TransferSyntaxes.RLELossless, 16, 1, 0)]
