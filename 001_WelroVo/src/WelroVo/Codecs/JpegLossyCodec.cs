@@ -261,8 +261,8 @@ namespace WelroVo.Codecs
             {
                 // Source arrays whose type does not match the sample size are reinterpreted byte
                 // for byte as ushort.
-                ushort[] data = Utils.NewUshort(src.Length / 2);
-                Buffer.BlockCopy(src, 0, data, 0, src.Length);
+                ushort[] data = Utils.NewUshort((Buffer.ByteLength(src) + 1) / 2);
+                Buffer.BlockCopy(src, 0, data, 0, Buffer.ByteLength(src));
                 JPEG = new JPEG_Lossy(data, args.DestinationStream, args.WriteBehaviour);
             }
             JPEG.FromDataSet(args.DataSet);
