@@ -183,6 +183,25 @@ public class CodecTests
         return tga.ToArray();
     }
 
+    /// <summary>A run-length coded, top-left origin 32-bit TGA imports to the same RGB pixels.</summary>
+    [Fact]
+    public void Tga_RleTopLeft_Imports()
+    {
+        byte[] rgb = PixelTests.Frame(PixelTests.Samples(8, 3), 1);
+        var tga = new List<byte> { 0, 0, 10, 0, 0, 0, 0, 0, 0, 0, 0, 0, PixelTests.Width, 0, PixelTests.Height, 0, 32, 0x20 };
+        for (int i = 0; i < rgb.Length; i += 3)
+        {
+            // Each row: a repeat packet of one pixel, then one raw packet of the rest.
+            int x = i / 3 % PixelTests.Width;
+            if (x < 2)
+                tga.Add(x == 0 ? (byte)0x80 : (byte)(PixelTests.Width - 2));
+            tga.AddRange(new[] { rgb[i + 2], rgb[i + 1], rgb[i], (byte)255 });
+        }
+        var ds = new DicomDataSet();
+        ds.ImportInternal(new MemoryStream(tga.ToArray()), "TGA");
+        Assert.Equal(rgb, ds.GetRawFrame(1, false));
+    }
+
     [Fact]
     public void Import_PicturesAndDocuments_AndExportBack()
     {
