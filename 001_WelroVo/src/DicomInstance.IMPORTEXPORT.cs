@@ -189,10 +189,20 @@ internal partial class ImageRenderer
 
         if (CodecGlobal.GetImporter(extension, false) != null)
         {
-            // The stream is not disposed here; on a successful import it is kept in PendingStreams
+            // The stream is left open only when a successful import keeps it in PendingStreams
             // for later reading of the pixel data.
             FileStream stream = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.Read);
-            this.ImportStream(stream, extension);
+            bool kept = false;
+            try
+            {
+                this.ImportStream(stream, extension);
+                kept = this.DataSet.Pixels != null && this.DataSet.Pixels.PendingStreams.Contains(stream);
+            }
+            finally
+            {
+                if (!kept)
+                    stream.Dispose();
+            }
             return;
         }
 
