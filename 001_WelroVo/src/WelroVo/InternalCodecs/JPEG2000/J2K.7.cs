@@ -66,8 +66,8 @@ namespace WelroVo.InternalCodecs.JPEG2000
                     // Reads even outputs written by the loop above, so this loop must stay second.
                     for (int column = highFirst; column < highLast; column++)
                     {
-                        int previous = Reflect(column * 2, lowFirst * 2, lowLast * 2);
-                        int next = Reflect(column * 2 + 2, lowFirst * 2, lowLast * 2);
+                        int previous = Reflect(column * 2, area.Left, area.Right);
+                        int next = Reflect(column * 2 + 2, area.Left, area.Right);
                         for (int y = 0, row = start; row < end; y++, row++)
                             output[column * 2 + 1 - offset, y] = highIn[column, row] + (output[previous - offset, y] + output[next - offset, y] >> 1);
                     }
@@ -104,8 +104,8 @@ namespace WelroVo.InternalCodecs.JPEG2000
             // fixed.
             for (int row = area.Top / 2; row < area.Bottom / 2; row++)
             {
-                int previous = Reflect(row * 2, lowStart * 2, lowEnd * 2);
-                int next = Reflect(row * 2 + 2, lowStart * 2, lowEnd * 2);
+                int previous = Reflect(row * 2, area.Top, area.Bottom);
+                int next = Reflect(row * 2 + 2, area.Top, area.Bottom);
                 for (int x = 0, column = area.Left; column < area.Right; x++, column++)
                     target[column, row * 2 + 1] = high[x, row - highStart] + (target[column, previous] + target[column, next] >> 1);
             }
@@ -219,9 +219,9 @@ namespace WelroVo.InternalCodecs.JPEG2000
                 }
                 for (int j = vdcFloorTop; j < vdcFloorBottom; j++)
                 {
-                    // Odd rows are mirrored against the tile bounds offV*2..offVP*2, not against rec.
-                    int prev = this.Reflect(j * 2, offV * 2, offVP * 2);
-                    int next = this.Reflect(j * 2 + 2, offV * 2, offVP * 2);
+                    // Odd rows are mirrored against rec, the bounds of the area, like the even rows.
+                    int prev = this.Reflect(j * 2, rec.Top, rec.Bottom);
+                    int next = this.Reflect(j * 2 + 2, rec.Top, rec.Bottom);
                     for (int i = left; i < right; i++)
                     {
                         low[i, 2 * j + 1] = low[i, 2 * j + 1] - 0.8829111f * (low[i, prev] + low[i, next]);
@@ -238,8 +238,8 @@ namespace WelroVo.InternalCodecs.JPEG2000
                 }
                 for (int j = vdcFloorTop; j < vdcFloorBottom; j++)
                 {
-                    int prev = this.Reflect(j * 2, offV * 2, offVP * 2);
-                    int next = this.Reflect(j * 2 + 2, offV * 2, offVP * 2);
+                    int prev = this.Reflect(j * 2, rec.Top, rec.Bottom);
+                    int next = this.Reflect(j * 2 + 2, rec.Top, rec.Bottom);
                     for (int i = left; i < right; i++)
                     {
                         low[i, 2 * j + 1] = low[i, 2 * j + 1] - -1.5861343f * (low[i, prev] + low[i, next]);
