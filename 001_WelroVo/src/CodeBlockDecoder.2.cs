@@ -110,9 +110,9 @@ internal partial class CodeBlockDecoder
             }
             for (int j = vdcFloorTop; j < vdcFloorBottom; j++)
             {
-                // Odd rows are mirrored against the band bounds offV*2..offVP*2, not against rec.
-                int prev = this.MirrorPosition(j * 2, offV * 2, offVP * 2);
-                int next = this.MirrorPosition(j * 2 + 2, offV * 2, offVP * 2);
+                // Odd rows are mirrored against rec, the bounds of the area, like the even rows.
+                int prev = this.MirrorPosition(j * 2, rec.Top, rec.Bottom);
+                int next = this.MirrorPosition(j * 2 + 2, rec.Top, rec.Bottom);
                 for (int i = left; i < right; i++)
                 {
                     low[i, 2 * j + 1] = low[i, 2 * j + 1] - 0.8829111f * (low[i, prev] + low[i, next]);
@@ -129,8 +129,8 @@ internal partial class CodeBlockDecoder
             }
             for (int j = vdcFloorTop; j < vdcFloorBottom; j++)
             {
-                int prev = this.MirrorPosition(j * 2, offV * 2, offVP * 2);
-                int next = this.MirrorPosition(j * 2 + 2, offV * 2, offVP * 2);
+                int prev = this.MirrorPosition(j * 2, rec.Top, rec.Bottom);
+                int next = this.MirrorPosition(j * 2 + 2, rec.Top, rec.Bottom);
                 for (int i = left; i < right; i++)
                 {
                     low[i, 2 * j + 1] = low[i, 2 * j + 1] - -1.5861343f * (low[i, prev] + low[i, next]);
@@ -236,8 +236,8 @@ internal partial class CodeBlockDecoder
         }
         for (int i = left; i < right; i++)
         {
-            int prev = this.MirrorPosition(i * 2, offV * 2, offVP * 2) - vmin;
-            int next = this.MirrorPosition(i * 2 + 2, offV * 2, offVP * 2) - vmin;
+            int prev = this.MirrorPosition(i * 2, rec.Left, rec.Right) - vmin;
+            int next = this.MirrorPosition(i * 2 + 2, rec.Left, rec.Right) - vmin;
             for (int j = 0, col = offH; col < offHP; j++, col++)
             {
                 low[2 * i + 1 - vmin, j] = low[2 * i + 1 - vmin, j] - CMV_2_2 * (low[prev, j] + low[next, j]);
@@ -254,8 +254,8 @@ internal partial class CodeBlockDecoder
         }
         for (int i = left; i < right; i++)
         {
-            int prev = this.MirrorPosition(i * 2, offV * 2, offVP * 2) - vmin;
-            int next = this.MirrorPosition(i * 2 + 2, offV * 2, offVP * 2) - vmin;
+            int prev = this.MirrorPosition(i * 2, rec.Left, rec.Right) - vmin;
+            int next = this.MirrorPosition(i * 2 + 2, rec.Left, rec.Right) - vmin;
             for (int j = 0, col = offH; col < offHP; j++, col++)
             {
                 low[2 * i + 1 - vmin, j] = low[2 * i + 1 - vmin, j] - CMV_3_2 * (low[prev, j] + low[next, j]);
