@@ -290,9 +290,9 @@ namespace WelroVo.Codecs
 					{
 						for (int x = 0; x < width; x++)
 						{
-							int r = ushortValues[i++] & max;
-							int g = ushortValues[i++] & max;
-							int b = ushortValues[i++] & max;
+							int r = ((ushortValues[i++] & max) ^ signBit) - signBit;
+							int g = ((ushortValues[i++] & max) ^ signBit) - signBit;
+							int b = ((ushortValues[i++] & max) ^ signBit) - signBit;
 							values[0][0][0][x, y] = (2 * g + r + b) >> 2;
 							values[1][0][0][x, y] = b - g;
 							values[2][0][0][x, y] = r - g;
