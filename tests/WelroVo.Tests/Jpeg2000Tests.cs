@@ -112,6 +112,8 @@ public class Jpeg2000Tests
     [InlineData(3, 8, "-p RPCL -r 40,10,1 -b 32,32", 0)]
     [InlineData(1, 12, "-M 63 -n 4", 0)]
     [InlineData(3, 8, "-I -r 8", 1)]
+    [InlineData(1, 8, "-t 21,19 -n 3 -c [16,8],[16,8],[16,8]", 0)] // tiles at odd origins, non-square precincts
+    [InlineData(3, 8, "-t 21,19 -n 3 -I -r 8", 1)]
     public void OpenJpegCodestream_DecodesToItsSourcePixels(int samples, int bits, string options, int tolerance)
     {
         Image(53, 41, samples, bits, out Array pixels);
