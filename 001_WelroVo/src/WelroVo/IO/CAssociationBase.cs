@@ -545,7 +545,15 @@ namespace WelroVo.IO
                 case Direction.WRITE:
                 case Direction.MOCKWRITE:
                     int pos = 0;
-                    Write(defaultencoding.GetBytes(data), ref pos, len, t, d, 0);
+                    byte[] encoded = defaultencoding.GetBytes(data);
+                    if (encoded.Length < len)
+                    {
+                        int used = encoded.Length;
+                        Array.Resize(ref encoded, (int)len);
+                        for (int i = used; i < encoded.Length; i++)
+                            encoded[i] = pad;
+                    }
+                    Write(encoded, ref pos, len, t, d, 0);
                     break;
                 case Direction.READ:
                     byte[] indata = Get(len, t);
