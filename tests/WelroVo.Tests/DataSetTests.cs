@@ -153,6 +153,29 @@ public class DataSetTests
     }
 
     [Fact]
+    public void Read_RawDataSetAfterDicmMarkerOnly_KeepsItsStart()
+    {
+        var ds = new DicomDataSet { { Keyword.SOPInstanceUID, "1.2.3.4.5.6" }, { Keyword.PatientName, "Doe^Jane" }, { Keyword.PatientComments, new string('c', 150) } };
+        var raw = new MemoryStream();
+        raw.Write("DICM"u8);
+        ds.WriteToStreamInternal(raw, false, TransferSyntaxes.ImplicitVRLittleEndian, null, null, null);
+        raw.Position = 0;
+        var back = new DicomDataSet();
+        back.ReadInternal(raw, null);
+        Assert.Equal("1.2.3.4.5.6", back[Keyword.SOPInstanceUID].String);
+        Assert.Equal("Doe^Jane", back[Keyword.PatientName].String);
+    }
+
+    [Fact]
+    public void Add_StreamValue_TakesTheWholeStream()
+    {
+        var value = new MemoryStream();
+        value.Write(new byte[] { 1, 2, 3, 4 });
+        var ds = new DicomDataSet { { Keyword.ICCProfile, value } };
+        Assert.Equal(new byte[] { 1, 2, 3, 4 }, (byte[])ds[Keyword.ICCProfile].Value);
+    }
+
+    [Fact]
     public void Read_TruncatedFile_GivesTheReadersError()
     {
         byte[] whole = File.ReadAllBytes(MakeFile("--write-xfer-little"));
