@@ -58,6 +58,16 @@ public class DataSetServicesTests
         Assert.Equal(Encoding.UTF8.GetBytes(name), ((byte[])ds[Keyword.PatientName].RawData).Take(Encoding.UTF8.GetByteCount(name)));
     }
 
+    [Theory]
+    [InlineData("ISO 2022 IR 6\\ISO 2022 IR 149", "\u001b$)C", 949, "홍길동")]
+    [InlineData("ISO 2022 IR 6\\ISO 2022 IR 58", "\u001b$)A", 936, "张^小东")]
+    public void DecodeBytes_G1EscapeAfterDefaultRepertoire_GivesTheText(string characterSet, string escape, int codePage, string name)
+    {
+        var ds = new DicomDataSet { { Keyword.SpecificCharacterSet, characterSet } };
+        byte[] value = Encoding.ASCII.GetBytes(escape).Concat(Encoding.GetEncoding(codePage).GetBytes(name)).ToArray();
+        Assert.Equal(name, CharacterSetCodec.DecodeBytes(ds, CVRType.PN, value));
+    }
+
     [Fact]
     public void Read_DecodesTextByTheFilesCharacterSet()
     {
