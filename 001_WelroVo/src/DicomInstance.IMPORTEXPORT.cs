@@ -72,7 +72,7 @@ internal partial class ImageRenderer
             ImageRenderer helper = this.RenderScaled(8, renderMode, true, 1f, new Rectangle(new Point(0, 0), this.GetRenderedSize(this.GetDefaultMatrix(true))), true, this.CurrentFrame, 0);
             // The compressor receives the rendered helper's first frame as raw bytes, not the
             // source pixels.
-            byte[] pixels = helper.DataSet.Pixels.ConvertFrame(1, this.DataSet, null, true).GetBytes();
+            byte[] pixels = helper.DataSet.Pixels.ConvertFrame(1, helper.DataSet, null, true).GetBytes();
 
             var arguments = new CompressionArguments(ExtractDataSet(helper), null, pixels, outputStream, extension, options, new WriteBehaviours());
             compressor.Compress(arguments);
@@ -189,10 +189,20 @@ internal partial class ImageRenderer
 
         if (CodecGlobal.GetImporter(extension, false) != null)
         {
-            // The stream is not disposed here; on a successful import it is kept in PendingStreams
+            // The stream is left open only when a successful import keeps it in PendingStreams
             // for later reading of the pixel data.
             FileStream stream = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.Read);
-            this.ImportStream(stream, extension);
+            bool kept = false;
+            try
+            {
+                this.ImportStream(stream, extension);
+                kept = this.DataSet.Pixels != null && this.DataSet.Pixels.PendingStreams.Contains(stream);
+            }
+            finally
+            {
+                if (!kept)
+                    stream.Dispose();
+            }
             return;
         }
 

@@ -361,7 +361,7 @@ internal class PaletteLut : CacheableItem, IComparable<PaletteLut>
 		}
 		ComputeLut(image, drawType, rangeStart, rangeEnd, outputBits, modality, voi, presentation, applyPalette, palette, fixedBitDepth, presentationState);
 		LoadSource(image, drawType, outputBits, kind, fixedBitDepth, presentationState);
-		this.cacheable = cacheable;
+		this.cacheable &= cacheable;
 		if (this.cacheable)
 		{
 			UpdateGlobalCache();
@@ -379,7 +379,7 @@ internal class PaletteLut : CacheableItem, IComparable<PaletteLut>
 		windowIndex = image.GetWindowIndex();
 		lutIndex = image.GetLutIndex();
 		frameIndex = image.GetFrameIndex();
-		image.DataSet.GetRescaleSlopeIntercept(out rescaleSlope, out rescaleIntercept, true, 1);
+		image.DataSet.GetRescaleSlopeIntercept(out rescaleSlope, out rescaleIntercept, true, image.CurrentFrame);
 		photometricInterpretation = image.GetPhotometricInterpretation();
 		bitsStored = image.DataSet.BitsStored;
 		bitsAllocated = image.DataSet.BitsAllocated;
@@ -532,7 +532,7 @@ internal class PaletteLut : CacheableItem, IComparable<PaletteLut>
 			if (hasPresentationState && image.HasFeature(PresentationStateFeatures.PresentationTransform))
 			{
 				cacheable = false;
-				presentation &= presentationLut.TryLoadFromDataSet(stateDataSet, Keyword.PresentationLUTSequence, lutIndex);
+				presentation &= presentationLut.TryLoadFromDataSet(stateDataSet, Keyword.PresentationLUTSequence, frameIndex);
 			}
 			else if (image.TertiaryLookupTable != null)
 			{
@@ -540,7 +540,7 @@ internal class PaletteLut : CacheableItem, IComparable<PaletteLut>
 			}
 			else
 			{
-				presentation &= presentationLut.TryLoadFromDataSet(stateDataSet, Keyword.PresentationLUTSequence, lutIndex);
+				presentation &= presentationLut.TryLoadFromDataSet(stateDataSet, Keyword.PresentationLUTSequence, frameIndex);
 			}
 			cacheable &= !presentation;
 		}

@@ -93,6 +93,18 @@ public class CodecTests
             Assert.InRange(MaxError(back.GetRawFrame(frame, false), native.GetRawFrame(frame, false), bits), 0, syntax == TransferSyntaxes.JPEGBaseline || syntax == TransferSyntaxes.JPEGExtended ? 2 : 0);
     }
 
+    /// <summary>8-bit JPEG lossless with predictor 5 (Quality 5) reads back to the stored pixels.</summary>
+    [Fact]
+    public void JpegLossless_Predictor5_8Bit_ReadsBack()
+    {
+        var stored = new byte[PixelTests.Samples(8, 1).Length];
+        new Random(5).NextBytes(stored);
+        var ds = PixelTests.InMemory(8, 1, 0);
+        ds.AddPixelData(stored, TransferSyntaxes.ExplicitVRLittleEndian);
+        var back = Read(Write(ds, TransferSyntaxes.JPEGLossless, 5));
+        AssertFrames(stored, back, 8, 0);
+    }
+
     /// <summary>Files dcmtk compresses decode in the library to the stored pixels.</summary>
     [Theory]
     [InlineData("dcmcrle", "", TransferSyntaxes.RLELossless, 16, 1, 0)]
@@ -169,6 +181,25 @@ public class CodecTests
                 tga.AddRange(new[] { rgb[i + 2], rgb[i + 1], rgb[i], (byte)255 });
             }
         return tga.ToArray();
+    }
+
+    /// <summary>A run-length coded, top-left origin 32-bit TGA imports to the same RGB pixels.</summary>
+    [Fact]
+    public void Tga_RleTopLeft_Imports()
+    {
+        byte[] rgb = PixelTests.Frame(PixelTests.Samples(8, 3), 1);
+        var tga = new List<byte> { 0, 0, 10, 0, 0, 0, 0, 0, 0, 0, 0, 0, PixelTests.Width, 0, PixelTests.Height, 0, 32, 0x20 };
+        for (int i = 0; i < rgb.Length; i += 3)
+        {
+            // Each row: a repeat packet of one pixel, then one raw packet of the rest.
+            int x = i / 3 % PixelTests.Width;
+            if (x < 2)
+                tga.Add(x == 0 ? (byte)0x80 : (byte)(PixelTests.Width - 2));
+            tga.AddRange(new[] { rgb[i + 2], rgb[i + 1], rgb[i], (byte)255 });
+        }
+        var ds = new DicomDataSet();
+        ds.ImportInternal(new MemoryStream(tga.ToArray()), "TGA");
+        Assert.Equal(rgb, ds.GetRawFrame(1, false));
     }
 
     [Fact]

@@ -91,6 +91,23 @@ public class RenderingTests
     }
 
     [Fact]
+    public void Bitmap_AppliesEightBitVoiLutPackedOneEntryPerByte()
+    {
+        // 4 entries of 8 bits held in 4 bytes: all four must be used, not the first two.
+        var ds = Mono16("MONOCHROME2", 0, 1, 2, 3);
+        ds.Add(Keyword.VOILUTSequence, new DicomDataSetCollection
+        {
+            new DicomDataSet
+            {
+                { Keyword.LUTDescriptor, new ushort[] { 4, 0, 8 } },
+                { Keyword.LUTData, new byte[] { 0, 85, 170, 255 } },
+            }
+        });
+        using var bitmap = ds.Bitmap();
+        Assert.True(Grey(bitmap, 1) < Grey(bitmap, 2) && Grey(bitmap, 2) < Grey(bitmap, 3));
+    }
+
+    [Fact]
     public void Bitmap_GivesTheColoursOfRgbAndPaletteColourImages()
     {
         var rgb = new DicomDataSet
@@ -141,6 +158,34 @@ public class RenderingTests
     }
 
     [Fact]
+    public void Bitmap_PaletteColourShiftsAllTablesByTheLargestEntryOfAny()
+    {
+        // 8-bit values in 16-bit tables; red's largest entry (128) is below green's (255).
+        var palette = new DicomDataSet
+        {
+            { Keyword.SOPClassUID, SecondaryCapture },
+            { Keyword.SamplesPerPixel, 1 },
+            { Keyword.PhotometricInterpretation, "PALETTE COLOR" },
+            { Keyword.Rows, 1 },
+            { Keyword.Columns, 2 },
+            { Keyword.BitsAllocated, 8 },
+            { Keyword.BitsStored, 8 },
+            { Keyword.HighBit, 7 },
+            { Keyword.PixelRepresentation, 0 },
+            { Keyword.RedPaletteColorLookupTableDescriptor, new ushort[] { 2, 0, 16 } },
+            { Keyword.GreenPaletteColorLookupTableDescriptor, new ushort[] { 2, 0, 16 } },
+            { Keyword.BluePaletteColorLookupTableDescriptor, new ushort[] { 2, 0, 16 } },
+            { Keyword.RedPaletteColorLookupTableData, new ushort[] { 0, 128 } },
+            { Keyword.GreenPaletteColorLookupTableData, new ushort[] { 255, 0 } },
+            { Keyword.BluePaletteColorLookupTableData, new ushort[] { 0, 0 } },
+            { Keyword.PixelData, new byte[] { 0, 1 } },
+        };
+        using var bitmap = palette.Bitmap();
+        Assert.True(bitmap.GetPixel(0, 0) is { R: 0, G: > 250, B: 0 });
+        Assert.True(bitmap.GetPixel(1, 0) is { R: > 120 and < 136, G: 0, B: 0 });
+    }
+
+    [Fact]
     public void RenderToBitmap_ReducedRenderAveragesAndFlippedRenderKeepsEveryColumn()
     {
         // Columns alternate 0 and 200; centre 100 width 200 maps them to 0 and 255.
@@ -154,6 +199,57 @@ public class RenderingTests
         using var flipper = new ImageRenderer(Mono16("MONOCHROME2", 0, 600, 1200, 1800));
         using var flipped = flipper.RenderToBitmap(new Size(4, 1), PixelFormat.Format32bppArgb, new System.Drawing.Drawing2D.Matrix(-1, 0, 0, 1, 4, 0), 1);
         Assert.True(Grey(flipped, 0) > Grey(flipped, 1) && Grey(flipped, 2) > Grey(flipped, 3));
+    }
+
+    [Fact]
+    public void Bitmap_32BitWindowReachingBelowZeroKeepsItsLowerBound()
+    {
+        // Centre 100 width 400: the window is -100..300, so 0 is a quarter up and 100 mid-grey.
+        var ds = Mono16("MONOCHROME2", 0, 100, 300);
+        ds.Add(Keyword.BitsAllocated, 32);
+        ds.Add(Keyword.BitsStored, 32);
+        ds.Add(Keyword.HighBit, 31);
+        ds.Add(Keyword.PixelData, new uint[] { 0, 100, 300 });
+        using var bitmap = ds.Bitmap(1, 400, 100);
+        Assert.InRange(Grey(bitmap, 0), 60, 68);
+        Assert.InRange(Grey(bitmap, 1), 124, 132);
+    }
+
+    [Fact]
+    public void Bitmap_PlanarSixteenBitRgbGivesTheSameColoursAsInterleaved()
+    {
+        DicomDataSet Rgb16(int planar, ushort[] values) => new DicomDataSet
+        {
+            { Keyword.SOPClassUID, SecondaryCapture },
+            { Keyword.SamplesPerPixel, 3 },
+            { Keyword.PhotometricInterpretation, "RGB" },
+            { Keyword.PlanarConfiguration, planar },
+            { Keyword.Rows, 1 },
+            { Keyword.Columns, 2 },
+            { Keyword.BitsAllocated, 16 },
+            { Keyword.BitsStored, 16 },
+            { Keyword.HighBit, 15 },
+            { Keyword.PixelRepresentation, 0 },
+            { Keyword.PixelData, values },
+        };
+        // Pixel 1 red, pixel 2 blue: interleaved R,G,B,R,G,B and planar R,R,G,G,B,B.
+        using var interleaved = Rgb16(0, new ushort[] { 65535, 0, 0, 0, 0, 65535 }).Bitmap();
+        using var planar = Rgb16(1, new ushort[] { 65535, 0, 0, 0, 0, 65535 }).Bitmap();
+        Assert.True(interleaved.GetPixel(0, 0) is { R: > 200, B: < 50 } && interleaved.GetPixel(1, 0) is { R: < 50, B: > 200 });
+        Assert.Equal(interleaved.GetPixel(0, 0), planar.GetPixel(0, 0));
+        Assert.Equal(interleaved.GetPixel(1, 0), planar.GetPixel(1, 0));
+    }
+
+    [Fact]
+    public void GetFloatPixels_Of32BitImageKeepsTheStoredValues()
+    {
+        var ds = Mono16("MONOCHROME2", 0, 0);
+        ds.Add(Keyword.BitsAllocated, 32);
+        ds.Add(Keyword.BitsStored, 32);
+        ds.Add(Keyword.HighBit, 31);
+        ds.Add(Keyword.PixelData, new uint[] { 7, 70000 });
+        using var renderer = new ImageRenderer(ds);
+        Assert.Equal(new float[] { 7, 70000 }, renderer.GetFloatPixels(1, false));
     }
 
     [Fact]
