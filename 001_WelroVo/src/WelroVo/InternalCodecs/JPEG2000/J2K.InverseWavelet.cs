@@ -4,7 +4,7 @@ using System.Drawing;
 namespace WelroVo.InternalCodecs.JPEG2000
 {
     // The two inverse wavelet transforms, written after the ones in the other copy of this class
-    // (CodeBlockDecoder.cs and CodeBlockDecoder.2.cs, which stay out of the build).
+    // (CodeBlockDecoder.cs and CodeBlockDecoder.InverseWavelet.cs, which stay out of the build).
     partial class J2K
     {
         // Inverse 5/3 (reversible) wavelet transform of one level, in place in IntValues
