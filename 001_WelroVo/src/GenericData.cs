@@ -8,7 +8,7 @@ using System.Collections.Generic;
 using WelroVo;
 using WelroVo.Enums;
 
-internal class IncomingAssociation : Association2
+internal class IncomingAssociation : AssociationBase
 {
     internal DicomServer Server;
     internal bool IsAccepted;
@@ -24,7 +24,7 @@ internal class IncomingAssociation : Association2
         Server = dicomServer;
         SecureAcceptor = InboundTlsAcceptor;
 
-        List<Association2> l = Server.associations;
+        List<AssociationBase> l = Server.associations;
         lock (l)
         {
             l.Add(this);
@@ -63,7 +63,7 @@ internal class IncomingAssociation : Association2
         {
             // Removal and close run whether or not Associate succeeded, and Dispose runs even if
             // they throw, so the connection is always dropped from the server's list.
-            List<Association2> l = GetServer().associations;
+            List<AssociationBase> l = GetServer().associations;
 
             lock (l)
             {
@@ -291,7 +291,7 @@ internal class IncomingAssociation : Association2
     }
 }
 
-internal sealed class OutgoingAssociation : Association2, System.IDisposable
+internal sealed class OutgoingAssociation : AssociationBase, System.IDisposable
 {
     internal DicomContextCollection Contexts;
 

@@ -15,7 +15,7 @@ namespace WelroVo
     /// </summary>
     public class DicomAssociation : IDisposable
     {
-        Association2 internalAssociation;
+        AssociationBase internalAssociation;
         DicomServer server;
         readonly DicomContextCollection requestedContexts = new DicomContextCollection();
         TlsInitiator initiateTls;
@@ -131,7 +131,7 @@ namespace WelroVo
         /// </summary>
         public QueryReceivedArgs RequestingQuery { get; internal set; }
 
-        internal Association2 InternalAssociation => internalAssociation;
+        internal AssociationBase InternalAssociation => internalAssociation;
 
         #endregion
 
@@ -358,7 +358,7 @@ namespace WelroVo
             DicomDataSet command = new DicomDataSet(ValidationOptions.None);
             command.SetString(classKeyword, sopClass);
             command.Add(Keyword.CommandField, (int)operation);
-            command.Add(Keyword.MessageID, (int)Association2.NextMessageId());
+            command.Add(Keyword.MessageID, (int)AssociationBase.NextMessageId());
             command.Add(Keyword.CommandDataSetType, 0x0101);
             if (instanceKeyword.HasValue && !string.IsNullOrEmpty(sopInstance))
                 command.SetString(instanceKeyword.Value, sopInstance);
@@ -439,7 +439,7 @@ namespace WelroVo
         /// <summary>
         /// Ties an association made by a DicomServer to the server and the engine serving it.
         /// </summary>
-        internal void SetParent(DicomServer parent, Association2 association)
+        internal void SetParent(DicomServer parent, AssociationBase association)
         {
             server = parent;
             internalAssociation = association;

@@ -10,31 +10,31 @@ namespace WelroVo
     /// </summary>
     public class DicomContext
     {
-        internal Association2.AbstractSyntaxItem AbstractSyntaxItem;
+        internal AssociationBase.AbstractSyntaxItem AbstractSyntaxItem;
         internal BufferMode Side;
         internal byte ContextIdentifier;
         internal byte RejectReason;
-        internal Association2.TransferSyntaxItem AcceptedSyntaxItem;
-        internal List<Association2.TransferSyntaxItem> OfferedSyntaxItems;
+        internal AssociationBase.TransferSyntaxItem AcceptedSyntaxItem;
+        internal List<AssociationBase.TransferSyntaxItem> OfferedSyntaxItems;
         internal byte ItemType;
         #region Private Members
-        Association2.UserInformation userInformation;
+        AssociationBase.UserInformation userInformation;
         object tag;
         #endregion
         #region Internal Members
         /// <summary>
         /// Constructor - for use by network service
         /// </summary>
-        internal DicomContext(byte itemType, BufferMode side, Association2.UserInformation userInfo)
+        internal DicomContext(byte itemType, BufferMode side, AssociationBase.UserInformation userInfo)
         {
             ItemType = itemType;
             RejectReason = 0;
 
             // Empty items rather than null keep the getters and Serialize usable before any value
             // is read or assigned.
-            AcceptedSyntaxItem = new Association2.TransferSyntaxItem("");
-            AbstractSyntaxItem = new Association2.AbstractSyntaxItem("");
-            OfferedSyntaxItems = new List<Association2.TransferSyntaxItem>();
+            AcceptedSyntaxItem = new AssociationBase.TransferSyntaxItem("");
+            AbstractSyntaxItem = new AssociationBase.AbstractSyntaxItem("");
+            OfferedSyntaxItems = new List<AssociationBase.TransferSyntaxItem>();
 
             ContextIdentifier = 0;
 
@@ -44,7 +44,7 @@ namespace WelroVo
         /// <summary>
         /// Constructor taking the user information of the association
         /// </summary>
-        internal DicomContext(Association2.UserInformation userInfo)
+        internal DicomContext(AssociationBase.UserInformation userInfo)
         {
             userInformation = userInfo;
         }
@@ -125,7 +125,7 @@ namespace WelroVo
                     {
                         syntax = syntaxes[index];
                         if ((syntax != null) && (syntax != ""))
-                            OfferedSyntaxItems.Add(new Association2.TransferSyntaxItem(DicomUid.ToUidString(DicomUid.FromString(syntax))));
+                            OfferedSyntaxItems.Add(new AssociationBase.TransferSyntaxItem(DicomUid.ToUidString(DicomUid.FromString(syntax))));
                     }
                 }
                 else
@@ -184,7 +184,7 @@ namespace WelroVo
             }
             set
             {
-                Association2.ExtendedNegotiationItem negotiation = GetOrAddExtendedNegotiation(Side == BufferMode.Low);
+                AssociationBase.ExtendedNegotiationItem negotiation = GetOrAddExtendedNegotiation(Side == BufferMode.Low);
                 if (negotiation == null)
                     throw new DicomException(540);
                 negotiation.Data = value;
@@ -195,10 +195,10 @@ namespace WelroVo
         /// MemberwiseClone copies references, so the offered list is given its own copy. The syntax
         /// items themselves, and the tag, stay shared with the source context.
         /// </summary>
-        internal DicomContext CloneWithUserInfo(Association2.UserInformation userInfo)
+        internal DicomContext CloneWithUserInfo(AssociationBase.UserInformation userInfo)
         {
             DicomContext context = (MemberwiseClone() as DicomContext);
-            context.OfferedSyntaxItems = new List<Association2.TransferSyntaxItem>(OfferedSyntaxItems);
+            context.OfferedSyntaxItems = new List<AssociationBase.TransferSyntaxItem>(OfferedSyntaxItems);
             context.userInformation = userInfo;
             return context;
         }
@@ -223,12 +223,12 @@ namespace WelroVo
         /// creates one in the shared user information. Reading a role property therefore adds an
         /// entry as a side effect.
         /// </summary>
-        internal Association2.RoleSelectionItem GetOrAddRoleSelection()
+        internal AssociationBase.RoleSelectionItem GetOrAddRoleSelection()
         {
-            Association2.RoleSelectionItem selection;
+            AssociationBase.RoleSelectionItem selection;
 
             selection = null;
-            foreach (Association2.RoleSelectionItem candidate in userInformation.RoleSelections)
+            foreach (AssociationBase.RoleSelectionItem candidate in userInformation.RoleSelections)
                 if (DicomUid.AreEqual(candidate.SopClassUid, AbstractSyntaxItem.Value))
                 {
                     selection = candidate;
@@ -237,7 +237,7 @@ namespace WelroVo
 
             if (selection == null)
             {
-                selection = new Association2.RoleSelectionItem() { SopClassUid = AbstractSyntaxItem.Value };
+                selection = new AssociationBase.RoleSelectionItem() { SopClassUid = AbstractSyntaxItem.Value };
                 userInformation.RoleSelections.Add(selection);
             }
 
@@ -247,12 +247,12 @@ namespace WelroVo
         /// Finds the extended negotiation entry for this context's abstract syntax. A missing entry
         /// is created with empty data only when create is true; otherwise null is returned.
         /// </summary>
-        internal Association2.ExtendedNegotiationItem GetOrAddExtendedNegotiation(Boolean create)
+        internal AssociationBase.ExtendedNegotiationItem GetOrAddExtendedNegotiation(Boolean create)
         {
-            Association2.ExtendedNegotiationItem negotiation;
+            AssociationBase.ExtendedNegotiationItem negotiation;
 
             negotiation = null;
-            foreach (Association2.ExtendedNegotiationItem candidate in userInformation.ExtendedNegotiations)
+            foreach (AssociationBase.ExtendedNegotiationItem candidate in userInformation.ExtendedNegotiations)
                 if (DicomUid.AreEqual(candidate.Uid, AbstractSyntaxItem.Value))
                 {
                     negotiation = candidate;
@@ -261,7 +261,7 @@ namespace WelroVo
 
             if ((negotiation == null) && create)
             {
-                negotiation = new Association2.ExtendedNegotiationItem() { Uid = AbstractSyntaxItem.Value, Data = new Byte[0] };
+                negotiation = new AssociationBase.ExtendedNegotiationItem() { Uid = AbstractSyntaxItem.Value, Data = new Byte[0] };
                 userInformation.ExtendedNegotiations.Add(negotiation);
             }
 
@@ -272,11 +272,11 @@ namespace WelroVo
             Byte itemType;
             Byte subItemType;
             UInt32 length;
-            Association2.ItemHeader header;
-            Association2.TransferSyntaxItem transferSyntax;
+            AssociationBase.ItemHeader header;
+            AssociationBase.TransferSyntaxItem transferSyntax;
 
             length = 0;
-            header = new Association2.ItemHeader() { ItemType = ItemType };
+            header = new AssociationBase.ItemHeader() { ItemType = ItemType };
             if (phase == ProcessPhase.Pending)
                 header.Length = (UInt16)(Serialize(stream, ProcessPhase.Active) - 4);
             header.Write(stream, phase);
@@ -332,7 +332,7 @@ namespace WelroVo
                         stream.ReadByteValue(phase, ref subItemType, WorkflowState.Paused);
                         if (subItemType != 64) // Transfer Syntax SubItem
                             DicomLogger.LogFormattedInt((ILogTarget)null, phase, LogLevel.ERROR, "Unknown type (should be Transfer Context item- {0:X})", (int)subItemType);
-                        transferSyntax = new Association2.TransferSyntaxItem();
+                        transferSyntax = new AssociationBase.TransferSyntaxItem();
                         length += transferSyntax.Write(stream, phase);
                         DicomLogger.LogEntry(stream, phase, LogLevel.DETAILED, "      Transfer Syntax=" + DicomUid.ToUidString(transferSyntax.Value));
                         OfferedSyntaxItems.Add(transferSyntax);
@@ -340,7 +340,7 @@ namespace WelroVo
                 }
                 else
                 {
-                    foreach (Association2.TransferSyntaxItem offered in OfferedSyntaxItems)
+                    foreach (AssociationBase.TransferSyntaxItem offered in OfferedSyntaxItems)
                     {
                         DicomLogger.LogEntry(stream, phase, LogLevel.DETAILED, "      Transfer Syntax=" + DicomUid.ToUidString(offered.Value));
                         length += offered.Write(stream, phase);

@@ -18,12 +18,12 @@ public class DicomContextCollection : KeyedCollection<byte, DicomContext>
 	/// <summary>
 	/// User information shared by the presentation contexts
 	/// </summary>
-	internal Association2.UserInformation Syntaxes;
+	internal AssociationBase.UserInformation Syntaxes;
 
 	/// <summary>
 	/// Create collection
 	/// </summary>
-	internal DicomContextCollection() { NextContextId = 1; Syntaxes = new Association2.UserInformation(); }
+	internal DicomContextCollection() { NextContextId = 1; Syntaxes = new AssociationBase.UserInformation(); }
 
 	/// <summary>
 	/// Returns or sets the object tag that can be used for any purpose.
@@ -51,7 +51,7 @@ public class DicomContextCollection : KeyedCollection<byte, DicomContext>
 	public void AddDefaults(string TransferSyntax) {
 		// separateContexts is true here, so starred encodings get contexts of their own for every
 		// object type.
-		foreach (string abstractSyntax in Association2.GetAbstractSyntaxes()) {
+		foreach (string abstractSyntax in AssociationBase.GetAbstractSyntaxes()) {
 			DicomUid uid = DicomUid.FromString(abstractSyntax);
 			this.AddWithSyntaxes(uid, DicomUid.FromString(TransferSyntax), true);
 		}
@@ -90,7 +90,7 @@ public class DicomContextCollection : KeyedCollection<byte, DicomContext>
 		DicomContext context = new DicomContext(32, BufferMode.Low, this.Syntaxes);
 		List<DicomContext> pending = new List<DicomContext>();
 		bool anyShared = false;
-		foreach (string offered in Association2.GetOfferedTransferSyntaxes(abstractSyntax, transferSyntax)) {
+		foreach (string offered in AssociationBase.GetOfferedTransferSyntaxes(abstractSyntax, transferSyntax)) {
 			string syntax = offered;
 			// A leading "*" marks an encoding that may go in a context of its own; that only
 			// happens when separateContexts is set, otherwise the mark is stripped and it joins
@@ -105,7 +105,7 @@ public class DicomContextCollection : KeyedCollection<byte, DicomContext>
 					ContextIdentifier = id
 				};
 				separate.AbstractSyntaxItem.Value = abstractSyntax;
-				var separateItem = new Association2.TransferSyntaxItem () {
+				var separateItem = new AssociationBase.TransferSyntaxItem () {
 					Value = DicomUid.FromString(syntax.Substring(1))
 				};
 				separate.OfferedSyntaxItems.Add(separateItem);
@@ -115,7 +115,7 @@ public class DicomContextCollection : KeyedCollection<byte, DicomContext>
 				if (plain.StartsWith("*", StringComparison.Ordinal)) {
 					plain = plain.Substring(1);
 				}
-				var item = new Association2.TransferSyntaxItem () {
+				var item = new AssociationBase.TransferSyntaxItem () {
 					Value = DicomUid.FromString(plain)
 				};
 				context.OfferedSyntaxItems.Add(item);

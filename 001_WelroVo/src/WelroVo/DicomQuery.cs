@@ -293,7 +293,7 @@ namespace WelroVo
 			{
 				// A C-GET returns instances on the same association, so a storage context is
 				// proposed for every known abstract syntax alongside the query context.
-				foreach (string syntax in Association2.GetAbstractSyntaxes())
+				foreach (string syntax in AssociationBase.GetAbstractSyntaxes())
 				{
 					DicomUid abstractSyntax = DicomUid.FromString(syntax);
 					DicomContext context = association.RequestedContexts.Add(DicomUid.ToUidString(abstractSyntax), TransferSyntaxes);

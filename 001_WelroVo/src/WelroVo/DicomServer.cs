@@ -19,7 +19,7 @@ namespace WelroVo
         /// <summary>
         /// Shared list of open associations; AbortAssociations locks it while walking it.
         /// </summary>
-        internal List<Association2> associations = new List<Association2>();
+        internal List<AssociationBase> associations = new List<AssociationBase>();
         /// <summary>
         /// Keyed by "address:port" as built by M_DescForAddressAndPort.
         /// </summary>
@@ -186,7 +186,7 @@ namespace WelroVo
             // logged and the loop goes on to the rest.
             lock (this.associations)
             {
-                foreach (Association2 association in this.associations)
+                foreach (AssociationBase association in this.associations)
                 {
                     try
                     {

@@ -90,7 +90,7 @@ namespace WelroVo.Internal
 		#endregion
 		#region Internal Methods
 
-		internal uint WriteUserIdentity(Association2 association, ProcessPhase phase)
+		internal uint WriteUserIdentity(AssociationBase association, ProcessPhase phase)
 		{
 			// Level1 is treated as the request form (item type 0x58); any other level writes the
 			// acceptance form (item type 0x59).

@@ -15,9 +15,9 @@ namespace WelroVo.InternalCodecs.JPEG2000
 
 	/// <summary>
 	/// The tier-1 encoder (ITU-T T.800 Annex D): it codes with the same state words, contexts and
-	/// passes that BlockCoder2 decodes, so it lives in that class.
+	/// passes that BlockCoderBase decodes, so it lives in that class.
 	/// </summary>
-	internal class BlockCoder : BlockCoder2
+	internal class BlockCoder : BlockCoderBase
 	{
 		internal BlockCoder(J2K j) : base(j)
 		{
@@ -30,10 +30,10 @@ namespace WelroVo.InternalCodecs.JPEG2000
 		/// Each decoding worker gets its own coder; every block is decoded, whatever the downsample
 		/// and area asked for.
 		/// </summary>
-		internal IBlockCoder MakeOneBlockCoder(int Downsample, Rectangle AreaRequested) => new BlockCoder2(this);
+		internal IBlockCoder MakeOneBlockCoder(int Downsample, Rectangle AreaRequested) => new BlockCoderBase(this);
 	}
 
-	partial class BlockCoder2
+	partial class BlockCoderBase
 	{
 		/// <summary>
 		/// Marks the sample at this row of word n significant, with its sign (true = negative),

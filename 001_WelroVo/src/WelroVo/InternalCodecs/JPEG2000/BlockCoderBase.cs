@@ -2,7 +2,7 @@ using System;
 using System.Drawing;
 
 namespace WelroVo.InternalCodecs.JPEG2000 {
-    partial class BlockCoder2 : IBlockCoder {
+    partial class BlockCoderBase : IBlockCoder {
         /// <summary>
         /// One word per column per stripe. 64 / 4 = 16 stripes plus a margin stripe above and
         /// below, times 66 columns, gives 18 * 66 = 1188; index(64, 16) = 1187 is the last margin
@@ -190,7 +190,7 @@ namespace WelroVo.InternalCodecs.JPEG2000 {
         /// The tables cover x = i / 64 over [0, 2) in 16.16 fixed point. Example: i = 32 gives a
         /// refinement main value of (1.25 - 0.5) * 65536 = 49152.
         /// </summary>
-        static BlockCoder2() {
+        static BlockCoderBase() {
             for(int i = 0; i < 128; i++) {
                 var x = i / 64.0;
                 if(i < 64)
@@ -204,9 +204,9 @@ namespace WelroVo.InternalCodecs.JPEG2000 {
                 SignificanceErrorReductionArrayLastBit[i] = (int)((x * x + 0.5) * 65536.0);
                 SignificanceErrorReductionArrayMainBits[i] = (int)((3 * x - 1.75) * 65536.0);
             }
-        } // static BlockCoder2
+        } // static BlockCoderBase
 
-        internal BlockCoder2(J2K j) => j2k = j;
+        internal BlockCoderBase(J2K j) => j2k = j;
 
 
         public void DecodeOneCodeBlock(CodeBlock d) {

@@ -12,7 +12,7 @@ using WelroVo.Validation;
 /// <summary>
 /// This object represents the association between two Applications
 /// </summary>
-internal abstract class Association2 : DicomStreamBase, IDisposable
+internal abstract class AssociationBase : DicomStreamBase, IDisposable
 {
     private const uint PdvOverhead = 12u;
 
@@ -66,7 +66,7 @@ internal abstract class Association2 : DicomStreamBase, IDisposable
         activeAssociations = associations;
     }
 
-    protected Association2()
+    protected AssociationBase()
     {
         Transport = null;
         ActivePresentationContextId = 1;
@@ -856,7 +856,7 @@ internal abstract class Association2 : DicomStreamBase, IDisposable
             Data = null;
         }
 
-        internal uint Write(Association2 association, ProcessPhase direction)
+        internal uint Write(AssociationBase association, ProcessPhase direction)
         {
             ushort length = 0;
             ushort uidLength = 0;
@@ -894,7 +894,7 @@ internal abstract class Association2 : DicomStreamBase, IDisposable
         internal bool ScuRole;
         internal bool ScpRole;
 
-        internal uint Write(Association2 association, ProcessPhase direction)
+        internal uint Write(AssociationBase association, ProcessPhase direction)
         {
             ushort length = 0;
             ushort uidLength = 0;
@@ -1153,7 +1153,7 @@ internal abstract class Association2 : DicomStreamBase, IDisposable
             return clone;
         }
 
-        internal uint Write(Association2 association, ProcessPhase direction)
+        internal uint Write(AssociationBase association, ProcessPhase direction)
         {
             uint num = 0u;
             ItemHeader header = new ItemHeader
@@ -1269,7 +1269,7 @@ internal abstract class Association2 : DicomStreamBase, IDisposable
             PduType = pduType;
         }
 
-        internal uint Write(Association2 association, ProcessPhase direction)
+        internal uint Write(AssociationBase association, ProcessPhase direction)
         {
             uint result;
             lock (association.GetLock(direction))
@@ -1411,7 +1411,7 @@ internal abstract class Association2 : DicomStreamBase, IDisposable
         internal byte Result;
         internal byte Source;
 
-        internal uint Write(Association2 association, ProcessPhase direction)
+        internal uint Write(AssociationBase association, ProcessPhase direction)
         {
             uint result;
             lock (association)
@@ -1431,7 +1431,7 @@ internal abstract class Association2 : DicomStreamBase, IDisposable
     {
         internal byte PduType;
 
-        internal uint Write(Association2 association, ProcessPhase direction)
+        internal uint Write(AssociationBase association, ProcessPhase direction)
         {
             uint result;
             lock (association.GetLock(direction))
@@ -1453,7 +1453,7 @@ internal abstract class Association2 : DicomStreamBase, IDisposable
 
         internal byte Source;
 
-        internal uint Write(Association2 association, ProcessPhase direction)
+        internal uint Write(AssociationBase association, ProcessPhase direction)
         {
             uint result;
             lock (association.GetLock(direction))
