@@ -7,7 +7,7 @@ using Xunit;
 namespace WelroVo.Tests;
 
 /// <summary>
-/// Issue 4, JPEG 2000: lossless and lossy both ways, codestreams of OpenJPEG (Debian
+/// JPEG 2000: lossless and lossy both ways, codestreams of OpenJPEG (Debian
 /// libopenjp2-tools) decoded, JP2/J2K import and export.
 /// </summary>
 public class Jpeg2000Tests

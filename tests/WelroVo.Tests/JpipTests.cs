@@ -7,7 +7,7 @@ using Xunit;
 namespace WelroVo.Tests;
 
 /// <summary>
-/// Issue 4, JPIP: pixel data referenced by URL (.94) and fetched from the loopback stand-in
+/// JPIP: pixel data referenced by URL (.94) and fetched from the loopback stand-in
 /// server in stubs/jpip-server (python3), which serves a codestream from opj_compress -SOP.
 /// </summary>
 public class JpipTests
@@ -47,7 +47,7 @@ public class JpipTests
         }
     }
 
-    /// <summary>Issue 24: a provider URL that holds a query (target=UID) gets the request joined with "&".</summary>
+    /// <summary>A provider URL that holds a query (target=UID) gets the request joined with "&".</summary>
     [Fact]
     public void JpipReferenced_ProviderUrlWithAQuery_DecodesThroughTheServer()
     {

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace WelroVo.Tests
 {
-    // Licensing (issue 10): every activation is refused by the stand-in in stubs/licence-server,
+    // Licensing: every activation is refused by the stand-in in stubs/licence-server,
     // so no licence ever exists and the licence checks stay in force.
     public class LicenceTests
     {

@@ -9,7 +9,7 @@ using LogLevel = WelroVo.Enums.LogLevel;
 
 namespace WelroVo.Tests
 {
-    // Logging, global settings and the config file (issue 10).
+    // Logging, global settings and the config file.
     public class LoggingTests
     {
         sealed class ListLogger : ILogger

@@ -6,7 +6,7 @@ using Xunit;
 namespace WelroVo.Tests;
 
 /// <summary>
-/// Issue 5: frames rendered to bitmaps (window/level, LUTs, colour, overlays, presentation
+/// Frames rendered to bitmaps (window/level, LUTs, colour, overlays, presentation
 /// states), export, print/sub images, import of pictures and DICOMDIR icons.
 /// </summary>
 public class RenderingTests

@@ -6,7 +6,7 @@ using Xunit;
 namespace WelroVo.Tests;
 
 /// <summary>
-/// Issue 4, video: MPEG-2 import keeps the stream, export gives it back, and frames decode through
+/// Video: MPEG-2 import keeps the stream, export gives it back, and frames decode through
 /// the stand-in adapter in stubs/video-adapter (Debian ffmpeg).
 /// </summary>
 public class VideoTests
@@ -28,7 +28,7 @@ public class VideoTests
         Assert.Equal(frames[..(64 * 48 * 3)], Jpeg2000Tests.Frame(ds));
     }
 
-    /// <summary>Issue 22: a 3-frame image exported to MP4 and animated GIF reads back as 3 frames of its size.</summary>
+    /// <summary>A 3-frame image exported to MP4 and animated GIF reads back as 3 frames of its size.</summary>
     [Fact]
     public void MultiFrameImage_ExportsToMp4AndAnimatedGif()
     {
