@@ -6,9 +6,9 @@ using System.IO.Compression;
 /// Reader over a caller-supplied stream; the length is reported only when knownLength says it can
 /// be trusted.
 /// </summary>
-internal class ca : j
+internal class StreamSourceReader : j
 {
-    internal ca(Stream stream, bool flag, q mode, bool knownLength, Func<int, Stream> streamFactory = null, long offset = 0) : base(mode)
+    internal StreamSourceReader(Stream stream, bool flag, q mode, bool knownLength, Func<int, Stream> streamFactory = null, long offset = 0) : base(mode)
     {
         yd = stream;
         qh = knownLength;

@@ -4,9 +4,9 @@ using System.IO;
 /// <summary>
 /// Reader with no data source: it is always empty and cannot seek or copy.
 /// </summary>
-internal class b9 : j
+internal class EmptySourceReader : j
 {
-    internal b9() : base(global::q.d)
+    internal EmptySourceReader() : base(global::q.d)
     {
         // Explicit VR little endian is fixed here because there are no bytes to detect it from.
         f = true;
