@@ -190,10 +190,10 @@ public class WebClientTests
     public void TestClient2_StartsAndStopsAtTheReadCheck()
     {
         string dir = Directory.CreateTempSubdirectory("testclient2-").FullName;
-        Process.Start("dump2dcm", new[] { "--write-file", "--write-xfer-little", Path.Combine(Repo(), "002_TestClient2", "1.dump"), Path.Combine(dir, "1.dcm") }).WaitForExit();
+        Process.Start("dump2dcm", new[] { "--write-file", "--write-xfer-little", Path.Combine(Repo(), "TestClient2", "1.dump"), Path.Combine(dir, "1.dcm") }).WaitForExit();
         Assert.True(File.Exists(Path.Combine(dir, "1.dcm")));
 
-        string project = Path.Combine(Repo(), "002_TestClient2", "TestClient2.csproj");
+        string project = Path.Combine(Repo(), "TestClient2", "TestClient2.csproj");
         var info = new ProcessStartInfo("dotnet") { WorkingDirectory = dir, RedirectStandardError = true, RedirectStandardOutput = true, RedirectStandardInput = true };
         foreach (var argument in new[] { "run", "--project", project })
             info.ArgumentList.Add(argument);
