@@ -14,9 +14,9 @@ internal static partial class DicomMediaUtilities
     /// The name is matched case-insensitively and must not have a leading dot. An unknown name
     /// throws DicomException 554.
     /// </summary>
-    internal static ImageFormat GetImageFormat(string A_0)
+    internal static ImageFormat GetImageFormat(string name)
     {
-        switch (A_0.ToLower())
+        switch (name.ToLower())
         {
             case "bmp":
                 return ImageFormat.Bmp;
@@ -40,59 +40,59 @@ internal static partial class DicomMediaUtilities
                 return ImageFormat.Tiff;
         }
 
-        throw new DicomException(554, A_0);
+        throw new DicomException(554, name);
     }
 
-    internal static T[] CreateArray<T>(long A_0)
+    internal static T[] CreateArray<T>(long length)
     {
-        return new T[A_0];
+        return new T[length];
     }
 
-    internal static byte[] CreateByteArray(long A_0)
+    internal static byte[] CreateByteArray(long length)
     {
-        return CreateArray<byte>(A_0);
+        return CreateArray<byte>(length);
     }
 
-    internal static short[] CreateInt16Array(long A_0)
+    internal static short[] CreateInt16Array(long length)
     {
-        return CreateArray<short>(A_0);
+        return CreateArray<short>(length);
     }
-    internal static ushort[] CreateUInt16Array(long A_0)
+    internal static ushort[] CreateUInt16Array(long length)
     {
-        return CreateArray<ushort>(A_0);
+        return CreateArray<ushort>(length);
     }
-    internal static float[] CreateSingleArray(long A_0)
+    internal static float[] CreateSingleArray(long length)
     {
-        return CreateArray<float>(A_0);
+        return CreateArray<float>(length);
     }
-    internal static uint[] CreateUInt32Array(long A_0)
+    internal static uint[] CreateUInt32Array(long length)
     {
-        return CreateArray<uint>(A_0);
+        return CreateArray<uint>(length);
     }
-    internal static int[] CreateInt32Array(long A_0)
+    internal static int[] CreateInt32Array(long length)
     {
-        return CreateArray<int>(A_0);
+        return CreateArray<int>(length);
     }
 
-    internal static string NormalizeNumericString(string A_0)
+    internal static string NormalizeNumericString(string value)
     {
         // Any character other than a digit or dot becomes '1', so the length is kept: "1.2a3"
         // becomes "1.213".
-        A_0 = Regex.Replace(A_0, "[^0-9.]", "1");
+        value = Regex.Replace(value, "[^0-9.]", "1");
 
         // Runs of dots collapse to one, so no component is empty.
-        A_0 = Regex.Replace(A_0, "\\.+", ".");
+        value = Regex.Replace(value, "\\.+", ".");
         // Leading zeros after a dot are dropped while the last character of that component is
         // kept: "1.007.0" becomes "1.7.0".
-        A_0 = Regex.Replace(A_0, "\\.0+([^\\.])", ".$1");
+        value = Regex.Replace(value, "\\.0+([^\\.])", ".$1");
 
         // The loop drops one trailing character at a time until TryProcess accepts the value, so
         // the result is the longest accepted prefix of the cleaned string.
-        while (!TryProcess(DicomUid.FromString(A_0)))
+        while (!TryProcess(DicomUid.FromString(value)))
         {
-            A_0 = A_0.Substring(0, A_0.Length - 1);
+            value = value.Substring(0, value.Length - 1);
         }
-        return A_0;
+        return value;
     }
 
     internal static int GetMinutesSince2000()
@@ -102,153 +102,153 @@ internal static partial class DicomMediaUtilities
     }
 
     /// <summary>
-    /// A_1 == 1 means one byte per channel, so channels 0 and 2 of each 3-byte pixel are swapped.
+    /// bytesPerSample == 1 means one byte per channel, so channels 0 and 2 of each 3-byte pixel are swapped.
     /// Any other value means two bytes per channel, and the 2-byte words at offsets 0 and 4 of each
-    /// 6-byte pixel are swapped. A trailing partial pixel within A_2 bytes is left as it is.
+    /// 6-byte pixel are swapped. A trailing partial pixel within length bytes is left as it is.
     /// </summary>
-    internal static void SwapChannelOrder(byte[] A_0, int A_1, int A_2)
+    internal static void SwapChannelOrder(byte[] buffer, int bytesPerSample, int length)
     {
-        if (A_1 == 1)
+        if (bytesPerSample == 1)
         {
-            for (int i = 0; i < A_2 - 2; i += 3)
+            for (int i = 0; i < length - 2; i += 3)
             {
-                byte b = A_0[i + 2];
-                A_0[i + 2] = A_0[i];
-                A_0[i] = b;
+                byte b = buffer[i + 2];
+                buffer[i + 2] = buffer[i];
+                buffer[i] = b;
             }
             return;
         }
 
-        for (int j = 0; j < A_2 - 5; j += 6)
+        for (int j = 0; j < length - 5; j += 6)
         {
-            byte b1 = A_0[j + 4];
-            byte b2 = A_0[j + 5];
-            A_0[j + 4] = A_0[j];
-            A_0[j + 5] = A_0[j + 1];
-            A_0[j] = b1;
-            A_0[j + 1] = b2;
+            byte b1 = buffer[j + 4];
+            byte b2 = buffer[j + 5];
+            buffer[j + 4] = buffer[j];
+            buffer[j + 5] = buffer[j + 1];
+            buffer[j] = b1;
+            buffer[j + 1] = b2;
         }
     }
 
-    public static PointF[] GetCornerPoints(this RectangleF A_0)
+    public static PointF[] GetCornerPoints(this RectangleF rect)
     {
         return new PointF[4]
         {
-            A_0.Location,
-            new PointF(A_0.Right, A_0.Top),
-            new PointF(A_0.Right, A_0.Bottom),
-            new PointF(A_0.Left, A_0.Bottom)
+            rect.Location,
+            new PointF(rect.Right, rect.Top),
+            new PointF(rect.Right, rect.Bottom),
+            new PointF(rect.Left, rect.Bottom)
         };
     }
-    public static Point GetBottomRight(this Rectangle A_0)
+    public static Point GetBottomRight(this Rectangle rect)
     {
-        return new Point(A_0.Right, A_0.Bottom);
+        return new Point(rect.Right, rect.Bottom);
     }
-    public static PointF GetBottomRightF(this RectangleF A_0)
+    public static PointF GetBottomRightF(this RectangleF rect)
     {
-        return new PointF(A_0.Right, A_0.Bottom);
+        return new PointF(rect.Right, rect.Bottom);
     }
-    public static byte ClampToByte(int A_0)
+    public static byte ClampToByte(int value)
     {
-        if (A_0 < 0)
+        if (value < 0)
         {
             return 0;
         }
 
-        if (A_0 > 255)
+        if (value > 255)
         {
             return byte.MaxValue;
         }
 
-        return (byte)A_0;
+        return (byte)value;
     }
-    public static DicomUid MapWorklistUid(DicomUid A_0)
+    public static DicomUid MapWorklistUid(DicomUid uid)
     {
         // Matching is by prefix, so any UID that begins with the General Purpose Worklist UID maps
         // to it.
-        if (DicomUid.ToUidString(A_0).StartsWith((string)WelroVo.UIDs.MetaSOPClasses.GeneralPurposeWorklist))
+        if (DicomUid.ToUidString(uid).StartsWith((string)WelroVo.UIDs.MetaSOPClasses.GeneralPurposeWorklist))
         {
             return DicomUid.FromString(WelroVo.UIDs.MetaSOPClasses.GeneralPurposeWorklist.Value);
         }
 
-        return A_0;
+        return uid;
     }
     /// <summary>
     /// The casts truncate toward zero, so -1.7 becomes -1, not -2.
     /// </summary>
-    public static Point TruncatePoint(PointF A_0)
+    public static Point TruncatePoint(PointF point)
     {
-        return new Point((int)A_0.X, (int)A_0.Y);
+        return new Point((int)point.X, (int)point.Y);
     }
-    public static Size TruncateSize(SizeF A_0)
+    public static Size TruncateSize(SizeF size)
     {
-        return new Size((int)A_0.Width, (int)A_0.Height);
+        return new Size((int)size.Width, (int)size.Height);
     }
-    public static Rectangle TruncateRectangle(RectangleF A_0)
+    public static Rectangle TruncateRectangle(RectangleF rect)
     {
-        return new Rectangle((int)A_0.X, (int)A_0.Y, (int)A_0.Width, (int)A_0.Height);
+        return new Rectangle((int)rect.X, (int)rect.Y, (int)rect.Width, (int)rect.Height);
     }
-    public static Matrix QuantizeMatrix(Matrix A_0, float A_1, int A_2)
+    public static Matrix QuantizeMatrix(Matrix matrix, float sign, int steps)
     {
         float[] array = CreateSingleArray(6);
         for (int i = 0; i < 4; i++)
         {
-            // The linear part is rounded to the nearest 1/A_2 step. With A_2 = 4, 0.3 * 4 = 1.2
+            // The linear part is rounded to the nearest 1/steps step. With steps = 4, 0.3 * 4 = 1.2
             // rounds to 1, which gives 0.25.
-            array[i] = RoundToDigits(A_0.Elements[i] * A_2, 0) / A_2;
+            array[i] = RoundToDigits(matrix.Elements[i] * steps, 0) / steps;
         }
         for (int j = 4; j < 6; j++)
         {
-            // Translations are floored rather than rounded. Because A_1 is applied both inside and
-            // outside the floor, an A_1 of -1 gives the ceiling instead: 2.3 becomes 3 when A_2 =
+            // Translations are floored rather than rounded. Because sign is applied both inside and
+            // outside the floor, a sign of -1 gives the ceiling instead: 2.3 becomes 3 when steps =
             // 1.
-            array[j] = A_1 * (float)Math.Floor((double)(A_1 * A_0.Elements[j] * A_2)) / A_2;
+            array[j] = sign * (float)Math.Floor(sign * matrix.Elements[j] * steps) / steps;
         }
         return new Matrix(array[0], array[1], array[2], array[3], array[4], array[5]);
     }
 
-    public static float RoundToDigits(float A_0, int A_1)
+    public static float RoundToDigits(float value, int digits)
     {
-        return (float)Math.Round((double)A_0, A_1);
+        return (float)Math.Round(value, digits);
     }
 
     /// <summary>
     /// Adding 0.5 and then truncating toward zero rounds negative values up. -1.7 becomes -1.2,
     /// which truncates to -1.
     /// </summary>
-    public static Point RoundPoint(PointF A_0)
+    public static Point RoundPoint(PointF point)
     {
-        return new Point((int)(A_0.X + 0.5f), (int)(A_0.Y + 0.5f));
+        return new Point((int)(point.X + 0.5f), (int)(point.Y + 0.5f));
     }
-    public static Point GetTopLeft(Rectangle A_0)
+    public static Point GetTopLeft(Rectangle rect)
     {
-        return new Point(A_0.X, A_0.Y);
+        return new Point(rect.X, rect.Y);
     }
-    public static PointF GetTopLeftF(RectangleF A_0)
+    public static PointF GetTopLeftF(RectangleF rect)
     {
-        return new PointF(A_0.X, A_0.Y);
+        return new PointF(rect.X, rect.Y);
     }
     /// <summary>
     /// True unless R, G and B are all equal. Alpha is ignored.
     /// </summary>
-    public static bool IsNonGray(Color A_0)
+    public static bool IsNonGray(Color color)
     {
-        if (A_0.R == A_0.G)
+        if (color.R == color.G)
         {
-            return A_0.B != A_0.G;
+            return color.B != color.G;
         }
         return true;
     }
-    public static SizeF ToSizeF(Size A_0)
+    public static SizeF ToSizeF(Size size)
     {
-        return new SizeF(A_0.Width, A_0.Height);
+        return new SizeF(size.Width, size.Height);
     }
 
-    internal static void ValidateInstance(string A_0)
+    internal static void ValidateInstance(string instanceUid)
     {
         List<ValidationException> list = new DicomDataSet
         {
-            InstanceUID = A_0,
+            InstanceUID = instanceUid,
             ValidationOptions = ValidationOptions.All
         }.ValidateAll();
         // Only the first validation failure is thrown.
