@@ -66,7 +66,7 @@ internal class EncapsulatedPixelData : FragmentCodec, FrameReader.IFrameContextP
     }
 
     internal override uint WriteFrame(DicomStreamBase stream, ProcessPhase phase, DicomDataSet dataSet, uint valueLength) {
-        var num = 0U;
+        var written = 0U;
         var fragments = new EmbeddedChunk[dataSet.FrameCount];
         uint[] offsets = null;
         var offsetTableLength = 0U;
@@ -92,11 +92,11 @@ internal class EncapsulatedPixelData : FragmentCodec, FrameReader.IFrameContextP
                 reader.SetEndPosition(tableStart + (dataSet.FrameCount + 2) * 4, phase);
             }
         } else {
-            num += WriteOffsetEntries(stream, phase, offsets, offsetTableLength);
+            written += WriteOffsetEntries(stream, phase, offsets, offsetTableLength);
         }
 
         if(stream.Stage() > 0 || phase == ProcessPhase.Pending) {
-            num += (uint) CompressFrames(stream, dataSet, fragments, offsets, phase == ProcessPhase.Pending);
+            written += (uint) CompressFrames(stream, dataSet, fragments, offsets, phase == ProcessPhase.Pending);
         }
 
         // The current end is saved so writing resumes after the fragments once the table has been
@@ -104,13 +104,13 @@ internal class EncapsulatedPixelData : FragmentCodec, FrameReader.IFrameContextP
         if(mode == BasicOffsetTableHandling.Seek) {
             long end = (uint) stream.GetEncodedLength(phase);
             (stream as DicomReaderBase).SetEndPosition(tableStart, phase);
-            num += WriteOffsetEntries(stream, phase, offsets, offsetTableLength);
+            written += WriteOffsetEntries(stream, phase, offsets, offsetTableLength);
             (stream as DicomReaderBase).SetEndPosition(end, phase);
         }
 
         // 0xE0DD closes the encapsulated sequence and must follow every fragment.
-        num += stream.ReadUInt16Value(phase, 0xE0DD);
-        return num;
+        written += stream.ReadUInt16Value(phase, 0xE0DD);
+        return written;
     }
 
     private long CompressFrames(DicomStreamBase stream, DicomDataSet dataSet, EmbeddedChunk[] fragments, uint[] offsets, bool writeFrames) {
@@ -119,22 +119,22 @@ internal class EncapsulatedPixelData : FragmentCodec, FrameReader.IFrameContextP
         job.Owner = this;
         job.Source = stream;
         job.DataSet = dataSet;
-        var text = job.Source.Counter.SourceSyntax;
-        if(DicomMediaUtilities.IsReservedName(text)) {
+        var sourceSyntax = job.Source.Counter.SourceSyntax;
+        if(DicomMediaUtilities.IsReservedName(sourceSyntax)) {
             job.FragmentCount = 1;
         } else {
             job.FragmentCount = job.DataSet.FrameCount;
         }
 
         var codec = job.Source.Counter.Compressor;
-        object obj;
+        object quality;
         if(codec == null) {
-            obj = null;
+            quality = null;
         } else {
-            obj = codec.Quality(text, job.Source.ExtraValues, job.DataSet);
+            quality = codec.Quality(sourceSyntax, job.Source.ExtraValues, job.DataSet);
         }
 
-        job.Quality = obj;
+        job.Quality = quality;
         var limitBytes = (long) DicomGlobal.GetRegWord("BOT_LIMIT_MB", 4096) * 1048576L;
         var offset = 0L;
         Thread thread = null;
@@ -264,7 +264,7 @@ internal class EncapsulatedPixelData : FragmentCodec, FrameReader.IFrameContextP
     }
 
     internal virtual Stream GetFrameStream(ImageTranscoder transcoder, int frameIndex, object quality, DicomDataSet dataSet, bool concurrent) {
-        Array array = null;
+        Array pixels = null;
         DecodedFrame frame = null;
         DicomDataSet dicomDataSet;
         // When source and target syntax match and no transcode is required, the existing fragment
@@ -289,26 +289,26 @@ internal class EncapsulatedPixelData : FragmentCodec, FrameReader.IFrameContextP
         if(dataSet.Planes > 1 && dataSet.PlanarConfig == 1 && transcoder.Compressor.NeedsPlanarConfigTransform) {
             var pixelData = ConvertFrame(frameIndex + 1, dicomDataSet, null, true).GetBytes();
             var imgSize = dataSet.Size;
-            var num = imgSize.Width;
+            var width = imgSize.Width;
             imgSize = dataSet.Size;
-            var num3 = num * imgSize.Height;
-            var interleaved = DicomMediaUtilities.CreateByteArray((long) (num3 * 3));
-            for(var j = 0 ; j < num3 ; j++) {
+            var pixelCount = width * imgSize.Height;
+            var interleaved = DicomMediaUtilities.CreateByteArray(pixelCount * 3);
+            for(var j = 0 ; j < pixelCount ; j++) {
                 interleaved[j * 3] = pixelData[j];
-                interleaved[j * 3 + 1] = pixelData[num3 + j];
-                interleaved[j * 3 + 2] = pixelData[num3 * 2 + j];
+                interleaved[j * 3 + 1] = pixelData[pixelCount + j];
+                interleaved[j * 3 + 2] = pixelData[pixelCount * 2 + j];
             }
 
-            array = interleaved;
+            pixels = interleaved;
         } else {
             frame = DispatchFrame(frameIndex + 1, dicomDataSet, (PixelRequest) null, concurrent);
-            array = frame.GetArray();
+            pixels = frame.GetArray();
         }
 
         // A mask of all ones would leave every value unchanged, so masking is skipped in that
         // case.
         if(context.Padding != uint.MaxValue) {
-            ApplyMask(array);
+            ApplyMask(pixels);
         }
 
         Stream stream;
@@ -317,7 +317,7 @@ internal class EncapsulatedPixelData : FragmentCodec, FrameReader.IFrameContextP
         } else {
             // The initial capacity assumes compressed output of about a third of the input size;
             // the stream grows if more is needed.
-            stream = new MemoryStream(array.Length / 3);
+            stream = new MemoryStream(pixels.Length / 3);
         }
 
         using(var renderer = new ImageRenderer(dicomDataSet)) {
@@ -328,7 +328,7 @@ internal class EncapsulatedPixelData : FragmentCodec, FrameReader.IFrameContextP
                 writeBehaviours = new WriteBehaviours();
             }
 
-            var data = new CompressionArguments(ImageRenderer.ExtractDataSet(renderer), dataSet, array, stream, transcoder.SourceSyntax, quality, writeBehaviours);
+            var data = new CompressionArguments(ImageRenderer.ExtractDataSet(renderer), dataSet, pixels, stream, transcoder.SourceSyntax, quality, writeBehaviours);
             transcoder.Compressor.Compress(data);
         }
 

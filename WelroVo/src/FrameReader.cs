@@ -436,30 +436,30 @@ internal abstract class FrameReader : IDisposable
 
   internal static DecodedFrame PackBytes( uint length, DecodedFrame source, DicomDataSet dataSet )
   {
-    byte[] numArray = source.GetBytes();
+    byte[] sourceBytes = source.GetBytes();
     PixelBuffer<byte> buffer = new PixelBuffer<byte>( length );
     byte[] data = buffer.Data;
-    int num1 = 0;
-    int num2 = 0;
-    uint num3 = 0;
+    int sourceIndex = 0;
+    int targetIndex = 0;
+    uint group = 0;
     // Each 6-byte group of the source yields 4 output bytes, taken from offsets 0, 3, 1, 2. The
     // loop runs length/4 times, so the source must hold at least (length/4)*6 bytes. For example,
     // length 8 reads 12 source bytes.
-    while ( num3 < length / 4U )
+    while ( group < length / 4U )
     {
-      data[num2++] = numArray[num1];
-      data[num2++] = numArray[num1 + 3];
-      data[num2++] = numArray[num1 + 1];
-      data[num2++] = numArray[num1 + 2];
-      num1 += 6;
-      ++num3;
+      data[targetIndex++] = sourceBytes[sourceIndex];
+      data[targetIndex++] = sourceBytes[sourceIndex + 3];
+      data[targetIndex++] = sourceBytes[sourceIndex + 1];
+      data[targetIndex++] = sourceBytes[sourceIndex + 2];
+      sourceIndex += 6;
+      ++group;
     }
     return new DecodedFrame( buffer, dataSet );
   }
 
   internal DecodedFrame PackBits( int frameNumber, uint totalLength, DecodedFrame source, DicomDataSet dataSet, ref int framesDone, ref PixelBuffer<byte> buffer )
   {
-    byte[] numArray = source.GetBytes();
+    byte[] sourceBytes = source.GetBytes();
     // All frame tasks share one packed buffer and OR bits into it, so the writes are serialised.
     // The buffer is created by whichever task arrives first.
     lock ( this )
@@ -481,7 +481,7 @@ internal abstract class FrameReader : IDisposable
       {
         int byteIndex = ( bitOffset + index ) * bitsAllocated / 8;
         int shift = bitOffset + index - byteIndex * 8;
-        data[byteIndex] |= (byte) ( ( numArray[index] & mask ) << shift );
+        data[byteIndex] |= (byte) ( ( sourceBytes[index] & mask ) << shift );
       }
     }
     // Only the task whose increment reaches FrameCount returns the whole packed buffer. Every

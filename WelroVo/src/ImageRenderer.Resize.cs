@@ -67,15 +67,15 @@ internal partial class ImageRenderer : IDisposable
         else if (scaleMode == ScaleMode.doLabelScaleImage || scaleMode == ScaleMode.Unspecified)
         {
             matrix = this.ComputeTransform(size, false, new StretchModes?(StretchModes.NoStretch), new float?(1f), null, Point.Empty, false);
-            Rectangle rectangle2 = new Rectangle(origin, size);
+            Rectangle sourceRect = new Rectangle(origin, size);
             matrix.Scale(scale, scale);
-            rectangle = MatrixExtensions.TransformRectangle(matrix, rectangle2, true);
+            rectangle = MatrixExtensions.TransformRectangle(matrix, sourceRect, true);
         }
         else
         {
             throw new DicomException(521, scaleMode.ToString());
         }
-        Size size2 = rectangle.Size;
+        Size outputSize = rectangle.Size;
         // Shifts the transform so the top-left of the output rectangle lands at the buffer origin
         // (0,0).
         matrix.Translate((float)(-rectangle.X), (float)(-rectangle.Y), MatrixOrder.Append);
@@ -84,27 +84,22 @@ internal partial class ImageRenderer : IDisposable
         dicomDataSet.SetUShort(Keyword.Rows, (ushort)rectangle.Height);
         dicomDataSet.SetUShort(Keyword.Columns, (ushort)rectangle.Width);
         dicomDataSet.SetString(Keyword.PhotometricInterpretation, this.GetPhotometricInterpretation());
-        int num = this.GetByteCount * dicomDataSet.Planes;
+        int bytesPerPixel = this.GetByteCount * dicomDataSet.Planes;
         // Example: a 200x100 output with 2 bytes per sample and 1 plane needs 200*100*2 = 40000
         // bytes.
-        long num2 = size2.Width * size2.Height * num;
-        byte[] array = DicomMediaUtilities.CreateByteArray(num2);
+        long bufferLength = outputSize.Width * outputSize.Height * bytesPerPixel;
+        byte[] array = DicomMediaUtilities.CreateByteArray(bufferLength);
         if (this.DataSet.EffectivePhotometricInterpretation.StartsWith("YBR") && !this.DataSet.EffectivePhotometricInterpretation.EndsWith("RCT"))
         {
-            int num3 = 0;
+            int offset = 0;
             // Steps one three-byte pixel at a time, writing bytes 1 and 2, so the buffer length is
             // assumed to be a multiple of three.
-            while ((long)num3 < num2)
+            while (offset < bufferLength)
             {
-                byte[] array2 = array;
-                int num4 = num3 + 1;
-                byte[] array3 = array;
-                int num5 = num3 + 2;
                 // Chroma channels are preset to 128, the neutral midpoint, so the empty YBR buffer
                 // decodes as grey rather than green; luma stays 0.
-                byte b = 128;
-                array3[num5] = (array2[num4] = b);
-                num3 += 3;
+                array[offset + 2] = (array[offset + 1] = 128);
+                offset += 3;
             }
         }
         dicomDataSet.Add(new DicomAttribute(Keyword.PixelData, array, dicomDataSet));
@@ -112,11 +107,11 @@ internal partial class ImageRenderer : IDisposable
         dicomDataSet.SetString(Keyword.SOPInstanceUID, DicomGlobal.NewUID());
         dicomDataSet.NormalizeFrameGroups(frame);
         Point point = new Point(0, 0);
-        Rectangle rectangle3 = new Rectangle(point, size2);
-        int num6 = Convert.ToInt32(this.DataSet[Keyword.BitsAllocated].Value);
+        Rectangle outputRect = new Rectangle(point, outputSize);
+        int bitsAllocated = Convert.ToInt32(this.DataSet[Keyword.BitsAllocated].Value);
         // The selected source frame is rendered through the matrix straight into the new pixel
         // array, using a stride of output width times bytes per pixel.
-        this.RenderPixels(array, (ushort[])null, rectangle3, DrawType.UNCHANGED, matrix, rectangle3, rectangle.Width * num, num, num6, (IList<Color>)null, true, PixelBufferKind.Fourth, frame, true, false, false);
+        this.RenderPixels(array, (ushort[])null, outputRect, DrawType.UNCHANGED, matrix, outputRect, rectangle.Width * bytesPerPixel, bytesPerPixel, bitsAllocated, (IList<Color>)null, true, PixelBufferKind.Fourth, frame, true, false, false);
         // When mask subtraction applies, the result can be negative, so the pixel representation
         // is marked as signed.
         if (this.GetMaskRange(frame) != null)
@@ -199,24 +194,24 @@ internal partial class ImageRenderer : IDisposable
             return null;
         }
         DicomMaskRange dicomMaskRange = null;
-        DicomMaskRange[] array = this.GetMaskRanges();
-        int num2 = 0;
-        while (num2 < array.Length)
+        DicomMaskRange[] ranges = this.GetMaskRanges();
+        int index = 0;
+        while (index < ranges.Length)
         {
-            DicomMaskRange dicomMaskRange2 = array[num2];
+            DicomMaskRange range = ranges[index];
             // Ranges with the default mode are skipped, and the first matching range is copied so
             // per-frame edits leave the cache untouched.
-            if (dicomMaskRange2.Mode != default(MaskMode))
+            if (range.Mode != default(MaskMode))
             {
                 // A range with no applicable frames applies to every frame; otherwise only frames
                 // between its minimum and maximum match.
-                if (dicomMaskRange2.ApplicableFrames == null || (frame >= dicomMaskRange2.ApplicableFrames.Min() && frame <= dicomMaskRange2.ApplicableFrames.Max()))
+                if (range.ApplicableFrames == null || (frame >= range.ApplicableFrames.Min() && frame <= range.ApplicableFrames.Max()))
                 {
-                    dicomMaskRange = (dicomMaskRange2.Clone() as DicomMaskRange);
+                    dicomMaskRange = (range.Clone() as DicomMaskRange);
                     break;
                 }
             }
-            num2++;
+            index++;
         }
         if (dicomMaskRange == null)
         {
@@ -237,34 +232,34 @@ internal partial class ImageRenderer : IDisposable
         if (dicomDataSet != null && dicomDataSet[Keyword.MaskSubPixelShift].ExistsWithValue)
         {
             object subtractionItemId = dicomDataSet.Value(Keyword.SubtractionItemID);
-            float[] array2 = dicomDataSet[Keyword.MaskSubPixelShift].Value as float[];
-            if (array2.Count<float>() == 2)
+            float[] shift = dicomDataSet[Keyword.MaskSubPixelShift].Value as float[];
+            if (shift.Count<float>() == 2)
             {
                 // A shift entry without a subtraction item ID applies to any range; otherwise the
                 // IDs must match.
                 if (subtractionItemId == null || int.Parse(subtractionItemId.ToString()) == dicomMaskRange.SubtractionItemId)
                 {
-                    dicomMaskRange.MaskShift = new PointF(array2[0], array2[1]);
+                    dicomMaskRange.MaskShift = new PointF(shift[0], shift[1]);
                 }
             }
         }
-        int num3;
-        int num4;
+        int firstContrastFrame;
+        int contrastWindow;
         if (DicomGlobal.GetRegWord("UseNonStandardContrastFrames", 0) > 0)
         {
             // In this setting the contrast window is centred on the frame. Example: 5 contrast
             // frames at frame 10 gives frames 8 to 12.
-            num4 = (int)Math.Round((double)dicomMaskRange.NumberOfContrastFrames / 2.0, MidpointRounding.AwayFromZero);
-            num3 = frame - num4 + 1;
+            contrastWindow = (int)Math.Round((double)dicomMaskRange.NumberOfContrastFrames / 2.0, MidpointRounding.AwayFromZero);
+            firstContrastFrame = frame - contrastWindow + 1;
         }
         else
         {
-            num4 = dicomMaskRange.NumberOfContrastFrames;
-            num3 = frame;
+            contrastWindow = dicomMaskRange.NumberOfContrastFrames;
+            firstContrastFrame = frame;
         }
         // Each contrast frame number is passed through ClampToRange so the window never points
         // outside the image.
-        dicomMaskRange.ContrastFrames = Enumerable.Range(num3, dicomMaskRange.NumberOfContrastFrames).Select(new Func<int, int>(this.ClampToRange)).ToArray<int>();
+        dicomMaskRange.ContrastFrames = Enumerable.Range(firstContrastFrame, dicomMaskRange.NumberOfContrastFrames).Select(new Func<int, int>(this.ClampToRange)).ToArray<int>();
         return dicomMaskRange;
     }
 }

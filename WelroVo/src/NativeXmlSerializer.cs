@@ -162,7 +162,7 @@ internal class NativeXmlSerializer
 		{
 			ushort group = ushort.Parse(xmlAttribute.tag.Substring(0, 4), NumberStyles.AllowHexSpecifier);
 			ushort element = ushort.Parse(xmlAttribute.tag.Substring(4, 4), NumberStyles.AllowHexSpecifier);
-			string text = xmlAttribute.vr;
+			string vr = xmlAttribute.vr;
 			object value = null;
 			if (!string.IsNullOrEmpty(xmlAttribute.privateCreator))
 			{
@@ -188,13 +188,13 @@ internal class NativeXmlSerializer
 			// either keeps the VR given with it.
 			if (xmlAttribute.InlineBinary != null)
 			{
-				dataSet.Add(new global::WelroVo.DicomAttribute((Keyword)global::WelroVo.DicomAttribute.CombineTag(group, element), xmlAttribute.InlineBinary, text, dataSet));
+				dataSet.Add(new global::WelroVo.DicomAttribute((Keyword)global::WelroVo.DicomAttribute.CombineTag(group, element), xmlAttribute.InlineBinary, vr, dataSet));
 			}
 			else if (xmlAttribute.BulkData != null && !string.IsNullOrEmpty(xmlAttribute.BulkData.uri))
 			{
 				dataSet.Add(new global::WelroVo.DicomAttribute(group, element, dataSet)
 				{
-					VR = text,
+					VR = vr,
 					BulkDataUri = xmlAttribute.BulkData.uri
 				});
 			}
@@ -204,34 +204,34 @@ internal class NativeXmlSerializer
 				// PersonNames is read as a string array whatever its VR.
 				if (xmlAttribute.PersonNames.Count > 0)
 				{
-					string[] array = new string[xmlAttribute.PersonNames.Count];
+					string[] names = new string[xmlAttribute.PersonNames.Count];
 					foreach (global::WelroVo.DicomWeb.Formatters.PersonName personName in xmlAttribute.PersonNames)
 					{
-						string text2 = "";
-						string text3 = "";
-						string text4 = "";
+						string alphabetic = "";
+						string ideographic = "";
+						string phonetic = "";
 						if (personName.Alphabetic != null)
 						{
-							text2 = personName.Alphabetic.DicomName();
+							alphabetic = personName.Alphabetic.DicomName();
 						}
 						if (personName.Ideographic != null)
 						{
-							text3 = personName.Ideographic.DicomName();
+							ideographic = personName.Ideographic.DicomName();
 						}
 						if (personName.Phonetic != null)
 						{
-							text4 = personName.Phonetic.DicomName();
+							phonetic = personName.Phonetic.DicomName();
 						}
 						// Trailing '=' are trimmed so that a name with only an alphabetic part
 						// comes back as "Smith" rather than "Smith==".
-						array[NativeXmlSerializer.GetIndex(personName.number, array.Length)] = (text2 + "=" + text3 + "=" + text4).TrimEnd(new char[]
+						names[NativeXmlSerializer.GetIndex(personName.number, names.Length)] = (alphabetic + "=" + ideographic + "=" + phonetic).TrimEnd(new char[]
 						{
 							'='
 						});
 					}
-					value = array;
+					value = names;
 				}
-				else if (text == "SQ")
+				else if (vr == "SQ")
 				{
 					DicomDataSetCollection dicomDataSetCollection = new DicomDataSetCollection();
 					foreach (global::WelroVo.DicomWeb.Formatters.Item item in xmlAttribute.Items)
@@ -244,7 +244,7 @@ internal class NativeXmlSerializer
 				}
 				else if (xmlAttribute.Values.Count > 0)
 				{
-					if (text == "OW")
+					if (vr == "OW")
 					{
 						ushort[] words = new ushort[xmlAttribute.Values.Count];
 						foreach (global::WelroVo.DicomWeb.Formatters.Value xmlValue in xmlAttribute.Values)
@@ -253,7 +253,7 @@ internal class NativeXmlSerializer
 						}
 						value = words;
 					}
-					else if (text == "OB")
+					else if (vr == "OB")
 					{
 						byte[] bytes = new byte[xmlAttribute.Values.Count];
 						foreach (global::WelroVo.DicomWeb.Formatters.Value xmlValue in xmlAttribute.Values)
@@ -262,7 +262,7 @@ internal class NativeXmlSerializer
 						}
 						value = bytes;
 					}
-					else if (text == "AT")
+					else if (vr == "AT")
 					{
 						// AT values are eight hex digits, group then element, e.g. 00181063.
 						uint[] tags = new uint[xmlAttribute.Values.Count];
@@ -284,7 +284,7 @@ internal class NativeXmlSerializer
 				}
 				// An attribute with no names, items or values is still added with a null value,
 				// which keeps empty elements that were written.
-				dataSet.Add((int)group, (int)element, text, value);
+				dataSet.Add((int)group, (int)element, vr, value);
 			}
 		}
 	}

@@ -4,9 +4,9 @@ using WelroVo.Enums;
 internal class PathSegment {
 	private string baseUri;
 	private int maxInlineLength;
-	public PathSegment(string A_0, int A_1) {
-		this.BaseUri = A_0;
-		this.MaxInlineLength = A_1;
+	public PathSegment(string baseUri, int maxInlineLength) {
+		this.BaseUri = baseUri;
+		this.MaxInlineLength = maxInlineLength;
 	}
 	public string BaseUri {
 		get {
@@ -28,11 +28,11 @@ internal class PathSegment {
 	/// Pixel data always gets a bulk data address; other attributes get one only when their raw
 	/// data is longer than MaxInlineLength.
 	/// </summary>
-	public virtual string GetBulkDataUri(SequencePath A_0) {
-		if (A_0.TargetAttribute.KeywordCode == Keyword.PixelData)
-			return this.BaseUri + A_0.Format("/{1}/{2}/{3}", "/{0:X8}/{1}", "/{0:X8}");
-		if (A_0.TargetAttribute.RawData != null && A_0.TargetAttribute.RawData.Length > this.MaxInlineLength)
-			return this.BaseUri + A_0.Format("/{1}/{2}/{3}", "/{0:X8}/{1}", "/{0:X8}");
+	public virtual string GetBulkDataUri(SequencePath path) {
+		if (path.TargetAttribute.KeywordCode == Keyword.PixelData)
+			return this.BaseUri + path.Format("/{1}/{2}/{3}", "/{0:X8}/{1}", "/{0:X8}");
+		if (path.TargetAttribute.RawData != null && path.TargetAttribute.RawData.Length > this.MaxInlineLength)
+			return this.BaseUri + path.Format("/{1}/{2}/{3}", "/{0:X8}/{1}", "/{0:X8}");
 		// Null means the value stays inline.
 		return null;
 	}
