@@ -138,10 +138,10 @@ internal static partial class DicomMediaUtilities
 		return true;
 	}
 
-	internal static string GetMimeType(string A_0)
+	internal static string GetMimeType(string transferSyntax)
 	{
 		string result;
-		switch (A_0)
+		switch (transferSyntax)
 		{
 		case WelroVo.UIDs.TransferSyntaxes.JPEGBaseline:
 		case WelroVo.UIDs.TransferSyntaxes.JPEGExtended:
