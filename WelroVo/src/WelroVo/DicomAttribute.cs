@@ -178,87 +178,87 @@ namespace WelroVo
 
         #region Method
 
-        internal DicomAttribute(DicomDataSet A_0)
+        internal DicomAttribute(DicomDataSet dataSet)
         {
-            Initialize(A_0);
+            Initialize(dataSet);
         }
 
-        internal DicomAttribute(Keyword A_0, DicomDataSet A_1)
+        internal DicomAttribute(Keyword keyword, DicomDataSet dataSet)
         {
-            LoadElement(A_0, A_1);
+            LoadElement(keyword, dataSet);
         }
 
-        internal DicomAttribute(ushort A_0, ushort A_1, DicomDataSet A_2)
+        internal DicomAttribute(ushort group, ushort element, DicomDataSet dataSet)
         {
-            LoadElement(A_0, A_1, A_2);
+            LoadElement(group, element, dataSet);
         }
 
-        internal DicomAttribute(DicomDataSet A_0, FrameReader A_1)
+        internal DicomAttribute(DicomDataSet dataSet, FrameReader pixelData)
         {
-            LoadElement(WelroVo.Enums.Keyword.PixelData, A_0, A_1);
+            LoadElement(WelroVo.Enums.Keyword.PixelData, dataSet, pixelData);
         }
 
-        internal DicomAttribute(ushort A_0, ushort A_1, DicomDataSet A_2, FrameReader A_3)
+        internal DicomAttribute(ushort group, ushort element, DicomDataSet dataSet, FrameReader pixelData)
         {
-            LoadElement(A_0, A_1, A_2, A_3);
+            LoadElement(group, element, dataSet, pixelData);
         }
 
-        internal DicomAttribute(Keyword A_0, string A_1, DicomDataSet A_2)
+        internal DicomAttribute(Keyword keyword, string value, DicomDataSet dataSet)
         {
-            LoadElement(A_0, A_2);
+            LoadElement(keyword, dataSet);
             // The string is stored after the element is loaded, so its VR is known when the text
             // is encoded.
-            SetStringValue(A_1, true);
+            SetStringValue(value, true);
         }
 
-        internal DicomAttribute(Keyword A_0, ushort A_1, DicomDataSet A_2)
+        internal DicomAttribute(Keyword keyword, ushort value, DicomDataSet dataSet)
         {
-            LoadElement(A_0, A_2);
+            LoadElement(keyword, dataSet);
             // Bytes come in machine byte order from BitConverter.
-            SetValueBytes(BitConverter.GetBytes(A_1), false);
+            SetValueBytes(BitConverter.GetBytes(value), false);
         }
 
-        internal DicomAttribute(Keyword A_0, uint A_1, DicomDataSet A_2)
+        internal DicomAttribute(Keyword keyword, uint value, DicomDataSet dataSet)
         {
-            LoadElement(A_0, A_2);
-            SetValueBytes(BitConverter.GetBytes(A_1), false);
+            LoadElement(keyword, dataSet);
+            SetValueBytes(BitConverter.GetBytes(value), false);
         }
 
-        internal DicomAttribute(ushort A_0, ushort A_1, byte[] A_2, DicomDataSet A_3)
+        internal DicomAttribute(ushort group, ushort element, byte[] value, DicomDataSet dataSet)
         {
-            LoadElement(A_0, A_1, A_3);
-            SetValueBytes(A_2, false);
+            LoadElement(group, element, dataSet);
+            SetValueBytes(value, false);
         }
 
-        internal DicomAttribute(Keyword A_0, byte[] A_1, DicomDataSet A_2)
+        internal DicomAttribute(Keyword keyword, byte[] value, DicomDataSet dataSet)
         {
-            LoadElement(A_0, A_2);
-            SetValueBytes(A_1, false);
+            LoadElement(keyword, dataSet);
+            SetValueBytes(value, false);
         }
 
-        internal DicomAttribute(Keyword A_0, IEnumerable<DicomDataSet> A_1, DicomDataSet A_2)
+        internal DicomAttribute(Keyword keyword, IEnumerable<DicomDataSet> items, DicomDataSet dataSet)
         {
-            LoadElement(A_0, A_2);
-            sequence = A_1;
+            LoadElement(keyword, dataSet);
+            sequence = items;
         }
 
-        internal DicomAttribute(Keyword A_0, ushort[] A_1, DicomDataSet A_2)
+        internal DicomAttribute(Keyword keyword, ushort[] values, DicomDataSet dataSet)
         {
-            LoadElement(A_0, A_2);
-            SetValueBytes(DicomMediaUtilities.CopyUShortsToBytes(A_1), false);
+            LoadElement(keyword, dataSet);
+            SetValueBytes(DicomMediaUtilities.CopyUShortsToBytes(values), false);
         }
 
-        internal DicomAttribute(Keyword A_0, byte[] A_1, CVRType A_2, DicomDataSet A_3)
+        internal DicomAttribute(Keyword keyword, byte[] value, CVRType vr, DicomDataSet dataSet)
         {
-            LoadElement(A_0, A_3);
-            SetVRByKeyword(A_0, A_2);
+            LoadElement(keyword, dataSet);
+            SetVRByKeyword(keyword, vr);
 
             // Pixel data goes through a FrameReader that reads it as implicit VR little endian;
             // all other values are stored as raw bytes.
-            if (A_0 == WelroVo.Enums.Keyword.PixelData)
-                pixels = FrameReader.CreateFromSource(A_1, TransferSyntaxes.ImplicitVRLittleEndian, ParentDataSet, false);
+            if (keyword == WelroVo.Enums.Keyword.PixelData)
+                pixels = FrameReader.CreateFromSource(value, TransferSyntaxes.ImplicitVRLittleEndian, ParentDataSet, false);
             else
-                data = A_1;
+                data = value;
         }
 
         /// <summary>
@@ -266,32 +266,32 @@ namespace WelroVo
         /// chosen by the resolved VR. Null or an empty string leaves the attribute flagged empty
         /// with no stored value.
         /// </summary>
-        internal DicomAttribute(ushort A_0, ushort A_1, CVRType A_2, object A_3, DicomDataSet A_4)
+        internal DicomAttribute(ushort group, ushort element, CVRType vr, object value, DicomDataSet dataSet)
         {
-            LoadElement(A_0, A_1, A_4);
-            ResolveVR(A_0, A_1, A_2);
+            LoadElement(group, element, dataSet);
+            ResolveVR(group, element, vr);
 
-            if (A_3 is DicomAttribute)
+            if (value is DicomAttribute)
             {
-                DicomAttribute attribute = A_3 as DicomAttribute;
+                DicomAttribute attribute = value as DicomAttribute;
                 // Raw bytes are copied only when both data sets use the same Specific Character
                 // Set string; otherwise the decoded Value is taken so the text is re-encoded for
                 // this data set.
                 if (VR2.IsString)
-                    A_3 = ParentDataSet.ValidationDataSet[WelroVo.Enums.Keyword.SpecificCharacterSet].String == attribute.ParentDataSet.ValidationDataSet[WelroVo.Enums.Keyword.SpecificCharacterSet].String ? attribute.RawData : attribute.Value;
+                    value = ParentDataSet.ValidationDataSet[WelroVo.Enums.Keyword.SpecificCharacterSet].String == attribute.ParentDataSet.ValidationDataSet[WelroVo.Enums.Keyword.SpecificCharacterSet].String ? attribute.RawData : attribute.Value;
                 else
-                    A_3 = attribute.Value;
+                    value = attribute.Value;
             }
 
-            bool vrCheck = NeedsVrCheck(VR2, A_4);
+            bool vrCheck = NeedsVrCheck(VR2, dataSet);
 
-            if (A_3 == null || A_3 as string == "")
+            if (value == null || value as string == "")
             {
                 IsEmptyValue = true;
                 return;
             }
 
-            IEnumerable items = A_3 is IEnumerable && !(A_3 is string) ? A_3 as IEnumerable : null;
+            IEnumerable items = value is IEnumerable && !(value is string) ? value as IEnumerable : null;
             bool isList = items != null;
 
             bool typeFlag;
@@ -299,43 +299,43 @@ namespace WelroVo
             TypeCode typeCode;
             ParseVrTypeCode(out typeFlag, out typeSize, out typeCode);
 
-            bool rawString = A_3 is byte[] && VR2.IsString;
+            bool rawString = value is byte[] && VR2.IsString;
 
             // A multi-element array is refused when the VR check is off, except for raw string
-            // bytes and the 0x5044 VR, which takes pixel data as a whole.
-            if (isList && !rawString && A_3 is Array && !vrCheck && (A_3 as Array).GetLongLength(0) > 1 && (ushort)VR2 != 0x5044)
+            // bytes and the OB-or-OW (PD) VR, which takes pixel data as a whole.
+            if (isList && !rawString && value is Array && !vrCheck && (value as Array).GetLongLength(0) > 1 && (ushort)VR2 != CVRType.OBorOW)
                 throw new DicomException((DicomStreamBase)null, 18);
 
             // Each case value is the two ASCII letters of the VR packed high byte first, so 0x4353
             // is 'C' (0x43) then 'S' (0x53).
             switch ((ushort)VR2)
             {
-                case 0x4145: // AE
-                case 0x4153: // AS
-                case 0x4353: // CS
-                case 0x4453: // DS
-                case 0x4953: // IS
-                case 0x4C4F: // LO
-                case 0x4C54: // LT
-                case 0x504E: // PN
-                case 0x5348: // SH
-                case 0x5354: // ST
-                case 0x5543: // UC
-                case 0x5549: // UI
-                case 0x5552: // UR
-                case 0x5554: // UT
+                case CVRType.AE:
+                case CVRType.AS:
+                case CVRType.CS:
+                case CVRType.DS:
+                case CVRType.IS:
+                case CVRType.LO:
+                case CVRType.LT:
+                case CVRType.PN:
+                case CVRType.SH:
+                case CVRType.ST:
+                case CVRType.UC:
+                case CVRType.UI:
+                case CVRType.UR:
+                case CVRType.UT:
                     {
                         // Byte arrays for string VRs are taken as already encoded text and stored
                         // without formatting.
                         if (rawString)
                         {
-                            SetValueBytes(A_3 as byte[], true);
+                            SetValueBytes(value as byte[], true);
                             return;
                         }
 
                         if (!isList)
                         {
-                            string single = FormatValue(A_3, VR2.IsText);
+                            string single = FormatValue(value, VR2.IsText);
                             // A value that formats to an empty string marks the attribute empty
                             // instead of storing zero-length text.
                             if (single.Length != 0)
@@ -348,35 +348,35 @@ namespace WelroVo
                         // List items are joined with a backslash, the DICOM multi-value separator;
                         // null items become empty values, so { "A", null, "B" } gives "A\\B" with
                         // an empty middle value.
-                        string text2 = "";
-                        bool data7 = true;
+                        string joined = "";
+                        bool first = true;
                         foreach (object item in items)
                         {
                             string val = item == null ? "" : FormatValue(item, VR2.IsText);
-                            if (!data7)
-                                text2 += "\\";
-                            data7 = false;
+                            if (!first)
+                                joined += "\\";
+                            first = false;
                             // Each item is trimmed before joining, so padding inside one value
                             // cannot end up next to a separator.
-                            text2 += val.Trim();
+                            joined += val.Trim();
                         }
-                        SetStringValue(text2, true);
+                        SetStringValue(joined, true);
                         return;
                     }
 
-                case 0x4441: // DA
-                case 0x4454: // DT
-                case 0x544D: // TM
+                case CVRType.DA:
+                case CVRType.DT:
+                case CVRType.TM:
                     {
                         if (rawString)
                         {
-                            SetValueBytes(A_3 as byte[], true);
+                            SetValueBytes(value as byte[], true);
                             return;
                         }
 
                         if (!isList)
                         {
-                            SetStringValue(DicomMediaUtilities.FormatValue(A_3, VR2), true);
+                            SetStringValue(DicomMediaUtilities.FormatValue(value, VR2), true);
                             return;
                         }
 
@@ -393,37 +393,37 @@ namespace WelroVo
                         return;
                     }
 
-                case 0x4154: // AT
-                case 0x4644: // FD
-                case 0x464C: // FL
-                case 0x4F42: // OB
-                case 0x4F44: // OD
-                case 0x4F46: // OF
-                case 0x4F4C: // OL
-                case 0x4F57: // OW
-                case 0x534C: // SL
-                case 0x5353: // SS
-                case 0x554C: // UL
-                case 0x554E: // UN
-                case 0x5553: // US
-                case 0x5A32:
-                case 0x5A33:
-                case 0x5A35:
+                case CVRType.AT:
+                case CVRType.FD:
+                case CVRType.FL:
+                case CVRType.OB:
+                case CVRType.OD:
+                case CVRType.OF:
+                case CVRType.OL:
+                case CVRType.OW:
+                case CVRType.SL:
+                case CVRType.SS:
+                case CVRType.UL:
+                case CVRType.UN:
+                case CVRType.US:
+                case CVRType.USorSS:
+                case CVRType.USorOW:
+                case CVRType.ProprietaryFive:
                     {
                         int len;
                         // A single scalar counts as one value for validation.
                         if (!isList)
                         {
-                            data = ConvertToBytes(A_3, typeCode, typeFlag);
+                            data = ConvertToBytes(value, typeCode, typeFlag);
                             len = 1;
                         }
-                        else if (A_3 is byte[])
+                        else if (value is byte[])
                         {
                             // For a byte array the count passed to validation is the byte length,
                             // not a count of typed values.
-                            len = (A_3 as byte[]).Length;
+                            len = (value as byte[]).Length;
                             data = DicomMediaUtilities.CreateByteArray(DicomMediaUtilities.RoundUpToEvenFromInt(len));
-                            Array.Copy(A_3 as byte[], data, len);
+                            Array.Copy(value as byte[], data, len);
                         }
                         else
                         {
@@ -432,8 +432,8 @@ namespace WelroVo
                             // Other lists are converted item by item; len counts items, not bytes.
                             foreach (object item in items)
                             {
-                                byte[] data5 = ConvertToBytes(item, typeCode, typeFlag);
-                                stream.Write(data5, 0, data5.Length);
+                                byte[] itemBytes = ConvertToBytes(item, typeCode, typeFlag);
+                                stream.Write(itemBytes, 0, itemBytes.Length);
                                 ++len;
                             }
                             data = stream.ToArray();
@@ -443,26 +443,26 @@ namespace WelroVo
                         // byte, so 5 bytes become 6.
                         if ((data.Length & 1) > 0)
                         {
-                            byte[] val2 = data;
-                            Array.Resize<byte>(ref val2, val2.Length + 1);
-                            data = val2;
+                            byte[] padded = data;
+                            Array.Resize<byte>(ref padded, padded.Length + 1);
+                            data = padded;
                         }
 
-                        ValidateAt(len, null, A_4.ValidationOptions);
+                        ValidateAt(len, null, dataSet.ValidationOptions);
                         return;
                     }
 
-                case 0x5351: // SQ
+                case CVRType.SQ:
                     {
-                        IEnumerable<DicomDataSet> dataSets = A_3 as IEnumerable<DicomDataSet>;
+                        IEnumerable<DicomDataSet> dataSets = value as IEnumerable<DicomDataSet>;
                         // A sequence given as bytes is parsed into item data sets; any other
                         // non-data-set value is rejected.
                         if (dataSets == null)
                         {
-                            byte[] bytes = A_3 as byte[];
+                            byte[] bytes = value as byte[];
                             if (bytes == null)
                                 throw new DicomException((DicomStreamBase)null, 25);
-                            ReadFromBytes(bytes, A_4);
+                            ReadFromBytes(bytes, dataSet);
                             return;
                         }
 
@@ -473,15 +473,15 @@ namespace WelroVo
                         if (collection is null) numItems = 1; else numItems = collection.Count;
 
                         // Query validation allows at most one sequence item.
-                        if (object.Equals(A_4.ValidationOptions, ValidationOptions.Query) && numItems > 1)
+                        if (object.Equals(dataSet.ValidationOptions, ValidationOptions.Query) && numItems > 1)
                             throw new DicomException(600);
                         return;
                     }
 
-                case 0x5044:
+                case CVRType.OBorOW:
                     // Pixel data is wrapped in a FrameReader that reads it as implicit VR little
                     // endian.
-                    pixels = FrameReader.CreateFromSource(A_3, TransferSyntaxes.ImplicitVRLittleEndian, ParentDataSet, true);
+                    pixels = FrameReader.CreateFromSource(value, TransferSyntaxes.ImplicitVRLittleEndian, ParentDataSet, true);
                     return;
 
                 default:
