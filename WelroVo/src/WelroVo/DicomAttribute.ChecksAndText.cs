@@ -14,11 +14,11 @@ namespace WelroVo
         /// <summary>
         /// Checks whether the VR is encoded with a 4 byte length
         /// </summary>
-        /// <param name="A_1">the VR</param>
+        /// <param name="vr">the VR</param>
         /// <returns>true for a 4 byte length, false for a 2 byte length</returns>
-        private bool ValidateVR(CVRType A_1)
+        private bool ValidateVR(CVRType vr)
         {
-            switch (A_1)
+            switch (vr)
             {
                 // These VRs use a 2 byte reserved field followed by a 4 byte length in explicit VR
                 // encoding.
@@ -64,14 +64,14 @@ namespace WelroVo
                 case CVRType.QuestionPair:
                 case CVRType.ImplicitUidCode:
                     DicomLogger.LogMessage(null, LogLevel.WARNING,
-                        "Invalid VR detected - treated as 2 byte - '" + A_1 + "'");
+                        "Invalid VR detected - treated as 2 byte - '" + vr + "'");
                     return false;
 
                 // Any VR not listed above is assumed to use a 4 byte length, so values after it
                 // are still read from the right offset; the warning is the only sign of this.
                 default:
                     DicomLogger.LogMessage(null, LogLevel.WARNING,
-                        "Invalid VR detected - treated as 4 byte - '" + A_1 + "'");
+                        "Invalid VR detected - treated as 4 byte - '" + vr + "'");
                     return true;
             }
         }
@@ -82,19 +82,19 @@ namespace WelroVo
             return CombineTag(_Group, _Element);
         }
 
-        internal static uint CombineTag(ushort A_0, ushort A_1)
+        internal static uint CombineTag(ushort group, ushort element)
         {
             // The group goes in the high 16 bits and the element in the low 16, so group 0x0010
             // with element 0x0020 gives 0x00100020.
-            return ((uint)A_0 << 16) + A_1;
+            return ((uint)group << 16) + element;
         }
         #region validation
-        private bool IsExemptVR(CVRType A_1)
+        private bool IsExemptVR(CVRType vr)
         {
             // When DS and IS are configured to be handled as strings, no VR is exempt.
             if (DicomGlobal.dsAndIsAsStrings) return false;
 
-            switch (A_1)
+            switch (vr)
             {
                 case CVRType.DS:
                 case CVRType.IS:
@@ -104,9 +104,9 @@ namespace WelroVo
             }
         }
 
-        private bool IsShortLengthVR(CVRType A_1)
+        private bool IsShortLengthVR(CVRType vr)
         {
-            switch (A_1)
+            switch (vr)
             {
                 case CVRType.DA:
                 case CVRType.DT:
@@ -121,13 +121,13 @@ namespace WelroVo
         /// <summary>
         /// Checks whether the length read for this attribute can be accepted
         /// </summary>
-        /// <param name="A_2"></param>
+        /// <param name="phase"></param>
         /// <returns></returns>
-        private bool IsValidLength(DicomStreamBase A_0, uint A_1, ProcessPhase A_2)
+        private bool IsValidLength(DicomStreamBase stream, uint length, ProcessPhase phase)
         {
             // Outside the read phase (Unset) the length is acceptable only once pixel storage has been
             // set up for this attribute.
-            if (A_2 != ProcessPhase.Unset) return pixels != null;
+            if (phase != ProcessPhase.Unset) return pixels != null;
 
             // Only a writable Pixel Data element (7FE0,0010) can have its length accepted while
             // reading; every other tag is rejected here.
@@ -137,12 +137,12 @@ namespace WelroVo
 
             // At stage zero, or when icon lengths are not being ignored, any length is accepted
             // for pixel data.
-            if (A_0.Stage() == 0) return true;
-            if (!A_0.ReadBehaviours().IgnoreIconLengths) return true;
+            if (stream.Stage() == 0) return true;
+            if (!stream.ReadBehaviours().IgnoreIconLengths) return true;
 
             // Past stage zero with IgnoreIconLengths set, only the undefined length 0xFFFFFFFF is
             // accepted, so pixel data with an explicit length is refused.
-            return A_1 == uint.MaxValue; // a pixel data tag of undefined length
+            return length == uint.MaxValue; // a pixel data tag of undefined length
         }
 
         /// <summary>
@@ -204,13 +204,13 @@ namespace WelroVo
         /// <summary>
         /// Takes a group/element and returns a string representation of (XXXX,YYYY) of that attribute
         /// </summary>
-        /// <param name="A_0">the attribute</param>
+        /// <param name="tag">the attribute</param>
         /// <returns>the text string</returns>
-        internal static string FormatTag(uint A_0)
+        internal static string FormatTag(uint tag)
         {
             // For 0x00100020 this gives "(0010,0020)"; hex digits are upper case and padded to
             // four.
-            return String.Format("({0:X4},{1:X4})", A_0 >> 16, A_0 & 0xffff);
+            return String.Format("({0:X4},{1:X4})", tag >> 16, tag & 0xffff);
         }
 
         /// <summary>
