@@ -110,7 +110,7 @@ namespace WelroVo
                 object rawData = RawData;
                 // Only on a change from another type to SQ are the stored bytes parsed as a
                 // sequence; setting SQ again leaves the content as it is.
-                if (VR2 != (ushort)21329 && value == "SQ")
+                if (VR2 != CVRType.SQ && value == "SQ")
                 {
                     byte[] array = rawData as byte[];
                     if (array != null)
@@ -297,15 +297,15 @@ namespace WelroVo
                 }
                 // Only the first "-" splits the range, so in "20200101-20201231" the lower part is
                 // "20200101"; text with no "-" is a single value used as both bounds.
-                int num2 = text.IndexOf("-");
+                int dashIndex = text.IndexOf("-");
                 object obj;
-                if (num2 == -1)
+                if (dashIndex == -1)
                 {
                     obj = ParseValue(text, VR2);
                 }
                 else
                 {
-                    obj = ParseValue(text.Substring(0, num2), VR2);
+                    obj = ParseValue(text.Substring(0, dashIndex), VR2);
                 }
                 // Text that does not parse to a date falls back to the minimum rather than
                 // throwing.
@@ -330,9 +330,9 @@ namespace WelroVo
                 {
                     return DicomGlobal.MaximumDateTime;
                 }
-                int num2 = text.IndexOf("-");
+                int dashIndex = text.IndexOf("-");
                 object obj;
-                if (num2 == -1)
+                if (dashIndex == -1)
                 {
                     obj = ParseValue(text, VR2);
                 }
@@ -340,7 +340,7 @@ namespace WelroVo
                 {
                     // The upper part is everything after the first "-", so "20200101-20201231"
                     // gives "20201231".
-                    obj = ParseValue(text.Substring(num2 + 1), VR2);
+                    obj = ParseValue(text.Substring(dashIndex + 1), VR2);
                 }
                 if (obj is DateTime)
                 {
@@ -371,13 +371,9 @@ namespace WelroVo
                 // "(0010,0020)".
                 string[] array = new string[5];
                 array[0] = "(";
-                int num = 1;
-                ushort num2 = _Group;
-                array[num] = num2.ToString("X4");
+                array[1] = _Group.ToString("X4");
                 array[2] = ",";
-                int num3 = 3;
-                num2 = _Element;
-                array[num3] = num2.ToString("X4");
+                array[3] = _Element.ToString("X4");
                 array[4] = ")";
                 return string.Concat(array);
             }
@@ -462,9 +458,9 @@ namespace WelroVo
         {
             // Two bytes make one value, so an odd final byte is dropped; e.g. 7 bytes give 3
             // values.
-            int num = data.Length / 2;
-            ushort[] array = DicomMediaUtilities.CreateUInt16Array((long)num);
-            for (int i = 0; i < num; i++)
+            int count = data.Length / 2;
+            ushort[] array = DicomMediaUtilities.CreateUInt16Array(count);
+            for (int i = 0; i < count; i++)
             {
                 array[i] = GetUInt16At(i);
             }
