@@ -63,18 +63,18 @@ public partial class DicomDataSet : IEnumerable<DicomAttribute>, IDisposable
         {
             if (Pixels is StreamCache streamCache)
             {
-                Dictionary<int, Stream> u = streamCache.Streams;
-                if (u != null)
+                Dictionary<int, Stream> streams = streamCache.Streams;
+                if (streams != null)
                 {
-                    u.Clear();
+                    streams.Clear();
                 }
             }
             else if (Pixels is StreamFrameCache streamFrameCache)
             {
-                Dictionary<int, Stream> u2 = streamFrameCache.Streams;
-                if (u2 != null)
+                Dictionary<int, Stream> streams = streamFrameCache.Streams;
+                if (streams != null)
                 {
-                    u2.Clear();
+                    streams.Clear();
                 }
             }
             else
@@ -148,12 +148,12 @@ public partial class DicomDataSet : IEnumerable<DicomAttribute>, IDisposable
 
     public void Remove(Keyword Keyword)
     {
-        int num = (int)Keyword >> 16;
+        int group = (int)Keyword >> 16;
         // Keyword packs group in the high 16 bits and element in the low 16. Shifting left then
         // arithmetically right sign-extends the element, so elements at or above 0x8000 come out
         // negative; the cast to ushort in Remove(int,int) restores the same low 16 bits.
-        int num2 = (int)Keyword << 16 >> 16;
-        Remove(num, num2);
+        int element = (int)Keyword << 16 >> 16;
+        Remove(group, element);
     }
 
     public int Send(string Node, int Port, string CallingAE, string CalledAE)
@@ -218,13 +218,13 @@ public partial class DicomDataSet : IEnumerable<DicomAttribute>, IDisposable
     {
         get
         {
-            short num = this.GetAttributeByKeyword(Keyword.Columns).GetFirstInt16();
-            int num2 = this.GetAttributeByKeyword(Keyword.Rows).GetFirstInt16();
+            short columns = this.GetAttributeByKeyword(Keyword.Columns).GetFirstInt16();
+            int rows = this.GetAttributeByKeyword(Keyword.Rows).GetFirstInt16();
             int planes = Planes;
             int bitsAllocated = BitsAllocated;
             // Length is in bits, not bytes, so odd bit depths are not rounded up per sample.
             // Columns and Rows are read as Int16, so values above 32767 come out negative.
-            return (uint)(num * num2 * planes * bitsAllocated);
+            return (uint)(columns * rows * planes * bitsAllocated);
         }
     }
 
@@ -242,13 +242,13 @@ public partial class DicomDataSet : IEnumerable<DicomAttribute>, IDisposable
     {
         get
         {
-            short num = this.GetAttributeByKeyword(Keyword.Columns).GetFirstInt16();
-            int num2 = this.GetAttributeByKeyword(Keyword.Rows).GetFirstInt16();
+            short columns = this.GetAttributeByKeyword(Keyword.Columns).GetFirstInt16();
+            int rows = this.GetAttributeByKeyword(Keyword.Rows).GetFirstInt16();
             int planes = Planes;
             int bitsAllocated = BitsAllocated;
             // Each sample is rounded up to whole bytes, e.g. 512x512, 1 plane, 12 bits allocated
             // gives 512*512*2 = 524288 bytes.
-            return (uint)(num * num2 * planes * ((bitsAllocated + 7) / 8));
+            return (uint)(columns * rows * planes * ((bitsAllocated + 7) / 8));
         }
     }
 
@@ -319,17 +319,17 @@ public partial class DicomDataSet : IEnumerable<DicomAttribute>, IDisposable
         {
             // Default for BitsAllocated is BitsStored rounded up to a whole byte, e.g. 12 stored
             // bits give (12+7)/8*8 = 16; with neither tag present it is 8.
-            int num = (GetIntOrDefault(Keyword.BitsStored, 8) + 7) / 8 * 8;
-            int num2 = this.GetIntOrDefault(Keyword.BitsAllocated, num);
+            int defaultBitsAllocated = (GetIntOrDefault(Keyword.BitsStored, 8) + 7) / 8 * 8;
+            int bitsAllocated = this.GetIntOrDefault(Keyword.BitsAllocated, defaultBitsAllocated);
             // Only a value of exactly 24 is remapped, and only when the Treat24BitsAs8 setting is
             // positive; a warning is logged on every read that remaps.
-            if (num2 == 24 && DicomGlobal.GetRegWord("Treat24BitsAs8", 0) > 0)
+            if (bitsAllocated == 24 && DicomGlobal.GetRegWord("Treat24BitsAs8", 0) > 0)
             {
                 DicomLogger.LogMessage(null, LogLevel.WARNING, "Treating 24 bit bpp as 8");
-                num2 = 8;
+                bitsAllocated = 8;
             }
 
-            return num2;
+            return bitsAllocated;
         }
     }
 
