@@ -51,9 +51,9 @@ public partial class DicomDataSet : IEnumerable<DicomAttribute>, IDisposable
     /// <param name="Filename">The name of the file to open.</param>
     public DicomDataSet(string Filename, ReadBehaviours ReadBehaviour = null) => Read(Filename, ReadBehaviour);
 
-    internal DicomDataSet(IEnumerable<DicomAttribute> A_0)
+    internal DicomDataSet(IEnumerable<DicomAttribute> source)
     {
-        foreach (var attribute in A_0)
+        foreach (var attribute in source)
             Add(attribute);
     }
 
@@ -78,9 +78,9 @@ public partial class DicomDataSet : IEnumerable<DicomAttribute>, IDisposable
         get => cacheKey == "" ? TransferSyntaxes.ExplicitVRLittleEndian : cacheKey;
     }
 
-    internal void SetTransferSyntax(string A_0)
+    internal void SetTransferSyntax(string transferSyntax)
     {
-        cacheKey = A_0;
+        cacheKey = transferSyntax;
         // Decompressors depend on the transfer syntax, so they are dropped whenever it changes and
         // are rebuilt on demand.
         decompressors = null;
@@ -206,21 +206,21 @@ public partial class DicomDataSet : IEnumerable<DicomAttribute>, IDisposable
     /// <summary>
     /// The first argument is the width (Columns) and the second is the height (Rows).
     /// </summary>
-    internal void SetImageAttributes(int A_0, int A_1, int A_2, int A_3)
+    internal void SetImageAttributes(int columns, int rows, int frames, int bits)
     {
-        Add(Keyword.Rows, A_1);
-        Add(Keyword.Columns, A_0);
-        Add(Keyword.BitsAllocated, A_3);
-        Add(Keyword.BitsStored, A_3);
+        Add(Keyword.Rows, rows);
+        Add(Keyword.Columns, columns);
+        Add(Keyword.BitsAllocated, bits);
+        Add(Keyword.BitsStored, bits);
         // HighBit is always one less than the bits stored. For example, 8-bit data gives 7 and
         // 16-bit data gives 15.
-        Add(Keyword.HighBit, A_3 - 1);
+        Add(Keyword.HighBit, bits - 1);
         // A value of 0 marks the pixels as unsigned.
         Add(Keyword.PixelRepresentation, 0);
         Add(Keyword.DigitalImageFormatAcquired, "Bitmap Import");
         // NumberOfFrames is written only for multi-frame images. A single frame leaves it absent.
-        if (A_2 > 1)
-            Add(Keyword.NumberOfFrames, A_2);
+        if (frames > 1)
+            Add(Keyword.NumberOfFrames, frames);
     }
 
     /// <summary>
@@ -253,34 +253,34 @@ public partial class DicomDataSet : IEnumerable<DicomAttribute>, IDisposable
         }
     }
 
-    internal void SetString(Keyword A_0, string A_1) => Add(new DicomAttribute(A_0, A_1, this));
+    internal void SetString(Keyword keyword, string value) => Add(new DicomAttribute(keyword, value, this));
 
-    internal void SetStringWithoutValidation(Keyword A_0, string A_1)
+    internal void SetStringWithoutValidation(Keyword keyword, string value)
     {
         var oldVO = ValidationOptions;
         // Validation is switched off only for this one Add, and the previous options are put back
         // afterwards.
         ValidationOptions = ValidationOptions.None;
-        Add(new DicomAttribute(A_0, A_1, this));
+        Add(new DicomAttribute(keyword, value, this));
         ValidationOptions = oldVO;
     }
 
-    internal void SetUShort(Keyword A_0, ushort A_1) => Add(new DicomAttribute(A_0, A_1, this));
+    internal void SetUShort(Keyword keyword, ushort value) => Add(new DicomAttribute(keyword, value, this));
 
-    internal void AddReferencedImage(Keyword A_0, DicomUid A_1, DicomUid A_2)
+    internal void AddReferencedImage(Keyword keyword, DicomUid sopClassUid, DicomUid sopInstanceUid)
     {
         // Reference items are built with validation off, so UID values are stored as given.
         var item = new DicomDataSet(ValidationOptions.None);
-        item.SetString(Keyword.ReferencedSOPClassUID, DicomUid.ToUidString(A_1));
-        item.SetString(Keyword.ReferencedSOPInstanceUID, DicomUid.ToUidString(A_2));
-        AddSequenceItem(A_0, item);
+        item.SetString(Keyword.ReferencedSOPClassUID, DicomUid.ToUidString(sopClassUid));
+        item.SetString(Keyword.ReferencedSOPInstanceUID, DicomUid.ToUidString(sopInstanceUid));
+        AddSequenceItem(keyword, item);
     }
 
-    internal void AddSequenceItem(Keyword A_0, DicomDataSet A_1) => AddSequence(A_0, new DicomDataSetCollection() { A_1 });
+    internal void AddSequenceItem(Keyword keyword, DicomDataSet item) => AddSequence(keyword, new DicomDataSetCollection() { item });
 
-    internal void AddSequence(Keyword A_0, IEnumerable<DicomDataSet> A_1) => Add(new DicomAttribute(A_0, A_1, this));
+    internal void AddSequence(Keyword keyword, IEnumerable<DicomDataSet> items) => Add(new DicomAttribute(keyword, items, this));
 
-    internal void AddEmptyAttribute(Keyword A_0) => Add(new DicomAttribute(A_0, this));
+    internal void AddEmptyAttribute(Keyword keyword) => Add(new DicomAttribute(keyword, this));
 
     /// <summary>This function is here only because the DicomServer DA_OT_Write function requires it: do not use!!</summary>
     [EditorBrowsable(EditorBrowsableState.Never)]
@@ -314,7 +314,7 @@ public partial class DicomDataSet : IEnumerable<DicomAttribute>, IDisposable
     )
     {
         if (Utils.IsEncapsulated(TransferSyntax)) {
-            var X = new DicomAttribute(
+            var attribute = new DicomAttribute(
                 this,
                 new StreamCache(
                     TransferSyntax,
@@ -322,7 +322,7 @@ public partial class DicomDataSet : IEnumerable<DicomAttribute>, IDisposable
                     CacheMode
                 )
             );
-            Add(X);
+            Add(attribute);
             cacheKey = TransferSyntax;
             return;
         }
@@ -336,19 +336,19 @@ public partial class DicomDataSet : IEnumerable<DicomAttribute>, IDisposable
         );
         Add(new DicomAttribute(this, fragments));
     }
-    internal DicomDataSet GetSequenceItem(Keyword A_0, int A_1)
+    internal DicomDataSet GetSequenceItem(Keyword keyword, int itemNumber)
     {
-        var A = GetAttributeByKeyword(A_0);
+        var attribute = GetAttributeByKeyword(keyword);
         // A missing or non-sequence attribute also gives Empty, so callers can chain lookups
         // without null checks.
-        if (!A.Exists)
+        if (!attribute.Exists)
             return Empty;
-        var sequence = A.MaterializeSequence();
+        var sequence = attribute.MaterializeSequence();
         if (sequence == null)
             return Empty;
         // Item numbers are 1-based. For a sequence of 3 items, 3 returns sequence[2], while 0 or 4
         // return Empty instead of throwing.
-        return A_1 == 0 || A_1 > sequence.Count ? Empty : sequence[A_1 - 1];
+        return itemNumber == 0 || itemNumber > sequence.Count ? Empty : sequence[itemNumber - 1];
     }
 
     internal ushort Status => GetAttributeByKeyword(Keyword.Status).GetFirstUInt16();
