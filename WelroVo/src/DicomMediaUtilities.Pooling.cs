@@ -10,6 +10,8 @@ using System.Security.Claims;
 using System.Security.Cryptography;
 using System.Text;
 using WelroVo;
+using WelroVo.Enums;
+using WelroVo.UIDs;
 
 internal static partial class DicomMediaUtilities
 {
@@ -68,7 +70,7 @@ internal static partial class DicomMediaUtilities
             return;
 
         // The existing pixel data is removed so that ImportPixelData is the only source of frames.
-        dataset.Remove(0x7fe0, 0x10);
+        dataset.Remove(Keyword.PixelData);
 
         byte[] header = new byte[] {
             0xFF, 0xD8,                                     // Start Of Image
@@ -169,15 +171,15 @@ internal static partial class DicomMediaUtilities
             jpegSegments.Add(segment);
         }
 
-        dataset.Add(0x28, 0x0008, frames);
-        dataset.Add(0x28, 0x0010, rows);
-        dataset.Add(0x28, 0x0011, columns);
+        dataset.Add(Keyword.NumberOfFrames, frames);
+        dataset.Add(Keyword.Rows, rows);
+        dataset.Add(Keyword.Columns, columns);
 
         // The private sequence is removed only after every frame has been built, so a throw above
         // leaves it in place.
         dataset.Remove(0x7e01, pixelTag);
 
-        dataset.ImportPixelData(jpegSegments, near == 0 ? "1.2.840.10008.1.2.4.80" : "1.2.840.10008.1.2.4.81");
+        dataset.ImportPixelData(jpegSegments, near == 0 ? TransferSyntaxes.JPEGLSLossless : TransferSyntaxes.JPEGLSLossy);
     }
 
     #endregion Hologic

@@ -144,7 +144,7 @@ internal partial class ImageRenderer : IDisposable
 
         // For debugging purposes
         if (DicomGlobal.RenderException)
-            foreach (uint tag in new uint[] { 0x00280010, 0x00280011, 0x00280101, 0x7FE00010 })
+            foreach (uint tag in new uint[] { (uint)Keyword.Rows, (uint)Keyword.Columns, (uint)Keyword.BitsStored, (uint)Keyword.PixelData })
             {
                 // Splits the tag into group and element, e.g. 0x00280010 into 0x0028 and 0x0010.
                 ushort group = (ushort)(tag >> 16);

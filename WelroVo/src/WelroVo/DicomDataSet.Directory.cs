@@ -43,9 +43,9 @@ namespace WelroVo
 					{
 						offset.SetUInt32Value(GetPosition(collection, o));
 						// (0004,1420) Offset of Referenced Lower-Level Directory Entity
-						CollectSequenceOffsets(o, collection, o.GetAttribute(0x0004, 0x1420), level + 1);
+						CollectSequenceOffsets(o, collection, o.GetAttributeByKeyword(Keyword.OffsetOfReferencedLowerLevelDirectoryEntity), level + 1);
 						// (0004,1400) Offset of the Next Directory Record
-						offset = o.GetAttribute(0x0004, 0x1400);
+						offset = o.GetAttributeByKeyword(Keyword.OffsetOfTheNextDirectoryRecord);
 					}
 					else
 						throw new DicomException((DicomErrorSource)null, 55);
@@ -83,8 +83,8 @@ namespace WelroVo
 			// A measuring pass with the same syntax and meta as the real write records each
 			// record's position.
 			new UncompressedPixelData().StoreMessage(ProcessPhase.Finished, this, true, tsUid, null, full);
-			Remove(0x0004, 0x1200);
-			Remove(0x0004, 0x1202);
+			Remove(Keyword.OffsetOfTheFirstDirectoryRecordOfTheRootDirectoryEntity);
+			Remove(Keyword.OffsetOfTheLastDirectoryRecordOfTheRootDirectoryEntity);
 
 			// With no root records, the last offset stays 0.
 			if (LowerLevelItems.Count > 0)

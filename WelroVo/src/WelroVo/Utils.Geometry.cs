@@ -4,6 +4,8 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Linq;
 using System.Text;
+using WelroVo.Enums;
+using WelroVo.UIDs;
 
 namespace WelroVo
 {
@@ -277,7 +279,7 @@ namespace WelroVo
 
             // Existing pixel data is dropped before the vendor data is parsed. A failure after
             // this point leaves the dataset without pixel data.
-            image.Remove(0x7FE0, 0x0010);
+            image.Remove(Keyword.PixelData);
 
             var main_header = new byte[]
             {
@@ -367,17 +369,17 @@ namespace WelroVo
             }
 
             // Add cols, rows and frames
-            image.Add(0x0028, 0x0008, frames);
-            image.Add(0x0028, 0x0010, rows);
-            image.Add(0x0028, 0x0011, cols);
+            image.Add(Keyword.NumberOfFrames, frames);
+            image.Add(Keyword.Rows, rows);
+            image.Add(Keyword.Columns, cols);
 
             // Remove hologic pixel data
             image.Remove(0x7E01, element);
 
             // A non-zero near-lossless value selects the near-lossless JPEG-LS syntax, and zero
             // selects lossless.
-            var syntax = "1.2.840.10008.1.2.4.81";
-            if (nearLossless == 0) syntax = "1.2.840.10008.1.2.4.80";
+            var syntax = TransferSyntaxes.JPEGLSLossy;
+            if (nearLossless == 0) syntax = TransferSyntaxes.JPEGLSLossless;
 
             image.ImportPixelData(slices, syntax);
         }
