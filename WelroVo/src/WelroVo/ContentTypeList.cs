@@ -31,13 +31,13 @@ namespace WelroVo
             {
                 // The 1.2.840.10008.1.2.4.50 syntax is kept only when BitsStored is 8 or less, so
                 // a 12-bit image loses it.
-                if (contentType.TransferSyntax == "1.2.840.10008.1.2.4.50" && dataSet.BitsStored > 8)
+                if (contentType.TransferSyntax == TransferSyntaxes.JPEGBaseline && dataSet.BitsStored > 8)
                 {
                     return false;
                 }
                 // The 1.2.840.10008.1.2.4.51 syntax is kept up to 12 bits, so 12 passes and 16 is
                 // filtered out.
-                if (contentType.TransferSyntax == "1.2.840.10008.1.2.4.51")
+                if (contentType.TransferSyntax == TransferSyntaxes.JPEGExtended)
                 {
                     return dataSet.BitsStored <= 12;
                 }

@@ -1,4 +1,5 @@
 using WelroVo.DicomWeb;
+using WelroVo.UIDs;
 
 namespace WelroVo
 {
@@ -28,11 +29,11 @@ namespace WelroVo
         {
             // The explicit VR little endian UID is attached to every DICOM-encoded type; the image
             // and text types below carry an empty transfer syntax.
-            DicomJson = new ContentType("application/dicom+json", null, "1.2.840.10008.1.2.1");
-            MultipartDicomJson = new ContentType("multipart/related", "application/dicom+json", "1.2.840.10008.1.2.1");
-            MultipartDicom = new ContentType("multipart/related", "application/dicom", "1.2.840.10008.1.2.1");
-            MultipartDicomXml = new ContentType("multipart/related", "application/dicom+xml", "1.2.840.10008.1.2.1");
-            MultipartOctetStream = new ContentType("multipart/related", "application/octet-stream", "1.2.840.10008.1.2.1");
+            DicomJson = new ContentType("application/dicom+json", null, TransferSyntaxes.ExplicitVRLittleEndian);
+            MultipartDicomJson = new ContentType("multipart/related", "application/dicom+json", TransferSyntaxes.ExplicitVRLittleEndian);
+            MultipartDicom = new ContentType("multipart/related", "application/dicom", TransferSyntaxes.ExplicitVRLittleEndian);
+            MultipartDicomXml = new ContentType("multipart/related", "application/dicom+xml", TransferSyntaxes.ExplicitVRLittleEndian);
+            MultipartOctetStream = new ContentType("multipart/related", "application/octet-stream", TransferSyntaxes.ExplicitVRLittleEndian);
             MultipartJpeg = new ContentType("multipart/related", "image/jpeg", "");
             MultipartPng = new ContentType("multipart/related", "image/png", "");
             MultipartGif = new ContentType("multipart/related", "image/gif", "");

@@ -1278,8 +1278,8 @@ namespace WelroVo
         {
             List<string> implicitOnly = new List<string>
             {
-                "1.2.840.10008.5.1.4.1.1.481.2",
-                "1.2.840.10008.5.1.4.1.1.481.3"
+                SOPClasses.RTDose,
+                SOPClasses.RTStructureSet
             };
             FieldInfo[] fields = typeof(SOPClasses).GetFields(BindingFlags.Static | BindingFlags.Public);
             for (int i = 0; i < fields.Length; i++)

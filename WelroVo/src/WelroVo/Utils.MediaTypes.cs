@@ -46,8 +46,8 @@ namespace WelroVo {
     /// </summary>
     internal static UInt32 BitsSupported(String outputTS) =>
       outputTS switch {
-        "1.2.840.10008.1.2.4.50" => 255U,
-        "1.2.840.10008.1.2.4.51" => 4095U,
+        JPEGBaseline => 255U,
+        JPEGExtended => 4095U,
         _ => UInt32.MaxValue,
       };
 
@@ -76,21 +76,21 @@ namespace WelroVo {
 
     internal static String TransferSyntaxToMediaType(String TransferSyntax) =>
       TransferSyntax switch {
-        "1.2.840.10008.1.2.5" => "image/dicom-rle",
-        "1.2.840.10008.1.2.4.50" => "image/jpeg",
-        "1.2.840.10008.1.2.4.51" => "image/jpeg",
-        "1.2.840.10008.1.2.4.57" => "image/jpeg",
-        "1.2.840.10008.1.2.4.70" => "image/jpeg",
-        "1.2.840.10008.1.2.4.80" => "image/jls",
-        "1.2.840.10008.1.2.4.81" => "image/jls",
-        "1.2.840.10008.1.2.4.90" => "image/jp2",
-        "1.2.840.10008.1.2.4.91" => "image/jp2",
+        RLELossless => "image/dicom-rle",
+        JPEGBaseline => "image/jpeg",
+        JPEGExtended => "image/jpeg",
+        JPEGLossless => "image/jpeg",
+        JPEGLosslessFirstOrder => "image/jpeg",
+        JPEGLSLossless => "image/jls",
+        JPEGLSLossy => "image/jls",
+        JPEG2000Lossless => "image/jp2",
+        JPEG2000Lossy => "image/jp2",
         "1.2.840.10008.1.2.4.92" => "image/jpx",
         "1.2.840.10008.1.2.4.93" => "image/jpx",
-        "1.2.840.10008.1.2.4.100" => "video/mpeg2",
-        "1.2.840.10008.1.2.4.101" => "video/mpeg2",
-        "1.2.840.10008.1.2.4.102" => "video/mp4",
-        "1.2.840.10008.1.2.4.103" => "video/mp4",
+        MPEG2 => "video/mpeg2",
+        MPEG2_HL => "video/mpeg2",
+        MPEG4 => "video/mp4",
+        MPEG4_BD => "video/mp4",
         "1.2.840.10008.1.2.4.104" => "video/mp4",
         "1.2.840.10008.1.2.4.105" => "video/mp4",
         "1.2.840.10008.1.2.4.106" => "video/mp4",

@@ -120,7 +120,7 @@ namespace WelroVo.DicomWeb {
 			// default.
 			if (string.IsNullOrEmpty(this.TransferSyntax))
 				if (Native)
-					this.TransferSyntax = "1.2.840.10008.1.2.1";
+					this.TransferSyntax = WelroVo.UIDs.TransferSyntaxes.ExplicitVRLittleEndian;
 		}
 
 		/// <summary>

@@ -29,7 +29,7 @@ namespace WelroVo.DicomWeb
         /// TransferSyntax defaults to explicit VR little endian; it only matters for encodings that
         /// carry binary data.
         /// </summary>
-        HttpResponseMessage Create(DicomDataSet WorkItem, DicomDataEncoding Encoding, string TransferSyntax = "1.2.840.10008.1.2.1");
+        HttpResponseMessage Create(DicomDataSet WorkItem, DicomDataEncoding Encoding, string TransferSyntax = WelroVo.UIDs.TransferSyntaxes.ExplicitVRLittleEndian);
 
         DicomDataSetCollection Query(DicomDataSet QueryDataSet);
 
@@ -39,10 +39,10 @@ namespace WelroVo.DicomWeb
         /// </summary>
         HttpResponseMessage ChangeState(UPSState State, string TransactionUID, DicomDataEncoding Encoding = DicomDataEncoding.Json);
 
-        HttpResponseMessage Update(DicomDataSet WorkItem, string TransactionUID, DicomDataEncoding Encoding = DicomDataEncoding.Json, string TransferSyntax = "1.2.840.10008.1.2.1");
+        HttpResponseMessage Update(DicomDataSet WorkItem, string TransactionUID, DicomDataEncoding Encoding = DicomDataEncoding.Json, string TransferSyntax = WelroVo.UIDs.TransferSyntaxes.ExplicitVRLittleEndian);
 
         DicomDataSet Retrieve(string WorkItemUID);
 
-        HttpResponseMessage RequestCancel(string WorkItemUID, DicomDataSet ReasonForCancellation = null, DicomDataEncoding Encoding = DicomDataEncoding.Json, string TransferSyntax = "1.2.840.10008.1.2.1");
+        HttpResponseMessage RequestCancel(string WorkItemUID, DicomDataSet ReasonForCancellation = null, DicomDataEncoding Encoding = DicomDataEncoding.Json, string TransferSyntax = WelroVo.UIDs.TransferSyntaxes.ExplicitVRLittleEndian);
     }
 }

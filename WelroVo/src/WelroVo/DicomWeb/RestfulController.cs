@@ -477,7 +477,7 @@ namespace WelroVo.DicomWeb
             // This runs after the parts are built, since it needs their content types; a JPEG
             // Baseline part with any dataset above 8 bits stored gives 400.
             if (dataSets.Any(q => q.BitsStored > 8) &&
-                response.Parts.Any(q => q.GetContentType().TransferSyntax == "1.2.840.10008.1.2.4.50")) return CreateErrorResponse(HttpStatusCode.BadRequest, "Transfer Syntax 1.2.840.10008.1.2.4.50 only supports 8 Bit Images");
+                response.Parts.Any(q => q.GetContentType().TransferSyntax == TransferSyntaxes.JPEGBaseline)) return CreateErrorResponse(HttpStatusCode.BadRequest, "Transfer Syntax 1.2.840.10008.1.2.4.50 only supports 8 Bit Images");
 
 
             var http = new HttpResponseMessage(statusCode)

@@ -14,7 +14,7 @@ namespace WelroVo.DicomWeb
         /// Explicit VR little endian is the only default; callers may replace the list, and its
         /// order sets the preference.
         /// </summary>
-        private List<string> transferSyntaxes = new List<string> { "1.2.840.10008.1.2.1" };
+        private List<string> transferSyntaxes = new List<string> { WelroVo.UIDs.TransferSyntaxes.ExplicitVRLittleEndian };
 
         public WadoWebClient(string Destination) : base(Destination)
         {

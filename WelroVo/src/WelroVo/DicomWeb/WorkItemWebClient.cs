@@ -111,7 +111,7 @@ namespace WelroVo.DicomWeb
         /// <param name="Encoding">The transfer encoding: Json or Xml</param>
         /// <param name="TransferSyntax">Optional: Binary Bulkdata transfer syntax</param>
         /// <returns></returns>
-        public  System.Net.Http.HttpResponseMessage Create(DicomDataSet WorkItem, DicomDataEncoding Encoding = DicomDataEncoding.Json, string TransferSyntax="1.2.840.10008.1.2.1")
+        public  System.Net.Http.HttpResponseMessage Create(DicomDataSet WorkItem, DicomDataEncoding Encoding = DicomDataEncoding.Json, string TransferSyntax=WelroVo.UIDs.TransferSyntaxes.ExplicitVRLittleEndian)
         {
             // The work item is sent as a one-element collection. Binary parts are labelled with
             // TransferSyntax, and non-binary parts with an empty transfer syntax.
@@ -371,7 +371,7 @@ namespace WelroVo.DicomWeb
         /// <param name="TransactionUID">The transaction UID of the work item to be updated</param>
         /// <param name="Encoding">The transfer encoding: Json or Xml</param>
         /// <param name="TransferSyntax">Optional: Binary Bulkdata transfer syntax</param>
-        public System.Net.Http.HttpResponseMessage Update(DicomDataSet WorkItem,string TransactionUID, DicomDataEncoding Encoding=DicomDataEncoding.Json, string TransferSyntax="1.2.840.10008.1.2.1")
+        public System.Net.Http.HttpResponseMessage Update(DicomDataSet WorkItem,string TransactionUID, DicomDataEncoding Encoding=DicomDataEncoding.Json, string TransferSyntax=WelroVo.UIDs.TransferSyntaxes.ExplicitVRLittleEndian)
         {
             if(String.IsNullOrEmpty(TransactionUID))
                 throw new Exception("TransactionUID cannot be null");
@@ -506,7 +506,7 @@ namespace WelroVo.DicomWeb
         /// <param name="Encoding">The transfer encoding: Json or Xml</param>
         /// <param name="TransferSyntax">Optional: Binary Bulkdata transfer syntax</param>
         /// <returns></returns>
-        public System.Net.Http.HttpResponseMessage RequestCancel(string WorkItemUID, DicomDataSet? ReasonForCancellation=null,  DicomDataEncoding Encoding=DicomDataEncoding.Json, string TransferSyntax="1.2.840.10008.1.2.1")
+        public System.Net.Http.HttpResponseMessage RequestCancel(string WorkItemUID, DicomDataSet? ReasonForCancellation=null,  DicomDataEncoding Encoding=DicomDataEncoding.Json, string TransferSyntax=WelroVo.UIDs.TransferSyntaxes.ExplicitVRLittleEndian)
         {
             // The cancel request needs a work item UID in its path, so an empty one is rejected
             // before anything is built.

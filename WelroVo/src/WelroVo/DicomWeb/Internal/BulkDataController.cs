@@ -61,7 +61,7 @@ namespace WelroVo.DicomWeb.Internal
          DicomDataSet dataset = args.results.First();
 
          // This transfer syntax is refused when Bits Stored exceeds 8.
-         if (dataset[Keyword.BitsStored].ExistsWithValue && mediaType.TransferSyntax == "1.2.840.10008.1.2.4.50" && Convert.ToInt16( dataset[Keyword.BitsStored].Value ) > 8)
+         if (dataset[Keyword.BitsStored].ExistsWithValue && mediaType.TransferSyntax == WelroVo.UIDs.TransferSyntaxes.JPEGBaseline && Convert.ToInt16( dataset[Keyword.BitsStored].Value ) > 8)
             return new HttpResponseMessageResult( CreateErrorResponse( HttpStatusCode.BadRequest, "Incompatible Transfer Syntax" ) );
 
          string[] Attributes = attributes.Split( '/' );
