@@ -76,7 +76,7 @@ internal class ArrayFrameSource : PixelDataWriter
 
     internal override long GetFrameSize(DicomDataSet DataSet)
     {
-        long? length = Buffer == null ? (long?)null : System.Buffer.ByteLength(Buffer);
+        long? length = Buffer == null ? null : System.Buffer.ByteLength(Buffer);
         long frameLength = DataSet.ExpandedFrameLength;
         // Whole frames only, e.g. 10 bytes over a 4-byte frame gives 2; a null Buffer gives 0.
         return (length / frameLength).GetValueOrDefault();

@@ -374,7 +374,7 @@ internal abstract class AssociationBase : DicomStreamBase, IDisposable
             uint num = 0u;
             try
             {
-                SetTransferSyntax((string)WelroVo.UIDs.TransferSyntaxes.ImplicitVRLittleEndian);
+                SetTransferSyntax(WelroVo.UIDs.TransferSyntaxes.ImplicitVRLittleEndian);
                 lastFragment = true;
                 if (direction == ProcessPhase.Pending)
                 {

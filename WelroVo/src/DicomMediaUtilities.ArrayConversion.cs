@@ -229,15 +229,15 @@ internal static partial class DicomMediaUtilities
 
 	public static bool IsEncapsulated(string syntax)
 	{
-		if (syntax == (string)TransferSyntaxes.ImplicitVRLittleEndian)
+		if (syntax == TransferSyntaxes.ImplicitVRLittleEndian)
 		{
 			return false;
 		}
-		if (syntax == (string)TransferSyntaxes.ExplicitVRLittleEndian)
+		if (syntax == TransferSyntaxes.ExplicitVRLittleEndian)
 		{
 			return false;
 		}
-		if (syntax == (string)TransferSyntaxes.ExplicitVRBigEndian)
+		if (syntax == TransferSyntaxes.ExplicitVRBigEndian)
 		{
 			return false;
 		}
@@ -247,22 +247,22 @@ internal static partial class DicomMediaUtilities
 
 	public static bool IsDeflatedSyntax(string syntax)
 	{
-		if (syntax != (string)TransferSyntaxes.DeflatedExplicitVRLittleEndian)
+		if (syntax != TransferSyntaxes.DeflatedExplicitVRLittleEndian)
 		{
-			return syntax == (string)TransferSyntaxes.JPIPReferencedDeflate;
+			return syntax == TransferSyntaxes.JPIPReferencedDeflate;
 		}
 		return true;
 	}
 
 	public static string ToInflatedSyntax(string syntax)
 	{
-		if (syntax == (string)TransferSyntaxes.DeflatedExplicitVRLittleEndian)
+		if (syntax == TransferSyntaxes.DeflatedExplicitVRLittleEndian)
 		{
-			return (string)TransferSyntaxes.ExplicitVRLittleEndian;
+			return TransferSyntaxes.ExplicitVRLittleEndian;
 		}
-		if (syntax == (string)TransferSyntaxes.JPIPReferencedDeflate)
+		if (syntax == TransferSyntaxes.JPIPReferencedDeflate)
 		{
-			return (string)TransferSyntaxes.JPIPReferenced;
+			return TransferSyntaxes.JPIPReferenced;
 		}
 		// Only the two deflated syntaxes map, so check IsDeflatedSyntax first.
 		throw new ArgumentException("not a deflated TS");
@@ -270,7 +270,7 @@ internal static partial class DicomMediaUtilities
 
 	public static bool IsJpipSyntax(string syntax)
 	{
-		bool result = syntax == (string)TransferSyntaxes.JPIPReferenced || syntax == (string)TransferSyntaxes.JPIPReferencedDeflate;
+		bool result = syntax == TransferSyntaxes.JPIPReferenced || syntax == TransferSyntaxes.JPIPReferencedDeflate;
 		if (result)
 		{
 			// A match also triggers the JPIP handler, so this is not a pure test.
@@ -282,11 +282,11 @@ internal static partial class DicomMediaUtilities
 	public static bool IsExplicitSyntax(string syntax)
 	{
 		// Anything but implicit little endian, null included, counts as explicit.
-		return syntax != (string)TransferSyntaxes.ImplicitVRLittleEndian;
+		return syntax != TransferSyntaxes.ImplicitVRLittleEndian;
 	}
 
 	public static bool IsBigEndianSyntax(string syntax)
 	{
-		return syntax == (string)TransferSyntaxes.ExplicitVRBigEndian;
+		return syntax == TransferSyntaxes.ExplicitVRBigEndian;
 	}
 }

@@ -77,7 +77,7 @@ internal class EncapsulatedFrameWriter : FragmentCodec, IDataSetNotifier
             bytesRead += stream.TransferValue(phase, data, ref offset, length, WorkflowState.Idle, 0u);
 
             // JPEG data stored with swapped byte order starts with D8 FF instead of FF D8
-            if (length >= 2 && data[0] != 0xFF && data[1] == 0xFF && TransferSyntaxUid == (string)TransferSyntaxes.JPEGBaseline)
+            if (length >= 2 && data[0] != 0xFF && data[1] == 0xFF && TransferSyntaxUid == TransferSyntaxes.JPEGBaseline)
             {
                 for (int i = 0; i + 1 < data.Length; i += 2)
                     DicomMediaUtilities.Swap(ref data[i], ref data[i + 1]);

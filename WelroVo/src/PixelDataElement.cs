@@ -43,7 +43,7 @@ internal class PixelDataElement : EncapsulatedFrameWriter
 
 		if (data.Length >= 2 && data[0] == 0xFF && data[1] == 0x4F)
 		{
-			TransferSyntaxUid = (string)WelroVo.UIDs.TransferSyntaxes.JPEG2000Lossy;
+			TransferSyntaxUid = WelroVo.UIDs.TransferSyntaxes.JPEG2000Lossy;
 		}
 		else
 		{
@@ -56,11 +56,11 @@ internal class PixelDataElement : EncapsulatedFrameWriter
 			{
 				JPEG_Base.JpegMarker frameMarker = marker.Value;
 				if (frameMarker == JPEG_Base.JpegMarker.M_SOF0)
-					TransferSyntaxUid = (string)WelroVo.UIDs.TransferSyntaxes.JPEGBaseline;
+					TransferSyntaxUid = WelroVo.UIDs.TransferSyntaxes.JPEGBaseline;
 				else if (frameMarker == JPEG_Base.JpegMarker.M_SOF1)
-					TransferSyntaxUid = (string)WelroVo.UIDs.TransferSyntaxes.JPEGExtended;
+					TransferSyntaxUid = WelroVo.UIDs.TransferSyntaxes.JPEGExtended;
 				else if (frameMarker == JPEG_Base.JpegMarker.M_SOF3)
-					TransferSyntaxUid = (string)WelroVo.UIDs.TransferSyntaxes.JPEGLossless;
+					TransferSyntaxUid = WelroVo.UIDs.TransferSyntaxes.JPEGLossless;
 			}
 		}
 

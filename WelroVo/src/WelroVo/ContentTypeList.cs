@@ -59,10 +59,10 @@ namespace WelroVo
         {
             return new ContentTypeList
             {
-                new ContentType(ContentTypes.DicomJson.MainType, (string)TransferSyntaxes.ImplicitVRLittleEndian, null, false),
-                new ContentType(ContentTypes.DicomJson.MainType, (string)TransferSyntaxes.ExplicitVRLittleEndian, null, false),
-                new ContentType(ContentTypes.MultipartDicomXml.SubType, (string)TransferSyntaxes.ImplicitVRLittleEndian, null, true),
-                new ContentType(ContentTypes.MultipartDicomXml.SubType, (string)TransferSyntaxes.ExplicitVRLittleEndian, null, true)
+                new ContentType(ContentTypes.DicomJson.MainType, TransferSyntaxes.ImplicitVRLittleEndian, null, false),
+                new ContentType(ContentTypes.DicomJson.MainType, TransferSyntaxes.ExplicitVRLittleEndian, null, false),
+                new ContentType(ContentTypes.MultipartDicomXml.SubType, TransferSyntaxes.ImplicitVRLittleEndian, null, true),
+                new ContentType(ContentTypes.MultipartDicomXml.SubType, TransferSyntaxes.ExplicitVRLittleEndian, null, true)
             };
         }
 
@@ -70,10 +70,10 @@ namespace WelroVo
         {
             return new ContentTypeList
             {
-                new ContentType(ContentTypes.DicomJson.MainType, (string)TransferSyntaxes.ImplicitVRLittleEndian, null, false),
-                new ContentType(ContentTypes.DicomJson.MainType, (string)TransferSyntaxes.ExplicitVRLittleEndian, null, false),
-                new ContentType(ContentTypes.MultipartDicomXml.SubType, (string)TransferSyntaxes.ImplicitVRLittleEndian, null, true),
-                new ContentType(ContentTypes.MultipartDicomXml.SubType, (string)TransferSyntaxes.ExplicitVRLittleEndian, null, true)
+                new ContentType(ContentTypes.DicomJson.MainType, TransferSyntaxes.ImplicitVRLittleEndian, null, false),
+                new ContentType(ContentTypes.DicomJson.MainType, TransferSyntaxes.ExplicitVRLittleEndian, null, false),
+                new ContentType(ContentTypes.MultipartDicomXml.SubType, TransferSyntaxes.ImplicitVRLittleEndian, null, true),
+                new ContentType(ContentTypes.MultipartDicomXml.SubType, TransferSyntaxes.ExplicitVRLittleEndian, null, true)
             };
         }
 
@@ -100,7 +100,7 @@ namespace WelroVo
                     float weight = 1f;
                     if (!string.IsNullOrEmpty(contentType.SubType)
                         && contentType.SubType.Equals("application/octet-stream")
-                        && transferSyntax.Equals((string)TransferSyntaxes.ExplicitVRLittleEndian))
+                        && transferSyntax.Equals(TransferSyntaxes.ExplicitVRLittleEndian))
                     {
                         // Octet-stream with explicit VR little endian gets a weight of 1.1 instead
                         // of 1, so it ranks first after sorting by weight.

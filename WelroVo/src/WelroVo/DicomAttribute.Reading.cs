@@ -102,8 +102,8 @@ namespace WelroVo
 
 			if ((phase == ProcessPhase.Pending || phase == ProcessPhase.Finished || phase == ProcessPhase.Active)
 				&& DataLength > 65534u
-				&& stream.Counter.TargetSyntax == (string)UIDs.TransferSyntaxes.ImplicitVRLittleEndian
-				&& stream.Counter.SourceSyntax == (string)UIDs.TransferSyntaxes.ExplicitVRLittleEndian
+				&& stream.Counter.TargetSyntax == UIDs.TransferSyntaxes.ImplicitVRLittleEndian
+				&& stream.Counter.SourceSyntax == UIDs.TransferSyntaxes.ExplicitVRLittleEndian
 				&& VR2 != CVRType.OB && VR2 != CVRType.OD && VR2 != CVRType.OF && VR2 != CVRType.OW
 				&& VR2 != CVRType.SQ && VR2 != CVRType.UR && VR2 != CVRType.UT)
 			{
@@ -149,10 +149,10 @@ namespace WelroVo
 				}
 
 				if (phase == ProcessPhase.Unset && stream.IsBuffered && !DicomMediaUtilities.IsValidVRType(VR2)
-					&& stream.TransferSyntax == (string)UIDs.TransferSyntaxes.ExplicitVRLittleEndian)
+					&& stream.TransferSyntax == UIDs.TransferSyntaxes.ExplicitVRLittleEndian)
 				{
 					stream.RewindSegmentRange(WorkflowState.Idle, 2);
-					stream.SetTransferSyntax((string)UIDs.TransferSyntaxes.ImplicitVRLittleEndian);
+					stream.SetTransferSyntax(UIDs.TransferSyntaxes.ImplicitVRLittleEndian);
 					wasEncapsulated = false;
 					VR2 = CDataDict.FindVR(_Group, _Element, dataSet);
 					vrChanged = true;
@@ -339,7 +339,7 @@ namespace WelroVo
 								|| DicomMediaUtilities.IsMpeg4TransferSyntax(stream.TransferSyntax)))
 						{
 							stream.IsImplicitVr = false;
-							stream.TransferSyntax = (string)UIDs.TransferSyntaxes.ExplicitVRLittleEndian;
+							stream.TransferSyntax = UIDs.TransferSyntaxes.ExplicitVRLittleEndian;
 						}
 
 						uint itemsLength = 0u;

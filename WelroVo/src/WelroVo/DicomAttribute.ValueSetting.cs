@@ -19,7 +19,7 @@ namespace WelroVo
     {
       if (_Group == (ushort) 32736 && _Element == (ushort) 16)
       {
-        this.pixels = FrameReader.CreateFromSource((object) value, (string) TransferSyntaxes.ImplicitVRLittleEndian, this.ParentDataSet, ownsData);
+        this.pixels = FrameReader.CreateFromSource((object) value, TransferSyntaxes.ImplicitVRLittleEndian, this.ParentDataSet, ownsData);
         return;
       }
       int length = value.Length;

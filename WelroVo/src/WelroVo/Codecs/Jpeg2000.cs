@@ -58,7 +58,7 @@ namespace WelroVo.Codecs
 			// The lossy syntax uses the irreversible colour transform (YBR_ICT) and the lossless
 			// one uses the reversible transform (YBR_RCT). The photometric tag is only changed
 			// when there are 3 planes.
-			if (ModificationArgs.OutputTransferSyntax.Equals((string)TransferSyntaxes.JPEG2000Lossy))
+			if (ModificationArgs.OutputTransferSyntax.Equals(TransferSyntaxes.JPEG2000Lossy))
 			{
 				ModificationArgs.LossyDescription = "Irreversible JPEG 2000: Ratio ~= " + options.Rate;
 				ModificationArgs.LossyMethod = "ISO_15444_1";

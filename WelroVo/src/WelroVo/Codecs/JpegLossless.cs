@@ -93,7 +93,7 @@ namespace WelroVo.Codecs
 			lossless = 0;
 			// First-order transfer syntax forces predictor 1; a Quality outside 1..7 lets the
 			// encoder pick the best predictor, otherwise Quality is the predictor.
-			if (args.OutputTransferSyntax == (string)WelroVo.UIDs.TransferSyntaxes.JPEGLosslessFirstOrder)
+			if (args.OutputTransferSyntax == WelroVo.UIDs.TransferSyntaxes.JPEGLosslessFirstOrder)
 			{
 				lossless = 1;
 			}
