@@ -46,7 +46,7 @@ namespace WelroVo.InternalCodecs.JPEG2000
 
             for (var c = 0; c < t.ActiveCOD.Layers; c++)
             {
-                var l = new PacketHeaderLayer(this, (int)c);
+                var l = new PacketHeaderLayer(this, c);
                 t.HeaderLayerList.Add(l);
                 layers[c] = l;
             }

@@ -775,7 +775,7 @@ namespace WelroVo.InternalCodecs.JPEG2000
                 j = 0;
                 for (r = 0; r <= n; r++)
                 {
-                    var npr = (int)NumPrecincts(r, k);
+                    var npr = NumPrecincts(r, k);
 
                     headers[r, k] = new PacketHeader[npr];
                     for (var m = 0; m < npr; m++)
