@@ -332,8 +332,7 @@ internal static partial class DicomMediaUtilities
 
                     // The array may be collected after the length test, so the result can be null
                     // even when a match was found.
-                    T[] result = nextarray.weakTarget.Target as T[];
-                    return result;
+                    return nextarray.weakTarget.Target as T[];
                 }
                 else
                     return null;

@@ -132,8 +132,7 @@ internal static partial class DicomMediaUtilities
 
     public static uint WeightedLuminanceUInt(uint R, uint G, uint B)
     {
-        uint val = (R * 35 + G * 50 + B * 15) / 100;
-        return val;
+        return (R * 35 + G * 50 + B * 15) / 100;
     }
 
     /// <summary>

@@ -72,7 +72,6 @@ internal class StreamCache : FragmentCodec
 
     internal override FrameReader Clone(bool createStreams)
     {
-        StreamCache newObject = MemberwiseClone() as StreamCache;
-        return newObject;
+        return MemberwiseClone() as StreamCache;
     }
 }

@@ -28,8 +28,7 @@ namespace WelroVo.DicomWeb
             }
             public Action<Stream> GetWriter()
             {
-                Action<Stream> result = writer;
-                return result;
+                return writer;
             }
             private void SetWriter(Action<Stream> value)
             {
@@ -41,8 +40,7 @@ namespace WelroVo.DicomWeb
             /// </summary>
             public ContentType GetContentType()
             {
-                ContentType result = contentType;
-                return result;
+                return contentType;
             }
             private void SetContentType(ContentType value)
             {
@@ -50,8 +48,7 @@ namespace WelroVo.DicomWeb
             }
             public Uri GetLocation()
             {
-                Uri result = location;
-                return result;
+                return location;
             }
             public void SetLocation(Uri value)
             {
@@ -59,8 +56,7 @@ namespace WelroVo.DicomWeb
             }
             public bool GetIsBulkData()
             {
-                bool result = isBulkData;
-                return result;
+                return isBulkData;
             }
             public void SetIsBulkData(bool value)
             {

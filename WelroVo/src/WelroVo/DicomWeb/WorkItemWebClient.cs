@@ -485,8 +485,7 @@ namespace WelroVo.DicomWeb
                 // null when the body has no data sets, so callers must handle a null result.
                 if (Result.StatusCode == System.Net.HttpStatusCode.NoContent)
                     return null;
-                DicomDataSet? dicomDataset = new RestfulResponse(Result.Content).Results.FirstOrDefault();
-                return dicomDataset;
+                return new RestfulResponse(Result.Content).Results.FirstOrDefault();
             }
             finally
             {
