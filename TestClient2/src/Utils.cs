@@ -19,7 +19,7 @@ namespace TestClient2
                 {
                     // The pixel data value is left out because it is bulk binary and would flood
                     // the console.
-                    if ((uint)attr.KeywordCode == 0x7FE00010)  //PixelData
+                    if (attr.KeywordCode == WelroVo.Enums.Keyword.PixelData)
                         Console.WriteLine($"({attr.Group:X4}, {attr.Element:X4}) : {attr.Description}");
                     else
                         Console.WriteLine($"({attr.Group:X4}, {attr.Element:X4}) : {attr.Description} : {attr.Value}");
