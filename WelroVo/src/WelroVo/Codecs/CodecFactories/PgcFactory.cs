@@ -3,7 +3,7 @@ using System;
 namespace WelroVo.Codecs.CodecFactories
 {
 	/// <summary>
-	/// PGC/PGX pictures: import only (written after the one in ClassN.cs).
+	/// PGC/PGX pictures: import only (written after the one in CodecFactories.cs).
 	/// </summary>
 	internal class PgcFactory : CodecFactory
 	{

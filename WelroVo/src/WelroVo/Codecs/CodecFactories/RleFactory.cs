@@ -3,7 +3,7 @@ using System;
 namespace WelroVo.Codecs.CodecFactories
 {
 	/// <summary>
-	/// RLE Lossless: compression and decompression only (written after the one in ClassN.cs).
+	/// RLE Lossless: compression and decompression only (written after the one in CodecFactories.cs).
 	/// </summary>
 	internal class RleFactory : CodecFactory
 	{
