@@ -22,10 +22,10 @@ namespace WelroVo
 		{
 			// An empty string stands for "no character set", so new records only get
 			// SpecificCharacterSet when the image has one with a value.
-			string text = "";
+			string characterSet = "";
 			if (Image.GetAttributeByKeyword(Keyword.SpecificCharacterSet).ExistsWithValue)
 			{
-				text = Image.GetAttributeByKeyword(Keyword.SpecificCharacterSet).String;
+				characterSet = Image.GetAttributeByKeyword(Keyword.SpecificCharacterSet).String;
 			}
 			bool isNew;
 			DicomDataSetCollection dicomDataSetCollection = new DicomDataSetCollection();
@@ -52,9 +52,9 @@ namespace WelroVo
 			DicomDataSet dicomDataSet = FindOrCreate(@string, Keyword.PatientID, out isNew);
 			if (isNew)
 			{
-				if (text != "")
+				if (characterSet != "")
 				{
-					dicomDataSet.SetString(Keyword.SpecificCharacterSet, text);
+					dicomDataSet.SetString(Keyword.SpecificCharacterSet, characterSet);
 				}
 				dicomDataSet.SetString(Keyword.PatientName, Image.GetAttributeByKeyword(Keyword.PatientName).String);
 				dicomDataSet.SetString(Keyword.PatientID, Image.GetAttributeByKeyword(Keyword.PatientID).String);
@@ -70,9 +70,9 @@ namespace WelroVo
 			DicomDataSet dicomDataSet2 = dicomDataSet.FindOrCreate(string2, Keyword.StudyInstanceUID, out isNew);
 			if (isNew)
 			{
-				if (text != "")
+				if (characterSet != "")
 				{
-					dicomDataSet2.SetString(Keyword.SpecificCharacterSet, text);
+					dicomDataSet2.SetString(Keyword.SpecificCharacterSet, characterSet);
 				}
 				dicomDataSet2.SetString(Keyword.StudyDate, Image.GetAttributeByKeyword(Keyword.StudyDate).String);
 				dicomDataSet2.SetString(Keyword.StudyTime, Image.GetAttributeByKeyword(Keyword.StudyTime).String);
@@ -87,9 +87,9 @@ namespace WelroVo
 			DicomDataSet dicomDataSet3 = dicomDataSet2.FindOrCreate(string3, Keyword.SeriesInstanceUID, out isNew);
 			if (isNew)
 			{
-				if (text != "")
+				if (characterSet != "")
 				{
-					dicomDataSet3.SetString(Keyword.SpecificCharacterSet, text);
+					dicomDataSet3.SetString(Keyword.SpecificCharacterSet, characterSet);
 				}
 				dicomDataSet3.SetString(Keyword.Modality, Image.GetAttributeByKeyword(Keyword.Modality).String);
 				dicomDataSet3.SetString(Keyword.SeriesInstanceUID, Image.GetAttributeByKeyword(Keyword.SeriesInstanceUID).String);
@@ -105,12 +105,12 @@ namespace WelroVo
 			DicomDataSet dicomDataSet4 = dicomDataSet3.FindOrCreate(string4, Keyword.ReferencedSOPInstanceUIDInFile, out isNew);
 			if (isNew)
 			{
-				string text2;
-				bool flag;
+				string recordType;
+				bool copyInstanceNumber;
 				string uid = Image.GetAttributeByKeyword(Keyword.SOPClassUID).String;
-				if (text != "")
+				if (characterSet != "")
 				{
-					dicomDataSet4.SetString(Keyword.SpecificCharacterSet, text);
+					dicomDataSet4.SetString(Keyword.SpecificCharacterSet, characterSet);
 				}
 				dicomDataSet4.SetString(Keyword.ReferencedSOPInstanceUIDInFile, Image.GetAttributeByKeyword(Keyword.SOPInstanceUID).String);
 				dicomDataSet4.SetString(Keyword.ReferencedSOPClassUIDInFile, uid);
@@ -140,44 +140,44 @@ namespace WelroVo
 					dicomDataSet4.SetString(Keyword.PresentationCreationTime, Image.GetAttributeByKeyword(Keyword.PresentationCreationTime).String);
 					dicomDataSet4.SetString(Keyword.ContentCreatorName, Image.GetAttributeByKeyword(Keyword.ContentCreatorName).String);
 					dicomDataSet4.AddSequence(Keyword.ReferencedSeriesSequence, Image.GetAttributeByKeyword(Keyword.ReferencedSeriesSequence).sequence);
-					text2 = "PRESENTATION";
-					flag = true;
+					recordType = "PRESENTATION";
+					copyInstanceNumber = true;
 				}
 				else if (string.Compare(string5, "RTDOSE", true) == 0 || uid == UIDs.SOPClasses.RTDose)
 				{
 					dicomDataSet4.SetString(Keyword.DoseSummationType, Image.GetAttributeByKeyword(Keyword.DoseSummationType).String);
-					text2 = "RT DOSE";
-					flag = true;
+					recordType = "RT DOSE";
+					copyInstanceNumber = true;
 				}
 				else if (string.Compare(string5, "RTSTRUCT", true) == 0 || uid == UIDs.SOPClasses.RTStructureSet)
 				{
 					dicomDataSet4.SetString(Keyword.StructureSetLabel, Image.GetAttributeByKeyword(Keyword.StructureSetLabel).String);
 					dicomDataSet4.SetString(Keyword.StructureSetDate, Image.GetAttributeByKeyword(Keyword.StructureSetDate).String);
 					dicomDataSet4.SetString(Keyword.StructureSetTime, Image.GetAttributeByKeyword(Keyword.StructureSetTime).String);
-					text2 = "RT STRUCTURE SET";
-					flag = true;
+					recordType = "RT STRUCTURE SET";
+					copyInstanceNumber = true;
 				}
 				else if (string.Compare(string5, "RTPLAN", true) == 0 || uid == UIDs.SOPClasses.RTPlan)
 				{
 					dicomDataSet4.SetString(Keyword.RTPlanLabel, Image.GetAttributeByKeyword(Keyword.RTPlanLabel).String);
 					dicomDataSet4.SetString(Keyword.RTPlanDate, Image.GetAttributeByKeyword(Keyword.RTPlanDate).String);
 					dicomDataSet4.SetString(Keyword.RTPlanTime, Image.GetAttributeByKeyword(Keyword.RTPlanTime).String);
-					text2 = "RT PLAN";
-					flag = true;
+					recordType = "RT PLAN";
+					copyInstanceNumber = true;
 				}
 				else if (string.Compare(string5, "RTRECORD", true) == 0 || uid == UIDs.SOPClasses.RTBeamsTreatmentRecord || uid == UIDs.SOPClasses.RTBrachyTreatmentRecord || uid == UIDs.SOPClasses.RTTreatmentSummaryRecord)
 				{
 					dicomDataSet4.SetString(Keyword.TreatmentDate, Image.GetAttributeByKeyword(Keyword.TreatmentDate).String);
 					dicomDataSet4.SetString(Keyword.TreatmentTime, Image.GetAttributeByKeyword(Keyword.TreatmentTime).String);
-					text2 = "RT TREAT RECORD";
-					flag = true;
+					recordType = "RT TREAT RECORD";
+					copyInstanceNumber = true;
 				}
 				else if (string.Compare(string5, "AU", true) == 0 || uid == UIDs.SOPClasses.TwelveLeadECGWaveform || uid == UIDs.SOPClasses.GeneralECGWaveform || uid == UIDs.SOPClasses.AmbulatoryECGWaveform || uid == UIDs.SOPClasses.HemodynamicWaveform || uid == UIDs.SOPClasses.CardiacElectrophysiologyWaveform || uid == UIDs.SOPClasses.BasicVoiceAudioWaveform)
 				{
 					dicomDataSet4.SetString(Keyword.ContentDate, Image.GetAttributeByKeyword(Keyword.ContentDate).String);
 					dicomDataSet4.SetString(Keyword.ContentTime, Image.GetAttributeByKeyword(Keyword.ContentTime).String);
-					text2 = "WAVEFORM";
-					flag = true;
+					recordType = "WAVEFORM";
+					copyInstanceNumber = true;
 				}
 				else if (string.Compare(string5, "SR", true) == 0 || uid == UIDs.SOPClasses.BasicTextSR || uid == UIDs.SOPClasses.ComprehensiveSR || uid == UIDs.SOPClasses.EnhancedSR)
 				{
@@ -188,8 +188,8 @@ namespace WelroVo
 					dicomDataSet4.SetString(Keyword.VerificationDateTime, Image.GetAttributeByKeyword(Keyword.VerificationDateTime).String);
 					dicomDataSet4.AddSequence(Keyword.ConceptNameCodeSequence, Image.GetAttributeByKeyword(Keyword.ConceptNameCodeSequence).sequence);
 					CopyContentSequence(Image, dicomDataSet4);
-					text2 = "SR DOCUMENT";
-					flag = true;
+					recordType = "SR DOCUMENT";
+					copyInstanceNumber = true;
 				}
 				else if (string.Compare(string5, "KO", true) == 0 || uid == UIDs.SOPClasses.KeyObjectSelectionDocument)
 				{
@@ -197,8 +197,8 @@ namespace WelroVo
 					dicomDataSet4.SetString(Keyword.ContentTime, Image.GetAttributeByKeyword(Keyword.ContentTime).String);
 					dicomDataSet4.AddSequence(Keyword.ConceptNameCodeSequence, Image.GetAttributeByKeyword(Keyword.ConceptNameCodeSequence).sequence);
 					CopyContentSequence(Image, dicomDataSet4);
-					text2 = "KEY OBJECT DOC";
-					flag = true;
+					recordType = "KEY OBJECT DOC";
+					copyInstanceNumber = true;
 				}
 				else if (string.Compare(string5, "MS", true) == 0 || uid == UIDs.SOPClasses.MRSpectroscopy)
 				{
@@ -211,20 +211,20 @@ namespace WelroVo
 					dicomDataSet4.SetString(Keyword.Columns, Image.GetAttributeByKeyword(Keyword.Columns).String);
 					dicomDataSet4.SetString(Keyword.DataPointRows, Image.GetAttributeByKeyword(Keyword.DataPointRows).String);
 					dicomDataSet4.SetString(Keyword.DataPointColumns, Image.GetAttributeByKeyword(Keyword.DataPointColumns).String);
-					text2 = "SPECTROSCOPY";
-					flag = true;
+					recordType = "SPECTROSCOPY";
+					copyInstanceNumber = true;
 				}
 				else
 				{
-					text2 = "IMAGE";
-					flag = true;
+					recordType = "IMAGE";
+					copyInstanceNumber = true;
 				}
-				if (flag)
+				if (copyInstanceNumber)
 				{
 					dicomDataSet4.SetString(Keyword.InstanceNumber, Image.GetAttributeByKeyword(Keyword.InstanceNumber).String);
 				}
 				// The record type is written last, after the branch above has chosen it.
-				dicomDataSet4.SetString(Keyword.DirectoryRecordType, text2);
+				dicomDataSet4.SetString(Keyword.DirectoryRecordType, recordType);
 			}
 			((Collection<DicomDataSet>)dicomDataSetCollection).Add(dicomDataSet4);
 			return dicomDataSetCollection;
