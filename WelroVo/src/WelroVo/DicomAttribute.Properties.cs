@@ -112,10 +112,10 @@ namespace WelroVo
                 // sequence; setting SQ again leaves the content as it is.
                 if (VR2 != CVRType.SQ && value == "SQ")
                 {
-                    byte[] array = rawData as byte[];
-                    if (array != null)
+                    byte[] rawBytes = rawData as byte[];
+                    if (rawBytes != null)
                     {
-                        ReadFromBytes(array, ParentDataSet);
+                        ReadFromBytes(rawBytes, ParentDataSet);
                     }
                 }
                 VR2 = (CVRType)value;
@@ -288,24 +288,24 @@ namespace WelroVo
         {
             get
             {
-                string text = String;
+                string rangeText = String;
                 // A range that starts with "-" has no lower bound, so the minimum date stands in
                 // for it.
-                if (IsEmptyValue || text.StartsWith("-"))
+                if (IsEmptyValue || rangeText.StartsWith("-"))
                 {
                     return DicomGlobal.MinimumDateTime;
                 }
                 // Only the first "-" splits the range, so in "20200101-20201231" the lower part is
                 // "20200101"; text with no "-" is a single value used as both bounds.
-                int dashIndex = text.IndexOf("-");
+                int dashIndex = rangeText.IndexOf("-");
                 object obj;
                 if (dashIndex == -1)
                 {
-                    obj = ParseValue(text, VR2);
+                    obj = ParseValue(rangeText, VR2);
                 }
                 else
                 {
-                    obj = ParseValue(text.Substring(0, dashIndex), VR2);
+                    obj = ParseValue(rangeText.Substring(0, dashIndex), VR2);
                 }
                 // Text that does not parse to a date falls back to the minimum rather than
                 // throwing.
@@ -323,24 +323,24 @@ namespace WelroVo
         {
             get
             {
-                string text = String;
+                string rangeText = String;
                 // A range that ends with "-" has no upper bound, so the maximum date stands in for
                 // it.
-                if (IsEmptyValue || text.EndsWith("-"))
+                if (IsEmptyValue || rangeText.EndsWith("-"))
                 {
                     return DicomGlobal.MaximumDateTime;
                 }
-                int dashIndex = text.IndexOf("-");
+                int dashIndex = rangeText.IndexOf("-");
                 object obj;
                 if (dashIndex == -1)
                 {
-                    obj = ParseValue(text, VR2);
+                    obj = ParseValue(rangeText, VR2);
                 }
                 else
                 {
                     // The upper part is everything after the first "-", so "20200101-20201231"
                     // gives "20201231".
-                    obj = ParseValue(text.Substring(dashIndex + 1), VR2);
+                    obj = ParseValue(rangeText.Substring(dashIndex + 1), VR2);
                 }
                 if (obj is DateTime)
                 {
@@ -369,13 +369,13 @@ namespace WelroVo
             {
                 // Builds the tag as four-digit upper-case hex, e.g. group 16 and element 32 give
                 // "(0010,0020)".
-                string[] array = new string[5];
-                array[0] = "(";
-                array[1] = _Group.ToString("X4");
-                array[2] = ",";
-                array[3] = _Element.ToString("X4");
-                array[4] = ")";
-                return string.Concat(array);
+                string[] parts = new string[5];
+                parts[0] = "(";
+                parts[1] = _Group.ToString("X4");
+                parts[2] = ",";
+                parts[3] = _Element.ToString("X4");
+                parts[4] = ")";
+                return string.Concat(parts);
             }
         }
         public void Dispose()
@@ -395,7 +395,7 @@ namespace WelroVo
             // The size is worked out in long, so a large frame length times the frame count does
             // not wrap around in uint or int arithmetic; e.g. 512000 bytes per frame times 10
             // frames gives 5120000.
-            byte[] array = new byte[nativeFrameLength * (long)frameCount];
+            byte[] frameBytes = new byte[nativeFrameLength * (long)frameCount];
             for (int i = 0; i < dataSet.FrameCount; i++)
             {
                 // Frame numbers start at 1, so loop index i asks for frame i + 1.
@@ -410,10 +410,10 @@ namespace WelroVo
                 }
                 // Exactly one native frame length is copied for each frame, at offset i times that
                 // length, so every frame must yield at least that many bytes.
-                Buffer.BlockCopy(frame.GetBytes(), 0, array, (int)(i * (long)nativeFrameLength), (int)nativeFrameLength);
+                Buffer.BlockCopy(frame.GetBytes(), 0, frameBytes, (int)(i * (long)nativeFrameLength), (int)nativeFrameLength);
                 frame.Dispose();
             }
-            return array;
+            return frameBytes;
         }
         private static DefaultAttribute CreateDefault()
         {
@@ -459,12 +459,12 @@ namespace WelroVo
             // Two bytes make one value, so an odd final byte is dropped; e.g. 7 bytes give 3
             // values.
             int count = data.Length / 2;
-            ushort[] array = DicomMediaUtilities.CreateUInt16Array(count);
+            ushort[] values = DicomMediaUtilities.CreateUInt16Array(count);
             for (int i = 0; i < count; i++)
             {
-                array[i] = GetUInt16At(i);
+                values[i] = GetUInt16At(i);
             }
-            return array;
+            return values;
         }
     }
 }
