@@ -126,57 +126,57 @@ internal static partial class DicomMediaUtilities
 
 	public static byte[] CopyUShortsToBytes(ushort[] source)
 	{
-		byte[] array = CreateByteArray(source.Length * 2);
+		byte[] result = CreateByteArray(source.Length * 2);
 		// Copies raw bytes in machine byte order, two per value.
-		Buffer.BlockCopy(source, 0, array, 0, source.Length * 2);
-		return array;
+		Buffer.BlockCopy(source, 0, result, 0, source.Length * 2);
+		return result;
 	}
 
 	public static uint[] UShortsToUInts(ushort[] source)
 	{
-		uint[] array = CreateUInt32Array(source.Length / 2);
+		uint[] result = CreateUInt32Array(source.Length / 2);
 		// The source length must be even. An odd count copies more bytes than the result holds,
 		// and BlockCopy throws. For example, 3 values are 6 bytes but only 4 bytes fit.
-		Buffer.BlockCopy(source, 0, array, 0, source.Length * 2);
-		return array;
+		Buffer.BlockCopy(source, 0, result, 0, source.Length * 2);
+		return result;
 	}
 
 	public static byte[] CopyIntsToBytes(int[] source)
 	{
-		byte[] array = CreateByteArray(source.Length * 4);
-		Buffer.BlockCopy(source, 0, array, 0, source.Length * 4);
-		return array;
+		byte[] result = CreateByteArray(source.Length * 4);
+		Buffer.BlockCopy(source, 0, result, 0, source.Length * 4);
+		return result;
 	}
 
 	public static ushort[] IntsToUShortsBlock(int[] source)
 	{
-		ushort[] array = CreateUInt16Array(source.Length * 2);
-		Buffer.BlockCopy(source, 0, array, 0, source.Length * 4);
-		return array;
+		ushort[] result = CreateUInt16Array(source.Length * 2);
+		Buffer.BlockCopy(source, 0, result, 0, source.Length * 4);
+		return result;
 	}
 
 	public static ushort[] BytesToUShorts(byte[] source)
 	{
-		ushort[] array = CreateUInt16Array(source.Length / 2);
+		ushort[] result = CreateUInt16Array(source.Length / 2);
 		// The byte count must be a multiple of 2, or BlockCopy throws. Bytes stay in machine
 		// order.
-		Buffer.BlockCopy(source, 0, array, 0, source.Length);
-		return array;
+		Buffer.BlockCopy(source, 0, result, 0, source.Length);
+		return result;
 	}
 
 	public static uint[] BytesToUInts(byte[] source)
 	{
-		uint[] array = CreateUInt32Array(source.Length / 4);
+		uint[] result = CreateUInt32Array(source.Length / 4);
 		// The byte count must be a multiple of 4, or BlockCopy throws.
-		Buffer.BlockCopy(source, 0, array, 0, source.Length);
-		return array;
+		Buffer.BlockCopy(source, 0, result, 0, source.Length);
+		return result;
 	}
 
 	public static short[] BytesToShorts(byte[] source)
 	{
-		short[] array = CreateInt16Array(source.Length / 2);
-		Buffer.BlockCopy(source, 0, array, 0, source.Length);
-		return array;
+		short[] result = CreateInt16Array(source.Length / 2);
+		Buffer.BlockCopy(source, 0, result, 0, source.Length);
+		return result;
 	}
 
 	public static PixelBuffer<ushort> BytesToUShortBuffer(byte[] source)
