@@ -273,9 +273,9 @@ internal static partial class DicomMediaUtilities
 
         int GetTargetLength()
         {
-            T[] array = weakTarget.Target as T[];
-            if (array != null)
-                return array.Length;
+            T[] target = weakTarget.Target as T[];
+            if (target != null)
+                return target.Length;
             else
                 return 0;
         }
