@@ -111,7 +111,7 @@ internal static partial class DicomMediaUtilities
 
 	internal static byte[] ReadBytes(this System.IO.Stream stream, long position, uint count)
 	{
-		byte[] array = CreateByteArray(count);
+		byte[] buffer = CreateByteArray(count);
 		// Several readers share one stream, so setting Position and reading must happen together
 		// under the lock. Otherwise another thread could move the position between the two steps.
 		lock (stream)
@@ -119,12 +119,12 @@ internal static partial class DicomMediaUtilities
 			stream.Position = position;
 			// A short read means the file is truncated, and it is reported as error 504 rather
 			// than returning a partly filled array.
-			if (stream.Read(array, 0, (int)count) != count)
+			if (stream.Read(buffer, 0, (int)count) != count)
 			{
 				throw new WelroVo.DicomException(504);
 			}
 		}
-		return array;
+		return buffer;
 	}
 
 	internal static ushort[] ReadUInt16Array(this System.IO.Stream stream, long position, uint count)
@@ -307,13 +307,13 @@ internal static partial class DicomMediaUtilities
 	/// </summary>
 	internal static System.Drawing.Drawing2D.Matrix[] CloneWithOffset(System.Drawing.Drawing2D.Matrix[] matrices, System.Drawing.PointF offset)
 	{
-		System.Drawing.Drawing2D.Matrix[] array = new System.Drawing.Drawing2D.Matrix[matrices.Length];
+		System.Drawing.Drawing2D.Matrix[] result = new System.Drawing.Drawing2D.Matrix[matrices.Length];
 		for (int i = 0; i < matrices.Length; i++)
 		{
-			array[i] = matrices[i].Clone();
-			array[i].Translate(0f - array[i].OffsetX, 0f - array[i].OffsetY, System.Drawing.Drawing2D.MatrixOrder.Append);
-			array[i].Translate(offset.X, offset.Y, System.Drawing.Drawing2D.MatrixOrder.Append);
+			result[i] = matrices[i].Clone();
+			result[i].Translate(0f - result[i].OffsetX, 0f - result[i].OffsetY, System.Drawing.Drawing2D.MatrixOrder.Append);
+			result[i].Translate(offset.X, offset.Y, System.Drawing.Drawing2D.MatrixOrder.Append);
 		}
-		return array;
+		return result;
 	}
 }
