@@ -44,8 +44,8 @@ namespace WelroVo.DicomWeb
             foreach (DicomDataSet dicomDataSet in dataSets)
             {
                 ContentType contentType = contentTypeSelector(dicomDataSet);
-                string text = contentType.Type;
-                switch (text)
+                string mediaType = contentType.Type;
+                switch (mediaType)
                 {
                     case "image/gif":
                         // Each writer exports into a buffer first and only then copies to the
@@ -214,8 +214,8 @@ namespace WelroVo.DicomWeb
             }
             if (contentType != null)
             {
-                string text = contentType.Type;
-                switch (text)
+                string mediaType = contentType.Type;
+                switch (mediaType)
                 {
                     case "application/dicom+json":
                         webContent.AddPart(contentType, delegate (Stream stream)
@@ -302,17 +302,17 @@ namespace WelroVo.DicomWeb
                 dicomDataSet.Read(s);
             }
             var pixels = (object)dicomDataSet.Pixels as EncapsulatedFrameWriter;
-            var num = 1;
+            var frame = 1;
             if (uri.Contains("/frames/") && !ignoreFrameInUri)
             {
                 // The frame number is the text after "/frames/". For example, ".../frames/4"
                 // selects frame 4. Non-numeric text makes int.Parse throw.
-                num = int.Parse(uri.Substring(uri.IndexOf("/frames/") + 8));
+                frame = int.Parse(uri.Substring(uri.IndexOf("/frames/") + 8));
             }
             AddPart(contentType, delegate (Stream stream)
             {
 
-                var ms = pixels.GetFragmentStream(num, dicomDataSet);
+                var ms = pixels.GetFragmentStream(frame, dicomDataSet);
                 ms.Position = 0;
                 ms.CopyTo(stream);
 
