@@ -48,32 +48,32 @@ internal class PaletteLut : CacheableItem, IComparable<PaletteLut>
 	/// </summary>
 	public int ByteCount()
 	{
-		int num = 0;
+		int byteCount = 0;
 		if (GetRedLut().GetLookupTable() != null)
 		{
-			num += GetRedLut().GetLookupTable().Length;
+			byteCount += GetRedLut().GetLookupTable().Length;
 		}
 		if (GetRedLut().GetByteTable() != null)
 		{
-			num += GetRedLut().GetByteTable().Length * 2;
+			byteCount += GetRedLut().GetByteTable().Length * 2;
 		}
 		if (GetBlueLut().GetLookupTable() != null)
 		{
-			num += GetBlueLut().GetLookupTable().Length;
+			byteCount += GetBlueLut().GetLookupTable().Length;
 		}
 		if (GetBlueLut().GetByteTable() != null)
 		{
-			num += GetBlueLut().GetByteTable().Length * 2;
+			byteCount += GetBlueLut().GetByteTable().Length * 2;
 		}
 		if (GetGreenLut().GetLookupTable() != null)
 		{
-			num += GetGreenLut().GetLookupTable().Length;
+			byteCount += GetGreenLut().GetLookupTable().Length;
 		}
 		if (GetGreenLut().GetByteTable() != null)
 		{
-			num += GetGreenLut().GetByteTable().Length * 2;
+			byteCount += GetGreenLut().GetByteTable().Length * 2;
 		}
-		return num;
+		return byteCount;
 	}
 
 	public byte[] GreenBytes()
