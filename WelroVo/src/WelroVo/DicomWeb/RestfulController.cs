@@ -376,24 +376,24 @@ namespace WelroVo.DicomWeb
         /// <summary>
         /// Converts a single string representation of a keyword to a keyword
         /// </summary>
-        /// <param name="text"></param>
+        /// <param name="keywordText"></param>
         /// <returns></returns>
-        internal static Keyword?  ParseKeyword(string text)
+        internal static Keyword?  ParseKeyword(string keywordText)
         {
             // Plain hex comes first, so a keyword name that is also valid hex, such as "ADD", is
             // read as a tag number, not a name.
-            if (int.TryParse(text, System.Globalization.NumberStyles.HexNumber, null, out int tag))
+            if (int.TryParse(keywordText, System.Globalization.NumberStyles.HexNumber, null, out int tag))
             {
                 // Eight hex digits such as "0020000D" give the group and element as one int;
                 // values above 7FFFFFFF fail TryParse.
                 return (Keyword)tag;
             }
 
-            if(text.StartsWith("0x"))
+            if(keywordText.StartsWith("0x"))
             {
-                text = text.Remove(0, 2);
+                keywordText = keywordText.Remove(0, 2);
 
-                if (int.TryParse(text, System.Globalization.NumberStyles.HexNumber, null, out int element))
+                if (int.TryParse(keywordText, System.Globalization.NumberStyles.HexNumber, null, out int element))
                 {
                     return (Keyword)element;
                 }
@@ -404,7 +404,7 @@ namespace WelroVo.DicomWeb
             }
 
             // The name match ignores case.
-            if (Keyword.TryParse(text, true, out Keyword keyword))
+            if (Keyword.TryParse(keywordText, true, out Keyword keyword))
             {
                 return keyword;
             }
