@@ -141,20 +141,20 @@ class DicomJsonSerializer
 							break;
 						default:
 							object[] mult;
-							var array = value as Array;
-							if (array == null)
+							var valueArray = value as Array;
+							if (valueArray == null)
 								mult = new object[] { value };
 							else
 							{
-								mult = new object[array.Length];
-								Array.Copy(array, mult, array.Length);
+								mult = new object[valueArray.Length];
+								Array.Copy(valueArray, mult, valueArray.Length);
 								if (a.VR2.IsString)
 								{
-									for (var i = 0; i < array.Length; i++)
+									for (var i = 0; i < valueArray.Length; i++)
 									{
 										// Empty strings inside a multi-valued string become null,
 										// which the serializer writes as JSON null rather than "".
-										if (mult[i] is string text && text == string.Empty)
+										if (mult[i] is string stringValue && stringValue == string.Empty)
 											mult[i] = null;
 									}
 								}
