@@ -190,21 +190,21 @@ internal static partial class DicomMediaUtilities
     }
     public static Matrix QuantizeMatrix(Matrix matrix, float sign, int steps)
     {
-        float[] array = CreateSingleArray(6);
+        float[] elements = CreateSingleArray(6);
         for (int i = 0; i < 4; i++)
         {
             // The linear part is rounded to the nearest 1/steps step. With steps = 4, 0.3 * 4 = 1.2
             // rounds to 1, which gives 0.25.
-            array[i] = RoundToDigits(matrix.Elements[i] * steps, 0) / steps;
+            elements[i] = RoundToDigits(matrix.Elements[i] * steps, 0) / steps;
         }
         for (int j = 4; j < 6; j++)
         {
             // Translations are floored rather than rounded. Because sign is applied both inside and
             // outside the floor, a sign of -1 gives the ceiling instead: 2.3 becomes 3 when steps =
             // 1.
-            array[j] = sign * (float)Math.Floor(sign * matrix.Elements[j] * steps) / steps;
+            elements[j] = sign * (float)Math.Floor(sign * matrix.Elements[j] * steps) / steps;
         }
-        return new Matrix(array[0], array[1], array[2], array[3], array[4], array[5]);
+        return new Matrix(elements[0], elements[1], elements[2], elements[3], elements[4], elements[5]);
     }
 
     public static float RoundToDigits(float value, int digits)
