@@ -229,7 +229,7 @@ internal partial class ImageRenderer : IDisposable
     /// </summary>
     public long GetCacheSize(CacheTypes cacheTypes)
     {
-        long num = 0L;
+        long totalBytes = 0L;
         if ((this.DataSet != null) && (((int)cacheTypes & 1) > 0) && (this.DataSet.Pixels != null))
         {
             // Stream-backed caches report the summed length of their streams; any other pixel
@@ -237,26 +237,26 @@ internal partial class ImageRenderer : IDisposable
             StreamCache streamCache = this.DataSet.Pixels as StreamCache;
             if ((streamCache != null) && (streamCache.Streams != null))
             {
-                num += streamCache.Streams.Sum(kvp => kvp.Value.Length);
+                totalBytes += streamCache.Streams.Sum(kvp => kvp.Value.Length);
             }
             else
             {
                 StreamFrameCache frameCache = this.DataSet.Pixels as StreamFrameCache;
                 if ((frameCache != null) && (frameCache.Streams != null))
                 {
-                    num += frameCache.Streams.Sum(kvp => kvp.Value.Length);
+                    totalBytes += frameCache.Streams.Sum(kvp => kvp.Value.Length);
                 }
                 else
                 {
-                    num += this.DataSet.Pixels.GetCachedSize();
+                    totalBytes += this.DataSet.Pixels.GetCachedSize();
                 }
             }
         }
         if (this.buffer != null)
         {
-            num += this.buffer.ByteCount();
+            totalBytes += this.buffer.ByteCount();
         }
-        return num;
+        return totalBytes;
     }
 
     public void ResetCache()
