@@ -18,11 +18,11 @@ namespace WelroVo
 
 	internal class ItemCache<T> : CacheBase<T> where T : CacheableItem
 	{
-		private readonly WeakReference[] array;
+		private readonly WeakReference[] slots;
 
 		internal ItemCache(long n)
 		{
-			array = new WeakReference[n];
+			slots = new WeakReference[n];
 		}
 
         protected override bool IsEnabled => true;
@@ -30,9 +30,9 @@ namespace WelroVo
         public T Get(int n)
 		{
                 // An empty slot gives null without touching the usage time.
-                if (array == null || array[n] == null) return default;
+                if (slots == null || slots[n] == null) return default;
                 // The target may already have been collected, in which case the result is null.
-                T tData = array[n].Target as T;
+                T tData = slots[n].Target as T;
 				AddItem(tData);
 				return tData;
 		}
@@ -40,9 +40,9 @@ namespace WelroVo
 		public void Set(int n, T value)
 		{
 				// The old entry is released before being replaced.
-				RemoveItem(array[n]);
+				RemoveItem(slots[n]);
 				AddItem(value);
-				array[n] = new WeakReference(value);
+				slots[n] = new WeakReference(value);
 		}
 	}
 }
