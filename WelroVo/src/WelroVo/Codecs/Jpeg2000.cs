@@ -222,11 +222,11 @@ namespace WelroVo.Codecs
 			Size dims = args.Size;
 			int height = dims.Height, width = dims.Width;
 
-			for (int num = 0; num < count; num++)
+			for (int plane = 0; plane < count; plane++)
 			{
-				values[num] = new int[1][][,];
-				values[num][0] = new int[1][,];
-				values[num][0][0] = new int[width, height];
+				values[plane] = new int[1][][,];
+				values[plane][0] = new int[1][,];
+				values[plane][0][0] = new int[width, height];
 			}
 
 			bool rct = count == 3 && j2k.cod.MCTransformType == MultiComponentTransform.MCT;
