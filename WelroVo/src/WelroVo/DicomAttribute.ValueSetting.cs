@@ -145,9 +145,9 @@ namespace WelroVo
           if (swapWords)
           {
             byte[] destinationArray1 = DicomMediaUtilities.CreateByteArray(4L);
-            uint num = Convert.ToUInt32(value);
-            Array.Copy(BitConverter.GetBytes((ushort) (num >> 16)), 0, destinationArray1, 0, 2);
-            Array.Copy(BitConverter.GetBytes((ushort) (num & (uint) ushort.MaxValue)), 0, destinationArray1, 2, 2);
+            uint uintValue = Convert.ToUInt32(value);
+            Array.Copy(BitConverter.GetBytes((ushort) (uintValue >> 16)), 0, destinationArray1, 0, 2);
+            Array.Copy(BitConverter.GetBytes((ushort) (uintValue & (uint) ushort.MaxValue)), 0, destinationArray1, 2, 2);
             return destinationArray1;
           }
           return BitConverter.GetBytes(Convert.ToUInt32(value));
