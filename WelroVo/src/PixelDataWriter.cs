@@ -77,28 +77,28 @@ internal abstract class PixelDataWriter : FrameWriterBase, IDataSetNotifier {
         }
         if (pixels is ushort[,]) {
             ushort[,] values = pixels as ushort[,];
-            ushort[] array = DicomMediaUtilities.CreateUInt16Array(values.Length);
+            ushort[] buffer = DicomMediaUtilities.CreateUInt16Array(values.Length);
             int index = 0;
             for (int i = values.GetLowerBound(1); i <= values.GetUpperBound(1); i++) {
                 for (int j = values.GetLowerBound(0); j <= values.GetUpperBound(0); j++) {
-                    array[index++] = values[j, i];
+                    buffer[index++] = values[j, i];
                 }
             }
-            this.WriteTypedPixels(array, dicomDataSet);
+            this.WriteTypedPixels(buffer, dicomDataSet);
             return;
         }
         if (pixels is ushort[,,]) {
             ushort[,,] values = pixels as ushort[,,];
-            ushort[] array = DicomMediaUtilities.CreateUInt16Array(values.Length);
+            ushort[] buffer = DicomMediaUtilities.CreateUInt16Array(values.Length);
             int index = 0;
             for (int i = values.GetLowerBound(2); i <= values.GetUpperBound(2); i++) {
                 for (int j = values.GetLowerBound(1); j <= values.GetUpperBound(1); j++) {
                     for (int k = values.GetLowerBound(0); k <= values.GetUpperBound(0); k++) {
-                        array[index++] = values[k, j, i];
+                        buffer[index++] = values[k, j, i];
                     }
                 }
             }
-            this.WriteTypedPixels(array, dicomDataSet);
+            this.WriteTypedPixels(buffer, dicomDataSet);
             return;
         }
         if (pixels is uint[]) {
@@ -107,28 +107,28 @@ internal abstract class PixelDataWriter : FrameWriterBase, IDataSetNotifier {
         }
         if (pixels is uint[,]) {
             uint[,] values = pixels as uint[,];
-            uint[] array = DicomMediaUtilities.CreateUInt32Array(values.Length);
+            uint[] buffer = DicomMediaUtilities.CreateUInt32Array(values.Length);
             int index = 0;
             for (int i = values.GetLowerBound(1); i <= values.GetUpperBound(1); i++) {
                 for (int j = values.GetLowerBound(0); j <= values.GetUpperBound(0); j++) {
-                    array[index++] = values[j, i];
+                    buffer[index++] = values[j, i];
                 }
             }
-            this.WriteTypedPixels(array, dicomDataSet);
+            this.WriteTypedPixels(buffer, dicomDataSet);
             return;
         }
         if (pixels is uint[,,]) {
             uint[,,] values = pixels as uint[,,];
-            uint[] array = DicomMediaUtilities.CreateUInt32Array(values.Length);
+            uint[] buffer = DicomMediaUtilities.CreateUInt32Array(values.Length);
             int index = 0;
             for (int i = values.GetLowerBound(2); i <= values.GetUpperBound(2); i++) {
                 for (int j = values.GetLowerBound(1); j <= values.GetUpperBound(1); j++) {
                     for (int k = values.GetLowerBound(0); k <= values.GetUpperBound(0); k++) {
-                        array[index++] = values[k, j, i];
+                        buffer[index++] = values[k, j, i];
                     }
                 }
             }
-            this.WriteTypedPixels(array, dicomDataSet);
+            this.WriteTypedPixels(buffer, dicomDataSet);
             return;
         }
         // Error 26 means the pixel type or shape is not supported, for example signed or
@@ -215,7 +215,7 @@ internal abstract class PixelDataWriter : FrameWriterBase, IDataSetNotifier {
             frameCount = 1;
         }
         uint written = 0u;
-        // Any phase other than the first skips frame reading. Pending and Finished go through ao;
+        // Any phase other than the first skips frame reading. Pending and Finished go through TransferFrames;
         // every other phase reports the whole length as written.
         if (phase != 0) {
             if (phase == ProcessPhase.Pending || phase == ProcessPhase.Finished) {
