@@ -334,46 +334,46 @@ class DicomLogger
 				  (level.HasFlag(LogLevel.ELEMENTSOUT) && phase == ProcessPhase.Pending)))
 				return;
 
-			string text = new string('>', stream.Stage()) + attribute.Tags + " " + attribute.VR + " : ";
+			string line = new string('>', stream.Stage()) + attribute.Tags + " " + attribute.VR + " : ";
 
 			// The two-character VR is packed into a 16-bit value, so this compares against
 			// sequences.
 			if (attribute.VR2 != 0x5351) // "SQ"
-				text += attribute.GetLoggableValue();
+				line += attribute.GetLoggableValue();
 			else
 			{
 				switch (style)
 				{
 					case DumpStyle.Plain:
 						if (phase == ProcessPhase.Unset)
-							text += "Sequence Start";
+							line += "Sequence Start";
 						else if (attribute.sequence == null)
-							text += "Empty Sequence";
+							line += "Empty Sequence";
 						else if (attribute.sequence is DicomDataSetCollection items)
-							text += $"Sequence Start - {items.Count} Items";
+							line += $"Sequence Start - {items.Count} Items";
 						else
-							text += "Sequence Start - indeterminate Items";
+							line += "Sequence Start - indeterminate Items";
 						break;
 
 					case DumpStyle.Separator:
-						text += "--------------";
+						line += "--------------";
 						break;
 
 					case DumpStyle.Indented:
 						// With delayed loading the item count is unknown when the end is logged.
 						if (stream.GetReadOptions().DelayedSequenceLoad)
-							text += "Indeterminate items (sequence not yet parsed)";
+							line += "Indeterminate items (sequence not yet parsed)";
 						else if (attribute.sequence is DicomDataSetCollection endItems)
-							text += $"Sequence End - {endItems.Count} Items";
+							line += $"Sequence End - {endItems.Count} Items";
 						else if (attribute.sequence != null)
-							text += "Sequence End - indeterminate Items";
+							line += "Sequence End - indeterminate Items";
 						else
-							text += "Sequence End - 0 Items";
+							line += "Sequence End - 0 Items";
 						break;
 				}
 			}
 
-			LogEntry((ILogTarget) stream, phase, level, text);
+			LogEntry((ILogTarget) stream, phase, level, line);
 		}
 		catch(Exception ex)
 		{
