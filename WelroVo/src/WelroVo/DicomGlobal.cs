@@ -701,7 +701,7 @@ namespace WelroVo
         private static void LoadUidNames()
         {
             Assembly executingAssembly = Assembly.GetExecutingAssembly();
-            string[] array = new string[]
+            string[] typeNames = new string[]
             {
                 "ApplicationContexts",
                 "FramesOfReference",
@@ -710,13 +710,13 @@ namespace WelroVo
                 "TransferSyntaxes",
                 "WellKnownInstances"
             };
-            for (int i = 0; i < array.Length; i++)
+            for (int i = 0; i < typeNames.Length; i++)
             {
-                string value = array[i];
+                string typeName = typeNames[i];
                 // Every public field of each listed UIDs type is read as a static value. A missing
                 // type or a null field throws, and this method's catch block in the static
                 // constructor handles it.
-                FieldInfo[] fields = executingAssembly.GetType(typeof(DicomGlobal).Namespace + ".UIDs." + value).GetFields();
+                FieldInfo[] fields = executingAssembly.GetType(typeof(DicomGlobal).Namespace + ".UIDs." + typeName).GetFields();
                 for (int j = 0; j < fields.Length; j++)
                 {
                     FieldInfo fieldInfo = fields[j];
@@ -1607,16 +1607,16 @@ namespace WelroVo
             // The cached array is per thread and held only by a weak reference, so the garbage
             // collector may reclaim it between calls, and a new one is then allocated. A cached
             // array of the wrong element type also reads as null here.
-            T[] array = pixelCache == null ? null : pixelCache.Target as T[];
+            T[] buffer = pixelCache == null ? null : pixelCache.Target as T[];
             // An existing array is reused whenever it is at least as large as the request. Callers
             // can therefore get an array longer than size that still holds an earlier frame's
             // data, and must work from size rather than Length.
-            if (array == null || array.Length < size)
+            if (buffer == null || buffer.Length < size)
             {
-                array = DicomMediaUtilities.CreateArray<T>(size);
-                pixelCache = new WeakReference(array);
+                buffer = DicomMediaUtilities.CreateArray<T>(size);
+                pixelCache = new WeakReference(buffer);
             }
-            return array;
+            return buffer;
         }
         #endregion
 
@@ -1952,7 +1952,7 @@ namespace WelroVo
                 // The counter is incremented atomically, so two threads that build a UID in the
                 // same second still get different last parts. Within one process, a repeat can
                 // only happen after one million calls in the same second on the same thread value.
-                long num = Interlocked.Increment(ref uidCounter);
+                long counter = Interlocked.Increment(ref uidCounter);
                 if (!root.EndsWith("."))
                 {
                     root += ".";
@@ -1963,7 +1963,7 @@ namespace WelroVo
                 // For example, root "1.2.3." at 2024-05-06 07:08:09, process 4321, thread value 17
                 // and counter 42 gives "1.2.3.20240506070809.4321.17.42". The mask and the modulo
                 // keep those last two parts to at most four and six digits.
-                string uid = string.Format("{0:G}{1:D2}{2:D2}{3:D2}{4:D2}{5:D2}{6:D2}.{7:D}.{8:D}.{9:D}", root, now.Year, now.Month, now.Day, now.Hour, now.Minute, now.Second, processId, Thread.CurrentThread.GetHashCode() & 1023, num % 1000000L);
+                string uid = string.Format("{0:G}{1:D2}{2:D2}{3:D2}{4:D2}{5:D2}{6:D2}.{7:D}.{8:D}.{9:D}", root, now.Year, now.Month, now.Day, now.Hour, now.Minute, now.Second, processId, Thread.CurrentThread.GetHashCode() & 1023, counter % 1000000L);
                 // If the result is longer than 64 characters, this drops the trailing dot and one
                 // more root character. The next pass adds the dot back, so every retry is one root
                 // character shorter until the UID fits in 64.
@@ -1985,17 +1985,17 @@ namespace WelroVo
             // There is one byte for each two hex digits, plus one spare. For a GUID's 32 hex
             // digits that is 17 bytes, and index 16 stays zero until the reverse moves it to the
             // front.
-            byte[] array = new byte[length / 2 + 1];
+            byte[] bytes = new byte[length / 2 + 1];
             for (int i = 0; i < length; i += 2)
             {
-                array[i / 2] = Convert.ToByte(hex.Substring(i, 2), 16);
+                bytes[i / 2] = Convert.ToByte(hex.Substring(i, 2), 16);
             }
-            Array.Reverse(array);
+            Array.Reverse(bytes);
             // This runs after the reverse, so the first byte is the slot that was never filled,
             // which is always zero. Dropping it and appending a zero leaves the bytes
             // least-significant first with a zero top byte. BigInteger then reads the value as
             // non-negative even when the top hex digit is 8 to f.
-            return array.Skip(1).Concat(new byte[1]).ToArray();
+            return bytes.Skip(1).Concat(new byte[1]).ToArray();
         }
 
         /// <summary>
@@ -2157,7 +2157,7 @@ namespace WelroVo
 
         public static StatusType GetStatusCodeType(StatusCode statusCode)
         {
-            int num = (int)statusCode;
+            int code = (int)statusCode;
             if (statusCode == StatusCode.Success)
             {
                 return StatusType.Success;
@@ -2165,7 +2165,7 @@ namespace WelroVo
             // The order of these tests matters. Success is tested first, and a code whose top four
             // bits are 0xB (0xB000 to 0xBFFF) counts as a warning before the pending and failure
             // tests run. For example, 0xB007 >> 12 is 11.
-            if (statusCode == StatusCode.Warning || num >> 12 == 11 || statusCode == StatusCode.AttributeListError || statusCode == StatusCode.AttributeValueOutOfRange)
+            if (statusCode == StatusCode.Warning || code >> 12 == 11 || statusCode == StatusCode.AttributeListError || statusCode == StatusCode.AttributeValueOutOfRange)
             {
                 return StatusType.Warning;
             }
@@ -2180,7 +2180,7 @@ namespace WelroVo
             // Codes whose top four bits are 0xA or 0xC are classed as failures. This test comes
             // before the IsDefined check, so undefined codes in those ranges still count as
             // Failure rather than Unknown.
-            if (num >> 12 == 10 || num >> 12 == 12)
+            if (code >> 12 == 10 || code >> 12 == 12)
             {
                 return StatusType.Failure;
             }
