@@ -138,16 +138,16 @@ internal abstract class AssociationBase : DicomStreamBase, IDisposable
 
     internal uint WriteAeTitle(ProcessPhase direction, ref AssociationParameters.AeTitleCodec title, WorkflowState state)
     {
-        string text = "";
+        string titleText = "";
         if (direction != ProcessPhase.Unset)
         {
-            text = (string)title;
+            titleText = (string)title;
         }
-        text = text.PadRight(16);
-        uint length = ReadStringValue(direction, ref text, 16u, 32, state);
+        titleText = titleText.PadRight(16);
+        uint length = ReadStringValue(direction, ref titleText, 16u, 32, state);
         if (direction == ProcessPhase.Unset)
         {
-            title = (AssociationParameters.AeTitleCodec)text;
+            title = (AssociationParameters.AeTitleCodec)titleText;
         }
         return length;
     }
@@ -281,22 +281,22 @@ internal abstract class AssociationBase : DicomStreamBase, IDisposable
     internal static List<string> GetTransferSyntaxList(DicomUid abstractSyntax, DicomUid transferSyntax, bool offered)
     {
         List<string> list = new List<string>();
-        string text;
+        string syntaxes;
         if (!DicomUid.AreEqual(transferSyntax, ""))
         {
-            text = DicomUid.ToUidString(transferSyntax);
+            syntaxes = DicomUid.ToUidString(transferSyntax);
         }
         else
         {
-            text = DicomGlobal.GetRegString("TransferSyntax\\" + DicomUid.ToUidString(abstractSyntax), "");
-            if (text == "")
+            syntaxes = DicomGlobal.GetRegString("TransferSyntax\\" + DicomUid.ToUidString(abstractSyntax), "");
+            if (syntaxes == "")
             {
-                text = DicomGlobal.GetRegString("TransferSyntax\\", "");
+                syntaxes = DicomGlobal.GetRegString("TransferSyntax\\", "");
             }
         }
-        if (text != null && text != "")
+        if (syntaxes != null && syntaxes != "")
         {
-            AddTokens(list, DicomUid.FromString(text));
+            AddTokens(list, DicomUid.FromString(syntaxes));
             return list;
         }
         SOPClassGroups sopclassGroups = DicomGlobal.FindGroup(DicomUid.ToUidString(abstractSyntax));
@@ -371,7 +371,7 @@ internal abstract class AssociationBase : DicomStreamBase, IDisposable
         uint result;
         lock (GetLock(direction))
         {
-            uint num = 0u;
+            uint length = 0u;
             try
             {
                 SetTransferSyntax(WelroVo.UIDs.TransferSyntaxes.ImplicitVRLittleEndian);
@@ -465,7 +465,7 @@ internal abstract class AssociationBase : DicomStreamBase, IDisposable
                 throw new DicomException(this, 50, arg, exception2);
             }
 
-            result = num;
+            result = length;
         }
 
         return result;
@@ -715,99 +715,99 @@ internal abstract class AssociationBase : DicomStreamBase, IDisposable
 
     protected internal string DescribeRejectReason(int result, int source, int reason)
     {
-        string text = string.Format("Result={0:D}, Source={1:D}, Reason={2:D} ", result, source, reason);
+        string description = string.Format("Result={0:D}, Source={1:D}, Reason={2:D} ", result, source, reason);
         if (result == 1)
         {
-            text += "Result = Permanent rejection, ";
+            description += "Result = Permanent rejection, ";
         }
         else if (result == 2)
         {
-            text += "Result = Transient rejection, ";
+            description += "Result = Transient rejection, ";
         }
         else
         {
-            text += "Result = [illegal code], ";
+            description += "Result = [illegal code], ";
         }
 
         switch (source)
         {
             case 1:
-                text += "Source = Service-user, ";
+                description += "Source = Service-user, ";
                 switch (reason)
                 {
                     case 1:
-                        text += "Reason = no-reason-given";
+                        description += "Reason = no-reason-given";
                         break;
                     case 2:
-                        text += "Reason = application-context-name-not-supported";
+                        description += "Reason = application-context-name-not-supported";
                         break;
                     case 3:
-                        text += "Reason = calling-AE-title-not-recognized";
+                        description += "Reason = calling-AE-title-not-recognized";
                         break;
                     case 4:
                     case 5:
                     case 6:
-                        text += "Reason = reserved";
+                        description += "Reason = reserved";
                         break;
                     case 7:
-                        text += "Reason = called-AE-title-not-recognized";
+                        description += "Reason = called-AE-title-not-recognized";
                         break;
                     case 8:
                     case 9:
                     case 10:
-                        text += "Reason = reserved";
+                        description += "Reason = reserved";
                         break;
                     default:
-                        text += "Reason = [illegal code]";
+                        description += "Reason = [illegal code]";
                         break;
                 }
                 break;
             case 2:
-                text += "Source = Service-provider (ACSE related function), ";
+                description += "Source = Service-provider (ACSE related function), ";
                 if (reason == 1)
                 {
-                    text += "Reason = no-reason-given";
+                    description += "Reason = no-reason-given";
                 }
                 else if (reason == 2)
                 {
-                    text += "Reason = protocol-version-not-supported";
+                    description += "Reason = protocol-version-not-supported";
                 }
                 else
                 {
-                    text += "Reason = [illegal code]";
+                    description += "Reason = [illegal code]";
                 }
                 break;
             case 3:
-                text += "Source = Service-provider (Presentation related function), ";
+                description += "Source = Service-provider (Presentation related function), ";
                 switch (reason)
                 {
                     case 0:
-                        text += "Reason = reserved";
+                        description += "Reason = reserved";
                         break;
                     case 1:
-                        text += "Reason = temporary-congestion";
+                        description += "Reason = temporary-congestion";
                         break;
                     case 2:
-                        text += "Reason = local-limit-exceeded";
+                        description += "Reason = local-limit-exceeded";
                         break;
                     case 3:
                     case 4:
                     case 5:
                     case 6:
                     case 7:
-                        text += "Reason = reserved";
+                        description += "Reason = reserved";
                         break;
                     default:
-                        text += "Reason = [illegal code]";
+                        description += "Reason = [illegal code]";
                         break;
                 }
                 break;
             default:
-                text += "Source = [illegal code], ";
+                description += "Source = [illegal code], ";
                 break;
         }
 
-        return text;
+        return description;
     }
 
     internal AssociationEvent ReceiveData()
@@ -1025,9 +1025,9 @@ internal abstract class AssociationBase : DicomStreamBase, IDisposable
         {
             ItemHeader header = new ItemHeader();
             header.Write(stream, direction);
-            byte[] array = new byte[header.Length];
-            int num = 0;
-            return (ushort)(stream.TransferValue(direction, array, ref num, header.Length, WorkflowState.Paused, 1u) + 4u);
+            byte[] skipped = new byte[header.Length];
+            int offset = 0;
+            return (ushort)(stream.TransferValue(direction, skipped, ref offset, header.Length, WorkflowState.Paused, 1u) + 4u);
         }
     }
 
@@ -1155,7 +1155,7 @@ internal abstract class AssociationBase : DicomStreamBase, IDisposable
 
         internal uint Write(AssociationBase association, ProcessPhase direction)
         {
-            uint num = 0u;
+            uint length = 0u;
             ItemHeader header = new ItemHeader
             {
                 ItemType = 80
@@ -1169,83 +1169,83 @@ internal abstract class AssociationBase : DicomStreamBase, IDisposable
 
             if (direction == ProcessPhase.Unset)
             {
-                while (num < header.Length)
+                while (length < header.Length)
                 {
                     byte itemType = 0;
                     association.ReadByteValue(direction, ref itemType, WorkflowState.Paused);
                     switch ((ResponseCode)itemType)
                     {
                         case ResponseCode.Code81:
-                            num += MaxLength.Write(association, direction);
+                            length += MaxLength.Write(association, direction);
                             DicomLogger.LogFormattedInt(association, direction, LogLevel.DETAILED, "    Max length= {0:D}", (int)MaxLength.MaxLength);
                             break;
                         case ResponseCode.Code82:
-                            num += ImplementationClassUid.Write(association, direction);
+                            length += ImplementationClassUid.Write(association, direction);
                             DicomLogger.LogEntry(association, direction, LogLevel.DETAILED, "    Imp UID= " + DicomUid.ToUidString(ImplementationClassUid.Value));
                             break;
                         case ResponseCode.Code84:
                             RoleSelectionItem role = new RoleSelectionItem();
                             RoleSelections.Add(role);
-                            num += role.Write(association, direction);
+                            length += role.Write(association, direction);
                             DicomLogger.LogEntry(association, direction, LogLevel.DETAILED, "    SCU/SCP: " + DicomUid.ToUidString(role.SopClassUid) + " SCU=" + (role.ScuRole ? "1" : "0") + " SCP=" + (role.ScpRole ? "1" : "0"));
                             break;
                         case ResponseCode.Code85:
-                            num += ImplementationVersion.Write(association, direction);
+                            length += ImplementationVersion.Write(association, direction);
                             DicomLogger.LogEntry(association, direction, LogLevel.DETAILED, "    Imp Name= " + DicomUid.ToUidString(ImplementationVersion.Value));
                             break;
                         case ResponseCode.Code86:
                             ExtendedNegotiationItem negotiation = new ExtendedNegotiationItem();
                             ExtendedNegotiations.Add(negotiation);
-                            num += negotiation.Write(association, direction);
+                            length += negotiation.Write(association, direction);
                             DicomLogger.LogBytes(association, direction, LogLevel.DETAILED, "    Extended Negotiation: " + DicomUid.ToUidString(negotiation.Uid) + " : ", negotiation.Data, (uint)negotiation.Data.Length);
                             break;
                         case ResponseCode.Code88:
                         case ResponseCode.Code89:
                             DicomUserIdentity dicomUserIdentity = new DicomUserIdentity();
-                            num += dicomUserIdentity.WriteUserIdentity(association, direction);
+                            length += dicomUserIdentity.WriteUserIdentity(association, direction);
                             association.UserIdentity = dicomUserIdentity;
                             DicomLogger.LogEntry(association, direction, LogLevel.DETAILED, "    User Identity Present - not logged ");
                             break;
                         default:
                             UnknownItem unknown = new UnknownItem();
-                            num += unknown.SkipData(association, direction);
+                            length += unknown.SkipData(association, direction);
                             DicomLogger.LogEntry(association, direction, LogLevel.DETAILED, string.Format("    Unknown item type = {0:X2} - ignored", itemType));
                             break;
                     }
                 }
-                return num + 4u;
+                return length + 4u;
             }
 
-            num += MaxLength.Write(association, direction);
+            length += MaxLength.Write(association, direction);
             DicomLogger.LogFormattedInt(association, direction, LogLevel.DETAILED, "    Max length= {0:D}", (int)MaxLength.MaxLength);
 
             if (!DicomUid.AreEqual(ImplementationClassUid.Value, ""))
             {
-                num += ImplementationClassUid.Write(association, direction);
+                length += ImplementationClassUid.Write(association, direction);
                 DicomLogger.LogEntry(association, direction, LogLevel.DETAILED, "    Imp UID= " + DicomUid.ToUidString(ImplementationClassUid.Value));
             }
 
             if (DicomGlobal.GetRegWord("DisableRoleSelection", 0) == 0)
             {
-                foreach (RoleSelectionItem current in RoleSelections)
+                foreach (RoleSelectionItem role in RoleSelections)
                 {
-                    DicomLogger.LogEntry(association, direction, LogLevel.DETAILED, "    SCU/SCP: " + DicomUid.ToUidString(current.SopClassUid) + " SCU=" + (current.ScuRole ? "1" : "0") + " SCP=" + (current.ScpRole ? "1" : "0"));
-                    num += current.Write(association, direction);
+                    DicomLogger.LogEntry(association, direction, LogLevel.DETAILED, "    SCU/SCP: " + DicomUid.ToUidString(role.SopClassUid) + " SCU=" + (role.ScuRole ? "1" : "0") + " SCP=" + (role.ScpRole ? "1" : "0"));
+                    length += role.Write(association, direction);
                 }
             }
 
             if (!DicomUid.AreEqual(ImplementationVersion.Value, ""))
             {
-                num += ImplementationVersion.Write(association, direction);
+                length += ImplementationVersion.Write(association, direction);
                 DicomLogger.LogEntry(association, direction, LogLevel.DETAILED, "    Imp Name= " + DicomUid.ToUidString(ImplementationVersion.Value));
             }
 
             if (IsValid)
             {
-                foreach (ExtendedNegotiationItem current2 in ExtendedNegotiations)
+                foreach (ExtendedNegotiationItem negotiation in ExtendedNegotiations)
                 {
-                    DicomLogger.LogBytes(association, direction, LogLevel.DETAILED, "    Extended Negotiation: " + DicomUid.ToUidString(current2.Uid) + " : ", current2.Data, (uint)((current2.Data != null) ? current2.Data.Length : 0));
-                    num += current2.Write(association, direction);
+                    DicomLogger.LogBytes(association, direction, LogLevel.DETAILED, "    Extended Negotiation: " + DicomUid.ToUidString(negotiation.Uid) + " : ", negotiation.Data, (uint)((negotiation.Data != null) ? negotiation.Data.Length : 0));
+                    length += negotiation.Write(association, direction);
                 }
             }
 
@@ -1253,10 +1253,10 @@ internal abstract class AssociationBase : DicomStreamBase, IDisposable
             {
                 Identity = association.UserIdentity;
                 DicomLogger.LogEntry(association, direction, LogLevel.DETAILED, "    User Identity Present - not logged ");
-                num += Identity.WriteUserIdentity(association, direction);
+                length += Identity.WriteUserIdentity(association, direction);
             }
 
-            return num + 4u;
+            return length + 4u;
         }
     }
 
@@ -1277,26 +1277,26 @@ internal abstract class AssociationBase : DicomStreamBase, IDisposable
                 try
                 {
                     association.CurrentPduType = PduType;
-                    uint num = 0u;
+                    uint length = 0u;
                     int offset = 0;
                     ushort[] header = new ushort[]
                     {
                         256,
                         2
                     };
-                    num += association.TransferValue(direction, header, ref offset, 2u, WorkflowState.Paused, 0u);
-                    num += association.WriteUInt16Value(direction, (ushort)2, WorkflowState.Paused);
-                    num += association.WriteAeTitle(direction, ref association.Parameters.applicationEntityTitle, WorkflowState.Paused);
-                    num += association.WriteAeTitle(direction, ref association.Parameters.callingApplicationEntityTitle, WorkflowState.Paused);
+                    length += association.TransferValue(direction, header, ref offset, 2u, WorkflowState.Paused, 0u);
+                    length += association.WriteUInt16Value(direction, (ushort)2, WorkflowState.Paused);
+                    length += association.WriteAeTitle(direction, ref association.Parameters.applicationEntityTitle, WorkflowState.Paused);
+                    length += association.WriteAeTitle(direction, ref association.Parameters.callingApplicationEntityTitle, WorkflowState.Paused);
                     if (PduType == 2 && association.IgnoreTrailingBytes)
                     {
-                        num += association.WriteAeTitle(direction, ref association.Parameters.respondingApplicationEntityTitle, WorkflowState.Paused);
+                        length += association.WriteAeTitle(direction, ref association.Parameters.respondingApplicationEntityTitle, WorkflowState.Paused);
                     }
                     else
                     {
-                        num += association.WriteUInt16Value(direction, (ushort)16, WorkflowState.Paused);
+                        length += association.WriteUInt16Value(direction, (ushort)16, WorkflowState.Paused);
                     }
-                    num += association.WriteUInt16Value(direction, (ushort)16, WorkflowState.Paused);
+                    length += association.WriteUInt16Value(direction, (ushort)16, WorkflowState.Paused);
 
                     DicomLogger.LogEntry(association, direction, LogLevel.DETAILED, "Association " + (PduType == 1 ? "request" : "acceptance"));
                     DicomLogger.LogEntry(association, direction, LogLevel.DETAILED, "  Initiating AET=" + (string)association.Parameters.callingApplicationEntityTitle);
@@ -1312,7 +1312,7 @@ internal abstract class AssociationBase : DicomStreamBase, IDisposable
                         }
                     }
 
-                    num += association.ApplicationContext.Write(association, direction);
+                    length += association.ApplicationContext.Write(association, direction);
                     DicomLogger.LogEntry(association, direction, LogLevel.DETAILED, "  Application Context=" + DicomUid.ToUidString(association.ApplicationContext.Value));
 
                     if (direction == ProcessPhase.Unset)
@@ -1322,7 +1322,7 @@ internal abstract class AssociationBase : DicomStreamBase, IDisposable
                         while (itemType == 32 || itemType == 33)
                         {
                             DicomContext context = new DicomContext(itemType, BufferMode.Medium, association.PresentationContexts.Syntaxes);
-                            num += context.Serialize(association, direction);
+                            length += context.Serialize(association, direction);
                             if (itemType == 32)
                             {
                                 association.PresentationContexts.Add(context);
@@ -1366,7 +1366,7 @@ internal abstract class AssociationBase : DicomStreamBase, IDisposable
                             if (association.PresentationContexts.Contains((byte)id))
                             {
                                 DicomContext context = association.PresentationContexts[(byte)id];
-                                num += context.Serialize(association, direction);
+                                length += context.Serialize(association, direction);
                                 if (context.RejectReason != 0)
                                 {
                                     association.PresentationContexts.Remove((byte)id);
@@ -1379,7 +1379,7 @@ internal abstract class AssociationBase : DicomStreamBase, IDisposable
                     {
                         association.PresentationContexts.Syntaxes.MaxLength.MaxLength = association.MaxPduLength;
                     }
-                    num += association.PresentationContexts.Syntaxes.Write(association, direction);
+                    length += association.PresentationContexts.Syntaxes.Write(association, direction);
                     if (association.PresentationContexts.Syntaxes.MaxLength.MaxLength >= PdvOverhead && direction == ProcessPhase.Unset)
                     {
                         uint size = Math.Min(association.PresentationContexts.Syntaxes.MaxLength.MaxLength, association.MaxPduLength) - 12u;
@@ -1387,7 +1387,7 @@ internal abstract class AssociationBase : DicomStreamBase, IDisposable
                     }
 
                     association.WriteSegmentValue(WorkflowState.Running, direction, false);
-                    result = num + 6u;
+                    result = length + 6u;
                 }
                 catch (Exception exception)
                 {
@@ -1417,10 +1417,10 @@ internal abstract class AssociationBase : DicomStreamBase, IDisposable
             lock (association)
             {
                 association.CurrentPduType = 3;
-                uint num = 0u + association.WriteUInt16Value(direction, (ushort)1, WorkflowState.Paused) + association.ReadByteValue(direction, ref Result, WorkflowState.Paused) + association.ReadByteValue(direction, ref Source, WorkflowState.Paused) + association.ReadByteValue(direction, ref Reason, WorkflowState.Paused);
+                uint length = 0u + association.WriteUInt16Value(direction, (ushort)1, WorkflowState.Paused) + association.ReadByteValue(direction, ref Result, WorkflowState.Paused) + association.ReadByteValue(direction, ref Source, WorkflowState.Paused) + association.ReadByteValue(direction, ref Reason, WorkflowState.Paused);
                 association.WriteSegmentValue(WorkflowState.Running, direction, false);
                 DicomLogger.LogFormattedThreeInts(association, direction, LogLevel.DETAILED, "Association Rejected - result={0:D}, source={1:D}, reason={2:D}", Result, Source, Reason);
-                result = num + 6u;
+                result = length + 6u;
             }
 
             return result;
@@ -1437,10 +1437,10 @@ internal abstract class AssociationBase : DicomStreamBase, IDisposable
             lock (association.GetLock(direction))
             {
                 association.CurrentPduType = PduType;
-                uint num = 0u + association.WriteUInt16Value(direction, (ushort)4, WorkflowState.Paused);
+                uint length = 0u + association.WriteUInt16Value(direction, (ushort)4, WorkflowState.Paused);
                 association.WriteSegmentValue(WorkflowState.Running, direction, false);
                 DicomLogger.LogEntry(association, direction, LogLevel.DETAILED, "Association Closed Normally");
-                result = num + 6u;
+                result = length + 6u;
             }
 
             return result;
@@ -1459,10 +1459,10 @@ internal abstract class AssociationBase : DicomStreamBase, IDisposable
             lock (association.GetLock(direction))
             {
                 association.CurrentPduType = 7;
-                uint num = 0u + association.WriteUInt16Value(direction, (ushort)1, WorkflowState.Paused) + association.WriteUInt16Value(direction, (ushort)1, WorkflowState.Paused) + association.ReadByteValue(direction, ref Source, WorkflowState.Paused) + association.ReadByteValue(direction, ref Reason, WorkflowState.Paused);
+                uint length = 0u + association.WriteUInt16Value(direction, (ushort)1, WorkflowState.Paused) + association.WriteUInt16Value(direction, (ushort)1, WorkflowState.Paused) + association.ReadByteValue(direction, ref Source, WorkflowState.Paused) + association.ReadByteValue(direction, ref Reason, WorkflowState.Paused);
                 association.WriteSegmentValue(WorkflowState.Running, direction, false);
                 DicomLogger.LogFormattedTwoInts(association, direction, LogLevel.DETAILED, "Association Aborted source={0:D}, reason={1:D}", Source, Reason);
-                result = num + 6u;
+                result = length + 6u;
             }
 
             return result;
