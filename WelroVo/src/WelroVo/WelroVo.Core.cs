@@ -39,17 +39,17 @@ namespace WelroVo
 			{
 				// The ID is "FS" plus 14 digits of local time to the second, so two directories
 				// started in the same second get the same ID.
-				DateTime now2 = DateTime.Now;
-				SetString(Keyword.FileSetID, "FS" + now2.ToString("yyyyMMddHHmmss"));
+				DateTime now = DateTime.Now;
+				SetString(Keyword.FileSetID, "FS" + now.ToString("yyyyMMddHHmmss"));
 			}
 			if (!GetAttributeByKeyword(Keyword.SOPInstanceUID).ExistsWithValue)
 			{
 				SetString(Keyword.SOPInstanceUID, DicomGlobal.NewUID());
 			}
-			string @string = Image.GetAttributeByKeyword(Keyword.PatientID).String;
+			string patientID = Image.GetAttributeByKeyword(Keyword.PatientID).String;
 			// Patients are matched by exact string comparison of PatientID, so IDs differing only
 			// in case or padding give separate patient records.
-			DicomDataSet dicomDataSet = FindOrCreate(@string, Keyword.PatientID, out isNew);
+			DicomDataSet dicomDataSet = FindOrCreate(patientID, Keyword.PatientID, out isNew);
 			if (isNew)
 			{
 				if (characterSet != "")
@@ -64,45 +64,45 @@ namespace WelroVo
 				dicomDataSet.SetString(Keyword.DirectoryRecordType, "PATIENT");
 			}
 			((Collection<DicomDataSet>)dicomDataSetCollection).Add(dicomDataSet);
-			string string2 = Image.GetAttributeByKeyword(Keyword.StudyInstanceUID).String;
+			string studyUID = Image.GetAttributeByKeyword(Keyword.StudyInstanceUID).String;
 			// Studies are searched only under this patient, so the same StudyInstanceUID under two
 			// patients gives two study records.
-			DicomDataSet dicomDataSet2 = dicomDataSet.FindOrCreate(string2, Keyword.StudyInstanceUID, out isNew);
+			DicomDataSet study = dicomDataSet.FindOrCreate(studyUID, Keyword.StudyInstanceUID, out isNew);
 			if (isNew)
 			{
 				if (characterSet != "")
 				{
-					dicomDataSet2.SetString(Keyword.SpecificCharacterSet, characterSet);
+					study.SetString(Keyword.SpecificCharacterSet, characterSet);
 				}
-				dicomDataSet2.SetString(Keyword.StudyDate, Image.GetAttributeByKeyword(Keyword.StudyDate).String);
-				dicomDataSet2.SetString(Keyword.StudyTime, Image.GetAttributeByKeyword(Keyword.StudyTime).String);
-				dicomDataSet2.SetString(Keyword.StudyDescription, Image.GetAttributeByKeyword(Keyword.StudyDescription).String);
-				dicomDataSet2.SetString(Keyword.StudyInstanceUID, Image.GetAttributeByKeyword(Keyword.StudyInstanceUID).String);
-				dicomDataSet2.SetString(Keyword.StudyID, Image.GetAttributeByKeyword(Keyword.StudyID).String);
-				dicomDataSet2.SetUShort(Keyword.RecordInUseFlag, (ushort)65535);
-				dicomDataSet2.SetString(Keyword.DirectoryRecordType, "STUDY");
+				study.SetString(Keyword.StudyDate, Image.GetAttributeByKeyword(Keyword.StudyDate).String);
+				study.SetString(Keyword.StudyTime, Image.GetAttributeByKeyword(Keyword.StudyTime).String);
+				study.SetString(Keyword.StudyDescription, Image.GetAttributeByKeyword(Keyword.StudyDescription).String);
+				study.SetString(Keyword.StudyInstanceUID, Image.GetAttributeByKeyword(Keyword.StudyInstanceUID).String);
+				study.SetString(Keyword.StudyID, Image.GetAttributeByKeyword(Keyword.StudyID).String);
+				study.SetUShort(Keyword.RecordInUseFlag, (ushort)65535);
+				study.SetString(Keyword.DirectoryRecordType, "STUDY");
 			}
-			((Collection<DicomDataSet>)dicomDataSetCollection).Add(dicomDataSet2);
-			string string3 = Image.GetAttributeByKeyword(Keyword.SeriesInstanceUID).String;
-			DicomDataSet dicomDataSet3 = dicomDataSet2.FindOrCreate(string3, Keyword.SeriesInstanceUID, out isNew);
+			((Collection<DicomDataSet>)dicomDataSetCollection).Add(study);
+			string seriesUID = Image.GetAttributeByKeyword(Keyword.SeriesInstanceUID).String;
+			DicomDataSet series = study.FindOrCreate(seriesUID, Keyword.SeriesInstanceUID, out isNew);
 			if (isNew)
 			{
 				if (characterSet != "")
 				{
-					dicomDataSet3.SetString(Keyword.SpecificCharacterSet, characterSet);
+					series.SetString(Keyword.SpecificCharacterSet, characterSet);
 				}
-				dicomDataSet3.SetString(Keyword.Modality, Image.GetAttributeByKeyword(Keyword.Modality).String);
-				dicomDataSet3.SetString(Keyword.SeriesInstanceUID, Image.GetAttributeByKeyword(Keyword.SeriesInstanceUID).String);
-				dicomDataSet3.SetString(Keyword.SeriesNumber, Image.GetAttributeByKeyword(Keyword.SeriesNumber).String);
-				dicomDataSet3.SetUShort(Keyword.RecordInUseFlag, (ushort)65535);
-				dicomDataSet3.SetString(Keyword.DirectoryRecordType, "SERIES");
+				series.SetString(Keyword.Modality, Image.GetAttributeByKeyword(Keyword.Modality).String);
+				series.SetString(Keyword.SeriesInstanceUID, Image.GetAttributeByKeyword(Keyword.SeriesInstanceUID).String);
+				series.SetString(Keyword.SeriesNumber, Image.GetAttributeByKeyword(Keyword.SeriesNumber).String);
+				series.SetUShort(Keyword.RecordInUseFlag, (ushort)65535);
+				series.SetString(Keyword.DirectoryRecordType, "SERIES");
 			}
-			((Collection<DicomDataSet>)dicomDataSetCollection).Add(dicomDataSet3);
-			string string4 = Image.GetAttributeByKeyword(Keyword.SOPInstanceUID).String;
+			((Collection<DicomDataSet>)dicomDataSetCollection).Add(series);
+			string instanceUID = Image.GetAttributeByKeyword(Keyword.SOPInstanceUID).String;
 			// The instance key is ReferencedSOPInstanceUIDInFile, not SOPInstanceUID, because that
 			// key is always written below, while SOPInstanceUID is written only when WriteUIDs is
 			// 1.
-			DicomDataSet dicomDataSet4 = dicomDataSet3.FindOrCreate(string4, Keyword.ReferencedSOPInstanceUIDInFile, out isNew);
+			DicomDataSet instance = series.FindOrCreate(instanceUID, Keyword.ReferencedSOPInstanceUIDInFile, out isNew);
 			if (isNew)
 			{
 				string recordType;
@@ -110,107 +110,107 @@ namespace WelroVo
 				string uid = Image.GetAttributeByKeyword(Keyword.SOPClassUID).String;
 				if (characterSet != "")
 				{
-					dicomDataSet4.SetString(Keyword.SpecificCharacterSet, characterSet);
+					instance.SetString(Keyword.SpecificCharacterSet, characterSet);
 				}
-				dicomDataSet4.SetString(Keyword.ReferencedSOPInstanceUIDInFile, Image.GetAttributeByKeyword(Keyword.SOPInstanceUID).String);
-				dicomDataSet4.SetString(Keyword.ReferencedSOPClassUIDInFile, uid);
-				dicomDataSet4.SetString(Keyword.ReferencedTransferSyntaxUIDInFile, TransferSyntax);
-				dicomDataSet4.SetUShort(Keyword.RecordInUseFlag, (ushort)65535);
+				instance.SetString(Keyword.ReferencedSOPInstanceUIDInFile, Image.GetAttributeByKeyword(Keyword.SOPInstanceUID).String);
+				instance.SetString(Keyword.ReferencedSOPClassUIDInFile, uid);
+				instance.SetString(Keyword.ReferencedTransferSyntaxUIDInFile, TransferSyntax);
+				instance.SetUShort(Keyword.RecordInUseFlag, (ushort)65535);
 				// Path must match AttributeNamePattern unless the AllowBadFileNames setting is
 				// non-zero.
 				if (DicomGlobal.GetRegWord("AllowBadFileNames", 0) == 0 && !AttributeNamePattern.IsMatch(Path))
 				{
 					throw new DicomException(542);
 				}
-				dicomDataSet4.Add(Keyword.ReferencedFileID, (object)Path);
+				instance.Add(Keyword.ReferencedFileID, (object)Path);
 				if (DicomGlobal.GetRegWord("WriteUIDs", 0) == 1)
 				{
-					dicomDataSet4.SetString(Keyword.SOPInstanceUID, Image.GetAttributeByKeyword(Keyword.SOPInstanceUID).String);
-					dicomDataSet4.SetString(Keyword.SOPClassUID, uid);
+					instance.SetString(Keyword.SOPInstanceUID, Image.GetAttributeByKeyword(Keyword.SOPInstanceUID).String);
+					instance.SetString(Keyword.SOPClassUID, uid);
 				}
-				string string5 = Image.GetAttributeByKeyword(Keyword.Modality).String;
+				string modality = Image.GetAttributeByKeyword(Keyword.Modality).String;
 				// Modality or SOP class can each select a branch, and the first match wins. For
 				// example, modality "PR" gives PRESENTATION whatever the SOP class. Modality
 				// comparison ignores case.
-				if (string.Compare(string5, "PR", true) == 0 || uid == UIDs.SOPClasses.GrayscaleSoftcopyPresentationState)
+				if (string.Compare(modality, "PR", true) == 0 || uid == UIDs.SOPClasses.GrayscaleSoftcopyPresentationState)
 				{
-					dicomDataSet4.SetString(Keyword.ContentLabel, Image.GetAttributeByKeyword(Keyword.ContentLabel).String);
-					dicomDataSet4.SetString(Keyword.ContentDescription, Image.GetAttributeByKeyword(Keyword.ContentDescription).String);
-					dicomDataSet4.SetString(Keyword.PresentationCreationDate, Image.GetAttributeByKeyword(Keyword.PresentationCreationDate).String);
-					dicomDataSet4.SetString(Keyword.PresentationCreationTime, Image.GetAttributeByKeyword(Keyword.PresentationCreationTime).String);
-					dicomDataSet4.SetString(Keyword.ContentCreatorName, Image.GetAttributeByKeyword(Keyword.ContentCreatorName).String);
-					dicomDataSet4.AddSequence(Keyword.ReferencedSeriesSequence, Image.GetAttributeByKeyword(Keyword.ReferencedSeriesSequence).sequence);
+					instance.SetString(Keyword.ContentLabel, Image.GetAttributeByKeyword(Keyword.ContentLabel).String);
+					instance.SetString(Keyword.ContentDescription, Image.GetAttributeByKeyword(Keyword.ContentDescription).String);
+					instance.SetString(Keyword.PresentationCreationDate, Image.GetAttributeByKeyword(Keyword.PresentationCreationDate).String);
+					instance.SetString(Keyword.PresentationCreationTime, Image.GetAttributeByKeyword(Keyword.PresentationCreationTime).String);
+					instance.SetString(Keyword.ContentCreatorName, Image.GetAttributeByKeyword(Keyword.ContentCreatorName).String);
+					instance.AddSequence(Keyword.ReferencedSeriesSequence, Image.GetAttributeByKeyword(Keyword.ReferencedSeriesSequence).sequence);
 					recordType = "PRESENTATION";
 					copyInstanceNumber = true;
 				}
-				else if (string.Compare(string5, "RTDOSE", true) == 0 || uid == UIDs.SOPClasses.RTDose)
+				else if (string.Compare(modality, "RTDOSE", true) == 0 || uid == UIDs.SOPClasses.RTDose)
 				{
-					dicomDataSet4.SetString(Keyword.DoseSummationType, Image.GetAttributeByKeyword(Keyword.DoseSummationType).String);
+					instance.SetString(Keyword.DoseSummationType, Image.GetAttributeByKeyword(Keyword.DoseSummationType).String);
 					recordType = "RT DOSE";
 					copyInstanceNumber = true;
 				}
-				else if (string.Compare(string5, "RTSTRUCT", true) == 0 || uid == UIDs.SOPClasses.RTStructureSet)
+				else if (string.Compare(modality, "RTSTRUCT", true) == 0 || uid == UIDs.SOPClasses.RTStructureSet)
 				{
-					dicomDataSet4.SetString(Keyword.StructureSetLabel, Image.GetAttributeByKeyword(Keyword.StructureSetLabel).String);
-					dicomDataSet4.SetString(Keyword.StructureSetDate, Image.GetAttributeByKeyword(Keyword.StructureSetDate).String);
-					dicomDataSet4.SetString(Keyword.StructureSetTime, Image.GetAttributeByKeyword(Keyword.StructureSetTime).String);
+					instance.SetString(Keyword.StructureSetLabel, Image.GetAttributeByKeyword(Keyword.StructureSetLabel).String);
+					instance.SetString(Keyword.StructureSetDate, Image.GetAttributeByKeyword(Keyword.StructureSetDate).String);
+					instance.SetString(Keyword.StructureSetTime, Image.GetAttributeByKeyword(Keyword.StructureSetTime).String);
 					recordType = "RT STRUCTURE SET";
 					copyInstanceNumber = true;
 				}
-				else if (string.Compare(string5, "RTPLAN", true) == 0 || uid == UIDs.SOPClasses.RTPlan)
+				else if (string.Compare(modality, "RTPLAN", true) == 0 || uid == UIDs.SOPClasses.RTPlan)
 				{
-					dicomDataSet4.SetString(Keyword.RTPlanLabel, Image.GetAttributeByKeyword(Keyword.RTPlanLabel).String);
-					dicomDataSet4.SetString(Keyword.RTPlanDate, Image.GetAttributeByKeyword(Keyword.RTPlanDate).String);
-					dicomDataSet4.SetString(Keyword.RTPlanTime, Image.GetAttributeByKeyword(Keyword.RTPlanTime).String);
+					instance.SetString(Keyword.RTPlanLabel, Image.GetAttributeByKeyword(Keyword.RTPlanLabel).String);
+					instance.SetString(Keyword.RTPlanDate, Image.GetAttributeByKeyword(Keyword.RTPlanDate).String);
+					instance.SetString(Keyword.RTPlanTime, Image.GetAttributeByKeyword(Keyword.RTPlanTime).String);
 					recordType = "RT PLAN";
 					copyInstanceNumber = true;
 				}
-				else if (string.Compare(string5, "RTRECORD", true) == 0 || uid == UIDs.SOPClasses.RTBeamsTreatmentRecord || uid == UIDs.SOPClasses.RTBrachyTreatmentRecord || uid == UIDs.SOPClasses.RTTreatmentSummaryRecord)
+				else if (string.Compare(modality, "RTRECORD", true) == 0 || uid == UIDs.SOPClasses.RTBeamsTreatmentRecord || uid == UIDs.SOPClasses.RTBrachyTreatmentRecord || uid == UIDs.SOPClasses.RTTreatmentSummaryRecord)
 				{
-					dicomDataSet4.SetString(Keyword.TreatmentDate, Image.GetAttributeByKeyword(Keyword.TreatmentDate).String);
-					dicomDataSet4.SetString(Keyword.TreatmentTime, Image.GetAttributeByKeyword(Keyword.TreatmentTime).String);
+					instance.SetString(Keyword.TreatmentDate, Image.GetAttributeByKeyword(Keyword.TreatmentDate).String);
+					instance.SetString(Keyword.TreatmentTime, Image.GetAttributeByKeyword(Keyword.TreatmentTime).String);
 					recordType = "RT TREAT RECORD";
 					copyInstanceNumber = true;
 				}
-				else if (string.Compare(string5, "AU", true) == 0 || uid == UIDs.SOPClasses.TwelveLeadECGWaveform || uid == UIDs.SOPClasses.GeneralECGWaveform || uid == UIDs.SOPClasses.AmbulatoryECGWaveform || uid == UIDs.SOPClasses.HemodynamicWaveform || uid == UIDs.SOPClasses.CardiacElectrophysiologyWaveform || uid == UIDs.SOPClasses.BasicVoiceAudioWaveform)
+				else if (string.Compare(modality, "AU", true) == 0 || uid == UIDs.SOPClasses.TwelveLeadECGWaveform || uid == UIDs.SOPClasses.GeneralECGWaveform || uid == UIDs.SOPClasses.AmbulatoryECGWaveform || uid == UIDs.SOPClasses.HemodynamicWaveform || uid == UIDs.SOPClasses.CardiacElectrophysiologyWaveform || uid == UIDs.SOPClasses.BasicVoiceAudioWaveform)
 				{
-					dicomDataSet4.SetString(Keyword.ContentDate, Image.GetAttributeByKeyword(Keyword.ContentDate).String);
-					dicomDataSet4.SetString(Keyword.ContentTime, Image.GetAttributeByKeyword(Keyword.ContentTime).String);
+					instance.SetString(Keyword.ContentDate, Image.GetAttributeByKeyword(Keyword.ContentDate).String);
+					instance.SetString(Keyword.ContentTime, Image.GetAttributeByKeyword(Keyword.ContentTime).String);
 					recordType = "WAVEFORM";
 					copyInstanceNumber = true;
 				}
-				else if (string.Compare(string5, "SR", true) == 0 || uid == UIDs.SOPClasses.BasicTextSR || uid == UIDs.SOPClasses.ComprehensiveSR || uid == UIDs.SOPClasses.EnhancedSR)
+				else if (string.Compare(modality, "SR", true) == 0 || uid == UIDs.SOPClasses.BasicTextSR || uid == UIDs.SOPClasses.ComprehensiveSR || uid == UIDs.SOPClasses.EnhancedSR)
 				{
-					dicomDataSet4.SetString(Keyword.CompletionFlag, Image.GetAttributeByKeyword(Keyword.CompletionFlag).String);
-					dicomDataSet4.SetString(Keyword.VerificationFlag, Image.GetAttributeByKeyword(Keyword.VerificationFlag).String);
-					dicomDataSet4.SetString(Keyword.ContentDate, Image.GetAttributeByKeyword(Keyword.ContentDate).String);
-					dicomDataSet4.SetString(Keyword.ContentTime, Image.GetAttributeByKeyword(Keyword.ContentTime).String);
-					dicomDataSet4.SetString(Keyword.VerificationDateTime, Image.GetAttributeByKeyword(Keyword.VerificationDateTime).String);
-					dicomDataSet4.AddSequence(Keyword.ConceptNameCodeSequence, Image.GetAttributeByKeyword(Keyword.ConceptNameCodeSequence).sequence);
-					CopyContentSequence(Image, dicomDataSet4);
+					instance.SetString(Keyword.CompletionFlag, Image.GetAttributeByKeyword(Keyword.CompletionFlag).String);
+					instance.SetString(Keyword.VerificationFlag, Image.GetAttributeByKeyword(Keyword.VerificationFlag).String);
+					instance.SetString(Keyword.ContentDate, Image.GetAttributeByKeyword(Keyword.ContentDate).String);
+					instance.SetString(Keyword.ContentTime, Image.GetAttributeByKeyword(Keyword.ContentTime).String);
+					instance.SetString(Keyword.VerificationDateTime, Image.GetAttributeByKeyword(Keyword.VerificationDateTime).String);
+					instance.AddSequence(Keyword.ConceptNameCodeSequence, Image.GetAttributeByKeyword(Keyword.ConceptNameCodeSequence).sequence);
+					CopyContentSequence(Image, instance);
 					recordType = "SR DOCUMENT";
 					copyInstanceNumber = true;
 				}
-				else if (string.Compare(string5, "KO", true) == 0 || uid == UIDs.SOPClasses.KeyObjectSelectionDocument)
+				else if (string.Compare(modality, "KO", true) == 0 || uid == UIDs.SOPClasses.KeyObjectSelectionDocument)
 				{
-					dicomDataSet4.SetString(Keyword.ContentDate, Image.GetAttributeByKeyword(Keyword.ContentDate).String);
-					dicomDataSet4.SetString(Keyword.ContentTime, Image.GetAttributeByKeyword(Keyword.ContentTime).String);
-					dicomDataSet4.AddSequence(Keyword.ConceptNameCodeSequence, Image.GetAttributeByKeyword(Keyword.ConceptNameCodeSequence).sequence);
-					CopyContentSequence(Image, dicomDataSet4);
+					instance.SetString(Keyword.ContentDate, Image.GetAttributeByKeyword(Keyword.ContentDate).String);
+					instance.SetString(Keyword.ContentTime, Image.GetAttributeByKeyword(Keyword.ContentTime).String);
+					instance.AddSequence(Keyword.ConceptNameCodeSequence, Image.GetAttributeByKeyword(Keyword.ConceptNameCodeSequence).sequence);
+					CopyContentSequence(Image, instance);
 					recordType = "KEY OBJECT DOC";
 					copyInstanceNumber = true;
 				}
-				else if (string.Compare(string5, "MS", true) == 0 || uid == UIDs.SOPClasses.MRSpectroscopy)
+				else if (string.Compare(modality, "MS", true) == 0 || uid == UIDs.SOPClasses.MRSpectroscopy)
 				{
-					dicomDataSet4.SetString(Keyword.ImageType, Image.GetAttributeByKeyword(Keyword.ImageType).String);
-					dicomDataSet4.SetString(Keyword.ContentDate, Image.GetAttributeByKeyword(Keyword.ContentDate).String);
-					dicomDataSet4.SetString(Keyword.ContentTime, Image.GetAttributeByKeyword(Keyword.ContentTime).String);
-					dicomDataSet4.AddSequence(Keyword.ReferencedImageEvidenceSequence, Image.GetAttributeByKeyword(Keyword.ReferencedImageEvidenceSequence).sequence);
-					dicomDataSet4.SetString(Keyword.NumberOfFrames, Image.GetAttributeByKeyword(Keyword.NumberOfFrames).String);
-					dicomDataSet4.SetString(Keyword.Rows, Image.GetAttributeByKeyword(Keyword.Rows).String);
-					dicomDataSet4.SetString(Keyword.Columns, Image.GetAttributeByKeyword(Keyword.Columns).String);
-					dicomDataSet4.SetString(Keyword.DataPointRows, Image.GetAttributeByKeyword(Keyword.DataPointRows).String);
-					dicomDataSet4.SetString(Keyword.DataPointColumns, Image.GetAttributeByKeyword(Keyword.DataPointColumns).String);
+					instance.SetString(Keyword.ImageType, Image.GetAttributeByKeyword(Keyword.ImageType).String);
+					instance.SetString(Keyword.ContentDate, Image.GetAttributeByKeyword(Keyword.ContentDate).String);
+					instance.SetString(Keyword.ContentTime, Image.GetAttributeByKeyword(Keyword.ContentTime).String);
+					instance.AddSequence(Keyword.ReferencedImageEvidenceSequence, Image.GetAttributeByKeyword(Keyword.ReferencedImageEvidenceSequence).sequence);
+					instance.SetString(Keyword.NumberOfFrames, Image.GetAttributeByKeyword(Keyword.NumberOfFrames).String);
+					instance.SetString(Keyword.Rows, Image.GetAttributeByKeyword(Keyword.Rows).String);
+					instance.SetString(Keyword.Columns, Image.GetAttributeByKeyword(Keyword.Columns).String);
+					instance.SetString(Keyword.DataPointRows, Image.GetAttributeByKeyword(Keyword.DataPointRows).String);
+					instance.SetString(Keyword.DataPointColumns, Image.GetAttributeByKeyword(Keyword.DataPointColumns).String);
 					recordType = "SPECTROSCOPY";
 					copyInstanceNumber = true;
 				}
@@ -221,12 +221,12 @@ namespace WelroVo
 				}
 				if (copyInstanceNumber)
 				{
-					dicomDataSet4.SetString(Keyword.InstanceNumber, Image.GetAttributeByKeyword(Keyword.InstanceNumber).String);
+					instance.SetString(Keyword.InstanceNumber, Image.GetAttributeByKeyword(Keyword.InstanceNumber).String);
 				}
 				// The record type is written last, after the branch above has chosen it.
-				dicomDataSet4.SetString(Keyword.DirectoryRecordType, recordType);
+				instance.SetString(Keyword.DirectoryRecordType, recordType);
 			}
-			((Collection<DicomDataSet>)dicomDataSetCollection).Add(dicomDataSet4);
+			((Collection<DicomDataSet>)dicomDataSetCollection).Add(instance);
 			return dicomDataSetCollection;
 		}
 
@@ -238,12 +238,12 @@ namespace WelroVo
 		{
 			if (SOP.GetAttributeByKeyword(Keyword.ContentSequence).ExistsWithValue)
 			{
-				IEnumerable<DicomDataSet> ienumerable_ = SOP.GetAttributeByKeyword(Keyword.ContentSequence).sequence.Where(FrameFunctionCache.Instance.HasConceptModifier);
-				if (ienumerable_.Any())
+				IEnumerable<DicomDataSet> contentItems = SOP.GetAttributeByKeyword(Keyword.ContentSequence).sequence.Where(FrameFunctionCache.Instance.HasConceptModifier);
+				if (contentItems.Any())
 				{
 					Item.AddSequence(Keyword.ContentSequence, new DicomDataSetCollection
 					{
-						ienumerable_
+						contentItems
 					});
 				}
 			}
@@ -270,10 +270,10 @@ namespace WelroVo
 				}
 			}
 			IsNew = true;
-			DicomDataSet dicomDataSet2 = new DicomDataSet();
-			((Collection<DicomDataSet>)LowerLevelItems).Add(dicomDataSet2);
-			dicomDataSet2.ValidationOptions = ValidationOptions;
-			return dicomDataSet2;
+			DicomDataSet newItem = new DicomDataSet();
+			((Collection<DicomDataSet>)LowerLevelItems).Add(newItem);
+			newItem.ValidationOptions = ValidationOptions;
+			return newItem;
 		}
 
 		internal void SetFrameTiming(float FrameRate)
