@@ -27,9 +27,9 @@ namespace WelroVo.DicomWeb
         /// </summary>
         public RestfulResponse(HttpContent content)
         {
-            ForEachPart(content, content2 =>
+            ForEachPart(content, part =>
             {
-                ParseIndividualContent(content2);
+                ParseIndividualContent(part);
             });
         }
 
@@ -53,10 +53,10 @@ namespace WelroVo.DicomWeb
         internal static Dictionary<HttpContentHeaders, byte[]> ReadHeaderBytes(HttpContent content)
         {
             var headers = new Dictionary<HttpContentHeaders, byte[]>();
-            ForEachPart(content, content2 =>
+            ForEachPart(content, part =>
             {
-                var bytes = content2.ReadAsByteArrayAsync().Result;
-                headers.Add(content2.Headers, bytes);
+                var bytes = part.ReadAsByteArrayAsync().Result;
+                headers.Add(part.Headers, bytes);
             });
             return headers;
         }
@@ -163,8 +163,8 @@ namespace WelroVo.DicomWeb
                     {
                         if (!enm.MoveNext())
                             return;
-                        var content2 = enm.Current;
-                        parse(content2);
+                        var part = enm.Current;
+                        parse(part);
                     }
                 }
                 finally { enm.Dispose(); }
@@ -173,24 +173,24 @@ namespace WelroVo.DicomWeb
                 parse(content);
         }
 
-        void ParseIndividualContent(HttpContent content2)
+        void ParseIndividualContent(HttpContent content)
         {
-            var contentType = new ContentType(content2.Headers.ContentType);
+            var contentType = new ContentType(content.Headers.ContentType);
             switch (contentType.Type)
             {
-                case "application/dicom": Results.Add(new DicomDataSet(content2.ReadAsStreamAsync().Result)); break;
+                case "application/dicom": Results.Add(new DicomDataSet(content.ReadAsStreamAsync().Result)); break;
                 case "text/plain":
                 // Plain text is treated as JSON.
-                case "application/dicom+json": Results.ReadJson(content2.ReadAsStreamAsync().Result, contentType.TransferSyntax); break;
+                case "application/dicom+json": Results.ReadJson(content.ReadAsStreamAsync().Result, contentType.TransferSyntax); break;
                 case "application/dicom+xml":
                     var dds = new DicomDataSet();
-                    dds.ReadXml(content2.ReadAsStreamAsync().Result, contentType.TransferSyntax);
+                    dds.ReadXml(content.ReadAsStreamAsync().Result, contentType.TransferSyntax);
                     Results.Add(dds);
                     break;
                 default:
                     // As with sections, a part without a location is discarded.
-                    if (content2.Headers.ContentLocation != null)
-                        BulkData.Add(content2.Headers.ContentLocation, content2);
+                    if (content.Headers.ContentLocation != null)
+                        BulkData.Add(content.Headers.ContentLocation, content);
                     break;
             }
         }
