@@ -156,23 +156,21 @@ namespace WelroVo
 				decompressors = new IDecompressor[FrameCount];
 			}
 			decompressors[0] = dec;
-			ReadStreamElement stream1 = new ReadStreamElement((string)TS);
-			stream1.AddFragmentAt(new EmbeddedChunk(Stream, 0, Stream.Length), 0);
-			FrameReader stream2 = stream1;
+			ReadStreamElement reader = new ReadStreamElement((string)TS);
+			reader.AddFragmentAt(new EmbeddedChunk(Stream, 0, Stream.Length), 0);
 			DicomAttribute attribute = new DicomAttribute(Keyword.PixelData, this)
 			{
-				pixels = stream2
+				pixels = reader
 			};
 			Add(attribute);
 		}
 		public void SetNonDicomCodec(IFrameSource source)
 		{
 			SetTransferSyntax("NON-DICOM");
-			FrameSourceReader stream1 = new FrameSourceReader(source);
-			FrameReader stream2 = stream1;
+			FrameSourceReader reader = new FrameSourceReader(source);
 			DicomAttribute attribute = new DicomAttribute(Keyword.PixelData, this)
 			{
-				pixels = stream2
+				pixels = reader
 			};
 			Add(attribute);
 		}
@@ -196,11 +194,11 @@ namespace WelroVo
 			// The pixel shape is passed through the transform, so a rotation by 90 degrees swaps
 			// width and height, and 0.5 becomes an effective ratio of 2.
 			var sc = MatrixExtensions.TransformSizeAbs(m, new SizeF(aspectRatio, 1f));
-			var aspectRatio2 = (sc.Width / sc.Height);
+			var effectiveRatio = (sc.Width / sc.Height);
 			// A ratio within 1% of square is treated as square, so PixelAspectRatio is only
 			// written when the transformed pixels are visibly non-square.
-			if (aspectRatio2 < 0.99 || aspectRatio2 > 1.01)
-				SetString(Keyword.PixelAspectRatio, $"{(int)(2520f * aspectRatio2 + 0.5f)}\\{2520}");
+			if (effectiveRatio < 0.99 || effectiveRatio > 1.01)
+				SetString(Keyword.PixelAspectRatio, $"{(int)(2520f * effectiveRatio + 0.5f)}\\{2520}");
 		}
 		/// <summary>
 		/// Gets the pixel data of a single frame of this dataset as a byte array.
