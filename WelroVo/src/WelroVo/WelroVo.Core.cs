@@ -49,25 +49,25 @@ namespace WelroVo
 			string patientID = Image.GetAttributeByKeyword(Keyword.PatientID).String;
 			// Patients are matched by exact string comparison of PatientID, so IDs differing only
 			// in case or padding give separate patient records.
-			DicomDataSet dicomDataSet = FindOrCreate(patientID, Keyword.PatientID, out isNew);
+			DicomDataSet patient = FindOrCreate(patientID, Keyword.PatientID, out isNew);
 			if (isNew)
 			{
 				if (characterSet != "")
 				{
-					dicomDataSet.SetString(Keyword.SpecificCharacterSet, characterSet);
+					patient.SetString(Keyword.SpecificCharacterSet, characterSet);
 				}
-				dicomDataSet.SetString(Keyword.PatientName, Image.GetAttributeByKeyword(Keyword.PatientName).String);
-				dicomDataSet.SetString(Keyword.PatientID, Image.GetAttributeByKeyword(Keyword.PatientID).String);
-				dicomDataSet.SetString(Keyword.PatientBirthDate, Image.GetAttributeByKeyword(Keyword.PatientBirthDate).String);
+				patient.SetString(Keyword.PatientName, Image.GetAttributeByKeyword(Keyword.PatientName).String);
+				patient.SetString(Keyword.PatientID, Image.GetAttributeByKeyword(Keyword.PatientID).String);
+				patient.SetString(Keyword.PatientBirthDate, Image.GetAttributeByKeyword(Keyword.PatientBirthDate).String);
 				// 65535 sets every bit of the 16-bit flag.
-				dicomDataSet.SetUShort(Keyword.RecordInUseFlag, (ushort)65535);
-				dicomDataSet.SetString(Keyword.DirectoryRecordType, "PATIENT");
+				patient.SetUShort(Keyword.RecordInUseFlag, (ushort)65535);
+				patient.SetString(Keyword.DirectoryRecordType, "PATIENT");
 			}
-			((Collection<DicomDataSet>)dicomDataSetCollection).Add(dicomDataSet);
+			((Collection<DicomDataSet>)dicomDataSetCollection).Add(patient);
 			string studyUID = Image.GetAttributeByKeyword(Keyword.StudyInstanceUID).String;
 			// Studies are searched only under this patient, so the same StudyInstanceUID under two
 			// patients gives two study records.
-			DicomDataSet study = dicomDataSet.FindOrCreate(studyUID, Keyword.StudyInstanceUID, out isNew);
+			DicomDataSet study = patient.FindOrCreate(studyUID, Keyword.StudyInstanceUID, out isNew);
 			if (isNew)
 			{
 				if (characterSet != "")
