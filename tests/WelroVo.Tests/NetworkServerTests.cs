@@ -16,6 +16,23 @@ internal class UncheckedServer : DicomServer
 }
 
 /// <summary>
+/// A listener whose set-up of the first connection it accepts throws.
+/// </summary>
+internal sealed class FailFirstListener : ServerListener
+{
+    int accepted;
+
+    public FailFirstListener(int port, DicomServer server) : base(new IPEndPoint(IPAddress.Loopback, port), server, null) { }
+
+    public override void OnAccept(SocketConnection connection)
+    {
+        if (Interlocked.Increment(ref accepted) == 1)
+            throw new IOException("set-up failed");
+        base.OnAccept(connection);
+    }
+}
+
+/// <summary>
 /// Hands each connection made to a free loopback port to a server's Accept(Socket, Stream).
 /// </summary>
 internal sealed class Acceptor : IDisposable
@@ -191,6 +208,26 @@ public class NetworkServerTests
         Assert.Equal("3", received[1].Request[Keyword.NumberOfCopies].Value.ToString());
         Assert.True(received[2].Command[Keyword.AttributeIdentifierList].Exists);
         Assert.Equal(2, events.OfType<N_Event_ReportArgs>().Single().EventTypeID);
+    }
+
+    [Fact]
+    public void Listener_AcceptsOnAfterOneConnectionFailsToSetUp()
+    {
+        var (server, events) = RecordingServer();
+        int port = Peer.FreePort();
+        var listener = new FailFirstListener(port, server);
+        try
+        {
+            new TcpClient("127.0.0.1", port).Dispose();
+            var (rc, output) = Peer.Run("echoscu", $"-aet ME -aec SERVER 127.0.0.1 {port}");
+            Assert.Equal(0, rc);
+            Assert.Single(events.OfType<VerifyReceivedArgs>());
+            Assert.True(listener.Valid);
+        }
+        finally
+        {
+            listener.Close();
+        }
     }
 
     [Fact]

@@ -77,11 +77,11 @@ namespace WelroVo
 					Socket.Select(listenSocket1, listenSocket2, listenSocket3, 100000);
 					if (listenSocket1.Count > 0)
 					{
-						SocketConnection s1 = new SocketConnection(AcceptSocket());
-						OnAccept(s1);
+						// A failed accept or set-up loses only that connection; the loop listens on.
+						try { OnAccept(new SocketConnection(AcceptSocket())); } catch { }
 					}
 				}
-				catch { valid = false; }
+				catch { Valid = valid = false; }
 			}
 			while (valid && !ShuttingDown);
 			Server.Close();
