@@ -236,6 +236,14 @@ public class WebServerTests
     }
 
     [Fact]
+    public void Wado_RenderedOfAnUnknownInstanceIsNoContent()
+    {
+        using var client = WebFixture.Client("*/*");
+        var response = client.GetAsync($"{Base}/Wado/studies/1.2/series/1.2.3/instances/1.2.3.999/rendered").Result;
+        Assert.Equal(HttpStatusCode.NoContent, response.StatusCode);
+    }
+
+    [Fact]
     public void Ups_CreateChangeStateSearchRetrieveAndCancel()
     {
         string uid = DicomGlobal.NewUID(), transaction = DicomGlobal.NewUID();

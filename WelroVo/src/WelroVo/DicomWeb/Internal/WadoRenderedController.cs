@@ -84,8 +84,9 @@ namespace WelroVo.DicomWeb.Internal
 			// read here.
 			wadoServer.RaiseWadoReceived(e);
 			var welrovo = e.results;
-			// First() throws if the handler returned no results, so an empty result set fails here
-			// instead of giving an empty reply.
+			// No results give 204 No Content, as the other WADO routes answer.
+			if (!welrovo.Any())
+				return new HttpResponseMessageResult(CreateErrorResponse(HttpStatusCode.NoContent, ""));
 			var ct = SelectContentType(CreateMediaTypes(welrovo.First(), true, true));
 			// Several data sets, or an accepted multipart type, give a multipart reply; one data
 			// set asked for as a single type (e.g. Accept: image/jpeg) gets a single-part reply.
