@@ -171,6 +171,19 @@ public class WebClientTests
     }
 
     [Fact]
+    public void WorkItems_SubscribeSendsTheFilterAsGiven()
+    {
+        var answer = new StringContent("");
+        answer.Headers.ContentType = new MediaTypeHeaderValue("application/dicom+json");
+        using var responder = new Responder(answer);
+        var workItems = new WorkItemWebClient(responder.Url + "/workitems");
+
+        workItems.Subscribe(SubscribeTargetResource.FilteredWorklist, false, "AE1", null, new DicomDataSet { { Keyword.PatientID, "P1" } });
+
+        Assert.Equal("/workitems/1.2.840.10008.5.1.4.34.5.1/subscribers/AE1?deletionlock=False&filter=PatientID=P1", responder.Path);
+    }
+
+    [Fact]
     public void DataSet_GetAllURIBulkDataKeepsThePartContent()
     {
         byte[] profile = { 7, 7, 7, 7 };

@@ -604,10 +604,11 @@ namespace WelroVo.DicomWeb
                     AppendSearchParameter(ref query, DicomWebClient.Encode(w, UseNamesInQuery));
             });
 
-            // The filter is wrapped as "&filter=" plus the encoded matches plus ")". It starts
-            // with "&" because it is appended after the "?deletionlock=" parameter.
+            // The filter is "&filter=" plus the encoded matches, without the "?" that
+            // AppendSearchParameter puts first. It starts with "&" because it is appended after
+            // the "?deletionlock=" parameter.
             if (!string.IsNullOrEmpty(query))
-                query = "&filter=" + query + ")";
+                query = "&filter=" + query.TrimStart('?');
 
             // A filter counts as present only when the built string contains "="; FilteredWorklist
             // depends on this to require one.
