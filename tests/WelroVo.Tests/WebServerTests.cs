@@ -18,7 +18,7 @@ public class DicomWebCollection
 /// <summary>
 /// The library's DICOMweb server built as Listen builds it (behind its Acceptor check) on a free
 /// loopback port, https with a certificate made here, answering from an in-memory store.
-/// DicomWebServer.GetCurrent() serves the first server made in the process, so there is one.
+/// DicomWebServer.GetCurrent() serves the live server made last in the process, so there is one.
 /// </summary>
 internal static class WebFixture
 {
@@ -241,6 +241,33 @@ public class WebServerTests
         using var client = WebFixture.Client("*/*");
         var response = client.GetAsync($"{Base}/Wado/studies/1.2/series/1.2.3/instances/1.2.3.999/rendered").Result;
         Assert.Equal(HttpStatusCode.NoContent, response.StatusCode);
+    }
+
+    [Fact]
+    public void Requests_ReachTheServerMadeLast_AndTheFixtureOnceThatOneIsCollected()
+    {
+        var image = WebFixture.Image;
+        string metadata = $"{Base}/Wado/studies/{image.StudyUID}/series/{image.SeriesUID}/instances/{image.InstanceUID}/metadata";
+        HttpStatusCode Ask()
+        {
+            using var client = WebFixture.Client("multipart/related; type=\"application/dicom+xml\"");
+            return client.GetAsync(metadata).Result.StatusCode;
+        }
+
+        // A second server that holds nothing answers while it lives.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        HttpStatusCode AskThroughASecondServer()
+        {
+            var second = new DicomWebServer();
+            second.WadoReceived += e => e.ReturnData(new List<DicomDataSet>(), false);
+            return Ask();
+        }
+
+        Assert.Equal(HttpStatusCode.NoContent, AskThroughASecondServer());
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
+        GC.Collect();
+        Assert.Equal(HttpStatusCode.OK, Ask());
     }
 
     [Fact]

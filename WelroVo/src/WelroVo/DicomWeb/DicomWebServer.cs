@@ -57,9 +57,10 @@ namespace WelroVo.DicomWeb
     internal static DicomWebServer GetCurrent()
     {
       DicomWebServer server;
-      // Returns the first server ever constructed, or null once that one has been garbage
-      // collected; it throws if no server has been constructed yet.
-      instances[0].TryGetTarget(out server);
+      // Returns the server constructed last that has not been garbage collected, or null if
+      // there is none.
+      lock (instances)
+        server = instances.Select(r => r.TryGetTarget(out var s) ? s : null).LastOrDefault(s => s != null);
       return server;
     }
 
