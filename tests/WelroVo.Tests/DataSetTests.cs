@@ -108,6 +108,21 @@ public class DataSetTests
     }
 
     [Fact]
+    public void RemovePrivateAttributes_Deep_RemovesPrivateSequences_AndCleansPublicItems()
+    {
+        var item = new DicomDataSet { { Keyword.ReferencedSOPInstanceUID, "1.2.3" } };
+        item.Add(0x0029, 0x0010, "LO", "CREATOR");
+        var ds = new DicomDataSet { { Keyword.PatientID, "PID-1" }, { Keyword.ReferencedImageSequence, new DicomDataSetCollection { item } } };
+        ds.Add(0x0029, 0x0010, "LO", "CREATOR");
+        ds.Add(0x0029, 0x1010, "SQ", new DicomDataSetCollection { new DicomDataSet { { Keyword.PatientName, "Doe^Jane" } } });
+
+        ds.RemovePrivateAttributes(true);
+
+        Assert.Equal(new[] { Keyword.ReferencedImageSequence, Keyword.PatientID }, ds.Select(a => a.KeywordCode).OrderBy(k => (uint)k));
+        Assert.Equal(new[] { Keyword.ReferencedSOPInstanceUID }, item.Select(a => a.KeywordCode));
+    }
+
+    [Fact]
     public void GetMinAndMax_ReadsSignedStoredBits_TakesCentiles_AndRescales()
     {
         var ds = new DicomDataSet

@@ -221,9 +221,9 @@ namespace WelroVo
                 for (var i = Count-1; i >=0; i--)
                 {
                     DicomAttribute da = this[i];
-                    // With deep set, SQ attributes are descended into instead of being removed, so
-                    // a private sequence keeps its tag while its items are cleaned.
-                    if (deep == true && da.VR2 == 0x5351) // SQ
+                    // With deep set, public SQ attributes are descended into and their items
+                    // cleaned; a private sequence is removed with its items.
+                    if (deep == true && da.VR2 == 0x5351 && !da.IsPrivate) // SQ
                     {
                         var sequenceItems = da.Value as DicomDataSetCollection;
                         if (sequenceItems != null)
