@@ -239,6 +239,9 @@ public class DataSetTests
         Assert.Contains("(7fe0,0010) OW 0001\\0203\\fffe\\1234", dump);
         Assert.Contains("(0028,2000) OB 01\\02\\03\\04", dump);
         Assert.Equal("OB", ds[Keyword.ICCProfile].VR);
+        // Pixel Data with no VR of its own: OW in a native syntax, OB in an encapsulated one at 16 bits too.
+        Assert.Equal("OW", DicomAttribute.InferPixelVR(ds, syntax).ToString());
+        Assert.Equal("OB", DicomAttribute.InferPixelVR(ds, TransferSyntaxes.RLELossless).ToString());
 
         // The public Write checks the syntax first (529 for one that is no UID), then the licence (599).
         Assert.Equal(529, Assert.Throws<DicomException>(() => ds.Write(new MemoryStream(), "1..2")).Code);

@@ -206,15 +206,9 @@ namespace WelroVo
 
 		internal static CVRType InferPixelVR(DicomDataSet dataSet, string transferSyntax)
 		{
-			// With no data set, 16 bits is assumed, which gives OW.
-			int bitsAllocated = 16;
-			if (dataSet != null)
-			{
-				bitsAllocated = dataSet.BitsAllocated;
-			}
-			// OB is chosen only for encapsulated syntaxes with 8 or fewer bits allocated. Native
-			// data and wider samples use OW.
-			if (bitsAllocated > 8 || !DicomMediaUtilities.IsEncapsulated(transferSyntax))
+			// Encapsulated pixel data is always OB, whatever the bits allocated. Native data uses
+			// OW.
+			if (!DicomMediaUtilities.IsEncapsulated(transferSyntax))
 			{
 				return CVRType.OW;
 			}
