@@ -42,6 +42,26 @@ public class DataSetServicesTests
         Assert.Throws<ValidationException>(() => ds.Validate());
     }
 
+    [Fact]
+    public void ValidateAll_DateTimeWithNegativeOffset_IsCheckedAsOneValue()
+    {
+        var ds = new DicomDataSet { ValidationOptions = ValidationOptions.None };
+        ds.Add(Keyword.AcquisitionDateTime, "20240131120000-0500");
+        ds.Add(Keyword.FrameReferenceDateTime, "18000131120000-0500");
+        ds.ValidationOptions = ValidationOptions.All;
+        var min = DicomGlobal.ValidDateMin;
+        DicomGlobal.ValidDateMin = new DateTime(1900, 1, 1);
+        try
+        {
+            // Only the date before the minimum is flagged, not the offset read as a year 500.
+            Assert.Equal(new[] { Keyword.FrameReferenceDateTime }, ds.ValidateAll().Select(e => e.Attribute.KeywordCode));
+        }
+        finally
+        {
+            DicomGlobal.ValidDateMin = min;
+        }
+    }
+
     [Theory]
     [InlineData("ISO_IR 100", "Müller^Jürgen")]
     [InlineData("ISO_IR 192", "Müller^Jürgen")]

@@ -277,8 +277,13 @@ namespace WelroVo
             bool missing = true;
             Value = default(DateTime);
 
-            // A hyphen separates the two ends of a range, so each side is parsed on its own. Text
-            // with no hyphen gives a single part.
+            // Text that parses whole is one value, so the hyphen of a negative offset such as
+            // "20240131120000-0500" is not taken for a range.
+            if (DateTime.TryParseExact(s, Formats, DateTimeFormatInfo.InvariantInfo, DateTimeStyles.AllowTrailingWhite | DateTimeStyles.NoCurrentDateDefault, out Value))
+                return false;
+
+            // Otherwise a hyphen separates the two ends of a range, so each side is parsed on its
+            // own. Text with no hyphen gives a single part.
             string[] atts = s.Split('-');
             for (int i = 0; i < atts.Length; ++i)
             {
