@@ -40,6 +40,16 @@ public class DataSetServicesTests
         // Validate throws the first error.
         ds.ValidationOptions = ValidationOptions.All;
         Assert.Throws<ValidationException>(() => ds.Validate());
+
+        // An error in a nested item names its path from the outermost sequence to the attribute.
+        var inner = new DicomDataSet { ValidationOptions = ValidationOptions.None };
+        inner.Add(Keyword.ReferencedSOPInstanceUID, "1.2.a");
+        var outer = new DicomDataSet { { Keyword.ReferencedImageSequence, new DicomDataSetCollection { inner } } };
+        ds = new DicomDataSet { { Keyword.ReferencedSeriesSequence, new DicomDataSetCollection { new DicomDataSet(), outer } } };
+        ds.ValidationOptions = ValidationOptions.All;
+        var error = Assert.Single(ds.ValidateAll());
+        Assert.Equal(new[] { (Keyword.ReferencedSeriesSequence, 2), (Keyword.ReferencedImageSequence, 1), (Keyword.ReferencedSOPInstanceUID, 0) },
+            error.Path.Select(l => (l.Attribute.KeywordCode, l.Index)));
     }
 
     [Fact]

@@ -147,8 +147,9 @@ namespace WelroVo.Validation
         }
 
         /// <summary>
-        /// A stack enumerates from its most recently pushed item, so the path is filled in that
-        /// order. A fresh list is made each time, so the caller's stack is left unchanged.
+        /// A stack enumerates from its most recently pushed item, so each item is put in front,
+        /// giving the outermost item first. A fresh list is made each time, so the caller's stack
+        /// is left unchanged.
         /// </summary>
         private void addPath(Stack<ItemLocation> path)
         {
@@ -156,7 +157,7 @@ namespace WelroVo.Validation
             foreach (ItemLocation Item in path)
             {
                 // Each item is added through Item.Clone() rather than as the stack element itself.
-                Path.Add(Item.Clone());
+                Path.Insert(0, Item.Clone());
             }
         }
     }
