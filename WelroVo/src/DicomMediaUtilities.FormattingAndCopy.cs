@@ -213,7 +213,7 @@ internal static partial class DicomMediaUtilities
             {
                 return value.ToString();
             }
-            return FormatDateTime(dt, vr);
+            return FormatDateTime(dt, vr) ?? value.ToString();
         }
 
         catch
@@ -241,8 +241,8 @@ internal static partial class DicomMediaUtilities
             case CVRType.DT:
                 return at.ToString("yyyyMMddHHmmss.ffffff");
             default:
-                // VRs other than DA, TM and DT return null, which FormatValue passes back to its
-                // caller.
+                // VRs other than DA, TM and DT return null, for which FormatValue returns the
+                // value's own text.
                 return null;
         }
     }

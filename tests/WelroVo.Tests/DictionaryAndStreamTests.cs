@@ -39,6 +39,15 @@ public class DictionaryAndStreamTests
         Assert.Contains("(6000,3000) OW 0201\\0403", dump);
     }
 
+    [Fact]
+    public void DateText_IsFormattedOnlyForDateVrs()
+    {
+        Assert.Equal("20240131", DicomMediaUtilities.FormatValue(new DateTime(2024, 1, 31), CVRType.DA));
+        // Text that parses as a date keeps its own text under another VR.
+        Assert.Equal("2024-01-31", DicomMediaUtilities.FormatValue("2024-01-31", CVRType.LO));
+        Assert.Equal("2024-01-31", Utils.Object2DicomDate("2024-01-31", CVRType.LO));
+    }
+
     // Odd-length text and UID (padded), a multi-valued string, US values and 16-bit pixels.
     const string Dump = @"(0008,0008) CS [ORIGINAL\PRIMARY]
 (0008,0018) UI [1.2.3]

@@ -154,7 +154,7 @@ namespace WelroVo
                 if (!Ok) return v.ToString().Trim();
 
 
-                return Date2Dicom(dt, type);
+                return Date2Dicom(dt, type) ?? v.ToString().Trim();
             }
             catch
             {
