@@ -108,6 +108,21 @@ public class DataSetTests
     }
 
     [Fact]
+    public void RemovePrivateAttributes_Deep_RemovesPrivateSequences_AndCleansPublicItems()
+    {
+        var item = new DicomDataSet { { Keyword.ReferencedSOPInstanceUID, "1.2.3" } };
+        item.Add(0x0029, 0x0010, "LO", "CREATOR");
+        var ds = new DicomDataSet { { Keyword.PatientID, "PID-1" }, { Keyword.ReferencedImageSequence, new DicomDataSetCollection { item } } };
+        ds.Add(0x0029, 0x0010, "LO", "CREATOR");
+        ds.Add(0x0029, 0x1010, "SQ", new DicomDataSetCollection { new DicomDataSet { { Keyword.PatientName, "Doe^Jane" } } });
+
+        ds.RemovePrivateAttributes(true);
+
+        Assert.Equal(new[] { Keyword.ReferencedImageSequence, Keyword.PatientID }, ds.Select(a => a.KeywordCode).OrderBy(k => (uint)k));
+        Assert.Equal(new[] { Keyword.ReferencedSOPInstanceUID }, item.Select(a => a.KeywordCode));
+    }
+
+    [Fact]
     public void GetMinAndMax_ReadsSignedStoredBits_TakesCentiles_AndRescales()
     {
         var ds = new DicomDataSet
@@ -224,6 +239,9 @@ public class DataSetTests
         Assert.Contains("(7fe0,0010) OW 0001\\0203\\fffe\\1234", dump);
         Assert.Contains("(0028,2000) OB 01\\02\\03\\04", dump);
         Assert.Equal("OB", ds[Keyword.ICCProfile].VR);
+        // Pixel Data with no VR of its own: OW in a native syntax, OB in an encapsulated one at 16 bits too.
+        Assert.Equal("OW", DicomAttribute.InferPixelVR(ds, syntax).ToString());
+        Assert.Equal("OB", DicomAttribute.InferPixelVR(ds, TransferSyntaxes.RLELossless).ToString());
 
         // The public Write checks the syntax first (529 for one that is no UID), then the licence (599).
         Assert.Equal(529, Assert.Throws<DicomException>(() => ds.Write(new MemoryStream(), "1..2")).Code);
