@@ -88,8 +88,9 @@ namespace WelroVo
 			uint length = 0;
 			stream.IsBuffered = true;
 
-			// A big-endian stream is handled by wrapping it in a deflate layer and recursing on
-			// the inner stream, so the rest of this method only ever sees the unwrapped stream.
+			// A deflated stream (IsBigEndian holds the deflate flag, see SetTransferSyntax) is
+			// handled by wrapping it in a deflate layer and recursing on the inner stream, so the
+			// rest of this method only ever sees the unwrapped stream.
 			if (stream.IsBigEndian)
 			{
 				TranscodingStream transcoder = new TranscodingStream(stream, phase);
