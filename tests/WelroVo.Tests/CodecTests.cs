@@ -268,4 +268,22 @@ public class CodecTests
         Assert.True(start > 0);
         Assert.All(file.AsSpan(start + 12, 52).ToArray(), b => Assert.Equal(0, b));
     }
+
+    /// <summary>16-bit samples coded as a single RLE segment, their bytes in stored order, decode to those samples.</summary>
+    [Fact]
+    public void Rle_16BitInOneSegment_Decodes()
+    {
+        byte[] frame = PixelTests.Frame(PixelTests.Samples(16, 1), 1);
+        var rle = new List<byte>(BitConverter.GetBytes(1));
+        rle.AddRange(BitConverter.GetBytes(64));
+        rle.AddRange(new byte[56]);
+        foreach (var literal in frame.Chunk(128))
+        {
+            rle.Add((byte)(literal.Length - 1));
+            rle.AddRange(literal);
+        }
+        var pixels = new ushort[PixelTests.Width * PixelTests.Height];
+        WelroVo.Codecs.CodecGlobal.Decompress(new MemoryStream(rle.ToArray()), pixels, new System.Drawing.Size(PixelTests.Width, PixelTests.Height), 16, 1, TransferSyntaxes.RLELossless);
+        Assert.Equal(frame, pixels.SelectMany(BitConverter.GetBytes));
+    }
 }

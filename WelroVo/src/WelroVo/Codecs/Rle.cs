@@ -71,7 +71,8 @@ namespace WelroVo.Codecs
       }
 
       uint planeCount = segmentCount / slicePixelSize;
-      uint sampleBytes = (uint)((args.BitsAllocated + 7) / 8);
+      // Bytes per sample as the segments hold them, so a single 16-bit segment fills every byte.
+      uint sampleBytes = slicePixelSize;
 
       uint step;
       uint planeOffset;
