@@ -60,6 +60,7 @@ public class CodecTests
     [InlineData(TransferSyntaxes.RLELossless, 16, 1, 0, "dcmdrle")]
     [InlineData(TransferSyntaxes.RLELossless, 8, 1, 0, "dcmdrle")] // small frame: coded larger than the samples
     [InlineData(TransferSyntaxes.RLELossless, 8, 3, 0, "dcmdrle")] // planar
+    [InlineData(TransferSyntaxes.RLELossless, 16, 3, 0, "dcmdrle")] // planar
     [InlineData(TransferSyntaxes.DeflatedExplicitVRLittleEndian, 16, 1, 0, null)]
     [InlineData(TransferSyntaxes.JPEGLossless, 16, 1, 0, "dcmdjpeg")]
     [InlineData(TransferSyntaxes.JPEGLosslessFirstOrder, 8, 3, 0, "dcmdjpeg")]

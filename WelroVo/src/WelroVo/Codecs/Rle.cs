@@ -189,7 +189,7 @@ namespace WelroVo.Codecs
       else
       {
         stride = segment;
-        planeStride = (uint)(width * height);
+        planeStride = (uint)(width * height * segment);
       }
 
       for (uint plane = 0; plane < args.Planes; plane++)
