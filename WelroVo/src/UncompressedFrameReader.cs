@@ -46,7 +46,7 @@ internal class UncompressedFrameReader : ReadStreamElement
             }
             else
             {
-                new EmbeddedChunk(_portableStream, ds.ByteCount, tagLength);
+                AddFragmentAt(new EmbeddedChunk(_portableStream, ds.ByteCount, tagLength), ds.ByteCount);
                 stream.CopyValueTo(ds, tagLength);
             }
 

@@ -144,6 +144,24 @@ public class PixelTests
     }
 
     /// <summary>
+    /// RLE pixels received to disk (copied to a file as they are read) give each frame back from
+    /// there, also with an empty offset table.
+    /// </summary>
+    [Fact]
+    public void Frames_ReceivedToDisk_WithAnEmptyOffsetTable_AreRead()
+    {
+        string file = DcmtkFile(16, 1, 0);
+        DataSetTests.Run("dcmcrle", "-ot", file, file + ".c");
+        var ds = new DicomDataSet();
+        ds.SaveToFile(file + ".disk");
+        ds.ReadInternal(new MemoryStream(File.ReadAllBytes(file + ".c")), new ReadBehaviours());
+
+        byte[] stored = Samples(16, 1);
+        for (int frame = 1; frame <= Frames; frame++)
+            Assert.Equal(Frame(stored, frame), ds.GetRawFrame(frame, false));
+    }
+
+    /// <summary>
     /// A 1-bit multi-frame file with an element after Pixel Data reads, and each frame gives its
     /// own bits (least significant bit first), one byte per pixel.
     /// </summary>

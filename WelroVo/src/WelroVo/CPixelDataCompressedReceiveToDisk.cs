@@ -60,7 +60,7 @@ namespace WelroVo {
                                             // The fragment is registered at the current output
                                             // position before its bytes are copied, because
                                             // copying advances that position by u.
-                                            new Fragment(stream,b.totalout,u);
+                                            AddFragmentToFrame(new Fragment(stream,b.totalout,u),b.totalout);
                                             a.CopyTo(b,u);
                                         }
                                         n+=u;
