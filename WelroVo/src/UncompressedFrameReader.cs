@@ -36,9 +36,10 @@ internal class UncompressedFrameReader : ReadStreamElement
             if (!offsetTableRead)
             {
                 BasicOffsetTable = DicomMediaUtilities.CreateUInt32Array(tagLength / 4u);
+                // The table's bytes are counted once, with the item length below.
                 for (var i = 0; i < tagLength / 4u; i++)
                 {
-                    totalTagLength += stream.ReadStructValue<uint>(option, ref BasicOffsetTable[i], WorkflowState.Idle, 0u);
+                    stream.ReadStructValue<uint>(option, ref BasicOffsetTable[i], WorkflowState.Idle, 0u);
                     ds.ReadStructValue<uint>(ProcessPhase.Pending, ref BasicOffsetTable[i], WorkflowState.Idle, 0u);
                 }
                 offsetTableRead = true;

@@ -161,6 +161,23 @@ public class PixelTests
             Assert.Equal(Frame(stored, frame), ds.GetRawFrame(frame, false));
     }
 
+    /// <summary>Reading pixels received to disk counts the bytes of a non-empty offset table once.</summary>
+    [Fact]
+    public void ReceivedToDisk_CountsTheOffsetTableOnce()
+    {
+        var counted = new[] { "-ot", "+ot" }.Select(option =>
+        {
+            string file = DcmtkFile(16, 1, 0);
+            DataSetTests.Run("dcmcrle", option, file, file + ".c");
+            var ds = new DicomDataSet();
+            ds.SaveToFile(file + ".disk");
+            var reader = new StreamPixelData(new MemoryStream(File.ReadAllBytes(file + ".c")), false, ProcessPhase.Unset, false, null);
+            return (long)reader.GetValueLength(ds, ProcessPhase.Unset);
+        }).ToArray();
+        // The two files differ only in the table: one 4-byte offset a frame.
+        Assert.Equal(4 * Frames, counted[1] - counted[0]);
+    }
+
     /// <summary>
     /// A 1-bit multi-frame file with an element after Pixel Data reads, and each frame gives its
     /// own bits (least significant bit first), one byte per pixel.

@@ -46,7 +46,7 @@ namespace WelroVo {
                                             List<uint> bot=new List<uint>();
                                             for(int i=0;i<u/4;i++) {
                                                 uint offset=0;
-                                                n+=a.Exchange(d,ref offset,DataType.DATA,0u);
+                                                a.Exchange(d,ref offset,DataType.DATA,0u);
                                                 b.Exchange(Direction.WRITE,ref offset,DataType.DATA,0u);
                                                 bot.Add(offset);
                                             }
