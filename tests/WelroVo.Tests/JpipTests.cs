@@ -67,6 +67,32 @@ public class JpipTests
         }
     }
 
+    /// <summary>Data that a download brings while a decode runs is decoded next, so the frame gets all of it.</summary>
+    [Fact]
+    public void JpipReferenced_DataDownloadedDuringADecode_IsDecodedNext()
+    {
+        const string uid = "1.2.826.0.1.3680043.2.1143.4.97";
+        var ds = Jpeg2000Tests.Image(45, 33, 3, 8, out Array pixels, uid);
+        using var server = Serve(pixels, uid, out string url);
+        try
+        {
+            Jpip.JpipUriBase = url;
+            var back = Jpeg2000Tests.WriteAndRead(ds, TransferSyntaxes.JPIPReferenced, null);
+            var jpp = (WelroVo.InternalCodecs.JPEG2000.JppDecompressor)back.GetDecompressor(back.OriginalTS, 1, true);
+            var half = new WelroVo.Internal.PixelRequest(WelroVo.Internal.PixelRequest.FullArea, 0.5f, RequestType.Display, 1, 3);
+            var full = new WelroVo.Internal.PixelRequest(WelroVo.Internal.PixelRequest.FullArea, 1f, RequestType.Synchronous, 1, 3);
+            // The first download stops at the stand-in's first 1024 bytes; the rest comes while they decode.
+            jpp.Process(new WelroVo.InternalCodecs.JPEG2000.ExplicitQueueItem(back, half, 0, true, false, 1));
+            back.OnUpdate += () => jpp.Process(new WelroVo.InternalCodecs.JPEG2000.ExplicitQueueItem(back, full, 0, true, false, 1));
+            Assert.True(jpp.Process(new WelroVo.InternalCodecs.JPEG2000.ExplicitQueueItem(back, half, 0, false, true, 1)));
+            Assert.Equal(pixels, Jpeg2000Tests.Frame(back));
+        }
+        finally
+        {
+            server.Kill();
+        }
+    }
+
     [Fact]
     public void JppStreamImport_DecodesToTheServedPixels()
     {

@@ -434,7 +434,8 @@ namespace WelroVo.InternalCodecs.JPEG2000
 
                 lock (FlagLock)
                 {
-                    DataToProcess = false;
+                    // The pending flag was cleared by UnpackData under the download lock, so data
+                    // that arrived during the decode stays pending for the next one.
                     if (downloaded)
                     {
                         FullyDecompressedRequests.Add(request);
