@@ -60,6 +60,7 @@ public class CodecTests
     [InlineData(TransferSyntaxes.RLELossless, 16, 1, 0, "dcmdrle")]
     [InlineData(TransferSyntaxes.RLELossless, 8, 1, 0, "dcmdrle")] // small frame: coded larger than the samples
     [InlineData(TransferSyntaxes.RLELossless, 8, 3, 0, "dcmdrle")] // planar
+    [InlineData(TransferSyntaxes.RLELossless, 16, 3, 0, "dcmdrle")] // planar
     [InlineData(TransferSyntaxes.DeflatedExplicitVRLittleEndian, 16, 1, 0, null)]
     [InlineData(TransferSyntaxes.JPEGLossless, 16, 1, 0, "dcmdjpeg")]
     [InlineData(TransferSyntaxes.JPEGLosslessFirstOrder, 8, 3, 0, "dcmdjpeg")]
@@ -267,5 +268,23 @@ public class CodecTests
         int start = file.AsSpan().IndexOf(header);
         Assert.True(start > 0);
         Assert.All(file.AsSpan(start + 12, 52).ToArray(), b => Assert.Equal(0, b));
+    }
+
+    /// <summary>16-bit samples coded as a single RLE segment, their bytes in stored order, decode to those samples.</summary>
+    [Fact]
+    public void Rle_16BitInOneSegment_Decodes()
+    {
+        byte[] frame = PixelTests.Frame(PixelTests.Samples(16, 1), 1);
+        var rle = new List<byte>(BitConverter.GetBytes(1));
+        rle.AddRange(BitConverter.GetBytes(64));
+        rle.AddRange(new byte[56]);
+        foreach (var literal in frame.Chunk(128))
+        {
+            rle.Add((byte)(literal.Length - 1));
+            rle.AddRange(literal);
+        }
+        var pixels = new ushort[PixelTests.Width * PixelTests.Height];
+        WelroVo.Codecs.CodecGlobal.Decompress(new MemoryStream(rle.ToArray()), pixels, new System.Drawing.Size(PixelTests.Width, PixelTests.Height), 16, 1, TransferSyntaxes.RLELossless);
+        Assert.Equal(frame, pixels.SelectMany(BitConverter.GetBytes));
     }
 }

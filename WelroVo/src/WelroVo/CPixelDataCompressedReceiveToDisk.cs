@@ -46,7 +46,7 @@ namespace WelroVo {
                                             List<uint> bot=new List<uint>();
                                             for(int i=0;i<u/4;i++) {
                                                 uint offset=0;
-                                                n+=a.Exchange(d,ref offset,DataType.DATA,0u);
+                                                a.Exchange(d,ref offset,DataType.DATA,0u);
                                                 b.Exchange(Direction.WRITE,ref offset,DataType.DATA,0u);
                                                 bot.Add(offset);
                                             }
@@ -60,7 +60,7 @@ namespace WelroVo {
                                             // The fragment is registered at the current output
                                             // position before its bytes are copied, because
                                             // copying advances that position by u.
-                                            new Fragment(stream,b.totalout,u);
+                                            AddFragmentToFrame(new Fragment(stream,b.totalout,u),b.totalout);
                                             a.CopyTo(b,u);
                                         }
                                         n+=u;
