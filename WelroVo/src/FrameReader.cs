@@ -87,21 +87,21 @@ internal abstract class FrameReader : IDisposable
   {
     uint total = 0;
     int index = 0;
-    // The first two header entries are always written. Encapsulated streams add a VR value and the
-    // third entry, while other streams skip the third entry. The length is always written last.
-    uint[] header = new uint[] { 32736, 16, 0, length };
+    // The group and element are always written, as 16-bit words swapped for big endian (the
+    // IsExplicitVr flag). Explicit VR streams (the IsEncapsulated flag) add the VR and two reserved
+    // zero bytes. The 32-bit length is always written last.
+    ushort[] header = new ushort[] { 32736, 16, 0 };
     for ( int i = 0; i < 2; i++ )
-      total += stream.TransferValue( ProcessPhase.Pending, header, ref index, 1u, WorkflowState.Idle, 4u );
+      total += stream.TransferValue( ProcessPhase.Pending, header, ref index, 2u, WorkflowState.Idle, stream.IsExplicitVr ? 2u : 0u );
     if ( stream.IsEncapsulated )
     {
       int vrIndex = 0;
-      uint[] vr = new uint[] { 20290 };
-      total += stream.TransferValue( ProcessPhase.Pending, vr, ref vrIndex, 1u, WorkflowState.Idle, 4u );
-      total += stream.TransferValue( ProcessPhase.Pending, header, ref index, 1u, WorkflowState.Idle, 4u );
+      ushort[] vr = new ushort[] { 20290 };
+      total += stream.TransferValue( ProcessPhase.Pending, vr, ref vrIndex, 2u, WorkflowState.Idle, 2u );
+      total += stream.TransferValue( ProcessPhase.Pending, header, ref index, 2u, WorkflowState.Idle, 0u );
     }
-    else
-      index++;
-    total += stream.TransferValue( ProcessPhase.Pending, header, ref index, 1u, WorkflowState.Idle, 4u );
+    index = 0;
+    total += stream.TransferValue( ProcessPhase.Pending, new uint[] { length }, ref index, 4u, WorkflowState.Idle, stream.IsExplicitVr ? 4u : 0u );
     return total;
   }
 

@@ -145,7 +145,7 @@ public class PixelTests
 
     /// <summary>
     /// RLE pixels received to disk (copied to a file as they are read) give each frame back from
-    /// there, also with an empty offset table.
+    /// there, also with an empty offset table, and the file holds them as Pixel Data that dcmdump reads.
     /// </summary>
     [Fact]
     public void Frames_ReceivedToDisk_WithAnEmptyOffsetTable_AreRead()
@@ -159,6 +159,8 @@ public class PixelTests
         byte[] stored = Samples(16, 1);
         for (int frame = 1; frame <= Frames; frame++)
             Assert.Equal(Frame(stored, frame), ds.GetRawFrame(frame, false));
+        ds.WriteFiltered();
+        Assert.Contains("(7fe0,0010) OB (PixelSequence #=4)", DataSetTests.Run("dcmdump", file + ".disk"));
     }
 
     /// <summary>Reading pixels received to disk counts the bytes of a non-empty offset table once.</summary>
