@@ -97,4 +97,20 @@ public class DictionaryAndStreamTests
 
         Assert.Equal(DataSetLines(dcmtkFile), DataSetLines(written));
     }
+
+    [Fact]
+    public void DeflateLayerStream_ReadsAndWritesAtTheGivenOffset_AndCountsAShortRead()
+    {
+        var source = new StreamPixelData(new MemoryStream(new byte[] { 1, 2, 3, 4, 5 }), false, ProcessPhase.Unset, false);
+        byte[] buffer = { 9, 9, 9, 9, 9, 9, 9, 9, 9, 9 };
+        Assert.Equal(5, new TranscodingStream(source, ProcessPhase.Unset).Read(buffer, 3, 7));
+        Assert.Equal(new byte[] { 9, 9, 9, 1, 2, 3, 4, 5, 9, 9 }, buffer);
+
+        var output = new MemoryStream();
+        var target = new StreamPixelData(output, false, ProcessPhase.Pending, false);
+        var writer = new TranscodingStream(target, ProcessPhase.Pending);
+        writer.Write(new byte[] { 1, 2, 3, 4, 5 }, 2, 3);
+        writer.Flush();
+        Assert.Equal(new byte[] { 3, 4, 5 }, output.ToArray());
+    }
 }

@@ -79,11 +79,9 @@ namespace WelroVo
             {
                 return 0;
             }
-            int num = 0;
-            baseStream.TransferBytes(buffer, ref num, (uint)count, WorkflowState.Idle, false, 0u);
-            // Returns the requested count as it stands; the offset argument is never passed on, so
-            // data always lands at the start of the buffer.
-            return count;
+            int num = offset;
+            // Returns the count actually read, which is short when the base stream runs out.
+            return (int)baseStream.TransferBytes(buffer, ref num, (uint)count, WorkflowState.Idle, false, 0u);
         }
 
         public override long Seek(long offset, SeekOrigin origin)
@@ -98,7 +96,7 @@ namespace WelroVo
 
         public override void Write(byte[] buffer, int offset, int count)
         {
-            int num = 0;
+            int num = offset;
             baseStream.WriteBytes(buffer, ref num, (uint)count, WorkflowState.Idle, phase, 0u);
         }
     }
