@@ -96,10 +96,10 @@ namespace WelroVo.DicomWeb
             // single-part, and the XML entries from SubType as multipart.
             return new ContentTypeList
             {
-                new ContentType(ContentTypes.JsonSinglePart.MainType, TransferSyntaxes.ImplicitVRLittleEndian, multi:false),
-                new ContentType(ContentTypes.JsonSinglePart.MainType, TransferSyntaxes.ExplicitVRLittleEndian, multi:false),
-                new ContentType(ContentTypes.DicomXML.SubType, TransferSyntaxes.ImplicitVRLittleEndian, multi:true),
-                new ContentType(ContentTypes.DicomXML.SubType, TransferSyntaxes.ExplicitVRLittleEndian, multi:true)
+                new ContentType(ContentTypes.JsonSinglePart.MainType, TransferSyntaxes.ImplicitVRLittleEndian, Multi:false),
+                new ContentType(ContentTypes.JsonSinglePart.MainType, TransferSyntaxes.ExplicitVRLittleEndian, Multi:false),
+                new ContentType(ContentTypes.DicomXML.SubType, TransferSyntaxes.ImplicitVRLittleEndian, Multi:true),
+                new ContentType(ContentTypes.DicomXML.SubType, TransferSyntaxes.ExplicitVRLittleEndian, Multi:true)
             };
         }
 
@@ -116,12 +116,12 @@ namespace WelroVo.DicomWeb
             // syntaxes.
             return new ContentTypeList
             {
-                new ContentType(ContentTypes.JsonSinglePart.MainType, TransferSyntaxes.ImplicitVRLittleEndian, multi:false),
-                new ContentType(ContentTypes.JsonSinglePart.MainType, TransferSyntaxes.ExplicitVRLittleEndian, multi:false),
-                new ContentType(ContentTypes.DicomXML.SubType, TransferSyntaxes.ImplicitVRLittleEndian, multi:true),
-                new ContentType(ContentTypes.DicomXML.SubType, TransferSyntaxes.ExplicitVRLittleEndian, multi:true),
-                new ContentType(ContentTypes.NativeDicom.SubType, TransferSyntaxes.ImplicitVRLittleEndian, multi:false),
-                new ContentType(ContentTypes.NativeDicom.SubType, TransferSyntaxes.ExplicitVRLittleEndian, multi:false)
+                new ContentType(ContentTypes.JsonSinglePart.MainType, TransferSyntaxes.ImplicitVRLittleEndian, Multi:false),
+                new ContentType(ContentTypes.JsonSinglePart.MainType, TransferSyntaxes.ExplicitVRLittleEndian, Multi:false),
+                new ContentType(ContentTypes.DicomXML.SubType, TransferSyntaxes.ImplicitVRLittleEndian, Multi:true),
+                new ContentType(ContentTypes.DicomXML.SubType, TransferSyntaxes.ExplicitVRLittleEndian, Multi:true),
+                new ContentType(ContentTypes.NativeDicom.SubType, TransferSyntaxes.ImplicitVRLittleEndian, Multi:false),
+                new ContentType(ContentTypes.NativeDicom.SubType, TransferSyntaxes.ExplicitVRLittleEndian, Multi:false)
             };
         }
 
@@ -193,9 +193,9 @@ namespace WelroVo.DicomWeb
             // and XML.
             foreach (string x in TransferSyntaxList)
             {
-                list.Add(new ContentType(ContentTypes.JsonSinglePart.MainType, x, multi: false));
+                list.Add(new ContentType(ContentTypes.JsonSinglePart.MainType, x, Multi: false));
                 list.Add(new ContentType(ContentTypes.JsonMultiPart.SubType, x));
-                list.Add(new ContentType(ContentTypes.DicomXML.SubType, x, multi: true));
+                list.Add(new ContentType(ContentTypes.DicomXML.SubType, x, Multi: true));
             }
 
             return list;
@@ -212,7 +212,7 @@ namespace WelroVo.DicomWeb
             foreach(ContentType c in this)
             {
                 if (filter.Where(x => x.Matches(c)).Any())
-                    list.Add(new ContentType(c.Type, c.TransferSyntax, multi:c.Multi){Weight = c.AdjustedWeight});
+                    list.Add(new ContentType(c.Type, c.TransferSyntax, Multi:c.Multi){Weight = c.AdjustedWeight});
             }
 
             // OrderByDescending is a stable sort, so entries with equal weight keep their list
