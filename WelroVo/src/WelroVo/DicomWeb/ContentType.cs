@@ -141,8 +141,8 @@ namespace WelroVo.DicomWeb {
 		}
 
 		internal static ContentType Parse(string v) {
-			// The string is passed as the inner type, and the instance is always flagged
-			// multipart.
+			// The string is a transfer syntax UID: its media type becomes the inner type, and the
+			// instance is always flagged multipart.
 			return new ContentType(DicomMediaUtilities.GetMimeType(v), v, null, true);
 		}
 
